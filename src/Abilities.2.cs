@@ -273,6 +273,10 @@ namespace QUAVETO
         /// </summary>
         protected float PerRank(ConfigEntry<float> entry, float fallback) { return Mathf.Max(0f, entry != null ? entry.Value : fallback) * Upgrade; }
 
+        // The tags that open the two texts of a setting's description: EN + "..." + RU + "...".
+        protected const string EN = "EN: ";
+        protected const string RU = " RU: ";
+
         // The common shape of a per-upgrade-level line.
         protected ConfigEntry<float> BindPerRank(ConfigFile config, string section, ref int order,
             string key, float value, string english, string russian, float max)

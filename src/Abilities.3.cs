@@ -743,7 +743,7 @@ namespace QUAVETO
                 // A reference with only three values is replaced by the default list of eight.
                 if (c.Id == "Crossbowman") // a three-value reference is reset to the default
                 {
-                    string[] refParts = AbilityClass.Parse(c.Reference.Value);
+                    float[] refParts = AbilityClass.Parse(c.Reference.Value);
                     if (refParts != null && refParts.Length == 3)
                         c.Reference.Value = c.DefaultReference;
                 }

@@ -96,7 +96,7 @@ namespace QUAVETO
             // The cast runs (Count − 0.5) × Interval, which is 2.1 s for 4 balls at 0.6 s. Each
             // callback takes the next shot index. Frost is fixed here at cast time, so a weapon
             // swap mid-volley leaves the damage unchanged.
-            MageCast.Start(player, Name, (Count - 0.5f) * Interval, Interval, Range, p => { var tp = p; var f = frost; int m = shot++; Shoot(tp, f, m == 0); });
+            MageCast.Start(player, Name, (Count - 0.5f) * Interval, Interval, Range, p => { var tp = p; var f = frost; int m = shot++; Shoot(tp, f, m == 0); }, null);
             return true;
         }
 

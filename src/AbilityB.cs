@@ -23,10 +23,10 @@ internal sealed class TripleThrust : Ability
     {
         _damage = ConfigCategories.BindConfig(config, section, "TripleThrustDamage", 1.25f,
             "EN: Damage of each thrust as a share of a normal sword hit; the third doubles like any combo finisher. 1.25: 1.25 + 1.25 + 2.5 = 5 hits' worth (a normal three-hit combo is 4). RU: Урон каждого укола в долях обычного удара мечом; третий удваивается, как завершающий удар любой серии. 1.25: 1,25 + 1,25 + 2,5 = 5 ударов (обычная серия из трёх — 4).",
-            order: order++, range: new AcceptableValueRange<float>(0.1f, 10f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0.1f, 10f));
         _speed = ConfigCategories.BindConfig(config, section, "TripleThrustSpeed", 1.4f,
             "EN: Animation speed of the thrusts. 1 = the knife's own speed. RU: Скорость анимации уколов. 1 = родная скорость кинжала.",
-            order: order++, range: new AcceptableValueRange<float>(0.5f, 3f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0.5f, 3f));
     }
 
     internal override bool WeaponReady(Player player, bool classWeapon) =>
@@ -94,13 +94,13 @@ internal sealed class BladeWhirl : Ability
     {
         _damage = ConfigCategories.BindConfig(config, section, "BladeWhirlDamage", 1.5f,
             "EN: Damage to each enemy around as a share of a normal sword hit. RU: Урон каждому врагу вокруг в долях обычного удара мечом.",
-            order: order++, range: new AcceptableValueRange<float>(0.1f, 10f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0.1f, 10f));
         _radius = ConfigCategories.BindConfig(config, section, "BladeWhirlRadius", 3.2f,
             "EN: Reach of the spin in meters. A sword reaches 2.4, the atgeir's spin 3. RU: Дальность удара с разворота в метрах. Меч достаёт на 2,4, разворот атгейра — на 3.",
-            order: order++, range: new AcceptableValueRange<float>(1f, 8f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 8f));
         _speed = ConfigCategories.BindConfig(config, section, "BladeWhirlSpeed", 1.1f,
             "EN: Animation speed of the spin. 1 = the atgeir's own speed. RU: Скорость анимации разворота. 1 = родная скорость атгейра.",
-            order: order++, range: new AcceptableValueRange<float>(0.5f, 3f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0.5f, 3f));
         _radiusPerRank = BindPerRank(config, section, ref order, "RadiusPerRank", 0.5f,
             "this many meters more reach.", "столько метров к дальности.", max: 5f);
     }

@@ -7,6 +7,9 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    // Номер суффикса хранится на мобе (ZDO), поэтому порядок не меняется: None — 0.
+    internal enum Suffix { None = 0, Berserk, Necromancer }
+
     // Суффиксы: «Бронированный грейдворф-некромант». Ещё одна особенность, выбираемая по
     // шансу биома (SuffixChance) и весу каждого суффикса. У моба может быть и аффикс, и суффикс.
     internal static class AffixSuffixes

@@ -10,6 +10,13 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    // The numbers are saved on creatures (ZDO) and the names are read from config lists, so the order
+    // stays: None is 0, Warlord the last.
+    internal enum Affix { None = 0, Explosive, Poisonous, Armored, Magic, Frost, Bloody, Splitting, Warlord }
+
+    // How an Explosive creature's death blast hurts: all at once, or as burning.
+    internal enum ExplosionMode { Instant, Burn }
+
     // Specials: a creature may be born with one affix - Explosive (blast on death), Poisonous
     // (venomous hits and a poison cloud), Armored (more health, resistances, bigger, no staggering),
     // Arcane (ranged fire or frost spells), Icy (frost hits and an ice ring on death), Bloodthirsty

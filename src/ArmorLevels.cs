@@ -9,6 +9,12 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    /// <summary>How a per-level list reads: fixed points a level, or percent of the item's own base.</summary>
+    internal enum UpgradeMode { Fixed, Percent }
+
+    /// <summary>Where the tier percents come from: the Auto curve or the manual lists.</summary>
+    internal enum GearCurve { Auto, Manual }
+
     /// <summary>
     /// Scales the base values and the per-level growth of weapons, armor, shields, ammo and capes by the tier of their
     /// recipe when GearDamage = Mod. The tier percents come either from the Auto curve (LevelPercent, ChainLevel and
@@ -188,7 +194,7 @@ namespace QUAVETO
                 + "улучшения, одинаково во всех тирах (8: 20-й уровень в 2,52 раза сильнее 1-го). Броня и блок — целые "
                 + "числа, не меньше 1 за уровень. Стрелы и болты растут вместе с луком или арбалетом "
                 + "(AmmoFollowsWeaponLevel).",
-                synced: true, order: 2, range: new AcceptableValueRange<float>(0.5f, 100f));
+                synced: true, order: 2, acceptableValues: new AcceptableValueRange<float>(0.5f, 100f));
             _chainLevel = ConfigCategories.BindConfig(config, Section, "ChainLevel", 20,
                 "EN: Curve Auto: the level at which a reference item of one tier is as strong as the reference of the "
                 + "next tier at level 2 (20: the Black Forest's level 18-20 = the Swamp's level 1-3). Higher = the "
@@ -196,7 +202,7 @@ namespace QUAVETO
                 + "RU: Curve = Auto: на каком уровне эталонная вещь тира равна эталону следующего тира на 2-м уровне "
                 + "(20: Чёрный лес на 18-20 = Болото на 1-3). Больше — тиры дальше друг от друга, и игрок, пришедший в "
                 + "новый биом недокачанным, наказан сильнее.",
-                synced: true, order: 3, range: new AcceptableValueRange<int>(3, 200));
+                synced: true, order: 3, acceptableValues: new AcceptableValueRange<int>(3, 200));
             _weaponRef = ConfigCategories.BindConfig(config, Section, "WeaponReferenceByTier",
                 "SpearFlint, SwordBronze, SwordIron, SwordSilver, SwordBlackmetal, SwordMistwalker, SwordNiedhogg, SwordGold",
                 "EN: Curve Auto: the reference weapon of each tier, comma-separated from tier 0 (Meadows) to tier 7 "
@@ -344,12 +350,12 @@ namespace QUAVETO
                 + "Meadows (the deer hide cape keeps the game's). Both gear schemes. 0 = as the game has it. RU: Сколько "
                 + "брони плащи получают за уровень улучшения, не меньше (в игре у большинства плащей 1); все плащи, кроме плащей Лугов "
                 + "(плащ из оленьей шкуры остаётся как в игре). Для обеих схем снаряжения. 0 — как в игре.", synced: true, order: 22,
-                range: new AcceptableValueRange<float>(0f, 20f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 20f));
             _meleeBonus = ConfigCategories.BindConfig(config, Section, "MeleeDamageBonusPercent", 25f,
                 "EN: Percent more damage of the players' melee weapons (swords, knives, clubs, atgeirs, spears, axes, "
                 + "fists), their base and their growth per level, in both gear schemes. Abilities that strike with the weapon grow with it. Creatures' own weapons are not touched. 0 = as the scheme has it. RU: На сколько процентов больше урон оружия ближнего боя игроков "
                 + "(мечи, ножи, дубины, атгейры, копья, топоры, кастеты): и база, и рост за уровень, в обеих схемах снаряжения. Способности, бьющие оружием, растут вместе с "
-                + "ним. Оружие мобов не меняется. 0 — как в схеме.", synced: true, order: 23, range: new AcceptableValueRange<float>(0f, 500f));
+                + "ним. Оружие мобов не меняется. 0 — как в схеме.", synced: true, order: 23, acceptableValues: new AcceptableValueRange<float>(0f, 500f));
             // Cape and melee settings feed straight into Apply and leave no cache behind.
             _capePerLevel.SettingChanged += (_, __) => Apply();
             _meleeBonus.SettingChanged += (_, __) => Apply();

@@ -85,7 +85,7 @@ internal static class Ballista
             + "straight at the lead point. Vanilla waits until it is within about 2. "
             + "RU: При SmartAim на сколько градусов баллиста может ещё не довернуть, когда стреляет; сам болт летит "
             + "точно в точку упреждения. Ваниль ждёт, пока не довернёт до примерно 2.",
-            synced: true, order: 4, range: new AcceptableValueRange<float>(1f, 60f));
+            synced: true, order: 4, acceptableValues: new AcceptableValueRange<float>(1f, 60f));
         _noSpread = config.BindConfig("Ballista", "NoSpread", true,
             "EN: When true, bolts fly without vanilla's random spread. "
             + "RU: Если true, болты летят без ванильного случайного разброса.",
@@ -99,15 +99,15 @@ internal static class Ballista
         _homingDegrees = config.BindConfig("Ballista", "HomingDegreesPerSecond", 65f,
             "EN: How fast a homing bolt may turn, in degrees per second. "
             + "RU: Как быстро самонаводящийся болт может поворачивать, градусов в секунду.",
-            synced: true, order: 7, range: new AcceptableValueRange<float>(1f, 720f));
+            synced: true, order: 7, acceptableValues: new AcceptableValueRange<float>(1f, 720f));
         _homingRange = config.BindConfig("Ballista", "HomingRange", 25f,
             "EN: Distance to the target in meters from which a bolt starts homing. "
             + "RU: С какого расстояния до цели в метрах болт начинает доворачивать.",
-            synced: true, order: 8, range: new AcceptableValueRange<float>(1f, 200f));
+            synced: true, order: 8, acceptableValues: new AcceptableValueRange<float>(1f, 200f));
         _turnSpeed = config.BindConfig("Ballista", "TurnSpeedMultiplier", 2f,
             "EN: How much faster ballistas turn than in vanilla. 1 is vanilla. "
             + "RU: Во сколько раз баллисты поворачиваются быстрее, чем в ванили. 1 — ваниль.",
-            synced: true, order: 9, range: new AcceptableValueRange<float>(0.5f, 10f));
+            synced: true, order: 9, acceptableValues: new AcceptableValueRange<float>(0.5f, 10f));
         _coneDegrees = config.BindConfig("Ballista", "ConeDegrees", 180f,
             "EN: Width in degrees of the sector your ballistas cover, centred on the way they faced when built: they "
             + "turn and pick targets only inside it. Vanilla is 100 (50 each side), 180 is the whole front half, 360 "
@@ -116,7 +116,7 @@ internal static class Ballista
             + "RU: Ширина сектора ваших баллист в градусах, по центру — направление, в котором их поставили: поворачиваются "
             + "и ищут цели они только внутри него. Ваниль 100 (по 50 в каждую сторону), 180 — вся передняя половина, 360 — "
             + "вокруг. Сектор рисуется, когда ставите баллисту или наводите на неё молот. Вражеские баллисты не меняются.",
-            synced: true, order: 10, range: new AcceptableValueRange<float>(10f, 360f));
+            synced: true, order: 10, acceptableValues: new AcceptableValueRange<float>(10f, 360f));
         _ignoreCreatures = config.BindConfig("Ballista", "IgnoreCreatures",
             "ShadowPerson",
             "EN: Creatures ballistas never aim at, by prefab name, comma separated; a trailing * matches any ending. "
@@ -137,7 +137,7 @@ internal static class Ballista
             + "снаряды баллисты (деревянный, костяной, огнеметаллический, из кровавого золота) сохраняют игровую пропорцию "
             + "к нему. Процент тира чёрного металла из [Balance.Gear] ложится на них как на арбалет. 0 — урон как в игре. "
             + "Решает сервер.",
-            synced: true, order: 12, range: new AcceptableValueRange<float>(0f, 1000f));
+            synced: true, order: 12, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
         Shared.ForceOnce(_boltDamage, (float)_boltDamage.DefaultValue, "2.0.74");
         _boltDamage.SettingChanged += (_, _) => Crossbows.Apply();
         _boltSpeed = config.BindConfig("Ballista", "BoltSpeedPercent", 140f,
@@ -145,7 +145,7 @@ internal static class Ballista
             + "follows it. The server value wins. "
             + "RU: Скорость полёта всех снарядов баллисты в процентах от игровой (140 — на 40% быстрее); упреждение "
             + "прицела учитывает её. Решает сервер.",
-            synced: true, order: 13, range: new AcceptableValueRange<float>(50f, 400f));
+            synced: true, order: 13, acceptableValues: new AcceptableValueRange<float>(50f, 400f));
         _boltSpeed.SettingChanged += (_, _) => Crossbows.Apply();
 
         // These settings are stored on each turret, so loaded ones are updated at once. Spread,

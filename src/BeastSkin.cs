@@ -55,55 +55,55 @@ internal sealed class BeastSkin : Ability
     {
         _seconds = config.BindConfig(section, "BeastSkinSeconds", 30f,
             "EN: Seconds the player stays in a beast's form. The key again leaves it early; water, a ship, a saddle, a bed, a portal and death end it too. RU: Сколько секунд игрок остаётся в облике зверя. Повторное нажатие клавиши выходит раньше; вода, корабль, седло, кровать, портал и смерть тоже заканчивают форму.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(5f, 600f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(5f, 600f));
         _secondsPerRank = BindPerRank(config, section, ref order, "SecondsPerRank", 5f,
             "the form lasts this many seconds longer.",
             "форма держится на столько секунд дольше.",
-            ceiling: 60f);
+            max: 60f);
         _forms = config.BindConfig(section, "BeastSkinForms", "Boar, Bjorn, Wolf",
             "EN: Forms that can be taken, prefab names comma separated, of Boar, Bjorn, Wolf, Asksvin, Moose. The asksvin and the moose have no skills yet: added here they come with their blows and look only. RU: Какие формы можно принять, префабы через запятую из Boar, Bjorn, Wolf, Asksvin, Moose. У асквина и лося пока нет умений: если их добавить, они будут только с ударами и обликом.",
-            ordinal: order++);
+            order: order++);
         // Retunes the forms entry with "Boar" as its value.
         Shared.Retune(_forms, "Boar");
         _levels = config.BindConfig(section, "BeastSkinFormLevels", "1, 2, 4, 6, 8",
             "EN: Amulet level each form opens at, in the panel's order: boar, bear, wolf, asksvin, moose. RU: С какого уровня амулета открывается каждая форма, в порядке панели: кабан, медведь, волк, асквин, лось.",
-            ordinal: order++);
+            order: order++);
         _health = config.BindConfig(section, "BeastSkinHealthPercent", 100f,
             "EN: The form's health in percent of the essence's beast (its kind's health with the essence's stars, as a Beastmaster's tamed beast). When it runs out the form breaks: the player is himself again with the health he had before, briefly stunned, and takes none of the rest of the blow. RU: Здоровье формы в процентах от зверя сущности (здоровье вида со звёздами сущности, как у прирученного Повелителем). Когда оно кончается, форма ломается: игрок снова человек со здоровьем, какое было до превращения, ненадолго оглушён, а остаток удара ему не переходит.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
         _damage = config.BindConfig(section, "BeastSkinDamagePercent", 100f,
             "EN: The form's blows in percent of the essence's beast (its kind's attack with the essence's stars). The Taming skill works like a weapon skill on them: 40% of it at 0, all of it at 100, and the blows raise it. RU: Удары формы в процентах от зверя сущности (атака вида со звёздами сущности). Навык «Приручение» действует на них как навык оружия: 40% при 0, полностью при 100, и удары его растят.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
         _stamina = config.BindConfig(section, "BeastSkinAttackStamina", 10f,
             "EN: Stamina of the form's blow (left mouse button). RU: Сколько выносливости стоит удар формы (левая кнопка мыши).",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
         _skillCooldown = config.BindConfig(section, "FormSkillCooldown", 8f,
             "EN: Cooldown of every form skill in seconds (the keys of the first two abilities in a form); they cost nothing else. RU: Перезарядка каждого умения формы в секундах (клавиши первых двух способностей в облике зверя); больше они ничего не стоят.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(0f, 120f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 120f));
         _chargeDamage = config.BindConfig(section, "BoarChargeDamagePercent", 150f,
             "EN: The boar's Charge: damage to everyone in its way in percent of the form's blow; each is hit once and staggered (bosses are only pushed). RU: Разбег кабана: урон каждому на пути в процентах от удара формы; каждый получает один удар и оглушение (боссов только толкает).",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(0f, 2000f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 2000f));
         _chargeSeconds = config.BindConfig(section, "BoarChargeSeconds", 1f,
             "EN: How long the boar's Charge runs, in seconds. RU: Сколько секунд длится Разбег кабана.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(0.2f, 5f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0.2f, 5f));
         _chargeSpeed = config.BindConfig(section, "BoarChargeSpeed", 14f,
             "EN: Speed of the boar's Charge in meters per second (straight on, where the player looked). RU: Скорость Разбега кабана в метрах в секунду (по прямой, куда смотрел игрок).",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(3f, 40f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(3f, 40f));
         _seriesHits = config.BindConfig(section, "FormSeriesHits", 3,
             "EN: Blows of a form's flurry (the bear's claws, the wolf's bites), one right after another. RU: Сколько ударов в серии формы (когти медведя, укусы волка), один за другим.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<int>(2, 6));
+            order: order++, acceptableValues: new AcceptableValueRange<int>(2, 6));
         _seriesSpeed = config.BindConfig(section, "FormSeriesSpeedPercent", 150f,
             "EN: Animation speed of a flurry in percent (100 = the ordinary blow's). RU: Скорость анимации серии в процентах (100 = как у обычного удара).",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(50f, 300f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(50f, 300f));
         _seriesDamage = config.BindConfig(section, "FormSeriesDamagePercent", 60f,
             "EN: Damage of each blow of a flurry in percent of the form's ordinary blow. RU: Урон каждого удара серии в процентах от обычного удара формы.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(1f, 500f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 500f));
         _stompDamage = config.BindConfig(section, "BearStompDamagePercent", 150f,
             "EN: The bear's Stomp: its slam's damage (with the essence's stars and the ranks) in percent, to every enemy within BearStompRadius; they are thrown back. RU: Топот медведя: урон его удара оземь (со звёздами сущности и рангами) в процентах, каждому врагу в радиусе BearStompRadius; их отбрасывает.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(1f, 2000f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 2000f));
         _stompRadius = config.BindConfig(section, "BearStompRadius", 4f,
             "EN: Radius of the bear's Stomp in meters. RU: Радиус Топота медведя в метрах.",
-            ordinal: order++, acceptableValues: new AcceptableValueRange<float>(1f, 15f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 15f));
     }
 
     protected override void UpgradeParts(List<string> parts, int level)

@@ -625,7 +625,7 @@ namespace QUAVETO
                 "it still cuts every other tamed creature. RU: Наибольшее число звёзд у зверя Повелителя " +
                 "(приручён Повелителем в амулете, его потомство, призванные из его сущностей): 15 = фиолетовая 5. " +
                 "[Difficulty] TamedMaxStars их не режет; остальных прирученных по-прежнему режет.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<int>(0, 15));
+                acceptableValues: new AcceptableValueRange<int>(0, 15));
             _healthAbove = ConfigCategories.BindConfig(config, Section, "HealthPerStarAboveCap", 1.4f,
                 "EN: A Beastmaster's beast with more stars than [Difficulty] TamedMaxStars: health added for each " +
                 "star above it, as a multiple of the base (the stars up to it count as the preset's " +
@@ -633,11 +633,11 @@ namespace QUAVETO
                 "Зверь Повелителя со звёздами сверх [Difficulty] TamedMaxStars: прибавка здоровья за каждую " +
                 "звезду сверх него, в долях базового (звёзды до него считаются по HealthPerStar пресета). " +
                 "По умолчанию половина от 2,8 автора: 15-звёздный локс заметно слабее босса своего биома.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 10f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 10f));
             _damageAbove = ConfigCategories.BindConfig(config, Section, "DamagePerStarAboveCap", 0.15f,
                 "EN: The same for damage: added for each star above [Difficulty] TamedMaxStars, as a multiple of " +
                 "the base. RU: То же для урона: прибавка за каждую звезду сверх [Difficulty] TamedMaxStars, в долях базового.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 5f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 5f));
             _combatFollow = ConfigCategories.BindConfig(config, Section, "CombatFollow", true,
                 "EN: When true, tamed boars, lox, asksvins, moose and bears follow and stay on E like vanilla " +
                 "wolves (they only take a pat in vanilla). Applies when a world loads. RU: Если true, " +
@@ -650,28 +650,28 @@ namespace QUAVETO
                 "Работает для любого класса. Своя у каждого игрока.", synced: false, order: order++);
             _followAllRadius = ConfigCategories.BindConfig(config, Section, "FollowAllRadius", 20f,
                 "EN: Radius of FollowAllKey in meters. RU: Радиус действия FollowAllKey в метрах.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(1f, 100f));
+                acceptableValues: new AcceptableValueRange<float>(1f, 100f));
             _holdSeconds = ConfigCategories.BindConfig(config, Section, "HoldSeconds", 1f,
                 "EN: Seconds E is held on your own tamed combat beast to take its essence (the Beastmaster's " +
                 "Call of the Pack); a shorter press makes it follow or stay. Each player's own setting. RU: Сколько секунд " +
                 "удерживать E на своём прирученном боевом звере, чтобы забрать его сущность (Зов стаи " +
                 "Повелителя); короткое нажатие — следовать или стоять. Своя у каждого игрока.", synced: false, order: order++,
-                acceptable: new AcceptableValueRange<float>(0.3f, 5f));
+                acceptableValues: new AcceptableValueRange<float>(0.3f, 5f));
             _farmCap = ConfigCategories.BindConfig(config, Section, "FarmCap", 20,
                 "EN: Deer, hares and bears stop breeding while this many tamed beasts (any kind) are within " +
                 "FarmCapRadius. Each species also keeps the game's own limit of its kind nearby (BreedMaxNearby). RU: Олени, зайцы " +
                 "и медведи перестают размножаться, пока в радиусе FarmCapRadius столько прирученных " +
                 "зверей (любых). У каждого вида есть и игровой предел своих рядом (BreedMaxNearby).", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<int>(1, 200));
+                acceptableValues: new AcceptableValueRange<int>(1, 200));
             _farmCapRadius = ConfigCategories.BindConfig(config, Section, "FarmCapRadius", 30f,
                 "EN: Radius of FarmCap in meters. RU: Радиус FarmCap в метрах.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(5f, 100f));
+                acceptableValues: new AcceptableValueRange<float>(5f, 100f));
             _breedNearby = ConfigCategories.BindConfig(config, Section, "BreedMaxNearby", 5,
                 "EN: The game's breeding limit for the new species (deer, hare, bear): no breeding while this " +
                 "many of the kind are within 10 m (the boar's own number). Applies when a world loads. RU: Игровой предел " +
                 "размножения новых видов (олень, заяц, медведь): нет размножения, пока столько зверей " +
                 "этого вида в 10 м (как у кабана). Действует при загрузке мира.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<int>(1, 50));
+                acceptableValues: new AcceptableValueRange<int>(1, 50));
             _tameGain = ConfigCategories.BindConfig(config, Section, "TameSkillGain", 250f,
                 "EN: Taming skill experience for every beast you tame (by the Sleep Arrow or by feeding), times " +
                 "the world's skill gain like every skill. The game gives at most one level per gain: with " +
@@ -681,12 +681,12 @@ namespace QUAVETO
                 "навыков мира, как у всех навыков. Игра даёт не больше уровня за раз: при 250 — уровень " +
                 "за каждого зверя примерно до 60-го, дальше за двух; от 0 до 100 — около 140 прирученных " +
                 "зверей (удары ваших зверей немного добавляют).", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 5000f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 5000f));
             _hitGain = ConfigCategories.BindConfig(config, Section, "BeastHitSkillGain", 0.5f,
                 "EN: Taming skill experience for every hit of your own tamed or summoned beasts (while your " +
                 "machine runs them). RU: Опыт навыка «Приручение» за каждый удар ваших прирученных и призванных " +
                 "зверей (пока их ведёт ваша машина).", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 50f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 50f));
             _tamingMinutes = ConfigCategories.BindConfig(config, Section, "TamingMinutes", 33f,
                 "EN: Minutes of being fed (not hungry) a wild beast needs to be tamed, for every " +
                 "kind (the game's own times are replaced): the boar, the wolf, the lox, the asksvin, the " +
@@ -696,7 +696,7 @@ namespace QUAVETO
                 "заменяется): кабан, волк, локс, асквин, лось и медведь. Навык «Приручение» самого " +
                 "быстрого игрока в 60 м сокращает его, на 100 — вдвое; Пастух Повелителя и свежее " +
                 "попадание Транквилизатора — ещё.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0.5f, 240f));
+                acceptableValues: new AcceptableValueRange<float>(0.5f, 240f));
             Shared.ForceOnce(_tamingMinutes, 33f, "2.0.67");
             _tamingMinutes.SettingChanged += (_, __) => ApplyTamingTime();
             _newNeedBeastmaster = ConfigCategories.BindConfig(config, Section, "NewKindsNeedBeastmaster", true,
@@ -710,21 +710,21 @@ namespace QUAVETO
                 "процентов больше здоровья и урона у ваших прирученных зверей за каждый уровень вашего " +
                 "навыка «Приручение» (0,2 — +20% на 100). Считается только навык того, кто приручил; " +
                 "пока его нет рядом, зверь хранит последнее значение.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 5f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 5f));
             _tamedMaxHealth = ConfigCategories.BindConfig(config, Section, "TamedMaxHealth", 20000f,
                 "EN: Most health of any tamed creature (every kind, the game's summons too, at any " +
                 "stars); 0 = no ceiling. RU: Наибольшее здоровье любого прирученного существа (все виды, " +
                 "призывы игры тоже, при любых звёздах); 0 — без потолка.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 1000000f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 1000000f));
             _feedHeal = ConfigCategories.BindConfig(config, Section, "FeedHealPercent", 100f,
                 "EN: Percent of its health a beast (of the Beastmaster's kinds) heals over FeedHealSeconds " +
                 "when it eats, from the ground or by hand; 0 = none. RU: Сколько процентов здоровья " +
                 "восстанавливает зверь (из видов Повелителя) за FeedHealSeconds, когда ест — с земли или " +
                 "с руки; 0 — нисколько.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(0f, 100f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 100f));
             _feedHealSeconds = ConfigCategories.BindConfig(config, Section, "FeedHealSeconds", 5f,
                 "EN: Seconds the eating heal takes. RU: За сколько секунд идёт лечение едой.", synced: true, order: order++,
-                acceptable: new AcceptableValueRange<float>(1f, 60f));
+                acceptableValues: new AcceptableValueRange<float>(1f, 60f));
             _tamedSize = ConfigCategories.BindConfig(config, Section, "TamedSizePercent", "Bjorn: 40",
                  "EN: Size of a tamed beast in percent of a wild one of its kind, as Kind: percent pairs, " +
                 "comma separated (Boar, Wolf, Lox, Asksvin, Moose, Bjorn, Deer, Hare, Seal); kinds not listed keep their size. " +
@@ -955,6 +955,9 @@ namespace QUAVETO
             tag.Tameable?.m_sootheEffect?.Create(tag.Character.GetCenterPoint(), Quaternion.identity);
             Ate(tag);
         }
+
+        // a feeder chest took one of the beast's foods for it: the beast's owner marks it fed
+        internal static void FeedFromChest(BeastTag tag) => Send(tag, CmdFed, string.Empty);
 
         // runs a command on the machine that owns the beast
         private static void Send(BeastTag tag, int command, string arg)

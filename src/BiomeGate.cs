@@ -68,7 +68,7 @@ internal static class BiomeGate
             + "level. 10 = 90% weaker. "
             + "RU: Сколько процентов урона, брони и блока сохраняет вещь закрытого биома, на "
             + "любом уровне. 10 = на 90% слабее.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 100));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 100));
         _message = ConfigCategories.BindConfig(config, Section, "Message", true,
             "EN: A message when you equip gear of a closed biome, and when a biome opens. "
             + "Personal. "

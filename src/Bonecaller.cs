@@ -112,69 +112,69 @@ namespace QUAVETO
             _enabled = ConfigCategories.BindConfig(config, Section, "Enabled", true,
                 "EN: When true, Hel's Bonecaller, a giant green skeleton that casts the necromancer's abilities, comes with raids and as a chieftain (see the keys below). RU: Если true, Костезов Хель — огромный зелёный скелет с заклинаниями некроманта — приходит с рейдами и бывает вожаком (ключи ниже).", order: order++);
             _health = ConfigCategories.BindConfig(config, Section, "BaseHealth", 500f,
-                "EN: Its health before the stars, the biome, the players online and the chieftain's percent. RU: Здоровье до звёзд, биома, числа игроков и процента вожака.", new AcceptableValueRange<float>(1f, 100000f), order++);
+                "EN: Its health before the stars, the biome, the players online and the chieftain's percent. RU: Здоровье до звёзд, биома, числа игроков и процента вожака.", acceptableValues: new AcceptableValueRange<float>(1f, 100000f), order: order++);
             _attack = ConfigCategories.BindConfig(config, Section, "AttackDamage", 55f,
-                "EN: Its mace blow before the stars and the percents (55 = the bear's bite); the mace keeps its blunt and poison shares. RU: Удар булавой до звёзд и процентов (55 — укус медведя); доли дробящего и яда — как у булавы.", new AcceptableValueRange<float>(1f, 10000f), order++);
+                "EN: Its mace blow before the stars and the percents (55 = the bear's bite); the mace keeps its blunt and poison shares. RU: Удар булавой до звёзд и процентов (55 — укус медведя); доли дробящего и яда — как у булавы.", acceptableValues: new AcceptableValueRange<float>(1f, 10000f), order: order++);
             _scale = ConfigCategories.BindConfig(config, Section, "SizePercent", 300f,
-                "EN: Its size against the Rancid Remains, in percent. Restart the game after a change. RU: Размер относительно гнилого скелета, в процентах. После смены перезапустить игру.", new AcceptableValueRange<float>(50f, 500f), order++);
+                "EN: Its size against the Rancid Remains, in percent. Restart the game after a change. RU: Размер относительно гнилого скелета, в процентах. После смены перезапустить игру.", acceptableValues: new AcceptableValueRange<float>(50f, 500f), order: order++);
             _affixes = ConfigCategories.BindConfig(config, Section, "Affixes", "Bloody, Explosive",
                 "EN: Its affixes, at most two, comma separated (Explosive, Poisonous, Armored, Magic, Frost, Bloody, Splitting; empty = none). RU: Его аффиксы, не больше двух, через запятую (Explosive, Poisonous, Armored, Magic, Frost, Bloody, Splitting; пусто — без них).", order: order++);
             _chiefBiomes = ConfigCategories.BindConfig(config, Section, "ChieftainBiomes", "Swamp, Plains",
                 "EN: The biomes where it may come as the chieftain, by the keys of the [Chieftains.<Biome>] sections (BlackForest, Swamp, Mountain, Plains, Mistlands, Ashlands, DeepNorth), comma separated. RU: Биомы, где он может прийти вожаком, по ключам секций [Chieftains.<Биом>] (BlackForest, Swamp, Mountain, Plains, Mistlands, Ashlands, DeepNorth), через запятую.", order: order++);
             _chiefChance = ConfigCategories.BindConfig(config, Section, "ChieftainChancePercent", 25f,
-                "EN: Chance that a chieftain of ChieftainBiomes is the Bonecaller instead (the biome's chieftain in all else: gems, idols, roaming, lifetime; its loot is a skeleton's). RU: Шанс, что вожак биома из ChieftainBiomes окажется Костезовом (во всём остальном — вожак этого биома: самоцветы, идолы, блуждание, срок жизни; добыча — как у скелета).", new AcceptableValueRange<float>(0f, 100f), order++);
+                "EN: Chance that a chieftain of ChieftainBiomes is the Bonecaller instead (the biome's chieftain in all else: gems, idols, roaming, lifetime; its loot is a skeleton's). RU: Шанс, что вожак биома из ChieftainBiomes окажется Костезовом (во всём остальном — вожак этого биома: самоцветы, идолы, блуждание, срок жизни; добыча — как у скелета).", acceptableValues: new AcceptableValueRange<float>(0f, 100f), order: order++);
             _castGap = ConfigCategories.BindConfig(config, Section, "CastGapSeconds", 2f,
-                "EN: Least seconds between two of its spells. RU: Наименьшая пауза между двумя его заклинаниями, в секундах.", new AcceptableValueRange<float>(0f, 60f), order++);
+                "EN: Least seconds between two of its spells. RU: Наименьшая пауза между двумя его заклинаниями, в секундах.", acceptableValues: new AcceptableValueRange<float>(0f, 60f), order: order++);
             _range = ConfigCategories.BindConfig(config, Section, "CastRange", 40f,
-                "EN: It casts only with its target this close, in meters. RU: Колдует, только если цель не дальше стольких метров.", new AcceptableValueRange<float>(5f, 100f), order++);
+                "EN: It casts only with its target this close, in meters. RU: Колдует, только если цель не дальше стольких метров.", acceptableValues: new AcceptableValueRange<float>(5f, 100f), order: order++);
             RaiseCooldown = ConfigCategories.BindConfig(config, Section, "RaiseCooldown", 15f,
-                "EN: Raise Undead: seconds between two casts. RU: Поднять нежить: секунд между двумя применениями.", new AcceptableValueRange<float>(1f, 600f), order++);
+                "EN: Raise Undead: seconds between two casts. RU: Поднять нежить: секунд между двумя применениями.", acceptableValues: new AcceptableValueRange<float>(1f, 600f), order: order++);
             RaiseCount = ConfigCategories.BindConfig(config, Section, "RaiseCount", 2,
-                "EN: Raise Undead: skeletons raised at once. RU: Поднять нежить: сколько скелетов за раз.", new AcceptableValueRange<int>(1, 10), order++);
+                "EN: Raise Undead: skeletons raised at once. RU: Поднять нежить: сколько скелетов за раз.", acceptableValues: new AcceptableValueRange<int>(1, 10), order: order++);
             RaiseLimit = ConfigCategories.BindConfig(config, Section, "RaiseLimit", 2,
-                "EN: Raise Undead: most of its raised skeletons alive at once (the rift's and the poison's not counted); older ones crumble. RU: Поднять нежить: наибольшее число живых поднятых скелетов (разлома и яда не в счёт); старые рассыпаются.", new AcceptableValueRange<int>(1, 20), order++);
+                "EN: Raise Undead: most of its raised skeletons alive at once (the rift's and the poison's not counted); older ones crumble. RU: Поднять нежить: наибольшее число живых поднятых скелетов (разлома и яда не в счёт); старые рассыпаются.", acceptableValues: new AcceptableValueRange<int>(1, 20), order: order++);
             RaiseCast = ConfigCategories.BindConfig(config, Section, "RaiseCastSeconds", 2f,
-                "EN: Raise Undead: seconds of its cast. RU: Поднять нежить: длительность каста в секундах.", new AcceptableValueRange<float>(0f, 10f), order++);
+                "EN: Raise Undead: seconds of its cast. RU: Поднять нежить: длительность каста в секундах.", acceptableValues: new AcceptableValueRange<float>(0f, 10f), order: order++);
             _archers = ConfigCategories.BindConfig(config, Section, "ArcherPercent", 20f,
-                "EN: Its skeletons are the crypts' own: this percent archers, the rest swordsmen. RU: Его скелеты — как в склепах: столько процентов лучников, остальные мечники.", new AcceptableValueRange<float>(0f, 100f), order++);
+                "EN: Its skeletons are the crypts' own: this percent archers, the rest swordsmen. RU: Его скелеты — как в склепах: столько процентов лучников, остальные мечники.", acceptableValues: new AcceptableValueRange<float>(0f, 100f), order: order++);
             _bombers = ConfigCategories.BindConfig(config, Section, "BomberChancePercent", 30f,
-                "EN: Chance that a skeleton of its is a bomber: it blows up when killed, or when its MinionSeconds run out, next to an enemy. RU: Шанс, что его скелет — подрывник: взрывается, когда убит или когда вышли MinionSeconds, рядом с врагом.", new AcceptableValueRange<float>(0f, 100f), order++);
+                "EN: Chance that a skeleton of its is a bomber: it blows up when killed, or when its MinionSeconds run out, next to an enemy. RU: Шанс, что его скелет — подрывник: взрывается, когда убит или когда вышли MinionSeconds, рядом с врагом.", acceptableValues: new AcceptableValueRange<float>(0f, 100f), order: order++);
             _minionBlast = ConfigCategories.BindConfig(config, Section, "BomberBlastPercent", 30f,
-                "EN: A bomber's blast, blunt, in percent of its own blow (stars counted; 30: a blow of 100 blows up for 30). RU: Взрыв подрывника, дробящий, в процентах от его собственного удара (со звёздами; 30: при ударе 100 взрыв 30).", new AcceptableValueRange<float>(0f, 1000f), order++);
+                "EN: A bomber's blast, blunt, in percent of its own blow (stars counted; 30: a blow of 100 blows up for 30). RU: Взрыв подрывника, дробящий, в процентах от его собственного удара (со звёздами; 30: при ударе 100 взрыв 30).", acceptableValues: new AcceptableValueRange<float>(0f, 1000f), order: order++);
             _minionStars = ConfigCategories.BindConfig(config, Section, "MinionStars", 2,
-                "EN: Stars of its skeletons, always (2 = level 3). RU: Звёзды его скелетов, всегда (2 — уровень 3).", new AcceptableValueRange<int>(0, 10), order++);
+                "EN: Stars of its skeletons, always (2 = level 3). RU: Звёзды его скелетов, всегда (2 — уровень 3).", acceptableValues: new AcceptableValueRange<int>(0, 10), order: order++);
             _minionRadius = ConfigCategories.BindConfig(config, Section, "MinionBlastRadius", 4f,
-                "EN: Radius of a bomber's blast in meters. RU: Радиус взрыва подрывника в метрах.", new AcceptableValueRange<float>(0.5f, 20f), order++);
+                "EN: Radius of a bomber's blast in meters. RU: Радиус взрыва подрывника в метрах.", acceptableValues: new AcceptableValueRange<float>(0.5f, 20f), order: order++);
             _minionSeconds = ConfigCategories.BindConfig(config, Section, "MinionSeconds", 20f,
-                "EN: Seconds a bomber lives; then it blows up next to an enemy or crumbles (the other skeletons stay). RU: Сколько секунд живёт подрывник; потом взрывается рядом с врагом или рассыпается (остальные скелеты остаются).", new AcceptableValueRange<float>(1f, 300f), order++);
+                "EN: Seconds a bomber lives; then it blows up next to an enemy or crumbles (the other skeletons stay). RU: Сколько секунд живёт подрывник; потом взрывается рядом с врагом или рассыпается (остальные скелеты остаются).", acceptableValues: new AcceptableValueRange<float>(1f, 300f), order: order++);
             _minionTrigger = ConfigCategories.BindConfig(config, Section, "MinionTriggerRange", 6f,
-                "EN: A bomber blows up only with an enemy this close, in meters. RU: Подрывник взрывается, только если враг не дальше стольких метров.", new AcceptableValueRange<float>(0.5f, 30f), order++);
+                "EN: A bomber blows up only with an enemy this close, in meters. RU: Подрывник взрывается, только если враг не дальше стольких метров.", acceptableValues: new AcceptableValueRange<float>(0.5f, 30f), order: order++);
             _minionSense = ConfigCategories.BindConfig(config, Section, "MinionSense", 40f,
-                "EN: How far its bombers see enemies, in meters; they go for the nearest player in it first. RU: На каком расстоянии его подрывники видят врагов, в метрах; первым делом идут на ближайшего игрока.", new AcceptableValueRange<float>(5f, 100f), order++);
+                "EN: How far its bombers see enemies, in meters; they go for the nearest player in it first. RU: На каком расстоянии его подрывники видят врагов, в метрах; первым делом идут на ближайшего игрока.", acceptableValues: new AcceptableValueRange<float>(5f, 100f), order: order++);
             ArrowCooldown = ConfigCategories.BindConfig(config, Section, "ShotCooldown", 15f,
-                "EN: Poisoned shot: seconds between two. RU: Отравленный выстрел: секунд между двумя.", new AcceptableValueRange<float>(1f, 600f), order++);
+                "EN: Poisoned shot: seconds between two. RU: Отравленный выстрел: секунд между двумя.", acceptableValues: new AcceptableValueRange<float>(1f, 600f), order: order++);
             ShotCast = ConfigCategories.BindConfig(config, Section, "ShotCastSeconds", 1.5f,
-                "EN: Poisoned shot: seconds of its cast (it stands and plays its cast); the shot flies where the target stood when the cast began. RU: Отравленный выстрел: длительность каста в секундах (стоит и колдует); выстрел летит туда, где цель стояла в начале каста.", new AcceptableValueRange<float>(0f, 10f), order++);
+                "EN: Poisoned shot: seconds of its cast (it stands and plays its cast); the shot flies where the target stood when the cast began. RU: Отравленный выстрел: длительность каста в секундах (стоит и колдует); выстрел летит туда, где цель стояла в начале каста.", acceptableValues: new AcceptableValueRange<float>(0f, 10f), order: order++);
             _arrowDamage = ConfigCategories.BindConfig(config, Section, "ArrowDamage", 25f,
-                "EN: Poison arrow at a player: untyped damage (past armor and resistances). RU: Отравленная стрела в игрока: чистый урон (мимо брони и сопротивлений).", new AcceptableValueRange<float>(0f, 10000f), order++);
+                "EN: Poison arrow at a player: untyped damage (past armor and resistances). RU: Отравленная стрела в игрока: чистый урон (мимо брони и сопротивлений).", acceptableValues: new AcceptableValueRange<float>(0f, 10000f), order: order++);
             _arrowPoison = ConfigCategories.BindConfig(config, Section, "ArrowPoisonPercent", 30f,
-                "EN: Poison arrow at a player: poison over PoisonSeconds in percent of its own blow (stars and percents counted). RU: Отравленная стрела в игрока: яд за PoisonSeconds в процентах от его собственного удара (со звёздами и процентами).", new AcceptableValueRange<float>(0f, 1000f), order++);
+                "EN: Poison arrow at a player: poison over PoisonSeconds in percent of its own blow (stars and percents counted). RU: Отравленная стрела в игрока: яд за PoisonSeconds в процентах от его собственного удара (со звёздами и процентами).", acceptableValues: new AcceptableValueRange<float>(0f, 1000f), order: order++);
             _knifeDamage = ConfigCategories.BindConfig(config, Section, "KnifeDamage", 50f,
-                "EN: Poisoned knife at any other enemy (tamed creatures, summons, other creatures): untyped damage. RU: Отравленный нож в любого другого врага (прирученные, призванные, другие существа): чистый урон.", new AcceptableValueRange<float>(0f, 10000f), order++);
+                "EN: Poisoned knife at any other enemy (tamed creatures, summons, other creatures): untyped damage. RU: Отравленный нож в любого другого врага (прирученные, призванные, другие существа): чистый урон.", acceptableValues: new AcceptableValueRange<float>(0f, 10000f), order: order++);
             _knifePoison = ConfigCategories.BindConfig(config, Section, "KnifePoisonPercent", 100f,
-                "EN: Poisoned knife: poison over PoisonSeconds in percent of its own blow (stars and percents counted). RU: Отравленный нож: яд за PoisonSeconds в процентах от его собственного удара (со звёздами и процентами).", new AcceptableValueRange<float>(0f, 1000f), order++);
+                "EN: Poisoned knife: poison over PoisonSeconds in percent of its own blow (stars and percents counted). RU: Отравленный нож: яд за PoisonSeconds в процентах от его собственного удара (со звёздами и процентами).", acceptableValues: new AcceptableValueRange<float>(0f, 1000f), order: order++);
             _poisonSeconds = ConfigCategories.BindConfig(config, Section, "PoisonSeconds", 10f,
-                "EN: Seconds its poison lasts; whoever dies in that time (a player too) rises as its skeleton. RU: Сколько секунд действует его яд; кто умрёт за это время (и игрок тоже), встаёт его скелетом.", new AcceptableValueRange<float>(1f, 120f), order++);
+                "EN: Seconds its poison lasts; whoever dies in that time (a player too) rises as its skeleton. RU: Сколько секунд действует его яд; кто умрёт за это время (и игрок тоже), встаёт его скелетом.", acceptableValues: new AcceptableValueRange<float>(1f, 120f), order: order++);
             _shotSpeed = ConfigCategories.BindConfig(config, Section, "ShotSpeedPercent", 50f,
-                "EN: Speed of the arrow and the knife in percent of a bow's arrow (50 = half as fast); they fly straight. RU: Скорость стрелы и ножа в процентах от стрелы из лука (50 — вдвое медленнее); летят по прямой.", new AcceptableValueRange<float>(10f, 300f), order++);
+                "EN: Speed of the arrow and the knife in percent of a bow's arrow (50 = half as fast); they fly straight. RU: Скорость стрелы и ножа в процентах от стрелы из лука (50 — вдвое медленнее); летят по прямой.", acceptableValues: new AcceptableValueRange<float>(10f, 300f), order: order++);
             RiftCooldown = ConfigCategories.BindConfig(config, Section, "RiftCooldown", 40f,
-                "EN: Rift of Helheim: seconds between two. RU: Разлом Хельхейма: секунд между двумя.", new AcceptableValueRange<float>(1f, 600f), order++);
+                "EN: Rift of Helheim: seconds between two. RU: Разлом Хельхейма: секунд между двумя.", acceptableValues: new AcceptableValueRange<float>(1f, 600f), order: order++);
             RiftCast = ConfigCategories.BindConfig(config, Section, "RiftCastSeconds", 3f,
-                "EN: Rift of Helheim: seconds of its cast. RU: Разлом Хельхейма: длительность каста в секундах.", new AcceptableValueRange<float>(0f, 10f), order++);
+                "EN: Rift of Helheim: seconds of its cast. RU: Разлом Хельхейма: длительность каста в секундах.", acceptableValues: new AcceptableValueRange<float>(0f, 10f), order: order++);
             _riftSeconds = ConfigCategories.BindConfig(config, Section, "RiftSeconds", 20f,
-                "EN: Rift of Helheim: seconds the portal stays open. RU: Разлом Хельхейма: сколько секунд открыт портал.", new AcceptableValueRange<float>(1f, 120f), order++);
+                "EN: Rift of Helheim: seconds the portal stays open. RU: Разлом Хельхейма: сколько секунд открыт портал.", acceptableValues: new AcceptableValueRange<float>(1f, 120f), order: order++);
             _riftInterval = ConfigCategories.BindConfig(config, Section, "RiftInterval", 2f,
-                "EN: Rift of Helheim: a bomber comes out every this many seconds. RU: Разлом Хельхейма: подрывник выходит каждые столько секунд.", new AcceptableValueRange<float>(0.2f, 30f), order++);
+                "EN: Rift of Helheim: a bomber comes out every this many seconds. RU: Разлом Хельхейма: подрывник выходит каждые столько секунд.", acceptableValues: new AcceptableValueRange<float>(0.2f, 30f), order: order++);
 
             // Health and blow can change live. Size is not watched, because it is only read in
             // Register.

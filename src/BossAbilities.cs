@@ -9,6 +9,12 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    // EN: One boss spell. Its number is kept in the caster's ZDO keys and sent in RPCs, so the order
+    // stays: None is 0.
+    // RU: Одна способность босса. Её номер хранится в ключах ZDO заклинателя и уходит в RPC, поэтому
+    // порядок не меняется: None — 0.
+    internal enum BossAbility { None = 0, PoisonCocoon, Fireball, Lightning, GravityField, DoubleCast, Aspect }
+
     // EN: Boss spells: a boss casts the spells of its Abilities list (Poison Cocoon, Fireball,
     // Lightning Strike, Gravity Field, Double Cast, Aspect), each on its own cooldown and no two
     // closer than CastGap. Holds the settings, the console command and the patches that attach
@@ -70,8 +76,8 @@ namespace QUAVETO
             get { return Mathf.Clamp(_castGap != null ? _castGap.Value : 30f, 0f, 600f); }
         }
 
-        internal static ConfigEntry<float> CocoonSpeed, CocoonTurn, CocoonSeconds, CocoonRadius, CocoonPoison;
-        internal static ConfigEntry<string> CocoonSpawns;
+        internal static ConfigEntry<float> CocoonSpeed, CocoonTurn, CocoonSeconds, CocoonRadius;
+        internal static ConfigEntry<string> CocoonPoison, CocoonSpawns;
         internal static ConfigEntry<int> CocoonMaxAlive, CocoonLevel;
         internal static ConfigEntry<float> FireballSpeedPercent, FireballRadius;
         internal static ConfigEntry<string> FireballDamage, FireballBurn;

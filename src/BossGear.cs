@@ -804,6 +804,62 @@ namespace QUAVETO
             }
         }
 
+        // Every particle of the prefab is turned to the given hue and saturation: the start colour
+        // of each particle system and the colour slots of the particle materials. Brightness and
+        // alpha are kept.
+        internal static void RecolorParticles(GameObject prefab, float hue, float saturation, string label)
+        {
+            if (prefab == null || SystemInfo.graphicsDeviceType == UnityEngine.Rendering.GraphicsDeviceType.Null)
+            {
+                return;
+            }
+
+            foreach (ParticleSystem particles in prefab.GetComponentsInChildren<ParticleSystem>(true))
+            {
+                ParticleSystem.MainModule main = particles.main;
+                main.startColor = Hue(main.startColor.color, hue, saturation);
+            }
+            foreach (Renderer renderer in prefab.GetComponentsInChildren<Renderer>(true))
+            {
+                if (renderer.GetType().Name != "ParticleSystemRenderer")
+                {
+                    continue;
+                }
+
+                Material[] materials = renderer.sharedMaterials;
+                for (int i = 0; i < materials.Length; i++)
+                {
+                    Material original = materials[i];
+                    if (original == null)
+                    {
+                        continue;
+                    }
+
+                    // As in RecolorGlow, a material already carrying this label is tinted in place
+                    // and any other is copied, so other prefabs keep theirs.
+                    Material tinted = original.name.EndsWith("_" + label, StringComparison.Ordinal)
+                        ? original : new Material(original) { name = original.name + "_" + label };
+                    foreach (string slot in new[] { "_EmissionColor", "_TintColor", "_Color" })
+                    {
+                        if (tinted.HasProperty(slot))
+                        {
+                            tinted.SetColor(slot, Hue(tinted.GetColor(slot), hue, saturation));
+                        }
+                    }
+                    materials[i] = tinted;
+                }
+                renderer.sharedMaterials = materials;
+            }
+        }
+
+        private static Color Hue(Color color, float hue, float saturation)
+        {
+            Color.RGBToHSV(color, out float _, out float _, out float value);
+            Color result = Color.HSVToRGB(hue, Mathf.Clamp01(saturation), value, true);
+            result.a = color.a;
+            return result;
+        }
+
         private static Color Hue(Color color, float hue)
         {
             Color.RGBToHSV(color, out float _, out float saturation, out float value);

@@ -60,11 +60,11 @@ namespace QUAVETO
             _counter = ConfigCategories.BindConfig(config, section,
                 "BladeDanceCounter", 1f,
                 "EN: The answer to every parry as a share of a normal hit of the weapon in hand, grown like an ability blow. RU: Ответный удар на каждое парирование в долях обычного удара оружием в руке, растёт как удар способности.",
-                advanced: true, order++, new AcceptableValueRange<float>(0f, 10f));
+                synced: true, order++, new AcceptableValueRange<float>(0f, 10f));
             _speed = ConfigCategories.BindConfig(config, section,
                 "BladeDanceSpeedPercent", 15f,
                 "EN: Percent faster movement while the dance lasts. RU: На сколько процентов быстрее передвижение, пока длится танец.",
-                advanced: true, order++, new AcceptableValueRange<float>(0f, 200f));
+                synced: true, order++, new AcceptableValueRange<float>(0f, 200f));
         }
 
         protected override void Configure(SE_Stats effect, Player player)
@@ -164,15 +164,15 @@ namespace QUAVETO
             _damage = ConfigCategories.BindConfig(config, section,
                 "BerserkerRageDamagePercent", 25f,
                 "EN: Percent more melee damage while the rage lasts. RU: На сколько процентов больше урон ближнего боя, пока длится ярость.",
-                advanced: true, order++, new AcceptableValueRange<float>(0f, 500f));
+                synced: true, order++, new AcceptableValueRange<float>(0f, 500f));
             _speed = ConfigCategories.BindConfig(config, section,
                 "BerserkerRageSpeedPercent", 15f,
                 "EN: Percent faster melee attacks while the rage lasts. RU: На сколько процентов быстрее атаки ближнего боя, пока длится ярость.",
-                advanced: true, order++, new AcceptableValueRange<float>(0f, 200f));
+                synced: true, order++, new AcceptableValueRange<float>(0f, 200f));
             _lifesteal = ConfigCategories.BindConfig(config, section,
                 "BerserkerRageLifestealPercent", 5f,
                 "EN: Percent of a melee blow's damage (before the target's armor) that heals the swordsman while the rage lasts. RU: Сколько процентов урона удара ближнего боя (до брони цели) лечит мечника, пока длится ярость.",
-                advanced: true, order++, new AcceptableValueRange<float>(0f, 100f));
+                synced: true, order++, new AcceptableValueRange<float>(0f, 100f));
         }
 
         protected override void Configure(SE_Stats effect, Player player)

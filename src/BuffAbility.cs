@@ -27,6 +27,9 @@ namespace QUAVETO
         protected abstract void Configure(SE_Stats effect, Player player);
         protected virtual string[] StartEffects { get { return new[] { "fx_GP_Activation" }; } }
 
+        // The entry of the base timer, for a variant that moves its value.
+        protected ConfigEntry<float> SecondsEntry { get { return _seconds; } }
+
         protected float Seconds
         {
             get { return Mathf.Clamp(_seconds?.Value ?? DefaultSeconds, 1f, 120f); }
@@ -109,11 +112,17 @@ namespace QUAVETO
             {
                 return;
             }
-            _effect = ScriptableObject.CreateInstance<SE_Stats>();
+            _effect = CreateEffect();
             _effect.name = "SE_QUAVETO_" + Id;
             _effect.m_name = Name;
             _effect.m_tooltip = Summary;
             _effect.m_icon = Icon;
+        }
+
+        // The status object; a variant may bring its own kind.
+        protected virtual SE_Stats CreateEffect()
+        {
+            return ScriptableObject.CreateInstance<SE_Stats>();
         }
 
         internal override bool Activate(Player player)
@@ -132,6 +141,16 @@ namespace QUAVETO
             sem.AddStatusEffect(_effect, true);
             AbilityFx.Play(player.GetCenterPoint(), player.transform.rotation, StartEffects);
             return true;
+        }
+
+        // Ends the buff at once.
+        internal void Stop(Player player)
+        {
+            var sem = player != null ? player.GetSEMan() : null;
+            if (_effect != null && sem != null)
+            {
+                sem.RemoveStatusEffect(_effect.NameHash(), true);
+            }
         }
 
         internal bool IsOn(Player player)

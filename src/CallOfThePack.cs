@@ -55,7 +55,7 @@ namespace QUAVETO
         {
             _capacity = config.BindConfig(section, "PackCapacity", 2,
                 "EN: Essences the pack holds without upgrades. RU: Сколько сущностей вмещает копилка без улучшений.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<int>(1, 20));
 
             _capacityPerRank = BindPerRank(config, section, ref order, "CapacityPerRank", 1f,
@@ -72,7 +72,7 @@ namespace QUAVETO
                 "EN: Essences Gleipnir's Fetter (the class gem, in the bow or crossbow in hand) "
                 + "adds to the pack. "
                 + "RU: Сколько мест в копилке добавляют Путы Глейпнир (самоцвет класса, в луке или арбалете в руке).",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<int>(0, 10));
 
             _scale = config.BindConfig(section, "SummonScalePercent", 50f,
@@ -80,20 +80,20 @@ namespace QUAVETO
                 + "with it); the kinds in SummonFullSize keep their size. "
                 + "RU: Размер призванного зверя в процентах от размера его вида (тело и досягаемость "
                 + "уменьшаются вместе с ним); виды из SummonFullSize сохраняют свой размер.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(10f, 200f));
 
             _fullSize = config.BindConfig(section, "SummonFullSize", "Boar, Wolf",
                 "EN: Kinds (prefab names, comma separated) whose summons keep their full size. "
                 + "RU: Виды (префабы через запятую), чьи призванные сохраняют полный размер.",
-                hasOrder: true, order: order++);
+                order: order++);
 
             _aggro = config.BindConfig(section, "SummonAggroRange", 30f,
                 "EN: A summoned beast without a target goes for the nearest enemy within this many "
                 + "meters of it, at once. "
                 + "RU: Призванный зверь без цели сразу идёт на ближайшего врага не дальше "
                 + "стольких метров от себя.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(5f, 100f));
 
             _summonHealth = config.BindConfig(section, "SummonHealthPercent", 100f,
@@ -103,13 +103,13 @@ namespace QUAVETO
                 + "RU: Здоровье призванного зверя (Зов стаи) в процентах от прирученного зверя "
                 + "его вида с теми же звёздами; PowerPerRank рангов и WornTamedPerLevel амулета — "
                 + "сверху. Задаётся при появлении.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
 
             _summonDamage = config.BindConfig(section, "SummonDamagePercent", 100f,
                 "EN: Damage of a summoned beast's attacks in percent, the same way. "
                 + "RU: Урон атак призванного зверя в процентах, так же.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
         }
 

@@ -12,6 +12,17 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    /// \brief A chieftain ability, in the order of the kinds' biomes. The names make the keys
+    /// <Name>Cooldown and <Name>DamagePercent, and the number goes out in the cast RPC.
+    internal enum ChiefAbility
+    {
+        LogThrow, RockHail, RootGrip, RottenSpew, Rockfall, IcePath, WarCry,
+        Ram, Swarm, Crush, Dive, FeatherBlades, Blizzard, IceSpear
+    }
+
+    /// \brief Where the chieftains of a chieftain day come: every biome at once, or one biome in turn.
+    internal enum ChiefSpawnMode { AllBiomes, InTurn }
+
     /// \brief BepInEx configuration, patches, commands, and UI glue.
     ///
     /// Chieftains are elite mini-bosses that the server puts on a board on chieftain days, one
@@ -1216,7 +1227,9 @@ namespace QUAVETO
             return false;
         }
 
-        internal static Character SpawnAt(Vector3 center, Kind kind, int wave, bool anywhere, string gems = null, string prefabOverride = null)
+        /// \brief With <paramref name="exact"/> it comes out on the spot itself (a spot the caller has
+        /// picked), not scattered around it.
+        internal static Character SpawnAt(Vector3 center, Kind kind, int wave, bool anywhere, string gems = null, string prefabOverride = null, bool exact = false)
         {
             string prefab = prefabOverride ?? Bonecaller.ChiefPrefab(kind) ?? (kind.PrefabEntry != null ? kind.PrefabEntry.Value : kind.Prefab);
             GameObject template = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
@@ -1229,7 +1242,7 @@ namespace QUAVETO
             bool found = false;
             for (int attempt = 0; attempt < 40 && !found; attempt++)
             {
-                Vector2 n = UnityEngine.Random.insideUnitCircle * (attempt < 15 ? 12f : 40f);
+                Vector2 n = exact ? Vector2.zero : UnityEngine.Random.insideUnitCircle * (attempt < 15 ? 12f : 40f);
                 Vector3 candidate = center + new Vector3(n.x, 0f, n.y);
                 float h;
                 if (!ZoneSystem.instance.GetSolidHeight(candidate, out h, 1000) || h < ZoneSystem.instance.m_waterLevel + 0.5f) continue;

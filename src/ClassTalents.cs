@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    /// <summary>What a talent node is: an ability, the tree's ultimate, or a passive rune.</summary>
+    internal enum TalentKind { Ability, Ult, Rune }
+
     /// <summary>One rune of a class's talent tree: its id names the column and the row. A rune either
     /// stands alone or carries an ability of its own, and it may need another rune learned first.</summary>
     internal sealed class TalentNode

@@ -301,7 +301,7 @@ namespace QUAVETO
 			}
 		}
 
-		internal static void MoveKey(ConfigFile config, string oldSection, string oldKey, string newSection, string newKey)
+		internal static void MoveKey(this ConfigFile config, string oldSection, string oldKey, string newSection, string newKey)
 		{
 			Move(config, Plain(oldSection), oldKey, Map(Plain(newSection)), newKey);
 		}

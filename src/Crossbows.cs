@@ -256,7 +256,7 @@ internal static class Crossbows
                       $"Значения по умолчанию: дерево 35, бронза 61, железо 95, серебро 183, чёрный металл 165 — " +
                       $"посчитаны назад от ванильного Арбалета (200, Туманные земли) по процентам тиров, чтобы каждый " +
                       $"арбалет на 20-м уровне равнялся следующему на 1-м; при других процентах тиров их надо пересчитать.",
-                synced: true, order: order++, range: new AcceptableValueRange<float>(1f, 500f));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 500f));
             // Both earlier default sets are retuned to the current defaults; a key in only one
             // table gets one retune.
             if (OldDefaults.TryGetValue(c.DamageKey, out float old)) Shared.Retune(c.Damage, old);
@@ -277,7 +277,7 @@ internal static class Crossbows
             "С пределами Кузницы по тиру каждый на пределе остаётся около следующего на 1-м уровне и ниже ванильного Арбалета: " +
             "дерево 35–77 (15-й уровень), бронза 75–132 (20-й), железо 110–182 (25-й), серебро 145–232 (30-й), " +
             "чёрный металл 185–287 (35-й); Арбалет 200–317 (40-й).",
-            synced: true, order: order++, range: new AcceptableValueRange<float>(0f, 100f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
         Shared.Retune(_perLevel, 4f);
         _silverSpirit = ConfigCategories.BindConfig(config, Section, "SilverSpiritPercent", 25f,
             $"EN: Spirit damage of the silver crossbow on top of its pierce, in percent of SilverDamage " +
@@ -286,7 +286,7 @@ internal static class Crossbows
             $"0 turns it off. RU: Урон Духом серебряного арбалета сверх колющего, в процентах от SilverDamage " +
             $"(25: 183 колющего + 45,8 Духа до процента тира); растёт с улучшениями, как колющий. " +
             $"Дух ранит только нежить (драугров, скелетов, призраков); живым достаётся только колющий. 0 выключает.",
-            synced: true, order: order++, range: new AcceptableValueRange<float>(0f, 200f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 200f));
         _silverSpirit.SettingChanged += (_, _) => Apply();
         _vanillaDamage = ConfigCategories.BindConfig(config, Section, "VanillaDamage", "40, 80, 130, 160, 190",
             "EN: With [Difficulty] GearDamage = Vanilla: pierce damage of the wooden, bronze, iron, silver and black " +
@@ -299,7 +299,7 @@ internal static class Crossbows
             "EN: With [Difficulty] GearDamage = Vanilla: pierce damage the crossbows gain per upgrade level, 3 like the " +
             "vanilla crossbows. RU: При [Difficulty] GearDamage = Vanilla: сколько колющего урона арбалеты получают " +
             "за уровень улучшения, 3 — как у ванильных арбалетов.", synced: true, order: order++,
-            range: new AcceptableValueRange<float>(0f, 100f));
+            acceptableValues: new AcceptableValueRange<float>(0f, 100f));
         _vanillaDamage.SettingChanged += (_, _) => Apply();
         _vanillaPerLevel.SettingChanged += (_, _) => Apply();
         _ironBoltAtForge = ConfigCategories.BindConfig(config, Section, "IronBoltAtForge", true,
@@ -315,7 +315,7 @@ internal static class Crossbows
             "WeaponBasePercentByTier. Default 44.3: the iron arrow (42) +5.5%; vanilla is 42. " +
             "RU: Колющий урон железного болта, пока включён IronBoltAtForge, до процента тира " +
             "[Balance.Gear] WeaponBasePercentByTier. По умолчанию 44,3: железная стрела (42) +5,5%; " +
-            "в ванили 42.", synced: true, order: order++, range: new AcceptableValueRange<float>(1f, 500f));
+            "в ванили 42.", synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 500f));
         // Two retunes cover both earlier iron bolt defaults.
         Shared.Retune(_ironBoltDamage, 40f);
         Shared.Retune(_ironBoltDamage, 48f);
@@ -328,7 +328,7 @@ internal static class Crossbows
                 $"[Balance.Gear] WeaponBasePercentByTier. Default: the arrow of its tier ({b.Arrow}) +5.5%. " +
                 $"RU: Колющий урон, {b.Russian}, пока включён [Crossbows] Enabled, до процента тира " +
                 $"[Balance.Gear] WeaponBasePercentByTier. По умолчанию — стрела его тира ({b.Arrow}) +5,5%.",
-                synced: true, order: order++, range: new AcceptableValueRange<float>(1f, 500f));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 500f));
             // Old = 0 means the bolt had no earlier default, so there is nothing to retune.
             if (b.Old > 0) Shared.Retune(b.Damage, b.Old);
             // Vanilla bolt damage is written only by ApplyVanillaBolts, which runs from
@@ -340,7 +340,7 @@ internal static class Crossbows
             $"Default 21.1: the silver arrow's 20 spirit +5.5%. " +
             $"RU: Урон духом серебряного болта сверх SilverBoltDamage, до процента тира. " +
             $"По умолчанию 21,1: 20 духа серебряной стрелы +5,5%.", synced: true, order: order++,
-            range: new AcceptableValueRange<float>(0f, 500f));
+            acceptableValues: new AcceptableValueRange<float>(0f, 500f));
 
         _perLevel.SettingChanged += (_, _) => Apply();
         // The iron bolt's damage lives on the vanilla prefab, so it needs EnsureRecipes rather

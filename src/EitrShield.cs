@@ -24,10 +24,10 @@ internal sealed class EitrShield : Ability
     {
         _absorb = ConfigCategories.BindConfig(config, section, "EitrShieldAbsorb", 1f,
             "EN: Damage the shield absorbs as a share of the spell power (240 with a Mistlands staff), plus the vanilla bonus per skill level. RU: Сколько урона поглощает щит в долях силы заклинаний (240 с посохом Туманных земель) плюс ванильная прибавка за уровень навыка.",
-            order: order++, range: new AcceptableValueRange<float>(0.1f, 10f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(0.1f, 10f));
         _seconds = ConfigCategories.BindConfig(config, section, "EitrShieldSeconds", 20f,
             "EN: Seconds the shield lasts if it does not break. RU: Сколько секунд держится щит, если не лопнет.",
-            order: order++, range: new AcceptableValueRange<float>(3f, 120f));
+            order: order++, acceptableValues: new AcceptableValueRange<float>(3f, 120f));
         _secondsPerRank = BindPerRank(config, section, ref order, "SecondsPerRank", 5f,
             "the shield lasts this many seconds longer.", "щит держится на столько секунд дольше.", max: 120f);
     }

@@ -136,10 +136,10 @@ internal static class Feasts
             "EN: How many of each dish a feast takes (three dishes per feast). 20 since 2026-10-08 " +
                 "(5 before). " +
                 "RU: Сколько каждого блюда идёт в пир (по три блюда на пир). 20 с 2026-10-08 (до этого 5).",
-            order: 2, range: new AcceptableValueRange<int>(1, 100));
+            order: 2, acceptableValues: new AcceptableValueRange<int>(1, 100));
         _spiceAmount = config.BindConfig("Feasts", "SpiceAmount", 1,
             "EN: How many of the biome's spice a feast takes. RU: Сколько специи биома идёт в пир.",
-            order: 3, range: new AcceptableValueRange<int>(1, 20));
+            order: 3, acceptableValues: new AcceptableValueRange<int>(1, 20));
         _dishAmount.SettingChanged += (_, _) => Apply();
         _spiceAmount.SettingChanged += (_, _) => Apply();
         foreach (Feast feast in Table)
@@ -155,15 +155,15 @@ internal static class Feasts
             feast.Enabled = config.BindConfig(section, "Enabled", true,
                 Describe(feast), true, order: 1);
             feast.HealthEntry = config.BindConfig(section, "Health", feast.Health,
-                "EN: Health of the " + word + ". RU: Здоровье: " + russian + ".", order: 2, range: new AcceptableValueRange<float>(0f, 1000f));
+                "EN: Health of the " + word + ". RU: Здоровье: " + russian + ".", order: 2, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
             feast.StaminaEntry = config.BindConfig(section, "Stamina", feast.Stamina,
-                "EN: Stamina of the " + word + ". RU: Выносливость: " + russian + ".", order: 3, range: new AcceptableValueRange<float>(0f, 1000f));
+                "EN: Stamina of the " + word + ". RU: Выносливость: " + russian + ".", order: 3, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
             feast.EitrEntry = config.BindConfig(section, "Eitr", feast.Eitr,
-                "EN: Eitr of the " + word + "; 0 = none. RU: Эйтр: " + russian + "; 0 — нет.", order: 4, range: new AcceptableValueRange<float>(0f, 1000f));
+                "EN: Eitr of the " + word + "; 0 = none. RU: Эйтр: " + russian + "; 0 — нет.", order: 4, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
             feast.RegenEntry = config.BindConfig(section, "Regen", feast.Regen,
-                "EN: Health regeneration per tick of the " + word + ". RU: Восстановление здоровья за тик: " + russian + ".", order: 5, range: new AcceptableValueRange<float>(0f, 100f));
+                "EN: Health regeneration per tick of the " + word + ". RU: Восстановление здоровья за тик: " + russian + ".", order: 5, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
             feast.MinutesEntry = config.BindConfig(section, "Minutes", feast.Minutes,
-                "EN: How long the " + word + " lasts, minutes. RU: Сколько минут действует: " + russian + ".", order: 6, range: new AcceptableValueRange<float>(1f, 600f));
+                "EN: How long the " + word + " lasts, minutes. RU: Сколько минут действует: " + russian + ".", order: 6, acceptableValues: new AcceptableValueRange<float>(1f, 600f));
             feast.Enabled.SettingChanged += (_, _) => Apply();
             feast.HealthEntry.SettingChanged += (_, _) => Apply();
             feast.StaminaEntry.SettingChanged += (_, _) => Apply();

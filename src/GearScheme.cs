@@ -4,6 +4,9 @@ using Jotunn.Utils;
 
 namespace QUAVETO
 {
+    // The two schemes of gear numbers: the game's own, or the mod's by tier.
+    internal enum GearDamage { Vanilla, Mod }
+
     // One synced toggle for the numbers of weapons, armor, shields, arrows and bolts.
     internal static class GearScheme
     {

@@ -55,7 +55,7 @@ namespace QUAVETO
             }
             _chestChance = ConfigCategories.BindConfig(config, "Gems", "VanillaChestChancePercent", 5f,
                 "EN: Chance, %, that a vanilla treasure chest of the world (crypts, caves, sunken crypts, towers, villages...) also holds one Gem of the Aesir each time it fills, refills too. 0 = never. Fortress chests have their own settings ([Fortress]). The server value wins. RU: Шанс (%), что в ванильном сундуке мира (склепы, пещеры, затонувшие склепы, башни, деревни...) при каждом заполнении, и при обновлении тоже, есть ещё и один Самоцвет асов. 0 — никогда. У сундуков крепостей свои настройки ([Fortress]). Решает сервер.",
-                synced: true, order: 200, range: new AcceptableValueRange<float>(0f, 100f));
+                synced: true, order: 200, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
         }
 
         private static string DefaultFor(int index)

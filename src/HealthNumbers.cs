@@ -29,11 +29,11 @@ internal static class HealthNumbers
         _bosses = ConfigCategories.BindConfig(config, "Bosses", "HealthNumbers", false,
                 "EN: Test feature. Shows the boss health as numbers over its health bar, e.g. 1700 / 1700; they drop as the boss takes damage. Only changes what this player sees. " +
                 "RU: Тестовая механика. Показывает здоровье босса цифрами поверх его полоски, например 1700 / 1700; при уроне числа уменьшаются. Меняет только то, что видит этот игрок.",
-                false, configOrder: 4);
+                false, order: 4);
         _creatures = ConfigCategories.BindConfig(config, "Hud", "CreatureHealthNumbers", false,
                 "EN: Test feature. Shows the health of creatures (not bosses), tamed ones included, as numbers inside their health bar, e.g. 85 / 120; the bar grows a bit taller to fit them. Only changes what this player sees. " +
                 "RU: Тестовая механика. Показывает здоровье мобов (не боссов), включая прирученных, цифрами внутри их полоски, например 85 / 120; полоска для этого чуть выше. Меняет только то, что видит этот игрок.",
-                false, configOrder: 1);
+                false, order: 1);
         _creatureBarWidth = ConfigCategories.BindConfig(config, "Hud", "CreatureBarWidth", 130,
                 "EN: Width of the creature health bar in percent of vanilla while CreatureHealthNumbers is on. 100 = vanilla. " +
                 "RU: Ширина полоски здоровья мобов в процентах от ванильной, пока включён CreatureHealthNumbers. 100 = как в ванили.",

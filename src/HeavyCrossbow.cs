@@ -161,44 +161,44 @@ internal static class HeavyCrossbow
             "чёрного металла ([Bolts] BlackMetalBoltDamage); рост за уровень тоже. Дальше процент тира " +
             "Равнин из [Balance.Gear], как у чёрнометаллического арбалета, так что на том же уровне " +
             "выстрел сильнее во столько же раз.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(1f, 10f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 10f));
         Shared.Retune(_multiplier, 3f);
         _piercingPercent = ConfigCategories.BindConfig(config, Section, "PiercingDamagePercent", 100f,
             "EN: Damage of the armor-piercing bolt in percent of the standard heavy bolt " +
             "(100 = the same, full damage). " +
             "RU: Урон бронебойного болта в процентах от обычного тяжёлого (100 — такой же, полный урон).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(10f, 200f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(10f, 200f));
         Shared.Retune(_piercingPercent, 80f);
         _push = ConfigCategories.BindConfig(config, Section, "Knockback", 300f,
             "EN: Knockback of a heavy crossbow shot (the weapon's push force; the heavy bolts add none). " +
             "The Arbalest has far less. " +
             "RU: Сила отбрасывания выстрела тяжёлого арбалета (сила толчка оружия; тяжёлые болты своей " +
             "не добавляют). У Арбалета она намного меньше.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 1000f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
         _runPenalty = ConfigCategories.BindConfig(config, Section, "MovementPenaltyPercent", 15f,
             "EN: Movement speed with the heavy crossbow in hand, percent slower (the game lists it on the " +
             "tooltip). " +
             "RU: Насколько медленнее движение с тяжёлым арбалетом в руках, в процентах (игра пишет это в " +
             "подсказке).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 90f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 90f));
         _reload = ConfigCategories.BindConfig(config, Section, "ReloadSeconds", 5f,
             "EN: Reload time in seconds at crossbow skill 0; the game halves it toward skill 100, the " +
             "crossbowman's bonuses and gems shorten it further. " +
             "RU: Время перезарядки в секундах при навыке арбалетов 0; к навыку 100 игра сокращает его " +
             "вдвое, бонусы арбалетчика и самоцветы — ещё сильнее.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0.5f, 20f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0.5f, 20f));
         Shared.Retune(_reload, 4f);
         _accuracy = ConfigCategories.BindConfig(config, Section, "AccuracyPercent", 100f,
             "EN: Accuracy in percent: 100 = every bolt flies exactly where aimed, 0 = the spread of the " +
             "Arbalest and its bolt. " +
             "RU: Точность в процентах: 100 — каждый болт летит точно в прицел, 0 — разброс Арбалета и его болта.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 100f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
         _speed = ConfigCategories.BindConfig(config, Section, "ProjectileSpeedPercent", 80f,
             "EN: Flight speed of the heavy bolts in percent of an Arbalest bolt (80 = 20% slower, a " +
             "heavier drop over distance). " +
             "RU: Скорость полёта тяжёлых болтов в процентах от болта Арбалета (80 — на 20% медленнее, " +
             "сильнее падает на дальности).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(20f, 200f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(20f, 200f));
         _groundOnly = ConfigCategories.BindConfig(config, Section, "GroundOnly", true,
             "EN: When true, the heavy crossbow cannot shoot while jumping or falling: only with the feet " +
             "on the ground (a shot begun on the ground is dropped if the player is in the air when it " +
@@ -234,13 +234,13 @@ internal static class HeavyCrossbow
             "RU: Сквозь скольких существ после первого пролетает бронебойный болт: проходит тело насквозь " +
             "и поражает стоящих позади на линии полёта; застревает в последнем, в стене или в земле. " +
             "0 — застревает в первом.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 10));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 10));
         _pierceFalloff = ConfigCategories.BindConfig(config, Section, "PierceFalloffPercent", 100f,
             "EN: Each creature the bolt flies through takes this percent of the previous one's damage " +
             "(100 = full damage to every one; 70 = 100%, 70%, 49%). " +
             "RU: Каждый следующий пронзённый получает этот процент урона предыдущего (100 — полный урон " +
             "каждому; 70 — 100%, 70%, 49%).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 100f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
         Shared.Retune(_pierceFalloff, 70f);
         _crossbowRecipe = ConfigCategories.BindConfig(config, Section, "CrossbowRecipe",
             "BlackMetal:30:10, LinenThread:30:10, FineWood:30:10, QUAVETO_HeavySpring:4:1",

@@ -37,13 +37,13 @@ namespace QUAVETO
         + "пока там не поработают кирка или «Поднять землю» (они сбрасывают счёт, как в ванили). Ваниль 1. Бугры "
         + "и ямы до этой высоты исчезают, в склоне остаётся только выемка такой глубины. 8 — без ограничений, "
         + "кроме самой игры (склон срезается до уровня ног).",
-        synced: true, order: 2, acceptable: new AcceptableValueRange<float>(1f, 8f));
+        synced: true, order: 2, acceptableValues: new AcceptableValueRange<float>(1f, 8f));
       _flatRadius = ConfigCategories.BindConfig(config, "Hoe", "FlatRadius", 1.5f,
         "EN: With FullLevel: radius in meters of the middle of the 3 m tool circle that is set exactly to the height "
         + "in one stroke; the rest blends into the surrounding ground. 0 = vanilla blending over the whole circle. "
         + "RU: При FullLevel: радиус в метрах середины круга инструмента (3 м), которая за один взмах встаёт "
         + "ровно на высоту; остальное плавно сходится с землёй вокруг. 0 — ванильное сглаживание по всему кругу.",
-        synced: true, order: 3, acceptable: new AcceptableValueRange<float>(0f, 3f));
+        synced: true, order: 3, acceptableValues: new AcceptableValueRange<float>(0f, 3f));
       // The cast starts at the camera and stops at the first hit of any mask that holds pieces, so the marker hides
       // behind stones and trees and almost never lands where the ground is. Re-aim terrain found past them.
       _aimThroughRocks = ConfigCategories.BindConfig(config, "Hoe", "AimThroughRocks", true,

@@ -42,24 +42,24 @@ namespace QUAVETO
             _speed = ConfigCategories.BindConfig(config, section, "HuntingNetSpeed", 22f,
                 "EN: Speed of the throw in meters a second (about 20 m away on flat ground). RU: Скорость броска" +
                 " в метрах в секунду (около 20 м по ровному месту).",
-                true, order: order++, range: new AcceptableValueRange<float>(5f, 60f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(5f, 60f));
 
             _radius = ConfigCategories.BindConfig(config, section, "HuntingNetRadius", 4f,
                 "EN: Meters around the net's landing within which it catches. RU: В скольких метрах от места падения сеть ловит.",
-                true, order: order++, range: new AcceptableValueRange<float>(1f, 15f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 15f));
 
             _slow = ConfigCategories.BindConfig(config, section, "HuntingNetSlowPercent", 60f,
                 "EN: Percent slower the enemies caught are. RU: На сколько процентов медленнее пойманные враги.",
-                true, order: order++, range: new AcceptableValueRange<float>(0f, 90f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 90f));
 
             _slowSeconds = ConfigCategories.BindConfig(config, section, "HuntingNetSlowSeconds", 4f,
                 "EN: Seconds the slowing lasts. RU: Сколько секунд длится замедление.",
-                true, order: order++, range: new AcceptableValueRange<float>(0.5f, 30f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0.5f, 30f));
 
             _hold = ConfigCategories.BindConfig(config, section, "HuntingNetHoldSeconds", 1.5f,
                 "EN: Seconds the beasts and animals caught are held in place (bosses and chieftains are not)." +
                 " RU: Сколько секунд пойманные звери и животные удержаны на месте (боссы и вожаки — нет).",
-                true, order: order++, range: new AcceptableValueRange<float>(0f, 10f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 10f));
         }
 
         internal string Text() => Levels.L(

@@ -44,6 +44,12 @@ internal static class IconRecolor
         Shift(px, 0.02f, 0.10f, 0.36f, 1.0f, 1.0f, 0.45f);
     }
 
+    internal static void Laser(float[] px, int width, int height)
+    {
+        // The Staff of Frost's blues (hues within 0.15 of 0.55) turn red.
+        Shift(px, 0.55f, 0.15f, 0f, 1.1f, 1.0f, 0.15f);
+    }
+
     internal static void VenomCrossbow(float[] px, int width, int height)
     {
         Shift(px, 0.33f, 0.16f, 0.20f, 1.15f, 1.1f, 0.10f);

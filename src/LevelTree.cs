@@ -166,6 +166,12 @@ namespace QUAVETO
         }
 
         /// <summary>
+        /// The player's summon bonus points, which give the blood mage more servants. No node of
+        /// this tree gives any, so the servants stay two, as Raise Servants tells.
+        /// </summary>
+        internal static int SummonBonus(Player player) { return 0; }
+
+        /// <summary>
         /// Returns null for a null or unknown id instead of throwing. Lookups are case-sensitive
         /// because ById uses an ordinal comparer.
         /// </summary>

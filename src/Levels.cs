@@ -78,61 +78,61 @@ internal static class Levels
             synced: true, order: order++);
         _maxLevel = ConfigCategories.BindConfig(config, "Levels", "MaxLevel", 40,
             "EN: Highest level, any up to 10000. Once every boss of BossKeys is defeated, the cap is lifted up to it. RU: Наивысший уровень, любой до 10000. Когда побеждены все боссы из BossKeys, предел снимается до него.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, LevelLimit));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, LevelLimit));
         _xpBase = ConfigCategories.BindConfig(config, "Levels", "XpBase", 1000,
             "EN: Experience from level 1 to 2. RU: Опыт для перехода с 1-го уровня на 2-й.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, 1000000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 1000000));
         _xpStep = ConfigCategories.BindConfig(config, "Levels", "XpStep", 250,
             "EN: How much more every next level costs: level L to L+1 = XpBase + XpStep × (L − 1). RU: На сколько дороже каждый следующий уровень: с L на L+1 = XpBase + XpStep × (L − 1).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 1000000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 1000000));
         _startCap = ConfigCategories.BindConfig(config, "Levels", "StartCap", 5,
             "EN: Level cap before any boss is defeated. RU: Предел уровня, пока не побеждён ни один босс.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, 200));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 200));
         _capPerBoss = ConfigCategories.BindConfig(config, "Levels", "CapPerBoss", 5,
             "EN: The cap rises by this for every boss of BossKeys the world has defeated. RU: Предел растёт на столько за каждого побеждённого в мире босса из BossKeys.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 200));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 200));
         _bossKeys = ConfigCategories.BindConfig(config, "Levels", "BossKeys", "defeated_eikthyr, defeated_gdking, defeated_bonemass, defeated_dragon, defeated_goblinking, defeated_queen, defeated_fader",
             "EN: World keys of the bosses that raise the cap, comma separated. RU: Мировые ключи боссов, которые поднимают предел, через запятую.",
             synced: true, order: order++);
         _xpPerStep = ConfigCategories.BindConfig(config, "Levels", "XpPerHealthStep", AbilityLevelLimit,
             "EN: Experience for a creature: this much for every HealthStep of its max health, started steps count (1-1000 health = 10, 1001-2000 = 20 …). Every player who hit it gets it. RU: Опыт за существо: столько за каждые HealthStep его макс. здоровья, начатый шаг считается (1-1000 здоровья = 10, 1001-2000 = 20 …). Его получает каждый игрок, который его бил.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 100000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 100000));
         _healthStep = ConfigCategories.BindConfig(config, "Levels", "HealthStep", 1000,
             "EN: Health per step of XpPerHealthStep. RU: Здоровье на один шаг XpPerHealthStep.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, 1000000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 1000000));
         _healthCap = ConfigCategories.BindConfig(config, "Levels", "HealthCap", 100000,
             "EN: Health above this gives no more experience (100000 = at most 1000 for a creature). RU: Здоровье выше этого опыта больше не прибавляет (100000 — не больше 1000 за существо).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, 100000000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 100000000));
         _bossXp = ConfigCategories.BindConfig(config, "Levels", "BossXp", 1000,
             "EN: Experience for a boss, for every player who hit it. RU: Опыт за босса каждому игроку, который его бил.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 1000000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 1000000));
         _chopXp = ConfigCategories.BindConfig(config, "Levels", "ChopXpPerHit", 0.25f,
             "EN: Experience every time the game raises Woodcutting, that is for every hit on a tree or a log (about 20 hits a tree: 5, half a weak creature). RU: Опыт каждый раз, когда игра повышает навык «Рубка деревьев», то есть за каждый удар по дереву или бревну (около 20 ударов на дерево: 5, половина слабого моба).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 1000f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
         _mineXp = ConfigCategories.BindConfig(config, "Levels", "MineXpPerHit", 0.25f,
             "EN: Experience every time the game raises Pickaxes, that is for every hit on rock or ore. RU: Опыт каждый раз, когда игра повышает навык «Кирки», то есть за каждый удар по камню или руде.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 1000f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
         _cookXp = ConfigCategories.BindConfig(config, "Levels", "CookXpPerItem", 5f,
             "EN: Experience for every dish taken off the fire or cooked in the cauldron (the game raises Cooking). RU: Опыт за каждое блюдо, снятое с огня или сваренное в котле (игра повышает «Кулинарию»).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 1000f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
         _deathResets = ConfigCategories.BindConfig(config, "Levels", "DeathResetsXp", true,
             "EN: When true, death empties the experience of the current level; the level and the points stay. RU: Если true, смерть обнуляет опыт текущего уровня; уровень и очки остаются.",
             synced: true, order: order++);
         _nightXp = ConfigCategories.BindConfig(config, "Levels", "NightXpPercent", 200,
             "EN: Experience gained at night, in percent of the day's (200 = twice). RU: Опыт ночью в процентах от дневного (200 — вдвое больше).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 1000));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 1000));
         _passiveCost = ConfigCategories.BindConfig(config, "Levels", "PassiveCost", 2,
             "EN: Points that open the class amulet's passive ability (it has no ranks). Every amulet keeps its own abilities' levels and passive; of all amulets only the dearest set is taken from the points. With Levels off the passive is always open. RU: Сколько очков стоит открыть пассивное умение классового амулета (рангов у него нет). У каждого амулета свои уровни способностей и пассивка; из очков вычитается только самый дорогой набор. Если уровни выключены, пассивка открыта всегда.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, 20));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 20));
         _abilityMaxLevel = ConfigCategories.BindConfig(config, "Levels", "AbilityMaxLevel", 3,
             "EN: How many times an amulet ability can be upgraded, a point each (what a level gives: the …PerRank keys of the class sections). RU: Сколько раз можно улучшить способность амулета, по очку за раз (что даёт уровень — ключи …PerRank в секциях классов).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, AbilityLevelLimit));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, AbilityLevelLimit));
         _resetCoins = ConfigCategories.BindConfig(config, "Levels", "ResetCoinsPerPoint", 0,
             "EN: Coins the reset of the Vegvisir costs for every spent point; 0 = free, the Vegvisir is paid in time instead (TakeBackLockMinutes). The class talent tree has its own [Talents] ResetCoinsPerPoint. RU: Сколько монет стоит сброс Вегвизира за каждое вложенное очко; 0 — бесплатно, Вегвизир платит временем (TakeBackLockMinutes). У древа талантов класса свой ключ [Talents] ResetCoinsPerPoint.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(0, LevelLimit));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, LevelLimit));
         _takeBackLock = ConfigCategories.BindConfig(config, "Levels", "TakeBackLockMinutes", 15f,
             "EN: After a point is put into the Vegvisir (a skill, an ability upgrade, a passive), no point can be taken back and the Vegvisir cannot be reset for this many minutes of real time: the build is fixed, a rebuild waits. Points spent beyond the level can always be taken back. 0 = any time. RU: После того как в Вегвизир вложено очко (умение, улучшение способности, пассивка), столько минут реального времени нельзя забрать ни одного очка и сбросить Вегвизир: сборка закреплена, перестройка ждёт. Очки сверх уровня можно забрать всегда. 0 — в любое время.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(0f, 1440f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 1440f));
         Shared.ForceOnce(_resetCoins, 0, "2.0.67");
         WindowKey = ConfigCategories.BindConfig(config, "Levels", "WindowKey", KeyCode.Y,
             "EN: Key that opens the Vegvisir of Skills. Each player's own setting. RU: Клавиша окна Вегвизира умений. Своя у каждого игрока.",
@@ -145,16 +145,16 @@ internal static class Levels
             synced: false, order: order++);
         _windowSize = ConfigCategories.BindConfig(config, "Levels", "WindowSize", 85f,
             "EN: Height of the Vegvisir window in percent of the screen height (never wider than the screen). Each player's own setting. RU: Высота окна Вегвизира в процентах от высоты экрана (не шире экрана). Своя у каждого игрока.",
-            synced: false, order: order++, acceptable: new AcceptableValueRange<float>(40f, 100f));
+            synced: false, order: order++, acceptableValues: new AcceptableValueRange<float>(40f, 100f));
         XpBar = ConfigCategories.BindConfig(config, "Levels", "XpBar", true,
             "EN: When true, an experience bar runs along the top center of the screen. Each player's own setting. RU: Если true, сверху по центру экрана видна полоска опыта. Своя у каждого игрока.",
             synced: false, order: order++);
         XpBarWidth = ConfigCategories.BindConfig(config, "Levels", "XpBarWidth", 640f,
             "EN: Width of the experience bar in HUD units. Each player's own setting. RU: Ширина полоски опыта в единицах HUD. Своя у каждого игрока.",
-            synced: false, order: order++, acceptable: new AcceptableValueRange<float>(200f, 2000f));
+            synced: false, order: order++, acceptableValues: new AcceptableValueRange<float>(200f, 2000f));
         XpBarY = ConfigCategories.BindConfig(config, "Levels", "XpBarY", 8f,
             "EN: Distance of the experience bar from the top of the screen in HUD units. Each player's own setting. RU: Отступ полоски опыта от верха экрана в единицах HUD. Своя у каждого игрока.",
-            synced: false, order: order++, acceptable: new AcceptableValueRange<float>(0f, 1000f));
+            synced: false, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 1000f));
     }
 
     internal static float WindowSize => _windowSize?.Value ?? 85f;

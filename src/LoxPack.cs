@@ -65,28 +65,28 @@ internal static class LoxPack
 
         _width = ConfigCategories.BindConfig(config, Section, "LoxPackWidth", 6,
             "EN: Columns of the pack (the cart has 6). Applies when a world loads. RU: Столбцов во вьюке (у телеги 6). Действует при загрузке мира.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, 8));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 8));
         _height = ConfigCategories.BindConfig(config, Section, "LoxPackHeight", 3,
             "EN: Rows of the pack (the cart has 3). Applies when a world loads. RU: Строк во вьюке (у телеги 3). Действует при загрузке мира.",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<int>(1, 8));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 8));
         _closeDistance = ConfigCategories.BindConfig(config, Section, "LoxPackCloseDistance", 8f,
             "EN: The pack's window closes when you are this many meters from the crate (a chest's is 4; the beast is big and walks). " +
             "RU: Окно вьюка закрывается, когда вы дальше стольких метров от ящика (у сундука 4; зверь большой и ходит).",
-            synced: true, order: order++, acceptable: new AcceptableValueRange<float>(4f, 20f));
+            synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(4f, 20f));
 
         _slowFrom = ConfigCategories.BindConfig(config, Section, "LoxPackSlowFromWeight", 300f,
             "EN: Load (kg) the beast carries at full speed; above it, it slows down. RU: Груз (кг), который зверь несёт без замедления; сверх него он замедляется.",
             synced: true, order: order++,
-            acceptable: new AcceptableValueRange<float>(0f, 5000f));
+            acceptableValues: new AcceptableValueRange<float>(0f, 5000f));
         _slowFull = ConfigCategories.BindConfig(config, Section, "LoxPackSlowFullWeight", 1500f,
             "EN: Load (kg) at which the beast is slowest (LoxPackMinSpeedPercent). RU: Груз (кг), при котором зверь медленнее всего (LoxPackMinSpeedPercent).",
             synced: true, order: order++,
-            acceptable: new AcceptableValueRange<float>(1f, 10000f));
+            acceptableValues: new AcceptableValueRange<float>(1f, 10000f));
         _minSpeed = ConfigCategories.BindConfig(config, Section, "LoxPackMinSpeedPercent", 50f,
             "EN: Speed of a fully loaded beast, in percent of its own (walking at a stroll stays as it is). " +
             "RU: Скорость полностью нагруженного зверя в процентах от обычной (неспешный шаг не меняется).",
             synced: true, order: order++,
-            acceptable: new AcceptableValueRange<float>(10f, 100f));
+            acceptableValues: new AcceptableValueRange<float>(10f, 100f));
 
         Shared.AddTexts(Texts);
     }
@@ -624,6 +624,30 @@ internal static class LoxPack
                 return false;
 
         return true;
+    }
+
+    /// <summary>
+    /// Gathering: a drop on the ground goes whole into the worn pack's crates and leaves the world.
+    /// False when the pack is off, open to someone, or has no room for it.
+    /// </summary>
+    internal static bool Store(LoxPackHolder holder, ItemDrop drop)
+    {
+        var crate = holder.Has ? holder.Container : null;
+        var inventory = crate != null ? crate.GetInventory() : null;
+        var item = drop != null ? drop.m_itemData : null;
+
+        if (inventory == null || item == null || crate.IsInUse() || !inventory.CanAddItem(item) || !inventory.AddItem(item))
+            return false;
+
+        ZNetScene.instance.Destroy(drop.gameObject);
+        return true;
+    }
+
+    /// <summary>The worn pack's crates still have a free slot.</summary>
+    internal static bool HasRoom(LoxPackHolder holder)
+    {
+        var inventory = holder.Has && holder.Container != null ? holder.Container.GetInventory() : null;
+        return inventory != null && inventory.NrOfItems() < inventory.GetWidth() * inventory.GetHeight();
     }
 
     /// <summary>The death hook: the load leaves a dying pack in cargo crates.</summary>

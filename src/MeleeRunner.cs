@@ -84,6 +84,9 @@ internal static class MeleeRunner
     // The attack of the spin that is running right now, for another system to read.
     internal static Attack? Running => _player != null ? _template : null;
 
+    // True only while a swing is being started here, for the StartAttack patches to let it through.
+    internal static bool Starting => _starting;
+
     internal static bool IsRunning(Character player, ItemDrop.ItemData weapon) =>
         _player != null && ReferenceEquals(player, _player) && ReferenceEquals(weapon, _weapon);
 

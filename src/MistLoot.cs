@@ -40,19 +40,19 @@ namespace QUAVETO
                 synced: true, order: order++);
             _tissueMin = ConfigCategories.BindConfig(config, Section, "SoftTissueMinPerStar", 2,
                 "EN: Fewest of it per star (a creature without stars rolls once), never multiplied by the loot. RU: Наименьшее количество за звезду (моб без звёзд бросает один раз), лут его не умножает.",
-                synced: true, order: order++, range: new AcceptableValueRange<int>(0, 100));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 100));
             _tissueMax = ConfigCategories.BindConfig(config, Section, "SoftTissueMaxPerStar", 3,
                 "EN: Most of it per star. RU: Наибольшее количество за звезду.",
-                synced: true, order: order++, range: new AcceptableValueRange<int>(0, 100));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 100));
             _sap = ConfigCategories.BindConfig(config, Section, "SapPrefab", "Sap",
                 "EN: The item an Arcane creature and a dvergr mage (SapCreatures) drop for each star; empty = nothing. RU: Что падает с Магического моба и двергов-магов (SapCreatures) за каждую звезду; пусто — ничего.",
                 synced: true, order: order++);
             _sapMin = ConfigCategories.BindConfig(config, Section, "SapMinPerStar", 3,
                 "EN: Fewest of it per star (a creature without stars rolls once), never multiplied by the loot. RU: Наименьшее количество за звезду (моб без звёзд бросает один раз), лут его не умножает.",
-                synced: true, order: order++, range: new AcceptableValueRange<int>(0, 100));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 100));
             _sapMax = ConfigCategories.BindConfig(config, Section, "SapMaxPerStar", 4,
                 "EN: Most of it per star. RU: Наибольшее количество за звезду.",
-                synced: true, order: order++, range: new AcceptableValueRange<int>(0, 100));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(0, 100));
             _sapCreatures = ConfigCategories.BindConfig(config, Section, "SapCreatures", "DvergerMage, DvergerMageFire, DvergerMageIce, DvergerMageSupport",
                 "EN: Creatures (prefab names) that drop the sap whatever their affix. RU: Мобы (имена префабов), с которых живица падает при любом аффиксе.",
                 synced: true, order: order++);

@@ -211,7 +211,7 @@ internal static class MountAbilities {
                                             ref int order, string en, string ru) {
         return ConfigCategories.BindConfig(config, Section, key, value,
             "EN: " + en + " RU: " + ru, synced: true, order: order++,
-            acceptable: new AcceptableValueRange<float>(min, max));
+            acceptableValues: new AcceptableValueRange<float>(min, max));
     }
 
     private static Kind KindOf(Character character) {

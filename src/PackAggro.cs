@@ -29,13 +29,13 @@ namespace QUAVETO
                 synced: true, order: order++);
             _radius = ConfigCategories.BindConfig(config, Section, "Radius", 18f,
                 "EN: Meters around the hit creature its kin join from. RU: Из скольких метров вокруг ударенного моба приходят сородичи.",
-                synced: true, order: order++, range: new AcceptableValueRange<float>(3f, 60f));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(3f, 60f));
             _maxJoin = ConfigCategories.BindConfig(config, Section, "MaxJoin", 8,
                 "EN: Most kin one call brings. RU: Сколько сородичей больше всего приходит на один зов.",
-                synced: true, order: order++, range: new AcceptableValueRange<int>(1, 50));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 50));
             _cooldown = ConfigCategories.BindConfig(config, Section, "CooldownSeconds", 3f,
                 "EN: Seconds before the same creature calls again. RU: Через сколько секунд тот же моб может позвать снова.",
-                synced: true, order: order++, range: new AcceptableValueRange<float>(0.5f, 60f));
+                synced: true, order: order++, acceptableValues: new AcceptableValueRange<float>(0.5f, 60f));
         }
 
         // "Same kind": the creature group where the setup has one, else the prefab name.

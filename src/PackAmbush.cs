@@ -42,31 +42,31 @@ namespace QUAVETO
             _minWeight = ConfigCategories.BindConfig(config, Section, "MinWeight", 150f,
                 "EN: Weight in the pack from which ambushes can come. " +
                 "RU: С какого веса во вьюке могут быть засады.",
-                order: order++, range: new AcceptableValueRange<float>(1f, 5000f));
+                order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 5000f));
             _referenceWeight = ConfigCategories.BindConfig(config, Section, "ReferenceWeight", 300f,
                 "EN: Pack weight at which the chance is ChancePercent; heavier gives more, up to twice. " +
                 "RU: При каком весе вьюка шанс равен ChancePercent; тяжелее — больше, не более чем вдвое.",
-                order: order++, range: new AcceptableValueRange<float>(1f, 5000f));
+                order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 5000f));
             _chance = ConfigCategories.BindConfig(config, Section, "ChancePercent", 10f,
                 "EN: Chance of an ambush at each check at ReferenceWeight. " +
                 "RU: Шанс засады при каждой проверке при весе ReferenceWeight.",
-                order: order++, range: new AcceptableValueRange<float>(0f, 100f));
+                order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 100f));
             _check = ConfigCategories.BindConfig(config, Section, "CheckSeconds", 60f,
                 "EN: Seconds between two checks. " +
                 "RU: Секунд между двумя проверками.",
-                order: order++, range: new AcceptableValueRange<float>(10f, 3600f));
+                order: order++, acceptableValues: new AcceptableValueRange<float>(10f, 3600f));
             _cooldown = ConfigCategories.BindConfig(config, Section, "CooldownMinutes", 10f,
                 "EN: Minutes without ambushes after one. " +
                 "RU: Сколько минут после засады новых не будет.",
-                order: order++, range: new AcceptableValueRange<float>(0f, 600f));
+                order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 600f));
             _minCount = ConfigCategories.BindConfig(config, Section, "MinCount", 2,
                 "EN: Fewest creatures of an ambush. " +
                 "RU: Наименьшее число мобов в засаде.",
-                order: order++, range: new AcceptableValueRange<int>(1, 20));
+                order: order++, acceptableValues: new AcceptableValueRange<int>(1, 20));
             _maxCount = ConfigCategories.BindConfig(config, Section, "MaxCount", 4,
                 "EN: Most creatures of an ambush. " +
                 "RU: Наибольшее число мобов в засаде.",
-                order: order++, range: new AcceptableValueRange<int>(1, 20));
+                order: order++, acceptableValues: new AcceptableValueRange<int>(1, 20));
             _creatures = ConfigCategories.BindConfig(config, Section, "Creatures",
                 "BlackForest: Greydwarf|Greydwarf_Elite|Greydwarf_Shaman, Swamp: Draugr|Draugr_Elite|Skeleton_Poison, Mountain: Wolf|Fenring|Ulv, Plains: Goblin|GoblinArcher|GoblinBrute, Mistlands: Seeker|SeekerBrute, AshLands: Charred_Melee|Charred_Archer|Charred_Mage, DeepNorth: JotunWitch|Barka, Ocean: ",
                 "EN: Who comes out in each biome: Biome: prefab|prefab, comma between biomes; a biome missing or empty has no ambushes. " +

@@ -49,12 +49,12 @@ namespace QUAVETO
                 "EN: Meters around the Beastmaster within which Pack Howl reaches the "
                 + "tamed beasts (anyone's) and the players. "
                 + "RU: В скольких метрах от Повелителя Клич стаи достаёт прирученных зверей (любых) и игроков.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(5f, 100f));
 
             _seconds = config.BindConfig(section, "HowlSeconds", 15f,
                 "EN: Seconds Pack Howl lasts. RU: Сколько секунд действует Клич стаи.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(1f, 120f));
             // A changed duration is pushed into the already registered effect, so new casts use it
             // without a restart.
@@ -65,14 +65,14 @@ namespace QUAVETO
                 + "(BoostPerRank adds to it for every upgrade level). "
                 + "RU: На сколько процентов больше урона наносит прирученный зверь, "
                 + "пока действует Клич стаи (BoostPerRank добавляет за каждый уровень улучшения).",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(0f, 500f));
 
             _allies = config.BindConfig(section, "HowlAllyDamagePercent", 10f,
                 "EN: Percent more damage the players around (the Beastmaster too) deal while "
                 + "Pack Howl lasts. "
                 + "RU: На сколько процентов больше урона наносят игроки рядом (и сам Повелитель), пока действует Клич стаи.",
-                hasOrder: true, order: order++,
+                order: order++,
                 acceptableValues: new AcceptableValueRange<float>(0f, 500f));
 
             _boostPerRank = BindPerRank(config, section, ref order, "BoostPerRank", 5f,

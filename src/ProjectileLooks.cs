@@ -96,6 +96,9 @@ internal static class ProjectileLooks
     copy.SetActive(true);
   }
 
+  /// <summary>The donor's stripped copy (no behaviours, colliders or rigidbodies) once it is built; until then the donor is queued and null is returned, as for a null donor.</summary>
+  internal static GameObject Stripped(GameObject donor) => donor != null ? Template(donor) : null;
+
   /// <summary>Queues a donor's template now instead of on its first shot.</summary>
   internal static void Prepare(GameObject donor)
   {

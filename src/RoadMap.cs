@@ -182,10 +182,10 @@ namespace QUAVETO
         "an area (field, foundation, yard) and is not drawn. The hoe's road tools paint about 4 m (path), 4.5 m (paved) and 6 m (level " +
         "ground). " +
         "RU: Покраска шире стольких метров считается площадкой (поле, основание дома, двор) и не рисуется. " +
-        "Инструменты мотыги красят примерно 4 м (тропа), 4,5 м (мощёная) и 6 м (выровнять землю).", synced: true, order: 7, range: new AcceptableValueRange<float>(3f, 30f));
+        "Инструменты мотыги красят примерно 4 м (тропа), 4,5 м (мощёная) и 6 м (выровнять землю).", synced: true, order: 7, acceptableValues: new AcceptableValueRange<float>(3f, 30f));
       _minLength = ConfigCategories.BindConfig(config, "Roads", "MapMinLength", 30f, "EN: Road networks shorter than this many meters " +
         "(bits around buildings, dug pits) are not drawn. " +
-        "RU: Сети дорог короче стольких метров (обрезки у построек, ямы) не рисуются.", synced: true, order: 8, range: new AcceptableValueRange<float>(5f, 1000f));
+        "RU: Сети дорог короче стольких метров (обрезки у построек, ямы) не рисуются.", synced: true, order: 8, acceptableValues: new AcceptableValueRange<float>(5f, 1000f));
       _maxWidth.SettingChanged += (_, __) => { _settingsChanged = true; };
       _minLength.SettingChanged += (_, __) => { _settingsChanged = true; };
       _enabled.SettingChanged += (_, __) => { _settingsChanged = true; _linesChanged = true; };

@@ -179,7 +179,7 @@ namespace QUAVETO
                     // Take goes right after the new List<ItemDrop> is stored, before the burn loop
                     // fills it, so removed equipment is not turned to coal.
                     if (!stored && owner != null && list[i].opcode == OpCodes.Newobj && Equals(list[i].operand, listCtor) && i + 1 < list.Count
-                        && (list[i + 1].opcode == OpCodes.Stfld || list[i + 1].IsStloc()))
+                        && (list[i + 1].opcode == OpCodes.Stfld || list[i + 1].opcode.Name.StartsWith("stloc")))
                     {
                         // Loads the enumerator's captured Incinerator and passes it to Take.
                         list.InsertRange(i + 2, new[]

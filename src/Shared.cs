@@ -8,6 +8,7 @@ using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
 using TMPro;
+using Jotunn.Configs;
 using Jotunn.Managers;
 using UnityEngine;
 
@@ -260,6 +261,51 @@ namespace QUAVETO
                 if (IsItem(item, nameToken, prefab)) quality = Math.Max(quality, item.m_quality);
             // 0 means the item was found neither held nor in the inventory.
             return quality;
+        }
+
+        // The recipe ObjectDB has for an item prefab, or null.
+        internal static Recipe RecipeOf(string itemPrefab)
+        {
+            ItemDrop item = ObjectDB.instance?.GetItemPrefab(itemPrefab)?.GetComponent<ItemDrop>();
+            return item?.m_itemData == null ? null : ObjectDB.instance.GetRecipe(item.m_itemData);
+        }
+
+        // A copy of the recipe's costs with extraPercent more of each, rounded up (10 at 25% gives
+        // 13); the upgrade item keeps its amount.
+        internal static Piece.Requirement[] ScaledResources(Recipe recipe, int extraPercent)
+        {
+            List<Piece.Requirement> scaled = new List<Piece.Requirement>();
+            foreach (Piece.Requirement req in recipe.m_resources)
+            {
+                if (req?.m_resItem == null) continue;
+                scaled.Add(new Piece.Requirement
+                {
+                    m_resItem = req.m_resItem,
+                    m_amount = Scaled(req.m_amount, req.m_upgraderResource, extraPercent),
+                    m_amountPerLevel = Scaled(req.m_amountPerLevel, req.m_upgraderResource, extraPercent),
+                    m_recover = req.m_recover,
+                    m_upgraderResource = req.m_upgraderResource,
+                });
+            }
+            return scaled.ToArray();
+        }
+
+        private static int Scaled(int amount, bool upgrader, int extraPercent) =>
+            upgrader || amount <= 0 ? amount : (int)Math.Ceiling(amount * (1f + extraPercent / 100f));
+
+        // The donor's recipe into an item config: its stations, level and scaled costs. False when
+        // the donor has no recipe with costs.
+        internal static bool CopyScaledRecipe(ItemConfig config, string donorPrefab, int extraPercent)
+        {
+            Recipe source = RecipeOf(donorPrefab);
+            if (source?.m_resources == null) return false;
+            if (source.m_craftingStation != null) config.CraftingStation = source.m_craftingStation.name;
+            // Without a repair station on the donor, the item is repaired where it is crafted.
+            config.RepairStation = source.m_repairStation != null ? source.m_repairStation.name : config.CraftingStation;
+            config.MinStationLevel = source.m_minStationLevel;
+            foreach (Piece.Requirement req in ScaledResources(source, extraPercent))
+                config.AddRequirement(req.m_resItem.name, req.m_amount, req.m_amountPerLevel);
+            return true;
         }
 
         // One answer per mod per session.

@@ -38,22 +38,22 @@ namespace QUAVETO
             _damage = ConfigCategories.BindConfig(config, section, "SkadisHuntDamagePercent", 30f,
                 "EN: Percent more damage of every attack while it lasts." +
                 " RU: На сколько процентов больше урон каждой атаки, пока она длится.",
-                true, order: order++, range: new AcceptableValueRange<float>(0f, 300f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 300f));
 
             _speed = ConfigCategories.BindConfig(config, section, "SkadisHuntSpeedPercent", 20f,
                 "EN: Percent faster movement while it lasts." +
                 " RU: На сколько процентов быстрее движение, пока она длится.",
-                true, order: order++, range: new AcceptableValueRange<float>(0f, 200f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 200f));
 
             _perKill = ConfigCategories.BindConfig(config, section, "SkadisHuntSecondsPerKill", 2f,
                 "EN: Seconds every kill adds." +
                 " RU: Сколько секунд добавляет каждое убийство.",
-                true, order: order++, range: new AcceptableValueRange<float>(0f, 30f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 30f));
 
             _most = ConfigCategories.BindConfig(config, section, "SkadisHuntMaxSeconds", 20f,
                 "EN: Most seconds it can last with the kills' time." +
                 " RU: Сколько секунд она может длиться всего, со временем от убийств.",
-                true, order: order++, range: new AcceptableValueRange<float>(1f, 120f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 120f));
         }
 
         protected override void Configure(SE_Stats effect, Player player)

@@ -6,6 +6,9 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    // How a raid becomes special: by chance each raid, or the first one every so many days.
+    internal enum SpecialRaidMode { Chance, EveryDays }
+
     // Some raids arrive with special mini-bosses. Turned off by default: Enabled = false.
     // Whether a raid is special is decided once per raid (the event name and the minute
     // it started at) and remembered for that event. Which bosses: Bonecaller (Костезов Хель)

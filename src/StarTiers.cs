@@ -10,6 +10,9 @@ using static Heightmap;
 
 namespace QUAVETO
 {
+    // The difficulty presets, mildest first; the names are the values of [Difficulty] Preset.
+    internal enum DifficultyPreset { Vanilla, Easy, Normal, Hard, Unthinkable }
+
     // Star based difficulty. Vanilla leaves creature levels to the game (its own 0-2 stars and the world setting for enemy levels).
     // Easy: yellow stars (0-5).
     // Normal: yellow 3 to red 3 (3-8).
@@ -36,6 +39,11 @@ namespace QUAVETO
         /// clamps.
         /// </summary>
         internal const int IdolTiers = 8;
+
+        /// <summary>
+        /// The kinds PresetFactorOf tells apart by number: 0 a creature, 1 a boss, 2 a chieftain.
+        /// </summary>
+        internal enum Category { Mob = 0, Boss = 1, Chieftain = 2 }
 
         /// <summary>
         /// Filled once per DifficultyPreset in Bind; Current reads from it by the chosen Preset.

@@ -44,42 +44,42 @@ namespace QUAVETO
                 " meters, measured from the summon. RU: На каком расстоянии прислужник посоха" +
                 " некромантии или двергов замечает врага, в метрах от самого прислужника.",
                 synced: true, order: 2,
-                acceptable: new AcceptableValueRange<float>(2f, 80f));
+                acceptableValues: new AcceptableValueRange<float>(2f, 80f));
             _leash = ConfigCategories.BindConfig(config, "Summons", "OwnerLeash", 20f,
                 "EN: An enemy farther than this from the player is ignored. The summon" +
                 " then returns to its spot. Meters. RU: Враг дальше этого расстояния от" +
                 " игрока игнорируется. Прислужник после этого возвращается на место. В метрах.",
                 synced: true, order: 3,
-                acceptable: new AcceptableValueRange<float>(2f, 120f));
+                acceptableValues: new AcceptableValueRange<float>(2f, 120f));
             _sense.SettingChanged += (_, __) => Tuned.Clear();
             _leash.SettingChanged += (_, __) => Tuned.Clear();
             _inner = ConfigCategories.BindConfig(config, "Summons", "FollowInner", 5f,
                 "EN: Inner edge of the ring where idle summons stand, in meters from the player. RU: Внутренний край кольца, где прислужники стоят без боя, в метрах от игрока.",
                 synced: true, order: 4,
-                acceptable: new AcceptableValueRange<float>(1f, 30f));
+                acceptableValues: new AcceptableValueRange<float>(1f, 30f));
             _outer = ConfigCategories.BindConfig(config, "Summons", "FollowOuter", 8f,
                 "EN: Outer edge of that ring, in meters. If this is smaller than FollowInner," +
                 " the inner edge is used. RU: Внешний край того же кольца, в метрах. Если" +
                 " меньше FollowInner, берётся внутренний край.",
                 synced: true, order: 5,
-                acceptable: new AcceptableValueRange<float>(1f, 40f));
+                acceptableValues: new AcceptableValueRange<float>(1f, 40f));
             _hold = ConfigCategories.BindConfig(config, "Summons", "FollowHold", 1.25f,
                 "EN: How close a summon must be to its spot before it stops walking, in" +
                 " meters. RU: Насколько близко прислужник должен подойти к своей точке, чтобы" +
                 " остановиться, в метрах.",
                 synced: true, order: 6,
-                acceptable: new AcceptableValueRange<float>(0.2f, 4f));
+                acceptableValues: new AcceptableValueRange<float>(0.2f, 4f));
             _aim = ConfigCategories.BindConfig(config, "Summons", "AimAngle", 12f,
                 "EN: A ranged summon fires only when the enemy is inside this angle in" +
                 " front of it, in degrees. RU: Дальний прислужник стреляет, только если враг" +
                 " в этом угле перед ним, в градусах.",
                 synced: true, order: 7,
-                acceptable: new AcceptableValueRange<float>(1f, 45f));
+                acceptableValues: new AcceptableValueRange<float>(1f, 45f));
             _eitr = ConfigCategories.BindConfig(config, "Summons", "EitrCost", 100f,
                 "EN: Eitr spent on one cast of the necromancy staff or the dvergr staff." +
                 " RU: Эйтр за одно применение посоха некромантии или посоха двергов.",
                 synced: true, order: 8,
-                acceptable: new AcceptableValueRange<float>(0f, 500f));
+                acceptableValues: new AcceptableValueRange<float>(0f, 500f));
             _eitr.SettingChanged += (_, __) => ApplyEitrCosts();
 
             _maxPerStaff = ConfigCategories.BindConfig(config, "Summons", "MaxPerStaff", 8,
@@ -92,7 +92,7 @@ namespace QUAVETO
                 " и ванильные посохи, у которых число зависит от уровня (Воскрешатель). Иначе" +
                 " уровни Кузницы до предела тира (40–45) дали бы 40 и больше.",
                 synced: true, order: 9,
-                acceptable: new AcceptableValueRange<int>(1, ForgeQualityCap));
+                acceptableValues: new AcceptableValueRange<int>(1, ForgeQualityCap));
         }
 
         /// <summary>

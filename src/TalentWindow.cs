@@ -1191,7 +1191,7 @@ namespace QUAVETO
             string col = node.Column == 'L' ? _tree.Left :
                 node.Column == 'R' ? _tree.Right : L("Shared", "Общие");
             _kind.text = (node.Kind == TalentKind.Ult ? L("ULTIMATE", "УЛЬТИМАТИВНАЯ СПОСОБНОСТЬ") :
-                node.Kind == TalentKind.Active ? L("ABILITY", "СПОСОБНОСТЬ") :
+                node.Kind == TalentKind.Ability ? L("ABILITY", "СПОСОБНОСТЬ") :
                 node.ClassPassive ? L("CLASS PASSIVE · RUNE", "ПАССИВКА КЛАССА · РУНА") :
                 L("PASSIVE RUNE", "ПАССИВНАЯ РУНА")) + " · " + col.ToUpperInvariant();
             _name.text = node.Name;

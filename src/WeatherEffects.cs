@@ -9,6 +9,15 @@ using UnityEngine;
 
 namespace QUAVETO
 {
+    /// <summary>When the player feels cold in a biome: by the weather, never, at night, always.</summary>
+    internal enum ColdMode { Vanilla, Off, Night, Always }
+
+    /// <summary>When the player gets wet in a biome: in rain, never, always.</summary>
+    internal enum WetMode { Vanilla, Off, Always }
+
+    /// <summary>When a biome's heat weighs on the player: never, by day, at night, always.</summary>
+    internal enum TimeMode { Off, Day, Night, Always }
+
     /// <summary>Weather effects per biome, on top of the vanilla ones.
     /// Bind reads every biome's own section and the shared sections; Register adds the
     /// status effects Frostbite, Heat, AshRain and FineDay. While the local player is in a

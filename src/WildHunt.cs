@@ -65,12 +65,12 @@ namespace QUAVETO
             _spirits = ConfigCategories.BindConfig(config, section, "WildHuntSpirits", 2,
                 "EN: Spirits that rise: the strongest essences at home in the pack (most stars first)." +
                 " RU: Сколько духов встаёт: сильнейшие сущности в копилке (сначала со звёздами побольше).",
-                true, order: order++, range: new AcceptableValueRange<int>(1, 10));
+                true, order: order++, acceptableValues: new AcceptableValueRange<int>(1, 10));
 
             _seconds = ConfigCategories.BindConfig(config, section, "WildHuntSeconds", 30f,
                 "EN: Seconds the spirits fight and the beasts' bonus lasts." +
                 " RU: Сколько секунд бьются духи и держится прибавка зверям.",
-                true, order: order++, range: new AcceptableValueRange<float>(3f, 120f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(3f, 120f));
             // Retunes the duration setting's default to 20 s.
             Shared.Retune(_seconds, 20f);
 
@@ -88,28 +88,28 @@ namespace QUAVETO
             _scale = ConfigCategories.BindConfig(config, section, "WildHuntSpiritScalePercent", 50f,
                 "EN: A spirit's size in percent of its Spirit Caller beast (at most 50)." +
                 " RU: Размер духа в процентах от зверя Призывателя духов (не больше 50).",
-                true, order: order++, range: new AcceptableValueRange<float>(10f, 50f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(10f, 50f));
 
             _health = ConfigCategories.BindConfig(config, section, "WildHuntHealthPercent", 100f,
                 "EN: A spirit's health in percent of a tamed beast of its kind with the same stars." +
                 " RU: Здоровье духа в процентах от прирученного зверя его вида с теми же звёздами.",
-                true, order: order++, range: new AcceptableValueRange<float>(1f, 1000f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
 
             _damage = ConfigCategories.BindConfig(config, section, "WildHuntDamagePercent", 100f,
                 "EN: A spirit's damage in percent, the same way." +
                 " RU: Урон духа в процентах, так же.",
-                true, order: order++, range: new AcceptableValueRange<float>(1f, 1000f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(1f, 1000f));
 
             _beasts = ConfigCategories.BindConfig(config, section, "WildHuntBeastPercent", 25f,
                 "EN: Percent more damage of your living tamed beasts around while it lasts." +
                 " RU: На сколько процентов больше урон ваших живых прирученных зверей вокруг," +
                 " пока она длится.",
-                true, order: order++, range: new AcceptableValueRange<float>(0f, 500f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(0f, 500f));
 
             _radius = ConfigCategories.BindConfig(config, section, "WildHuntRadius", 30f,
                 "EN: Meters around you within which your beasts get it." +
                 " RU: В скольких метрах от вас звери её получают.",
-                true, order: order++, range: new AcceptableValueRange<float>(5f, 100f));
+                true, order: order++, acceptableValues: new AcceptableValueRange<float>(5f, 100f));
         }
 
         internal static IEnumerable<string> SpiritPrefabs()

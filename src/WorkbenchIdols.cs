@@ -450,6 +450,47 @@ namespace QUAVETO
             }
         }
 
+        /// <summary>
+        /// The refinement roll of an idol entry: the game makes the item one level up and uses the
+        /// idol; then UpgradeShare keeps the new level, DowngradeShare puts the item one level
+        /// below its old one (never under Floor), and every other roll gives the old level back.
+        /// </summary>
+        [HarmonyPatch(typeof(InventoryGui), "DoCrafting")]
+        private static class RollPatch
+        {
+            private static void Prefix(Player player, ItemDrop.ItemData ___m_craftUpgradeItem,
+                out (Vector2i At, string Name, int Level, int Floor) __state)
+            {
+                ItemDrop.ItemData? item = ___m_craftUpgradeItem;
+                CraftingStation? station = player != null ? player.GetCurrentCraftingStation() : null;
+                // Only the idol entry picked when the craft began, at the workbench, rolls. The
+                // upgrade makes a new item, so the old one's cell, name and level are taken now.
+                __state = _idolCrafting && item?.m_shared != null && IsWorkbench(station)
+                    ? (item.m_gridPos, item.m_shared.m_name, item.m_quality, Floor(item)) : default;
+            }
+
+            private static void Postfix(Player player, (Vector2i At, string Name, int Level, int Floor) __state)
+            {
+                if (__state.Name == null || player == null)
+                {
+                    return;
+                }
+                // The made item is found by the old one's cell and name; a craft that did not
+                // raise it (refused or capped) is left alone.
+                ItemDrop.ItemData? made = player.GetInventory().GetItemAt(__state.At.x, __state.At.y);
+                if (made?.m_shared == null || made.m_shared.m_name != __state.Name || made.m_quality <= __state.Level)
+                {
+                    return;
+                }
+                float roll = UnityEngine.Random.value;
+                if (roll >= UpgradeShare)
+                {
+                    made.m_quality = roll < UpgradeShare + DowngradeShare && __state.Level - 1 >= __state.Floor
+                        ? __state.Level - 1 : __state.Level;
+                }
+            }
+        }
+
         [HarmonyPatch(typeof(InventoryGui), nameof(InventoryGui.UpdateRecipe))]
         private static class RefinePatch
         {

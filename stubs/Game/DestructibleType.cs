@@ -1,0 +1,2 @@
+// Stands in for the game's DestructibleType: what kind of thing a Destructible is.
+public enum DestructibleType { None, Default, Tree, Character }

@@ -1,0 +1,6 @@
+// Stands in for the game's Interactable: an object the player can use or hand an item to.
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}

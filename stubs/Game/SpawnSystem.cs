@@ -1,0 +1,19 @@
+// Stands in for the game's SpawnSystem (the world's creature spawning by zone).
+using System.Collections.Generic;
+using UnityEngine;
+
+public class SpawnSystem : MonoBehaviour
+{
+    public class SpawnData
+    {
+        public GameObject m_prefab;
+    }
+
+    public static bool m_nospawn;
+
+    public void UpdateSpawnList(bool eventSpawners) { }
+
+    public bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint) => spawn != null;
+
+    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) { }
+}

@@ -1,0 +1,22 @@
+// Stands in for the game's Vector2s: a pair of shorts, a zone's grid coordinates as the zone system keys them.
+using System;
+
+public struct Vector2s : IEquatable<Vector2s>
+{
+    public short x;
+    public short y;
+
+    public Vector2s(int x, int y)
+    {
+        this.x = (short)x;
+        this.y = (short)y;
+    }
+
+    public static implicit operator Vector2s(Vector2i v) => new Vector2s(v.x, v.y);
+
+    public bool Equals(Vector2s other) => x == other.x && y == other.y;
+    public override bool Equals(object obj) => obj is Vector2s other && Equals(other);
+    public override int GetHashCode() => x * 397 ^ y;
+    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
+    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
+}

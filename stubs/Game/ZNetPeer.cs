@@ -1,0 +1,12 @@
+// Stands in for the game's ZNetPeer: another machine in the session, with its id, name, socket and the point it stands at.
+using UnityEngine;
+
+public class ZNetPeer
+{
+    public long m_uid;
+    public string m_playerName = "";
+    public Vector3 m_refPos;
+    public ISocket m_socket;
+
+    public bool IsReady() => m_uid != 0L;
+}

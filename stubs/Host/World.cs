@@ -1,0 +1,55 @@
+// The host's part: what the mod loader and the game do before a player types in the console.
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+namespace Host
+{
+    public static class World
+    {
+        public static BaseUnityPlugin Plugin { get; private set; }
+        public static Terminal Console { get; private set; }
+
+        // Loads QUAVETO.dll from beside the host, with its config under folder/BepInEx/config.
+        public static void Start(string folder)
+        {
+            Paths.ConfigPath = Path.Combine(folder, "BepInEx", "config");
+            Directory.CreateDirectory(Paths.ConfigPath);
+            var mod = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "QUAVETO.dll"));
+            Plugin = Chainloader.Load(mod);
+
+            // The scene objects whose start-up the mod hooks.
+            var scene = new GameObject("_NetScene");
+            scene.AddComponent<ZNet>();
+            scene.AddComponent<ZNetScene>();
+            scene.AddComponent<ObjectDB>();
+            scene.AddComponent<ZoneSystem>();
+            scene.AddComponent<EnvMan>();
+            scene.AddComponent<Game>();
+            Jotunn.HostEvents.SceneStarted();
+
+            // The local player.
+            var player = new GameObject("Player").AddComponent<Player>();
+            Player.m_localPlayer = player;
+            player.OnSpawned();
+
+            Console = new GameObject("Console").AddComponent<Terminal>();
+            Step(5);
+        }
+
+        public static void Step(int frames = 1)
+        {
+            for (var i = 0; i < frames; i++) Engine.Step(0.02f);
+        }
+
+        // Runs one typed line in the game's console.
+        public static void Run(string line)
+        {
+            Console.TryRunCommand(line);
+            Step();
+        }
+    }
+}

@@ -1,0 +1,5 @@
+// Stands in for UnityEngine.AnimatorCullingMode: when an animator animates.
+namespace UnityEngine
+{
+    public enum AnimatorCullingMode { AlwaysAnimate }
+}

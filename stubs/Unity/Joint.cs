@@ -1,0 +1,5 @@
+// Stands in for UnityEngine.Joint: a physics joint, which does nothing here.
+namespace UnityEngine
+{
+    public class Joint : Component { }
+}

@@ -1,0 +1,11 @@
+// Stands in for UnityEngine.RaycastHit: what a ray hit.
+namespace UnityEngine
+{
+    public struct RaycastHit
+    {
+        public Vector3 point { get; set; }
+        public Vector3 normal { get; set; }
+        public float distance { get; set; }
+        public Collider collider { get; set; }
+    }
+}

@@ -1,0 +1,5 @@
+// Stands in for UnityEngine.Rendering.GraphicsDeviceType: the kind of graphics device.
+namespace UnityEngine.Rendering
+{
+    public enum GraphicsDeviceType { Null }
+}
