@@ -336,7 +336,9 @@ namespace QUAVETO
                     {
                         // Only one ability fires per frame. The first pressed slot in order Z, B,
                         // N wins.
-                        TryUse(__instance, slot);
+                        // In a beast's form the keys are its skills and its way out.
+                        if (!BeastForm.Key(__instance, slot))
+                            TryUse(__instance, slot);
                         return;
                     }
                 }
@@ -615,8 +617,19 @@ namespace QUAVETO
                 ReferenceRu = "примерно как ванильные посохи своего биома: Посох углей 240 в Туманных землях, 340 на тире кровавого золота",
                 Color = MageColor
             };
-            mage.Pool.Add(new FrostNova()); mage.Pool.Add(new Meteor()); mage.Pool.Add(new EitrShield());
+            var eitrShield = new EitrShield();
+            mage.Pool.Add(new FrostNova()); mage.Pool.Add(new Meteor()); mage.Pool.Add(eitrShield);
             mage.Passive = new FallingMeteors();
+            var fireBreath = new FireBreath();
+            var iceShards = new IceShards();
+            var frostBreath = new FrostBreath();
+            var teleport = new Teleport();
+            var servants = new RaiseServants();
+            var legion = new HelLegion();
+            mage.Pool.Add(fireBreath); mage.Pool.Add(iceShards); mage.Pool.Add(frostBreath);
+            mage.Pool.Add(teleport); mage.Pool.Add(servants); mage.Pool.Add(legion);
+
+            mage.Talents = MageTalents.Build(mage, fireBreath, iceShards, frostBreath, eitrShield, teleport, servants, legion);
 
             var spearman = new AbilityClass
             {
@@ -680,6 +693,7 @@ namespace QUAVETO
                 Color = NecromancerColor
             };
             necro.Pool.Add(new RaiseBombers()); necro.Pool.Add(new Subjugation()); necro.Pool.Add(new RiftOfHelheim());
+            necro.Pool.Add(new RaiseDead());
             necro.Passive = new SoulHarvest();
 
             var beast = new AbilityClass
@@ -704,7 +718,7 @@ namespace QUAVETO
             var sicEm = new SicEm();
             var huntingNet = new HuntingNet();
             var skadisHunt = new SkadisHunt();
-            beast.Pool.Add(sicEm); beast.Pool.Add(huntingNet); beast.Pool.Add(skadisHunt);
+            beast.Pool.Add(sicEm); beast.Pool.Add(huntingNet); beast.Pool.Add(skadisHunt); beast.Pool.Add(new BeastSkin());
 
             beast.Talents = BeastmasterTalents.Build(beast,
                 packHowl, sleepArrow, sicEm, huntingNet, wildHunt, skadisHunt);

@@ -121,6 +121,8 @@ namespace QUAVETO
             for (int i = 0; i < _slots.Length; i++)
             {
                 Slot s = _slots[i];
+                // In a beast's form the slots show its two skills, its time and its blow.
+                if (BeastForm.Slot(player, i, out BeastForm.HudSlot form)) { RefreshForm(s, form, metal); continue; }
                 // Index 3 always holds the class passive, whatever SlotAbility returns for it.
                 if (i == 3) { RefreshPassive(s, c, metal); continue; }
                 Ability a = Abilities.SlotAbility(c, i);
@@ -250,6 +252,27 @@ namespace QUAVETO
                     if (s.Frame.activeSelf != held) s.Frame.SetActive(held);
                 }
             }
+        }
+
+        // A form slot as BeastForm gives it. The cached readout is dropped, so the class's slots
+        // repaint once the form ends.
+        static void RefreshForm(Slot s, BeastForm.HudSlot form, Color metal)
+        {
+            if (s.Root.activeSelf != form.Show) s.Root.SetActive(form.Show);
+            if (!form.Show) return;
+            if (form.Icon != null && s.Icon.sprite != form.Icon)
+            {
+                s.Icon.sprite = form.Icon;
+                s.Shade.sprite = form.Icon;
+            }
+            s.Icon.color = form.Ready ? Color.white : new Color(0.45f, 0.45f, 0.45f, 0.9f);
+            s.Shade.fillAmount = form.Left > 0f && form.Total > 0f ? Mathf.Clamp01(form.Left / form.Total) : 0f;
+            s.Shade.enabled = s.Shade.sprite != null && s.Shade.fillAmount > 0f;
+            if (s.Rim != null) s.Rim.color = form.Ready ? metal : Color.Lerp(metal, Color.black, 0.35f);
+            if (s.Key != null) s.Key.text = form.Key;
+            if (s.Info != null && s.Info.text != form.Info) s.Info.text = form.Info;
+            s.ShownText = null;
+            if (s.Frame != null && s.Frame.activeSelf != form.Lit) s.Frame.SetActive(form.Lit);
         }
 
         // The fourth slot: the class's passive, hidden when it is off or when the

@@ -60,6 +60,19 @@ namespace QUAVETO
             hit.ApplyModifier(1f + (_taken?.Value ?? 10f) / 100f);
         }
 
+        [HarmonyPatch(typeof(Character), "RPC_Damage")]
+        private static class TakenPatch
+        {
+            private static void Prefix(Character __instance, HitData hit)
+            {
+                // Only the wearer of the amulet takes more; the talent has no such price.
+                if (Instance != null && hit != null && Instance.ActiveFor(__instance))
+                {
+                    Instance.Taken(hit);
+                }
+            }
+        }
+
         [HarmonyPatch(typeof(SEMan), nameof(SEMan.ModifyHealthRegen))]
         private static class HealthRegenPatch
         {

@@ -167,8 +167,8 @@ namespace QUAVETO
             if (!_setUp && _ai != null)
             {
                 _setUp = true;
-                // Hunting players is only switched on for special-raid chieftains.
-                _ai.SetHuntPlayer(SpecialRaids.Is(_c));
+                // Hunting players is only switched on for the chieftains of a raid.
+                _ai.SetHuntPlayer(SpecialRaids.Is(_c) || ChieftainRaid.Is(_c));
                 _ai.SetDespawnInDay(false);
             }
             UpdateRam();
@@ -471,8 +471,8 @@ namespace QUAVETO
         // 30 seconds on the way he is put back there.
         private bool KeepHome()
         {
-            // Special-raid chieftains have no home and can roam.
-            if (SpecialRaids.Is(_c)) return false;
+            // The chieftains of a raid have no home and can roam.
+            if (SpecialRaids.Is(_c) || ChieftainRaid.Is(_c)) return false;
             var home = Home;
             float distance = Utils.DistanceXZ(home, transform.position);
             float radius = Chieftains.WanderRadius;

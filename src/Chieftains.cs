@@ -1499,7 +1499,7 @@ namespace QUAVETO
                 ZDO zdo = ZdoOf(other);
                 if (zdo != null && !string.IsNullOrEmpty(key) && zdo.GetString(ZdoSummonOf) == key) return;
                 // A raid's chieftain keeps the game's own enmities.
-                if (SpecialRaids.Is(chief)) return;
+                if (SpecialRaids.Is(chief) || ChieftainRaid.Is(chief)) return;
                 __result = chief != null;
             }
         }

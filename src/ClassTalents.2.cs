@@ -261,6 +261,7 @@ namespace QUAVETO
                 else if (c.Talents != null && c.Id == "Archer") ArcherTalents.Bind(config);
                 else if (c.Talents != null && c.Id == "Beastmaster") BeastmasterTalents.Bind(config);
                 else if (c.Talents != null && c.Id == "Swordsman") SwordsmanTalents.Bind(config);
+                else if (c.Talents != null && c.Id == "Mage") MageTalents.Bind(config);
         }
 
         internal static void Register()
@@ -270,6 +271,7 @@ namespace QUAVETO
             ArcherTalents.Register();
             BeastmasterTalents.Register();
             SwordsmanTalents.Register();
+            MageTalents.Register();
         }
         private static bool Ensure()
         {

@@ -487,6 +487,7 @@ internal static class Crossbows
             };
         }
         HeavyCrossbow.Apply();
+        Ballista.ApplyDamage();
         ArmorLevels.Apply();
     }
 

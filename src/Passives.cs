@@ -71,6 +71,18 @@ namespace QUAVETO
         Instance.RollAdrenaline((Player)humanoid);
       }
     }
+
+    // A crossbow hit of the wearer
+    [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+    static class HitPatch
+    {
+      static void Prefix(Character __instance, HitData hit)
+      {
+        if (Instance != null && hit != null && hit.m_skill == Skills.SkillType.Crossbows &&
+            __instance != null && !__instance.IsPlayer() && Instance.ActiveFor(hit.GetAttacker()))
+          Instance.Hit(hit);
+      }
+    }
   }
 
   // "Falling stars": chance that a staff cast drops a smaller meteor on an enemy chasing us.
@@ -305,6 +317,19 @@ namespace QUAVETO
         return false;
       }
     }
+
+    // A spear or atgeir hit of the wearer
+    [HarmonyPatch(typeof(Character), nameof(Character.Damage))]
+    static class HitPatch
+    {
+      static void Prefix(Character __instance, HitData hit)
+      {
+        if (Instance != null && hit != null && __instance != null && !__instance.IsPlayer() &&
+            (hit.m_skill == Skills.SkillType.Spears || hit.m_skill == Skills.SkillType.Polearms) &&
+            hit.GetAttacker() is Player player && Instance.ActiveFor(player))
+          Instance.Hit(player, hit);
+      }
+    }
   }
 
   // "Impregnable": blocking or being hit heals 5% HP and gives 30 armor for 6 s. Tank: 15%.
@@ -407,6 +432,18 @@ namespace QUAVETO
       static void Postfix(Humanoid __instance, bool __result)
       {
         if (__result && Instance != null &&
+            (Instance.ActiveFor(__instance) || Instance.TalentActive(__instance)))
+          Instance.Trigger((Player)__instance);
+      }
+    }
+
+    // Being hit triggers it too
+    [HarmonyPatch(typeof(Character), "RPC_Damage")]
+    static class HitPatch
+    {
+      static void Postfix(Character __instance, HitData hit)
+      {
+        if (hit != null && hit.HaveAttacker() && Instance != null &&
             (Instance.ActiveFor(__instance) || Instance.TalentActive(__instance)))
           Instance.Trigger((Player)__instance);
       }

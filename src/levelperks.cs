@@ -600,6 +600,7 @@ namespace QUAVETO
                 // factor is 29/50. The 0.01 floor guards against division by zero.
                 hit.ApplyModifier(Mathf.Max(0f, before - 1f) / Mathf.Max(0.01f, damage));
                 AbilityFx.Play(__instance.transform.position, Quaternion.identity, "vfx_HealthUpgrade");
+                GatesShield.Raise(__instance, LevelTree.GatesSeconds);
                 __instance.Message(MessageHud.MessageType.Center, Levels.L("The Gates of Hel stay shut", "Врата Хель не открылись"));
                 return true;
             }

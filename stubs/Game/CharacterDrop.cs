@@ -7,6 +7,8 @@ public class CharacterDrop : MonoBehaviour
     public class Drop
     {
         public GameObject m_prefab;
+        public float m_chance = 1f;
+        public bool m_levelMultiplier = true;
     }
 
     public List<Drop> m_drops = new List<Drop>();

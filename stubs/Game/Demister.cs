@@ -1,4 +1,4 @@
-// Stands in for the game's Demister: the wisp's mist-clearing field.
+// Stands in for the game's Demister (an object that clears the mist around it).
 using UnityEngine;
 
 public class Demister : MonoBehaviour

@@ -11,6 +11,8 @@ public class EnemyHud : MonoBehaviour
         public GameObject m_gui;
         public TextMeshProUGUI m_name;
         public TextMeshProUGUI m_healthText;
+        public RectTransform m_level2;
+        public RectTransform m_level3;
     }
 
     public readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();

@@ -7,6 +7,11 @@ using UnityEngine.UI;
 
 public class Minimap : MonoBehaviour
 {
+    // The last spot explored, with its radius.
+    public KeyValuePair<Vector3, float> m_lastExplored;
+
+    public void Explore(Vector3 p, float radius) => m_lastExplored = new KeyValuePair<Vector3, float>(p, radius);
+
     public enum MapMode
     {
         None,

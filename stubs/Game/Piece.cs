@@ -22,8 +22,8 @@ public class Piece : MonoBehaviour
     public bool m_vegetationGroundOnly;
     public bool m_clipGround;
     public bool m_clipEverything;
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
+    private bool m_primaryTarget;
+    private bool m_randomTarget = true;
     public float m_extraPlacementDistance;
     public Heightmap.Biome m_onlyInBiome;
     public EffectList m_placeEffect = new EffectList();

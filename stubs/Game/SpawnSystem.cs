@@ -7,13 +7,18 @@ public class SpawnSystem : MonoBehaviour
     public class SpawnData
     {
         public GameObject m_prefab;
+        public int m_maxSpawned = 1;
+        public float m_spawnInterval = 100f;
     }
 
     public static bool m_nospawn;
 
-    public void UpdateSpawnList(bool eventSpawners) { }
+    public void UpdateSpawnList(List<SpawnData> spawners, bool eventSpawners) { }
 
     public bool IsSpawnPointGood(SpawnData spawn, ref Vector3 spawnPoint) => spawn != null;
 
-    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner) { }
+    public void Spawn(SpawnData critter, Vector3 spawnPoint, bool eventSpawner)
+    {
+        if (critter != null && critter.m_prefab != null) Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
+    }
 }

@@ -14,6 +14,7 @@ namespace Jotunn
             Started = true;
             PrefabManager.Instance.Apply();
             ItemManager.Instance.Apply();
+            ItemManager.RaiseItemsRegistered();
             PieceManager.Instance.Apply();
             LocalizationManager.Instance.Apply();
             ZoneManager.Instance.Start();

@@ -14,6 +14,11 @@ namespace Jotunn.Managers
 
         public static ItemManager Instance { get; } = new ItemManager();
 
+        // Raised once the registered items are in the game's ObjectDB.
+        public static event Action OnItemsRegistered;
+
+        internal static void RaiseItemsRegistered() => OnItemsRegistered?.Invoke();
+
         // False when the item has no prefab or another prefab of its name is kept already.
         public bool AddItem(CustomItem customItem)
         {

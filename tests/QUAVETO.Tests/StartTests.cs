@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The start joins every part: each feature binds its settings, the console commands are
+    // there, and every ability and talent tree stands in the class lists.
+    [Collection("mod")]
+    public class StartTests
+    {
+        public StartTests() => Started.Ensure();
+
+        // Sections ConfigCategories files that no file of src/ binds: their features are not in src/.
+        private static readonly string[] NotInSource = { "Spawns", "ArcherStaff", "Rested", "MapExplore", "Achievements" };
+
+        private static readonly string[] Commands =
+        {
+            "g3a3suffix", "g3a3balance", "g3a3gate", "g3a3bonecaller", "g3a3bossfight", "g3a3chief",
+            "g3a3fort", "g3a3gem", "g3a3xp", "g3a3level", "g3a3packfit", "g3a3mountai"
+        };
+
+        [Fact]
+        public void EveryGroupedSectionIsInTheConfigFile()
+        {
+            var groups = (ValueTuple<string, string[]>[])typeof(ConfigCategories)
+                .GetField("Groups", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var sections = new HashSet<string>(File.ReadAllLines(Started.ConfigFile)
+                .Where(l => l.StartsWith("[")).Select(l => l.Trim().Trim('[', ']')));
+            var missing = groups.SelectMany(g => g.Item2.Where(s => !NotInSource.Contains(s)).Select(s => g.Item1 + " | " + s))
+                .Where(s => !sections.Contains(s)).ToList();
+            Assert.Empty(missing);
+            // Sections outside the groups land in the last category, the mage's talents among them.
+            Assert.Contains("23 Прочее | Talents.Mage", sections);
+            Assert.Contains("21 Мир | Time", sections);
+        }
+
+        [Fact]
+        public void EveryConsoleCommandIsRegistered()
+        {
+            Assert.All(Commands, name => Assert.True(Terminal.commands.ContainsKey(name), name));
+            var lines = Host.World.Console.m_lines.Count;
+            Host.World.Run("g3a3xp");
+            Assert.Equal("Error: usage: g3a3xp <amount>", Host.World.Console.m_lines.Skip(lines).Single());
+        }
+
+        [Fact]
+        public void EveryAbilityStandsInAClassList()
+        {
+            var listed = Abilities.Classes.SelectMany(c => c.Pool.Concat(c.Reserve).Select(a => a.GetType()))
+                .Concat(Abilities.Classes.Where(c => c.Passive != null).Select(c => c.Passive.GetType())).ToList();
+            var types = typeof(Ability).Assembly.GetTypes()
+                .Where(t => (typeof(Ability).IsAssignableFrom(t) || typeof(PassiveAbility).IsAssignableFrom(t)) && !t.IsAbstract).ToList();
+            Assert.NotEmpty(types);
+            Assert.Empty(types.Where(t => !listed.Contains(t)).Select(t => t.Name));
+            Assert.Equal(new[] { "Swordsman", "Crossbowman", "Archer", "Mage", "Spearman", "Tank", "Priest", "Necromancer", "Beastmaster" },
+                Abilities.Classes.Select(c => c.Id));
+            // Each ability knows its class and is bound in its section.
+            Assert.All(Abilities.Classes.SelectMany(c => c.Pool), a => Assert.NotNull(a.Class));
+            Assert.NotNull(BeastSkin.Instance);
+            Assert.Contains(BeastSkin.Instance, Abilities.Classes.Single(c => c.Id == "Beastmaster").Pool);
+        }
+
+        [Fact]
+        public void EveryTalentTreeIsBuiltForItsClass()
+        {
+            var builders = typeof(Ability).Assembly.GetTypes()
+                .Where(t => t.GetMethod("Build", BindingFlags.NonPublic | BindingFlags.Static)?.ReturnType == typeof(TalentTree))
+                .Select(t => t.Name.Replace("Talents", "")).ToList();
+            Assert.Equal(6, builders.Count);
+            // CrossbowTalents builds the crossbowman's tree.
+            foreach (var name in builders)
+            {
+                var c = Abilities.Classes.Single(x => x.Id.StartsWith(name, StringComparison.Ordinal));
+                Assert.NotNull(c.Talents);
+                Assert.Same(c, c.Talents.Class);
+                // The abilities of the tree stand in the class's pool, so the bar can take them.
+                Assert.All(c.Talents.Nodes.Where(n => n.Ability != null), n => Assert.Contains(n.Ability, c.Pool));
+            }
+            var mage = Abilities.Classes.Single(c => c.Id == "Mage").Talents;
+            Assert.Equal(new[] { "FireBreath", "IceShards", "FrostBreath", "EitrShield", "Teleport", "RaiseServants", "HelLegion" },
+                mage.Nodes.Where(n => n.Ability != null).Select(n => n.Ability.Id));
+        }
+    }
+}
