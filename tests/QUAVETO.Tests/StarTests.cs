@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // Star levels and the creature hooks the start applies.
+    [Collection("mod")]
+    public class StarTests
+    {
+        public StarTests() => Started.Ensure();
+
+        private static Humanoid Creature(string name)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            return creature;
+        }
+
+        [Fact]
+        public void CreaturesRollThePresetsStarsOnceAndTheirHealthFollows()
+        {
+            StarTiers.Preset.Value = DifficultyPreset.Hard;
+            try
+            {
+                var creature = Creature("Greydwarf");
+                int level = creature.GetLevel();
+                Assert.InRange(level, StarTiers.PresetMinStars() + 1, StarTiers.PresetMaxStars() + 1);
+                Assert.True(creature.GetMaxHealth() > creature.m_health * 2f);
+                Host.World.Step(3);
+                Assert.Equal(level, creature.GetLevel());
+                Assert.Equal(1, Player.m_localPlayer.GetLevel());
+            }
+            finally
+            {
+                StarTiers.Preset.Value = DifficultyPreset.Easy;
+            }
+        }
+
+        [Fact]
+        public void VanillaPresetLeavesLevelsToTheGame()
+        {
+            StarTiers.Preset.Value = DifficultyPreset.Vanilla;
+            try
+            {
+                Assert.Equal(1, Creature("Greydwarf").GetLevel());
+            }
+            finally
+            {
+                StarTiers.Preset.Value = DifficultyPreset.Easy;
+            }
+        }
+
+        [Fact]
+        public void StarsMultiplyLevelDropsButNotTrophies()
+        {
+            var creature = Creature("Greydwarf");
+            Plugin.SetRolledLevel(creature, 6);
+            var drops = creature.gameObject.AddComponent<CharacterDrop>();
+            var resin = new GameObject("Resin");
+            var trophy = new GameObject("TrophyGreydwarf");
+            drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = resin });
+            drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy });
+            var list = drops.GenerateDropList();
+            Assert.True(list.Find(d => d.Key == resin).Value > 1);
+            Assert.Equal(1, list.Find(d => d.Key == trophy).Value);
+        }
+
+        [Fact]
+        public void CreatureSwingsCarryTheirDamageFactor()
+        {
+            var creature = Creature("Greydwarf");
+            Plugin.SetRolledLevel(creature, 6);
+            var attack = new Attack();
+            Assert.True(attack.Start(creature, new ItemDrop.ItemData(), 0f));
+            Assert.True(Plugin.CreatureDamageFactor(creature) > 1f);
+            Assert.Equal(Plugin.CreatureDamageFactor(creature), attack.m_damageMultiplier, 3);
+
+            var swing = new Attack();
+            swing.Start(Player.m_localPlayer, new ItemDrop.ItemData(), 0f);
+            Assert.Equal(1f, swing.m_damageMultiplier);
+        }
+
+        [Fact]
+        public void DayAndNightLengthsMakeTheGamesCycleAndTheClock()
+        {
+            Assert.Equal(3600L, Plugin.TotalSeconds);
+            Assert.Equal(Plugin.TotalSeconds, EnvMan.instance.m_dayLengthSec);
+            Assert.Equal(0.25f, Plugin.GetTrueDisplayFraction(450.0), 3);
+            Assert.Equal(0.75f, Plugin.GetTrueDisplayFraction(3150.0), 3);
+        }
+    }
+}
