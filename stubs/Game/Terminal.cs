@@ -42,14 +42,9 @@ public class Terminal : MonoBehaviour
         public string Command;
         public string Description;
         public bool IsCheat;
-        public bool IsNetwork;
-        public bool OnlyServer;
-        public bool IsSecret;
-        public bool AllowInDevBuild;
-        public ConsoleOptionsFetcher OptionsFetcher;
-        private readonly ConsoleEventFailable _action;
+        public ConsoleEventFailable Handler;
 
-        // The flags with no name in src/ (src passes false for each) are kept unnamed here.
+        // Only isCheat matters on one machine; the flags with no name in src/ (src passes false for each) are unnamed here.
         public ConsoleCommand(string command, string description, ConsoleEventFailable action, bool isCheat = false,
             bool isNetwork = false, bool onlyServer = false, bool isSecret = false, bool allowInDevBuild = false,
             bool flag6 = false, ConsoleOptionsFetcher optionsFetcher = null, bool flag8 = false, bool flag9 = false,
@@ -57,17 +52,12 @@ public class Terminal : MonoBehaviour
         {
             Command = command;
             Description = description;
-            _action = action;
+            Handler = action;
             IsCheat = isCheat;
-            IsNetwork = isNetwork;
-            OnlyServer = onlyServer;
-            IsSecret = isSecret;
-            AllowInDevBuild = allowInDevBuild;
-            OptionsFetcher = optionsFetcher;
             commands[command] = this;
         }
 
-        public object RunAction(ConsoleEventArgs args) => _action?.Invoke(args);
+        public object RunAction(ConsoleEventArgs args) => Handler?.Invoke(args);
     }
 
     /// <summary>Prints one line of the console.</summary>

@@ -48,6 +48,13 @@ namespace Host
         // Runs one typed line in the game's console.
         public static void Run(string line)
         {
+            // The game's own switch for cheat commands.
+            if (line == "devcommands")
+            {
+                Terminal.m_cheat = !Terminal.m_cheat;
+                Console.AddString("Dev commands: " + Terminal.m_cheat);
+                return;
+            }
             Console.TryRunCommand(line);
             Step();
         }
