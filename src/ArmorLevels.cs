@@ -482,15 +482,15 @@ namespace QUAVETO
 
         private static float Factor(ConfigEntry<string> entry, int tier)
         {
-            // A tier out of range, or the Vanilla scheme, gives 1. A percent of 0 or below also
-            // gives 1, which is the "0 keeps the game's value" rule.
+            // A tier out of range, or the Vanilla scheme, gives 1. A percent of 0 or below
+            // keeps the game's value; WorldGrowth's gear growth goes on top of either.
             if (tier < 0 || tier >= Tiers || GearScheme.Vanilla)
             {
                 return 1f;
             }
 
             float percent = BasePercents(entry)[tier];
-            return percent <= 0f ? 1f : percent / 100f;
+            return (percent <= 0f ? 1f : percent / 100f) * WorldGrowth.GearFactor;
         }
 
         private static float[] Same(float value)

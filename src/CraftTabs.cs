@@ -143,9 +143,9 @@ internal static class CraftTabs
   private static readonly PropertyInfo? PairRecipe =
       AccessTools.Property(PairType, "Recipe");
   private static readonly PropertyInfo? PairItem =
-      AccessTools.Property(PairType, "Item");
+      AccessTools.Property(PairType, "ItemData");
   private static readonly PropertyInfo? PairElement =
-      AccessTools.Property(PairType, "Element");
+      AccessTools.Property(PairType, "InterfaceElement");
   private static readonly PropertyInfo? PairCanCraft =
       AccessTools.Property(PairType, "CanCraft");
   private static RectTransform? _root;
