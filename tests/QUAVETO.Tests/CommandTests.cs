@@ -1,0 +1,313 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx;
+using HarmonyLib;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // Each console command of the mod, typed as a player types it, and what it does in the world.
+    [Collection("mod")]
+    public class CommandTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<GameObject> _vanilla = new List<GameObject>();
+        private readonly bool _cheat = Terminal.m_cheat;
+
+        public CommandTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            if (Terminal.m_cheat != _cheat) Host.World.Run("devcommands");
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+            foreach (var prefab in _vanilla)
+            {
+                ZNetScene.instance.m_prefabs.Remove(prefab);
+                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
+                ObjectDB.instance.m_items.Remove(prefab);
+            }
+            Host.World.Step();
+        }
+
+        // The lines the console prints for one typed line.
+        private static List<string> Run(string line)
+        {
+            var lines = Host.World.Console.m_lines;
+            var before = lines.Count;
+            Host.World.Run(line);
+            return lines.Skip(before).ToList();
+        }
+
+        private static void Cheats(bool on)
+        {
+            if (Terminal.m_cheat != on) Host.World.Run("devcommands");
+        }
+
+        // A vanilla prefab the host lacks, plain, asleep under an inactive holder as the game keeps it.
+        private GameObject Vanilla(string name, params Type[] components)
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            _made.Add(holder);
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform);
+            foreach (var type in components) prefab.AddComponent(type);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
+            _vanilla.Add(prefab);
+            return prefab;
+        }
+
+        // The game's prefabs are there again: the mod's registrations that wait for donors run.
+        private static void PrefabsAvailable() =>
+            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+        // The scene wakes with the prefabs it knows now, as on a world load.
+        private static void SceneAwake() =>
+            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
+
+        private List<Character> NewCharacters(List<Character> before)
+        {
+            var made = Character.GetAllCharacters().Except(before).ToList();
+            _made.AddRange(made.Select(c => c.gameObject));
+            return made;
+        }
+
+        private static Vector3 Me => Player.m_localPlayer.transform.position;
+
+        // A creature of this name 6 m ahead.
+        private Character Spawn(string name)
+        {
+            var go = new GameObject(name);
+            _made.Add(go);
+            go.transform.position = Me + new Vector3(0f, 0f, 6f);
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            return creature;
+        }
+
+        // Land of a biome around the player, above the water.
+        private void Land(Heightmap.Biome biome)
+        {
+            var land = new GameObject("Land");
+            _made.Add(land);
+            land.transform.position = new Vector3(Me.x, 40f, Me.z);
+            var map = land.AddComponent<Heightmap>();
+            map.m_biome = biome;
+            map.m_scale = 4f;
+        }
+
+        // A lox of the scene's prefab 5 m ahead, after the scene woke with it.
+        private GameObject Lox()
+        {
+            var prefab = Vanilla("Lox", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
+            SceneAwake();
+            var lox = UnityEngine.Object.Instantiate(prefab, Me + new Vector3(0f, 0f, 5f), Quaternion.identity);
+            _made.Add(lox);
+            Host.World.Step();
+            return lox;
+        }
+
+        [Fact]
+        public void SuffixMakesTheSpecialCreatureAhead()
+        {
+            Vanilla("Greydwarf", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
+            Cheats(true);
+            Assert.Equal("Error: pick an affix (a Necromancer is never Splitting)", Run("g3a3suffix necro Greydwarf 1 splitting").Single());
+            var before = Character.GetAllCharacters().ToList();
+            Run("g3a3suffix berserk Greydwarf 2 frost");
+            var made = NewCharacters(before).Single();
+            Assert.Equal(3, made.GetLevel());
+            Assert.Equal(Suffix.Berserk, AffixSuffixes.SuffixOf(made));
+            Assert.Equal(Affix.Frost, Affixes.AffixOf(made));
+            Assert.Equal(8f, Utils.DistanceXZ(Me, made.transform.position), 1);
+        }
+
+        [Fact]
+        public void BalanceWritesTheReportOfThePreset()
+        {
+            var path = Path.Combine(Paths.ConfigPath, "QUAVETO_balance.txt");
+            File.Delete(path);
+            var preset = StarTiers.Preset.Value;
+            StarTiers.Preset.Value = DifficultyPreset.Hard;
+            try
+            {
+                Run("g3a3balance");
+                Assert.Contains("Пресет " + StarTiers.PresetName + " ", File.ReadAllText(path));
+            }
+            finally
+            {
+                StarTiers.Preset.Value = preset;
+            }
+        }
+
+        [Fact]
+        public void GateTellsTheOpenBiomeByTheAltar()
+        {
+            var enabled = Traverse.Create(typeof(BiomeGate)).Field<BepInEx.Configuration.ConfigEntry<bool>>("_enabled").Value;
+            var was = enabled.Value;
+            enabled.Value = true;
+            ZoneSystem.instance.SetGlobalKey("quaveto_altar_trophyeikthyr");
+            try
+            {
+                var first = Run("g3a3gate").First();
+                Assert.StartsWith("QUAVETO gates: on, open up to ", first);
+                Assert.Contains("(tier 1); altar: TrophyEikthyr +, TrophyTheElder -", first);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey("quaveto_altar_trophyeikthyr");
+                enabled.Value = was;
+            }
+        }
+
+        [Fact]
+        public void BonecallerComesTwentyMetresAway()
+        {
+            Vanilla("Skeleton_Poison", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
+            PrefabsAvailable();
+            Cheats(true);
+            Assert.Equal("Error: no chieftain in this biome", Run("g3a3bonecaller chief").Single());
+            var before = Character.GetAllCharacters().ToList();
+            Run("g3a3bonecaller");
+            var made = NewCharacters(before).Single();
+            Assert.True(Bonecaller.Is(made));
+            Assert.Equal(20f, Utils.DistanceXZ(Me, made.transform.position), 1);
+        }
+
+        [Fact]
+        public void BossfightMakesBossesOfTwoKindsEnemies()
+        {
+            var eikthyr = Spawn("Eikthyr");
+            var elder = Spawn("gd_king");
+            var fight = BossAbilities.BossesFight;
+            Cheats(true);
+            try
+            {
+                Run("g3a3bossfight off");
+                Assert.False(BaseAI.IsEnemy(eikthyr, elder));
+                Assert.Equal("QUAVETO: BossesFight = True", Run("g3a3bossfight on").Single());
+                Assert.True(BaseAI.IsEnemy(eikthyr, elder));
+            }
+            finally
+            {
+                Run("g3a3bossfight " + (fight ? "on" : "off"));
+            }
+        }
+
+        [Fact]
+        public void ChiefMakesTheChieftainOfTheBiome()
+        {
+            Vanilla("Troll", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
+            Cheats(true);
+            Assert.StartsWith("Error: no chieftain here; biomes: BlackForest", Run("g3a3chief").Single());
+            Land(Heightmap.Biome.BlackForest);
+            var before = Character.GetAllCharacters().ToList();
+            Assert.Equal("QUAVETO: Troll Chieftain made", Run("g3a3chief").Single());
+            var made = NewCharacters(before).Single();
+            Assert.Equal("Troll", Utils.GetPrefabName(made.gameObject));
+            Assert.True(Chieftains.Is(made));
+        }
+
+        [Fact]
+        public void FortGivesTheHammerAndFindsNoHeart()
+        {
+            Vanilla("Hammer", typeof(ItemDrop));
+            Vanilla("guard_stone", typeof(ZNetView), typeof(Piece));
+            Vanilla("sign", typeof(ZNetView), typeof(Piece));
+            PrefabsAvailable();
+            Cheats(true);
+            var inventory = Player.m_localPlayer.GetInventory();
+            try
+            {
+                Run("g3a3fort hammer");
+                Assert.Equal(1, inventory.GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Fortress.HammerPrefab));
+                Assert.Equal("Error: no Fortress Heart within 300 m", Run("g3a3fort info").Single());
+            }
+            finally
+            {
+                inventory.GetAllItems().RemoveAll(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Fortress.HammerPrefab);
+            }
+        }
+
+        [Fact]
+        public void GemGivesTheNamedGemWithCheatsOn()
+        {
+            Vanilla("Ruby", typeof(ItemDrop));
+            PrefabsAvailable();
+            var inventory = Player.m_localPlayer.GetInventory();
+            var gem = Gems.All.First();
+            Assert.NotNull(gem.Item);
+            Func<ItemDrop.ItemData, bool> given = i => i.m_dropPrefab == gem.Item;
+            try
+            {
+                Cheats(false);
+                Run("g3a3gem " + gem.Id + " 3");
+                Assert.DoesNotContain(inventory.GetAllItems(), i => given(i));
+                Cheats(true);
+                Run("g3a3gem " + gem.Id + " 3");
+                Assert.Equal(3, inventory.GetAllItems().Where(given).Single().m_stack);
+            }
+            finally
+            {
+                inventory.GetAllItems().RemoveAll(i => given(i));
+            }
+        }
+
+        [Fact]
+        public void LevelAndXpWriteTheCharactersLevel()
+        {
+            var data = Player.m_localPlayer.m_customData;
+            var level = Levels.Level;
+            try
+            {
+                Run("g3a3level 2");
+                Assert.Equal("2", data["quaveto_level"]);
+                // Level 2 to 3 costs Need(2); what is left over stays as experience.
+                Run("g3a3xp " + (Levels.Need(2) + 7));
+                Assert.Equal("3", data["quaveto_level"]);
+                Assert.Equal("7", data["quaveto_xp"]);
+            }
+            finally
+            {
+                Run("g3a3level " + level);
+            }
+        }
+
+        [Fact]
+        public void PackfitMovesTheCratesOfTheNearestLox()
+        {
+            var live = Lox();
+            try
+            {
+                Assert.Equal("Error: not a number: x", Run("g3a3packfit 2 x 0 1").Single());
+                Assert.Equal("QUAVETO: Lox pack: side 2.00 down 0.50 forward 0.25 size 1.00", Run("g3a3packfit 2 0.5 0.25 1").Single());
+                var crate = live.GetComponentsInChildren<PackCrate>(true).First();
+                Assert.Equal(new Vector3(-2f, -0.5f, 0.25f), crate.transform.localPosition);
+            }
+            finally
+            {
+                // The fit measured for the lox.
+                Run("g3a3packfit 1.64 0.78 0 0.96");
+            }
+        }
+
+        [Fact]
+        public void MountaiTellsWhatTheSaddledLoxDoes()
+        {
+            var live = Lox();
+            Assert.Equal("No saddled lox, Askvin or moose loaded.", Run("g3a3mountai").Single());
+            var beast = live.GetComponent<Character>();
+            // Tamed and saddled, as the game marks it.
+            beast.SetTamed(true);
+            beast.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
+            Assert.StartsWith("Lox 5.0 m: owner me, rider False", Run("g3a3mountai").Single());
+        }
+    }
+}

@@ -1,0 +1,203 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The loot factors and extra drops the start applies when the game makes a creature's drop list.
+    [Collection("mod")]
+    public class DropTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+
+        public DropTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            foreach (var go in _made) ZNetScene.instance.Destroy(go);
+        }
+
+        private static ConfigFile Config => Plugin.Instance.Config;
+
+        // A setting by its own section and key (the start files each section under its category).
+        private static ConfigEntry<T> Setting<T>(string section, string key) =>
+            (ConfigEntry<T>)Config[Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
+
+        // A piece of the game's land of one biome around the world's centre.
+        private void Land(Heightmap.Biome biome)
+        {
+            var land = new GameObject("Heightmap");
+            land.AddComponent<Heightmap>().m_biome = biome;
+            _made.Add(land);
+        }
+
+        private Humanoid Creature(string name, int level, bool boss = false)
+        {
+            var go = new GameObject(name);
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            creature.m_boss = boss;
+            Host.World.Step();
+            Plugin.SetRolledLevel(creature, level);
+            _made.Add(go);
+            return creature;
+        }
+
+        // An item of the game, known to ObjectDB and ZNetScene.
+        private static GameObject Item(string name)
+        {
+            var item = ObjectDB.instance.GetItemPrefab(name);
+            if (item != null) return item;
+            item = new GameObject(name);
+            item.AddComponent<ItemDrop>();
+            ObjectDB.instance.m_items.Add(item);
+            ZNetScene.instance.m_prefabs.Add(item);
+            return item;
+        }
+
+        // The idols of the game and the donors of the mod's gems and boss gear; then the mod's own registering.
+        private static void Registered()
+        {
+            for (int tier = 0; tier < 8; tier++)
+            {
+                Item("Upgrader" + tier + "Weapon");
+                Item("Upgrader" + tier + "Armor");
+            }
+            foreach (var donor in new[] { "Ruby", "CrossbowRipperNature", "MaceSilver", "CapeWolf", "HelmetRoot", "ArmorRootChest", "ArmorRootLegs" })
+                Item(donor);
+            Gems.Register();
+            BossGear.Register();
+        }
+
+        private static List<KeyValuePair<GameObject, int>> Drops(Character creature, params string[] items)
+        {
+            var drops = creature.gameObject.AddComponent<CharacterDrop>();
+            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = Item(item) });
+            return drops.GenerateDropList();
+        }
+
+        private static int Count(List<KeyValuePair<GameObject, int>> drops, Func<string, bool> name) =>
+            drops.Where(d => name(d.Key.name)).Sum(d => d.Value);
+
+        private static int GemsIn(List<KeyValuePair<GameObject, int>> drops) =>
+            drops.Count(d => Gems.All.Any(g => Gems.PrefabOf(g) == d.Key));
+
+        [Fact]
+        public void BiomeAndAffixLootMultiplyACreaturesDropsUpToTheCap()
+        {
+            var biome = Setting<int>("Biomes.Mistlands", "LootPercent");
+            var armored = Affixes.Of(Affix.Armored).LootPercent;
+            int biomeBefore = biome.Value, armoredBefore = armored.Value;
+            float cap = StarTiers.MaxLootMultiplier.Value;
+            biome.Value = 300;
+            armored.Value = 200;
+            StarTiers.MaxLootMultiplier.Value = 10f;
+            try
+            {
+                Land(Heightmap.Biome.Mistlands);
+                var seeker = Creature("Seeker", 1);
+                Affixes.Force(seeker, Affix.Armored);
+                Assert.Equal(6, Count(Drops(seeker, "Carapace"), n => n == "Carapace"));
+                StarTiers.MaxLootMultiplier.Value = 4f;
+                Assert.Equal(4, Count(Drops(seeker, "Carapace"), n => n == "Carapace"));
+            }
+            finally
+            {
+                biome.Value = biomeBefore;
+                armored.Value = armoredBefore;
+                StarTiers.MaxLootMultiplier.Value = cap;
+            }
+        }
+
+        [Fact]
+        public void BossesTakeTheBossMultiplierTimesTheirLootPercent()
+        {
+            var percent = Setting<int>("Bosses.Eikthyr", "LootPercent");
+            int percentBefore = percent.Value;
+            float multiplier = StarTiers.BossLootMultiplier.Value;
+            percent.Value = 300;
+            StarTiers.BossLootMultiplier.Value = 2f;
+            try
+            {
+                Assert.Equal(6, Count(Drops(Creature("Eikthyr", 1, boss: true), "HardAntler"), n => n == "HardAntler"));
+                // The same kind the game does not count as a boss: its percent without the boss multiplier.
+                Assert.Equal(3, Count(Drops(Creature("Eikthyr", 1), "HardAntler"), n => n == "HardAntler"));
+            }
+            finally
+            {
+                percent.Value = percentBefore;
+                StarTiers.BossLootMultiplier.Value = multiplier;
+            }
+        }
+
+        [Fact]
+        public void BossesDropTheirIdolsGemsAndGearOnTopOfTheirLoot()
+        {
+            Registered();
+            var idols = Setting<string>("BossIdols", "gd_king");
+            var gems = Setting<string>("BossGems", "gd_king");
+            var gear = Config.Keys.Where(d => d.Section.EndsWith("| BossGear") && d.Key.EndsWith("ChancePercent")).Select(d => (ConfigEntry<float>)Config[d]).ToList();
+            string idolsBefore = idols.Value, gemsBefore = gems.Value;
+            var gearBefore = gear.Select(g => g.Value).ToList();
+            idols.Value = "1:5";
+            gems.Value = "100";
+            gear.ForEach(g => g.Value = 100f);
+            try
+            {
+                var drops = Drops(Creature("gd_king", 1, boss: true), "CryptKey");
+                Assert.Equal(10, Count(drops, n => n.StartsWith("Upgrader1")));
+                Assert.Equal(1, GemsIn(drops));
+                Assert.Equal(3, Count(drops, n => n.Contains("Thorned")));
+            }
+            finally
+            {
+                idols.Value = idolsBefore;
+                gems.Value = gemsBefore;
+                for (int i = 0; i < gear.Count; i++) gear[i].Value = gearBefore[i];
+            }
+        }
+
+        [Fact]
+        public void CreaturesWithStarsDropTheirBiomesIdol()
+        {
+            Registered();
+            string chances = StarTiers.IdolChanceByBiome.Value;
+            StarTiers.IdolChanceByBiome.Value = "100, 100, 100, 100, 100, 100, 100, 100";
+            try
+            {
+                Land(Heightmap.Biome.Meadows);
+                var drops = Drops(Creature("Greydwarf", StarTiers.PresetMaxStars() + 1));
+                Assert.Equal(1, Count(drops, n => n.StartsWith("Upgrader0")));
+            }
+            finally
+            {
+                StarTiers.IdolChanceByBiome.Value = chances;
+            }
+        }
+
+        [Fact]
+        public void ChieftainsDropGemsAndIdols()
+        {
+            Registered();
+            var troll = Creature("Troll", 1);
+            // A chieftain is a creature whose ZDO names its kind.
+            troll.GetComponent<ZNetView>().GetZDO().Set(Chieftains.ZdoKind, "BlackForest");
+            var drops = Drops(troll);
+            Assert.InRange(GemsIn(drops), 1, 3);
+            Assert.True(Count(drops, n => n.StartsWith("Upgrader1")) > 0);
+        }
+
+        [Fact]
+        public void GolemsAndMistCreaturesDropTheirExtrasByStars()
+        {
+            Item("Silver");
+            Item("Sap");
+            Land(Heightmap.Biome.Mistlands);
+            Assert.InRange(Count(Drops(Creature("StoneGolem", 3)), n => n == "Silver"), 4, 8);
+            Assert.InRange(Count(Drops(Creature("DvergerMage", 3)), n => n == "Sap"), 6, 8);
+        }
+    }
+}
