@@ -1277,12 +1277,11 @@ namespace QUAVETO
                 // Any real hit wakes the beast, and the shooter, if local, is told it woke.
                 if (tag.Sleeping || zdo.GetLong(SleepEndKey, 0) > 0)
                 {
+                    // SleepByKey is read before ClearSleep zeroes it.
+                    Player by = PlayerById(zdo.GetLong(SleepByKey, 0));
                     ClearSleep(zdo);
                     tag.Sleeping = false;
                     if (tag.AI != null) Sleepers.Remove(tag.AI);
-                    // SleepByKey is read before the clear; ClearSleep has already zeroed it, so
-                    // this lookup gets id 0 and returns no player.
-                    Player by = PlayerById(zdo.GetLong(SleepByKey, 0));
                     if (by != null && ReferenceEquals(by, Player.m_localPlayer))
                         by.Message(MessageHud.MessageType.Center, Abilities.Format("$msg_quaveto_bm_woke", __instance.GetHoverName()));
                 }
