@@ -150,8 +150,12 @@ namespace UnityEngine
                         foreach (var c in g._components.ToArray())
                             if (c is Behaviour b && b._enabled && !b._destroyed) SendDisable(b);
                 var all = go.transform == null ? new[] { go } : go.transform.GetComponentsInChildren<Transform>(true).Select(t => t.gameObject).ToArray();
+                // Every component hears OnDestroy while its siblings still stand, then all go.
                 foreach (var g in all)
-                    foreach (var c in g._components.ToArray()) Kill(c, false);
+                    foreach (var c in g._components.ToArray())
+                        if (!c._destroyed && c._awoken) Send(c, "OnDestroy");
+                foreach (var g in all)
+                    foreach (var c in g._components.ToArray()) Kill(c, false, false);
                 foreach (var g in all) Dead(g);
                 go.transform?._parent?._children.Remove(go.transform);
                 return;
@@ -166,10 +170,10 @@ namespace UnityEngine
             Dead(obj);
         }
 
-        static void Kill(Component c, bool detach)
+        static void Kill(Component c, bool detach, bool notify = true)
         {
             if (c._destroyed) return;
-            if (c._awoken) Send(c, "OnDestroy");
+            if (notify && c._awoken) Send(c, "OnDestroy");
             if (c is MonoBehaviour mb) { StopCoroutines(mb); CancelInvoke(mb, null); }
             Dead(c);
             if (detach) c._gameObject._components.Remove(c);
