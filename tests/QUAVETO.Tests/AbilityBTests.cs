@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The swordsman's Blade Whirl, used from the amulet's ability key: a spin whose reach grows by rank, with two charges.
+    [Collection("mod")]
+    public class AbilityBTests : IDisposable
+    {
+        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<ItemDrop.ItemData> _worn = new List<ItemDrop.ItemData>();
+        private readonly Dictionary<string, string> _data;
+
+        public AbilityBTests()
+        {
+            Started.Ensure();
+            _data = new Dictionary<string, string>(Player.m_localPlayer.m_customData);
+        }
+
+        public void Dispose()
+        {
+            var player = Player.m_localPlayer;
+            MeleeRunner.Stop();
+            player.m_currentAttack = null;
+            foreach (var item in _worn)
+            {
+                player.UnequipItem(item);
+                player.GetInventory().RemoveItem(item);
+            }
+            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            player.m_customData.Clear();
+            foreach (var pair in _data) player.m_customData[pair.Key] = pair.Value;
+            Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+            Host.World.Step();
+        }
+
+        private void Set(string section, string key, object value)
+        {
+            var config = Plugin.Instance.Config;
+            var entry = config[config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
+            _kept.Add((entry, entry.BoxedValue));
+            entry.BoxedValue = value;
+        }
+
+        private ItemDrop.ItemData Wear(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill = Skills.SkillType.None)
+        {
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_skillType = skill;
+            item.m_shared.m_attack = new Attack();
+            Player.m_localPlayer.GetInventory().AddItem(item);
+            Player.m_localPlayer.EquipItem(item);
+            _worn.Add(item);
+            return item;
+        }
+
+        // The second key of the swordsman's amulet; the swing it started, if any.
+        private static Attack Use()
+        {
+            var player = Player.m_localPlayer;
+            MeleeRunner.Stop();
+            player.m_currentAttack = null;
+            Abilities.TryUse(player, 1);
+            return player.m_currentAttack;
+        }
+
+        [Fact]
+        public void BladeWhirlReachesFartherByRankAndHasTwoCharges()
+        {
+            Set("Talents", "Enabled", false);
+            Set("Abilities.Swordsman", "BladeWhirlRadius", 4f);
+            Set("Abilities.Swordsman", "BladeWhirlRadiusPerRank", 0.5f);
+            Set("Abilities.Swordsman", "BladeWhirlCost", 10f);
+            var player = Player.m_localPlayer;
+            // Two levels bought past the base rank.
+            player.m_customData[Levels.KeyAbilities] = "quaveto_ab_bladewhirl:3";
+            Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+            var amulet = Wear("$item_quaveto_class_swordsman", ItemDrop.ItemData.ItemType.Utility);
+            amulet.m_customData["quaveto_adrenaline"] = "50";
+            Wear("$item_swordtest", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);
+
+            var spin = Use();
+            Assert.Equal(360f, spin.m_attackAngle);
+            Assert.Equal(5f, spin.m_attackRange, 3);
+            Assert.NotNull(Use());
+            Assert.Null(Use());
+            Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
+        }
+    }
+}

@@ -1,0 +1,123 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // What a special creature's death does around it: the heal, the delayed blast and the split.
+    [Collection("mod")]
+    public class AffixEffectsTests : IDisposable
+    {
+        // Far from the player and from what other tests make.
+        private static readonly Vector3 Far = new Vector3(-4000f, 40f, 4000f);
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public AffixEffectsTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        private void Set<T>(string section, string key, T value)
+        {
+            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
+            T before = entry.Value;
+            entry.Value = value;
+            _undo.Add(() => entry.Value = before);
+        }
+
+        // A creature this far east of the spot, wounded to 10 of its health.
+        private Humanoid Creature(string name, float east, bool tamed = false)
+        {
+            var go = new GameObject(name);
+            _made.Add(go);
+            go.transform.position = Far + new Vector3(east, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            if (tamed) creature.SetTamed(true);
+            creature.SetMaxHealth(100f);
+            creature.SetHealth(10f);
+            return creature;
+        }
+
+        private static void Mark(Character creature, Affix affix) =>
+            creature.GetComponent<ZNetView>().GetZDO().Set(Affixes.ZdoAffix, (int)affix);
+
+        private static void Kill(Character creature) =>
+            creature.Damage(new HitData { m_damage = { m_blunt = 100000f } });
+
+        [Fact]
+        public void ABloodyDeathHealsTheWildCreaturesAroundItOnly()
+        {
+            Set("Affixes.Bloody", "HealPercent", 30);
+            Set("Affixes.Bloody", "HealRadius", 10f);
+            var bloody = Creature("Greydwarf", 0f);
+            var near = Creature("Greydwarf", 4f);
+            var tamed = Creature("Wolf", 4f, true);
+            var far = Creature("Greydwarf", 15f);
+            Mark(bloody, Affix.Bloody);
+            Kill(bloody);
+            Assert.Equal(40f, near.GetHealth(), 3);
+            Assert.Equal(10f, tamed.GetHealth(), 3);
+            Assert.Equal(10f, far.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void AnExplosiveDeathBlastsAfterItsFuse()
+        {
+            Set("Affixes.Explosive", "Mode", ExplosionMode.Instant);
+            Set("Affixes.Explosive", "Damage", "6");
+            Set("Affixes.Explosive", "FuseSeconds", 1f);
+            var bomb = Creature("Greydwarf", 0f);
+            var near = Creature("Greydwarf", 2f);
+            Mark(bomb, Affix.Explosive);
+            Kill(bomb);
+            Host.World.Step(40);
+            Assert.Equal(10f, near.GetHealth(), 3);
+            Host.World.Step(20);
+            Assert.Equal(4f, near.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void ASplittingDeathLeavesPlainCopiesWithFewerStars()
+        {
+            Set("Affixes.Splitting", "MinCopies", 2);
+            Set("Affixes.Splitting", "MaxCopies", 2);
+            Set("Affixes.Splitting", "StarsLess", 2);
+            // The creature's prefab, asleep under an inactive holder as the scene keeps it.
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            _made.Add(holder);
+            var prefab = new GameObject("Neck");
+            prefab.transform.SetParent(holder.transform);
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<Humanoid>();
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            ZNetScene.instance.m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
+            _undo.Add(() =>
+            {
+                ZNetScene.instance.m_prefabs.Remove(prefab);
+                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
+            });
+
+            var mother = Creature("Neck", 0f);
+            Plugin.SetRolledLevel(mother, 5);
+            Mark(mother, Affix.Splitting);
+            var before = Character.GetAllCharacters().ToList();
+            Kill(mother);
+            var copies = Character.GetAllCharacters().Except(before).ToList();
+            _made.AddRange(copies.Select(c => c.gameObject));
+            Assert.Equal(2, copies.Count);
+            Assert.All(copies, c => Assert.Equal(3, c.GetLevel()));
+            Assert.All(copies, c => Assert.Equal(Affix.None, Affixes.AffixOf(c)));
+        }
+    }
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The beastmaster's pack: holding Use on an own tamed combat beast stores it as an essence, and its loss drops the essence.
+    [Collection("mod")]
+    public class BeastPackTests : IDisposable
+    {
+        private static readonly Vector3 Far = new Vector3(3000f, 40f, 4000f);
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public BeastPackTests()
+        {
+            Started.Ensure();
+            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(4343L);
+            _undo.Add(() => Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(0L));
+        }
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+            Host.World.Step();
+        }
+
+        // The player wears the beastmaster's amulet.
+        private void Beastmaster()
+        {
+            var amulet = new ItemDrop.ItemData { m_quality = 1, m_equipped = true };
+            amulet.m_shared.m_name = "$item_quaveto_class_beastmaster";
+            var inventory = Player.m_localPlayer.GetInventory();
+            inventory.AddItem(amulet);
+            _undo.Add(() => inventory.GetAllItems().Remove(amulet));
+        }
+
+        // A wolf tamed by the player, near it.
+        private GameObject Wolf()
+        {
+            var go = new GameObject("Wolf");
+            _made.Add(go);
+            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 3f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<MonsterAI>();
+            go.AddComponent<Humanoid>().SetTamed(true);
+            go.AddComponent<Tameable>();
+            go.AddComponent<BeastTag>();
+            go.GetComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, 4343L);
+            Host.World.Step();
+            return go;
+        }
+
+        [Fact]
+        public void HoldingUseOnAnOwnTamedWolfStoresItAndItsLossDropsIt()
+        {
+            var player = Player.m_localPlayer;
+            var data = player.m_customData;
+            string before = data.TryGetValue("quaveto_pack", out var kept) ? kept : null;
+            if (!data.ContainsKey("quaveto_packEpoch")) _undo.Add(() => data.Remove("quaveto_packEpoch"));
+            Beastmaster();
+            var wolf = Wolf();
+            player.m_hovering = wolf;
+            _undo.Add(() => { player.m_hovering = null; ZInput.m_heldButtons.Remove("Use"); });
+
+            // Use pressed and held on the wolf.
+            wolf.GetComponent<Tameable>().Interact(player, false, false);
+            ZInput.m_heldButtons.Add("Use");
+            Host.World.Step(60);
+            Assert.True(wolf == null);
+            Assert.StartsWith("Wolf;1;0;", data["quaveto_pack"]);
+
+            // The wolf, summoned again, dies away: its owner reports the essence lost.
+            string token = data["quaveto_pack"].Split(';')[4];
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "QUAVETO_EssenceLost", 4343L, token);
+            Assert.Equal(before, data.TryGetValue("quaveto_pack", out var after) ? after : null);
+        }
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter.
+    [Collection("mod")]
+    public class BeastTamingTests : IDisposable
+    {
+        private static readonly Vector3 Far = new Vector3(-4000f, 40f, -3000f);
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly MessageHud _hud;
+
+        public BeastTamingTests()
+        {
+            Started.Ensure();
+            if (MessageHud.instance == null) _made.Add((_hud = new GameObject("MessageHud").AddComponent<MessageHud>()).gameObject);
+            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(4242L);
+        }
+
+        public void Dispose()
+        {
+            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(0L);
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+        }
+
+        private Character Beast(string name)
+        {
+            var go = new GameObject(name);
+            _made.Add(go);
+            go.transform.position = Far;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<MonsterAI>();
+            var beast = go.AddComponent<Humanoid>();
+            go.AddComponent<BeastTag>();
+            Host.World.Step();
+            beast.SetHealth(500f);
+            return beast;
+        }
+
+        private static HitData Shot(HitData.HitType type)
+        {
+            var hit = new HitData { m_hitType = type };
+            hit.m_damage.m_pierce = 40f;
+            hit.SetAttacker(Player.m_localPlayer);
+            return hit;
+        }
+
+        private static long SleepEnd(Character beast) =>
+            beast.GetComponent<ZNetView>().GetZDO().GetLong("quaveto_sleepEnd".GetStableHashCode(), 0L);
+
+        [Fact]
+        public void TheSleepArrowHarmsNoBeastAndARealHitWakesItAndTellsTheShooter()
+        {
+            var wolf = Beast("Wolf");
+            wolf.Damage(Shot(BeastTaming.SleepTag));
+            Assert.Equal(500f, wolf.GetHealth());
+            Assert.True(SleepEnd(wolf) > 0L);
+
+            int seen = MessageHud.instance.m_messages.Count;
+            wolf.Damage(Shot(HitData.HitType.PlayerHit));
+            Assert.True(wolf.GetHealth() < 500f);
+            Assert.Equal(0L, SleepEnd(wolf));
+            Assert.Contains(MessageHud.instance.m_messages.Skip(seen), m => m.Value.EndsWith("woke up") || m.Value == "$msg_quaveto_bm_woke");
+        }
+    }
+}

@@ -1,0 +1,55 @@
+using System;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The bleed: slash damage once a second for its time, refreshed by a new wound without losing its strength.
+    [Collection("mod")]
+    public class BleedEffectTests : IDisposable
+    {
+        private readonly GameObject _go;
+        private readonly BleedEffect _template;
+
+        public BleedEffectTests()
+        {
+            Started.Ensure();
+            _go = new GameObject("Boar");
+            _go.transform.position = new Vector3(300f, 40f, 7700f);
+            _go.AddComponent<ZNetView>();
+            _go.AddComponent<Humanoid>();
+            Host.World.Step();
+            // The wound's effect as the Swordsman's talents make it.
+            _template = ScriptableObject.CreateInstance<BleedEffect>();
+            _template.name = BleedEffect.EffectName;
+        }
+
+        public void Dispose() => UnityEngine.Object.Destroy(_go);
+
+        // The game updates the creature's effects each frame.
+        private static void Frames(SEMan seman, float seconds)
+        {
+            for (float t = 0f; t < seconds; t += 0.25f) seman.Update(0.25f);
+        }
+
+        [Fact]
+        public void ABleedTicksItsTotalOverItsSecondsAndARefreshKeepsTheStrongerTick()
+        {
+            var boar = _go.GetComponent<Humanoid>();
+            boar.SetMaxHealth(1000f);
+            boar.SetHealth(1000f);
+            var seman = boar.GetSEMan();
+            BleedEffect.Open(boar, _template, ZDOID.None, 30f, 3f);
+            Frames(seman, 0.75f);
+            Assert.Equal(1000f, boar.GetHealth());
+            Frames(seman, 0.25f);
+            Assert.Equal(990f, boar.GetHealth(), 3);
+
+            // A weaker wound restarts the time at the stronger tick.
+            BleedEffect.Open(boar, _template, ZDOID.None, 3f, 3f);
+            Frames(seman, 5f);
+            Assert.Equal(960f, boar.GetHealth(), 3);
+            Assert.False(seman.HaveStatusEffect(_template.NameHash()));
+        }
+    }
+}

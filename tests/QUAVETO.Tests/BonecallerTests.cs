@@ -1,0 +1,105 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // Hel's Bonecaller: what its poison kills rises as its skeleton where it fell.
+    [Collection("mod")]
+    public class BonecallerTests : IDisposable
+    {
+        private static readonly Vector3 Far = new Vector3(7700f, 40f, -300f);
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private GameObject _skeleton;
+
+        public BonecallerTests()
+        {
+            Started.Ensure();
+            // The game's skeleton, asleep under an inactive holder as the game keeps its prefabs.
+            if (ZNetScene.instance.GetPrefab("Skeleton") == null)
+            {
+                var holder = Made(new GameObject("Prefabs"));
+                holder.SetActive(false);
+                _skeleton = new GameObject("Skeleton");
+                _skeleton.transform.SetParent(holder.transform);
+                _skeleton.AddComponent<ZNetView>();
+                _skeleton.AddComponent<MonsterAI>();
+                _skeleton.AddComponent<Humanoid>();
+                ZNetScene.instance.m_prefabs.Add(_skeleton);
+            }
+        }
+
+        public void Dispose()
+        {
+            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            if (_skeleton != null)
+            {
+                ZNetScene.instance.m_prefabs.Remove(_skeleton);
+                ZNetScene.instance.m_namedPrefabs.Remove("Skeleton".GetStableHashCode());
+            }
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+            Host.World.Step();
+        }
+
+        private GameObject Made(GameObject go)
+        {
+            _made.Add(go);
+            return go;
+        }
+
+        private void Set(string key, object value)
+        {
+            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Bonecaller"), key)];
+            _kept.Add((entry, entry.BoxedValue));
+            entry.BoxedValue = value;
+        }
+
+        private Humanoid Creature(string name, Vector3 at)
+        {
+            var go = Made(new GameObject(name));
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            return creature;
+        }
+
+        // The creatures that came into the world while the action ran.
+        private List<Character> Risen(Action action)
+        {
+            var before = Character.GetAllCharacters().ToList();
+            action();
+            Host.World.Step();
+            var risen = Character.GetAllCharacters().Except(before).ToList();
+            foreach (var c in risen) Made(c.gameObject);
+            return risen;
+        }
+
+        private static HitData Kill(Character by, HitData.HitType type)
+        {
+            var hit = new HitData { m_hitType = type };
+            hit.m_damage.m_poison = 10000f;
+            hit.SetAttacker(by);
+            return hit;
+        }
+
+        [Fact]
+        public void ItsPoisonsKillRiseAsSkeletonsWhereTheyFell()
+        {
+            Set("ArcherPercent", 0f);
+            Set("BomberChancePercent", 0f);
+            var boss = Creature("QUAVETO_Bonecaller", Far);
+            Assert.True(Bonecaller.Is(boss));
+            var poisoned = Creature("Boar", Far + new Vector3(10f, 0f, 0f));
+            var slain = Creature("Boar", Far + new Vector3(-10f, 0f, 0f));
+
+            var risen = Assert.Single(Risen(() => poisoned.Damage(Kill(boss, Bonecaller.PoisonTag))));
+            Assert.Equal(0f, Vector3.Distance(risen.transform.position, Far + new Vector3(10f, 0f, 0f)), 1);
+            Assert.Empty(Risen(() => slain.Damage(Kill(boss, HitData.HitType.EnemyHit))));
+        }
+    }
+}

@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // A boss's own section sets its speed from the prefab's and takes a share off every hit it gets.
+    [Collection("mod")]
+    public class BossTuningTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private GameObject _prefab;
+
+        public BossTuningTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            if (_prefab != null)
+            {
+                ZNetScene.instance.m_prefabs.Remove(_prefab);
+                ZNetScene.instance.m_namedPrefabs.Remove(_prefab.name.GetStableHashCode());
+            }
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+        }
+
+        private static ConfigEntry<int> Setting(string key) =>
+            (ConfigEntry<int>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Bosses.Eikthyr"), key)];
+
+        private Humanoid Boss()
+        {
+            var go = new GameObject("Eikthyr");
+            _made.Add(go);
+            go.AddComponent<ZNetView>();
+            var boss = go.AddComponent<Humanoid>();
+            boss.m_boss = true;
+            Host.World.Step();
+            return boss;
+        }
+
+        // The health a hit of 100 blunt takes from the boss.
+        private static float Taken(Character boss)
+        {
+            boss.SetHealth(100000f);
+            var hit = new HitData();
+            hit.m_damage.m_blunt = 100f;
+            boss.Damage(hit);
+            return 100000f - boss.GetHealth();
+        }
+
+        [Fact]
+        public void ResistPercentTakesItsShareOffEveryHitUpToNinety()
+        {
+            var resist = Setting("ResistPercent");
+            int kept = resist.Value;
+            var boss = Boss();
+            try
+            {
+                resist.Value = 0;
+                float plain = Taken(boss);
+                resist.Value = 30;
+                Assert.Equal(plain * 0.7f, Taken(boss), 2);
+                resist.Value = 100;
+                Assert.Equal(plain * 0.1f, Taken(boss), 2);
+            }
+            finally
+            {
+                resist.Value = kept;
+            }
+        }
+
+        [Fact]
+        public void SpeedPercentScalesThePrefabsSpeedsAndALiveChangeReachesLoadedBosses()
+        {
+            var holder = new GameObject("Prefabs");
+            _made.Add(holder);
+            holder.SetActive(false);
+            _prefab = new GameObject("Eikthyr");
+            _prefab.transform.SetParent(holder.transform);
+            _prefab.AddComponent<ZNetView>();
+            var prefab = _prefab.AddComponent<Humanoid>();
+            prefab.m_runSpeed = 8f;
+            ZNetScene.instance.m_prefabs.Add(_prefab);
+            var speed = Setting("SpeedPercent");
+            int kept = speed.Value;
+            try
+            {
+                speed.Value = 150;
+                var boss = Boss();
+                Assert.Equal(12f, boss.m_runSpeed, 3);
+                speed.Value = 100;
+                Assert.Equal(8f, boss.m_runSpeed, 3);
+            }
+            finally
+            {
+                speed.Value = kept;
+            }
+        }
+    }
+}

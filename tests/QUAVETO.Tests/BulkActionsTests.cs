@@ -1,0 +1,73 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The bulk key held while adding ore fills a smelter with all the fitting ore carried, up to its room.
+    [Collection("mod")]
+    public class BulkActionsTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<ItemDrop.ItemData> _given = new List<ItemDrop.ItemData>();
+
+        public BulkActionsTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            ZInput.m_gamepadActive = false;
+            ZInput.m_heldButtons.Remove("JoyAltKeys");
+            Player.m_localPlayer.GetInventory().GetAllItems().RemoveAll(i => _given.Contains(i));
+            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        private GameObject Made(GameObject go)
+        {
+            _made.Add(go);
+            return go;
+        }
+
+        // A stack of ore in the player's inventory.
+        private ItemDrop.ItemData Carry(ItemDrop ore, int stack)
+        {
+            var item = ore.m_itemData.Clone();
+            item.m_dropPrefab = ore.gameObject;
+            item.m_stack = stack;
+            Player.m_localPlayer.GetInventory().AddItem(item);
+            _given.Add(item);
+            return item;
+        }
+
+        private static int Carried(GameObject ore) =>
+            Player.m_localPlayer.GetInventory().GetAllItems().Where(i => i.m_dropPrefab == ore).Sum(i => i.m_stack);
+
+        [Fact]
+        public void HoldingTheBulkKeyFillsTheSmelterWithAllTheOreItHasRoomFor()
+        {
+            var ore = Made(new GameObject("CopperOre")).AddComponent<ItemDrop>();
+            ore.m_itemData.m_shared.m_name = "$item_copperore";
+            var go = Made(new GameObject("smelter"));
+            go.AddComponent<ZNetView>();
+            var smelter = go.AddComponent<Smelter>();
+            smelter.m_maxOre = 10;
+            smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore });
+            var first = Carry(ore, 6);
+            Carry(ore, 7);
+            var zdo = go.GetComponent<ZNetView>().GetZDO();
+
+            // Without the key, one ore a use, as the game does.
+            Assert.True(smelter.OnAddOre(Player.m_localPlayer, first));
+            Assert.Equal(1, zdo.GetInt("queued", 0));
+
+            // On a gamepad the alternative-action button is the bulk key.
+            ZInput.m_gamepadActive = true;
+            ZInput.m_heldButtons.Add("JoyAltKeys");
+            Assert.True(smelter.OnAddOre(Player.m_localPlayer, first));
+            Assert.Equal(10, zdo.GetInt("queued", 0));
+            Assert.Equal(3, Carried(ore.gameObject));
+        }
+    }
+}

@@ -1,0 +1,127 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // [CraftFromChests]: crafting counts and spends what the usable chests near the player hold.
+    [Collection("mod")]
+    public class ChestCraftingTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly ItemDrop _wood;
+        private readonly Recipe _recipe;
+        private readonly Vector3 _at;
+        private readonly long _id;
+
+        public ChestCraftingTests()
+        {
+            Started.Ensure();
+            _at = Player.m_localPlayer.transform.position;
+            // The player as a profile names him.
+            _id = Player.m_localPlayer.GetPlayerID();
+            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(4242L);
+            _wood = Made(new GameObject("QuavetoTestPlank")).AddComponent<ItemDrop>();
+            _wood.m_itemData.m_shared.m_name = "$item_quavetotestplank";
+            _wood.m_itemData.m_shared.m_maxStackSize = 100;
+            _recipe = ScriptableObject.CreateInstance<Recipe>();
+            _recipe.m_resources = new[] { new Piece.Requirement { m_resItem = _wood, m_amount = 10 } };
+            Player.m_localPlayer.GetInventory().AddItem(Planks(2));
+        }
+
+        public void Dispose()
+        {
+            Player.m_localPlayer.GetInventory().RemoveItem(_wood.m_itemData.m_shared.m_name, 100, -1, false);
+            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(_id);
+            foreach (var go in _made) UnityEngine.Object.Destroy(go);
+            // The chests counted are looked up again after half a second.
+            Host.World.Step(30);
+        }
+
+        private GameObject Made(GameObject go)
+        {
+            _made.Add(go);
+            return go;
+        }
+
+        private ItemDrop.ItemData Planks(int stack)
+        {
+            var item = _wood.m_itemData.Clone();
+            item.m_dropPrefab = _wood.gameObject;
+            item.m_stack = stack;
+            return item;
+        }
+
+        // A chest a player built this far away, holding this many planks.
+        private Inventory Chest(float metres, int planks, Container.PrivacySetting privacy = Container.PrivacySetting.Public, long creator = 1L)
+        {
+            var go = Made(new GameObject("piece_chest_wood"));
+            go.transform.position = _at + new Vector3(metres, 0f, 0f);
+            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+            go.AddComponent<Piece>();
+            var chest = go.AddComponent<Container>();
+            chest.m_privacy = privacy;
+            chest.GetInventory().AddItem(Planks(planks));
+            // The counts are cached for half a second.
+            Host.World.Step(30);
+            return chest.GetInventory();
+        }
+
+        private static ConfigEntry<T> Setting<T>(string key) =>
+            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("CraftFromChests"), key)];
+
+        private bool CanCraft() => Player.m_localPlayer.HaveRequirementItems(_recipe, false, 1);
+
+        [Fact]
+        public void RecipesCountTheUsableChestsInRange()
+        {
+            var crafting = Setting<bool>("Crafting");
+            var kept = crafting.Value;
+            try
+            {
+                Chest(60f, 50);
+                Chest(5f, 50, Container.PrivacySetting.Private, creator: 987654321L);
+                Assert.False(CanCraft());
+                Chest(5f, 8);
+                Assert.True(CanCraft());
+                crafting.Value = false;
+                Host.World.Step(30);
+                Assert.False(CanCraft());
+            }
+            finally
+            {
+                crafting.Value = kept;
+            }
+        }
+
+        // The game's crafting spends the recipe's cost while the panel crafts.
+        private static Recipe _crafted;
+        private static void Craft(Player player) => player.ConsumeResources(_crafted.m_resources, 1);
+
+        [Fact]
+        public void CraftingTakesWhatTheInventoryLacksFromTheNearestChest()
+        {
+            var far = Chest(20f, 5);
+            var near = Chest(5f, 12);
+            _crafted = _recipe;
+            var harmony = new Harmony("quaveto.tests.chestcrafting");
+            var craft = AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.DoCrafting));
+            var game = AccessTools.Method(typeof(ChestCraftingTests), nameof(Craft));
+            harmony.Patch(craft, prefix: new HarmonyMethod(game));
+            var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
+            try
+            {
+                gui.DoCrafting(Player.m_localPlayer);
+                Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));
+                Assert.Equal((4, 5), (near.CountItems(_wood.m_itemData.m_shared.m_name, -1, true), far.CountItems(_wood.m_itemData.m_shared.m_name, -1, true)));
+            }
+            finally
+            {
+                harmony.Unpatch(craft, game);
+            }
+        }
+    }
+}

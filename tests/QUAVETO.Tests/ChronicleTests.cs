@@ -1,0 +1,56 @@
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using HarmonyLib;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The chronicle writes what the character did in the session, from its spawn, into a file of its own.
+    [Collection("mod")]
+    public class ChronicleTests : IDisposable
+    {
+        private static readonly string Folder = Path.Combine(Paths.ConfigPath, "QUAVETO-Chronicle", "Quaveto Tester");
+
+        private readonly string _name;
+
+        public ChronicleTests()
+        {
+            Started.Ensure();
+            _name = Player.m_localPlayer.GetPlayerName();
+        }
+
+        public void Dispose()
+        {
+            // The game leaves: the last report is written, then the world has no profile.
+            Game.instance.Logout();
+            Game.instance.m_playerProfile = null;
+            Traverse.Create(Player.m_localPlayer).Field("m_playerName").SetValue(_name);
+        }
+
+        private static string Report() => File.ReadAllText(Directory.GetFiles(Folder, "*.json").Single());
+
+        [Fact]
+        public void TheSessionFileCountsWhatTheProfileGainedSinceTheSpawn()
+        {
+            var profile = new PlayerProfile();
+            Traverse.Create(profile).Field("m_playerName").SetValue("Quaveto Tester");
+            var stats = profile.m_playerStats[0];
+            stats.m_stats[PlayerStatType.Builds] = 5f;
+            // A level of the profile: written as it stands, never as a change.
+            stats.m_stats[(PlayerStatType)128] = 3f;
+            stats.m_enemyStats[0]["$enemy_greydwarf"] = 3f;
+            Game.instance.m_playerProfile = profile;
+            Player.m_localPlayer.OnSpawned();
+            Assert.Contains("\"final\":false", Report());
+
+            Game.instance.IncrementPlayerStat(PlayerStatType.Builds, 2f);
+            stats.m_enemyStats[0]["$enemy_greydwarf"] = 7f;
+            Game.instance.SavePlayerProfile(false);
+            string report = Report();
+            Assert.Contains("\"stats\":{\"Builds\":2},\"levels\":{\"128\":3", report);
+            Assert.Contains("\"$enemy_greydwarf\":4", report);
+        }
+    }
+}

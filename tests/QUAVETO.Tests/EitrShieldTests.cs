@@ -1,0 +1,52 @@
+using System;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The mage's Eitr Shield: the Staff of Protection's shield for the set seconds; a new cast puts up a fresh one.
+    [Collection("mod")]
+    public class EitrShieldTests : IDisposable
+    {
+        private static readonly int Hash = "SE_QUAVETO_EitrShield".GetStableHashCode();
+        private readonly SE_Shield _staffShield;
+
+        public EitrShieldTests()
+        {
+            Started.Ensure();
+            _staffShield = ScriptableObject.CreateInstance<SE_Shield>();
+            _staffShield.name = "Staff_shield";
+            ObjectDB.instance.m_StatusEffects.Add(_staffShield);
+        }
+
+        public void Dispose()
+        {
+            ObjectDB.instance.m_StatusEffects.Remove(_staffShield);
+            Player.m_localPlayer.GetSEMan().RemoveStatusEffect(Hash, true);
+        }
+
+        [Fact]
+        public void TheShieldLastsItsSecondsAndARecastPutsUpAFreshOne()
+        {
+            var seconds = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Mage"), "EitrShieldSeconds")];
+            float kept = seconds.Value;
+            seconds.Value = 30f;
+            try
+            {
+                var shield = Abilities.Classes.SelectMany(c => c.Pool).OfType<EitrShield>().Single();
+                var effects = Player.m_localPlayer.GetSEMan();
+                Assert.True(shield.Activate(Player.m_localPlayer));
+                effects.Update(10f);
+                Assert.Equal(20f, effects.GetStatusEffect(Hash).GetRemaningTime(), 3);
+                Assert.True(shield.Activate(Player.m_localPlayer));
+                Assert.Equal(30f, effects.GetStatusEffect(Hash).GetRemaningTime(), 3);
+            }
+            finally
+            {
+                seconds.Value = kept;
+            }
+        }
+    }
+}

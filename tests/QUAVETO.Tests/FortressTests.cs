@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // A fortress's own pieces by their protection mode (invulnerable, siege-only or normal, never removed by a player), and its wardens.
+    [Collection("mod")]
+    public class FortressTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+
+        public FortressTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        // A wall of 100 health, of a fortress in this mode, or of nobody's.
+        private WearNTear Wall(int? mode)
+        {
+            var go = new GameObject("stone_wall_2x1");
+            _made.Add(go);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Piece>();
+            var wall = go.AddComponent<WearNTear>();
+            if (mode.HasValue)
+            {
+                var zdo = go.GetComponent<ZNetView>().GetZDO();
+                zdo.Set(Fortress.ZdoTag, 1);
+                zdo.Set(Fortress.ZdoHit, mode.Value);
+            }
+            return wall;
+        }
+
+        private static float Hit(WearNTear wall, HitData.HitType type)
+        {
+            wall.Damage(new HitData { m_hitType = type, m_damage = { m_blunt = 30f } });
+            return wall.GetHealthPercentage();
+        }
+
+        [Fact]
+        public void FortressPiecesTakeOnlyTheHitsTheirModeAllows()
+        {
+            Assert.Equal(0.7f, Hit(Wall(null), HitData.HitType.PlayerHit), 3);
+
+            var invulnerable = Wall(Fortress.ModeInvulnerable);
+            Assert.Equal(1f, Hit(invulnerable, HitData.HitType.Catapult), 3);
+            Assert.False(invulnerable.CanBeRemoved());
+
+            var siege = Wall(Fortress.ModeSiege);
+            Assert.Equal(1f, Hit(siege, HitData.HitType.PlayerHit), 3);
+            Assert.Equal(0.7f, Hit(siege, HitData.HitType.Catapult), 3);
+
+            Assert.Equal(0.7f, Hit(Wall(Fortress.ModeNormal), HitData.HitType.PlayerHit), 3);
+        }
+
+        [Fact]
+        public void AWardenLoadsLargerAndNamedAsOne()
+        {
+            var scale = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Fortress"), "MiniBossScalePercent")];
+            var kept = scale.Value;
+            scale.Value = 150f;
+            try
+            {
+                // The warden's object comes with its mark already in its ZDO.
+                var go = new GameObject("Skeleton");
+                _made.Add(go);
+                go.AddComponent<ZNetView>().GetZDO().Set(Fortress.ZdoBoss, 1);
+                var warden = go.AddComponent<Humanoid>();
+                warden.m_name = "Skeleton";
+                Assert.Equal(1.5f, go.transform.localScale.x, 3);
+                Assert.Equal("Warden Skeleton", warden.GetHoverName());
+            }
+            finally
+            {
+                scale.Value = kept;
+            }
+        }
+    }
+}

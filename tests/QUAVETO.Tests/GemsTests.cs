@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // Gems of the Aesir dropped onto gear at the Forge of Potential, and what a set gem gives.
+    [Collection("mod")]
+    public class GemsTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
+
+        public GemsTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            var player = Player.m_localPlayer;
+            player.SetCraftingStation(null);
+            foreach (var item in _items) player.GetInventory().RemoveItem(item);
+            foreach (var go in _made) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        private static ConfigEntry<T> Setting<T>(string key) =>
+            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| Gems") && d.Key == key)];
+
+        // The gem items, made once the game's ruby is there.
+        private static Gems.Gem Gem(string id)
+        {
+            if (ObjectDB.instance.GetItemPrefab("Ruby") == null)
+            {
+                var ruby = new GameObject("Ruby");
+                ruby.AddComponent<ItemDrop>();
+                ObjectDB.instance.m_items.Add(ruby);
+                ZNetScene.instance.m_prefabs.Add(ruby);
+            }
+            Gems.Register();
+            return Gems.Find(id);
+        }
+
+        private ItemDrop.ItemData Carried(ItemDrop.ItemData item)
+        {
+            Player.m_localPlayer.GetInventory().AddItem(item);
+            _items.Add(item);
+            return item;
+        }
+
+        private T Made<T>(string name) where T : Component
+        {
+            var go = new GameObject(name);
+            _made.Add(go);
+            return go.AddComponent<T>();
+        }
+
+        // The gem dragged onto the item in the player's inventory, at the Forge of Potential.
+        private void Drop(ItemDrop.ItemData gem, ItemDrop.ItemData onto)
+        {
+            var gui = Made<InventoryGui>("InventoryGui");
+            gui.m_dragGo = new GameObject("drag");
+            _made.Add(gui.m_dragGo);
+            gui.m_dragItem = gem;
+            gui.m_dragInventory = Player.m_localPlayer.GetInventory();
+            var grid = Made<InventoryGrid>("PlayerGrid");
+            grid.m_inventory = Player.m_localPlayer.GetInventory();
+            gui.OnSelectedItem(grid, onto, onto.m_gridPos, InventoryGrid.Modifier.Move);
+        }
+
+        [Fact]
+        public void AGemSetAtTheForgeGoesIntoTheItemAndRaisesItsArmor()
+        {
+            var nott = Gem("nott");
+            var sockets = Setting<string>("SocketsByLevel");
+            var armor = Setting<float>("NottArmorPercent");
+            var kept = (sockets.Value, armor.Value);
+            sockets.Value = "1:1";
+            armor.Value = 50f;
+            try
+            {
+                var forge = Made<CraftingStation>("forge");
+                forge.m_upgrader = true;
+                Player.m_localPlayer.SetCraftingStation(forge);
+                var chest = new ItemDrop.ItemData();
+                chest.m_shared.m_name = "$item_gemchest";
+                chest.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
+                chest.m_shared.m_armor = 20f;
+                Carried(chest);
+                var gems = nott.Item.GetComponent<ItemDrop>().m_itemData.Clone();
+                gems.m_stack = 2;
+                Carried(gems);
+
+                Drop(gems, chest);
+                Assert.Equal("nott", chest.m_customData[Gems.Key]);
+                Assert.Equal(1, gems.m_stack);
+                Assert.Equal(30f, chest.GetArmor());
+
+                // One socket at level 1: another armor gem stays where it was.
+                var skadi = Carried(Gem("skadi").Item.GetComponent<ItemDrop>().m_itemData.Clone());
+                Drop(skadi, chest);
+                Assert.Equal("nott", chest.m_customData[Gems.Key]);
+                Assert.Contains(skadi, Player.m_localPlayer.GetInventory().GetAllItems());
+            }
+            finally
+            {
+                (sockets.Value, armor.Value) = kept;
+            }
+        }
+    }
+}

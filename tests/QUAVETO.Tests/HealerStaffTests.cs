@@ -1,0 +1,69 @@
+using System.Reflection;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The Staff of Healing: each cast costs a percent of health that grows with the staff's level, up to MaxHealthCost.
+    [Collection("mod")]
+    public class HealerStaffTests
+    {
+        public HealerStaffTests() => Started.Ensure();
+
+        // An item of the game, known to ObjectDB and ZNetScene.
+        private static GameObject Item(string name)
+        {
+            var item = ObjectDB.instance.GetItemPrefab(name);
+            if (item != null) return item;
+            item = new GameObject(name);
+            item.AddComponent<ItemDrop>();
+            ObjectDB.instance.m_items.Add(item);
+            ZNetScene.instance.m_prefabs.Add(item);
+            return item;
+        }
+
+        // The game's prefabs are there again: the mod's registrations that wait for donors run.
+        private static void PrefabsAvailable() =>
+            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+
+        private static float CastCost(ItemDrop.ItemData.SharedData staff, int quality)
+        {
+            var attack = new Attack();
+            attack.Start(Player.m_localPlayer, new ItemDrop.ItemData { m_shared = staff, m_quality = quality }, 0f);
+            return attack.m_attackHealthPercentage;
+        }
+
+        [Fact]
+        public void TheCastsHealthCostGrowsWithTheStaffsLevelUpToItsMost()
+        {
+            foreach (var name in new[] { "StaffShield", "YggdrasilWood", "Eitr", "RoyalJelly", "TrophyDvergr" }) Item(name);
+            Item("DvergerStaffHeal").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
+            if (ZNetScene.instance.GetPrefab("DvergerStaffHeal_aoe") == null)
+            {
+                var aoe = new GameObject("DvergerStaffHeal_aoe");
+                aoe.AddComponent<Aoe>();
+                ZNetScene.instance.m_prefabs.Add(aoe);
+            }
+            PrefabsAvailable();
+            var staff = ObjectDB.instance.GetItemPrefab("QUAVETO_StaffHealing").GetComponent<ItemDrop>().m_itemData.m_shared;
+            ConfigEntry<float> cost = Setting("HealthCost"), perLevel = Setting("HealthCostPerLevel"), most = Setting("MaxHealthCost");
+            var kept = (cost.Value, perLevel.Value, most.Value);
+            (cost.Value, perLevel.Value, most.Value) = (20f, 5f, 40f);
+            try
+            {
+                Assert.Equal(20f, CastCost(staff, 1), 3);
+                Assert.Equal(30f, CastCost(staff, 3), 3);
+                Assert.Equal(40f, CastCost(staff, 8), 3);
+            }
+            finally
+            {
+                (cost.Value, perLevel.Value, most.Value) = kept;
+            }
+        }
+
+        private static ConfigEntry<float> Setting(string key) =>
+            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("HealerStaff"), key)];
+    }
+}

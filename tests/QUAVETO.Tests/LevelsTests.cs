@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The character level's experience: kills, chopping and cooking, the night bonus, the boss-gated cap and death.
+    [Collection("mod")]
+    public class LevelsTests : IDisposable
+    {
+        private readonly List<Action> _undo = new List<Action>();
+        private readonly int _level;
+        private readonly long _day;
+
+        public LevelsTests()
+        {
+            Started.Ensure();
+            _level = Levels.Level;
+            _day = EnvMan.instance.m_dayLengthSec;
+            Host.World.Run("g3a3level 1");
+            // Daytime, with the night bonus on: the length of a day puts now at its middle.
+            Set("NightXpPercent", 200);
+            Set("XpBase", 1000);
+            Set("XpStep", 250);
+            while (ZNet.instance.GetTimeSeconds() < 10) Host.World.Step(50);
+            EnvMan.instance.m_dayLengthSec = (long)(ZNet.instance.GetTimeSeconds() * 2);
+        }
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            EnvMan.instance.m_dayLengthSec = _day;
+            Host.World.Run("g3a3level " + _level);
+        }
+
+        private void Set<T>(string key, T value)
+        {
+            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Levels"), key)];
+            T before = entry.Value;
+            entry.Value = value;
+            _undo.Add(() => entry.Value = before);
+        }
+
+        private static Dictionary<string, string> Data => Player.m_localPlayer.m_customData;
+
+        private Humanoid Creature(string name)
+        {
+            var go = new GameObject(name);
+            _undo.Add(() => UnityEngine.Object.Destroy(go));
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            return creature;
+        }
+
+        private static void Kill(Character creature) =>
+            creature.Damage(new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } });
+
+        [Fact]
+        public void KillsPayOnlyThePlayersWhoHitTheCreature()
+        {
+            var player = Player.m_localPlayer;
+            // The local player as the game has it: with its own object in the world.
+            var view = player.gameObject.AddComponent<ZNetView>();
+            player.m_nview = view;
+            _undo.Add(() => { player.m_nview = null; UnityEngine.Object.Destroy(view); });
+            var hit = Creature("Greydwarf");
+            var missed = Creature("Greydwarf");
+            hit.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_attackers + player.GetPlayerName(), true);
+            Set("XpPerHealthStep", 10);
+            Set("HealthStep", 1000);
+
+            Kill(missed);
+            Assert.Equal("0", Data["quaveto_xp"]);
+            Kill(hit);
+            // 10 health is one started step of HealthStep 1000: XpPerHealthStep 10.
+            Assert.Equal("10", Data["quaveto_xp"]);
+        }
+
+        [Fact]
+        public void ChoppingAndCookingPayAndTheNightDoublesIt()
+        {
+            Set("ChopXpPerHit", 0.25f);
+            Set("CookXpPerItem", 5f);
+            var player = Player.m_localPlayer;
+            player.RaiseSkill(Skills.SkillType.WoodCutting, 1f);
+            Assert.Equal("0.25", Data["quaveto_xp"]);
+            player.RaiseSkill(Skills.SkillType.Cooking, 2f);
+            Assert.Equal("10.25", Data["quaveto_xp"]);
+
+            // Now at the very start of a long day: night.
+            EnvMan.instance.m_dayLengthSec = (long)(ZNet.instance.GetTimeSeconds() * 100) + 100000;
+            player.RaiseSkill(Skills.SkillType.WoodCutting, 1f);
+            Assert.Equal("10.75", Data["quaveto_xp"]);
+        }
+
+        [Fact]
+        public void TheCapKeepsOneLevelsWorthUntilABossFalls()
+        {
+            Set("StartCap", 3);
+            Set("CapPerBoss", 5);
+            Host.World.Run("g3a3level 3");
+            Host.World.Run("g3a3xp 100000");
+            Assert.Equal("3", Data["quaveto_level"]);
+            // Level 3 to 4 costs XpBase 1000 + XpStep 250 x 2.
+            Assert.Equal("1500", Data["quaveto_xp"]);
+
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            _undo.Add(() => ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"));
+            // The cap is looked at again every 2 s.
+            Host.World.Step(120);
+            Assert.Equal("4", Data["quaveto_level"]);
+            Assert.Equal("0", Data["quaveto_xp"]);
+        }
+
+        [Fact]
+        public void DeathLosesTheExperienceOfTheLevel()
+        {
+            var player = Player.m_localPlayer;
+            Host.World.Run("g3a3xp 300");
+            var dead = typeof(Character).GetField("m_dead", BindingFlags.NonPublic | BindingFlags.Instance);
+            try
+            {
+                typeof(Player).GetMethod("OnDeath", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(player, null);
+            }
+            finally
+            {
+                dead.SetValue(player, false);
+            }
+            Assert.Equal("0", Data["quaveto_xp"]);
+            Assert.Equal("1", Data["quaveto_level"]);
+        }
+    }
+}

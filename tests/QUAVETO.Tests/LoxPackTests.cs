@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The Pack Saddle on a tamed lox: putting it on, the slow of its load and the load falling at its death.
+    [Collection("mod")]
+    public class LoxPackTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public LoxPackTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+            Host.World.Step();
+        }
+
+        private void Set<T>(string key, T value)
+        {
+            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Beastmaster"), key)];
+            T before = entry.Value;
+            entry.Value = value;
+            _undo.Add(() => entry.Value = before);
+        }
+
+        // A lox of the scene's prefab 5 m ahead, after the scene woke with it.
+        private Character Lox()
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            _made.Add(holder);
+            var prefab = new GameObject("Lox");
+            prefab.transform.SetParent(holder.transform);
+            prefab.AddComponent<ZNetView>();
+            prefab.AddComponent<MonsterAI>();
+            prefab.AddComponent<Humanoid>();
+            prefab.AddComponent<Tameable>();
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            _undo.Add(() =>
+            {
+                ZNetScene.instance.m_prefabs.Remove(prefab);
+                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
+            });
+            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
+            var lox = UnityEngine.Object.Instantiate(prefab, Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 5f), Quaternion.identity);
+            _made.Add(lox);
+            // The pack's holder goes first, while it still knows its beast, so the beast is not left listed.
+            _undo.Add(() => { UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()); Host.World.Step(); });
+            Host.World.Step();
+            return lox.GetComponent<Character>();
+        }
+
+        // The Pack Saddle in the player's inventory.
+        private static ItemDrop.ItemData Pack()
+        {
+            var pack = new ItemDrop.ItemData();
+            pack.m_shared.m_name = "$item_quaveto_loxpack";
+            Player.m_localPlayer.GetInventory().AddItem(pack);
+            return pack;
+        }
+
+        [Fact]
+        public void APackGoesOnlyOnATamedBeastAndItsLoadSlowsItAndFallsAtItsDeath()
+        {
+            Set("LoxPackSlowFromWeight", 300f);
+            Set("LoxPackSlowFullWeight", 1500f);
+            Set("LoxPackMinSpeedPercent", 50f);
+            var lox = Lox();
+            var inventory = Player.m_localPlayer.GetInventory();
+            var pack = Pack();
+            _undo.Add(() => inventory.GetAllItems().Remove(pack));
+
+            Assert.True(lox.GetComponent<Tameable>().UseItem(Player.m_localPlayer, pack));
+            Assert.Contains(pack, inventory.GetAllItems());
+            lox.SetTamed(true);
+            lox.GetComponent<Tameable>().UseItem(Player.m_localPlayer, pack);
+            Assert.DoesNotContain(pack, inventory.GetAllItems());
+
+            // 900 kg: halfway from 300 to 1500 kg, halfway to half speed.
+            var crate = lox.GetComponentInChildren<Container>(true);
+            var load = new ItemDrop.ItemData();
+            load.m_shared.m_weight = 900f;
+            crate.GetInventory().AddItem(load);
+            Host.World.Step(30);
+            Assert.Equal(0.75f, lox.GetJogSpeedFactor(), 3);
+
+            lox.Damage(new HitData { m_damage = { m_blunt = 100000f } });
+            Assert.Equal(0, crate.GetInventory().NrOfItems());
+        }
+    }
+}

@@ -1,0 +1,87 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
+using Jotunn.Managers;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // [MageRobes]: a worn robe piece adds its eitr to what the player's eitr is worked out to.
+    [Collection("mod")]
+    public class MageRobesTests : IDisposable
+    {
+        private readonly List<ItemDrop.ItemData> _carried = new List<ItemDrop.ItemData>();
+        private readonly List<GameObject> _donors = new List<GameObject>();
+
+        public MageRobesTests()
+        {
+            Started.Ensure();
+            // The donors of the robes among the game's prefabs, then the mod's registering that waits for them.
+            foreach (var donor in new[] { "HelmetMage", "ArmorMageChest", "ArmorMageLegs", "CapeTrollHide", "CapeWolf", "Upgrader1Armor", "TrollHide", "Wood" })
+            {
+                if (ObjectDB.instance.GetItemPrefab(donor) != null) continue;
+                var item = new GameObject(donor);
+                item.AddComponent<ItemDrop>();
+                ObjectDB.instance.m_items.Add(item);
+                ZNetScene.instance.m_prefabs.Add(item);
+                _donors.Add(item);
+            }
+            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        public void Dispose()
+        {
+            foreach (var item in _carried) Player.m_localPlayer.GetInventory().GetAllItems().Remove(item);
+            foreach (var donor in _donors)
+            {
+                ObjectDB.instance.m_items.Remove(donor);
+                ZNetScene.instance.m_prefabs.Remove(donor);
+                ZNetScene.instance.m_namedPrefabs.Remove(donor.name.GetStableHashCode());
+                UnityEngine.Object.Destroy(donor);
+            }
+        }
+
+        private ItemDrop.ItemData Carry(string prefab, bool equipped)
+        {
+            var drop = PrefabManager.Instance.GetPrefab(prefab).GetComponent<ItemDrop>();
+            var item = drop.m_itemData.Clone();
+            item.m_dropPrefab = drop.gameObject;
+            item.m_equipped = equipped;
+            Player.m_localPlayer.GetInventory().GetAllItems().Add(item);
+            _carried.Add(item);
+            return item;
+        }
+
+        private static float Eitr()
+        {
+            Player.m_localPlayer.GetTotalFoodValue(out _, out _, out float eitr);
+            return eitr;
+        }
+
+        [Fact]
+        public void AWornRobeAddsItsPiecesEitrAndACarriedOneNothing()
+        {
+            var byPiece = (ConfigEntry<string>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("MageRobes.BlackForest"), "EitrByPiece")];
+            var kept = byPiece.Value;
+            try
+            {
+                byPiece.Value = "2, 7, 3, 2";
+                // Changes are applied together on the next frame.
+                Host.World.Step();
+                float plain = Eitr();
+                Carry("QUAVETO_MageRobeBlackForest", equipped: false);
+                Assert.Equal(plain, Eitr());
+                Carry("QUAVETO_MageRobeBlackForest", equipped: true);
+                Carry("QUAVETO_MageHoodBlackForest", equipped: true);
+                Assert.Equal(plain + 9f, Eitr(), 3);
+            }
+            finally
+            {
+                byPiece.Value = kept;
+                Host.World.Step();
+            }
+        }
+    }
+}

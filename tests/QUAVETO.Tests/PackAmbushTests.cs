@@ -1,0 +1,99 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // A loaded pack saddle near the player draws an ambush of the biome's creatures 30-45 m away, hunting the player.
+    [Collection("mod")]
+    public class PackAmbushTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public PackAmbushTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            foreach (var undo in _undo) undo();
+            Host.World.Step();
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+            Host.World.Step();
+        }
+
+        private static Vector3 Me => Player.m_localPlayer.transform.position;
+
+        private void Set<T>(string key, T value)
+        {
+            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("PackAmbush"), key)];
+            T kept = entry.Value;
+            entry.Value = value;
+            _undo.Add(() => entry.Value = kept);
+        }
+
+        private GameObject Made(GameObject go)
+        {
+            _made.Add(go);
+            return go;
+        }
+
+        // A lox 5 m away wearing its pack saddle, with this much in its crates.
+        private void LoadedLox(float weight)
+        {
+            var lox = Made(new GameObject("Lox"));
+            lox.transform.position = Me + new Vector3(0f, 0f, 5f);
+            var pack = new GameObject("QUAVETO_Pack");
+            pack.transform.SetParent(lox.transform);
+            pack.SetActive(false);
+            var crate = new GameObject("Crate").AddComponent<Container>();
+            crate.transform.SetParent(pack.transform);
+            lox.AddComponent<ZNetView>().GetZDO().Set("quaveto_pack", true);
+            lox.AddComponent<Humanoid>();
+            lox.AddComponent<LoxPackHolder>();
+            // The holder goes first, while it still knows its beast, so the beast is not left listed.
+            _undo.Add(() => UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()));
+            var load = new ItemDrop.ItemData { m_stack = 1 };
+            load.m_shared.m_weight = weight;
+            crate.GetInventory().AddItem(load);
+        }
+
+        [Fact]
+        public void AHeavyPackInTheBlackForestDrawsItsGreydwarfsOnThePlayer()
+        {
+            var holder = Made(new GameObject("Prefabs"));
+            holder.SetActive(false);
+            var greydwarf = new GameObject("Greydwarf");
+            greydwarf.transform.SetParent(holder.transform);
+            greydwarf.AddComponent<ZNetView>();
+            greydwarf.AddComponent<MonsterAI>();
+            greydwarf.AddComponent<Humanoid>();
+            ZNetScene.instance.m_prefabs.Add(greydwarf);
+            _undo.Add(() =>
+            {
+                ZNetScene.instance.m_prefabs.Remove(greydwarf);
+                ZNetScene.instance.m_namedPrefabs.Remove("Greydwarf".GetStableHashCode());
+            });
+            var land = Made(new GameObject("Land"));
+            land.transform.position = new Vector3(Me.x, 40f, Me.z);
+            land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.BlackForest;
+            Set("Creatures", "BlackForest: Greydwarf");
+            Set("ChancePercent", 100f);
+            Set("MinCount", 2);
+            Set("MaxCount", 2);
+            Set("CheckSeconds", 10f);
+            LoadedLox(400f);
+            var before = new HashSet<Character>(Character.GetAllCharacters());
+
+            // The pack is weighed every so many seconds (the first wait may be the old, longer one).
+            Host.World.Step(3050);
+            var ambush = Character.GetAllCharacters().Where(c => !before.Contains(c)).ToList();
+            foreach (var c in ambush) _made.Add(c.gameObject);
+            Assert.Equal(2, ambush.Count);
+            Assert.All(ambush, c => Assert.InRange(Utils.DistanceXZ(c.transform.position, Me), 30f, 45f));
+            Assert.All(ambush, c => Assert.True(c.GetBaseAI().IsAlerted()));
+        }
+    }
+}

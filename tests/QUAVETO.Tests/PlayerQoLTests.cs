@@ -1,0 +1,170 @@
+using System;
+using System.Linq;
+using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The player's conveniences: carry weight and pickup range, food that keeps its strength, hands kept while swimming, floating drops.
+    [Collection("mod")]
+    public class PlayerQoLTests
+    {
+        public PlayerQoLTests() => Started.Ensure();
+
+        private static ConfigEntry<T> Setting<T>(string section, string key) =>
+            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
+
+        private static void Swimming(Player player, bool swimming)
+        {
+            Traverse.Create(player).Field("m_inWater").SetValue(swimming);
+            Traverse.Create(player).Field("m_onGround").SetValue(!swimming);
+        }
+
+        [Fact]
+        public void CarryWeightAndPickupRangeFollowTheSettings()
+        {
+            var carry = Setting<float>("Player", "CarryWeight");
+            var range = Setting<float>("Player", "AutoPickupRange");
+            var kept = (carry.Value, range.Value);
+            try
+            {
+                carry.Value = 777f;
+                range.Value = 4.5f;
+                Assert.Equal(777f, Player.m_localPlayer.m_maxCarryWeight);
+                Assert.Equal(4.5f, Player.m_localPlayer.m_autoPickupRange);
+            }
+            finally
+            {
+                (carry.Value, range.Value) = kept;
+            }
+        }
+
+        [Fact]
+        public void FoodKeepsItsStrengthUntilItRunsOut()
+        {
+            var setting = Setting<bool>("Food", "NoDegradation");
+            var kept = setting.Value;
+            var player = Player.m_localPlayer;
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = "$item_qolfood";
+            item.m_shared.m_food = 50f;
+            item.m_shared.m_foodBurnTime = 1000f;
+            try
+            {
+                player.EatFood(item);
+                var food = player.GetFoods().Single(f => f.m_item == item);
+                setting.Value = true;
+                food.m_time = 100f;
+                Host.World.Step();
+                Assert.Equal(50f, food.m_health, 2);
+                setting.Value = false;
+                Host.World.Step();
+                Assert.True(food.m_health < 10f);
+            }
+            finally
+            {
+                setting.Value = kept;
+                player.GetFoods().RemoveAll(f => f.m_item == item);
+                Host.World.Step();
+            }
+        }
+
+        [Fact]
+        public void SwimmingKeepsTheWeaponInHand()
+        {
+            var setting = Setting<bool>("Player", "KeepEquipmentWhileSwimming");
+            var kept = setting.Value;
+            var player = Player.m_localPlayer;
+            var sword = new ItemDrop.ItemData();
+            sword.m_shared.m_name = "$item_qolsword";
+            sword.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
+            player.GetInventory().AddItem(sword);
+            try
+            {
+                setting.Value = true;
+                player.EquipItem(sword);
+                Swimming(player, true);
+                Assert.False(player.HideHandItems());
+                Assert.Equal(sword, player.RightItem);
+                Swimming(player, false);
+                Assert.True(player.HideHandItems());
+                Assert.Null(player.RightItem);
+            }
+            finally
+            {
+                Swimming(player, false);
+                setting.Value = kept;
+                player.UnequipItem(sword);
+                player.GetInventory().RemoveItem(sword);
+            }
+        }
+
+        [Fact]
+        public void DroppedItemsFloatLikeWood()
+        {
+            var setting = Setting<bool>("DroppedItems", "FloatOnWater");
+            var kept = setting.Value;
+            var wood = ObjectDB.instance.GetItemPrefab("Wood");
+            bool madeWood = wood == null;
+            if (madeWood)
+            {
+                wood = new GameObject("Wood");
+                wood.AddComponent<ItemDrop>();
+                ObjectDB.instance.m_items.Add(wood);
+            }
+            var floating = wood.GetComponent<Floating>() ?? wood.AddComponent<Floating>();
+            floating.m_force = 0.7f;
+            GameObject sunk = null, floats = null;
+            try
+            {
+                setting.Value = false;
+                sunk = new GameObject("Resin");
+                sunk.AddComponent<ItemDrop>();
+                setting.Value = true;
+                floats = new GameObject("Resin");
+                floats.AddComponent<ItemDrop>();
+                Assert.Null(sunk.GetComponent<Floating>());
+                Assert.Equal(0.7f, floats.GetComponent<Floating>().m_force);
+            }
+            finally
+            {
+                setting.Value = kept;
+                UnityEngine.Object.Destroy(sunk);
+                UnityEngine.Object.Destroy(floats);
+                if (madeWood)
+                {
+                    ObjectDB.instance.m_items.Remove(wood);
+                    UnityEngine.Object.Destroy(wood);
+                }
+            }
+        }
+
+        [Fact]
+        public void TheStartSkipsTheLogosAndTheIntro()
+        {
+            var setting = Setting<bool>("Player", "SkipStartupIntro");
+            var kept = setting.Value;
+            var go = new GameObject("StartScene");
+            go.SetActive(false);
+            var loader = go.AddComponent<SceneLoader>();
+            loader._showLogos = true;
+            var intro = go.AddComponent<CinematicsManager>();
+            intro.m_introOnStartup = true;
+            try
+            {
+                setting.Value = true;
+                go.SetActive(true);
+                Host.World.Step();
+                Assert.False(loader._showLogos);
+                Assert.False(intro.m_introOnStartup);
+            }
+            finally
+            {
+                setting.Value = kept;
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+    }
+}

@@ -1,0 +1,89 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // Roads kept clear: the world's own growth that loads on a hoe-made road goes, what stands beside it or is kept stays.
+    [Collection("mod")]
+    public class RoadClearTests : IDisposable
+    {
+        // Far from the player and from what other tests make.
+        private static readonly Vector3 Far = new Vector3(-4000f, 40f, -4000f);
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public RoadClearTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        private static ConfigEntry<T> Entry<T>(string key) =>
+            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Roads"), key)];
+
+        // A kind of the world's vegetation, asleep under an inactive holder.
+        private GameObject Vegetation(string name)
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            _made.Add(holder);
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform);
+            prefab.AddComponent<ZNetView>();
+            var vegetation = new ZoneSystem.ZoneVegetation { m_prefab = prefab };
+            ZoneSystem.instance.m_vegetation.Add(vegetation);
+            _undo.Add(() => ZoneSystem.instance.m_vegetation.Remove(vegetation));
+            return prefab;
+        }
+
+        private GameObject Grow(GameObject prefab, float east)
+        {
+            var go = UnityEngine.Object.Instantiate(prefab, Far + new Vector3(east, 0f, 0f), Quaternion.identity);
+            _made.Add(go);
+            return go;
+        }
+
+        [Fact]
+        public void GrowthOnARoadGoesAndGrowthBesideItOrKeptStays()
+        {
+            var keepClear = Entry<bool>("KeepClear");
+            var margin = Entry<float>("KeepClearMargin");
+            var keep = Entry<string>("KeepPrefabs");
+            var kept = (keepClear.Value, margin.Value, keep.Value);
+            _undo.Add(() => { keepClear.Value = kept.Item1; margin.Value = kept.Item2; keep.Value = kept.Item3; });
+            keepClear.Value = true;
+            margin.Value = 1.5f;
+
+            // Land with a hoe-made dirt road at its middle.
+            var land = new GameObject("Land");
+            _made.Add(land);
+            land.transform.position = Far;
+            var map = land.AddComponent<Heightmap>();
+            var paint = (Color[])typeof(Heightmap).GetField("m_paintMask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(map);
+            map.WorldToVertex(Far, out int x, out int y);
+            paint[y * (map.m_width + 1) + x] = Heightmap.m_paintMaskDirt;
+
+            var bush = Vegetation("Bush01_roadtest");
+            var rock = Vegetation("Rock_roadtest");
+            // The list of growth is made again when the kept names change.
+            keep.Value = "Rock_roadtest";
+
+            var onRoad = Grow(bush, 0f);
+            var beside = Grow(bush, 1f);
+            var away = Grow(bush, 10f);
+            var keptRock = Grow(rock, 0f);
+            Host.World.Step(200);
+            Assert.True(onRoad == null);
+            Assert.True(beside == null);
+            Assert.False(away == null);
+            Assert.False(keptRock == null);
+        }
+    }
+}

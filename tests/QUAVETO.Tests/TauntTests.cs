@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // The tank's Taunt: the taunted enemy keeps to the tank while the effect lasts, and the tank heals in ticks.
+    [Collection("mod")]
+    public class TauntTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
+
+        public TauntTests() => Started.Ensure();
+
+        public void Dispose()
+        {
+            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        private void Set<T>(string section, string key, T value)
+        {
+            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
+            T before = entry.Value;
+            entry.Value = value;
+            _undo.Add(() => entry.Value = before);
+        }
+
+        // A monster this far ahead of the player.
+        private Character Monster(float ahead)
+        {
+            var go = new GameObject("Greydwarf");
+            _made.Add(go);
+            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, ahead);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<MonsterAI>();
+            var monster = go.AddComponent<Humanoid>();
+            monster.m_faction = Character.Faction.AnimalsVeg;
+            Host.World.Step();
+            return monster;
+        }
+
+        [Fact]
+        public void ATauntedMonsterKeepsToTheTankUntilTheEffectEnds()
+        {
+            Set("Abilities.Tank", "TauntSeconds", 2f);
+            var monster = Monster(6f);
+            var other = Monster(8f);
+            var ai = monster.GetComponent<MonsterAI>();
+            // The game gives the hit's effect to the monster and names who hit.
+            var seman = monster.GetSEMan();
+            seman.AddStatusEffect(Taunt.EffectName.GetStableHashCode(), true).SetAttacker(Player.m_localPlayer);
+            ai.m_targetCreature = other;
+            seman.Update(0.5f);
+            Assert.Same(Player.m_localPlayer, ai.m_targetCreature);
+
+            seman.Update(2f);
+            ai.m_targetCreature = other;
+            seman.Update(0.5f);
+            Assert.Same(other, ai.m_targetCreature);
+        }
+
+        [Fact]
+        public void TauntingHealsTheTankEveryIntervalForItsSeconds()
+        {
+            // The tank plays by its talent tree: 40% of max health over 6 s, every 3 s.
+            Set("Talents.Tank", "TauntHealPercent", 40f);
+            Set("Talents.Tank", "TauntHealSeconds", 6f);
+            Set("Talents.Tank", "TauntHealInterval", 3f);
+            var player = Player.m_localPlayer;
+            var taunt = Abilities.Classes.SelectMany(c => c.Pool).OfType<Taunt>().Single();
+            Monster(6f);
+            float max = player.GetMaxHealth(), health = player.GetHealth();
+            player.SetMaxHealth(25f);
+            player.SetHealth(1f);
+            _undo.Add(() =>
+            {
+                player.GetSEMan().RemoveStatusEffect("SE_QUAVETO_TauntRegen".GetStableHashCode(), true);
+                player.SetMaxHealth(max);
+                player.SetHealth(health);
+            });
+            Assert.True(taunt.Activate(player));
+            var seman = player.GetSEMan();
+            seman.Update(2.9f);
+            Assert.Equal(1f, player.GetHealth(), 3);
+            seman.Update(0.2f);
+            Assert.Equal(6f, player.GetHealth(), 3);
+            seman.Update(3f);
+            seman.Update(3f);
+            Assert.Equal(11f, player.GetHealth(), 3);
+        }
+    }
+}

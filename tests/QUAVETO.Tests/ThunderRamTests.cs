@@ -1,0 +1,101 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Configuration;
+using UnityEngine;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // Thunder Ram: the dash strikes the first enemy in its path with the weapon's damage and lightning; a boss is not knocked about.
+    [Collection("mod")]
+    public class ThunderRamTests : IDisposable
+    {
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly ItemDrop.ItemData _weapon;
+        private readonly Skills _skills;
+        private readonly bool _ownSkills;
+        private readonly Quaternion _rotation;
+        private readonly ItemDrop.ItemData _held;
+
+        public ThunderRamTests()
+        {
+            Started.Ensure();
+            var player = Player.m_localPlayer;
+            _rotation = player.transform.rotation;
+            _held = player.m_rightItem;
+            _ownSkills = player.GetSkills() != null;
+            _skills = _ownSkills ? player.GetSkills() : player.gameObject.AddComponent<Skills>();
+            _weapon = new ItemDrop.ItemData { m_quality = 1 };
+            _weapon.m_shared.m_skillType = Skills.SkillType.Clubs;
+            _weapon.m_shared.m_damages.m_blunt = 40f;
+            player.m_rightItem = _weapon;
+            _skills.RaiseSkill(Skills.SkillType.Clubs, 50f);
+        }
+
+        public void Dispose()
+        {
+            var player = Player.m_localPlayer;
+            player.m_rightItem = _held;
+            player.transform.rotation = _rotation;
+            _skills.RaiseSkill(Skills.SkillType.Clubs, -50f);
+            if (!_ownSkills) UnityEngine.Object.Destroy(_skills);
+            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            foreach (var go in _made) UnityEngine.Object.Destroy(go);
+        }
+
+        private void Set(string key, object value)
+        {
+            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Tank"), key)];
+            _kept.Add((entry, entry.BoxedValue));
+            entry.BoxedValue = value;
+        }
+
+        // A creature standing this far ahead of the player.
+        private Humanoid Ahead(float metres, bool boss = false)
+        {
+            var player = Player.m_localPlayer;
+            var go = new GameObject(boss ? "Eikthyr" : "Boar");
+            go.transform.position = player.transform.position + player.GetLookDir().normalized * metres;
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            creature.m_boss = boss;
+            _made.Add(go);
+            creature.SetMaxHealth(10000f);
+            creature.SetHealth(10000f);
+            return creature;
+        }
+
+        // The ram runs on the player's physics frames until it strikes.
+        private static void Ram(ThunderRam ram)
+        {
+            Assert.True(ram.Activate(Player.m_localPlayer));
+            Host.World.Step(3);
+        }
+
+        [Fact]
+        public void TheDashStrikesTheFirstEnemyWithLightningAndSparesABossThePush()
+        {
+            Set("ThunderRamDamage", 1f);
+            Set("ThunderRamLightning", 0.5f);
+            Set("ThunderRamPush", 60f);
+            var ram = Abilities.Classes.SelectMany(c => c.Pool).OfType<ThunderRam>().Single();
+            float run = Player.m_localPlayer.m_runSpeed;
+
+            var boar = Ahead(1.5f);
+            Ram(ram);
+            var hit = boar.m_lastHit;
+            Assert.True(hit.m_damage.m_blunt > 0f);
+            Assert.Equal(hit.m_damage.m_blunt * 0.5f, hit.m_damage.m_lightning, 3);
+            Assert.Equal((30f, 100f), (hit.m_pushForce, hit.m_staggerMultiplier));
+            Assert.Equal(run, Player.m_localPlayer.m_runSpeed);
+            UnityEngine.Object.Destroy(boar.gameObject);
+            Host.World.Step();
+
+            var boss = Ahead(1.5f, boss: true);
+            Ram(ram);
+            Assert.Equal((0f, 1f), (boss.m_lastHit.m_pushForce, boss.m_lastHit.m_staggerMultiplier));
+        }
+    }
+}
