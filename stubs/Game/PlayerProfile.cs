@@ -19,6 +19,12 @@ public class PlayerProfile
     private string m_playerName = "";
     private long m_playerID;
 
+    public PlayerProfile(string name, long playerID)
+    {
+        m_playerName = name;
+        m_playerID = playerID;
+    }
+
     public string GetName() => m_playerName;
     public long GetPlayerID() => m_playerID;
 

@@ -31,8 +31,12 @@ namespace Host
             scene.AddComponent<Game>();
             Jotunn.HostEvents.SceneStarted();
 
-            // The local player.
-            var player = new GameObject("Player").AddComponent<Player>();
+            // The character chosen at the start, and the local player with its network view and skills.
+            scene.GetComponent<Game>().m_playerProfile = new PlayerProfile("Viking", 1L);
+            var body = new GameObject("Player");
+            body.AddComponent<ZNetView>();
+            body.AddComponent<Skills>();
+            var player = body.AddComponent<Player>();
             Player.m_localPlayer = player;
             player.OnSpawned();
 

@@ -59,13 +59,14 @@ namespace QUAVETO.Tests
             staff.m_shared.m_skillType = Skills.SkillType.ElementalMagic;
             staff.m_shared.m_damages.m_fire = 60f;
             player.EquipItem(staff);
-            var skills = player.gameObject.AddComponent<Skills>();
+            var skills = player.GetSkills();
+            float magic = skills.GetSkillLevel(Skills.SkillType.ElementalMagic);
             skills.RaiseSkill(Skills.SkillType.ElementalMagic, 50f);
             _undo.Add(() =>
             {
                 inventory.GetAllItems().Remove(amulet);
                 player.UnequipItem(staff);
-                UnityEngine.Object.Destroy(skills);
+                skills.GetSkillList().Find(skill => skill.m_info.m_skill == Skills.SkillType.ElementalMagic).m_level = magic;
             });
         }
 

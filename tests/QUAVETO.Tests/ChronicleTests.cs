@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using HarmonyLib;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -13,20 +12,20 @@ namespace QUAVETO.Tests
     {
         private static readonly string Folder = Path.Combine(Paths.ConfigPath, "QUAVETO-Chronicle", "Quaveto Tester");
 
-        private readonly string _name;
+        private readonly PlayerProfile _profile;
 
         public ChronicleTests()
         {
             Started.Ensure();
-            _name = Player.m_localPlayer.GetPlayerName();
+            _profile = Game.instance.m_playerProfile;
         }
 
         public void Dispose()
         {
-            // The game leaves: the last report is written, then the world has no profile.
+            // The game leaves: the last report is written; then the host's character comes back.
             Game.instance.Logout();
-            Game.instance.m_playerProfile = null;
-            Traverse.Create(Player.m_localPlayer).Field("m_playerName").SetValue(_name);
+            Game.instance.m_playerProfile = _profile;
+            Player.m_localPlayer.OnSpawned();
         }
 
         private static string Report() => File.ReadAllText(Directory.GetFiles(Folder, "*.json").Single());
@@ -34,13 +33,14 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheSessionFileCountsWhatTheProfileGainedSinceTheSpawn()
         {
-            var profile = new PlayerProfile();
-            Traverse.Create(profile).Field("m_playerName").SetValue("Quaveto Tester");
+            var profile = new PlayerProfile("Quaveto Tester", 2L);
             var stats = profile.m_playerStats[0];
             stats.m_stats[PlayerStatType.Builds] = 5f;
             // A level of the profile: written as it stands, never as a change.
             stats.m_stats[(PlayerStatType)128] = 3f;
             stats.m_enemyStats[0]["$enemy_greydwarf"] = 3f;
+            // The host's character leaves and this one comes in.
+            Game.instance.Logout();
             Game.instance.m_playerProfile = profile;
             Player.m_localPlayer.OnSpawned();
             Assert.Contains("\"final\":false", Report());

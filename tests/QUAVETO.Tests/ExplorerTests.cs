@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
@@ -18,10 +19,10 @@ namespace QUAVETO.Tests
         {
             Started.Ensure();
             _home = Player.m_localPlayer.transform.position;
-            // The player's skills, as the game gives every player.
-            _skills = Player.m_localPlayer.gameObject.AddComponent<Skills>();
-            var skills = _skills;
-            _undo.Add(() => UnityEngine.Object.Destroy(skills));
+            // The player's own skills, put back to where they stood.
+            _skills = Player.m_localPlayer.GetSkills();
+            var levels = _skills.GetSkillList().ToDictionary(skill => skill, skill => skill.m_level);
+            _undo.Add(() => { foreach (var skill in _skills.GetSkillList()) skill.m_level = levels.TryGetValue(skill, out float level) ? level : 0f; });
             Set("RunXp", 1f);
             Set("WalkXp", 0.5f);
         }
@@ -75,7 +76,7 @@ namespace QUAVETO.Tests
             try
             {
                 // Half the skill: half of FootPercent more radius.
-                _skills.RaiseSkill(Explorer.Skill, 50f);
+                _skills.RaiseSkill(Explorer.Skill, 50f - Level);
                 map.Explore(Vector3.zero, 100f);
                 Assert.Equal(150f, map.m_lastExplored.Value, 3);
             }
