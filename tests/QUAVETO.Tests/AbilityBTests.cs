@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -11,7 +9,7 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class AbilityBTests : IDisposable
     {
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly List<ItemDrop.ItemData> _worn = new List<ItemDrop.ItemData>();
         private readonly Dictionary<string, string> _data;
 
@@ -23,38 +21,17 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            var player = Player.m_localPlayer;
-            MeleeRunner.Stop();
-            player.m_currentAttack = null;
-            foreach (var item in _worn)
-            {
-                player.UnequipItem(item);
-                player.GetInventory().RemoveItem(item);
-            }
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
-            player.m_customData.Clear();
-            foreach (var pair in _data) player.m_customData[pair.Key] = pair.Value;
-            Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+            TestWorld.StopAndPutAway(_worn);
+            TestWorld.Undo(_undo);
+            TestWorld.PutBackData(_data);
             Host.World.Step();
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var config = Plugin.Instance.Config;
-            var entry = config[config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         private ItemDrop.ItemData Wear(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill = Skills.SkillType.None)
         {
-            var item = new ItemDrop.ItemData();
-            item.m_shared.m_name = name;
-            item.m_shared.m_itemType = type;
-            item.m_shared.m_skillType = skill;
-            item.m_shared.m_attack = new Attack();
-            Player.m_localPlayer.GetInventory().AddItem(item);
-            Player.m_localPlayer.EquipItem(item);
+            var item = TestWorld.Wield(name, type, skill);
             _worn.Add(item);
             return item;
         }
@@ -79,7 +56,7 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
             // Two levels bought past the base rank.
             player.m_customData[Levels.KeyAbilities] = "quaveto_ab_bladewhirl:3";
-            Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+            TestWorld.ReloadLevels();
             var amulet = Wear("$item_quaveto_class_swordsman", ItemDrop.ItemData.ItemType.Utility);
             amulet.m_customData["quaveto_adrenaline"] = "50";
             Wear("$item_swordtest", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -16,30 +15,15 @@ namespace QUAVETO.Tests
 
         public AbilityEffectsTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
-            Host.World.Step();
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Mage"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Abilities.Mage", key, value));
 
         // An enemy this far ahead of the player, with health to spare.
         private Character Enemy(float ahead)
         {
-            var go = new GameObject("Greydwarf");
-            _made.Add(go);
-            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, ahead);
-            go.AddComponent<ZNetView>();
-            var enemy = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var enemy = TestWorld.Creature("Greydwarf", Player.m_localPlayer.transform.position + new Vector3(0f, 0f, ahead));
+            _made.Add(enemy.gameObject);
             enemy.SetMaxHealth(100000f);
             enemy.SetHealth(100000f);
             return enemy;
@@ -49,25 +33,15 @@ namespace QUAVETO.Tests
         private void Mage()
         {
             var player = Player.m_localPlayer;
-            var inventory = player.GetInventory();
-            var amulet = new ItemDrop.ItemData { m_quality = 1, m_equipped = true };
-            amulet.m_shared.m_name = "$item_quaveto_class_mage";
-            inventory.AddItem(amulet);
+            TestWorld.WearAmulet(_undo, "mage");
             var staff = new ItemDrop.ItemData();
             staff.m_shared.m_name = "$item_stafffireball";
             staff.m_shared.m_itemType = ItemDrop.ItemData.ItemType.TwoHandedWeapon;
             staff.m_shared.m_skillType = Skills.SkillType.ElementalMagic;
             staff.m_shared.m_damages.m_fire = 60f;
             player.EquipItem(staff);
-            var skills = player.GetSkills();
-            float magic = skills.GetSkillLevel(Skills.SkillType.ElementalMagic);
-            skills.RaiseSkill(Skills.SkillType.ElementalMagic, 50f);
-            _undo.Add(() =>
-            {
-                inventory.GetAllItems().Remove(amulet);
-                player.UnequipItem(staff);
-                skills.GetSkillList().Find(skill => skill.m_info.m_skill == Skills.SkillType.ElementalMagic).m_level = magic;
-            });
+            _undo.Add(() => player.UnequipItem(staff));
+            _undo.Add(TestWorld.SetSkill(Skills.SkillType.ElementalMagic, 50f));
         }
 
         [Fact]

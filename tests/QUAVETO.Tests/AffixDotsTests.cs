@@ -34,12 +34,8 @@ namespace QUAVETO.Tests
 
         private Humanoid Creature()
         {
-            var go = new GameObject("Greydwarf");
-            _made.Add(go);
-            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, -30f);
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var creature = TestWorld.Creature("Greydwarf", Player.m_localPlayer.transform.position + new Vector3(0f, 0f, -30f));
+            _made.Add(creature.gameObject);
             creature.SetMaxHealth(100f);
             creature.SetHealth(100f);
             return creature;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -18,30 +17,15 @@ namespace QUAVETO.Tests
 
         public AffixEffectsTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
-            Host.World.Step();
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string section, string key, T value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // A creature this far east of the spot, wounded to 10 of its health.
         private Humanoid Creature(string name, float east, bool tamed = false)
         {
-            var go = new GameObject(name);
-            _made.Add(go);
-            go.transform.position = Far + new Vector3(east, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var creature = TestWorld.Creature(name, Far + new Vector3(east, 0f, 0f));
+            _made.Add(creature.gameObject);
             if (tamed) creature.SetTamed(true);
             creature.SetMaxHealth(100f);
             creature.SetHealth(10f);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -15,20 +14,9 @@ namespace QUAVETO.Tests
 
         public AffixStateTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
-            Host.World.Step();
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Affixes.Armored"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Affixes.Armored", key, value));
 
         [Fact]
         public void AnArmoredCreatureGrowsAndStandsFirmUntilItsAffixGoes()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,23 +11,19 @@ namespace QUAVETO.Tests
     {
         private static readonly Vector3 Far = new Vector3(0f, 40f, -7500f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly Skills _skills;
-        private readonly bool _ownSkills;
 
         public AffixSuffixesTests()
         {
             Started.Ensure();
-            var player = Player.m_localPlayer;
-            _ownSkills = player.GetSkills() != null;
-            _skills = _ownSkills ? player.GetSkills() : player.gameObject.AddComponent<Skills>();
+            _skills = Player.m_localPlayer.GetSkills();
         }
 
         public void Dispose()
         {
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
-            if (!_ownSkills) UnityEngine.Object.Destroy(_skills);
             Host.World.Step();
         }
 
@@ -51,24 +46,14 @@ namespace QUAVETO.Tests
             return creature;
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // A wild creature born on land of the Black Forest.
         private int BornSuffix(string name)
         {
-            var go = new GameObject(name);
-            go.transform.position = Far;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>();
-            _made.Add(go);
-            Host.World.Step();
-            return go.GetComponent<ZNetView>().GetZDO().GetInt("quaveto_suffix", 0);
+            var monster = TestWorld.Monster(name, Far);
+            _made.Add(monster.gameObject);
+            return monster.GetComponent<ZNetView>().GetZDO().GetInt("quaveto_suffix", 0);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -25,13 +24,8 @@ namespace QUAVETO.Tests
 
         private Humanoid Creature(string name, Affix affix, float health = 1000f)
         {
-            var go = new GameObject(name);
-            go.transform.position = Far;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            var creature = go.AddComponent<Humanoid>();
-            _made.Add(go);
-            Host.World.Step();
+            var creature = TestWorld.Monster(name, Far);
+            _made.Add(creature.gameObject);
             creature.GetComponent<ZNetView>().GetZDO().Set(Affixes.ZdoAffix, affix == Affix.None ? -1 : (int)affix);
             creature.SetMaxHealth(health);
             creature.SetHealth(health);
@@ -49,25 +43,11 @@ namespace QUAVETO.Tests
             return hit;
         }
 
-        private static IDisposable Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T before = entry.Value;
-            entry.Value = value;
-            return new Restore(() => entry.Value = before);
-        }
-
-        private sealed class Restore : IDisposable
-        {
-            private readonly Action _undo;
-            public Restore(Action undo) => _undo = undo;
-            public void Dispose() => _undo();
-        }
-
         [Fact]
         public void ArmoredCreaturesTakeTheirShareOffPhysicalDamageOnly()
         {
             var armored = Creature("Greydwarf", Affix.Armored);
-            using (Set(Affixes.ArmorResist, 30))
+            using (TestWorld.SetUntilDisposed(Affixes.ArmorResist, 30))
             {
                 armored.Damage(Hit(null, 100f, fire: 50f));
                 Assert.Equal(1000f - 70f - 50f, armored.GetHealth(), 3);
@@ -80,8 +60,8 @@ namespace QUAVETO.Tests
             var bloody = Creature("Greydwarf", Affix.Bloody, health: 100f);
             var victim = Creature("Boar", Affix.None);
             bloody.SetHealth(50f);
-            using (Set(Affixes.Lifesteal, 30))
-            using (Set(Affixes.LifestealMax, 5))
+            using (TestWorld.SetUntilDisposed(Affixes.Lifesteal, 30))
+            using (TestWorld.SetUntilDisposed(Affixes.LifestealMax, 5))
             {
                 victim.Damage(Hit(bloody, 40f));
                 Assert.Equal(55f, bloody.GetHealth(), 3);
@@ -96,12 +76,12 @@ namespace QUAVETO.Tests
         {
             var icy = Creature("Ulv", Affix.Frost);
             var victim = Creature("Boar", Affix.None);
-            using (Set(Affixes.HitFrost, "50%"))
+            using (TestWorld.SetUntilDisposed(Affixes.HitFrost, "50%"))
             {
                 victim.Damage(Hit(icy, 40f));
                 Assert.Equal(1000f - 60f, victim.GetHealth(), 3);
                 Assert.Equal(HitData.HitType.EnemyHit, victim.m_lastHit.m_hitType);
-                using (Set(Affixes.HitFrost, "15"))
+                using (TestWorld.SetUntilDisposed(Affixes.HitFrost, "15"))
                 {
                     victim.Damage(Hit(icy, 40f));
                     Assert.Equal(1000f - 60f - 55f, victim.GetHealth(), 3);
@@ -115,7 +95,7 @@ namespace QUAVETO.Tests
             var warlord = Creature("Greydwarf_Elite", Affix.Warlord);
             var guard = Creature("Greydwarf", Affix.None);
             Host.World.Step(60);
-            using (Set(Affixes.WarlordArmorPercent, 25f))
+            using (TestWorld.SetUntilDisposed(Affixes.WarlordArmorPercent, 25f))
             {
                 guard.Damage(Hit(Player.m_localPlayer, 50f));
                 Assert.Equal(1000f - 40f, guard.GetHealth(), 3);
@@ -134,7 +114,7 @@ namespace QUAVETO.Tests
             Zdo(frost).Set(Affixes.ZdoAffix2, (int)Affix.Splitting);
             Zdo(armored).Set(Affixes.ZdoAffix2, (int)Affix.Bloody);
             var chances = new[] { "TamedArmoredPercent", "TamedBloodyPercent", "TamedPoisonousPercent" }
-                .Select(key => (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Affixes"), key)]).ToList();
+                .Select(key => TestWorld.Setting<float>("Affixes", key)).ToList();
             var kept = chances.Select(c => c.Value).ToList();
             try
             {

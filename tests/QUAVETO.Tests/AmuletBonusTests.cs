@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -15,34 +14,20 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             // The bonus is looked at again twice a second.
             Host.World.Step(30);
         }
 
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string section, string key, T value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // The necromancer's amulet of this level, worn by the player.
-        private void Wear(int quality)
-        {
-            var amulet = new ItemDrop.ItemData { m_quality = quality, m_equipped = true };
-            amulet.m_shared.m_name = "$item_quaveto_class_necromancer";
-            var inventory = Player.m_localPlayer.GetInventory();
-            inventory.AddItem(amulet);
-            _undo.Add(() => inventory.GetAllItems().Remove(amulet));
-        }
+        private void Wear(int quality) => TestWorld.WearAmulet(_undo, "necromancer", quality);
 
         private static float MaxEitr()
         {
             Host.World.Step(30);
-            Player.m_localPlayer.GetTotalFoodValue(out _, out _, out float eitr);
-            return eitr;
+            return TestWorld.MaxEitr();
         }
 
         [Fact]
@@ -53,7 +38,7 @@ namespace QUAVETO.Tests
             Set("Abilities.Necromancer", "WornEitr", 20f);
             Set("Abilities.Necromancer", "WornEitrPerLevel", 10f);
             Set("Abilities.Necromancer", "PassiveEitr", 0f);
-            var wornBonuses = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities"), "WornBonuses")];
+            var wornBonuses = TestWorld.Setting<bool>("Abilities", "WornBonuses");
             Set("Abilities", "WornBonuses", true);
             float bare = MaxEitr();
             Wear(3);

@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Configuration;
 using HarmonyLib;
 using Xunit;
 
@@ -33,7 +32,7 @@ namespace QUAVETO.Tests
             var arrow = new ItemDrop.ItemData();
             arrow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
             arrow.m_shared.m_damages.m_pierce = 20f;
-            var follows = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Balance.Gear"), "AmmoFollowsWeaponLevel")];
+            var follows = TestWorld.Setting<bool>("Balance.Gear", "AmmoFollowsWeaponLevel");
             var harmony = new Harmony("quaveto.tests.ammo");
             var burst = AccessTools.Method(typeof(Attack), nameof(Attack.FireProjectileBurst));
             var see = AccessTools.Method(typeof(ArmorLevelsTests), nameof(SeeAmmo));

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -14,7 +12,7 @@ namespace QUAVETO.Tests
     public class ArmorSetsTests : IDisposable
     {
         private static readonly string[] Sources = { "HelmetMage_Ashlands", "ArmorMageLegs_Ashlands", "ArmorMageChest_Ashlands" };
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly List<Recipe> _recipes = new List<Recipe>();
         private readonly List<ItemDrop.ItemData> _worn = new List<ItemDrop.ItemData>();
 
@@ -24,33 +22,14 @@ namespace QUAVETO.Tests
         {
             foreach (var item in _worn) Player.m_localPlayer.GetInventory().GetAllItems().Remove(item);
             foreach (var recipe in _recipes) ObjectDB.instance.m_recipes.Remove(recipe);
-            foreach (var prefab in _vanilla)
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-            }
+            TestWorld.Undo(_undo);
             Host.World.Step();
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("BloodMageArmor"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("BloodMageArmor", key);
 
         // An item of the game, asleep under an inactive holder, known to ObjectDB.
-        private ItemDrop Vanilla(string name)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            var drop = prefab.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(prefab);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            _vanilla.Add(prefab);
-            _vanilla.Add(holder);
-            return drop;
-        }
+        private ItemDrop Vanilla(string name) => TestWorld.Vanilla(_undo, name, typeof(ItemDrop)).GetComponent<ItemDrop>();
 
         [Fact]
         public void TheOwnRecipesCostTheGamesPlusTheExtraPercentRoundedUpWhileTheSetIsOn()
@@ -65,7 +44,7 @@ namespace QUAVETO.Tests
                 ObjectDB.instance.m_recipes.Add(recipe);
                 _recipes.Add(recipe);
             }
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            TestWorld.PrefabsAvailable();
             var enabled = Setting<bool>("Enabled");
             var extra = Setting<int>("CraftExtraPercent");
             int kept = extra.Value;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,7 +11,7 @@ namespace QUAVETO.Tests
     {
         private static readonly Vector3 Far = new Vector3(-7700f, 40f, 300f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly ItemDrop _coal;
         private readonly ItemDrop _ore;
 
@@ -25,7 +24,7 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }
@@ -44,12 +43,7 @@ namespace QUAVETO.Tests
             return drop;
         }
 
-        private void Set(string key, object value)
-        {
-            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("AutoSupply"), key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string key, object value) => _undo.Add(TestWorld.Set("AutoSupply", key, value));
 
         // A chest a player built this far from the smelter, holding these items.
         private Inventory Chest(float metres, Container.PrivacySetting privacy, params (ItemDrop Item, int Stack)[] items)

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -26,9 +25,6 @@ namespace QUAVETO.Tests
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
 
         private GameObject Made(string name)
         {
@@ -65,7 +61,7 @@ namespace QUAVETO.Tests
         public void StationsBuildInTheSetRangeAndZeroGivesThePrefabsBack()
         {
             Prefab("piece_workbench").AddComponent<CraftingStation>().m_rangeBuild = 20f;
-            var range = Setting<float>("CraftingStations", "BuildRange");
+            var range = TestWorld.Setting<float>("CraftingStations", "BuildRange");
             float kept = range.Value;
             try
             {
@@ -87,7 +83,7 @@ namespace QUAVETO.Tests
         {
             var mill = Made("windmill").AddComponent<Windmill>();
             Traverse.Create(mill).Field("m_cover").SetValue(0.75f);
-            var ignore = Setting<bool>("Windmill", "IgnoreWind");
+            var ignore = TestWorld.Setting<bool>("Windmill", "IgnoreWind");
             Assert.Equal(1f, mill.GetPowerOutput());
             ignore.Value = false;
             try
@@ -111,8 +107,8 @@ namespace QUAVETO.Tests
             cart.AddComponent<Vagon>();
             var loaded = cart.AddComponent<Piece>();
             loaded.m_canBeRemoved = false;
-            var ships = Setting<bool>("Vehicles", "DeconstructShips");
-            var carts = Setting<bool>("Vehicles", "DeconstructCarts");
+            var ships = TestWorld.Setting<bool>("Vehicles", "DeconstructShips");
+            var carts = TestWorld.Setting<bool>("Vehicles", "DeconstructCarts");
             try
             {
                 ships.Value = false;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -54,7 +53,7 @@ namespace QUAVETO.Tests
         public void BearkinPiecesTakeTheirShareOfTheDonorsArmorAndMakeASet()
         {
             Registered();
-            var entry = (ConfigEntry<float>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| BeastArmor.BlackForest") && d.Key == "ArmorPercent")];
+            var entry = TestWorld.Setting<float>("BeastArmor.BlackForest", "ArmorPercent");
             var kept = entry.Value;
             try
             {
@@ -64,7 +63,7 @@ namespace QUAVETO.Tests
                 Assert.Equal(30f, chest.m_armor);
                 Assert.Equal(20f, ObjectDB.instance.GetItemPrefab("ArmorBerserkerChest").GetComponent<ItemDrop>().m_itemData.m_shared.m_armor);
                 Assert.Equal(3, chest.m_setSize);
-                var speed = Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| BeastArmor.BlackForest") && d.Key == "SetRunSpeed")];
+                var speed = TestWorld.Entry("BeastArmor.BlackForest", "SetRunSpeed");
                 Assert.Equal((float)speed.BoxedValue / 100f, ((SE_Stats)chest.m_setStatusEffect).m_speedModifier, 3);
             }
             finally

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -14,29 +13,17 @@ namespace QUAVETO.Tests
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
 
-        public BeastPackTests()
-        {
-            Started.Ensure();
-            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(4343L);
-            _undo.Add(() => Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(0L));
-        }
+        public BeastPackTests() => Started.Ensure();
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }
 
         // The player wears the beastmaster's amulet.
-        private void Beastmaster()
-        {
-            var amulet = new ItemDrop.ItemData { m_quality = 1, m_equipped = true };
-            amulet.m_shared.m_name = "$item_quaveto_class_beastmaster";
-            var inventory = Player.m_localPlayer.GetInventory();
-            inventory.AddItem(amulet);
-            _undo.Add(() => inventory.GetAllItems().Remove(amulet));
-        }
+        private void Beastmaster() => TestWorld.WearAmulet(_undo, "beastmaster");
 
         // A wolf tamed by the player, near it.
         private GameObject Wolf()
@@ -49,7 +36,7 @@ namespace QUAVETO.Tests
             go.AddComponent<Humanoid>().SetTamed(true);
             go.AddComponent<Tameable>();
             go.AddComponent<BeastTag>();
-            go.GetComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, 4343L);
+            go.GetComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, Player.m_localPlayer.GetPlayerID());
             Host.World.Step();
             return go;
         }
@@ -75,7 +62,7 @@ namespace QUAVETO.Tests
 
             // The wolf, summoned again, dies away: its owner reports the essence lost.
             string token = data["quaveto_pack"].Split(';')[4];
-            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "QUAVETO_EssenceLost", 4343L, token);
+            ZRoutedRpc.instance.InvokeRoutedRPC(0L, "QUAVETO_EssenceLost", player.GetPlayerID(), token);
             Assert.Equal(before, data.TryGetValue("quaveto_pack", out var after) ? after : null);
         }
     }

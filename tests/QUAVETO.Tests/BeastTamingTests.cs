@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -19,12 +18,10 @@ namespace QUAVETO.Tests
         {
             Started.Ensure();
             if (MessageHud.instance == null) _made.Add((_hud = new GameObject("MessageHud").AddComponent<MessageHud>()).gameObject);
-            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(4242L);
         }
 
         public void Dispose()
         {
-            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(0L);
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 

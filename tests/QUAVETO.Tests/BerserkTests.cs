@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,7 +11,7 @@ namespace QUAVETO.Tests
     public class BerserkTests : IDisposable
     {
         private readonly ItemDrop.ItemData _amulet = new ItemDrop.ItemData { m_equipped = true, m_quality = 1 };
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly float _health;
 
         public BerserkTests()
@@ -25,16 +24,11 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             Player.m_localPlayer.GetInventory().GetAllItems().Remove(_amulet);
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             Player.m_localPlayer.SetHealth(_health);
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // The player's regen multipliers as the game works them out, and the health a hit of 100 takes.
         private static (float Health, float Stamina, float Hit) Numbers()

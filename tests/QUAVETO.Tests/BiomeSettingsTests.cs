@@ -19,7 +19,7 @@ namespace QUAVETO.Tests
         public BiomeSettingsTests()
         {
             Started.Ensure();
-            _weather = (ConfigEntry<string>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Biomes.Swamp"), "Weather")];
+            _weather = TestWorld.Setting<string>("Biomes.Swamp", "Weather");
             _env.m_environments.Add(_rain);
             _env.m_environments.Add(_clear);
             _swamp.m_environments.Add(new EnvEntry { m_environment = "Clear", m_env = _clear });

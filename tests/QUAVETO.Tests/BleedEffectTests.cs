@@ -14,11 +14,7 @@ namespace QUAVETO.Tests
         public BleedEffectTests()
         {
             Started.Ensure();
-            _go = new GameObject("Boar");
-            _go.transform.position = new Vector3(300f, 40f, 7700f);
-            _go.AddComponent<ZNetView>();
-            _go.AddComponent<Humanoid>();
-            Host.World.Step();
+            _go = TestWorld.Creature("Boar", new Vector3(300f, 40f, 7700f)).gameObject;
             // The wound's effect as the Swordsman's talents make it.
             _template = ScriptableObject.CreateInstance<BleedEffect>();
             _template.name = BleedEffect.EffectName;

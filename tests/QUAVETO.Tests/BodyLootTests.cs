@@ -55,12 +55,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void RemainsOfAStarredCreatureGiveMoreOre()
         {
-            var go = new GameObject("IceTroll");
-            _made.Add(go);
-            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(-30f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            var troll = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var troll = TestWorld.Creature("IceTroll", Player.m_localPlayer.transform.position + new Vector3(-30f, 0f, 0f));
+            _made.Add(troll.gameObject);
             Plugin.SetRolledLevel(troll, 6);
             MineRock5 remains = null;
             Collider[] pieces = null;

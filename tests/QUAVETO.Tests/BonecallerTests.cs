@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -13,7 +12,7 @@ namespace QUAVETO.Tests
     {
         private static readonly Vector3 Far = new Vector3(7700f, 40f, -300f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private GameObject _skeleton;
 
         public BonecallerTests()
@@ -35,7 +34,7 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             if (_skeleton != null)
             {
                 ZNetScene.instance.m_prefabs.Remove(_skeleton);
@@ -51,20 +50,12 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        private void Set(string key, object value)
-        {
-            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Bonecaller"), key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string key, object value) => _undo.Add(TestWorld.Set("Bonecaller", key, value));
 
         private Humanoid Creature(string name, Vector3 at)
         {
-            var go = Made(new GameObject(name));
-            go.transform.position = at;
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var creature = TestWorld.Creature(name, at);
+            Made(creature.gameObject);
             return creature;
         }
 

@@ -25,17 +25,12 @@ namespace QUAVETO.Tests
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
-        private static ConfigEntry<int> Setting(string key) =>
-            (ConfigEntry<int>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Bosses.Eikthyr"), key)];
+        private static ConfigEntry<int> Setting(string key) => TestWorld.Setting<int>("Bosses.Eikthyr", key);
 
         private Humanoid Boss()
         {
-            var go = new GameObject("Eikthyr");
-            _made.Add(go);
-            go.AddComponent<ZNetView>();
-            var boss = go.AddComponent<Humanoid>();
-            boss.m_boss = true;
-            Host.World.Step();
+            var boss = TestWorld.Creature("Eikthyr", boss: true);
+            _made.Add(boss.gameObject);
             return boss;
         }
 

@@ -15,15 +15,11 @@ namespace QUAVETO.Tests
         private readonly ItemDrop _wood;
         private readonly Recipe _recipe;
         private readonly Vector3 _at;
-        private readonly long _id;
 
         public ChestCraftingTests()
         {
             Started.Ensure();
             _at = Player.m_localPlayer.transform.position;
-            // The player as a profile names him.
-            _id = Player.m_localPlayer.GetPlayerID();
-            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(4242L);
             _wood = Made(new GameObject("QuavetoTestPlank")).AddComponent<ItemDrop>();
             _wood.m_itemData.m_shared.m_name = "$item_quavetotestplank";
             _wood.m_itemData.m_shared.m_maxStackSize = 100;
@@ -35,7 +31,6 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             Player.m_localPlayer.GetInventory().RemoveItem(_wood.m_itemData.m_shared.m_name, 100, -1, false);
-            Traverse.Create(Player.m_localPlayer).Field("m_playerID").SetValue(_id);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             // The chests counted are looked up again after half a second.
             Host.World.Step(30);
@@ -70,8 +65,7 @@ namespace QUAVETO.Tests
             return chest.GetInventory();
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("CraftFromChests"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("CraftFromChests", key);
 
         private bool CanCraft() => Player.m_localPlayer.HaveRequirementItems(_recipe, false, 1);
 

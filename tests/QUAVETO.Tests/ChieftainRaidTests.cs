@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -14,10 +12,9 @@ namespace QUAVETO.Tests
     {
         private static readonly string[] Keys = { "quaveto_chiefraid", "quaveto_chiefraidday", "defeated_gdking" };
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<IDisposable> _settings = new List<IDisposable>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly long _dayLength;
         private GameObject _troll;
-        private ZNetView _view;
 
         public ChieftainRaidTests()
         {
@@ -29,14 +26,7 @@ namespace QUAVETO.Tests
         {
             EnvMan.instance.m_dayLengthSec = _dayLength;
             foreach (var key in Keys) ZoneSystem.instance.RemoveGlobalKey(key);
-            foreach (var setting in _settings) setting.Dispose();
-            if (_view != null)
-            {
-                var zdo = _view.GetZDO();
-                Player.m_localPlayer.m_nview = null;
-                UnityEngine.Object.Destroy(_view);
-                AccessTools.Method(typeof(ZDOMan), "DestroyZDO").Invoke(ZDOMan.instance, new object[] { zdo });
-            }
+            TestWorld.Undo(_undo);
             if (_troll != null)
             {
                 ZNetScene.instance.m_prefabs.Remove(_troll);
@@ -45,20 +35,7 @@ namespace QUAVETO.Tests
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
-        private sealed class Restore : IDisposable
-        {
-            private readonly Action _undo;
-            public Restore(Action undo) => _undo = undo;
-            public void Dispose() => _undo();
-        }
-
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Raids.Chieftain"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _settings.Add(new Restore(() => entry.Value = before));
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Raids.Chieftain", key, value));
 
         private GameObject Made(GameObject go)
         {
@@ -81,10 +58,11 @@ namespace QUAVETO.Tests
             var land = Made(new GameObject("Land")).AddComponent<Heightmap>();
             land.transform.position = new Vector3(player.transform.position.x, 40f, player.transform.position.z);
             land.m_scale = 4f;
-            // The game's player is a network object whose base value it keeps; the host's has no view of its own.
-            _view = player.gameObject.AddComponent<ZNetView>();
-            player.m_nview = _view;
-            _view.GetZDO().Set(ZDOVars.s_baseValue, 3);
+            // The player is a network object whose base value it keeps.
+            var zdo = player.m_nview.GetZDO();
+            int baseValue = zdo.GetInt(ZDOVars.s_baseValue);
+            zdo.Set(ZDOVars.s_baseValue, 3);
+            _undo.Add(() => zdo.Set(ZDOVars.s_baseValue, baseValue));
             ZoneSystem.instance.SetGlobalKey("defeated_gdking");
             Set("Presets", StarTiers.PresetName);
             Set("FirstDay", 1);

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -42,7 +41,7 @@ namespace QUAVETO.Tests
             var wolf = Creature("Wolf");
             var summon = Creature("Greydwarf");
             summon.GetComponent<ZNetView>().GetZDO().Set(Chieftains.ZdoSummonOf, chief.GetComponent<ZNetView>().GetZDO().m_uid.ToString());
-            var hostile = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Chieftains"), "HostileToCreatures")];
+            var hostile = TestWorld.Setting<bool>("Chieftains", "HostileToCreatures");
             var kept = hostile.Value;
             try
             {

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -16,7 +15,7 @@ namespace QUAVETO.Tests
     public class CommandTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly bool _cheat = Terminal.m_cheat;
 
         public CommandTests() => Started.Ensure();
@@ -25,12 +24,7 @@ namespace QUAVETO.Tests
         {
             if (Terminal.m_cheat != _cheat) Host.World.Run("devcommands");
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
-            foreach (var prefab in _vanilla)
-            {
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                ObjectDB.instance.m_items.Remove(prefab);
-            }
+            TestWorld.Undo(_undo);
             Host.World.Step();
         }
 
@@ -49,23 +43,7 @@ namespace QUAVETO.Tests
         }
 
         // A vanilla prefab the host lacks, plain, asleep under an inactive holder as the game keeps it.
-        private GameObject Vanilla(string name, params Type[] components)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            _made.Add(holder);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            foreach (var type in components) prefab.AddComponent(type);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
-            _vanilla.Add(prefab);
-            return prefab;
-        }
-
-        // The game's prefabs are there again: the mod's registrations that wait for donors run.
-        private static void PrefabsAvailable() =>
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        private GameObject Vanilla(string name, params Type[] components) => TestWorld.Vanilla(_undo, name, components);
 
         // The scene wakes with the prefabs it knows now, as on a world load.
         private static void SceneAwake() =>
@@ -83,12 +61,8 @@ namespace QUAVETO.Tests
         // A creature of this name 6 m ahead.
         private Character Spawn(string name)
         {
-            var go = new GameObject(name);
-            _made.Add(go);
-            go.transform.position = Me + new Vector3(0f, 0f, 6f);
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var creature = TestWorld.Creature(name, Me + new Vector3(0f, 0f, 6f));
+            _made.Add(creature.gameObject);
             return creature;
         }
 
@@ -171,7 +145,7 @@ namespace QUAVETO.Tests
         public void BonecallerComesTwentyMetresAway()
         {
             Vanilla("Skeleton_Poison", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
-            PrefabsAvailable();
+            TestWorld.PrefabsAvailable();
             Cheats(true);
             Assert.Equal("Error: no chieftain in this biome", Run("g3a3bonecaller chief").Single());
             var before = Character.GetAllCharacters().ToList();
@@ -221,7 +195,7 @@ namespace QUAVETO.Tests
             Vanilla("Hammer", typeof(ItemDrop));
             Vanilla("guard_stone", typeof(ZNetView), typeof(Piece));
             Vanilla("sign", typeof(ZNetView), typeof(Piece));
-            PrefabsAvailable();
+            TestWorld.PrefabsAvailable();
             Cheats(true);
             var inventory = Player.m_localPlayer.GetInventory();
             try
@@ -240,7 +214,7 @@ namespace QUAVETO.Tests
         public void GemGivesTheNamedGemWithCheatsOn()
         {
             Vanilla("Ruby", typeof(ItemDrop));
-            PrefabsAvailable();
+            TestWorld.PrefabsAvailable();
             var inventory = Player.m_localPlayer.GetInventory();
             var gem = Gems.All.First();
             Assert.NotNull(gem.Item);

@@ -12,19 +12,7 @@ namespace QUAVETO.Tests
     {
         public CreatureFactorTests() => Started.Ensure();
 
-        private static Humanoid Creature(string name)
-        {
-            var go = new GameObject(name);
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
-            return creature;
-        }
-
         private static ZDO Zdo(Character creature) => creature.GetComponent<ZNetView>().GetZDO();
-
-        private static ConfigEntryBase Entry(string section, string key) =>
-            Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
 
         // The game sets up the creature's max health and starts one of its swings.
         private static (float Health, float Damage) Numbers(Humanoid creature)
@@ -69,12 +57,12 @@ namespace QUAVETO.Tests
         [Fact]
         public void FortressWardensTakeTheirHealthAndDamagePercent()
         {
-            var creature = Creature("Skeleton");
+            var creature = TestWorld.Creature("Skeleton");
             try
             {
                 Zdo(creature).Set(Fortress.ZdoBoss, 1);
-                var (health, damage) = Ratio(creature, (Entry("Fortress", "MiniBossHealthPercent"), 100f, 300f),
-                    (Entry("Fortress", "MiniBossDamagePercent"), 100f, 200f));
+                var (health, damage) = Ratio(creature, (TestWorld.Entry("Fortress", "MiniBossHealthPercent"), 100f, 300f),
+                    (TestWorld.Entry("Fortress", "MiniBossDamagePercent"), 100f, 200f));
                 Assert.Equal(3f, health, 3);
                 Assert.Equal(2f, damage, 3);
             }
@@ -87,12 +75,12 @@ namespace QUAVETO.Tests
         [Fact]
         public void CreaturesTakeTheirHomeBiomesHealthAndDamage()
         {
-            var creature = Creature("Draugr");
+            var creature = TestWorld.Creature("Draugr");
             try
             {
                 Zdo(creature).Set(BiomeSettings.ZdoBiome, (int)Heightmap.Biome.Swamp);
-                var (health, damage) = Ratio(creature, (Entry("Biomes.Swamp", "HealthPercent"), 100, 200),
-                    (Entry("Biomes.Swamp", "DamagePercent"), 100, 150));
+                var (health, damage) = Ratio(creature, (TestWorld.Entry("Biomes.Swamp", "HealthPercent"), 100, 200),
+                    (TestWorld.Entry("Biomes.Swamp", "DamagePercent"), 100, 150));
                 Assert.Equal(2f, health, 3);
                 Assert.Equal(1.5f, damage, 3);
             }
@@ -105,12 +93,12 @@ namespace QUAVETO.Tests
         [Fact]
         public void PlayersOnlineRaiseCreatureHealthAndDamage()
         {
-            var creature = Creature("Greydwarf");
+            var creature = TestWorld.Creature("Greydwarf");
             int players = ZNet.instance.GetNrOfPlayers();
             try
             {
-                var (health, damage) = Ratio(creature, (Entry("Multiplayer", "MinPlayers"), 1, 1),
-                    (Entry("Multiplayer", "HealthPercentPerPlayer"), 0f, 100f), (Entry("Multiplayer", "DamagePercentPerPlayer"), 0f, 50f));
+                var (health, damage) = Ratio(creature, (TestWorld.Entry("Multiplayer", "MinPlayers"), 1, 1),
+                    (TestWorld.Entry("Multiplayer", "HealthPercentPerPlayer"), 0f, 100f), (TestWorld.Entry("Multiplayer", "DamagePercentPerPlayer"), 0f, 50f));
                 Assert.True(players > 0);
                 Assert.Equal(1f + players, health, 3);
                 Assert.Equal(1f + 0.5f * players, damage, 3);
@@ -124,11 +112,11 @@ namespace QUAVETO.Tests
         [Fact]
         public void BossesTakeTheirOwnSectionsHealthAndDamage()
         {
-            var boss = Creature("Eikthyr");
+            var boss = TestWorld.Creature("Eikthyr");
             try
             {
-                var (health, damage) = Ratio(boss, (Entry("Bosses.Eikthyr", "HealthPercent"), 100, 400),
-                    (Entry("Bosses.Eikthyr", "DamagePercent"), 100, 250));
+                var (health, damage) = Ratio(boss, (TestWorld.Entry("Bosses.Eikthyr", "HealthPercent"), 100, 400),
+                    (TestWorld.Entry("Bosses.Eikthyr", "DamagePercent"), 100, 250));
                 Assert.Equal(4f, health, 3);
                 Assert.Equal(2.5f, damage, 3);
             }
@@ -142,13 +130,13 @@ namespace QUAVETO.Tests
         public void DefeatedBossesGrowTheWorldsCreatures()
         {
             ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
-            var creature = Creature("Greydwarf");
+            var creature = TestWorld.Creature("Greydwarf");
             try
             {
                 // The count of bosses defeated is read again once a second.
                 Host.World.Step(60);
-                var (health, damage) = Ratio(creature, (Entry("WorldGrowth", "HealthPercentPerBoss"), 0f, 100f),
-                    (Entry("WorldGrowth", "DamagePercentPerBoss"), 0f, 50f));
+                var (health, damage) = Ratio(creature, (TestWorld.Entry("WorldGrowth", "HealthPercentPerBoss"), 0f, 100f),
+                    (TestWorld.Entry("WorldGrowth", "DamagePercentPerBoss"), 0f, 50f));
                 Assert.Equal(2f, health, 3);
                 Assert.Equal(1.5f, damage, 3);
             }
@@ -163,16 +151,16 @@ namespace QUAVETO.Tests
         [Fact]
         public void ArmoredCreaturesGainHealthAndAWarlordsAuraDamage()
         {
-            var armored = Creature("Greydwarf");
-            var warlord = Creature("Greydwarf_Elite");
+            var armored = TestWorld.Creature("Greydwarf");
+            var warlord = TestWorld.Creature("Greydwarf_Elite");
             try
             {
                 Zdo(armored).Set(Affixes.ZdoAffix, (int)Affix.Armored);
                 Zdo(warlord).Set(Affixes.ZdoAffix, (int)Affix.Warlord);
                 // The Warlords around are looked up again once a second.
                 Host.World.Step(60);
-                var (health, damage) = Ratio(armored, (Entry("Affixes.Armored", "HealthPercent"), 0, 200),
-                    (Entry("Affixes.Warlord", "AuraDamagePercent"), 0f, 100f));
+                var (health, damage) = Ratio(armored, (TestWorld.Entry("Affixes.Armored", "HealthPercent"), 0, 200),
+                    (TestWorld.Entry("Affixes.Warlord", "AuraDamagePercent"), 0f, 100f));
                 Assert.Equal(3f, health, 3);
                 Assert.Equal(2f, damage, 3);
             }
@@ -185,12 +173,12 @@ namespace QUAVETO.Tests
         [Fact]
         public void ChieftainsTakeTheirKindsHealthAndDamage()
         {
-            var chieftain = Creature("Troll");
+            var chieftain = TestWorld.Creature("Troll");
             try
             {
                 Zdo(chieftain).Set(Chieftains.ZdoKind, "BlackForest");
-                var (health, damage) = Ratio(chieftain, (Entry("Chieftains.BlackForest", "HealthPercent"), 100f, 300f),
-                    (Entry("Chieftains.BlackForest", "DamagePercent"), 100f, 200f));
+                var (health, damage) = Ratio(chieftain, (TestWorld.Entry("Chieftains.BlackForest", "HealthPercent"), 100f, 300f),
+                    (TestWorld.Entry("Chieftains.BlackForest", "DamagePercent"), 100f, 200f));
                 Assert.Equal(3f, health, 3);
                 Assert.Equal(2f, damage, 3);
             }
@@ -203,12 +191,12 @@ namespace QUAVETO.Tests
         [Fact]
         public void SpecialRaidMiniBossesTakeTheirHealthAndDamage()
         {
-            var boss = Creature("Troll");
+            var boss = TestWorld.Creature("Troll");
             try
             {
                 Zdo(boss).Set(SpecialRaids.ZdoRaidBoss, true);
-                var (health, damage) = Ratio(boss, (Entry("Raids.Special", "HealthPercent"), 100f, 500f),
-                    (Entry("Raids.Special", "DamagePercent"), 100f, 300f));
+                var (health, damage) = Ratio(boss, (TestWorld.Entry("Raids.Special", "HealthPercent"), 100f, 500f),
+                    (TestWorld.Entry("Raids.Special", "DamagePercent"), 100f, 300f));
                 Assert.Equal(5f, health, 3);
                 Assert.Equal(3f, damage, 3);
             }
@@ -221,14 +209,14 @@ namespace QUAVETO.Tests
         [Fact]
         public void BeastmastersBeastsGrowPastTheTamedCapAndByTheirBoostAndShare()
         {
-            var beast = Creature("Wolf");
+            var beast = TestWorld.Creature("Wolf");
             try
             {
                 beast.SetTamed(true);
                 Zdo(beast).Set(BeastTaming.BeastKey, 1);
                 Plugin.SetBeastLevel(beast, StarTiers.TamedMaxStars.Value + 4);
-                var (health, damage) = Ratio(beast, (Entry("Beastmaster", "HealthPerStarAboveCap"), 0f, 2f),
-                    (Entry("Beastmaster", "DamagePerStarAboveCap"), 0f, 1f));
+                var (health, damage) = Ratio(beast, (TestWorld.Entry("Beastmaster", "HealthPerStarAboveCap"), 0f, 2f),
+                    (TestWorld.Entry("Beastmaster", "DamagePerStarAboveCap"), 0f, 1f));
                 Assert.True(health > 1.1f);
                 Assert.True(damage > 1.1f);
 
@@ -251,8 +239,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void TamingLowersStarsToTheTamedCapAndTamedHealthHasACeiling()
         {
-            var creature = Creature("Boar");
-            var ceiling = Entry("Beastmaster", "TamedMaxHealth");
+            var creature = TestWorld.Creature("Boar");
+            var ceiling = TestWorld.Entry("Beastmaster", "TamedMaxHealth");
             var kept = ceiling.BoxedValue;
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -12,7 +11,7 @@ namespace QUAVETO.Tests
     {
         private readonly AbilityClass _class;
         private readonly ItemDrop.ItemData _amulet = new ItemDrop.ItemData { m_equipped = true, m_quality = 1 };
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly Dictionary<string, string> _saved;
 
         public CrossbowTalentsTests()
@@ -30,19 +29,14 @@ namespace QUAVETO.Tests
             Set("Talents", "CombatSeconds", 0f);
             ClassTalents.Reset(_class, out _);
             Player.m_localPlayer.GetInventory().GetAllItems().Remove(_amulet);
-            foreach (var (entry, value) in Enumerable.Reverse(_kept)) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             var data = Player.m_localPlayer.m_customData;
             data.Clear();
             foreach (var pair in _saved) data[pair.Key] = pair.Value;
             Host.World.Step(30);
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         private static ItemDrop.ItemData Weapon(Skills.SkillType skill)
         {

@@ -1,6 +1,3 @@
-using System.Reflection;
-using BepInEx.Configuration;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -13,20 +10,7 @@ namespace QUAVETO.Tests
         public CrossbowsTests() => Started.Ensure();
 
         // An item of the game, known to ObjectDB and ZNetScene.
-        private static ItemDrop Item(string name)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(name);
-            if (item != null) return item.GetComponent<ItemDrop>();
-            item = new GameObject(name);
-            var drop = item.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
-            return drop;
-        }
-
-        // The game's prefabs are there again: the mod's registrations that wait for donors run.
-        private static void PrefabsAvailable() =>
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        private static ItemDrop Item(string name) => TestWorld.KnownItem(name).GetComponent<ItemDrop>();
 
         [Fact]
         public void TheWoodenCrossbowTakesItsPierceAndTheArbalestsChopShare()
@@ -41,11 +25,11 @@ namespace QUAVETO.Tests
                 "WolfPelt", "WolfFang", "BlackMetal", "LinenThread", "Feathers", "Obsidian", "Needle", "Upgrader0Weapon", "Upgrader1Weapon",
                 "Upgrader2Weapon", "Upgrader3Weapon", "Upgrader4Weapon" })
                 Item(name);
-            PrefabsAvailable();
+            TestWorld.PrefabsAvailable();
 
             var wood = ObjectDB.instance.GetItemPrefab("QUAVETO_CrossbowWood").GetComponent<ItemDrop>().m_itemData.m_shared;
             Assert.Equal(0.5f, wood.m_damages.m_chop / wood.m_damages.m_pierce, 3);
-            var damage = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Crossbows"), "WoodDamage")];
+            var damage = TestWorld.Setting<float>("Crossbows", "WoodDamage");
             float kept = damage.Value, pierce = wood.m_damages.m_pierce;
             damage.Value = kept * 2f;
             try

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
@@ -12,7 +11,7 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class CustomFoodsTests : IDisposable
     {
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly List<Recipe> _recipes = new List<Recipe>();
 
         public CustomFoodsTests() => Started.Ensure();
@@ -20,34 +19,13 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             foreach (var recipe in _recipes) ObjectDB.instance.m_recipes.Remove(recipe);
-            foreach (var prefab in _vanilla)
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-            }
+            TestWorld.Undo(_undo);
         }
 
-        private static ConfigEntry<bool> Setting(string key) =>
-            (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Foods"), key)];
+        private static ConfigEntry<bool> Setting(string key) => TestWorld.Setting<bool>("Foods", key);
 
         // A prefab of the game, asleep under an inactive holder; items join ObjectDB too.
-        private GameObject Vanilla(string name, Type component)
-        {
-            var known = PrefabManager.Instance.GetPrefab(name);
-            if (known != null) return known;
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            prefab.AddComponent(component);
-            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            _vanilla.Add(prefab);
-            _vanilla.Add(holder);
-            return prefab;
-        }
+        private GameObject Vanilla(string name, Type component) => PrefabManager.Instance.GetPrefab(name) ?? TestWorld.Vanilla(_undo, name, component);
 
         private static ItemDrop.ItemData.SharedData Food(string prefab) =>
             ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared;
@@ -61,7 +39,7 @@ namespace QUAVETO.Tests
             foreach (var donor in new[] { "Lingondricka", "VikingCupcakeUncooked", "VikingCupcake", "Sausages" })
                 Vanilla(donor, typeof(ItemDrop));
             Vanilla("piece_oven", typeof(CookingStation));
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            TestWorld.PrefabsAvailable();
             var cauldron = Vanilla("piece_cauldron", typeof(CraftingStation)).GetComponent<CraftingStation>();
             var sausages = ScriptableObject.CreateInstance<Recipe>();
             sausages.m_item = ObjectDB.instance.GetItemPrefab("Sausages").GetComponent<ItemDrop>();

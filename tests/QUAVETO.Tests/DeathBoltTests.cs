@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -13,23 +11,13 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class DeathBoltTests : IDisposable
     {
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public DeathBoltTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            foreach (var prefab in _vanilla)
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-            }
-        }
+        public void Dispose() => TestWorld.Undo(_undo);
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("DeathBolt"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("DeathBolt", key);
 
         // The game's items the bolt is made from and of; then the mod's registering that waits for them.
         private void Registered()
@@ -37,17 +25,10 @@ namespace QUAVETO.Tests
             foreach (var name in new[] { "BoltCarapace", "Blackwood", "YggdrasilWood", "CelestialFeather" })
             {
                 if (ObjectDB.instance.GetItemPrefab(name) != null) continue;
-                var holder = new GameObject("Prefabs");
-                holder.SetActive(false);
-                var item = new GameObject(name);
-                item.transform.SetParent(holder.transform);
-                item.AddComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-                ObjectDB.instance.m_items.Add(item);
-                ZNetScene.instance.m_prefabs.Add(item);
-                _vanilla.Add(holder);
-                _vanilla.Add(item);
+                var item = TestWorld.Vanilla(_undo, name, typeof(ItemDrop));
+                item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             }
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            TestWorld.PrefabsAvailable();
         }
 
         [Fact]

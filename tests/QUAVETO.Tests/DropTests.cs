@@ -22,10 +22,6 @@ namespace QUAVETO.Tests
 
         private static ConfigFile Config => Plugin.Instance.Config;
 
-        // A setting by its own section and key (the start files each section under its category).
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Config[Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-
         // A piece of the game's land of one biome around the world's centre.
         private void Land(Heightmap.Biome biome)
         {
@@ -36,26 +32,10 @@ namespace QUAVETO.Tests
 
         private Humanoid Creature(string name, int level, bool boss = false)
         {
-            var go = new GameObject(name);
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            creature.m_boss = boss;
-            Host.World.Step();
+            var creature = TestWorld.Creature(name, boss: boss);
             Plugin.SetRolledLevel(creature, level);
-            _made.Add(go);
+            _made.Add(creature.gameObject);
             return creature;
-        }
-
-        // An item of the game, known to ObjectDB and ZNetScene.
-        private static GameObject Item(string name)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(name);
-            if (item != null) return item;
-            item = new GameObject(name);
-            item.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
-            return item;
         }
 
         // The idols of the game and the donors of the mod's gems and boss gear; then the mod's own registering.
@@ -63,11 +43,11 @@ namespace QUAVETO.Tests
         {
             for (int tier = 0; tier < 8; tier++)
             {
-                Item("Upgrader" + tier + "Weapon");
-                Item("Upgrader" + tier + "Armor");
+                TestWorld.KnownItem("Upgrader" + tier + "Weapon");
+                TestWorld.KnownItem("Upgrader" + tier + "Armor");
             }
             foreach (var donor in new[] { "Ruby", "CrossbowRipperNature", "MaceSilver", "CapeWolf", "HelmetRoot", "ArmorRootChest", "ArmorRootLegs" })
-                Item(donor);
+                TestWorld.KnownItem(donor);
             Gems.Register();
             BossGear.Register();
         }
@@ -75,7 +55,7 @@ namespace QUAVETO.Tests
         private static List<KeyValuePair<GameObject, int>> Drops(Character creature, params string[] items)
         {
             var drops = creature.gameObject.AddComponent<CharacterDrop>();
-            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = Item(item) });
+            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = TestWorld.KnownItem(item) });
             return drops.GenerateDropList();
         }
 
@@ -88,7 +68,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void BiomeAndAffixLootMultiplyACreaturesDropsUpToTheCap()
         {
-            var biome = Setting<int>("Biomes.Mistlands", "LootPercent");
+            var biome = TestWorld.Setting<int>("Biomes.Mistlands", "LootPercent");
             var armored = Affixes.Of(Affix.Armored).LootPercent;
             int biomeBefore = biome.Value, armoredBefore = armored.Value;
             float cap = StarTiers.MaxLootMultiplier.Value;
@@ -115,7 +95,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void BossesTakeTheBossMultiplierTimesTheirLootPercent()
         {
-            var percent = Setting<int>("Bosses.Eikthyr", "LootPercent");
+            var percent = TestWorld.Setting<int>("Bosses.Eikthyr", "LootPercent");
             int percentBefore = percent.Value;
             float multiplier = StarTiers.BossLootMultiplier.Value;
             percent.Value = 300;
@@ -137,8 +117,8 @@ namespace QUAVETO.Tests
         public void BossesDropTheirIdolsGemsAndGearOnTopOfTheirLoot()
         {
             Registered();
-            var idols = Setting<string>("BossIdols", "gd_king");
-            var gems = Setting<string>("BossGems", "gd_king");
+            var idols = TestWorld.Setting<string>("BossIdols", "gd_king");
+            var gems = TestWorld.Setting<string>("BossGems", "gd_king");
             var gear = Config.Keys.Where(d => d.Section.EndsWith("| BossGear") && d.Key.EndsWith("ChancePercent")).Select(d => (ConfigEntry<float>)Config[d]).ToList();
             string idolsBefore = idols.Value, gemsBefore = gems.Value;
             var gearBefore = gear.Select(g => g.Value).ToList();
@@ -193,8 +173,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void GolemsAndMistCreaturesDropTheirExtrasByStars()
         {
-            Item("Silver");
-            Item("Sap");
+            TestWorld.KnownItem("Silver");
+            TestWorld.KnownItem("Sap");
             Land(Heightmap.Biome.Mistlands);
             Assert.InRange(Count(Drops(Creature("StoneGolem", 3)), n => n == "Silver"), 4, 8);
             Assert.InRange(Count(Drops(Creature("DvergerMage", 3)), n => n == "Sap"), 6, 8);

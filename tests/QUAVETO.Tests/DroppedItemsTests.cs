@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -38,7 +37,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void ItemsOlderThanTheSetMinutesVanishButPiecesStay()
         {
-            var minutes = (ConfigEntry<int>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("DroppedItems"), "CleanupMinutes")];
+            var minutes = TestWorld.Setting<int>("DroppedItems", "CleanupMinutes");
             int kept = minutes.Value;
             minutes.Value = 10;
             try

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
@@ -13,34 +11,16 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class DvergrStaffTests : IDisposable
     {
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public DvergrStaffTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            foreach (var prefab in _vanilla)
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-            }
-        }
+        public void Dispose() => TestWorld.Undo(_undo);
 
         // A prefab of the game the mod copies, asleep under an inactive holder; items join ObjectDB too.
         private void Vanilla(string name, params Type[] components)
         {
-            if (PrefabManager.Instance.GetPrefab(name) != null) return;
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            foreach (var type in components) prefab.AddComponent(type);
-            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            _vanilla.Add(prefab);
-            _vanilla.Add(holder);
+            if (PrefabManager.Instance.GetPrefab(name) == null) TestWorld.Vanilla(_undo, name, components);
         }
 
         [Fact]
@@ -51,9 +31,9 @@ namespace QUAVETO.Tests
             foreach (var creature in new[] { "Skeleton_Friendly", "Dverger", "DvergerMageSupport" })
                 Vanilla(creature, typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
             Vanilla("staff_skeleton_spawn", typeof(SpawnAbility));
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            TestWorld.PrefabsAvailable();
             var spawner = PrefabManager.Instance.GetPrefab("QUAVETO_StaffDvergr_spawn").GetComponent<SpawnAbility>();
-            var percent = (ConfigEntry<int>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("DvergrStaff"), "HealerPercent")];
+            var percent = TestWorld.Setting<int>("DvergrStaff", "HealerPercent");
             int kept = percent.Value;
             try
             {

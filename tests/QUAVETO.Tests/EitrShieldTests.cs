@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -30,7 +29,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheShieldLastsItsSecondsAndARecastPutsUpAFreshOne()
         {
-            var seconds = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Mage"), "EitrShieldSeconds")];
+            var seconds = TestWorld.Setting<float>("Abilities.Mage", "EitrShieldSeconds");
             float kept = seconds.Value;
             seconds.Value = 30f;
             try

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -29,19 +28,13 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             Player.m_localPlayer.transform.position = _home;
             // The next sample starts from home again.
             Host.World.Step(60);
         }
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Explorer"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Explorer", key, value));
 
         private static float Level => Player.m_localPlayer.GetSkills().GetSkillLevel(Explorer.Skill);
 

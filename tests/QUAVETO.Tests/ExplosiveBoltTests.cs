@@ -34,8 +34,7 @@ namespace QUAVETO.Tests
             _burn.AddFireDamage(hit.m_damage.m_fire);
         }
 
-        private static ConfigEntry<float> Setting(string key) =>
-            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Crossbowman"), key)];
+        private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("Abilities.Crossbowman", key);
 
         private SE_Burning Hit(HitData.HitType type)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -25,9 +24,6 @@ namespace QUAVETO.Tests
             }
             foreach (var recipe in _recipes) ObjectDB.instance.m_recipes.Remove(recipe);
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
 
         private ItemDrop Item(string name, bool recipe)
         {
@@ -54,8 +50,8 @@ namespace QUAVETO.Tests
             feast.m_foodBurnTime = 3000f;
             var material = Item("FeastMeadows_Material", true);
             var vanilla = _recipes[0].m_resources;
-            var health = Setting<float>("Feasts.Meadows", "Health");
-            var enabled = Setting<bool>("Feasts.Meadows", "Enabled");
+            var health = TestWorld.Setting<float>("Feasts.Meadows", "Health");
+            var enabled = TestWorld.Setting<bool>("Feasts.Meadows", "Enabled");
             float kept = health.Value;
             try
             {
@@ -66,7 +62,7 @@ namespace QUAVETO.Tests
                 Item("SpiceForests", false);
                 health.Value = 51f;
                 Assert.Equal(51f, feast.m_food);
-                Assert.Equal(Setting<float>("Feasts.Meadows", "Minutes").Value * 60f, feast.m_foodBurnTime);
+                Assert.Equal(TestWorld.Setting<float>("Feasts.Meadows", "Minutes").Value * 60f, feast.m_foodBurnTime);
                 Assert.Equal(new[] { "MinceMeatSauce", "BoarJerky", "QUAVETO_HoneyGlazedHam", "SpiceForests" },
                     _recipes[0].m_resources.Select(r => r.m_resItem.name));
                 enabled.Value = false;

@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
@@ -49,14 +47,14 @@ namespace QUAVETO.Tests
             {
                 Chest("piece_chest", 1000f);
                 Chest("piece_chest_wood", 200f);
-                typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+                TestWorld.PrefabsAvailable();
             }
             var chest = PrefabManager.Instance.GetPrefab(FineWoodChest.PrefabName);
             var container = chest.GetComponent<Container>();
             Assert.Equal((5, 3), (container.m_width, container.m_height));
             Assert.Equal(400f, chest.GetComponent<WearNTear>().m_health);
 
-            var enabled = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("FineWoodChest"), "Enabled")];
+            var enabled = TestWorld.Setting<bool>("FineWoodChest", "Enabled");
             enabled.Value = false;
             try
             {

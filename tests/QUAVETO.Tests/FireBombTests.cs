@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -37,7 +36,7 @@ namespace QUAVETO.Tests
         {
             _go.AddComponent<ZNetView>();
             var target = _go.AddComponent<Humanoid>();
-            var seconds = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Crossbowman"), "FireBombBurnSeconds")];
+            var seconds = TestWorld.Setting<float>("Abilities.Crossbowman", "FireBombBurnSeconds");
             float kept = seconds.Value;
             seconds.Value = 7f;
             try

@@ -24,8 +24,7 @@ namespace QUAVETO.Tests
             }
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Food"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Food", key);
 
         // A food of the game with ten minutes of burn time, known to ObjectDB.
         private ItemDrop Food(string name)

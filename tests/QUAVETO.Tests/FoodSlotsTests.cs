@@ -15,7 +15,7 @@ namespace QUAVETO.Tests
         public FoodSlotsTests()
         {
             Started.Ensure();
-            _slots = Setting<int>("Food", "Slots");
+            _slots = TestWorld.Setting<int>("Food", "Slots");
             _kept = _slots.Value;
         }
 
@@ -25,9 +25,6 @@ namespace QUAVETO.Tests
             Player.m_localPlayer.GetFoods().Clear();
             Host.World.Step();
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
 
         private static ItemDrop.ItemData Food(int index)
         {
@@ -58,8 +55,8 @@ namespace QUAVETO.Tests
         public void FourthAndFifthFoodsGiveTheirShare()
         {
             var player = Player.m_localPlayer;
-            var penalty4 = Setting<int>("Food", "Slot4Penalty");
-            var penalty5 = Setting<int>("Food", "Slot5Penalty");
+            var penalty4 = TestWorld.Setting<int>("Food", "Slot4Penalty");
+            var penalty5 = TestWorld.Setting<int>("Food", "Slot5Penalty");
             var kept = (penalty4.Value, penalty5.Value);
             _slots.Value = 5;
             penalty4.Value = 50;

@@ -18,7 +18,7 @@ namespace QUAVETO.Tests
         public ForgeLimitsTests()
         {
             Started.Ensure();
-            _scheme = Setting<GearDamage>("Difficulty", "GearDamage");
+            _scheme = TestWorld.Setting<GearDamage>("Difficulty", "GearDamage");
             _kept = _scheme.Value;
         }
 
@@ -27,9 +27,6 @@ namespace QUAVETO.Tests
             _scheme.Value = _kept;
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
 
         private ItemDrop Item(string name)
         {
@@ -54,7 +51,7 @@ namespace QUAVETO.Tests
         {
             var recipe = Refined("Upgrader2Weapon", out _);
             var player = Player.m_localPlayer;
-            var caps = Setting<string>("ForgeOfPotential", "MaxLevelByTier");
+            var caps = TestWorld.Setting<string>("ForgeOfPotential", "MaxLevelByTier");
             var kept = caps.Value;
             caps.Value = "15, 20, 25, 30";
             try

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -62,7 +61,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void AWardenLoadsLargerAndNamedAsOne()
         {
-            var scale = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Fortress"), "MiniBossScalePercent")];
+            var scale = TestWorld.Setting<float>("Fortress", "MiniBossScalePercent");
             var kept = scale.Value;
             scale.Value = 150f;
             try

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -46,7 +45,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void CraftedGearFollowsTheSchemeAtOnceAndComesBack()
         {
-            var scheme = (ConfigEntry<GearDamage>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Difficulty"), "GearDamage")];
+            var scheme = TestWorld.Setting<GearDamage>("Difficulty", "GearDamage");
             var kept = scheme.Value;
             var sword = Sword();
             try

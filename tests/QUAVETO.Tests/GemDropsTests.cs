@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using BepInEx.Configuration;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -28,7 +25,7 @@ namespace QUAVETO.Tests
                 ZNetScene.instance.m_prefabs.Add(ruby);
                 _ruby = ruby;
             }
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            TestWorld.PrefabsAvailable();
         }
 
         public void Dispose()
@@ -55,7 +52,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void TreasureChestsHoldOneGemByTheChanceAndOtherChestsNone()
         {
-            var chance = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Gems"), "VanillaChestChancePercent")];
+            var chance = TestWorld.Setting<float>("Gems", "VanillaChestChancePercent");
             var kept = chance.Value;
             try
             {

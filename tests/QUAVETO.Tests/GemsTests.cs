@@ -25,8 +25,7 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| Gems") && d.Key == key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Gems", key);
 
         // The gem items, made once the game's ruby is there.
         private static Gems.Gem Gem(string id)

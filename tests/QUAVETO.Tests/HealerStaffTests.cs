@@ -1,6 +1,4 @@
-using System.Reflection;
 using BepInEx.Configuration;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -12,22 +10,6 @@ namespace QUAVETO.Tests
     {
         public HealerStaffTests() => Started.Ensure();
 
-        // An item of the game, known to ObjectDB and ZNetScene.
-        private static GameObject Item(string name)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(name);
-            if (item != null) return item;
-            item = new GameObject(name);
-            item.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
-            return item;
-        }
-
-        // The game's prefabs are there again: the mod's registrations that wait for donors run.
-        private static void PrefabsAvailable() =>
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-
         private static float CastCost(ItemDrop.ItemData.SharedData staff, int quality)
         {
             var attack = new Attack();
@@ -38,15 +20,15 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheCastsHealthCostGrowsWithTheStaffsLevelUpToItsMost()
         {
-            foreach (var name in new[] { "StaffShield", "YggdrasilWood", "Eitr", "RoyalJelly", "TrophyDvergr" }) Item(name);
-            Item("DvergerStaffHeal").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
+            foreach (var name in new[] { "StaffShield", "YggdrasilWood", "Eitr", "RoyalJelly", "TrophyDvergr" }) TestWorld.KnownItem(name);
+            TestWorld.KnownItem("DvergerStaffHeal").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
             if (ZNetScene.instance.GetPrefab("DvergerStaffHeal_aoe") == null)
             {
                 var aoe = new GameObject("DvergerStaffHeal_aoe");
                 aoe.AddComponent<Aoe>();
                 ZNetScene.instance.m_prefabs.Add(aoe);
             }
-            PrefabsAvailable();
+            TestWorld.PrefabsAvailable();
             var staff = ObjectDB.instance.GetItemPrefab("QUAVETO_StaffHealing").GetComponent<ItemDrop>().m_itemData.m_shared;
             ConfigEntry<float> cost = Setting("HealthCost"), perLevel = Setting("HealthCostPerLevel"), most = Setting("MaxHealthCost");
             var kept = (cost.Value, perLevel.Value, most.Value);
@@ -63,7 +45,6 @@ namespace QUAVETO.Tests
             }
         }
 
-        private static ConfigEntry<float> Setting(string key) =>
-            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("HealerStaff"), key)];
+        private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("HealerStaff", key);
     }
 }

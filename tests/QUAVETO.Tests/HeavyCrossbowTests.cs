@@ -1,5 +1,4 @@
 using System.Reflection;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -16,7 +15,7 @@ namespace QUAVETO.Tests
         public void TheHeavyCrossbowShootsOnlyFromTheGround()
         {
             var player = Player.m_localPlayer;
-            var entry = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("HeavyCrossbow"), "GroundOnly")];
+            var entry = TestWorld.Setting<bool>("HeavyCrossbow", "GroundOnly");
             var kept = entry.Value;
             var crossbow = new ItemDrop.ItemData();
             crossbow.m_shared.m_name = "$item_quaveto_crossbowheavy";

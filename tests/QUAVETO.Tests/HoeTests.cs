@@ -1,5 +1,4 @@
 using System;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -40,7 +39,7 @@ namespace QUAVETO.Tests
             var cutter = new GameObject("piece_stonecutter").AddComponent<CraftingStation>();
             piece.m_resources = new[] { stone };
             piece.m_craftingStation = cutter;
-            var free = (ConfigEntry<bool>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Hoe"), "FreePavedRoad")];
+            var free = TestWorld.Setting<bool>("Hoe", "FreePavedRoad");
             var kept = free.Value;
             try
             {

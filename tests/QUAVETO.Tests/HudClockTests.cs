@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
-using BepInEx.Configuration;
 using TMPro;
 using UnityEngine;
 using Xunit;
@@ -22,13 +21,10 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-
         [Fact]
         public void TheMapShowsTheTimeAndDayUnderTheBiomeName()
         {
-            var setting = Setting<bool>("Hud", "Clock");
+            var setting = TestWorld.Setting<bool>("Hud", "Clock");
             var kept = setting.Value;
             var biome = new GameObject("BiomeName", typeof(RectTransform));
             biome.transform.SetParent(_hud.transform);

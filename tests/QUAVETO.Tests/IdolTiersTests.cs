@@ -26,8 +26,7 @@ namespace QUAVETO.Tests
             }
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("ForgeOfPotential"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("ForgeOfPotential", key);
 
         // An item of the game's database, made here when the host lacks it.
         private ItemDrop Item(string name, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)

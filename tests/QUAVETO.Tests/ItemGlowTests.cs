@@ -17,7 +17,7 @@ namespace QUAVETO.Tests
         public ItemGlowTests()
         {
             Started.Ensure();
-            _percent = (ConfigEntry<float>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| ForgeOfPotential") && d.Key == "GlowPercent")];
+            _percent = TestWorld.Setting<float>("ForgeOfPotential", "GlowPercent");
             _kept = _percent.Value;
         }
 

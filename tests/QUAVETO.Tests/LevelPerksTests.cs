@@ -17,16 +17,7 @@ namespace QUAVETO.Tests
             _kept = new Dictionary<string, string>(Player.m_localPlayer.m_customData);
         }
 
-        public void Dispose()
-        {
-            var data = Player.m_localPlayer.m_customData;
-            data.Clear();
-            foreach (var pair in _kept) data[pair.Key] = pair.Value;
-            Reload();
-        }
-
-        // The character is read again, as when it is loaded.
-        private static void Reload() => Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+        public void Dispose() => TestWorld.PutBackData(_kept);
 
         // The character's level and learnt skills, as its saved data holds them.
         private static void Learnt(string ranks)
@@ -34,7 +25,7 @@ namespace QUAVETO.Tests
             var data = Player.m_localPlayer.m_customData;
             data[Levels.KeyLevel] = "200";
             data[Levels.KeyTree] = ranks;
-            Reload();
+            TestWorld.ReloadLevels();
         }
 
         [Fact]

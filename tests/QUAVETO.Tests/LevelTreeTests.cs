@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -12,7 +10,7 @@ namespace QUAVETO.Tests
     public class LevelTreeTests : IDisposable
     {
         private readonly Dictionary<string, string> _data;
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public LevelTreeTests()
         {
@@ -22,22 +20,11 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
-            var data = Player.m_localPlayer.m_customData;
-            data.Clear();
-            foreach (var pair in _data) data[pair.Key] = pair.Value;
-            Reload();
+            TestWorld.Undo(_undo);
+            TestWorld.PutBackData(_data);
         }
 
-        private static void Reload() => Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
-
-        private void Set(string key, object value)
-        {
-            var config = Plugin.Instance.Config;
-            var entry = config[config.Keys.First(d => d.Section.EndsWith("| Levels.Tree") && d.Key == key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string key, object value) => _undo.Add(TestWorld.Set("Levels.Tree", key, value));
 
         [Fact]
         public void ANodesRanksAndPerRankComeFromItsSettings()
@@ -45,7 +32,7 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
             player.m_customData[Levels.KeyLevel] = "200";
             player.m_customData[Levels.KeyTree] = "";
-            Reload();
+            TestWorld.ReloadLevels();
             float carry = player.GetMaxCarryWeight();
             Set("PortersStrengthRanks", 2);
             Set("PortersStrengthPerRank", 35f);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -31,28 +30,19 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             EnvMan.instance.m_dayLengthSec = _day;
             Host.World.Run("g3a3level " + _level);
         }
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Levels"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Levels", key, value));
 
         private static Dictionary<string, string> Data => Player.m_localPlayer.m_customData;
 
         private Humanoid Creature(string name)
         {
-            var go = new GameObject(name);
-            _undo.Add(() => UnityEngine.Object.Destroy(go));
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
+            var creature = TestWorld.Creature(name);
+            _undo.Add(() => UnityEngine.Object.Destroy(creature.gameObject));
             return creature;
         }
 
@@ -63,10 +53,6 @@ namespace QUAVETO.Tests
         public void KillsPayOnlyThePlayersWhoHitTheCreature()
         {
             var player = Player.m_localPlayer;
-            // The local player as the game has it: with its own object in the world.
-            var view = player.gameObject.AddComponent<ZNetView>();
-            player.m_nview = view;
-            _undo.Add(() => { player.m_nview = null; UnityEngine.Object.Destroy(view); });
             var hit = Creature("Greydwarf");
             var missed = Creature("Greydwarf");
             hit.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_attackers + player.GetPlayerName(), true);

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -18,18 +17,12 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Beastmaster"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Beastmaster", key, value));
 
         // A lox of the scene's prefab 5 m ahead, after the scene woke with it.
         private Character Lox()

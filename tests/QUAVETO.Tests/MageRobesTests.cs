@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
-using BepInEx.Configuration;
 using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
@@ -28,7 +26,7 @@ namespace QUAVETO.Tests
                 ZNetScene.instance.m_prefabs.Add(item);
                 _donors.Add(item);
             }
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+            TestWorld.PrefabsAvailable();
         }
 
         public void Dispose()
@@ -63,7 +61,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void AWornRobeAddsItsPiecesEitrAndACarriedOneNothing()
         {
-            var byPiece = (ConfigEntry<string>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("MageRobes.BlackForest"), "EitrByPiece")];
+            var byPiece = TestWorld.Setting<string>("MageRobes.BlackForest", "EitrByPiece");
             var kept = byPiece.Value;
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -22,9 +21,6 @@ namespace QUAVETO.Tests
             foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
 
         // A deposit of four pieces that drops this ore, one piece each.
         private MineRock5 Deposit(string ore, out Collider[] pieces)
@@ -65,7 +61,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void HalfTheDepositMinedDropsTheRestAtOnce()
         {
-            var percent = Setting<int>("MineCollapse", "Percent");
+            var percent = TestWorld.Setting<int>("MineCollapse", "Percent");
             var kept = percent.Value;
             percent.Value = 50;
             try

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -20,9 +19,6 @@ namespace QUAVETO.Tests
             foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
 
         // A one-piece deposit that drops this item.
         private MineRock5 Deposit(string drop, out Collider piece)
@@ -51,8 +47,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void ListedOreDepositsWaitTheirDaysOthersGo()
         {
-            var min = Setting<int>("MineRegrow", "MinDays");
-            var max = Setting<int>("MineRegrow", "MaxDays");
+            var min = TestWorld.Setting<int>("MineRegrow", "MinDays");
+            var max = TestWorld.Setting<int>("MineRegrow", "MaxDays");
             var kept = (min.Value, max.Value);
             min.Value = 2;
             max.Value = 3;

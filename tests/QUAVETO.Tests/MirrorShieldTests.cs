@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -28,40 +27,11 @@ namespace QUAVETO.Tests
         {
             var player = Player.m_localPlayer;
             _mirror.Stop(player);
-            foreach (var item in _worn)
-            {
-                player.UnequipItem(item);
-                player.GetInventory().GetAllItems().Remove(item);
-            }
-            Load(_data);
             UnityEngine.Object.Destroy(_go);
-            // The worn class is looked at twice a second.
-            Host.World.Step(30);
+            TestWorld.TakeOffAndLoad(_worn, _data);
         }
 
-        // The character is loaded with this saved data, as the game loads it.
-        private static void Load(Dictionary<string, string> data)
-        {
-            var package = new ZPackage();
-            package.Write(data.Count);
-            foreach (var pair in data)
-            {
-                package.Write(pair.Key);
-                package.Write(pair.Value);
-            }
-            package.SetPos(0);
-            Player.m_localPlayer.Load(package);
-        }
-
-        private void Wear(string name, ItemDrop.ItemData.ItemType type)
-        {
-            var item = new ItemDrop.ItemData();
-            item.m_shared.m_name = name;
-            item.m_shared.m_itemType = type;
-            Player.m_localPlayer.GetInventory().GetAllItems().Add(item);
-            Player.m_localPlayer.EquipItem(item);
-            _worn.Add(item);
-        }
+        private void Wear(string name, ItemDrop.ItemData.ItemType type) => _worn.Add(TestWorld.Wear(name, type));
 
         // The game's block: the shield takes half of the hit.
         [HarmonyPriority(Priority.First)]
@@ -73,14 +43,14 @@ namespace QUAVETO.Tests
         [Fact]
         public void ABlockUnderTheShieldSendsItsShareOfTheBlockedDamageBack()
         {
-            Load(new Dictionary<string, string>(_data) { ["quaveto_talents_Tank"] = "" });
+            TestWorld.Load(new Dictionary<string, string>(_data) { ["quaveto_talents_Tank"] = "" });
             Wear("$item_quaveto_class_tank", ItemDrop.ItemData.ItemType.Trinket);
             Wear("QuavetoTestShield", ItemDrop.ItemData.ItemType.Shield);
             _go.AddComponent<ZNetView>();
             var attacker = _go.AddComponent<Humanoid>();
             attacker.m_faction = (Character.Faction)5;
             Host.World.Step(30);
-            var share = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Tank"), "MirrorShieldReflect")];
+            var share = TestWorld.Setting<float>("Abilities.Tank", "MirrorShieldReflect");
             var harmony = new Harmony("quaveto.tests.block");
             var block = AccessTools.Method(typeof(Humanoid), nameof(Humanoid.BlockAttack));
             var half = AccessTools.Method(typeof(MirrorShieldTests), nameof(HalfBlocked));

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -74,7 +73,7 @@ namespace QUAVETO.Tests
             // Saddled, as the game marks it.
             saddled.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
             var bare = Lox(6100f);
-            var fury = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Mounts"), "PassiveDamagePercent")];
+            var fury = TestWorld.Setting<float>("Mounts", "PassiveDamagePercent");
             float kept = fury.Value;
             fury.Value = 40f;
             try

@@ -22,7 +22,7 @@ namespace QUAVETO.Tests
         }
 
         private static ConfigEntry<int> MaxJoin =>
-            (ConfigEntry<int>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("PackAggro"), "MaxJoin")];
+            TestWorld.Setting<int>("PackAggro", "MaxJoin");
 
         private MonsterAI Monster(string name, float x)
         {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -26,13 +25,7 @@ namespace QUAVETO.Tests
 
         private static Vector3 Me => Player.m_localPlayer.transform.position;
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("PackAmbush"), key)];
-            T kept = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = kept);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("PackAmbush", key, value));
 
         private GameObject Made(GameObject go)
         {

@@ -23,8 +23,7 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        private static ConfigEntry<float> Setting(string key) =>
-            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Beastmaster"), key)];
+        private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("Abilities.Beastmaster", key);
 
         // What a 100 slash swing of this character deals, by the effects it carries.
         private static float Swing(Character character)

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
-using HarmonyLib;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -12,7 +10,7 @@ namespace QUAVETO.Tests
     public class PassivesTests : IDisposable
     {
         private readonly Dictionary<string, string> _data;
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly float _health;
         private ItemDrop.ItemData _amulet;
         private UnityEngine.GameObject _made;
@@ -33,22 +31,14 @@ namespace QUAVETO.Tests
                 player.GetInventory().RemoveItem(_amulet);
             }
             if (_made != null) UnityEngine.Object.Destroy(_made);
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
-            player.m_customData.Clear();
-            foreach (var pair in _data) player.m_customData[pair.Key] = pair.Value;
-            Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+            TestWorld.Undo(_undo);
+            TestWorld.PutBackData(_data);
             player.SetHealth(_health);
             // The armor of a passive runs out.
             Host.World.Step(400);
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var config = Plugin.Instance.Config;
-            var entry = config[config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // The class amulet worn, its passive open on the character (talent trees off).
         private void Wear(string classId, string passive)
@@ -56,7 +46,7 @@ namespace QUAVETO.Tests
             Set("Talents", "Enabled", false);
             var player = Player.m_localPlayer;
             player.m_customData[Levels.KeyAbilities] = "quaveto_pa_" + passive + ":1";
-            Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+            TestWorld.ReloadLevels();
             _amulet = new ItemDrop.ItemData();
             _amulet.m_shared.m_name = "$item_quaveto_class_" + classId;
             _amulet.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Utility;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -13,9 +12,6 @@ namespace QUAVETO.Tests
     {
         public PlayerQoLTests() => Started.Ensure();
 
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-
         private static void Swimming(Player player, bool swimming)
         {
             Traverse.Create(player).Field("m_inWater").SetValue(swimming);
@@ -25,8 +21,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void CarryWeightAndPickupRangeFollowTheSettings()
         {
-            var carry = Setting<float>("Player", "CarryWeight");
-            var range = Setting<float>("Player", "AutoPickupRange");
+            var carry = TestWorld.Setting<float>("Player", "CarryWeight");
+            var range = TestWorld.Setting<float>("Player", "AutoPickupRange");
             var kept = (carry.Value, range.Value);
             try
             {
@@ -44,7 +40,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void FoodKeepsItsStrengthUntilItRunsOut()
         {
-            var setting = Setting<bool>("Food", "NoDegradation");
+            var setting = TestWorld.Setting<bool>("Food", "NoDegradation");
             var kept = setting.Value;
             var player = Player.m_localPlayer;
             var item = new ItemDrop.ItemData();
@@ -74,7 +70,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void SwimmingKeepsTheWeaponInHand()
         {
-            var setting = Setting<bool>("Player", "KeepEquipmentWhileSwimming");
+            var setting = TestWorld.Setting<bool>("Player", "KeepEquipmentWhileSwimming");
             var kept = setting.Value;
             var player = Player.m_localPlayer;
             var sword = new ItemDrop.ItemData();
@@ -104,7 +100,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void DroppedItemsFloatLikeWood()
         {
-            var setting = Setting<bool>("DroppedItems", "FloatOnWater");
+            var setting = TestWorld.Setting<bool>("DroppedItems", "FloatOnWater");
             var kept = setting.Value;
             var wood = ObjectDB.instance.GetItemPrefab("Wood");
             bool madeWood = wood == null;
@@ -144,7 +140,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheStartSkipsTheLogosAndTheIntro()
         {
-            var setting = Setting<bool>("Player", "SkipStartupIntro");
+            var setting = TestWorld.Setting<bool>("Player", "SkipStartupIntro");
             var kept = setting.Value;
             var go = new GameObject("StartScene");
             go.SetActive(false);

@@ -30,8 +30,7 @@ namespace QUAVETO.Tests
             UnityEngine.Object.Destroy(_trader.gameObject);
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Pockets"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Pockets", key);
 
         [Fact]
         public void TheRowsBecomeOneEntryPricedByRowsBoughtOnceTheKeyIsSet()

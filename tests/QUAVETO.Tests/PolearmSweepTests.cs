@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -10,42 +9,23 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class PolearmSweepTests : IDisposable
     {
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly List<ItemDrop.ItemData> _worn = new List<ItemDrop.ItemData>();
 
         public PolearmSweepTests() => Started.Ensure();
 
         public void Dispose()
         {
-            var player = Player.m_localPlayer;
-            MeleeRunner.Stop();
-            player.m_currentAttack = null;
-            foreach (var item in _worn)
-            {
-                player.UnequipItem(item);
-                player.GetInventory().RemoveItem(item);
-            }
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.StopAndPutAway(_worn);
+            TestWorld.Undo(_undo);
             Host.World.Step();
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var config = Plugin.Instance.Config;
-            var entry = config[config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         private ItemDrop.ItemData Wear(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill = Skills.SkillType.None)
         {
-            var item = new ItemDrop.ItemData();
-            item.m_shared.m_name = name;
-            item.m_shared.m_itemType = type;
-            item.m_shared.m_skillType = skill;
-            item.m_shared.m_attack = new Attack();
-            Player.m_localPlayer.GetInventory().AddItem(item);
-            Player.m_localPlayer.EquipItem(item);
+            var item = TestWorld.Wield(name, type, skill);
             _worn.Add(item);
             return item;
         }

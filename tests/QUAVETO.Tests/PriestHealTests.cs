@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,30 +11,17 @@ namespace QUAVETO.Tests
     public class PriestHealTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<IDisposable> _settings = new List<IDisposable>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public PriestHealTests() => Started.Ensure();
 
         public void Dispose()
         {
-            foreach (var setting in _settings) setting.Dispose();
+            TestWorld.Undo(_undo);
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
-        private sealed class Restore : IDisposable
-        {
-            private readonly Action _undo;
-            public Restore(Action undo) => _undo = undo;
-            public void Dispose() => _undo();
-        }
-
-        private void Set(string key, float value)
-        {
-            var entry = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Priest"), key)];
-            float before = entry.Value;
-            entry.Value = value;
-            _settings.Add(new Restore(() => entry.Value = before));
-        }
+        private void Set(string key, float value) => _undo.Add(TestWorld.Set("Abilities.Priest", key, value));
 
         // A wolf, tamed or wild, at half of 100 health this far from the priest, on its own network object.
         private Character Near(float metres, bool tamed)

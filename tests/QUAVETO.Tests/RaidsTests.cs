@@ -22,8 +22,7 @@ namespace QUAVETO.Tests
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Raids"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Raids", key);
 
         // The game's event system as it wakes with the world.
         private RandEventSystem Events()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -14,18 +13,9 @@ namespace QUAVETO.Tests
 
         public RapidReloadTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-        }
+        public void Dispose() => TestWorld.Undo(_undo);
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Crossbowman"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Abilities.Crossbowman", key, value));
 
         // One shot as the game fires it: the attack starts, the bolt leaves, the trigger runs.
         private static bool Shoot(Player player, ItemDrop.ItemData crossbow)

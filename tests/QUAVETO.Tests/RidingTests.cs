@@ -11,7 +11,6 @@ namespace QUAVETO.Tests
     {
         private readonly GameObject _beast;
         private readonly Sadle _saddle;
-        private readonly Skills _skills;
 
         public RidingTests()
         {
@@ -22,17 +21,11 @@ namespace QUAVETO.Tests
             _saddle = new GameObject("Saddle").AddComponent<Sadle>();
             _saddle.transform.SetParent(_beast.transform);
             _saddle.m_user = 1L;
-            if (Player.m_localPlayer.GetSkills() == null) _skills = Player.m_localPlayer.gameObject.AddComponent<Skills>();
         }
 
-        public void Dispose()
-        {
-            UnityEngine.Object.Destroy(_beast);
-            if (_skills != null) UnityEngine.Object.Destroy(_skills);
-        }
+        public void Dispose() => UnityEngine.Object.Destroy(_beast);
 
-        private static ConfigEntry<float> Setting(string key) =>
-            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Riding"), key)];
+        private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("Riding", key);
 
         [Fact]
         public void TheRidersSkillSpeedsTheBeastByRunSpeedPercentInPlaceOfTheGamesShare()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -19,37 +18,19 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             foreach (var character in Character.GetAllCharacters().Where(c => !_before.Contains(c)).ToList())
                 ZNetScene.instance.Destroy(character.gameObject);
             foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }
 
-        private void Set<T>(string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Necromancer"), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Abilities.Necromancer", key, value));
 
         // A prefab of the game, asleep under an inactive holder, known to the scene.
         private void Vanilla(string name, params Type[] components)
         {
-            if (ZNetScene.instance.GetPrefab(name) != null) return;
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            _made.Add(holder);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            foreach (var type in components) prefab.AddComponent(type);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            _undo.Add(() =>
-            {
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-            });
+            if (ZNetScene.instance.GetPrefab(name) == null) TestWorld.Vanilla(_undo, name, components);
         }
 
         private int Bombers() => Character.GetAllCharacters().Count(c => !_before.Contains(c) && c.GetComponent<Bomber>() != null);

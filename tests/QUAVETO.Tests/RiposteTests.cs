@@ -24,39 +24,13 @@ namespace QUAVETO.Tests
         {
             var player = Player.m_localPlayer;
             player.GetSEMan().RemoveStatusEffect("SE_QUAVETO_Riposte".GetStableHashCode(), true);
-            foreach (var item in _worn)
-            {
-                player.UnequipItem(item);
-                player.GetInventory().GetAllItems().Remove(item);
-            }
-            Load(_data);
             player.m_blockTimer = _blockTimer;
-            // The worn class is looked at twice a second.
-            Host.World.Step(30);
-        }
-
-        // The character is loaded with this saved data, as the game loads it.
-        private static void Load(Dictionary<string, string> data)
-        {
-            var package = new ZPackage();
-            package.Write(data.Count);
-            foreach (var pair in data)
-            {
-                package.Write(pair.Key);
-                package.Write(pair.Value);
-            }
-            package.SetPos(0);
-            Player.m_localPlayer.Load(package);
+            TestWorld.TakeOffAndLoad(_worn, _data);
         }
 
         private ItemDrop.ItemData Wear(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill = Skills.SkillType.None)
         {
-            var item = new ItemDrop.ItemData();
-            item.m_shared.m_name = name;
-            item.m_shared.m_itemType = type;
-            item.m_shared.m_skillType = skill;
-            Player.m_localPlayer.GetInventory().GetAllItems().Add(item);
-            Player.m_localPlayer.EquipItem(item);
+            var item = TestWorld.Wear(name, type, skill);
             _worn.Add(item);
             return item;
         }
@@ -69,7 +43,7 @@ namespace QUAVETO.Tests
         {
             var player = Player.m_localPlayer;
             // Riposte learned and put on the first slot of the bar.
-            Load(new Dictionary<string, string>(_data) { ["quaveto_talents_Swordsman"] = "R0:1", ["quaveto_talentslots_Swordsman"] = "R0,," });
+            TestWorld.Load(new Dictionary<string, string>(_data) { ["quaveto_talents_Swordsman"] = "R0:1", ["quaveto_talentslots_Swordsman"] = "R0,," });
             var amulet = Wear("$item_quaveto_class_swordsman", ItemDrop.ItemData.ItemType.Trinket);
             amulet.m_customData["quaveto_adrenaline"] = "100";
             Wear("QuavetoTestSword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);

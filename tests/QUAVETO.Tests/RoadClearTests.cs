@@ -18,15 +18,9 @@ namespace QUAVETO.Tests
 
         public RoadClearTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
-            Host.World.Step();
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
-        private static ConfigEntry<T> Entry<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Roads"), key)];
+        private static ConfigEntry<T> Entry<T>(string key) => TestWorld.Setting<T>("Roads", key);
 
         // A kind of the world's vegetation, asleep under an inactive holder.
         private GameObject Vegetation(string name)

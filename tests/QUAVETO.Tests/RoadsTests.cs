@@ -38,7 +38,7 @@ namespace QUAVETO.Tests
             (Player.m_localPlayer.GetSEMan().GetStatusEffect(effect.GetStableHashCode()) as SE_Stats)?.m_speedModifier;
 
         private static float Percent(string key) =>
-            (float)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| Roads") && d.Key == key)].BoxedValue;
+            (float)TestWorld.Entry("Roads", key).BoxedValue;
 
         [Fact]
         public void PavedAndDirtRoadsSpeedThePlayerUntilAMomentAfterLeaving()

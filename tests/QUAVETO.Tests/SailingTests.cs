@@ -11,7 +11,6 @@ namespace QUAVETO.Tests
     {
         private readonly Ship _ship;
         private readonly Skills _skills;
-        private readonly Skills _ownSkills;
 
         public SailingTests()
         {
@@ -22,16 +21,10 @@ namespace QUAVETO.Tests
             var rudder = new GameObject("Rudder").AddComponent<ShipControlls>();
             rudder.transform.SetParent(go.transform);
             _ship.m_shipControlls = rudder;
-            var player = Player.m_localPlayer;
-            _ownSkills = player.GetSkills();
-            _skills = _ownSkills != null ? _ownSkills : player.gameObject.AddComponent<Skills>();
+            _skills = Player.m_localPlayer.GetSkills();
         }
 
-        public void Dispose()
-        {
-            UnityEngine.Object.Destroy(_ship.gameObject);
-            if (_ownSkills == null) UnityEngine.Object.Destroy(_skills);
-        }
+        public void Dispose() => UnityEngine.Object.Destroy(_ship.gameObject);
 
         // The player at the helm for this many frames, carried along at this speed.
         private void Steer(int frames, float metresPerSecond)
@@ -81,14 +74,12 @@ namespace QUAVETO.Tests
         public void TheShipOfASkilledHelmsmanGoesFasterForItsUpdateOnly()
         {
             var player = Player.m_localPlayer;
-            long id = player.GetPlayerID();
-            if (id == 0L) Traverse.Create(player).Field("m_playerID").SetValue(4242L);
             Traverse.Create(_ship.m_shipControlls).Field("m_user").SetValue(player.GetPlayerID());
             var harmony = new Harmony("quaveto.tests.sailing");
             var update = AccessTools.Method(typeof(Ship), nameof(Ship.CustomFixedUpdate));
             var see = AccessTools.Method(typeof(SailingTests), nameof(SeeForces));
             harmony.Patch(update, postfix: new HarmonyMethod(see));
-            _skills.RaiseSkill(Sailing.Skill, 50f);
+            var putBack = TestWorld.SetSkill(Sailing.Skill, 50f);
             try
             {
                 // Level 50 of the default 50% at 100.
@@ -101,8 +92,7 @@ namespace QUAVETO.Tests
             finally
             {
                 harmony.Unpatch(update, see);
-                Traverse.Create(player).Field("m_playerID").SetValue(id);
-                _skills.RaiseSkill(Sailing.Skill, -50f);
+                putBack();
             }
         }
     }

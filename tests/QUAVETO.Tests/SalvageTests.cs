@@ -63,7 +63,7 @@ namespace QUAVETO.Tests
             var item = helmet.m_itemData.Clone();
             item.m_stack = 1;
             container.GetInventory().AddItem(item);
-            var percent = (BepInEx.Configuration.ConfigEntry<int>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| Obliterator") && d.Key == "ReturnPercent")];
+            var percent = TestWorld.Setting<int>("Obliterator", "ReturnPercent");
             var kept = percent.Value;
             percent.Value = 25;
             try

@@ -15,8 +15,7 @@ namespace QUAVETO.Tests
 
         public void Dispose() => Player.m_localPlayer.GetSEMan().RemoveStatusEffect(Hash, true);
 
-        private static ConfigEntry<float> Setting(string key) =>
-            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Beastmaster"), key)];
+        private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("Abilities.Beastmaster", key);
 
         [Fact]
         public void TheHuntGivesItsDamageToEveryAttackAndItsSpeed()

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -21,33 +20,13 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
+            TestWorld.Undo(_undo);
             Host.World.Step(30);
         }
 
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string section, string key, T value) => _undo.Add(TestWorld.Set(section, key, value));
 
-        private ItemDrop.ItemData Wear()
-        {
-            var amulet = new ItemDrop.ItemData { m_quality = 1, m_equipped = true };
-            amulet.m_shared.m_name = "$item_quaveto_class_necromancer";
-            var inventory = Player.m_localPlayer.GetInventory();
-            inventory.AddItem(amulet);
-            _undo.Add(() => inventory.GetAllItems().Remove(amulet));
-            return amulet;
-        }
-
-        private static float MaxEitr()
-        {
-            Player.m_localPlayer.GetTotalFoodValue(out _, out _, out float eitr);
-            return eitr;
-        }
+        private ItemDrop.ItemData Wear() => TestWorld.WearAmulet(_undo, "necromancer");
 
         private static float Regen()
         {
@@ -63,12 +42,12 @@ namespace QUAVETO.Tests
             Set("Abilities.Necromancer", "Enabled", true);
             Set("Abilities.Necromancer", "PassiveEitr", 30f);
             Set("Abilities.Necromancer", "PassiveHealthRegen", 25f);
-            float bare = MaxEitr(), regen = Regen();
+            float bare = TestWorld.MaxEitr(), regen = Regen();
             var amulet = Wear();
-            Assert.Equal(bare + 30f, MaxEitr(), 3);
+            Assert.Equal(bare + 30f, TestWorld.MaxEitr(), 3);
             Assert.Equal(regen + 0.25f, Regen(), 3);
             amulet.m_equipped = false;
-            Assert.Equal(bare, MaxEitr(), 3);
+            Assert.Equal(bare, TestWorld.MaxEitr(), 3);
         }
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
@@ -23,27 +22,6 @@ namespace QUAVETO.Tests
         {
             foreach (var made in _made)
                 if (made != null) UnityEngine.Object.Destroy(made);
-        }
-
-        // A setting of a feature, set for the test and put back when disposed.
-        private static IDisposable Set<T>(string section, string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            return Set(entry, value);
-        }
-
-        private static IDisposable Set<T>(ConfigEntry<T> entry, T value)
-        {
-            T before = entry.Value;
-            entry.Value = value;
-            return new Restore(() => entry.Value = before);
-        }
-
-        private sealed class Restore : IDisposable
-        {
-            private readonly Action _undo;
-            public Restore(Action undo) => _undo = undo;
-            public void Dispose() => _undo();
         }
 
         private T Made<T>(T made) where T : UnityEngine.Object
@@ -105,17 +83,17 @@ namespace QUAVETO.Tests
         {
             var draugr = Prefab("Draugr", false);
             Raid("army_bonemass");
-            using (Set(StarTiers.Preset, DifficultyPreset.Vanilla))
+            using (TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Vanilla))
             {
                 float plain;
-                using (Set("Biomes.Swamp", "HealthPercent", 100))
+                using (TestWorld.SetUntilDisposed("Biomes.Swamp", "HealthPercent", 100))
                     plain = Spawn(draugr, Far, true).Single().GetMaxHealth();
-                using (Set("Biomes.Swamp", "HealthPercent", 300))
+                using (TestWorld.SetUntilDisposed("Biomes.Swamp", "HealthPercent", 300))
                     Assert.Equal(plain * 3f, Spawn(draugr, Far, true).Single().GetMaxHealth(), 3);
             }
-            using (Set(StarTiers.Preset, DifficultyPreset.Easy))
-            using (Set("Difficulty.Easy", "RaidMinStars", 10))
-            using (Set("Difficulty.Easy", "RaidMaxStars", 10))
+            using (TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Easy))
+            using (TestWorld.SetUntilDisposed("Difficulty.Easy", "RaidMinStars", 10))
+            using (TestWorld.SetUntilDisposed("Difficulty.Easy", "RaidMaxStars", 10))
             {
                 var raider = Spawn(draugr, Far, true).Single();
                 Host.World.Step();
@@ -127,7 +105,7 @@ namespace QUAVETO.Tests
         public void SpawnedCreaturesAreBornSpecialAtOnce()
         {
             Land(Heightmap.Biome.BlackForest, Far);
-            using (Set("Biomes.BlackForest", "AffixChance", 100))
+            using (TestWorld.SetUntilDisposed("Biomes.BlackForest", "AffixChance", 100))
             {
                 var greydwarf = Spawn(Prefab("Greydwarf", true), Far, false).Single();
                 Assert.NotEqual(Affix.None, Affixes.AffixOf(greydwarf));
@@ -143,11 +121,11 @@ namespace QUAVETO.Tests
             Raid("quaveto_tests_special");
             try
             {
-                using (Set("Raids.Special", "Enabled", true))
-                using (Set("Raids.Special", "Mode", SpecialRaidMode.Chance))
-                using (Set("Raids.Special", "ChancePercent", 100f))
-                using (Set("Raids.Special", "Events", ""))
-                using (Set("Raids.Special", "Bosses", "Plains"))
+                using (TestWorld.SetUntilDisposed("Raids.Special", "Enabled", true))
+                using (TestWorld.SetUntilDisposed("Raids.Special", "Mode", SpecialRaidMode.Chance))
+                using (TestWorld.SetUntilDisposed("Raids.Special", "ChancePercent", 100f))
+                using (TestWorld.SetUntilDisposed("Raids.Special", "Events", ""))
+                using (TestWorld.SetUntilDisposed("Raids.Special", "Bosses", "Plains"))
                 {
                     var spawned = Spawn(Prefab("Goblin", true), Far, true);
                     Assert.Equal(2, spawned.Count);
@@ -179,9 +157,9 @@ namespace QUAVETO.Tests
             harmony.Patch(pass, postfix: new HarmonyMethod(see));
             try
             {
-                using (Set("Biomes.BlackForest", "SpawnPercent", 200))
-                using (Set("WorldGrowth", "SpawnPercentPerBoss", 10f))
-                using (Set("WorldGrowth", "SpawnPresets", "Easy, Normal, Hard, Unthinkable"))
+                using (TestWorld.SetUntilDisposed("Biomes.BlackForest", "SpawnPercent", 200))
+                using (TestWorld.SetUntilDisposed("WorldGrowth", "SpawnPercentPerBoss", 10f))
+                using (TestWorld.SetUntilDisposed("WorldGrowth", "SpawnPresets", "Easy, Normal, Hard, Unthinkable"))
                 using (Boss("defeated_eikthyr"))
                 {
                     system.UpdateSpawnList(spawners, false);
@@ -201,7 +179,7 @@ namespace QUAVETO.Tests
         {
             ZoneSystem.instance.SetGlobalKey(key);
             Host.World.Step(160);
-            return new Restore(() =>
+            return new TestWorld.Restore(() =>
             {
                 ZoneSystem.instance.RemoveGlobalKey(key);
                 Host.World.Step(160);
@@ -211,13 +189,13 @@ namespace QUAVETO.Tests
         [Fact]
         public void ChangedStarsRollLoadedCreaturesAgainButKeepTheModsOwn()
         {
-            using (Set(StarTiers.Preset, DifficultyPreset.Easy))
+            using (TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Easy))
             {
                 var wild = Creature("Greydwarf");
                 var own = Creature("Greydwarf");
                 Plugin.SetRolledLevel(own, 2);
                 // Past the preset's top: every roll gives 12 stars now.
-                using (Set("Difficulty.Easy", "MinStars", 12))
+                using (TestWorld.SetUntilDisposed("Difficulty.Easy", "MinStars", 12))
                 {
                     Assert.Equal(13, wild.GetLevel());
                     Assert.Equal(2, own.GetLevel());
@@ -230,12 +208,10 @@ namespace QUAVETO.Tests
         {
             var map = Made(new GameObject("Minimap").AddComponent<Minimap>());
             var player = Player.m_localPlayer;
-            var skills = player.GetSkills();
-            if (skills == null) _made.Add(skills = player.gameObject.AddComponent<Skills>());
-            skills.RaiseSkill(Explorer.Skill, 50f);
+            var putBack = TestWorld.SetSkill(Explorer.Skill, 50f);
             try
             {
-                using (Set("Explorer", "FootPercent", 100f))
+                using (TestWorld.SetUntilDisposed("Explorer", "FootPercent", 100f))
                 {
                     map.Explore(player.transform.position, 100f);
                     Assert.Equal(150f, map.m_lastExplored.Value, 3);
@@ -243,7 +219,7 @@ namespace QUAVETO.Tests
             }
             finally
             {
-                skills.RaiseSkill(Explorer.Skill, -50f);
+                putBack();
             }
         }
 
@@ -281,7 +257,7 @@ namespace QUAVETO.Tests
             try
             {
                 // Any change of the gear percent writes the gear numbers: these are the ones with no boss.
-                using (Set("WorldGrowth", "GearPercentPerBoss", 10f))
+                using (TestWorld.SetUntilDisposed("WorldGrowth", "GearPercentPerBoss", 10f))
                 {
                     float slash = sword.m_shared.m_damages.m_slash, armor = chest.m_shared.m_armor;
                     using (Boss("defeated_eikthyr"))

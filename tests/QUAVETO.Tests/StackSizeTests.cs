@@ -23,8 +23,7 @@ namespace QUAVETO.Tests
             }
         }
 
-        private static ConfigEntry<T> Setting<T>(string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Stacks"), key)];
+        private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Stacks", key);
 
         // An item of the game's item database with its own stack limit.
         private ItemDrop.ItemData.SharedData Item(string name, int stack, bool durability = false)

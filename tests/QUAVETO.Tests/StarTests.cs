@@ -10,22 +10,13 @@ namespace QUAVETO.Tests
     {
         public StarTests() => Started.Ensure();
 
-        private static Humanoid Creature(string name)
-        {
-            var go = new GameObject(name);
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
-            Host.World.Step();
-            return creature;
-        }
-
         [Fact]
         public void CreaturesRollThePresetsStarsOnceAndTheirHealthFollows()
         {
             StarTiers.Preset.Value = DifficultyPreset.Hard;
             try
             {
-                var creature = Creature("Greydwarf");
+                var creature = TestWorld.Creature("Greydwarf");
                 int level = creature.GetLevel();
                 Assert.InRange(level, StarTiers.PresetMinStars() + 1, StarTiers.PresetMaxStars() + 1);
                 Assert.True(creature.GetMaxHealth() > creature.m_health * 2f);
@@ -45,7 +36,7 @@ namespace QUAVETO.Tests
             StarTiers.Preset.Value = DifficultyPreset.Vanilla;
             try
             {
-                Assert.Equal(1, Creature("Greydwarf").GetLevel());
+                Assert.Equal(1, TestWorld.Creature("Greydwarf").GetLevel());
             }
             finally
             {
@@ -56,7 +47,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void StarsMultiplyLevelDropsButNotTrophies()
         {
-            var creature = Creature("Greydwarf");
+            var creature = TestWorld.Creature("Greydwarf");
             Plugin.SetRolledLevel(creature, 6);
             var drops = creature.gameObject.AddComponent<CharacterDrop>();
             var resin = new GameObject("Resin");
@@ -71,7 +62,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void CreatureSwingsCarryTheirDamageFactor()
         {
-            var creature = Creature("Greydwarf");
+            var creature = TestWorld.Creature("Greydwarf");
             Plugin.SetRolledLevel(creature, 6);
             var attack = new Attack();
             Assert.True(attack.Start(creature, new ItemDrop.ItemData(), 0f));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -21,24 +20,17 @@ namespace QUAVETO.Tests
 
         private Humanoid Boss(string name)
         {
-            var go = new GameObject(name);
-            _made.Add(go);
-            go.AddComponent<ZNetView>();
-            var boss = go.AddComponent<Humanoid>();
-            boss.m_boss = true;
-            Host.World.Step();
+            var boss = TestWorld.Creature(name, boss: true);
+            _made.Add(boss.gameObject);
             return boss;
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
 
         [Fact]
         public void BossesTakeThePresetsBossStarsUnlessTheyAreOff()
         {
             var preset = StarTiers.Preset.Value;
-            var stars = Setting<int>("Difficulty.Easy", "BossStars");
-            var on = Setting<bool>("Bosses", "StarsEnabled");
+            var stars = TestWorld.Setting<int>("Difficulty.Easy", "BossStars");
+            var on = TestWorld.Setting<bool>("Bosses", "StarsEnabled");
             int keptStars = stars.Value;
             StarTiers.Preset.Value = DifficultyPreset.Easy;
             stars.Value = 3;

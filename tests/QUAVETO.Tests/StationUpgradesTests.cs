@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
@@ -25,9 +24,6 @@ namespace QUAVETO.Tests
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[Plugin.Instance.Config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
 
         private T Made<T>(string name) where T : Component
         {
@@ -65,7 +61,7 @@ namespace QUAVETO.Tests
         {
             var sword = Recipe(ItemDrop.ItemData.ItemType.OneHandedWeapon);
             var bar = Recipe(ItemDrop.ItemData.ItemType.Material);
-            var level = Setting<int>("CraftingStations", "UpgradeStationLevel");
+            var level = TestWorld.Setting<int>("CraftingStations", "UpgradeStationLevel");
             // The game: the recipe's level plus one a level, held at the maximum's past it.
             Assert.Equal(3, sword.GetRequiredStationLevel(2));
             Assert.Equal(4, sword.GetRequiredStationLevel(4));

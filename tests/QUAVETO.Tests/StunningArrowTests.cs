@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -52,7 +51,7 @@ namespace QUAVETO.Tests
             player.EquipItem(sword);
             var bow = Carry("QuavetoTestBow", ItemDrop.ItemData.ItemType.Bow, Skills.SkillType.Bows);
             var stunning = Abilities.Classes.SelectMany(c => c.Pool).OfType<StunningArrow>().Single();
-            var share = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Swordsman"), "StunningArrowDamage")];
+            var share = TestWorld.Setting<float>("Abilities.Swordsman", "StunningArrowDamage");
             float kept = share.Value;
             try
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 using Xunit;
@@ -54,7 +53,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void ANewSummonSendsTheOldestBeyondTheStaffsCapAway()
         {
-            var max = (ConfigEntry<int>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Summons"), "MaxPerStaff")];
+            var max = TestWorld.Setting<int>("Summons", "MaxPerStaff");
             var kept = max.Value;
             try
             {

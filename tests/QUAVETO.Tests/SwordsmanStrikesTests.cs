@@ -13,22 +13,20 @@ namespace QUAVETO.Tests
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly Player _me;
         private readonly float _run;
-        private readonly Skills _skills;
+        private readonly Action _swords;
 
         public SwordsmanStrikesTests()
         {
             Started.Ensure();
             _me = Player.m_localPlayer;
             _run = _me.m_runSpeed;
-            if (_me.GetSkills() == null) _skills = _me.gameObject.AddComponent<Skills>();
-            _me.GetSkills().RaiseSkill(Skills.SkillType.Swords, 50f);
+            _swords = TestWorld.SetSkill(Skills.SkillType.Swords, 50f);
         }
 
         public void Dispose()
         {
             _me.m_rightItem = null;
-            _me.GetSkills().RaiseSkill(Skills.SkillType.Swords, -50f);
-            if (_skills != null) UnityEngine.Object.Destroy(_skills);
+            _swords();
             _me.m_runSpeed = _run;
             _me.transform.rotation = Quaternion.identity;
             foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
@@ -37,12 +35,8 @@ namespace QUAVETO.Tests
 
         private Character Enemy(Vector3 offset)
         {
-            var go = new GameObject("Greydwarf");
-            _made.Add(go);
-            go.transform.position = _me.transform.position + offset;
-            go.AddComponent<ZNetView>();
-            var enemy = go.AddComponent<Humanoid>();
-            enemy.m_faction = (Character.Faction)5;
+            var enemy = TestWorld.Enemy(_me.transform.position + offset);
+            _made.Add(enemy.gameObject);
             return enemy;
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -16,20 +15,9 @@ namespace QUAVETO.Tests
 
         public TauntTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            for (int i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
-            Host.World.Step();
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
-        private void Set<T>(string section, string key, T value)
-        {
-            var entry = (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
-            T before = entry.Value;
-            entry.Value = value;
-            _undo.Add(() => entry.Value = before);
-        }
+        private void Set<T>(string section, string key, T value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // A monster this far ahead of the player.
         private Character Monster(float ahead)

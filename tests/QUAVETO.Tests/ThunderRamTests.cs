@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,10 +11,8 @@ namespace QUAVETO.Tests
     public class ThunderRamTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly ItemDrop.ItemData _weapon;
-        private readonly Skills _skills;
-        private readonly bool _ownSkills;
         private readonly Quaternion _rotation;
         private readonly ItemDrop.ItemData _held;
 
@@ -25,13 +22,11 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
             _rotation = player.transform.rotation;
             _held = player.m_rightItem;
-            _ownSkills = player.GetSkills() != null;
-            _skills = _ownSkills ? player.GetSkills() : player.gameObject.AddComponent<Skills>();
             _weapon = new ItemDrop.ItemData { m_quality = 1 };
             _weapon.m_shared.m_skillType = Skills.SkillType.Clubs;
             _weapon.m_shared.m_damages.m_blunt = 40f;
             player.m_rightItem = _weapon;
-            _skills.RaiseSkill(Skills.SkillType.Clubs, 50f);
+            _undo.Add(TestWorld.SetSkill(Skills.SkillType.Clubs, 50f));
         }
 
         public void Dispose()
@@ -39,18 +34,11 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
             player.m_rightItem = _held;
             player.transform.rotation = _rotation;
-            _skills.RaiseSkill(Skills.SkillType.Clubs, -50f);
-            if (!_ownSkills) UnityEngine.Object.Destroy(_skills);
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
         }
 
-        private void Set(string key, object value)
-        {
-            var entry = Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Tank"), key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string key, object value) => _undo.Add(TestWorld.Set("Abilities.Tank", key, value));
 
         // A creature standing this far ahead of the player.
         private Humanoid Ahead(float metres, bool boss = false)

@@ -31,12 +31,8 @@ namespace QUAVETO.Tests
 
         private Character Enemy(float metres)
         {
-            var go = new GameObject("Greydwarf");
-            _made.Add(go);
-            go.transform.position = _me.transform.position + new Vector3(metres, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            var enemy = go.AddComponent<Humanoid>();
-            enemy.m_faction = (Character.Faction)5;
+            var enemy = TestWorld.Enemy(_me.transform.position + new Vector3(metres, 0f, 0f));
+            _made.Add(enemy.gameObject);
             return enemy;
         }
 

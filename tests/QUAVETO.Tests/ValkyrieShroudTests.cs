@@ -20,8 +20,7 @@ namespace QUAVETO.Tests
             UnityEngine.Object.Destroy(_go);
         }
 
-        private static ConfigEntry<float> Setting(string key) =>
-            (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Priest"), key)];
+        private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("Abilities.Priest", key);
 
         [Fact]
         public void TheShroudedTakeNoDamageThenHealWhenItEnds()

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -12,7 +11,7 @@ namespace QUAVETO.Tests
     public class WeatherEffectsTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<(ConfigEntryBase Entry, object Value)> _kept = new List<(ConfigEntryBase, object)>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly EnvSetup _env;
         private readonly float _health;
 
@@ -29,19 +28,13 @@ namespace QUAVETO.Tests
             player.GetSEMan().RemoveStatusEffect(SEMan.s_statusEffectFreezing, true);
             player.GetSEMan().RemoveStatusEffect("SE_QUAVETO_FineDay".GetStableHashCode(), true);
             EnvMan.instance.m_currentEnv = _env;
-            foreach (var (entry, value) in _kept) entry.BoxedValue = value;
+            TestWorld.Undo(_undo);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             player.SetHealth(_health);
             Host.World.Step();
         }
 
-        private void Set(string section, string key, object value)
-        {
-            var config = Plugin.Instance.Config;
-            var entry = config[config.Keys.First(d => d.Section.EndsWith("| " + section) && d.Key == key)];
-            _kept.Add((entry, entry.BoxedValue));
-            entry.BoxedValue = value;
-        }
+        private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
         // Land of a biome under the player, in this weather.
         private void Stand(Heightmap.Biome biome, string weather)

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using BepInEx.Configuration;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -29,9 +26,6 @@ namespace QUAVETO.Tests
             }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
-
-        private static ConfigEntry<T> Setting<T>(string section, string key) =>
-            (ConfigEntry<T>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
 
         // A creature prefab as the game keeps it: asleep under an inactive holder.
         private GameObject Prefab(string name)
@@ -82,8 +76,8 @@ namespace QUAVETO.Tests
             _made.Add(land);
             land.transform.position = Far;
             land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.BlackForest;
-            var chance = Setting<int>("Biomes.BlackForest", "AffixChance");
-            var bonus = Setting<float>("WorldGrowth", "AffixPercentPerBoss");
+            var chance = TestWorld.Setting<int>("Biomes.BlackForest", "AffixChance");
+            var bonus = TestWorld.Setting<float>("WorldGrowth", "AffixPercentPerBoss");
             var (keptChance, keptBonus) = (chance.Value, bonus.Value);
             chance.Value = 0;
             bonus.Value = 100f;
@@ -106,8 +100,8 @@ namespace QUAVETO.Tests
             var skeleton = Prefab("Skeleton_Poison");
             ZNetScene.instance.m_prefabs.Add(skeleton);
             _vanilla.Add(skeleton);
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
-            var percent = Setting<float>("WorldGrowth", "BonecallerPercentPerBoss");
+            TestWorld.PrefabsAvailable();
+            var percent = TestWorld.Setting<float>("WorldGrowth", "BonecallerPercentPerBoss");
             float kept = percent.Value;
             percent.Value = 100f;
             // Night: the world's clock stands early in a long day.

@@ -1,22 +1,22 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // Unbreakable Wall: every player around the tank gets a share of his own gear's armor; the tank is slowed.
-    [Collection("mod")]
-    public class UnbreakableWallTests : IDisposable
+    // A tank's aura of this status effect: the tank in a chest of 40 armor, other players placed around him; all put back after.
+    public abstract class TankAuraTests : IDisposable
     {
+        private readonly string _effect;
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly ItemDrop.ItemData _tankChest = Chest(40f);
-        private readonly List<(ConfigEntry<float> Entry, float Value)> _kept = new List<(ConfigEntry<float>, float)>();
+        private readonly List<Action> _undo = new List<Action>();
 
-        public UnbreakableWallTests()
+        protected TankAuraTests(string effect)
         {
+            _effect = effect;
             Started.Ensure();
             Player.m_localPlayer.GetInventory().GetAllItems().Add(_tankChest);
         }
@@ -24,9 +24,9 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             Player.m_localPlayer.GetInventory().GetAllItems().Remove(_tankChest);
-            var wall = Effect(Player.m_localPlayer);
-            if (wall != null) Player.m_localPlayer.GetSEMan().RemoveStatusEffect(wall.NameHash());
-            foreach (var (entry, value) in _kept) entry.Value = value;
+            var aura = Effect(Player.m_localPlayer);
+            if (aura != null) Player.m_localPlayer.GetSEMan().RemoveStatusEffect(aura.NameHash());
+            TestWorld.Undo(_undo);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
         }
 
@@ -38,15 +38,10 @@ namespace QUAVETO.Tests
             return chest;
         }
 
-        private void Set(string key, float value)
-        {
-            var entry = (ConfigEntry<float>)Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map("Abilities.Tank"), key)];
-            _kept.Add((entry, entry.Value));
-            entry.Value = value;
-        }
+        protected void Set(string key, float value) => _undo.Add(TestWorld.Set("Abilities.Tank", key, value));
 
         // Another player this far from the tank, in gear of this armor.
-        private Player Ally(float metres, float armor)
+        protected Player Ally(float metres, float armor)
         {
             var go = new GameObject("Ally");
             go.transform.position = Player.m_localPlayer.transform.position + new Vector3(metres, 0f, 0f);
@@ -56,15 +51,46 @@ namespace QUAVETO.Tests
             return ally;
         }
 
-        private static SE_Stats Effect(Player player) =>
-            player.GetSEMan().GetStatusEffect("SE_QUAVETO_UnbreakableWall".GetStableHashCode()) as SE_Stats;
+        protected SE_Stats Effect(Player player) => player.GetSEMan().GetStatusEffect(_effect.GetStableHashCode()) as SE_Stats;
 
-        private static float ArmorAdded(StatusEffect effect)
+        protected static float ArmorAdded(StatusEffect effect)
         {
             float armor = 0f;
             effect.ModifyArmorMods(ref armor);
             return armor;
         }
+    }
+
+    // Battle Cry: the tank gets a share of his gear's armor, and every player around him faster stamina regeneration.
+    [Collection("mod")]
+    public class BattleCryTests : TankAuraTests
+    {
+        public BattleCryTests() : base("SE_QUAVETO_BattleCry") { }
+
+        [Fact]
+        public void TheTankGetsArmorAndEveryPlayerInRangeFasterStamina()
+        {
+            Set("BattleCrySeconds", 8f);
+            Set("BattleCryRadius", 10f);
+            Set("BattleCryArmorPercent", 25f);
+            Set("BattleCryStaminaPercent", 40f);
+            var near = Ally(5f, 20f);
+            var far = Ally(15f, 20f);
+            var cry = Abilities.Classes.SelectMany(c => c.Pool).OfType<BattleCry>().Single();
+
+            Assert.True(cry.Activate(Player.m_localPlayer));
+            var own = Effect(Player.m_localPlayer);
+            Assert.Equal((8f, 1.4f, 10f), (own.m_ttl, own.m_staminaRegenMultiplier, ArmorAdded(own)));
+            Assert.Equal((1.4f, 0f), (Effect(near).m_staminaRegenMultiplier, ArmorAdded(Effect(near))));
+            Assert.Null(Effect(far));
+        }
+    }
+
+    // Unbreakable Wall: every player around the tank gets a share of his own gear's armor; the tank is slowed.
+    [Collection("mod")]
+    public class UnbreakableWallTests : TankAuraTests
+    {
+        public UnbreakableWallTests() : base("SE_QUAVETO_UnbreakableWall") { }
 
         [Fact]
         public void PlayersInRangeGetTheirShareOfGearArmorAndTheTankIsSlowed()

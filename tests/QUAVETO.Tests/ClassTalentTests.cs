@@ -1,0 +1,222 @@
+using System;
+using System.Collections.Generic;
+using BepInEx.Configuration;
+using Xunit;
+
+namespace QUAVETO.Tests
+{
+    // A class's talents as a character with ranks in them wears the class amulet; gear worn and saved data put back after.
+    public abstract class ClassTalentTests : IDisposable
+    {
+        private readonly string _className;
+        private readonly Dictionary<string, string> _data;
+        private readonly List<ItemDrop.ItemData> _worn = new List<ItemDrop.ItemData>();
+
+        protected ClassTalentTests(string className)
+        {
+            _className = className;
+            Started.Ensure();
+            _data = new Dictionary<string, string>(Player.m_localPlayer.m_customData);
+        }
+
+        public void Dispose() => TestWorld.TakeOffAndLoad(_worn, _data);
+
+        protected ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("Talents." + _className, key);
+
+        protected ItemDrop.ItemData Wear(string name, ItemDrop.ItemData.ItemType type, float armor = 0f)
+        {
+            var item = TestWorld.Wear(name, type, armor: armor);
+            _worn.Add(item);
+            return item;
+        }
+
+        // The class with these talent ranks (node:rank), the amulet on.
+        protected void Learn(string ranks) => _worn.Add(TestWorld.Learn(_data, _className, ranks));
+    }
+
+    // The swordsman's talents as a character with ranks in them wears the swordsman amulet: Steel Grip's block and Battle Hardening's damage.
+    [Collection("mod")]
+    public class SwordsmanTalentsTests : ClassTalentTests
+    {
+        public SwordsmanTalentsTests() : base("Swordsman") { }
+
+        private void Swordsman(string ranks) => Learn(ranks);
+
+        [Fact]
+        public void SteelGripRaisesTheBlockPowerOfWornGearPerRank()
+        {
+            var shield = Wear("QuavetoTestShield", ItemDrop.ItemData.ItemType.Shield);
+            shield.m_shared.m_blockPower = 40f;
+            var carried = new ItemDrop.ItemData();
+            carried.m_shared.m_blockPower = 40f;
+            var percent = Setting("SteelGripBlockPercent");
+            float kept = percent.Value;
+            try
+            {
+                percent.Value = 15f;
+                Swordsman("R2:2");
+                Assert.Equal(52f, shield.GetBlockPower(0f), 3);
+                Assert.Equal(40f, carried.GetBlockPower(0f), 3);
+            }
+            finally
+            {
+                percent.Value = kept;
+            }
+        }
+
+        [Fact]
+        public void BattleHardeningRaisesTheClassWeaponsDamagePerRank()
+        {
+            var percent = Setting("BattleHardeningPercent");
+            float kept = percent.Value;
+            try
+            {
+                percent.Value = 5f;
+                Swordsman("C4:2");
+                HitData Swing(Skills.SkillType skill)
+                {
+                    var hit = new HitData();
+                    hit.m_damage.m_slash = 100f;
+                    Player.m_localPlayer.GetSEMan().ModifyAttack(skill, ref hit);
+                    return hit;
+                }
+                Assert.Equal(110f, Swing(Skills.SkillType.Swords).m_damage.m_slash, 3);
+                Assert.Equal(100f, Swing(Skills.SkillType.Spears).m_damage.m_slash, 3);
+            }
+            finally
+            {
+                percent.Value = kept;
+            }
+        }
+    }
+
+    // The tank's talents as a character with ranks in them wears the tank amulet: Stone Skin's armor and Might of Magni's health.
+    [Collection("mod")]
+    public class TankTalentsTests : ClassTalentTests
+    {
+        public TankTalentsTests() : base("Tank") { }
+
+        private void Tank(string ranks) => Learn(ranks);
+
+        [Fact]
+        public void StoneSkinAddsArmorPerRankCappedByTheGearsAndAPercentOfIt()
+        {
+            var player = Player.m_localPlayer;
+            Wear("QuavetoTestChest", ItemDrop.ItemData.ItemType.Chest, 40f);
+            Assert.Equal(40f, player.GetBodyArmor());
+            var (perRank, cap, percent) = (Setting("StoneSkinArmor"), Setting("StoneSkinArmorCapPercent"), Setting("StoneSkinPercent"));
+            var kept = (perRank.Value, cap.Value, percent.Value);
+            try
+            {
+                (perRank.Value, cap.Value, percent.Value) = (8f, 50f, 5f);
+                Tank("L1:2");
+                // 8 a rank, 16 under the cap of 20, and 5% of 40 a rank.
+                Assert.Equal(40f + 16f + 4f, player.GetBodyArmor());
+                perRank.Value = 25f;
+                Assert.Equal(40f + 20f + 4f, player.GetBodyArmor());
+            }
+            finally
+            {
+                (perRank.Value, cap.Value, percent.Value) = kept;
+            }
+        }
+
+        [Fact]
+        public void MightOfMagniRaisesMaxHealthPerRank()
+        {
+            var player = Player.m_localPlayer;
+            var health = Setting("MagniMightHealth");
+            float kept = health.Value;
+            try
+            {
+                health.Value = 30f;
+                Tank("");
+                float plain = player.GetMaxHealth();
+                Tank("R2:2");
+                Assert.Equal(plain + 60f, player.GetMaxHealth(), 3);
+            }
+            finally
+            {
+                health.Value = kept;
+            }
+        }
+    }
+
+    // The archer's talents as a character with ranks in them wears the archer amulet: Second Wind's cheaper bow draw.
+    [Collection("mod")]
+    public class ArcherTalentsTests : ClassTalentTests
+    {
+        public ArcherTalentsTests() : base("Archer") { }
+
+        private void Archer(string ranks) => Learn(ranks);
+
+        [Fact]
+        public void SecondWindCutsTheBowsDrawStaminaByItsPercentPerRank()
+        {
+            var bow = new ItemDrop.ItemData();
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_attack.m_drawStaminaDrain = 10f;
+            var percent = Setting("SecondWindPercent");
+            float kept = percent.Value;
+            percent.Value = 20f;
+            try
+            {
+                Assert.Equal(10f, bow.GetDrawStaminaDrain());
+                Archer("C4:2");
+                Assert.Equal(6f, bow.GetDrawStaminaDrain(), 3);
+            }
+            finally
+            {
+                percent.Value = kept;
+            }
+        }
+    }
+
+    // The beastmaster's talents as a character with ranks in them wears the beastmaster amulet: Huntsman's Knack on bow hits.
+    [Collection("mod")]
+    public class BeastmasterTalentsTests : ClassTalentTests
+    {
+        public BeastmasterTalentsTests() : base("Beastmaster") { }
+
+        private void Beastmaster(string ranks) => Learn(ranks);
+
+        // What a hit of 5 pierce of this skill by the player takes from a fresh creature.
+        private static float Hit(Skills.SkillType skill)
+        {
+            var go = new UnityEngine.GameObject("Boar");
+            try
+            {
+                go.AddComponent<ZNetView>();
+                var boar = go.AddComponent<Humanoid>();
+                float before = boar.GetHealth();
+                var hit = new HitData { m_skill = skill, m_damage = { m_pierce = 5f } };
+                hit.SetAttacker(Player.m_localPlayer);
+                boar.Damage(hit);
+                return before - boar.GetHealth();
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(go);
+            }
+        }
+
+        [Fact]
+        public void HuntsmansKnackRaisesTheBowHitsPerRank()
+        {
+            var percent = Setting("HuntsmanPercent");
+            float kept = percent.Value;
+            percent.Value = 10f;
+            try
+            {
+                Assert.Equal(5f, Hit(Skills.SkillType.Bows), 3);
+                Beastmaster("R4:2");
+                Assert.Equal(6f, Hit(Skills.SkillType.Bows), 3);
+                Assert.Equal(5f, Hit(Skills.SkillType.Swords), 3);
+            }
+            finally
+            {
+                percent.Value = kept;
+            }
+        }
+    }
+}

@@ -1,0 +1,252 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using BepInEx.Configuration;
+using HarmonyLib;
+using Jotunn.Managers;
+using UnityEngine;
+
+namespace QUAVETO.Tests
+{
+    // What many tests do to the mod's settings, the player and the world, each change with the action that puts it back.
+    public static class TestWorld
+    {
+        public static ConfigEntryBase Entry(string section, string key) =>
+            Plugin.Instance.Config[new ConfigDefinition(ConfigCategories.Map(section), key)];
+
+        public static ConfigEntry<T> Setting<T>(string section, string key) => (ConfigEntry<T>)Entry(section, key);
+
+        // Sets a setting of the mod; the returned action puts its value back.
+        public static Action Set(string section, string key, object value)
+        {
+            var entry = Entry(section, key);
+            object before = entry.BoxedValue;
+            entry.BoxedValue = value;
+            return () => entry.BoxedValue = before;
+        }
+
+        // What a test changed for a using block, put back when disposed.
+        public sealed class Restore : IDisposable
+        {
+            private readonly Action _undo;
+            public Restore(Action undo) => _undo = undo;
+            public void Dispose() => _undo();
+        }
+
+        // Sets a setting for a using block; disposing puts its value back.
+        public static IDisposable SetUntilDisposed<T>(ConfigEntry<T> entry, T value)
+        {
+            T before = entry.Value;
+            entry.Value = value;
+            return new Restore(() => entry.Value = before);
+        }
+
+        // A setting of a feature, set for a using block and put back when disposed.
+        public static IDisposable SetUntilDisposed<T>(string section, string key, T value) => SetUntilDisposed(Setting<T>(section, key), value);
+
+        // Runs the actions that put things back, the last first.
+        public static void Undo(List<Action> undo)
+        {
+            for (int i = undo.Count - 1; i >= 0; i--) undo[i]();
+            undo.Clear();
+        }
+
+        // What a test changed put back, the last first; then what it made destroyed and a frame for the world to let go of it.
+        public static void UndoAndDestroy(List<Action> undo, IEnumerable<GameObject> made)
+        {
+            Undo(undo);
+            foreach (var go in made) if (go != null) UnityEngine.Object.Destroy(go);
+            Host.World.Step();
+        }
+
+        // Sets the local player's level in a skill; the returned action sets the level it had back.
+        public static Action SetSkill(Skills.SkillType skill, float level)
+        {
+            var skills = Player.m_localPlayer.GetSkills();
+            float before = skills.GetSkillLevel(skill);
+            skills.RaiseSkill(skill, level - before);
+            return () => skills.RaiseSkill(skill, before - skills.GetSkillLevel(skill));
+        }
+
+        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame.
+        public static Humanoid Creature(string name, Vector3 at = default, bool boss = false)
+        {
+            var go = new GameObject(name);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            var creature = go.AddComponent<Humanoid>();
+            creature.m_boss = boss;
+            Host.World.Step();
+            return creature;
+        }
+
+        // An enemy of the player at this spot, on its own network object; it starts with the next frame.
+        public static Humanoid Enemy(Vector3 at)
+        {
+            var go = new GameObject("Greydwarf");
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            var enemy = go.AddComponent<Humanoid>();
+            enemy.m_faction = (Character.Faction)5;
+            return enemy;
+        }
+
+        // The player's max eitr from food and worn bonuses, as the game sums it.
+        public static float MaxEitr()
+        {
+            Player.m_localPlayer.GetTotalFoodValue(out _, out _, out float eitr);
+            return eitr;
+        }
+
+        // A monster of this name at this spot: a creature with the game's monster brain, started by a frame.
+        public static Humanoid Monster(string name, Vector3 at)
+        {
+            var go = new GameObject(name);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<MonsterAI>();
+            var monster = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            return monster;
+        }
+
+        // The character is loaded with this saved data, as the game loads it.
+        public static void Load(Dictionary<string, string> data)
+        {
+            var package = new ZPackage();
+            package.Write(data.Count);
+            foreach (var pair in data)
+            {
+                package.Write(pair.Key);
+                package.Write(pair.Value);
+            }
+            package.SetPos(0);
+            Player.m_localPlayer.Load(package);
+        }
+
+        // The character's levels are read again, as when it is loaded.
+        public static void ReloadLevels() => Traverse.Create(typeof(Levels)).Field("_for").SetValue(null);
+
+        // The player's saved data put back as it was kept, and the character's levels read again.
+        public static void PutBackData(Dictionary<string, string> kept)
+        {
+            var data = Player.m_localPlayer.m_customData;
+            data.Clear();
+            foreach (var pair in kept) data[pair.Key] = pair.Value;
+            ReloadLevels();
+        }
+
+        // An item of this name and type, put in the player's inventory and worn.
+        public static ItemDrop.ItemData Wear(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill = Skills.SkillType.None, float armor = 0f)
+        {
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_skillType = skill;
+            item.m_shared.m_armor = armor;
+            Player.m_localPlayer.GetInventory().GetAllItems().Add(item);
+            Player.m_localPlayer.EquipItem(item);
+            return item;
+        }
+
+        // An item of this name and type with an attack of its own, added to the player's inventory and worn.
+        public static ItemDrop.ItemData Wield(string name, ItemDrop.ItemData.ItemType type, Skills.SkillType skill = Skills.SkillType.None)
+        {
+            var item = new ItemDrop.ItemData();
+            item.m_shared.m_name = name;
+            item.m_shared.m_itemType = type;
+            item.m_shared.m_skillType = skill;
+            item.m_shared.m_attack = new Attack();
+            Player.m_localPlayer.GetInventory().AddItem(item);
+            Player.m_localPlayer.EquipItem(item);
+            return item;
+        }
+
+        // The player's swing stopped and the wielded items taken off and out of the inventory.
+        public static void StopAndPutAway(IEnumerable<ItemDrop.ItemData> wielded)
+        {
+            var player = Player.m_localPlayer;
+            MeleeRunner.Stop();
+            player.m_currentAttack = null;
+            foreach (var item in wielded)
+            {
+                player.UnequipItem(item);
+                player.GetInventory().RemoveItem(item);
+            }
+        }
+
+        // The amulet of this class (as its item names it) at this level, carried and marked worn; the undo takes it out again.
+        public static ItemDrop.ItemData WearAmulet(List<Action> undo, string classId, int quality = 1)
+        {
+            var amulet = new ItemDrop.ItemData { m_quality = quality, m_equipped = true };
+            amulet.m_shared.m_name = "$item_quaveto_class_" + classId;
+            var inventory = Player.m_localPlayer.GetInventory();
+            inventory.AddItem(amulet);
+            undo.Add(() => inventory.GetAllItems().Remove(amulet));
+            return amulet;
+        }
+
+        // An item of the game, known to ObjectDB and ZNetScene: the one there, or one made and left there.
+        public static GameObject KnownItem(string name)
+        {
+            var item = ObjectDB.instance.GetItemPrefab(name);
+            if (item != null) return item;
+            item = new GameObject(name);
+            item.AddComponent<ItemDrop>();
+            ObjectDB.instance.m_items.Add(item);
+            ZNetScene.instance.m_prefabs.Add(item);
+            return item;
+        }
+
+        // The player as this class with these talent ranks (node:rank) on top of the saved data: loaded, the class amulet worn and
+        // the worn class looked at (twice a second).
+        public static ItemDrop.ItemData Learn(Dictionary<string, string> data, string className, string ranks)
+        {
+            Load(new Dictionary<string, string>(data) { ["quaveto_talents_" + className] = ranks });
+            var amulet = Wear("$item_quaveto_class_" + className.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Trinket);
+            Host.World.Step(30);
+            return amulet;
+        }
+
+        // The items taken off and out of the inventory, the saved data loaded back, and time for the worn class to be looked at
+        // again (twice a second).
+        public static void TakeOffAndLoad(IEnumerable<ItemDrop.ItemData> worn, Dictionary<string, string> data)
+        {
+            var player = Player.m_localPlayer;
+            foreach (var item in worn)
+            {
+                if (item == null) continue;
+                player.UnequipItem(item);
+                player.GetInventory().GetAllItems().Remove(item);
+            }
+            Load(data);
+            Host.World.Step(30);
+        }
+
+        // A prefab of the game, asleep under an inactive holder, known to the scene (an item to ObjectDB too); the undo forgets and
+        // destroys it.
+        public static GameObject Vanilla(List<Action> undo, string name, params Type[] components)
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform);
+            foreach (var type in components) prefab.AddComponent(type);
+            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
+            ZNetScene.instance.m_prefabs.Add(prefab);
+            undo.Add(() =>
+            {
+                ObjectDB.instance.m_items.Remove(prefab);
+                ZNetScene.instance.m_prefabs.Remove(prefab);
+                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
+                UnityEngine.Object.Destroy(prefab);
+                UnityEngine.Object.Destroy(holder);
+            });
+            return prefab;
+        }
+
+        // The game's prefabs are there: the mod's registrations that wait for them run.
+        public static void PrefabsAvailable() =>
+            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+    }
+}
