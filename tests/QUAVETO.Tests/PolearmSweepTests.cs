@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -30,6 +31,13 @@ namespace QUAVETO.Tests
             return item;
         }
 
+        private static void Press(KeyCode key)
+        {
+            Input.Press(key);
+            Host.World.Step();
+            Input.Release(key);
+        }
+
         [Fact]
         public void TheSweepSwingsAllAroundForItsAdrenalineAndThenCoolsDown()
         {
@@ -41,8 +49,8 @@ namespace QUAVETO.Tests
             Wear("$item_atgeirtest", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.Polearms);
             var player = Player.m_localPlayer;
 
-            // The third key of the spearman's amulet.
-            Abilities.TryUse(player, 2);
+            // The third key of the spearman's amulet, pressed for a frame.
+            Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
             Assert.Equal(360f, player.m_currentAttack.m_attackAngle);
             Assert.Equal(6f, player.m_currentAttack.m_attackRange);
             Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
@@ -50,7 +58,7 @@ namespace QUAVETO.Tests
             player.m_currentAttack = null;
             MeleeRunner.Stop();
             // Enough adrenaline is left, but the sweep is cooling down.
-            Abilities.TryUse(player, 2);
+            Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
             Assert.Null(player.m_currentAttack);
             Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
         }
