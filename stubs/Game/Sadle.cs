@@ -1,7 +1,7 @@
 // Stands in for the game's Sadle (the saddle a rider sits in).
 using UnityEngine;
 
-public class Sadle : MonoBehaviour
+public class Sadle : MonoBehaviour, IDoodadController
 {
     public enum Speed { Walk, Run }
 

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The beastmaster's pack: holding Use on an own tamed combat beast stores it as an essence, and its loss drops the essence.
+    // The beastmaster's pack: holding Use on an own tamed combat beast stores it as an essence (a short press calls it instead), and its loss drops the essence.
     [Collection("mod")]
     public class BeastPackTests : IDisposable
     {
@@ -64,6 +64,26 @@ namespace QUAVETO.Tests
             string token = data["quaveto_pack"].Split(';')[4];
             ZRoutedRpc.instance.InvokeRoutedRPC(0L, "QUAVETO_EssenceLost", player.GetPlayerID(), token);
             Assert.Equal(before, data.TryGetValue("quaveto_pack", out var after) ? after : null);
+        }
+
+        [Fact]
+        public void AShortUsePressOnAnOwnTamedWolfCallsItToFollowInstead()
+        {
+            var player = Player.m_localPlayer;
+            Beastmaster();
+            var wolf = Wolf();
+            wolf.GetComponent<Tameable>().m_commandable = true;
+            player.m_hovering = wolf;
+            _undo.Add(() => { player.m_hovering = null; ZInput.m_heldButtons.Remove("Use"); });
+
+            // Use pressed on the wolf and let go before the hold is up.
+            wolf.GetComponent<Tameable>().Interact(player, false, false);
+            ZInput.m_heldButtons.Add("Use");
+            Host.World.Step(5);
+            ZInput.m_heldButtons.Remove("Use");
+            Host.World.Step(60);
+            Assert.True(wolf != null);
+            Assert.Same(player.gameObject, wolf.GetComponent<MonsterAI>().GetFollowTarget());
         }
     }
 }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter.
+    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key calls the tamed beasts around to follow.
     [Collection("mod")]
     public class BeastTamingTests : IDisposable
     {
@@ -63,6 +63,24 @@ namespace QUAVETO.Tests
             Assert.True(wolf.GetHealth() < 500f);
             Assert.Equal(0L, SleepEnd(wolf));
             Assert.Contains(MessageHud.instance.m_messages.Skip(seen), m => m.Value.EndsWith("woke up") || m.Value == "$msg_quaveto_bm_woke");
+        }
+
+        [Fact]
+        public void TheFollowAllKeyCallsTheTamedBeastsAroundToFollow()
+        {
+            var player = Player.m_localPlayer;
+            var go = new GameObject("Wolf");
+            _made.Add(go);
+            go.transform.position = player.transform.position + new Vector3(3f, 0f, 0f);
+            go.AddComponent<ZNetView>();
+            var ai = go.AddComponent<MonsterAI>();
+            go.AddComponent<Humanoid>().SetTamed(true);
+            go.AddComponent<Tameable>().m_commandable = true;
+            go.AddComponent<BeastTag>();
+            Host.World.Step();
+
+            TestWorld.Press(TestWorld.Setting<KeyCode>("Beastmaster", "FollowAllKey").Value);
+            Assert.Same(player.gameObject, ai.GetFollowTarget());
         }
     }
 }

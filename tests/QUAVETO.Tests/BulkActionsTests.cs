@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The bulk key held while adding ore fills a smelter with all the fitting ore carried, up to its room.
+    // The bulk key held while adding ore or fuel fills a smelter with all the fitting items carried, up to its room.
     [Collection("mod")]
     public class BulkActionsTests : IDisposable
     {
@@ -68,6 +68,39 @@ namespace QUAVETO.Tests
             Assert.True(smelter.OnAddOre(Player.m_localPlayer, first));
             Assert.Equal(10, zdo.GetInt("queued", 0));
             Assert.Equal(3, Carried(ore.gameObject));
+        }
+
+        [Fact]
+        public void HoldingTheBulkKeyFillsTheFuelUpToTheSmeltersRoom()
+        {
+            var coal = Made(new GameObject("Coal")).AddComponent<ItemDrop>();
+            coal.m_itemData.m_shared.m_name = "$item_coal";
+            var go = Made(new GameObject("smelter"));
+            go.AddComponent<ZNetView>();
+            var smelter = go.AddComponent<Smelter>();
+            smelter.m_maxFuel = 10;
+            smelter.m_fuelItem = coal;
+            var first = Carry(coal, 6);
+            Carry(coal, 7);
+            var key = TestWorld.Setting<KeyCode>("BulkActions", "Key").Value;
+            var zdo = go.GetComponent<ZNetView>().GetZDO();
+
+            Assert.True(smelter.OnAddFuel(Player.m_localPlayer, first));
+            Assert.Equal(1f, zdo.GetFloat(ZDOVars.s_fuel, 0f));
+
+            // The bulk key held down on the keyboard while adding fuel.
+            Input.Press(key);
+            Host.World.Step();
+            try
+            {
+                Assert.True(smelter.OnAddFuel(Player.m_localPlayer, first));
+            }
+            finally
+            {
+                Input.Release(key);
+            }
+            Assert.Equal(10f, zdo.GetFloat(ZDOVars.s_fuel, 0f));
+            Assert.Equal(3, Carried(coal.gameObject));
         }
     }
 }

@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx.Configuration;
+using HarmonyLib;
+using UnityEngine.EventSystems;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -34,13 +37,43 @@ namespace QUAVETO.Tests
         protected void Learn(string ranks) => _worn.Add(TestWorld.Learn(_data, _className, ranks));
     }
 
-    // The swordsman's talents as a character with ranks in them wears the swordsman amulet: Steel Grip's block and Battle Hardening's damage.
+    // The swordsman's talents as a character with ranks in them wears the swordsman amulet: Steel Grip's block and Battle Hardening's damage; shift-clicking ranks in the talent window.
     [Collection("mod")]
     public class SwordsmanTalentsTests : ClassTalentTests
     {
         public SwordsmanTalentsTests() : base("Swordsman") { }
 
         private void Swordsman(string ranks) => Learn(ranks);
+
+        [Fact]
+        public void AShiftClickInTheTalentWindowTakesEveryRankTheNodeHasRoomFor()
+        {
+            // The window takes its font from the HUD's name label; with levels off every point of the top level is there.
+            var hud = new UnityEngine.GameObject("Hud").AddComponent<Hud>();
+            hud.m_gpName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            var levels = TestWorld.Set("Levels", "Enabled", false);
+            try
+            {
+                Swordsman("L0:1");
+                TestWorld.Press(TestWorld.Setting<UnityEngine.KeyCode>("Talents", "WindowKey").Value);
+                Assert.True(TalentWindow.IsOpen);
+                var root = Traverse.Create(typeof(TalentWindow)).Field("_root").GetValue<UnityEngine.GameObject>();
+                var sharpEdge = root.GetComponentsInChildren<IPointerClickHandler>(true)
+                    .First(n => Traverse.Create(n).Field("Id").GetValue<string>() == "L1");
+                UnityEngine.Input.Press(UnityEngine.KeyCode.LeftShift);
+                Host.World.Step();
+                sharpEdge.OnPointerClick(new PointerEventData { button = PointerEventData.InputButton.Left });
+                UnityEngine.Input.Release(UnityEngine.KeyCode.LeftShift);
+                Traverse.Create(typeof(TalentWindow)).Field("_confirm").GetValue<UnityEngine.UI.Button>().onClick.Invoke();
+                Assert.Equal("L0:1,L1:3", Player.m_localPlayer.m_customData["quaveto_talents_Swordsman"]);
+            }
+            finally
+            {
+                TestWorld.Press(UnityEngine.KeyCode.Escape);
+                levels();
+                UnityEngine.Object.Destroy(hud.gameObject);
+            }
+        }
 
         [Fact]
         public void SteelGripRaisesTheBlockPowerOfWornGearPerRank()

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The character level's experience: kills, chopping and cooking, the night bonus, the boss-gated cap and death.
+    // The character level's experience: kills, chopping and cooking, the night bonus, the boss-gated cap and death; its window's key.
     [Collection("mod")]
     public class LevelsTests : IDisposable
     {
@@ -48,6 +48,19 @@ namespace QUAVETO.Tests
 
         private static void Kill(Character creature) =>
             creature.Damage(new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } });
+
+        [Fact]
+        public void TheWindowKeyOpensTheLevelWindowAndEscapeClosesIt()
+        {
+            // The window takes its font from the HUD's name label.
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            hud.m_gpName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            _undo.Add(() => UnityEngine.Object.Destroy(hud.gameObject));
+            TestWorld.Press(TestWorld.Setting<KeyCode>("Levels", "WindowKey").Value);
+            Assert.True(LevelWindow.IsOpen);
+            TestWorld.Press(KeyCode.Escape);
+            Assert.False(LevelWindow.IsOpen);
+        }
 
         [Fact]
         public void KillsPayOnlyThePlayersWhoHitTheCreature()

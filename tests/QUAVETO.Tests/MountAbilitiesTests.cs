@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // Beast Fury: every blow of a saddled lox, Askvin or moose lands harder by its percent; an unsaddled one's does not.
+    // Beast Fury: every blow of a saddled lox, Askvin or moose lands harder by its percent; an unsaddled one's does not. The rider's leap key.
     [Collection("mod")]
     public class MountAbilitiesTests : IDisposable
     {
@@ -86,6 +86,38 @@ namespace QUAVETO.Tests
             finally
             {
                 fury.Value = kept;
+            }
+        }
+
+        [Fact]
+        public void TheLeapKeyInTheSaddleLeapsAndThenCoolsDown()
+        {
+            var player = Player.m_localPlayer;
+            var go = Made(new GameObject("Lox"));
+            go.transform.position = new Vector3(6200f, 40f, 6000f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<MonsterAI>();
+            go.AddComponent<Humanoid>().SetTamed(true);
+            go.AddComponent<BeastTag>();
+            var saddle = new GameObject("Saddle");
+            saddle.transform.SetParent(go.transform);
+            var zdo = go.GetComponent<ZNetView>().GetZDO();
+            var key = TestWorld.Setting<KeyCode>("Mounts", "Key2").Value;
+            var riding = player.m_doodadController;
+            player.m_doodadController = saddle.AddComponent<Sadle>();
+            try
+            {
+                TestWorld.Press(key);
+                long until = zdo.GetLong("quaveto_mountCd2".GetStableHashCode(), 0L);
+                Assert.Equal(ZNet.instance.GetTimeSeconds() + TestWorld.Setting<float>("Mounts", "LeapCooldown").Value, until / 1000.0, 1);
+                // Pressed again while it cools down, the leap waits.
+                Host.World.Step(10);
+                TestWorld.Press(key);
+                Assert.Equal(until, zdo.GetLong("quaveto_mountCd2".GetStableHashCode(), 0L));
+            }
+            finally
+            {
+                player.m_doodadController = riding;
             }
         }
     }

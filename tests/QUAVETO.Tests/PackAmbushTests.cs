@@ -71,7 +71,10 @@ namespace QUAVETO.Tests
             });
             var land = Made(new GameObject("Land"));
             land.transform.position = new Vector3(Me.x, 40f, Me.z);
-            land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.BlackForest;
+            var forest = land.AddComponent<Heightmap>();
+            forest.m_biome = Heightmap.Biome.BlackForest;
+            // Wide enough for the whole 30-45 m ring the ambush is placed on.
+            forest.m_width = 128;
             Set("Creatures", "BlackForest: Greydwarf");
             Set("ChancePercent", 100f);
             Set("MinCount", 2);

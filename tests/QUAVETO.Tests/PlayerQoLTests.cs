@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The player's conveniences: carry weight and pickup range, food that keeps its strength, hands kept while swimming, floating drops.
+    // The player's conveniences: carry weight and pickup range, food that keeps its strength, hands kept while swimming, floating drops, a key that destroys a dragged item.
     [Collection("mod")]
     public class PlayerQoLTests
     {
@@ -94,6 +94,35 @@ namespace QUAVETO.Tests
                 setting.Value = kept;
                 player.UnequipItem(sword);
                 player.GetInventory().RemoveItem(sword);
+            }
+        }
+
+        [Fact]
+        public void TheDeleteKeyDestroysTheDraggedAmount()
+        {
+            var inventory = Player.m_localPlayer.GetInventory();
+            var item = new ItemDrop.ItemData { m_stack = 5 };
+            item.m_shared.m_name = "$item_resin";
+            inventory.AddItem(item);
+            var shown = InventoryGui.instance;
+            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            gui.SetupDragItem(item, inventory, 2);
+            try
+            {
+                // Two of the five picked up with the mouse, and the key pressed in that frame.
+                Input.Press(TestWorld.Setting<KeyCode>("Player", "DeleteItemKey").Value);
+                Host.World.Step();
+                gui.UpdateItemDrag();
+                Assert.Equal(3, item.m_stack);
+                Assert.Null(gui.m_dragItem);
+            }
+            finally
+            {
+                Input.Release(TestWorld.Setting<KeyCode>("Player", "DeleteItemKey").Value);
+                inventory.GetAllItems().Remove(item);
+                UnityEngine.Object.Destroy(gui.gameObject);
+                Host.World.Step();
+                InventoryGui.instance = shown;
             }
         }
 

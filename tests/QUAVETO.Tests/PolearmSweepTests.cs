@@ -31,13 +31,6 @@ namespace QUAVETO.Tests
             return item;
         }
 
-        private static void Press(KeyCode key)
-        {
-            Input.Press(key);
-            Host.World.Step();
-            Input.Release(key);
-        }
-
         [Fact]
         public void TheSweepSwingsAllAroundForItsAdrenalineAndThenCoolsDown()
         {
@@ -50,7 +43,7 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
 
             // The third key of the spearman's amulet, pressed for a frame.
-            Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
+            TestWorld.Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
             Assert.Equal(360f, player.m_currentAttack.m_attackAngle);
             Assert.Equal(6f, player.m_currentAttack.m_attackRange);
             Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
@@ -58,7 +51,7 @@ namespace QUAVETO.Tests
             player.m_currentAttack = null;
             MeleeRunner.Stop();
             // Enough adrenaline is left, but the sweep is cooling down.
-            Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
+            TestWorld.Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
             Assert.Null(player.m_currentAttack);
             Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
         }

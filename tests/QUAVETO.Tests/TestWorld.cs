@@ -245,6 +245,14 @@ namespace QUAVETO.Tests
             return prefab;
         }
 
+        // A key pressed as a player presses it: down for one frame, then let go.
+        public static void Press(KeyCode key)
+        {
+            Input.Press(key);
+            Host.World.Step();
+            Input.Release(key);
+        }
+
         // The game's prefabs are there: the mod's registrations that wait for them run.
         public static void PrefabsAvailable() =>
             typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
