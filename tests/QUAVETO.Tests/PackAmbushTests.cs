@@ -81,6 +81,18 @@ namespace QUAVETO.Tests
             Set("MaxCount", 2);
             Set("CheckSeconds", 10f);
             LoadedLox(400f);
+            // By day the ambush still rolls the night odds: none by day, three stars by night.
+            _undo.Add(TestWorld.Set("Difficulty", "Preset", DifficultyPreset.Easy));
+            _undo.Add(TestWorld.Set("Difficulty.Easy", "MinStars", 0));
+            _undo.Add(TestWorld.Set("Difficulty.Easy", "MaxStars", 3));
+            _undo.Add(TestWorld.Set("Difficulty.Easy", "DayWeights", "100, 0, 0, 0"));
+            _undo.Add(TestWorld.Set("Difficulty.Easy", "NightWeights", "0, 0, 0, 100"));
+            // Midday: a day twice as long as the world's clock in half a minute, so the next minute falls in its daytime.
+            if (Time.time < 32f) Host.World.Step(Mathf.CeilToInt((32f - Time.time) / 0.02f));
+            long dayLength = EnvMan.instance.m_dayLengthSec;
+            EnvMan.instance.m_dayLengthSec = (long)(Time.time + 30f) * 2;
+            _undo.Add(() => EnvMan.instance.m_dayLengthSec = dayLength);
+            Assert.False(EnvMan.IsNight());
             var before = new HashSet<Character>(Character.GetAllCharacters());
 
             // The pack is weighed every so many seconds (the first wait may be the old, longer one).
@@ -90,6 +102,7 @@ namespace QUAVETO.Tests
             Assert.Equal(2, ambush.Count);
             Assert.All(ambush, c => Assert.InRange(Utils.DistanceXZ(c.transform.position, Me), 30f, 45f));
             Assert.All(ambush, c => Assert.True(c.GetBaseAI().IsAlerted()));
+            Assert.All(ambush, c => Assert.Equal(4, c.GetLevel()));
         }
     }
 }
