@@ -23,31 +23,8 @@ namespace QUAVETO.Tests
         }
 
         // A frozen body of four pieces that drops one ore a piece, made as the creature dies.
-        private MineRock5 Remains(Vector3 at, out Collider[] pieces)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            _made.Add(holder);
-            var ore = new GameObject("LootOre");
-            ore.transform.SetParent(holder.transform);
-            ore.AddComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 100;
-            var go = new GameObject("ice_troll_remains");
-            go.SetActive(false);
-            _made.Add(go);
-            go.transform.position = at;
-            pieces = new Collider[4];
-            for (int i = 0; i < 4; i++)
-            {
-                var piece = new GameObject("piece" + i);
-                piece.transform.SetParent(go.transform, false);
-                pieces[i] = piece.AddComponent<BoxCollider>();
-            }
-            var rock = go.AddComponent<MineRock5>();
-            rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = ore, m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
-            go.AddComponent<ZNetView>();
-            go.SetActive(true);
-            return rock;
-        }
+        private MineRock5 Remains(Vector3 at, out Collider[] pieces) =>
+            TestWorld.FourPieceRock("ice_troll_remains", at, "LootOre", 100, 2f, _made, out pieces);
 
         private static int Dropped() =>
             UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => d.name.StartsWith("LootOre")).Sum(d => d.m_itemData.m_stack);

@@ -23,33 +23,8 @@ namespace QUAVETO.Tests
         }
 
         // A deposit of four pieces that drops this ore, one piece each.
-        private MineRock5 Deposit(string ore, out Collider[] pieces)
-        {
-            // The item prefab, asleep under an inactive holder as the game keeps it.
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            _made.Add(holder);
-            var item = new GameObject(ore);
-            item.transform.SetParent(holder.transform);
-            item.AddComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = 50;
-            var go = new GameObject("rock_copper");
-            go.SetActive(false);
-            _made.Add(go);
-            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(30f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            pieces = new Collider[4];
-            for (int i = 0; i < 4; i++)
-            {
-                var piece = new GameObject("piece" + i);
-                piece.transform.SetParent(go.transform, false);
-                pieces[i] = piece.AddComponent<BoxCollider>();
-            }
-            var rock = go.AddComponent<MineRock5>();
-            rock.m_health = 10f;
-            rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = item, m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
-            go.SetActive(true);
-            return rock;
-        }
+        private MineRock5 Deposit(string ore, out Collider[] pieces) =>
+            TestWorld.FourPieceRock("rock_copper", Player.m_localPlayer.transform.position + new Vector3(30f, 0f, 0f), ore, 50, 10f, _made, out pieces);
 
         private static void Mine(MineRock5 rock, Collider piece) =>
             rock.Damage(new HitData { m_damage = { m_pickaxe = 100f }, m_hitCollider = piece, m_toolTier = 4 });

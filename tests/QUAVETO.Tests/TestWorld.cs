@@ -245,6 +245,35 @@ namespace QUAVETO.Tests
             return prefab;
         }
 
+        // A rock of four pieces (an ore deposit, frozen remains) of this name at this spot, made whole, each piece dropping one of
+        // this item; the item's prefab sleeps under an inactive holder as the game keeps it. Both go into made.
+        public static MineRock5 FourPieceRock(string name, Vector3 at, string item, int maxStack, float health, List<GameObject> made, out Collider[] pieces)
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            made.Add(holder);
+            var prefab = new GameObject(item);
+            prefab.transform.SetParent(holder.transform);
+            prefab.AddComponent<ItemDrop>().m_itemData.m_shared.m_maxStackSize = maxStack;
+            var go = new GameObject(name);
+            go.SetActive(false);
+            made.Add(go);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            pieces = new Collider[4];
+            for (int i = 0; i < 4; i++)
+            {
+                var piece = new GameObject("piece" + i);
+                piece.transform.SetParent(go.transform, false);
+                pieces[i] = piece.AddComponent<BoxCollider>();
+            }
+            var rock = go.AddComponent<MineRock5>();
+            rock.m_health = health;
+            rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = prefab, m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+            go.SetActive(true);
+            return rock;
+        }
+
         // A key pressed as a player presses it: down for one frame, then let go.
         public static void Press(KeyCode key)
         {
