@@ -56,6 +56,12 @@ public class Attack
     public ItemDrop.ItemData m_ammoItem;
     public bool m_done;
 
+    // The stand-in's animation: its trigger comes at TriggerTime, and it ends at Duration unless it loops.
+    private const float TriggerTime = 0.3f;
+    private const float Duration = 0.6f;
+    private float m_time;
+    private bool m_triggered;
+
     public Attack Clone() => (Attack)MemberwiseClone();
 
     public bool Start(Humanoid character, ItemDrop.ItemData weapon, float attackDrawPercentage)
@@ -63,7 +69,29 @@ public class Attack
         m_character = character;
         m_weapon = weapon;
         m_done = false;
-        return weapon != null;
+        m_time = 0f;
+        m_triggered = false;
+        if (weapon == null) return false;
+        // A weapon that shoots ammo takes the ammo its character has equipped.
+        if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType))
+        {
+            m_ammoItem = character.GetAmmoItem();
+            if (!HaveAmmo()) return false;
+        }
+        return true;
+    }
+
+    // The animation runs: it sends its trigger through the character's animation events and ends by itself.
+    public void Update(float dt)
+    {
+        m_time += dt;
+        if (!m_triggered && m_time >= TriggerTime)
+        {
+            m_triggered = true;
+            if (m_character.m_animEvent != null) m_character.m_animEvent.OnAttackTrigger();
+            else m_character.OnAttackTrigger();
+        }
+        if (m_time >= Duration && !m_loopingAttack) Stop();
     }
 
     public ItemDrop.ItemData GetWeapon() => m_weapon;
@@ -76,11 +104,47 @@ public class Attack
 
     public bool CanStartChainAttack() => m_attackChainLevels > 1;
 
-    public void OnAttackTrigger() { }
+    public void OnAttackTrigger()
+    {
+        if (m_attackType == AttackType.Projectile) ProjectileAttackTriggered();
+    }
 
-    public void FireProjectileBurst() { }
+    public void ProjectileAttackTriggered() => FireProjectileBurst();
 
-    public void ProjectileAttackTriggered() { }
+    // One projectile per m_projectiles, the ammo's if it has one, each carrying the hit of the weapon and the ammo (times the
+    // attack's multiplier and the skill factor), sent along the character's look within the accuracy's spread.
+    public void FireProjectileBurst()
+    {
+        ItemDrop.ItemData.SharedData ammo = m_ammoItem != null ? m_ammoItem.m_shared : null;
+        GameObject prefab = ammo != null && ammo.m_attack.m_attackProjectile != null ? ammo.m_attack.m_attackProjectile : m_attackProjectile;
+        if (prefab == null || m_character == null || m_weapon == null) return;
+        // The ammo's speed and spread add to the weapon's.
+        float speed = m_projectileVel + (ammo != null ? ammo.m_attack.m_projectileVel : 0f);
+        float spread = m_projectileAccuracy + (ammo != null ? ammo.m_attack.m_projectileAccuracy : 0f);
+        Skills.SkillType skill = m_weapon.m_shared.m_skillType;
+        HitData.DamageTypes damage = m_weapon.GetDamage();
+        if (m_ammoItem != null) damage.Add(m_ammoItem.GetDamage());
+        damage.Modify(m_damageMultiplier * (m_character is Player player ? player.GetRandomSkillFactor(skill) : 1f));
+        Quaternion aim = Quaternion.LookRotation(m_character.GetLookDir());
+        for (int i = 0; i < m_projectiles; i++)
+        {
+            Vector3 dir = aim * Quaternion.Euler(Random.Range(-spread, spread), Random.Range(-spread, spread), 0f) * Vector3.forward;
+            GameObject shot = Object.Instantiate(prefab, m_character.GetCenterPoint(), Quaternion.LookRotation(dir));
+            HitData hit = new HitData
+            {
+                m_damage = damage,
+                m_skill = skill,
+                m_ranged = true,
+                m_pushForce = m_weapon.m_shared.m_attackForce * m_forceMultiplier,
+                m_staggerMultiplier = m_staggerMultiplier
+            };
+            hit.SetAttacker(m_character);
+            Projectile projectile = shot.GetComponent<Projectile>();
+            if (projectile != null) projectile.Setup(m_character, dir * speed, -1f, hit, m_weapon, m_ammoItem);
+            SpawnAbility spawner = shot.GetComponent<SpawnAbility>();
+            if (spawner != null) spawner.Setup(m_character, dir * speed, -1f, hit, m_weapon, m_ammoItem);
+        }
+    }
 
     public float GetAttackEitr(Character character, ItemDrop.ItemData weapon) => m_attackEitr;
 

@@ -27,7 +27,11 @@ public class BaseAI : MonoBehaviour
     public float m_riderSkill;
     public DateTime m_spawnTime = DateTime.Now;
 
-    protected virtual void Awake() => BaseAIInstances.Add(this);
+    protected virtual void Awake()
+    {
+        BaseAIInstances.Add(this);
+        m_spawnTime = DateTime.Now;
+    }
 
     protected virtual void OnDestroy() => BaseAIInstances.Remove(this);
 
@@ -82,7 +86,10 @@ public class BaseAI : MonoBehaviour
 
     public TimeSpan GetTimeSinceSpawned() => DateTime.Now - m_spawnTime;
 
-    public static bool IsEnemy(Character a, Character b) => a != null && b != null && a.GetFaction() != b.GetFaction();
+    // A tamed creature is on the players' side.
+    public static bool IsEnemy(Character a, Character b) => a != null && b != null && SideOf(a) != SideOf(b);
+
+    private static Character.Faction SideOf(Character character) => character.IsTamed() ? Character.Faction.Players : character.GetFaction();
 
     public static bool CanSenseTarget(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle,
         bool alerted, bool mistVision, Character target, bool passiveAggresive) =>

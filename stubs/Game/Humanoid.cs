@@ -1,4 +1,5 @@
 // Stands in for the game's Humanoid: a character with an inventory, equipped items and attacks.
+using System.Collections.Generic;
 using UnityEngine;
 
 public class Humanoid : Character
@@ -16,6 +17,9 @@ public class Humanoid : Character
     public ItemDrop.ItemData m_rightItem;
     public ItemDrop.ItemData m_leftItem;
     public ItemDrop.ItemData m_chestItem;
+    public ItemDrop.ItemData m_helmetItem;
+    public ItemDrop.ItemData m_legItem;
+    public ItemDrop.ItemData m_shoulderItem;
     public ItemDrop.ItemData m_trinketItem;
     public Attack m_currentAttack;
     public float m_blockTimer;
@@ -23,6 +27,7 @@ public class Humanoid : Character
     protected Inventory m_inventory;
     private ItemDrop.ItemData m_ammoItem;
     private float m_attackDrawPercentage;
+    private readonly List<StatusEffect> m_setEffects = new List<StatusEffect>();
 
     protected override void Awake()
     {
@@ -33,6 +38,12 @@ public class Humanoid : Character
     protected override void Start()
     {
         GiveDefaultItems();
+    }
+
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        if (m_currentAttack != null && !m_currentAttack.IsDone()) m_currentAttack.Update(Time.fixedDeltaTime);
     }
 
     public Inventory GetInventory() => m_inventory;
@@ -75,6 +86,15 @@ public class Humanoid : Character
             case ItemDrop.ItemData.ItemType.Chest:
                 m_chestItem = item;
                 break;
+            case ItemDrop.ItemData.ItemType.Helmet:
+                m_helmetItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Legs:
+                m_legItem = item;
+                break;
+            case ItemDrop.ItemData.ItemType.Shoulder:
+                m_shoulderItem = item;
+                break;
             case ItemDrop.ItemData.ItemType.Ammo:
                 m_ammoItem = item;
                 break;
@@ -86,6 +106,7 @@ public class Humanoid : Character
                 break;
         }
         item.m_equipped = true;
+        UpdateSetEffects();
         return true;
     }
 
@@ -95,9 +116,34 @@ public class Humanoid : Character
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
         if (m_chestItem == item) m_chestItem = null;
+        if (m_helmetItem == item) m_helmetItem = null;
+        if (m_legItem == item) m_legItem = null;
+        if (m_shoulderItem == item) m_shoulderItem = null;
         if (m_trinketItem == item) m_trinketItem = null;
         if (m_ammoItem == item) m_ammoItem = null;
         item.m_equipped = false;
+        UpdateSetEffects();
+    }
+
+    // A set's effect is on while m_setSize of its pieces are worn.
+    private void UpdateSetEffects()
+    {
+        ItemDrop.ItemData[] worn = EquippedItems();
+        List<StatusEffect> sets = new List<StatusEffect>();
+        foreach (ItemDrop.ItemData item in worn)
+        {
+            if (item == null || item.m_shared.m_setStatusEffect == null || item.m_shared.m_setSize <= 0) continue;
+            int pieces = 0;
+            foreach (ItemDrop.ItemData other in worn)
+                if (other != null && other.m_shared.m_setName == item.m_shared.m_setName) pieces++;
+            if (pieces >= item.m_shared.m_setSize && !sets.Contains(item.m_shared.m_setStatusEffect)) sets.Add(item.m_shared.m_setStatusEffect);
+        }
+        foreach (StatusEffect se in m_setEffects)
+            if (!sets.Contains(se)) GetSEMan().RemoveStatusEffect(se.NameHash(), true);
+        foreach (StatusEffect se in sets)
+            if (!m_setEffects.Contains(se)) GetSEMan().AddStatusEffect(se);
+        m_setEffects.Clear();
+        m_setEffects.AddRange(sets);
     }
 
     public void UnequipAllItems()
@@ -107,7 +153,8 @@ public class Humanoid : Character
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && System.Array.IndexOf(EquippedItems(), item) >= 0;
 
-    protected ItemDrop.ItemData[] EquippedItems() => new[] { m_rightItem, m_leftItem, m_chestItem, m_trinketItem, m_ammoItem };
+    protected ItemDrop.ItemData[] EquippedItems() =>
+        new[] { m_rightItem, m_leftItem, m_chestItem, m_helmetItem, m_legItem, m_shoulderItem, m_trinketItem, m_ammoItem };
 
     public bool StartAttack(Character target, bool secondaryAttack)
     {

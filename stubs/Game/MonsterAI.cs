@@ -39,7 +39,14 @@ public class MonsterAI : BaseAI
 
     public GameObject GetFollowTarget() => m_follow;
 
-    public void SetFollowTarget(GameObject go) => m_follow = go;
+    // The creature keeps the name of the player it follows on its ZDO.
+    public void SetFollowTarget(GameObject go)
+    {
+        m_follow = go;
+        ZNetView view = GetComponent<ZNetView>();
+        Player player = go != null ? go.GetComponent<Player>() : null;
+        if (view != null && view.IsValid()) view.GetZDO().Set(ZDOVars.s_follow, player != null ? player.GetPlayerName() : "");
+    }
 
     public void MakeTame()
     {

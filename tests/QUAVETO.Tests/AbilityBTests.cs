@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Xunit;
 
@@ -36,14 +37,17 @@ namespace QUAVETO.Tests
             return item;
         }
 
-        // The second key of the swordsman's amulet; the swing it started, if any.
-        private static Attack Use()
+        private static float Charge(ItemDrop.ItemData amulet) => float.Parse(amulet.m_customData["quaveto_adrenaline"], CultureInfo.InvariantCulture);
+
+        // The second key of the swordsman's amulet, once the swing before has run its course: the swing it started, if any, and
+        // the adrenaline it took.
+        private static (Attack swing, float spent) Use(ItemDrop.ItemData amulet)
         {
             var player = Player.m_localPlayer;
-            MeleeRunner.Stop();
-            player.m_currentAttack = null;
+            TestWorld.AttackRuns(player);
+            var (before, charge) = (player.m_currentAttack, Charge(amulet));
             Abilities.TryUse(player, 1);
-            return player.m_currentAttack;
+            return (player.m_currentAttack != before ? player.m_currentAttack : null, charge - Charge(amulet));
         }
 
         [Fact]
@@ -61,12 +65,12 @@ namespace QUAVETO.Tests
             amulet.m_customData["quaveto_adrenaline"] = "50";
             Wear("$item_swordtest", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);
 
-            var spin = Use();
+            var (spin, spent) = Use(amulet);
             Assert.Equal(360f, spin.m_attackAngle);
             Assert.Equal(5f, spin.m_attackRange, 3);
-            Assert.NotNull(Use());
-            Assert.Null(Use());
-            Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
+            Assert.Equal(10f, spent, 3);
+            Assert.NotNull(Use(amulet).swing);
+            Assert.Equal((null, 0f), Use(amulet));
         }
     }
 }

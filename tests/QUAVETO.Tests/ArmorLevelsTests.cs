@@ -1,5 +1,6 @@
 using System;
-using HarmonyLib;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -10,16 +11,25 @@ namespace QUAVETO.Tests
     {
         public ArmorLevelsTests() => Started.Ensure();
 
-        private static float _seen;
-
-        // The game's burst reads the damage of the ammo it fires.
-        private static void SeeAmmo(Attack __instance) => _seen = __instance.m_ammoItem.GetDamage().m_pierce;
-
-        private static float Burst(Humanoid shooter, ItemDrop.ItemData bow, ItemDrop.ItemData arrow)
+        // The pierce of the arrow the shooter looses off this bow: the shooter takes them up, shoots, and puts them away again.
+        private static float Shot(Humanoid shooter, ItemDrop.ItemData bow, ItemDrop.ItemData arrows)
         {
-            var attack = new Attack { m_character = shooter, m_weapon = bow, m_ammoItem = arrow };
-            attack.FireProjectileBurst();
-            return _seen;
+            shooter.EquipItem(bow);
+            shooter.EquipItem(arrows);
+            try
+            {
+                Assert.True(shooter.StartAttack(null, false));
+                TestWorld.AttackRuns(shooter);
+                var arrow = UnityEngine.Object.FindObjectsByType<Projectile>(FindObjectsSortMode.None).Single(p => p.m_owner == shooter);
+                UnityEngine.Object.Destroy(arrow.gameObject);
+                Host.World.Step();
+                return arrow.m_damage.m_pierce;
+            }
+            finally
+            {
+                shooter.UnequipItem(bow);
+                shooter.UnequipItem(arrows);
+            }
         }
 
         [Fact]
@@ -27,39 +37,44 @@ namespace QUAVETO.Tests
         {
             var bow = new ItemDrop.ItemData { m_quality = 3 };
             bow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Bow;
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_ammoType = "$ammo_arrows";
+            bow.m_shared.m_attack.m_attackType = Attack.AttackType.Projectile;
             bow.m_shared.m_damages.m_pierce = 40f;
             bow.m_shared.m_damagesPerLevel.m_pierce = 10f;
-            var arrow = new ItemDrop.ItemData();
-            arrow.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
-            arrow.m_shared.m_damages.m_pierce = 20f;
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            var projectile = new GameObject("arrow_projectile");
+            projectile.transform.SetParent(holder.transform);
+            projectile.AddComponent<Projectile>();
+            var arrows = new ItemDrop.ItemData();
+            arrows.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Ammo;
+            arrows.m_shared.m_ammoType = "$ammo_arrows";
+            arrows.m_shared.m_damages.m_pierce = 20f;
+            arrows.m_shared.m_attack.m_attackProjectile = projectile;
             var follows = TestWorld.Setting<bool>("Balance.Gear", "AmmoFollowsWeaponLevel");
-            var harmony = new Harmony("quaveto.tests.ammo");
-            var burst = AccessTools.Method(typeof(Attack), nameof(Attack.FireProjectileBurst));
-            var see = AccessTools.Method(typeof(ArmorLevelsTests), nameof(SeeAmmo));
-            harmony.Patch(burst, postfix: new HarmonyMethod(see));
             bool kept = follows.Value;
+            var skill = TestWorld.SetSkill(Skills.SkillType.Bows, 100f);
+            var archer = new GameObject("Skeleton").AddComponent<Humanoid>();
             follows.Value = true;
             try
             {
-                Assert.Equal(30f, Burst(Player.m_localPlayer, bow, arrow), 3);
-                Assert.Equal(20f, arrow.GetDamage().m_pierce, 3);
+                // At full skill: the bow's 60 at level 3 and the arrow's 20 grown to 30.
+                Assert.Equal(90f, Shot(Player.m_localPlayer, bow, arrows), 3);
+                Assert.Equal(20f, arrows.GetDamage().m_pierce, 3);
                 follows.Value = false;
-                Assert.Equal(20f, Burst(Player.m_localPlayer, bow, arrow), 3);
+                Assert.Equal(80f, Shot(Player.m_localPlayer, bow, arrows), 3);
+                // A creature's arrow keeps its own damage.
+                float plain = Shot(archer, bow, arrows);
                 follows.Value = true;
-                var archer = new UnityEngine.GameObject("Skeleton");
-                try
-                {
-                    Assert.Equal(20f, Burst(archer.AddComponent<Humanoid>(), bow, arrow), 3);
-                }
-                finally
-                {
-                    UnityEngine.Object.Destroy(archer);
-                }
+                Assert.Equal(plain, Shot(archer, bow, arrows), 3);
             }
             finally
             {
                 follows.Value = kept;
-                harmony.Unpatch(burst, see);
+                skill();
+                UnityEngine.Object.Destroy(archer.gameObject);
+                UnityEngine.Object.Destroy(holder);
             }
         }
     }

@@ -35,6 +35,15 @@ namespace QUAVETO.Tests
 
         // The class with these talent ranks (node:rank), the amulet on.
         protected void Learn(string ranks) => _worn.Add(TestWorld.Learn(_data, _className, ranks));
+
+        // The class with these talent ranks and these nodes on its ability bar, the amulet on and full of adrenaline.
+        protected void Learn(string ranks, string bar)
+        {
+            var data = new Dictionary<string, string>(_data) { ["quaveto_talentslots_" + _className] = bar };
+            var amulet = TestWorld.Learn(data, _className, ranks);
+            amulet.m_customData["quaveto_adrenaline"] = "100";
+            _worn.Add(amulet);
+        }
     }
 
     // The swordsman's talents as a character with ranks in them wears the swordsman amulet: Steel Grip's block and Battle Hardening's damage; shift-clicking ranks in the talent window.
@@ -175,13 +184,63 @@ namespace QUAVETO.Tests
         }
     }
 
-    // The archer's talents as a character with ranks in them wears the archer amulet: Second Wind's cheaper bow draw.
+    // The archer's talents as a character with ranks in them wears the archer amulet: Second Wind's cheaper bow draw; Arrow Fan
+    // with Wide Fan's arrows on the next bow shot.
     [Collection("mod")]
     public class ArcherTalentsTests : ClassTalentTests
     {
         public ArcherTalentsTests() : base("Archer") { }
 
         private void Archer(string ranks) => Learn(ranks);
+
+        [Fact]
+        public void ArrowFanLoosesTheNextShotAsAnEvenFanWithWideFansArrows()
+        {
+            var undo = new List<Action>
+            {
+                TestWorld.Set("Abilities.Archer", "ArrowFanArrowsMin", 5),
+                TestWorld.Set("Abilities.Archer", "ArrowFanArrowsMax", 5),
+                TestWorld.Set("Abilities.Archer", "ArrowFanArrowsPerRank", 0f),
+                TestWorld.Set("Abilities.Archer", "ArrowFanCone", 30f),
+                TestWorld.Set("Talents.Archer", "WideFanArrows", 1f),
+                TestWorld.SetSkill(Skills.SkillType.Bows, 100f)
+            };
+            // A bow whose shot is an arrow of 40 pierce.
+            var holder = new UnityEngine.GameObject("Prefabs");
+            holder.SetActive(false);
+            var arrow = new UnityEngine.GameObject("arrow_projectile");
+            arrow.transform.SetParent(holder.transform);
+            arrow.AddComponent<Projectile>();
+            var bow = Wear("QuavetoTestBow", ItemDrop.ItemData.ItemType.Bow);
+            bow.m_shared.m_skillType = Skills.SkillType.Bows;
+            bow.m_shared.m_damages.m_pierce = 40f;
+            var attack = bow.m_shared.m_attack;
+            (attack.m_attackType, attack.m_attackProjectile, attack.m_projectileVel) = (Attack.AttackType.Projectile, arrow, 50f);
+            var player = Player.m_localPlayer;
+            try
+            {
+                Learn("L0:1,L1:2", "L0");
+                TestWorld.Press(TestWorld.Setting<UnityEngine.KeyCode>("Abilities", "Key1").Value);
+                Assert.True(player.StartAttack(null, false));
+                float multiplier = player.m_currentAttack.m_damageMultiplier;
+                TestWorld.AttackRuns(player);
+
+                var shots = UnityEngine.Object.FindObjectsByType<Projectile>(UnityEngine.FindObjectsSortMode.None).Where(p => p.m_owner == player).ToList();
+                undo.Add(() => shots.ForEach(UnityEngine.Object.Destroy));
+                // Five arrows and Wide Fan's two, edge to edge across the 30 degrees about the aim, each the shot's hit.
+                static double Yaw(UnityEngine.Vector3 v) => Math.Atan2(v.x, v.z) * 180.0 / Math.PI;
+                double aim = Yaw(player.GetLookDir());
+                var angles = shots.Select(p => Math.Round((Yaw(p.m_vel) - aim + 540.0) % 360.0 - 180.0, 2)).OrderBy(a => a);
+                Assert.Equal(new[] { -15.0, -10.0, -5.0, 0.0, 5.0, 10.0, 15.0 }, angles);
+                // At full bow skill the hit is the bow's damage times the shot's multiplier.
+                Assert.All(shots, p => Assert.Equal(40f * multiplier, p.m_damage.m_pierce, 3));
+            }
+            finally
+            {
+                TestWorld.Undo(undo);
+                UnityEngine.Object.Destroy(holder);
+            }
+        }
 
         [Fact]
         public void SecondWindCutsTheBowsDrawStaminaByItsPercentPerRank()

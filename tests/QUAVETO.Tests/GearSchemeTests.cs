@@ -48,6 +48,9 @@ namespace QUAVETO.Tests
             var scheme = TestWorld.Setting<GearDamage>("Difficulty", "GearDamage");
             var kept = scheme.Value;
             var sword = Sword();
+            // The mod's numbers by the listed tier percents, not by a curve made from whatever the item database held first.
+            var curve = new[] { TestWorld.Set("Balance.Gear", "Curve", GearCurve.Manual),
+                TestWorld.Set("Balance.Gear", "WeaponBasePercentByTier", "100, 150, 100, 100, 100, 100, 100, 100") };
             try
             {
                 scheme.Value = GearDamage.Vanilla;
@@ -60,6 +63,7 @@ namespace QUAVETO.Tests
             finally
             {
                 scheme.Value = kept;
+                foreach (var undo in curve.Reverse()) undo();
             }
         }
     }

@@ -28,7 +28,7 @@ namespace QUAVETO.Tests
                 Assert.False(player.StartAttack(null, false));
                 // A secondary attack is never held back.
                 Assert.True(player.StartAttack(null, true));
-                player.m_currentAttack.Stop();
+                TestWorld.AttackRuns(player);
                 OnGround.SetValue(player, true);
                 Assert.True(player.StartAttack(null, false));
             }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 using Xunit;
@@ -31,6 +32,8 @@ namespace QUAVETO.Tests
             return item;
         }
 
+        private static float Charge(ItemDrop.ItemData amulet) => float.Parse(amulet.m_customData["quaveto_adrenaline"], CultureInfo.InvariantCulture);
+
         [Fact]
         public void TheSweepSwingsAllAroundForItsAdrenalineAndThenCoolsDown()
         {
@@ -48,12 +51,12 @@ namespace QUAVETO.Tests
             Assert.Equal(6f, player.m_currentAttack.m_attackRange);
             Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
 
-            player.m_currentAttack = null;
-            MeleeRunner.Stop();
+            TestWorld.AttackRuns(player);
             // Enough adrenaline is left, but the sweep is cooling down.
+            float left = Charge(amulet);
             TestWorld.Press(TestWorld.Setting<KeyCode>("Abilities", "Key3").Value);
-            Assert.Null(player.m_currentAttack);
-            Assert.Equal("30", amulet.m_customData["quaveto_adrenaline"]);
+            Assert.False(player.InAttack());
+            Assert.True(Charge(amulet) >= left);
         }
     }
 }

@@ -17,13 +17,12 @@ namespace QUAVETO.Tests
 
         private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Abilities.Crossbowman", key, value));
 
-        // One shot as the game fires it: the attack starts, the bolt leaves, the trigger runs.
-        private static bool Shoot(Player player, ItemDrop.ItemData crossbow)
+        // One shot as the player fires it: the attack starts, the bolt leaves, the attack runs its course.
+        private static bool Shoot(Player player)
         {
-            var attack = crossbow.m_shared.m_attack.Clone();
-            if (!attack.Start(player, crossbow, 0f)) return false;
+            if (!player.StartAttack(null, false)) return false;
             player.ResetLoadedWeapon();
-            attack.OnAttackTrigger();
+            TestWorld.AttackRuns(player);
             return true;
         }
 
@@ -48,13 +47,13 @@ namespace QUAVETO.Tests
 
             Assert.True(barrage.Activate(player));
             Assert.True(player.IsWeaponLoaded());
-            Assert.True(Shoot(player, crossbow));
+            Assert.True(Shoot(player));
             Assert.True(player.IsWeaponLoaded());
             // Too soon after the last shot.
-            Assert.False(Shoot(player, crossbow));
+            Assert.False(Shoot(player));
 
             Host.World.Step(40);
-            Assert.True(Shoot(player, crossbow));
+            Assert.True(Shoot(player));
             // The last shot: the crossbow reloads as usual and Barrage is over.
             Assert.False(player.IsWeaponLoaded());
             Assert.False(player.GetSEMan().HaveStatusEffect("SE_QUAVETO_RapidReload".GetStableHashCode()));

@@ -162,6 +162,12 @@ namespace QUAVETO.Tests
             return item;
         }
 
+        // Frames pass until the attacker's attack has run its course.
+        public static void AttackRuns(Humanoid attacker)
+        {
+            for (int i = 0; i < 100 && attacker.InAttack(); i++) Host.World.Step();
+        }
+
         // The player's swing stopped and the wielded items taken off and out of the inventory.
         public static void StopAndPutAway(IEnumerable<ItemDrop.ItemData> wielded)
         {
