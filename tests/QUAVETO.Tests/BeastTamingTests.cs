@@ -6,7 +6,8 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key calls the tamed beasts around to follow.
+    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key calls the tamed beasts around to follow;
+    // a tamed beast's young is born its owner's.
     [Collection("mod")]
     public class BeastTamingTests : IDisposable
     {
@@ -81,6 +82,37 @@ namespace QUAVETO.Tests
 
             TestWorld.Press(TestWorld.Setting<KeyCode>("Beastmaster", "FollowAllKey").Value);
             Assert.Same(player.gameObject, ai.GetFollowTarget());
+        }
+
+        // A tamed wolf of the player's at this spot.
+        private GameObject TamedWolf(Vector3 at)
+        {
+            var go = new GameObject("Wolf");
+            _made.Add(go);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, Player.m_localPlayer.GetPlayerID());
+            go.AddComponent<MonsterAI>();
+            go.AddComponent<Humanoid>().SetTamed(true);
+            go.AddComponent<Tameable>();
+            go.AddComponent<BeastTag>();
+            return go;
+        }
+
+        [Fact]
+        public void ATamedWolfsYoungIsBornItsOwnersBeast()
+        {
+            var before = Character.GetAllCharacters().ToList();
+            // A she-wolf that breeds quickly, with room for one young, and her mate beside her.
+            var breed = TamedWolf(Far).AddComponent<Procreation>();
+            (breed.m_updateInterval, breed.m_requiredLovePoints, breed.m_pregnancyChance, breed.m_pregnancyDuration, breed.m_maxCreatures) = (0.1f, 1, 1f, 0.2f, 3);
+            breed.m_offspring = breed.gameObject;
+            TamedWolf(Far + new Vector3(1f, 0f, 0f));
+            Host.World.Step(30);
+
+            var young = Character.GetAllCharacters().Except(before).Where(c => c.name == "Wolf(Clone)").ToList();
+            _made.AddRange(young.Select(c => c.gameObject));
+            var born = Assert.Single(young);
+            Assert.Equal(Player.m_localPlayer.GetPlayerID(), born.GetComponent<ZNetView>().GetZDO().GetLong(BeastTaming.OwnerKey));
         }
     }
 }

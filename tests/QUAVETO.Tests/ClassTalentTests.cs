@@ -311,4 +311,40 @@ namespace QUAVETO.Tests
             }
         }
     }
+
+    // The mage's talents as a character with ranks in them wears the mage amulet: Raise Servants and then Hel's Legion cast from the bar
+    // one after the other.
+    [Collection("mod")]
+    public class MageTalentsTests : ClassTalentTests
+    {
+        public MageTalentsTests() : base("Mage") { }
+
+        [Fact(Skip = "needs the game's Skeleton_Friendly, skeleton_sword2, skeleton_bow and bronzespear_projectile in the host (issue 13)")]
+        public void RaiseServantsAndThenHelsLegionAreCastOneAfterTheOther()
+        {
+            var undo = new List<Action> { TestWorld.Set("Abilities.Mage", "RaiseServantsCost", 10f), TestWorld.Set("Abilities.Mage", "HelLegionCost", 10f) };
+            var player = Player.m_localPlayer;
+            var before = Character.GetAllCharacters().ToList();
+            int Raised() => Character.GetAllCharacters().Except(before).Count();
+            try
+            {
+                Wear("QuavetoTestStaff", ItemDrop.ItemData.ItemType.TwoHandedWeapon).m_shared.m_skillType = Skills.SkillType.ElementalMagic;
+                Learn("R0:1,R7:1", "R0,R7");
+                TestWorld.Press(TestWorld.Setting<UnityEngine.KeyCode>("Abilities", "Key1").Value);
+                TestWorld.AttackRuns(player);
+                // The swordsman and the archer stand by the mage.
+                Assert.Equal(2, Raised());
+                TestWorld.Press(TestWorld.Setting<UnityEngine.KeyCode>("Abilities", "Key2").Value);
+                TestWorld.AttackRuns(player);
+                Host.World.Step(10);
+                // The first skeleton of the legion steps out of its gate.
+                Assert.Equal(3, Raised());
+            }
+            finally
+            {
+                foreach (var raised in Character.GetAllCharacters().Except(before).ToList()) UnityEngine.Object.Destroy(raised.gameObject);
+                TestWorld.Undo(undo);
+            }
+        }
+    }
 }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // [MageRobes]: a worn robe piece adds its eitr to what the player's eitr is worked out to.
+    // [MageRobes]: a worn robe piece adds its eitr to what the player's eitr is worked out to; the whole set worn, staff in hand, adds the set's.
     [Collection("mod")]
     public class MageRobesTests : IDisposable
     {
@@ -17,11 +17,14 @@ namespace QUAVETO.Tests
         {
             Started.Ensure();
             // The donors of the robes among the game's prefabs, then the mod's registering that waits for them.
-            foreach (var donor in new[] { "HelmetMage", "ArmorMageChest", "ArmorMageLegs", "CapeTrollHide", "CapeWolf", "Upgrader1Armor", "TrollHide", "Wood" })
+            var (helmet, chest, legs, cape, material) = (ItemDrop.ItemData.ItemType.Helmet, ItemDrop.ItemData.ItemType.Chest,
+                ItemDrop.ItemData.ItemType.Legs, ItemDrop.ItemData.ItemType.Shoulder, ItemDrop.ItemData.ItemType.Material);
+            foreach (var (donor, type) in new[] { ("HelmetMage", helmet), ("ArmorMageChest", chest), ("ArmorMageLegs", legs), ("CapeTrollHide", cape),
+                         ("CapeWolf", cape), ("Upgrader1Armor", material), ("TrollHide", material), ("Wood", material) })
             {
                 if (ObjectDB.instance.GetItemPrefab(donor) != null) continue;
                 var item = new GameObject(donor);
-                item.AddComponent<ItemDrop>();
+                item.AddComponent<ItemDrop>().m_itemData.m_shared.m_itemType = type;
                 ObjectDB.instance.m_items.Add(item);
                 ZNetScene.instance.m_prefabs.Add(item);
                 _donors.Add(item);
@@ -31,6 +34,7 @@ namespace QUAVETO.Tests
 
         public void Dispose()
         {
+            foreach (var item in _carried) Player.m_localPlayer.UnequipItem(item);
             foreach (var item in _carried) Player.m_localPlayer.GetInventory().GetAllItems().Remove(item);
             foreach (var donor in _donors)
             {
@@ -49,6 +53,14 @@ namespace QUAVETO.Tests
             item.m_equipped = equipped;
             Player.m_localPlayer.GetInventory().GetAllItems().Add(item);
             _carried.Add(item);
+            return item;
+        }
+
+        // A piece of the robes carried and put on.
+        private ItemDrop.ItemData Wear(string prefab)
+        {
+            var item = Carry(prefab, equipped: false);
+            Player.m_localPlayer.EquipItem(item);
             return item;
         }
 
@@ -78,6 +90,38 @@ namespace QUAVETO.Tests
             finally
             {
                 byPiece.Value = kept;
+                Host.World.Step();
+            }
+        }
+
+        [Fact]
+        public void TheWholeSetWornAddsTheSetsEitrUntilAPieceComesOff()
+        {
+            var undo = new List<Action>
+            {
+                TestWorld.Set("MageRobes.BlackForest", "EitrByPiece", "2, 3, 3, 2"),
+                TestWorld.Set("MageRobes.BlackForest", "SetEitr", 40f)
+            };
+            var staff = TestWorld.Wield("QuavetoTestStaff", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.ElementalMagic);
+            _carried.Add(staff);
+            try
+            {
+                Host.World.Step();
+                float plain = Eitr();
+                Wear("QUAVETO_MageHoodBlackForest");
+                Wear("QUAVETO_MageRobeBlackForest");
+                var legs = Wear("QUAVETO_MageLegsBlackForest");
+                Assert.Equal(plain + 8f, Eitr(), 3);
+                Wear("QUAVETO_MageCapeBlackForest");
+                Assert.Equal(plain + 10f + 40f, Eitr(), 3);
+                // Each piece went on in its own place; the staff is still in hand.
+                Assert.Same(staff, Player.m_localPlayer.GetCurrentWeapon());
+                Player.m_localPlayer.UnequipItem(legs);
+                Assert.Equal(plain + 7f, Eitr(), 3);
+            }
+            finally
+            {
+                TestWorld.Undo(undo);
                 Host.World.Step();
             }
         }

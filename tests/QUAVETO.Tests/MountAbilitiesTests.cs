@@ -7,6 +7,7 @@ using Xunit;
 namespace QUAVETO.Tests
 {
     // Beast Fury: every blow of a saddled lox, Askvin or moose lands harder by its percent; an unsaddled one's does not. The rider's leap key.
+    // A riderless saddled beast goes for the nearest enemy, never its owner.
     [Collection("mod")]
     public class MountAbilitiesTests : IDisposable
     {
@@ -118,6 +119,37 @@ namespace QUAVETO.Tests
             finally
             {
                 player.m_doodadController = riding;
+            }
+        }
+
+        [Fact]
+        public void ARiderlessSaddledLoxGoesForTheNearestEnemyNotItsOwner()
+        {
+            // The owner out where nobody else is.
+            var player = Player.m_localPlayer;
+            var home = player.transform.position;
+            var at = new Vector3(6300f, 40f, 6000f);
+            player.transform.position = at;
+            try
+            {
+                var go = Made(new GameObject("Lox"));
+                go.transform.position = at + new Vector3(5f, 0f, 0f);
+                go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
+                var ai = go.AddComponent<MonsterAI>();
+                go.AddComponent<Humanoid>().SetTamed(true);
+                go.AddComponent<BeastTag>();
+                // A greydwarf farther from the lox than its owner is.
+                var greydwarf = Made(new GameObject("Greydwarf"));
+                greydwarf.transform.position = at + new Vector3(12f, 0f, 0f);
+                greydwarf.AddComponent<ZNetView>();
+                greydwarf.AddComponent<Humanoid>().m_faction = (Character.Faction)5;
+                // Riderless fighting looks for a target once a second.
+                Host.World.Step(60);
+                Assert.Same(greydwarf.GetComponent<Humanoid>(), ai.GetTargetCreature());
+            }
+            finally
+            {
+                player.transform.position = home;
             }
         }
     }

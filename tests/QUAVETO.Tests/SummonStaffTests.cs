@@ -11,43 +11,52 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class SummonStaffTests : IDisposable
     {
-        private static readonly Vector3 Far = new Vector3(7000f, 40f, 7000f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly ItemDrop.ItemData _staff = new ItemDrop.ItemData();
+        private readonly ItemDrop.ItemData _staff;
         private readonly string _name;
 
         public SummonStaffTests()
         {
             Started.Ensure();
-            // The owner carries a necromancy staff of quality 2.
-            _staff.m_shared.m_name = "$item_quaveto_necromancy";
-            _staff.m_quality = 2;
-            Player.m_localPlayer.GetInventory().GetAllItems().Add(_staff);
             _name = Player.m_localPlayer.GetPlayerName();
             if (string.IsNullOrEmpty(_name)) Traverse.Create(Player.m_localPlayer).Field("m_playerName").SetValue("Tester");
+            // The owner holds a necromancy staff of quality 2, whose cast raises a charred swordsman that follows its caster.
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            _made.Add(holder);
+            var swordsman = new GameObject("QUAVETO_CharredSwordsman");
+            swordsman.transform.SetParent(holder.transform);
+            swordsman.AddComponent<ZNetView>();
+            swordsman.AddComponent<MonsterAI>();
+            swordsman.AddComponent<Humanoid>().m_tamed = true;
+            swordsman.AddComponent<Tameable>();
+            var spawner = new GameObject("QUAVETO_StaffNecromancy_spawn");
+            spawner.transform.SetParent(holder.transform);
+            var spawn = spawner.AddComponent<SpawnAbility>();
+            (spawn.m_spawnPrefab, spawn.m_commandOnSpawn, spawn.m_setMaxInstancesFromWeaponLevel) = (new[] { swordsman }, true, true);
+            _staff = TestWorld.Wield("$item_quaveto_necromancy", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic);
+            _staff.m_quality = 2;
+            (_staff.m_shared.m_attack.m_attackType, _staff.m_shared.m_attack.m_attackProjectile) = (Attack.AttackType.Projectile, spawner);
         }
 
         public void Dispose()
         {
-            Player.m_localPlayer.GetInventory().GetAllItems().Remove(_staff);
+            TestWorld.StopAndPutAway(new[] { _staff });
             Traverse.Create(Player.m_localPlayer).Field("m_playerName").SetValue(_name);
             foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }
 
-        // A summon of the staff following its owner, raised this many minutes ago.
-        private Character Summon(int minutesAgo)
+        // The owner casts the staff; the summon it raised.
+        private Character Cast()
         {
-            var go = new GameObject("QUAVETO_CharredSwordsman(Clone)");
-            go.transform.position = Far;
-            var view = go.AddComponent<ZNetView>();
-            view.GetZDO().Set(ZDOVars.s_follow, Player.m_localPlayer.GetPlayerName());
-            go.AddComponent<MonsterAI>().m_spawnTime = DateTime.Now - TimeSpan.FromMinutes(minutesAgo);
-            var creature = go.AddComponent<Humanoid>();
-            creature.SetTamed(true);
-            go.AddComponent<Tameable>();
-            _made.Add(go);
-            return creature;
+            var player = Player.m_localPlayer;
+            var before = Character.GetAllCharacters().ToList();
+            Assert.True(player.StartAttack(null, false));
+            TestWorld.AttackRuns(player);
+            var raised = Character.GetAllCharacters().Except(before).Single();
+            _made.Add(raised.gameObject);
+            return raised;
         }
 
         [Fact]
@@ -58,17 +67,15 @@ namespace QUAVETO.Tests
             try
             {
                 max.Value = 8;
-                var summons = new[] { Summon(30), Summon(20), Summon(10), Summon(0) };
-                Host.World.Step();
                 // Quality 2 at one summon a quality.
-                summons[3].GetComponent<Tameable>().UnsummonMaxInstances(10);
+                var summons = new[] { Cast(), Cast(), Cast() };
                 Host.World.Step();
-                Assert.Equal(new[] { false, false, true, true }, summons.Select(s => s != null));
+                Assert.Equal(new[] { false, true, true }, summons.Select(s => s != null));
 
                 max.Value = 1;
-                summons[3].GetComponent<Tameable>().UnsummonMaxInstances(10);
+                var last = Cast();
                 Host.World.Step();
-                Assert.Equal(new[] { false, true }, summons.Skip(2).Select(s => s != null));
+                Assert.Equal(new[] { false, false, true }, summons.Skip(1).Append(last).Select(s => s != null));
             }
             finally
             {
