@@ -1,9 +1,10 @@
-// Stands in for the game's Heightmap: a square of terrain with its biome, base heights and paint, found by the point it covers.
+// Stands in for the game's Heightmap: a square of terrain with its biome, base heights and paint, found by the point it covers; its
+// ground is a collider on the terrain layer, as the game's terrain is.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Heightmap : MonoBehaviour
+public class Heightmap : MonoBehaviour, IGround
 {
     [Flags]
     public enum Biome
@@ -40,6 +41,8 @@ public class Heightmap : MonoBehaviour
     {
         Allocate();
         s_heightmaps.Add(this);
+        gameObject.layer = LayerMask.NameToLayer("terrain");
+        if (GetComponent<MeshCollider>() == null) gameObject.AddComponent<MeshCollider>();
     }
 
     // One value per vertex, (width + 1) squared, sized again when the width changed.
@@ -82,6 +85,34 @@ public class Heightmap : MonoBehaviour
         if (map == null) return false;
         map.WorldToVertex(worldPos, out int x, out int y);
         height = map.transform.position.y + map.GetHeight(x, y);
+        return true;
+    }
+
+    // The ground's box, from its lowest height to its highest.
+    Bounds IGround.Bounds
+    {
+        get
+        {
+            float low = float.MaxValue, high = float.MinValue;
+            for (int y = 0; y <= m_width; y++)
+                for (int x = 0; x <= m_width; x++)
+                {
+                    float h = GetHeight(x, y);
+                    low = Mathf.Min(low, h);
+                    high = Mathf.Max(high, h);
+                }
+            Vector3 center = transform.position;
+            float side = m_width * m_scale;
+            return new Bounds(new Vector3(center.x, center.y + (low + high) / 2f, center.z), new Vector3(side, high - low, side));
+        }
+    }
+
+    bool IGround.HeightUnder(Vector3 point, out float height)
+    {
+        height = 0f;
+        if (!Covers(point, 0f)) return false;
+        WorldToVertex(point, out int x, out int y);
+        height = transform.position.y + GetHeight(x, y);
         return true;
     }
 

@@ -1,10 +1,10 @@
-// Stands in for UnityEngine.BoxCollider: keeps its centre and size.
+// Stands in for UnityEngine.BoxCollider: keeps its centre and size; its bounds hold the box as it is turned and scaled.
 namespace UnityEngine
 {
     public class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
-        public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale));
+        public override Bounds bounds => WorldBox(center, size);
     }
 }

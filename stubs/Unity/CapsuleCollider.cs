@@ -1,4 +1,4 @@
-// Stands in for UnityEngine.CapsuleCollider: keeps its centre, radius, height and axis.
+// Stands in for UnityEngine.CapsuleCollider: keeps its centre, radius, height and axis; its bounds hold the capsule's box.
 namespace UnityEngine
 {
     public class CapsuleCollider : Collider
@@ -7,5 +7,14 @@ namespace UnityEngine
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
         public int direction { get; set; } = 1;
+        public override Bounds bounds
+        {
+            get
+            {
+                var size = Vector3.one * (2f * radius);
+                size[direction] = Mathf.Max(height, 2f * radius);
+                return WorldBox(center, size);
+            }
+        }
     }
 }

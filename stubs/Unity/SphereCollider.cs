@@ -1,9 +1,18 @@
-// Stands in for UnityEngine.SphereCollider: keeps its centre and radius.
+// Stands in for UnityEngine.SphereCollider: keeps its centre and radius; its bounds hold the sphere, scaled by the largest scale.
 namespace UnityEngine
 {
     public class SphereCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
+        public override Bounds bounds
+        {
+            get
+            {
+                Vector3 scale = transform.lossyScale;
+                float r = radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
+                return new Bounds(transform.TransformPoint(center), Vector3.one * (2f * r));
+            }
+        }
     }
 }

@@ -6,7 +6,8 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The mage's Frost Nova: frost on the enemies within its radius, as a share of the spell power.
+    // The mage's Frost Nova: frost on the enemies within its radius, as a share of the spell power. Blink: forward onto the ground,
+    // short of a wall.
     [Collection("mod")]
     public class AbilityEffectsTests : IDisposable
     {
@@ -62,6 +63,35 @@ namespace QUAVETO.Tests
             Set("FrostNovaDamage", 1f);
             nova.Activate(Player.m_localPlayer);
             Assert.Equal(once * 3f, 100000f - near.GetHealth(), 1);
+        }
+
+        [Fact]
+        public void BlinkLandsOnTheGroundAheadAndStopsShortOfAWall()
+        {
+            Set("TeleportDistance", 12f);
+            Set("TeleportGuardSeconds", 0f);
+            var player = Player.m_localPlayer;
+            Vector3 start = player.transform.position;
+            _undo.Add(() => player.transform.position = start);
+            Vector3 ahead = new Vector3(player.transform.forward.x, 0f, player.transform.forward.z).normalized;
+            var blink = Abilities.Classes.SelectMany(c => c.Pool).OfType<Teleport>().Single();
+            // Ground half a metre above the feet, all around.
+            var land = new GameObject("Land");
+            _made.Add(land);
+            land.transform.position = start + Vector3.up * 0.5f;
+            land.AddComponent<Heightmap>();
+
+            Assert.True(blink.Activate(player));
+            Vector3 landed = start + ahead * 12f + Vector3.up * 0.55f;
+            Assert.Equal(0f, (player.transform.position - landed).magnitude, 2);
+
+            // A boulder with its near side 4.5 m ahead: the blink's 0.4 m sphere meets it at 4.1 m and stops 0.6 m short.
+            var rock = new GameObject("Rock");
+            _made.Add(rock);
+            rock.transform.position = landed + ahead * 5f + Vector3.up;
+            rock.AddComponent<BoxCollider>();
+            Assert.True(blink.Activate(player));
+            Assert.Equal(0f, (player.transform.position - (landed + ahead * 3.5f)).magnitude, 2);
         }
     }
 }

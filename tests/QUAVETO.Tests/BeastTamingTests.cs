@@ -6,7 +6,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key calls the tamed beasts around to follow.
+    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key (H, the author's default) calls the tamed beasts around to follow.
     [Collection("mod")]
     public class BeastTamingTests : IDisposable
     {
@@ -79,7 +79,9 @@ namespace QUAVETO.Tests
             go.AddComponent<BeastTag>();
             Host.World.Step();
 
-            TestWorld.Press(TestWorld.Setting<KeyCode>("Beastmaster", "FollowAllKey").Value);
+            // The author's default key, H, taken at start.
+            Assert.Equal(KeyCode.H, TestWorld.Setting<KeyCode>("Beastmaster", "FollowAllKey").Value);
+            TestWorld.Press(KeyCode.H);
             Assert.Same(player.gameObject, ai.GetFollowTarget());
         }
     }

@@ -6,7 +6,8 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The bulk key held while adding ore or fuel fills a smelter with all the fitting items carried, up to its room.
+    // The bulk key held while adding ore or fuel fills a smelter with all the fitting items carried, up to its room; held while picking
+    // a bush, it picks the bushes of its kind around it.
     [Collection("mod")]
     public class BulkActionsTests : IDisposable
     {
@@ -101,6 +102,43 @@ namespace QUAVETO.Tests
             }
             Assert.Equal(10f, zdo.GetFloat(ZDOVars.s_fuel, 0f));
             Assert.Equal(3, Carried(coal.gameObject));
+        }
+
+        // A bush of this kind standing at this spot, far from the player.
+        private Pickable Bush(string kind, float east)
+        {
+            var go = Made(new GameObject(kind));
+            go.transform.position = new Vector3(-5000f + east, 40f, 5000f);
+            go.AddComponent<ZNetView>();
+            go.AddComponent<BoxCollider>();
+            return go.AddComponent<Pickable>();
+        }
+
+        private static bool Picked(Pickable bush) => bush.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_picked);
+
+        [Fact]
+        public void PickingABushWithTheBulkKeyPicksTheBushesOfItsKindAround()
+        {
+            var used = Bush("RaspberryBush", 0f);
+            var near = Bush("RaspberryBush", 4f);
+            var other = Bush("BlueberryBush", 2f);
+            var far = Bush("RaspberryBush", 30f);
+            var key = TestWorld.Setting<KeyCode>("BulkActions", "Key").Value;
+
+            Input.Press(key);
+            Host.World.Step();
+            try
+            {
+                Assert.True(Player.m_localPlayer.Interact(used.gameObject, false, false));
+            }
+            finally
+            {
+                Input.Release(key);
+            }
+            Assert.True(Picked(used));
+            Assert.True(Picked(near));
+            Assert.False(Picked(other));
+            Assert.False(Picked(far));
         }
     }
 }

@@ -7,16 +7,19 @@ using Xunit;
 namespace QUAVETO.Tests
 {
     // Beast Fury: every blow of a saddled lox, Askvin or moose lands harder by its percent; an unsaddled one's does not. The rider's leap key.
+    // A ridden lox with a Pack Saddle gathers the materials around it into its pack.
     [Collection("mod")]
     public class MountAbilitiesTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private GameObject _prefab;
 
         public MountAbilitiesTests() => Started.Ensure();
 
         public void Dispose()
         {
+            TestWorld.Undo(_undo);
             if (_prefab != null)
             {
                 ZNetScene.instance.m_prefabs.Remove(_prefab);
@@ -32,7 +35,22 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        // A tamed lox of the scene's prefab (the scene woke with it), far from the player.
+        // The scene's lox, with the mod's setup of it when the scene woke with it.
+        private void LoxPrefab()
+        {
+            var holder = Made(new GameObject("Prefabs"));
+            holder.SetActive(false);
+            _prefab = new GameObject("Lox");
+            _prefab.transform.SetParent(holder.transform);
+            _prefab.AddComponent<ZNetView>();
+            _prefab.AddComponent<MonsterAI>();
+            _prefab.AddComponent<Humanoid>();
+            _prefab.AddComponent<Tameable>();
+            ZNetScene.instance.m_prefabs.Add(_prefab);
+            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
+        }
+
+        // A tamed lox of the scene's prefab, far from the player.
         private Character Lox(float x)
         {
             var live = Made(UnityEngine.Object.Instantiate(_prefab, new Vector3(x, 40f, 6000f), Quaternion.identity));
@@ -60,15 +78,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void ASaddledBeastsBlowsLandHarderByBeastFury()
         {
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            _prefab = new GameObject("Lox");
-            _prefab.transform.SetParent(holder.transform);
-            _prefab.AddComponent<ZNetView>();
-            _prefab.AddComponent<MonsterAI>();
-            _prefab.AddComponent<Humanoid>();
-            ZNetScene.instance.m_prefabs.Add(_prefab);
-            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
+            LoxPrefab();
             var saddled = Lox(6000f);
             // Saddled, as the game marks it.
             saddled.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
@@ -119,6 +129,43 @@ namespace QUAVETO.Tests
             {
                 player.m_doodadController = riding;
             }
+        }
+
+        [Fact]
+        public void ARiddenLoxWithAPackGathersTheWoodAroundItIntoThePack()
+        {
+            var player = Player.m_localPlayer;
+            LoxPrefab();
+            var lox = Lox(6300f);
+            // The pack's holder goes first, while it still knows its beast, so the beast is not left listed.
+            _undo.Add(() => { UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()); Host.World.Step(); });
+            lox.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
+            var pack = new ItemDrop.ItemData();
+            pack.m_shared.m_name = "$item_quaveto_loxpack";
+            player.GetInventory().AddItem(pack);
+            _undo.Add(() => player.GetInventory().GetAllItems().Remove(pack));
+            Assert.True(lox.GetComponent<Tameable>().UseItem(player, pack));
+            // The player in its saddle.
+            var saddle = new GameObject("Saddle");
+            saddle.transform.SetParent(lox.transform, false);
+            saddle.AddComponent<Sadle>().m_user = player.GetPlayerID();
+
+            // Wood on the ground beside the lox, and more beyond the gathering radius.
+            var wood = TestWorld.Vanilla(_undo, "Wood", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
+            wood.layer = LayerMask.NameToLayer("item");
+            var shared = wood.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = "$item_wood";
+            shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
+            shared.m_maxStackSize = 50;
+            var near = Made(UnityEngine.Object.Instantiate(wood, lox.transform.position + new Vector3(3f, 0f, 2f), Quaternion.identity));
+            var far = Made(UnityEngine.Object.Instantiate(wood, lox.transform.position + new Vector3(25f, 0f, 0f), Quaternion.identity));
+
+            // Gathering runs once a second.
+            Host.World.Step(60);
+            var crate = lox.GetComponentInChildren<Container>(true);
+            Assert.True(near == null);
+            Assert.False(far == null);
+            Assert.Equal(1, crate.GetInventory().CountItems("$item_wood"));
         }
     }
 }

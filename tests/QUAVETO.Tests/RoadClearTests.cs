@@ -2,12 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using BepInEx.Configuration;
+using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // Roads kept clear: the world's own growth that loads on a hoe-made road goes, what stands beside it or is kept stays.
+    // Roads kept clear: the world's own growth that loads on a hoe-made road goes, what stands beside it or is kept stays. The road
+    // builder's hoe clears the trees on the road it lays; a boulder and what stands beside the road stay.
     [Collection("mod")]
     public class RoadClearTests : IDisposable
     {
@@ -78,6 +80,62 @@ namespace QUAVETO.Tests
             Assert.True(beside == null);
             Assert.False(away == null);
             Assert.False(keptRock == null);
+        }
+
+        // A thing of the world at this spot on the road builder's land, with its collider.
+        private GameObject Standing(string name, Vector3 at, Type kind)
+        {
+            var go = new GameObject(name);
+            _made.Add(go);
+            go.transform.position = at;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<BoxCollider>();
+            go.AddComponent(kind);
+            return go;
+        }
+
+        [Fact]
+        public void TheRoadBuildersHoeClearsTheTreesOnTheRoadItLays()
+        {
+            // The road builder's hoe, made when the game's hoe and road pieces came.
+            if (PrefabManager.Instance.GetPrefab(RoadTool.ItemPrefab) == null)
+            {
+                TestWorld.Vanilla(_undo, "Hoe", typeof(ItemDrop)).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+                TestWorld.Vanilla(_undo, "mud_road_v2", typeof(Piece));
+                TestWorld.Vanilla(_undo, "paved_road_v2", typeof(Piece));
+                TestWorld.PrefabsAvailable();
+            }
+            var player = Player.m_localPlayer;
+            var hoe = PrefabManager.Instance.GetPrefab(RoadTool.ItemPrefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            player.GetInventory().AddItem(hoe);
+            player.EquipItem(hoe);
+            _undo.Add(() => { player.UnequipItem(hoe); player.GetInventory().RemoveItem(hoe); });
+            Vector3 kept = player.transform.position;
+            _undo.Add(() => player.transform.position = kept);
+            var dirt = hoe.m_shared.m_buildPieces.m_pieces.Find(p => p.name == "quaveto_road_dirt").GetComponent<Piece>();
+
+            // Flat land, a tree on the line of the road and one on its shoulder, a boulder on it, a tree well beside it.
+            var at = new Vector3(-4500f, 40f, -4000f);
+            var land = new GameObject("Land");
+            _made.Add(land);
+            land.transform.position = at;
+            land.AddComponent<Heightmap>();
+            var onRoad = Standing("Beech_roadtool", at, typeof(Destructible));
+            var shoulder = Standing("Beech_roadtool", at + new Vector3(4f, 0f, 0f), typeof(Destructible));
+            var beside = Standing("Beech_roadtool", at + new Vector3(10f, 0f, 0f), typeof(Destructible));
+            foreach (var tree in new[] { onRoad, shoulder, beside }) tree.GetComponent<Destructible>().m_destructibleType = DestructibleType.Tree;
+            var boulder = Standing("Rock_roadtool", at + new Vector3(0f, 0f, 3f), typeof(MineRock));
+
+            // A stake struck at one end, then the road laid walking to the other.
+            player.transform.position = at + new Vector3(0f, 0f, -8f);
+            Assert.True(player.TryPlacePiece(dirt));
+            player.transform.position = at + new Vector3(0f, 0f, 8f);
+            Assert.True(player.TryPlacePiece(dirt));
+            Host.World.Step();
+            Assert.True(onRoad == null);
+            Assert.True(shoulder == null);
+            Assert.False(beside == null);
+            Assert.False(boulder == null);
         }
     }
 }
