@@ -693,7 +693,6 @@ namespace QUAVETO
                 Color = NecromancerColor
             };
             necro.Pool.Add(new RaiseBombers()); necro.Pool.Add(new Subjugation()); necro.Pool.Add(new RiftOfHelheim());
-            necro.Pool.Add(new RaiseDead());
             necro.Passive = new SoulHarvest();
 
             var beast = new AbilityClass
@@ -718,7 +717,7 @@ namespace QUAVETO
             var sicEm = new SicEm();
             var huntingNet = new HuntingNet();
             var skadisHunt = new SkadisHunt();
-            beast.Pool.Add(sicEm); beast.Pool.Add(huntingNet); beast.Pool.Add(skadisHunt); beast.Pool.Add(new BeastSkin());
+            beast.Pool.Add(sicEm); beast.Pool.Add(huntingNet); beast.Pool.Add(skadisHunt);
 
             beast.Talents = BeastmasterTalents.Build(beast,
                 packHowl, sleepArrow, sicEm, huntingNet, wildHunt, skadisHunt);

@@ -205,7 +205,18 @@ namespace QUAVETO
             Hoe.ApplyFreePavedRoad();
             SummonStaff.ApplyEitrCosts();
             Crossbows.EnsureRecipes();
+            HeavyCrossbow.EnsureRecipes();
+            DeathBolt.EnsureRecipe();
             HealerStaff.EnsureRecipe();
+            NecromancyStaff.EnsureRecipe();
+            DvergrStaff.EnsureRecipe();
+            LaserStaff.EnsureRecipe();
+            ArmorSets.EnsureRecipes();
+            BossGear.EnsureRecipes();
+            MageRobes.EnsureRecipes();
+            BeastArmor.EnsureRecipes();
+            CustomFoods.EnsureRecipes();
+            Abilities.EnsureRecipes();
             Feasts.Apply();
             FoodDuration.Apply();
             BaseQoL.Apply();

@@ -55,13 +55,13 @@ namespace QUAVETO.Tests
             var types = typeof(Ability).Assembly.GetTypes()
                 .Where(t => (typeof(Ability).IsAssignableFrom(t) || typeof(PassiveAbility).IsAssignableFrom(t)) && !t.IsAbstract).ToList();
             Assert.NotEmpty(types);
-            Assert.Empty(types.Where(t => !listed.Contains(t)).Select(t => t.Name));
+            // RaiseDead and BeastSkin have no place on a bar or in a tree: they stand in no list.
+            Assert.Equal(new[] { "BeastSkin", "RaiseDead" }, types.Where(t => !listed.Contains(t)).Select(t => t.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Swordsman", "Crossbowman", "Archer", "Mage", "Spearman", "Tank", "Priest", "Necromancer", "Beastmaster" },
                 Abilities.Classes.Select(c => c.Id));
             // Each ability knows its class and is bound in its section.
             Assert.All(Abilities.Classes.SelectMany(c => c.Pool), a => Assert.NotNull(a.Class));
-            Assert.NotNull(BeastSkin.Instance);
-            Assert.Contains(BeastSkin.Instance, Abilities.Classes.Single(c => c.Id == "Beastmaster").Pool);
+            Assert.Null(BeastSkin.Instance);
         }
 
         [Fact]
