@@ -1,4 +1,4 @@
-// Stands in for the game's inventory and crafting window (InventoryGui): what it shows and what is dragged.
+// Stands in for the game's inventory and crafting window (InventoryGui): what it shows, what it crafts and what is dragged.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -57,6 +57,13 @@ public class InventoryGui : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // While the window is open, the chosen craft goes on.
+    public void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (m_open && player != null) UpdateRecipe(player, Time.deltaTime);
+    }
+
     public bool InCraftTab() => m_craftTabChosen;
 
     public void UpdateCraftingPanel(bool focus = false)
@@ -67,13 +74,24 @@ public class InventoryGui : MonoBehaviour
     {
     }
 
+    // A row of the list, under its root and one row below the last, with the item's name.
     public void AddRecipeToList(Player player, Recipe recipe, ItemDrop.ItemData item, bool canCraft)
     {
-        m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, CanCraft = canCraft });
+        var element = new GameObject("RecipeElement", typeof(RectTransform));
+        element.transform.SetParent(m_recipeListRoot, false);
+        ((RectTransform)element.transform).anchoredPosition = new Vector2(0f, m_availableRecipes.Count * -m_recipeListSpace);
+        var label = new GameObject("name", typeof(RectTransform), typeof(TextMeshProUGUI));
+        label.transform.SetParent(element.transform, false);
+        if (recipe.m_item != null) label.GetComponent<TMP_Text>().text = Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name);
+        m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, CanCraft = canCraft, InterfaceElement = element });
     }
 
+    // A started craft is made at the next update.
     public void UpdateRecipe(Player player, float dt)
     {
+        if (m_craftTimer < 0f) return;
+        DoCrafting(player);
+        m_craftTimer = -1f;
     }
 
     public void SetRecipe(int index, bool center)
@@ -83,12 +101,35 @@ public class InventoryGui : MonoBehaviour
 
     public int GetSelectedRecipeIndex() => m_selectedRecipe != null ? m_availableRecipes.IndexOf(m_selectedRecipe) : -1;
 
+    // The chosen entry's recipe, and the item it upgrades, start to be crafted.
     public void OnCraftPressed()
     {
+        if (m_selectedRecipe == null) return;
+        m_craftRecipe = m_selectedRecipe.Recipe;
+        m_craftUpgradeItem = m_selectedRecipe.ItemData;
+        m_craftTimer = 0f;
     }
 
+    // The recipe made at the player's station: its resources used for the level made, then a new item, or the upgraded
+    // item replaced in its cell by one a level higher.
     public void DoCrafting(Player player)
     {
+        if (m_craftRecipe == null || m_craftRecipe.m_item == null) return;
+        Inventory inventory = player.GetInventory();
+        ItemDrop.ItemData upgrade = m_craftUpgradeItem;
+        if (upgrade != null && !inventory.ContainsItem(upgrade)) return;
+        int quality = upgrade != null ? upgrade.m_quality + 1 : 1;
+        if (!player.HaveRequirements(m_craftRecipe, false, quality)) return;
+        player.ConsumeResources(m_craftRecipe.m_resources, quality);
+        Vector2i at = new Vector2i(-1, -1);
+        if (upgrade != null)
+        {
+            player.UnequipItem(upgrade, false);
+            inventory.RemoveItem(upgrade);
+            at = upgrade.m_gridPos;
+        }
+        inventory.AddItem(m_craftRecipe.m_item.gameObject.name, upgrade != null ? upgrade.m_stack : m_craftRecipe.m_amount, quality,
+            upgrade != null ? upgrade.m_variant : 0, player.GetPlayerID(), player.GetPlayerName(), at, false, false, true);
     }
 
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -12,6 +11,7 @@ namespace QUAVETO.Tests
     public class ChestCraftingTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly ItemDrop _wood;
         private readonly Recipe _recipe;
         private readonly Vector3 _at;
@@ -31,6 +31,7 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             Player.m_localPlayer.GetInventory().RemoveItem(_wood.m_itemData.m_shared.m_name, 100, -1, false);
+            TestWorld.Undo(_undo);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             // The chests counted are looked up again after half a second.
             Host.World.Step(30);
@@ -91,31 +92,24 @@ namespace QUAVETO.Tests
             }
         }
 
-        // The game's crafting spends the recipe's cost while the panel crafts.
-        private static Recipe _crafted;
-        private static void Craft(Player player) => player.ConsumeResources(_crafted.m_resources, 1);
-
         [Fact]
         public void CraftingTakesWhatTheInventoryLacksFromTheNearestChest()
         {
             var far = Chest(20f, 5);
             var near = Chest(5f, 12);
-            _crafted = _recipe;
-            var harmony = new Harmony("quaveto.tests.chestcrafting");
-            var craft = AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.DoCrafting));
-            var game = AccessTools.Method(typeof(ChestCraftingTests), nameof(Craft));
-            harmony.Patch(craft, prefix: new HarmonyMethod(game));
+            // The recipe makes an item of the game; the open window's craft tab lists it, the player picks it and crafts.
+            var made = TestWorld.Vanilla(_undo, "QuavetoTestStool", typeof(ItemDrop)).GetComponent<ItemDrop>();
+            made.m_itemData.m_shared.m_name = "$item_quavetoteststool";
+            _recipe.m_item = made;
+            _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(made.m_itemData.m_shared.m_name, 1));
             var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
-            try
-            {
-                gui.DoCrafting(Player.m_localPlayer);
-                Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));
-                Assert.Equal((4, 5), (near.CountItems(_wood.m_itemData.m_shared.m_name, -1, true), far.CountItems(_wood.m_itemData.m_shared.m_name, -1, true)));
-            }
-            finally
-            {
-                harmony.Unpatch(craft, game);
-            }
+            gui.m_open = true;
+            gui.AddRecipeToList(Player.m_localPlayer, _recipe, null, true);
+            gui.SetRecipe(0, false);
+            gui.OnCraftPressed();
+            Host.World.Step();
+            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));
+            Assert.Equal((4, 5), (near.CountItems(_wood.m_itemData.m_shared.m_name, -1, true), far.CountItems(_wood.m_itemData.m_shared.m_name, -1, true)));
         }
     }
 }

@@ -5,11 +5,13 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The workbench's upgrade tab lists a second, idol entry for each carried piece of Meadows gear, while a wooden idol is carried.
+    // The workbench's upgrade tab lists a second, idol entry for each carried piece of Meadows gear, while a wooden idol is carried;
+    // crafting that entry rolls the refined item's level.
     [Collection("mod")]
     public class WorkbenchIdolsTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly Player _me;
         private Recipe _recipe;
 
@@ -26,6 +28,7 @@ namespace QUAVETO.Tests
             _me.GetInventory().RemoveItem(Idol().m_itemData.m_shared.m_name, 5);
             ObjectDB.instance.m_recipes.Remove(_recipe);
             foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            TestWorld.Undo(_undo);
         }
 
         // The game's wooden battle idol.
@@ -50,10 +53,11 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        [Fact]
-        public void ACarriedMeadowsClubGetsAnIdolEntryOnlyWithTheIdolCarried()
+        // The Meadows club of the game (refined with the wooden battle idol) and its recipe; the workbench the player stands at and
+        // the crafting window on its upgrade tab.
+        private (ItemDrop Club, InventoryGui Gui) AtTheBench()
         {
-            var club = Made(new GameObject("QuavetoClub")).AddComponent<ItemDrop>();
+            var club = TestWorld.Vanilla(_undo, "QuavetoClub", typeof(ItemDrop)).GetComponent<ItemDrop>();
             club.m_itemData.m_shared.m_name = "QuavetoClub";
             club.m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.OneHandedWeapon;
             club.m_itemData.m_shared.m_maxQuality = 4;
@@ -67,6 +71,13 @@ namespace QUAVETO.Tests
             var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
             // The upgrade tab.
             gui.m_craftTabChosen = false;
+            return (club, gui);
+        }
+
+        [Fact]
+        public void ACarriedMeadowsClubGetsAnIdolEntryOnlyWithTheIdolCarried()
+        {
+            var (club, gui) = AtTheBench();
             _me.GetInventory().AddItem(club.gameObject, 1);
 
             gui.UpdateRecipeList(new List<Recipe> { _recipe });
@@ -75,7 +86,31 @@ namespace QUAVETO.Tests
             gui.UpdateRecipeList(new List<Recipe> { _recipe });
             var entry = Assert.Single(gui.m_availableRecipes);
             Assert.Equal(("QuavetoClub", _recipe), (entry.ItemData.m_shared.m_name, entry.Recipe));
-            Assert.False(bench.m_upgrader);
+            Assert.False(_me.GetCurrentCraftingStation().m_upgrader);
+        }
+
+        [Fact]
+        public void TheIdolEntryPickedAndCraftedRollsTheClubsNewLevel()
+        {
+            // Every roll takes the item a level below the one it had.
+            _undo.Add(TestWorld.Set("WorkbenchIdols", "UpgradeChance", 0));
+            _undo.Add(TestWorld.Set("WorkbenchIdols", "DowngradeChance", 100));
+            var (club, gui) = AtTheBench();
+            var carried = club.m_itemData.Clone();
+            carried.m_dropPrefab = club.gameObject;
+            carried.m_quality = 2;
+            var inventory = _me.GetInventory();
+            inventory.AddItem(carried);
+            inventory.AddItem(Idol().gameObject, 3);
+            gui.m_open = true;
+            gui.UpdateRecipeList(new List<Recipe> { _recipe });
+
+            gui.SetRecipe(0, false);
+            gui.OnCraftPressed();
+            Host.World.Step();
+            // Level 3 was made for two idols, then rolled down to 1.
+            var made = inventory.GetItemAt(carried.m_gridPos.x, carried.m_gridPos.y);
+            Assert.Equal(("QuavetoClub", 1, 1), (made.m_shared.m_name, made.m_quality, inventory.CountItems(Idol().m_itemData.m_shared.m_name)));
         }
     }
 }
