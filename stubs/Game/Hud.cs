@@ -27,8 +27,11 @@ public class Hud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
+    // Each frame the local player's guardian power slot is brought up to date.
     public void Update()
     {
+        Player player = Player.m_localPlayer;
+        if (player != null) UpdateGuardianPower(player);
     }
 
     public void UpdateFood(Player player)

@@ -167,22 +167,29 @@ public class Inventory
         return item;
     }
 
+    // Up to amount of the item goes into the slot, as a new stack there or onto the same item there, and is taken from the
+    // item, which leaves its inventory once its stack is 0.
     public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
     {
-        if (!fromInventory.ContainsItem(item) || amount <= 0 || GetItemAt(x, y) != null && GetItemAt(x, y) != item) return false;
-        ItemDrop.ItemData moved = item;
-        if (amount < item.m_stack)
+        amount = Mathf.Min(amount, item.m_stack);
+        if (!fromInventory.ContainsItem(item) || amount <= 0 || x < 0 || y < 0 || x >= m_width || y >= m_height) return false;
+        ItemDrop.ItemData there = GetItemAt(x, y);
+        if (there == null)
         {
-            moved = item.Clone();
+            ItemDrop.ItemData moved = item.Clone();
             moved.m_stack = amount;
-            item.m_stack -= amount;
+            moved.m_gridPos = new Vector2i(x, y);
+            m_inventory.Add(moved);
         }
-        else
+        else if (there != item && there.m_shared.m_name == item.m_shared.m_name && there.m_quality == item.m_quality)
         {
-            fromInventory.m_inventory.Remove(item);
+            amount = Mathf.Min(amount, there.m_shared.m_maxStackSize - there.m_stack);
+            if (amount <= 0) return false;
+            there.m_stack += amount;
         }
-        moved.m_gridPos = new Vector2i(x, y);
-        m_inventory.Add(moved);
+        else return false;
+        item.m_stack -= amount;
+        if (item.m_stack <= 0) fromInventory.m_inventory.Remove(item);
         fromInventory.Changed();
         Changed();
         return true;

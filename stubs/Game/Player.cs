@@ -371,8 +371,10 @@ public class Player : Humanoid
         base.OnDeath();
     }
 
+    // Under the world's DeathDeleteUnequipped the items not equipped are lost with the death.
     public void CreateTombStone()
     {
+        if (ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.DeathDeleteUnequipped)) m_inventory.RemoveUnequipped();
     }
 
     // Hotbar, interaction, hover

@@ -13,6 +13,9 @@ public class RandEventSystem : MonoBehaviour
 
     public void Awake() => instance = this;
 
+    // The system's update, each frame.
+    private void FixedUpdate() => UpdateRandomEvent(Time.fixedDeltaTime);
+
     public void UpdateRandomEvent(float dt) => m_eventTimer += dt;
 
     public List<SpawnSystem.SpawnData> GetCurrentSpawners() => m_activeEvent != null ? m_activeEvent.m_spawn : null;
@@ -27,5 +30,13 @@ public class RandEventSystem : MonoBehaviour
 
     public RandomEvent GetCurrentRandomEvent() => m_randomEvent;
 
-    public void StartRandomEvent() => m_activeEvent = m_randomEvent;
+    // One of the enabled random events, chosen at random, begins where the local player stands.
+    public void StartRandomEvent()
+    {
+        List<RandomEvent> enabled = m_events.FindAll(ev => ev != null && ev.m_enabled && ev.m_random);
+        Player player = Player.m_localPlayer;
+        if (enabled.Count == 0 || player == null) return;
+        SetRandomEvent(enabled[Random.Range(0, enabled.Count)], player.transform.position);
+        m_activeEvent = m_randomEvent;
+    }
 }

@@ -52,12 +52,14 @@ public class ZNet : MonoBehaviour
 
     public void Disconnect(ZNetPeer peer) => m_peers.Remove(peer);
 
-    // The players of the session: the local player, the only one on this machine.
+    // The players of the session: the local player and the player of each connected peer.
     public List<PlayerInfo> GetPlayerList()
     {
         var players = new List<PlayerInfo>();
         Player player = Player.m_localPlayer;
         if (player != null) players.Add(new PlayerInfo { m_name = player.GetPlayerName(), m_characterID = player.GetZDOID() });
+        foreach (ZNetPeer peer in m_peers)
+            if (peer.IsReady()) players.Add(new PlayerInfo { m_name = peer.m_playerName, m_characterID = peer.m_characterID });
         return players;
     }
 

@@ -1,11 +1,16 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The swordsman's Blade Whirl, used from the amulet's ability key: a spin whose reach grows by rank, with two charges.
+    // The swordsman's Blade Whirl, used from the amulet's ability key: a spin whose reach grows by rank, with two charges; the HUD shows
+    // the ability bar while the amulet is worn.
     [Collection("mod")]
     public class AbilityBTests : IDisposable
     {
@@ -44,6 +49,39 @@ namespace QUAVETO.Tests
             player.m_currentAttack = null;
             Abilities.TryUse(player, 1);
             return player.m_currentAttack;
+        }
+
+        // The game's HUD, its build and ship parts hidden, with the guardian power slot whose icon the ability bar copies.
+        private void GameHud()
+        {
+            var hud = new GameObject("Hud").AddComponent<Hud>();
+            _undo.Add(() => UnityEngine.Object.Destroy(hud.gameObject));
+            hud.m_buildHud = new GameObject("BuildHud");
+            hud.m_shipHudRoot = new GameObject("ShipHud");
+            var power = new GameObject("GuardianPower", typeof(RectTransform));
+            new GameObject("Icon", typeof(RectTransform), typeof(Image)).transform.SetParent(power.transform, false);
+            foreach (var part in new[] { hud.m_buildHud, hud.m_shipHudRoot, power }) part.transform.SetParent(hud.transform, false);
+            hud.m_buildHud.SetActive(false);
+            hud.m_shipHudRoot.SetActive(false);
+            hud.m_gpRoot = (RectTransform)power.transform;
+        }
+
+        [Fact]
+        public void TheHudsUpdateShowsTheAbilityBarWhileTheAmuletIsWorn()
+        {
+            Set("Talents", "Enabled", false);
+            GameHud();
+            var amulet = Wear("$item_quaveto_class_swordsman", ItemDrop.ItemData.ItemType.Utility);
+            amulet.m_customData["quaveto_adrenaline"] = "50";
+            Wear("$item_swordtest", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);
+            var bar = Traverse.Create(typeof(AbilityHud));
+            bool Shown() => bar.Field("_panel").GetValue<RectTransform>().gameObject.activeSelf;
+
+            Host.World.Step();
+            Assert.Equal((true, "50"), (Shown(), bar.Field("_chargeText").GetValue<TMP_Text>().text));
+            Player.m_localPlayer.UnequipItem(amulet);
+            Host.World.Step();
+            Assert.False(Shown());
         }
 
         [Fact]

@@ -10,7 +10,7 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class ChieftainRaidTests : IDisposable
     {
-        private static readonly string[] Keys = { "quaveto_chiefraid", "quaveto_chiefraidday", "defeated_gdking" };
+        private static readonly string[] Keys = { "quaveto_chiefraid", "quaveto_chiefraidday", "defeated_gdking", "quaveto_nextraid" };
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
         private readonly long _dayLength;
@@ -66,14 +66,16 @@ namespace QUAVETO.Tests
             ZoneSystem.instance.SetGlobalKey("defeated_gdking");
             Set("Presets", StarTiers.PresetName);
             Set("FirstDay", 1);
-            var events = Made(new GameObject("RandEventSystem")).AddComponent<RandEventSystem>();
-            // Past the server's half-minute wait; then days of a second, so today is past the first day.
-            Host.World.Step(1510);
+            // Days of a second, so today is past the first day; the server looks at most every half minute.
             EnvMan.instance.m_dayLengthSec = 1L;
-
             var before = new HashSet<Character>(Character.GetAllCharacters());
-            events.UpdateRandomEvent(0.02f);
-            var chief = Character.GetAllCharacters().Single(c => !before.Contains(c));
+            var events = Made(new GameObject("RandEventSystem")).AddComponent<RandEventSystem>();
+            Character chief = null;
+            for (int frame = 0; frame < 1510 && chief == null; frame++)
+            {
+                Host.World.Step();
+                chief = Character.GetAllCharacters().SingleOrDefault(c => !before.Contains(c));
+            }
             Made(chief.gameObject);
             Assert.True(ChieftainRaid.Is(chief));
             Assert.InRange(Utils.DistanceXZ(chief.transform.position, player.transform.position), 40f, 80f);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
@@ -91,20 +92,26 @@ namespace QUAVETO.Tests
         }
 
         [Fact]
-        public void PlayersOnlineRaiseCreatureHealthAndDamage()
+        public void ASecondPlayerOnlineRaisesCreatureHealthAndDamage()
         {
             var creature = TestWorld.Creature("Greydwarf");
-            int players = ZNet.instance.GetNrOfPlayers();
+            var friend = new ZNetPeer { m_uid = 2L, m_playerName = "QuavetoTestFriend" };
+            var undo = new List<Action>
+            {
+                TestWorld.Set("Multiplayer", "MinPlayers", 2), TestWorld.Set("Multiplayer", "HealthPercentPerPlayer", 100f),
+                TestWorld.Set("Multiplayer", "DamagePercentPerPlayer", 50f),
+            };
             try
             {
-                var (health, damage) = Ratio(creature, (TestWorld.Entry("Multiplayer", "MinPlayers"), 1, 1),
-                    (TestWorld.Entry("Multiplayer", "HealthPercentPerPlayer"), 0f, 100f), (TestWorld.Entry("Multiplayer", "DamagePercentPerPlayer"), 0f, 50f));
-                Assert.True(players > 0);
-                Assert.Equal(1f + players, health, 3);
-                Assert.Equal(1f + 0.5f * players, damage, 3);
+                // Alone the creature is as it is; once a friend has joined, each of the two players adds 100% health and 50% damage.
+                var (health, damage) = Ratio(creature, () => ZNet.instance.GetPeers().Add(friend));
+                Assert.Equal(3f, health, 3);
+                Assert.Equal(2f, damage, 3);
             }
             finally
             {
+                ZNet.instance.Disconnect(friend);
+                TestWorld.Undo(undo);
                 Gone(creature);
             }
         }

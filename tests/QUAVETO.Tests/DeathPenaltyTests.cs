@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -12,29 +11,22 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class DeathPenaltyTests : IDisposable
     {
-        private readonly Harmony _harmony = new Harmony("quaveto.tests.deathpenalty");
         private readonly List<ItemDrop.ItemData> _bag;
 
         public DeathPenaltyTests()
         {
             Started.Ensure();
             _bag = Player.m_localPlayer.GetInventory().GetAllItems().ToList();
-            // The game's tombstone takes the bag: under Hard it removes what is not equipped.
-            _harmony.Patch(AccessTools.Method(typeof(Player), nameof(Player.CreateTombStone)),
-                postfix: new HarmonyMethod(AccessTools.Method(typeof(DeathPenaltyTests), nameof(GameTakesTheBag))));
         }
 
         public void Dispose()
         {
-            _harmony.UnpatchAll(_harmony.Id);
             var items = Player.m_localPlayer.GetInventory().GetAllItems();
             items.Clear();
             items.AddRange(_bag);
             foreach (var key in new[] { GlobalKeys.DeathDeleteUnequipped, GlobalKeys.DeathKeepEquip })
                 ZoneSystem.instance.RemoveGlobalKey(key.ToString());
         }
-
-        private static void GameTakesTheBag(Player __instance) => __instance.GetInventory().RemoveUnequipped();
 
         private static ItemDrop.ItemData Item(string name, int x, int y, bool equipped = false)
         {

@@ -24,11 +24,15 @@ namespace QUAVETO.Tests
 
         private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Raids", key);
 
-        // The game's event system as it wakes with the world.
-        private RandEventSystem Events()
+        // The game's event system with these events as it wakes with the world.
+        private RandEventSystem Events(params RandomEvent[] list)
         {
-            var events = new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
-            _made.Add(events.gameObject);
+            var go = new GameObject("RandEventSystem");
+            _made.Add(go);
+            go.SetActive(false);
+            var events = go.AddComponent<RandEventSystem>();
+            events.m_events.AddRange(list);
+            go.SetActive(true);
             return events;
         }
 
@@ -96,12 +100,29 @@ namespace QUAVETO.Tests
             try
             {
                 events.m_eventTimer = 100f;
-                events.UpdateRandomEvent(1f);
-                Assert.Equal(1f, events.m_eventTimer);
+                Host.World.Step();
+                Assert.Equal(Time.fixedDeltaTime, events.m_eventTimer);
                 Assert.True(ZoneSystem.instance.GetGlobalKey(NextRaidKey, out string value));
                 double day = EnvMan.instance.m_dayLengthSec * Game.m_eventRate, now = ZNet.instance.GetTimeSeconds();
                 Assert.InRange(double.Parse(value, CultureInfo.InvariantCulture),
                     now + Setting<float>("IntervalMinDays").Value * day - 1, now + Setting<float>("IntervalMaxDays").Value * day + 1);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(NextRaidKey);
+            }
+        }
+
+        [Fact]
+        public void OnceTheCheckIsDueTheServerBeginsAnEnabledRaid()
+        {
+            // The world's next raid check is due; bats is off by default.
+            ZoneSystem.instance.SetGlobalKey(NextRaidKey + " 0");
+            try
+            {
+                var events = Events(new RandomEvent { m_name = "bats", m_duration = 120f }, new RandomEvent { m_name = "quaveto_tests_trolls", m_duration = 120f });
+                Host.World.Step();
+                Assert.Equal("quaveto_tests_trolls", events.GetCurrentRandomEvent()?.m_name);
             }
             finally
             {
