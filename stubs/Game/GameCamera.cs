@@ -1,4 +1,5 @@
-// Stands in for the game's GameCamera: the player's camera, found by its instance.
+// Stands in for the game's GameCamera: the player's camera, found by its instance; it looks from the local player's eye where the
+// player looks.
 using UnityEngine;
 
 public class GameCamera : MonoBehaviour
@@ -8,5 +9,13 @@ public class GameCamera : MonoBehaviour
     private void Awake()
     {
         instance = this;
+    }
+
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        transform.position = player.GetEyePoint();
+        transform.rotation = Quaternion.LookRotation(player.GetLookDir());
     }
 }

@@ -66,6 +66,9 @@ public class Player : Humanoid
     private Ship m_standingOnShip;
     private bool m_attached;
     private Transform m_attachPoint;
+    private bool m_attack;
+    private Piece m_ghostOf;
+    private static int s_placeRayMask;
 
     protected override void Awake()
     {
@@ -212,6 +215,7 @@ public class Player : Humanoid
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool run, bool autoRun, bool dodge)
     {
         m_moveDir = movedir;
+        m_attack = attack;
     }
 
     // Foods
@@ -473,13 +477,50 @@ public class Player : Humanoid
 
     public Piece GetHoveringPiece() => m_hovering != null ? m_hovering.GetComponentInParent<Piece>() : null;
 
+    // The building tool in the right hand gives the pieces to place, and putting it away ends placing; an attack places the
+    // selected piece where its ghost stands.
     public void UpdatePlacement(bool takeInput, float dt)
     {
-        if (InPlaceMode()) UpdatePlacementGhost(false);
+        PieceTable table = m_rightItem != null ? m_rightItem.m_shared.m_buildPieces : null;
+        if (table != m_buildPieces)
+        {
+            m_buildPieces = table;
+            if (table != null) table.UpdateAvailable(this, m_noPlacementCost);
+        }
+        if (!InPlaceMode())
+        {
+            if (m_placementGhost != null) Object.Destroy(m_placementGhost);
+            m_placementGhost = null;
+            return;
+        }
+        UpdatePlacementGhost(false);
+        Piece selected = GetSelectedPiece();
+        if (takeInput && m_attack && selected != null && m_placementGhost != null && m_placementGhost.activeSelf) TryPlacePiece(selected);
     }
 
+    // The ghost is a copy of the selected piece without a network object, on the ghost layer, made again when another piece is
+    // selected; it stands where the player aims, and is hidden while the aim finds nothing.
     public void UpdatePlacementGhost(bool flashGuardStone)
     {
+        Piece selected = GetSelectedPiece();
+        if (m_placementGhost != null && m_ghostOf != selected)
+        {
+            Object.Destroy(m_placementGhost);
+            m_placementGhost = null;
+        }
+        if (selected == null) return;
+        if (m_placementGhost == null)
+        {
+            ZNetView.m_forceDisableInit = true;
+            m_placementGhost = Object.Instantiate(selected.gameObject);
+            ZNetView.m_forceDisableInit = false;
+            m_ghostOf = selected;
+            int ghostLayer = LayerMask.NameToLayer("ghost");
+            foreach (Transform part in m_placementGhost.GetComponentsInChildren<Transform>(true)) part.gameObject.layer = ghostLayer;
+        }
+        bool aimed = PieceRayTest(out Vector3 point, out _, out _, out _, out _);
+        m_placementGhost.SetActive(aimed);
+        if (aimed) m_placementGhost.transform.position = point;
     }
 
     public void SetPlacementGhostValid(bool valid)
@@ -487,6 +528,8 @@ public class Player : Humanoid
         m_placementStatus = valid ? PlacementStatus.Valid : PlacementStatus.PrivateZone;
     }
 
+    // The aim: the first hit along the game camera's view over the layers of pieces, ground and water, within the player's reach
+    // of the eye; the piece, heightmap or water surface hit with it.
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap, out Collider waterSurface)
     {
         point = Vector3.zero;
@@ -494,7 +537,19 @@ public class Player : Humanoid
         piece = null;
         heightmap = null;
         waterSurface = null;
-        return false;
+        if (GameCamera.instance == null) return false;
+        if (s_placeRayMask == 0)
+            s_placeRayMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle", "water");
+        Transform camera = GameCamera.instance.transform;
+        float reach = Vector3.Distance(camera.position, GetEyePoint()) + m_maxPlaceDistance;
+        if (!Physics.Raycast(camera.position, camera.forward, out RaycastHit hit, reach, s_placeRayMask)
+            || Vector3.Distance(GetEyePoint(), hit.point) > m_maxPlaceDistance) return false;
+        point = hit.point;
+        normal = hit.normal;
+        piece = hit.collider.GetComponentInParent<Piece>();
+        heightmap = hit.collider.GetComponent<Heightmap>();
+        if (hit.collider.gameObject.layer == LayerMask.NameToLayer("water")) waterSurface = hit.collider;
+        return true;
     }
 
     public bool TryPlacePiece(Piece piece)

@@ -11,6 +11,8 @@ public class ZNetView : MonoBehaviour
     public bool m_distant;
     public ZDO.ObjectType m_type;
     public bool m_syncInitialScale;
+    // While set, a new object gets no ZDO (a placement ghost).
+    public static bool m_forceDisableInit;
 
     private ZDO m_zdo;
     private readonly Dictionary<int, Delegate> m_functions = new Dictionary<int, Delegate>();
@@ -18,7 +20,7 @@ public class ZNetView : MonoBehaviour
     // A new object in a running scene gets a new ZDO, under the hash of its prefab's name.
     private void Awake()
     {
-        if (ZNetScene.instance == null || ZDOMan.instance == null) return;
+        if (m_forceDisableInit || ZNetScene.instance == null || ZDOMan.instance == null) return;
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, Utils.GetPrefabName(gameObject).GetStableHashCode());
         m_zdo.Persistent = m_persistent;
         m_zdo.Type = m_type;

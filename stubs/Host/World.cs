@@ -40,6 +40,12 @@ namespace Host
             Player.m_localPlayer = player;
             player.OnSpawned();
 
+            // The player's eye at head height, and the game's camera, which looks from it.
+            player.m_eye = new GameObject("EyePos").transform;
+            player.m_eye.SetParent(player.transform, false);
+            player.m_eye.localPosition = new Vector3(0f, 1.6f, 0f);
+            new GameObject("GameCamera").AddComponent<GameCamera>();
+
             Console = new GameObject("Console").AddComponent<Terminal>();
             Step(5);
         }

@@ -1,15 +1,21 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
     // [Hoe] FreePavedRoad: the hoe's paved road costs nothing and needs no stonecutter, and gets its cost back when off.
+    // [Hoe] AimThroughRocks: a ground piece aimed at a rock marks the ground behind it. [PlantRow]: one planting sets a row of
+    // plants apart.
     [Collection("mod")]
     public class HoeTests : IDisposable
     {
         private readonly GameObject _hoe;
         private readonly GameObject _road;
+        private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public HoeTests()
         {
@@ -29,6 +35,94 @@ namespace QUAVETO.Tests
             ObjectDB.instance.m_items.Remove(_hoe);
             UnityEngine.Object.Destroy(_hoe);
             UnityEngine.Object.Destroy(_road);
+            TestWorld.UndoAndDestroy(_undo, _made);
+        }
+
+        // A piece of a building tool, asleep under an inactive holder as the game keeps its prefabs.
+        private GameObject PiecePrefab(string name, params Type[] components)
+        {
+            var holder = new GameObject("Prefabs");
+            holder.SetActive(false);
+            _made.Add(holder);
+            var prefab = new GameObject(name);
+            prefab.transform.SetParent(holder.transform);
+            foreach (var type in components) prefab.AddComponent(type);
+            return prefab;
+        }
+
+        // The player on flat land at this spot, with a building tool of this one piece in hand, looking this way.
+        private Player HoldOnLand(Vector3 at, GameObject piece, Vector3 look)
+        {
+            var land = new GameObject("Land");
+            _made.Add(land);
+            land.transform.position = at;
+            land.AddComponent<Heightmap>();
+            var player = Player.m_localPlayer;
+            var kept = (player.transform.position, player.GetLookDir());
+            _undo.Add(() => { player.transform.position = kept.Item1; player.SetLookDir(kept.Item2); });
+            var table = ScriptableObject.CreateInstance<PieceTable>();
+            table.m_pieces.Add(piece);
+            var tool = new ItemDrop.ItemData();
+            tool.m_shared.m_name = "$item_tool";
+            tool.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            tool.m_shared.m_buildPieces = table;
+            player.GetInventory().AddItem(tool);
+            player.EquipItem(tool);
+            _undo.Add(() => { player.UnequipItem(tool); player.GetInventory().RemoveItem(tool); });
+            player.transform.position = at;
+            player.SetLookDir(look.normalized);
+            Host.World.Step(2);
+            return player;
+        }
+
+        [Fact]
+        public void AGroundPieceAimedAtARockMarksTheGroundBehindItUnlessAimThroughRocksIsOff()
+        {
+            var at = new Vector3(-5200f, 40f, -4000f);
+            var level = PiecePrefab("level_ground", typeof(Piece));
+            level.GetComponent<Piece>().m_groundPiece = true;
+            // A rock between the eye (1.6 m up) and the ground 4 m ahead.
+            var rock = new GameObject("Rock");
+            _made.Add(rock);
+            rock.transform.position = at + new Vector3(0f, 0.5f, 2.5f);
+            rock.AddComponent<BoxCollider>();
+            using (TestWorld.SetUntilDisposed("Hoe", "AimThroughRocks", true))
+            {
+                var ghost = HoldOnLand(at, level, new Vector3(0f, -1.6f, 4f)).m_placementGhost;
+                Assert.True(ghost.activeSelf);
+                Assert.True(Vector3.Distance(ghost.transform.position, at + new Vector3(0f, 0f, 4f)) < 0.05f);
+            }
+            using (TestWorld.SetUntilDisposed("Hoe", "AimThroughRocks", false))
+            {
+                Host.World.Step();
+                // On the rock's near face.
+                Assert.Equal(at.z + 2f, Player.m_localPlayer.m_placementGhost.transform.position.z, 3);
+            }
+        }
+
+        [Fact]
+        public void PlantingARowSetsThePlantsApartAcrossTheAimAsTheSettingsSay()
+        {
+            var at = new Vector3(-5400f, 40f, -4000f);
+            _undo.Add(TestWorld.Set("PlantRow", "Enabled", true));
+            _undo.Add(TestWorld.Set("PlantRow", "Shape", PlantRow.PlantShape.Row));
+            _undo.Add(TestWorld.Set("PlantRow", "Count", 3));
+            _undo.Add(TestWorld.Set("PlantRow", "Spacing", 2f));
+            _undo.Add(TestWorld.Set("PlantRow", "ExtraStamina", 0f));
+            var sapling = PiecePrefab("sapling_row", typeof(ZNetView), typeof(Piece), typeof(Plant));
+            sapling.GetComponent<Plant>().m_biome = Heightmap.Biome.Meadows;
+            sapling.GetComponent<Plant>().m_growRadius = 0.5f;
+            // Aimed at the ground 3 m ahead; one attack plants.
+            var player = HoldOnLand(at, sapling, new Vector3(0f, -1.6f, 3f));
+            player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+            Host.World.Step();
+            player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            var planted = UnityEngine.Object.FindObjectsByType<Plant>(FindObjectsSortMode.None)
+                .Where(plant => plant.gameObject != player.m_placementGhost && Vector3.Distance(plant.transform.position, at) < 10f).ToList();
+            _made.AddRange(planted.Select(plant => plant.gameObject));
+            var across = planted.Select(plant => plant.transform.position - at).OrderBy(offset => offset.x).ToList();
+            Assert.Equal(3, across.Count);
+            for (int i = 0; i < 3; i++) Assert.True(Vector3.Distance(across[i], new Vector3(2f * (i - 1), 0f, 3f)) < 0.05f);
         }
 
         [Fact]
