@@ -70,8 +70,9 @@ public class Character : MonoBehaviour, IDestructible
         if (m_animEvent == null) m_animEvent = GetComponentInChildren<CharacterAnimEvent>();
         m_baseAI = GetComponent<BaseAI>();
         m_seman = new SEMan(this);
-        m_maxHealth = m_health;
-        m_currentHealth = m_health;
+        // A character sets up its max health as it starts, and starts whole.
+        SetupMaxHealth();
+        m_currentHealth = m_maxHealth;
     }
 
     protected virtual void Start()
@@ -92,6 +93,7 @@ public class Character : MonoBehaviour, IDestructible
     {
         m_staggering = false;
         m_pushForce = Vector3.zero;
+        m_seman.Update(fixedDeltaTime);
     }
 
     public static List<Character> GetAllCharacters() => s_characters;
@@ -206,9 +208,16 @@ public class Character : MonoBehaviour, IDestructible
     public void RPC_Damage(long sender, HitData hit)
     {
         if (IsDead()) return;
+        Character attacker = hit.GetAttacker();
+        // A player's hit marks that player among the creature's attackers.
+        if (attacker is Player player && !IsPlayer() && m_nview != null && m_nview.IsValid())
+            m_nview.GetZDO().Set(ZDOVars.s_attackers + player.GetPlayerName(), true);
         m_lastHit = hit;
         hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier mod);
         ApplyDamage(hit, true, true, mod);
+        // The hit's status effect goes onto the target, with who gave it.
+        if (hit.m_statusEffectHash != 0 && !IsDead())
+            m_seman.AddStatusEffect(hit.m_statusEffectHash, true, hit.m_itemLevel, hit.m_skillLevel)?.SetAttacker(attacker);
     }
 
     public void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod)
@@ -216,12 +225,16 @@ public class Character : MonoBehaviour, IDestructible
         float damage = hit.GetTotalDamage();
         SetHealth(GetHealth() - damage);
         m_onDamaged?.Invoke(damage, hit.GetAttacker());
-        if (GetHealth() <= 0f && !m_dead) OnDeath();
+        // The character counts as dead before its death runs, so the death runs once.
+        if (GetHealth() <= 0f && !m_dead)
+        {
+            m_dead = true;
+            OnDeath();
+        }
     }
 
     protected virtual void OnDeath()
     {
-        m_dead = true;
         m_onDeath?.Invoke();
     }
 

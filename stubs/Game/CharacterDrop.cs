@@ -14,6 +14,21 @@ public class CharacterDrop : MonoBehaviour
     public List<Drop> m_drops = new List<Drop>();
     public Character m_character;
 
+    // Drops its list when its character dies.
+    private void Start()
+    {
+        if (m_character == null) m_character = GetComponent<Character>();
+        if (m_character != null) m_character.m_onDeath += OnDeath;
+    }
+
+    // Each drop of the list, as many as its count, put into the world where the creature fell.
+    private void OnDeath()
+    {
+        Vector3 at = m_character.GetCenterPoint();
+        foreach (KeyValuePair<GameObject, int> drop in GenerateDropList())
+            for (int i = 0; i < drop.Value; i++) Object.Instantiate(drop.Key, at, Quaternion.identity);
+    }
+
     public List<KeyValuePair<GameObject, int>> GenerateDropList()
     {
         List<KeyValuePair<GameObject, int>> list = new List<KeyValuePair<GameObject, int>>();

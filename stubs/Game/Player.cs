@@ -29,6 +29,7 @@ public class Player : Humanoid
     public Dictionary<string, string> m_customData = new Dictionary<string, string>();
     public float m_baseHP = 25f;
     public float m_baseStamina = 50f;
+    public float m_eitrRegen = 2f;
     public float m_maxCarryWeight = 300f;
     public float m_autoPickupRange = 2f;
     public float m_maxPlaceDistance = 5f;
@@ -89,6 +90,7 @@ public class Player : Humanoid
     {
         base.FixedUpdate();
         UpdateFood(Time.fixedDeltaTime, false);
+        UpdateEitr(Time.fixedDeltaTime);
         UpdateEnvStatusEffects(Time.fixedDeltaTime);
         AutoPickup(Time.fixedDeltaTime);
     }
@@ -295,6 +297,14 @@ public class Player : Humanoid
     public void UseEitr(float v) { m_eitr = Mathf.Max(0f, m_eitr - v); }
     public float GetMaxEitr() => m_maxEitr;
     public void SetMaxEitr(float eitr, bool flashBar) { m_maxEitr = eitr; }
+
+    // Eitr comes back by itself up to the max, faster with the worn gear's and the effects' regen.
+    private void UpdateEitr(float dt)
+    {
+        float multiplier = 1f + GetEquipmentEitrRegenModifier();
+        GetSEMan().ModifyEitrRegen(ref multiplier);
+        m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * multiplier * dt);
+    }
 
     public void UpdateEnvStatusEffects(float dt)
     {

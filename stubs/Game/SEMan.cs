@@ -89,7 +89,10 @@ public class SEMan
 
     public void ModifySwimStaminaUsage(float baseStaminaUse, ref float staminaUse) { }
 
-    public void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
+    public void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifySkillLevel(skill, ref level);
+    }
 
     public void ModifyTimedBlockBonus(ref float timedBlockBonus) { }
 }

@@ -35,7 +35,40 @@ public class SE_Stats : StatusEffect
     public float m_timedBlockBonus;
     public float m_speedModifier;
 
+    // A heal over time is split into its ticks when the effect starts.
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        float duration = m_healthOverTimeDuration > 0f ? m_healthOverTimeDuration : m_ttl;
+        if (m_healthOverTime <= 0f || m_healthOverTimeInterval <= 0f || duration <= 0f) return;
+        m_healthOverTimeTicks = duration / m_healthOverTimeInterval;
+        m_healthOverTimeTickHP = m_healthOverTime / m_healthOverTimeTicks;
+        m_healthOverTimeTimer = 0f;
+    }
+
+    // Each interval heals one tick, while ticks are left; the last lands as the effect runs out.
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        if (m_healthOverTimeTicks <= 0f || m_character == null) return;
+        m_healthOverTimeTimer += dt;
+        while (m_healthOverTimeTicks >= 1f && (m_healthOverTimeTimer >= m_healthOverTimeInterval || IsDone()))
+        {
+            m_healthOverTimeTimer -= m_healthOverTimeInterval;
+            m_healthOverTimeTicks -= 1f;
+            m_character.Heal(m_healthOverTimeTickHP, true);
+        }
+    }
+
     public override void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
+
+    // The levels the effect adds to its one or two skills.
+    public override void ModifySkillLevel(Skills.SkillType skill, ref float level)
+    {
+        if (skill == Skills.SkillType.None) return;
+        if (m_skillLevel == skill) level += m_skillLevelModifier;
+        if (m_skillLevel2 == skill) level += m_skillLevelModifier2;
+    }
 
     public void ModifyHealthRegen(ref float regenMultiplier) { }
 

@@ -56,7 +56,14 @@ public class Skills : MonoBehaviour
         skill.m_level = Mathf.Min(100f, skill.m_level + factor);
     }
 
-    public float GetSkillLevel(SkillType skillType) => m_skillData.TryGetValue(skillType, out Skill skill) ? skill.m_level : 0f;
+    // The learned level with what the player's status effects add to it.
+    public float GetSkillLevel(SkillType skillType)
+    {
+        float level = m_skillData.TryGetValue(skillType, out Skill skill) ? skill.m_level : 0f;
+        if (m_player == null) m_player = GetComponent<Player>();
+        if (m_player != null) m_player.GetSEMan().ModifySkillLevel(skillType, ref level);
+        return level;
+    }
 
     public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
 

@@ -39,4 +39,6 @@ public class StatusEffect : ScriptableObject
     public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
 
     public virtual void ModifyArmorMods(ref float armor) { }
+
+    public virtual void ModifySkillLevel(Skills.SkillType skill, ref float level) { }
 }
