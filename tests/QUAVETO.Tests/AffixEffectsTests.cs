@@ -71,6 +71,29 @@ namespace QUAVETO.Tests
         }
 
         [Fact]
+        public void AnIcyDeathHitsThePlayerNearbyWithItsFrostAndFreezesHim()
+        {
+            Set("Affixes.Frost", "RingDamage", "7");
+            Set("Affixes.Frost", "RingRadius", 5f);
+            Set("Affixes.Frost", "FreezeSeconds", 3f);
+            var player = Player.m_localPlayer;
+            float health = player.GetHealth();
+            _undo.Add(() =>
+            {
+                player.SetHealth(health);
+                player.GetSEMan().RemoveStatusEffect(Affixes.FrozenHash, true);
+            });
+            var icy = TestWorld.Creature("Ulv", player.transform.position + new Vector3(3f, 0f, 0f));
+            _made.Add(icy.gameObject);
+            Mark(icy, Affix.Frost);
+            // Its ring catches the dying creature too: it is dead by then, so it dies once.
+            Kill(icy);
+            Assert.True(icy.IsDead());
+            Assert.Equal(health - 7f, player.GetHealth(), 3);
+            Assert.True(player.GetSEMan().HaveStatusEffect(Affixes.FrozenHash));
+        }
+
+        [Fact]
         public void ASplittingDeathLeavesPlainCopiesWithFewerStars()
         {
             Set("Affixes.Splitting", "MinCopies", 2);

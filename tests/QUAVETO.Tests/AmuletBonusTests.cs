@@ -4,7 +4,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // A worn class amulet's bonus: the necromancer's max eitr, by the amulet's level, while WornBonuses is on.
+    // A worn class amulet's bonus: the necromancer's max eitr, by the amulet's level, while WornBonuses is on, and its skill level.
     [Collection("mod")]
     public class AmuletBonusTests : IDisposable
     {
@@ -46,6 +46,20 @@ namespace QUAVETO.Tests
             Assert.Equal(bare + 40f, MaxEitr(), 3);
             wornBonuses.Value = false;
             Assert.Equal(bare, MaxEitr(), 3);
+        }
+
+        [Fact]
+        public void TheWornAmuletRaisesItsClassesSkillLevel()
+        {
+            Set("Abilities.Necromancer", "Enabled", true);
+            Set("Abilities.Necromancer", "WornSkill", 12f);
+            Set("Abilities", "WornBonuses", true);
+            var player = Player.m_localPlayer;
+            float bare = player.GetSkillLevel(Skills.SkillType.Knives);
+            Wear(1);
+            // The bonus is looked at twice a second.
+            Host.World.Step(30);
+            Assert.Equal(bare + 12f, player.GetSkillLevel(Skills.SkillType.Knives), 3);
         }
     }
 }

@@ -22,12 +22,6 @@ namespace QUAVETO.Tests
 
         public void Dispose() => UnityEngine.Object.Destroy(_go);
 
-        // The game updates the creature's effects each frame.
-        private static void Frames(SEMan seman, float seconds)
-        {
-            for (float t = 0f; t < seconds; t += 0.25f) seman.Update(0.25f);
-        }
-
         [Fact]
         public void ABleedTicksItsTotalOverItsSecondsAndARefreshKeepsTheStrongerTick()
         {
@@ -36,14 +30,14 @@ namespace QUAVETO.Tests
             boar.SetHealth(1000f);
             var seman = boar.GetSEMan();
             BleedEffect.Open(boar, _template, ZDOID.None, 30f, 3f);
-            Frames(seman, 0.75f);
+            Host.World.Step(40);
             Assert.Equal(1000f, boar.GetHealth());
-            Frames(seman, 0.25f);
+            Host.World.Step(12);
             Assert.Equal(990f, boar.GetHealth(), 3);
 
             // A weaker wound restarts the time at the stronger tick.
             BleedEffect.Open(boar, _template, ZDOID.None, 3f, 3f);
-            Frames(seman, 5f);
+            Host.World.Step(250);
             Assert.Equal(960f, boar.GetHealth(), 3);
             Assert.False(seman.HaveStatusEffect(_template.NameHash()));
         }

@@ -31,9 +31,9 @@ namespace QUAVETO.Tests
             Assert.True(dance.Activate(player));
             var effect = (SE_Stats)seman.GetStatusEffect(hash);
             Assert.Equal(0.2f, effect.m_speedModifier, 3);
-            seman.Update(2.9f);
+            Host.World.Step(145);
             Assert.True(seman.HaveStatusEffect(hash));
-            seman.Update(0.2f);
+            Host.World.Step(10);
             Assert.False(seman.HaveStatusEffect(hash));
         }
     }

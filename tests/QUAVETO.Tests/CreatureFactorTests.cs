@@ -91,6 +91,34 @@ namespace QUAVETO.Tests
         }
 
         [Fact]
+        public void ACreatureTheStarsLeaveAloneStartsWithItsBiomesHealth()
+        {
+            var far = new Vector3(-7000f, 40f, -7000f);
+            var land = new GameObject("Heightmap");
+            land.transform.position = far;
+            land.AddComponent<Heightmap>().m_biome = Heightmap.Biome.Swamp;
+            var percent = TestWorld.Entry("Biomes.Swamp", "HealthPercent");
+            var kept = (StarTiers.Preset.Value, percent.BoxedValue);
+            StarTiers.Preset.Value = DifficultyPreset.Vanilla;
+            percent.BoxedValue = 200;
+            Humanoid creature = null, outside = null;
+            try
+            {
+                creature = TestWorld.Creature("Draugr", far);
+                outside = TestWorld.Creature("Draugr", far + new Vector3(100f, 0f, 0f));
+                Assert.Equal(1, creature.GetLevel());
+                Assert.Equal(2f * outside.GetMaxHealth(), creature.GetMaxHealth(), 3);
+                Assert.Equal(creature.GetMaxHealth(), creature.GetHealth(), 3);
+            }
+            finally
+            {
+                Gone(new[] { creature, outside }.Where(c => c != null).ToArray());
+                UnityEngine.Object.Destroy(land);
+                (StarTiers.Preset.Value, percent.BoxedValue) = kept;
+            }
+        }
+
+        [Fact]
         public void PlayersOnlineRaiseCreatureHealthAndDamage()
         {
             var creature = TestWorld.Creature("Greydwarf");

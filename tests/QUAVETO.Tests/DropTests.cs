@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The loot factors and extra drops the start applies when the game makes a creature's drop list.
+    // The loot factors and extra drops the start applies to what a killed creature drops.
     [Collection("mod")]
     public class DropTests : IDisposable
     {
@@ -52,18 +52,14 @@ namespace QUAVETO.Tests
             BossGear.Register();
         }
 
-        private static List<KeyValuePair<GameObject, int>> Drops(Character creature, params string[] items)
-        {
-            var drops = creature.gameObject.AddComponent<CharacterDrop>();
-            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = TestWorld.KnownItem(item) });
-            return drops.GenerateDropList();
-        }
+        // The creature, given these drops, killed: the names of what it drops.
+        private List<string> Drops(Character creature, params string[] items) =>
+            TestWorld.KillForDrops(creature, _made, items.Select(TestWorld.KnownItem).ToArray());
 
-        private static int Count(List<KeyValuePair<GameObject, int>> drops, Func<string, bool> name) =>
-            drops.Where(d => name(d.Key.name)).Sum(d => d.Value);
+        private static int Count(List<string> drops, Func<string, bool> name) => drops.Count(name);
 
-        private static int GemsIn(List<KeyValuePair<GameObject, int>> drops) =>
-            drops.Count(d => Gems.All.Any(g => Gems.PrefabOf(g) == d.Key));
+        private static int GemsIn(List<string> drops) =>
+            drops.Count(n => Gems.All.Any(g => Gems.PrefabOf(g)?.name == n));
 
         [Fact]
         public void BiomeAndAffixLootMultiplyACreaturesDropsUpToTheCap()
@@ -82,7 +78,9 @@ namespace QUAVETO.Tests
                 Affixes.Force(seeker, Affix.Armored);
                 Assert.Equal(6, Count(Drops(seeker, "Carapace"), n => n == "Carapace"));
                 StarTiers.MaxLootMultiplier.Value = 4f;
-                Assert.Equal(4, Count(Drops(seeker, "Carapace"), n => n == "Carapace"));
+                var capped = Creature("Seeker", 1);
+                Affixes.Force(capped, Affix.Armored);
+                Assert.Equal(4, Count(Drops(capped, "Carapace"), n => n == "Carapace"));
             }
             finally
             {

@@ -37,8 +37,8 @@ namespace QUAVETO.Tests
                 var shield = Abilities.Classes.SelectMany(c => c.Pool).OfType<EitrShield>().Single();
                 var effects = Player.m_localPlayer.GetSEMan();
                 Assert.True(shield.Activate(Player.m_localPlayer));
-                effects.Update(10f);
-                Assert.Equal(20f, effects.GetStatusEffect(Hash).GetRemaningTime(), 3);
+                Host.World.Step(500);
+                Assert.Equal(20f, effects.GetStatusEffect(Hash).GetRemaningTime(), 2);
                 Assert.True(shield.Activate(Player.m_localPlayer));
                 Assert.Equal(30f, effects.GetStatusEffect(Hash).GetRemaningTime(), 3);
             }

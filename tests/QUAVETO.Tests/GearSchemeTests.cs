@@ -48,6 +48,9 @@ namespace QUAVETO.Tests
             var scheme = TestWorld.Setting<GearDamage>("Difficulty", "GearDamage");
             var kept = scheme.Value;
             var sword = Sword();
+            // The tier lists, not the Auto curve, which has no reference items to go by here once a test put other items in the
+            // object database.
+            var curve = TestWorld.SetUntilDisposed("Balance.Gear", "Curve", GearCurve.Manual);
             try
             {
                 scheme.Value = GearDamage.Vanilla;
@@ -60,6 +63,7 @@ namespace QUAVETO.Tests
             finally
             {
                 scheme.Value = kept;
+                curve.Dispose();
             }
         }
     }

@@ -1,14 +1,22 @@
+using System;
+using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The Staff of Healing: each cast costs a percent of health that grows with the staff's level, up to MaxHealthCost.
+    // The Staff of Healing: each cast costs a percent of health that grows with the staff's level, up to MaxHealthCost; its heal
+    // lands on an ally over its seconds.
     [Collection("mod")]
-    public class HealerStaffTests
+    public class HealerStaffTests : IDisposable
     {
+        private readonly List<Action> _undo = new List<Action>();
+        private readonly List<GameObject> _made = new List<GameObject>();
+
         public HealerStaffTests() => Started.Ensure();
+
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
         private static float CastCost(ItemDrop.ItemData.SharedData staff, int quality)
         {
@@ -17,8 +25,8 @@ namespace QUAVETO.Tests
             return attack.m_attackHealthPercentage;
         }
 
-        [Fact]
-        public void TheCastsHealthCostGrowsWithTheStaffsLevelUpToItsMost()
+        // The staff's donors in the scene; then the mod's registering that waits for them.
+        private static void Registered()
         {
             foreach (var name in new[] { "StaffShield", "YggdrasilWood", "Eitr", "RoyalJelly", "TrophyDvergr" }) TestWorld.KnownItem(name);
             TestWorld.KnownItem("DvergerStaffHeal").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
@@ -29,6 +37,12 @@ namespace QUAVETO.Tests
                 ZNetScene.instance.m_prefabs.Add(aoe);
             }
             TestWorld.PrefabsAvailable();
+        }
+
+        [Fact]
+        public void TheCastsHealthCostGrowsWithTheStaffsLevelUpToItsMost()
+        {
+            Registered();
             var staff = ObjectDB.instance.GetItemPrefab("QUAVETO_StaffHealing").GetComponent<ItemDrop>().m_itemData.m_shared;
             ConfigEntry<float> cost = Setting("HealthCost"), perLevel = Setting("HealthCostPerLevel"), most = Setting("MaxHealthCost");
             var kept = (cost.Value, perLevel.Value, most.Value);
@@ -43,6 +57,35 @@ namespace QUAVETO.Tests
             {
                 (cost.Value, perLevel.Value, most.Value) = kept;
             }
+        }
+
+        [Fact]
+        public void TheHealLandsOnAnAllyInTicksOverItsSeconds()
+        {
+            Registered();
+            foreach (var (key, value) in new[] { ("Heal", 50f), ("HealPerLevel", 25f), ("HealSeconds", 10f) })
+                _undo.Add(TestWorld.Set("HealerStaff", key, value));
+            var player = Player.m_localPlayer;
+            var ally = TestWorld.Creature("Wolf", player.transform.position + new Vector3(3f, 0f, 0f));
+            _made.Add(ally.gameObject);
+            ally.m_faction = Character.Faction.Players;
+            ally.SetTamed(true);
+            ally.SetMaxHealth(300f);
+            ally.SetHealth(50f);
+            int heal = "SE_QUAVETO_StaffHeal".GetStableHashCode();
+            // The staff's circle reaches the ally: its hit carries the heal, at the level of a staff of quality 3 (100 health).
+            var hit = new HitData { m_statusEffectHash = heal, m_itemLevel = 3 };
+            hit.SetAttacker(player);
+            ally.Damage(hit);
+            Assert.True(ally.GetSEMan().HaveStatusEffect(heal));
+            // The dvergr healer's effect heals every 5 s: two ticks of 50 over the 10 s.
+            Host.World.Step(240);
+            Assert.Equal(50f, ally.GetHealth(), 3);
+            Host.World.Step(20);
+            Assert.Equal(100f, ally.GetHealth(), 3);
+            Host.World.Step(300);
+            Assert.Equal(150f, ally.GetHealth(), 3);
+            Assert.False(ally.GetSEMan().HaveStatusEffect(heal));
         }
 
         private static ConfigEntry<float> Setting(string key) => TestWorld.Setting<float>("HealerStaff", key);

@@ -46,8 +46,13 @@ namespace QUAVETO.Tests
             return creature;
         }
 
-        private static void Kill(Character creature) =>
-            creature.Damage(new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } });
+        // A lethal hit on the creature, by this attacker if any.
+        private static void Kill(Character creature, Character by = null)
+        {
+            var hit = new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } };
+            hit.SetAttacker(by);
+            creature.Damage(hit);
+        }
 
         [Fact]
         public void TheWindowKeyOpensTheLevelWindowAndEscapeClosesIt()
@@ -65,16 +70,14 @@ namespace QUAVETO.Tests
         [Fact]
         public void KillsPayOnlyThePlayersWhoHitTheCreature()
         {
-            var player = Player.m_localPlayer;
             var hit = Creature("Greydwarf");
             var missed = Creature("Greydwarf");
-            hit.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_attackers + player.GetPlayerName(), true);
             Set("XpPerHealthStep", 10);
             Set("HealthStep", 1000);
 
             Kill(missed);
             Assert.Equal("0", Data["quaveto_xp"]);
-            Kill(hit);
+            Kill(hit, Player.m_localPlayer);
             // 10 health is one started step of HealthStep 1000: XpPerHealthStep 10.
             Assert.Equal("10", Data["quaveto_xp"]);
         }
@@ -121,13 +124,16 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
             Host.World.Run("g3a3xp 300");
             var dead = typeof(Character).GetField("m_dead", BindingFlags.NonPublic | BindingFlags.Instance);
+            float health = player.GetHealth();
             try
             {
-                typeof(Player).GetMethod("OnDeath", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(player, null);
+                Kill(player);
+                Assert.True(player.IsDead());
             }
             finally
             {
                 dead.SetValue(player, false);
+                player.SetHealth(health);
             }
             Assert.Equal("0", Data["quaveto_xp"]);
             Assert.Equal("1", Data["quaveto_level"]);

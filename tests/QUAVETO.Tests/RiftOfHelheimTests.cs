@@ -6,7 +6,8 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The necromancer's Rift of Helheim lets its bombers out one at a time, at its interval, up to its count.
+    // The necromancer's Rift of Helheim lets its bombers out one at a time, at its interval, up to its count; cast from the bar, it
+    // costs eitr, which comes back with time.
     [Collection("mod")]
     public class RiftOfHelheimTests : IDisposable
     {
@@ -54,6 +55,52 @@ namespace QUAVETO.Tests
             Assert.Equal(2, Bombers());
             Host.World.Step(150);
             Assert.Equal(3, Bombers());
+        }
+
+        [Fact]
+        public void TheRiftIsCastFromTheBarAgainOnceItsCooldownIsOverAndItsEitrBack()
+        {
+            _before.UnionWith(Character.GetAllCharacters());
+            Vanilla("Skeleton_Friendly", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid), typeof(Tameable));
+            Vanilla("skeleton_sword2", typeof(ItemDrop));
+            Set("Enabled", true);
+            Set("RiftBombers", 1);
+            Set("RiftOfHelheimCost", 0f);
+            Set("RiftOfHelheimHealthCostPercent", 0f);
+            Set("PassiveEitr", 10f);
+            // With levels off, the passive's eitr is open.
+            _undo.Add(TestWorld.Set("Levels", "Enabled", false));
+            // The rift is the necromancer's ultimate.
+            _undo.Add(TestWorld.Set("Abilities", "UltimateCooldown", 2f));
+            _undo.Add(TestWorld.Set("Abilities", "WornBonuses", false));
+            var player = Player.m_localPlayer;
+            TestWorld.WearAmulet(_undo, "necromancer");
+            var knife = TestWorld.Wear("$item_knifetest", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives);
+            _undo.Add(() =>
+            {
+                player.UnequipItem(knife);
+                player.GetInventory().RemoveItem(knife);
+            });
+            // A cast takes all the eitr the player can hold.
+            Host.World.Step();
+            Set("RiftOfHelheimEitrCost", player.GetMaxEitr());
+            Assert.True(player.GetMaxEitr() > 0f);
+
+            // The eitr fills up with time; the third key of the necromancer's amulet opens the rift.
+            var key = TestWorld.Setting<KeyCode>("Abilities", "Key3").Value;
+            Host.World.Step(50 * (int)player.GetMaxEitr());
+            TestWorld.Press(key);
+            Host.World.Step();
+            Assert.Equal(1, Bombers());
+            // Past the cooldown, but with too little eitr back.
+            Host.World.Step(150);
+            TestWorld.Press(key);
+            Host.World.Step();
+            Assert.Equal(1, Bombers());
+            Host.World.Step(50 * (int)player.GetMaxEitr());
+            TestWorld.Press(key);
+            Host.World.Step();
+            Assert.Equal(2, Bombers());
         }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -49,14 +50,21 @@ namespace QUAVETO.Tests
         {
             var creature = TestWorld.Creature("Greydwarf");
             Plugin.SetRolledLevel(creature, 6);
-            var drops = creature.gameObject.AddComponent<CharacterDrop>();
             var resin = new GameObject("Resin");
+            resin.AddComponent<ItemDrop>();
             var trophy = new GameObject("TrophyGreydwarf");
-            drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = resin });
-            drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = trophy });
-            var list = drops.GenerateDropList();
-            Assert.True(list.Find(d => d.Key == resin).Value > 1);
-            Assert.Equal(1, list.Find(d => d.Key == trophy).Value);
+            trophy.AddComponent<ItemDrop>();
+            var made = new List<GameObject> { creature.gameObject, resin, trophy };
+            try
+            {
+                var drops = TestWorld.KillForDrops(creature, made, resin, trophy);
+                Assert.True(drops.Count(n => n == "Resin") > 1);
+                Assert.Equal(1, drops.Count(n => n == "TrophyGreydwarf"));
+            }
+            finally
+            {
+                foreach (var go in made) UnityEngine.Object.Destroy(go);
+            }
         }
 
         [Fact]

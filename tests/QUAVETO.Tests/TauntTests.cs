@@ -33,23 +33,37 @@ namespace QUAVETO.Tests
             return monster;
         }
 
+        private static Taunt Taunt => Abilities.Classes.SelectMany(c => c.Pool).OfType<Taunt>().Single();
+
+        // The tank's health and heal put back as they were.
+        private void KeepHealth(Player player)
+        {
+            float max = player.GetMaxHealth(), health = player.GetHealth();
+            _undo.Add(() =>
+            {
+                player.GetSEMan().RemoveStatusEffect("SE_QUAVETO_TauntRegen".GetStableHashCode(), true);
+                player.SetMaxHealth(max);
+                player.SetHealth(health);
+            });
+        }
+
         [Fact]
         public void ATauntedMonsterKeepsToTheTankUntilTheEffectEnds()
         {
             Set("Abilities.Tank", "TauntSeconds", 2f);
+            var player = Player.m_localPlayer;
+            KeepHealth(player);
             var monster = Monster(6f);
             var other = Monster(8f);
             var ai = monster.GetComponent<MonsterAI>();
-            // The game gives the hit's effect to the monster and names who hit.
-            var seman = monster.GetSEMan();
-            seman.AddStatusEffect(Taunt.EffectName.GetStableHashCode(), true).SetAttacker(Player.m_localPlayer);
+            Assert.True(Taunt.Activate(player));
             ai.m_targetCreature = other;
-            seman.Update(0.5f);
-            Assert.Same(Player.m_localPlayer, ai.m_targetCreature);
+            Host.World.Step(25);
+            Assert.Same(player, ai.m_targetCreature);
 
-            seman.Update(2f);
+            Host.World.Step(100);
             ai.m_targetCreature = other;
-            seman.Update(0.5f);
+            Host.World.Step(25);
             Assert.Same(other, ai.m_targetCreature);
         }
 
@@ -61,25 +75,16 @@ namespace QUAVETO.Tests
             Set("Talents.Tank", "TauntHealSeconds", 6f);
             Set("Talents.Tank", "TauntHealInterval", 3f);
             var player = Player.m_localPlayer;
-            var taunt = Abilities.Classes.SelectMany(c => c.Pool).OfType<Taunt>().Single();
             Monster(6f);
-            float max = player.GetMaxHealth(), health = player.GetHealth();
+            KeepHealth(player);
             player.SetMaxHealth(25f);
             player.SetHealth(1f);
-            _undo.Add(() =>
-            {
-                player.GetSEMan().RemoveStatusEffect("SE_QUAVETO_TauntRegen".GetStableHashCode(), true);
-                player.SetMaxHealth(max);
-                player.SetHealth(health);
-            });
-            Assert.True(taunt.Activate(player));
-            var seman = player.GetSEMan();
-            seman.Update(2.9f);
+            Assert.True(Taunt.Activate(player));
+            Host.World.Step(145);
             Assert.Equal(1f, player.GetHealth(), 3);
-            seman.Update(0.2f);
+            Host.World.Step(10);
             Assert.Equal(6f, player.GetHealth(), 3);
-            seman.Update(3f);
-            seman.Update(3f);
+            Host.World.Step(300);
             Assert.Equal(11f, player.GetHealth(), 3);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -196,6 +197,20 @@ namespace QUAVETO.Tests
             ObjectDB.instance.m_items.Add(item);
             ZNetScene.instance.m_prefabs.Add(item);
             return item;
+        }
+
+        // The creature, given these items to drop, killed by a hit: the names of the items it drops where it falls, which go into
+        // made.
+        public static List<string> KillForDrops(Character creature, List<GameObject> made, params GameObject[] items)
+        {
+            var drops = creature.gameObject.AddComponent<CharacterDrop>();
+            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = item });
+            Host.World.Step();
+            var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            creature.Damage(new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } });
+            var dropped = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => !before.Contains(d)).Select(d => d.gameObject).ToList();
+            made.AddRange(dropped);
+            return dropped.Select(d => d.name.Replace("(Clone)", "")).ToList();
         }
 
         // The player as this class with these talent ranks (node:rank) on top of the saved data: loaded, the class amulet worn and

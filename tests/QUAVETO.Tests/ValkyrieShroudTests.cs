@@ -11,12 +11,18 @@ namespace QUAVETO.Tests
     public class ValkyrieShroudTests : IDisposable
     {
         private readonly GameObject _go = new GameObject("Player");
+        private readonly float _health;
 
-        public ValkyrieShroudTests() => Started.Ensure();
+        public ValkyrieShroudTests()
+        {
+            Started.Ensure();
+            _health = Player.m_localPlayer.GetHealth();
+        }
 
         public void Dispose()
         {
             Player.m_localPlayer.GetSEMan().RemoveStatusEffect("SE_QUAVETO_ValkyrieShroud".GetStableHashCode(), true);
+            Player.m_localPlayer.SetHealth(_health);
             UnityEngine.Object.Destroy(_go);
         }
 
@@ -30,8 +36,7 @@ namespace QUAVETO.Tests
             _go.transform.position = Player.m_localPlayer.transform.position + new Vector3(5f, 0f, 0f);
             _go.AddComponent<ZNetView>();
             var ally = _go.AddComponent<Player>();
-            ally.SetMaxHealth(100f);
-            ally.SetHealth(50f);
+            ally.SetHealth(10f);
             var cap = Setting("ShroudHealMaxPercent");
             float kept = cap.Value;
             cap.Value = 10f;
@@ -39,12 +44,12 @@ namespace QUAVETO.Tests
             {
                 Assert.True(shroud.Activate(Player.m_localPlayer));
                 ally.Damage(new HitData { m_damage = { m_slash = 5f } });
-                Assert.Equal(50f, ally.GetHealth());
-                // The game's frames run the status effects past the shroud's seconds.
-                ally.GetSEMan().Update(Setting("ShroudSeconds").Value + 0.5f);
-                Assert.Equal(60f, ally.GetHealth(), 3);
+                Assert.Equal(10f, ally.GetHealth());
+                Host.World.Step((int)(Setting("ShroudSeconds").Value * 50f) + 25);
+                float healed = 10f + ally.GetMaxHealth() * 0.1f;
+                Assert.Equal(healed, ally.GetHealth(), 3);
                 ally.Damage(new HitData { m_damage = { m_slash = 5f } });
-                Assert.Equal(55f, ally.GetHealth(), 3);
+                Assert.Equal(healed - 5f, ally.GetHealth(), 3);
             }
             finally
             {

@@ -26,13 +26,8 @@ namespace QUAVETO.Tests
 
         private void Set(string section, string key, object value) => _undo.Add(TestWorld.Set(section, key, value));
 
-        // A skill's level as the game works it out with the player's effects.
-        private static float Level(Skills.SkillType skill)
-        {
-            float level = 5f;
-            Player.m_localPlayer.GetSEMan().ModifySkillLevel(skill, ref level);
-            return level;
-        }
+        // A skill's level as the player's skills show it.
+        private static float Level(Skills.SkillType skill) => Player.m_localPlayer.GetSkillLevel(skill);
 
         [Fact]
         public void TheWornAmuletRaisesTamingOnly()
@@ -41,10 +36,10 @@ namespace QUAVETO.Tests
             Set("Levels", "Enabled", false);
             Set("Talents", "Enabled", false);
             Set("Abilities.Beastmaster", "PassiveTamingSkill", 15f);
-            Assert.Equal(5f, Level(BeastTaming.Skill));
+            float taming = Level(BeastTaming.Skill), swords = Level(Skills.SkillType.Swords);
             Player.m_localPlayer.GetInventory().GetAllItems().Add(_amulet);
-            Assert.Equal(20f, Level(BeastTaming.Skill));
-            Assert.Equal(5f, Level(Skills.SkillType.Swords));
+            Assert.Equal(taming + 15f, Level(BeastTaming.Skill));
+            Assert.Equal(swords, Level(Skills.SkillType.Swords));
         }
     }
 }
