@@ -21,24 +21,27 @@ namespace Host
             var mod = Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "QUAVETO.dll"));
             Plugin = Chainloader.Load(mod);
 
-            // The scene objects whose start-up the mod hooks.
+            // The scene objects whose start-up the mod hooks. They wake with the game's prefabs already in their lists, as the
+            // game's scene has them.
             var scene = new GameObject("_NetScene");
+            scene.SetActive(false);
             scene.AddComponent<ZNet>();
-            scene.AddComponent<ZNetScene>();
-            scene.AddComponent<ObjectDB>();
+            var prefabs = scene.AddComponent<ZNetScene>();
+            var db = scene.AddComponent<ObjectDB>();
             scene.AddComponent<ZoneSystem>();
             scene.AddComponent<EnvMan>();
             scene.AddComponent<Game>();
+            Content.Fill(prefabs, db);
+            scene.SetActive(true);
+            Screen.Make();
             Jotunn.HostEvents.SceneStarted();
 
-            // The character chosen at the start, and the local player with its network view and skills.
+            // The character chosen at the start, and the local player spawned from the game's player prefab.
             scene.GetComponent<Game>().m_playerProfile = new PlayerProfile("Viking", 1L);
-            var body = new GameObject("Player");
-            body.AddComponent<ZNetView>();
-            body.AddComponent<Skills>();
-            var player = body.AddComponent<Player>();
+            var player = UnityEngine.Object.Instantiate(prefabs.GetPrefab("Player")).GetComponent<Player>();
             Player.m_localPlayer = player;
             player.OnSpawned();
+            Screen.Show(player);
 
             Console = new GameObject("Console").AddComponent<Terminal>();
             Step(5);

@@ -45,7 +45,7 @@ namespace QUAVETO.Tests
             Set("Affixes.Bloody", "HealRadius", 10f);
             var bloody = Creature("Greydwarf", 0f);
             var near = Creature("Greydwarf", 4f);
-            var tamed = Creature("Wolf", 4f, true);
+            var tamed = Creature("Deer", 4f, true);
             var far = Creature("Greydwarf", 15f);
             Mark(bloody, Affix.Bloody);
             Kill(bloody);

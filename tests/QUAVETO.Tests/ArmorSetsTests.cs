@@ -11,9 +11,6 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class ArmorSetsTests : IDisposable
     {
-        private static readonly string[] Sources = { "HelmetMage_Ashlands", "ArmorMageLegs_Ashlands", "ArmorMageChest_Ashlands" };
-        private readonly List<Action> _undo = new List<Action>();
-        private readonly List<Recipe> _recipes = new List<Recipe>();
         private readonly List<ItemDrop.ItemData> _worn = new List<ItemDrop.ItemData>();
 
         public ArmorSetsTests() => Started.Ensure();
@@ -21,30 +18,15 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             foreach (var item in _worn) Player.m_localPlayer.GetInventory().GetAllItems().Remove(item);
-            foreach (var recipe in _recipes) ObjectDB.instance.m_recipes.Remove(recipe);
-            TestWorld.Undo(_undo);
             Host.World.Step();
         }
 
         private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("BloodMageArmor", key);
 
-        // An item of the game, asleep under an inactive holder, known to ObjectDB.
-        private ItemDrop Vanilla(string name) => TestWorld.Vanilla(_undo, name, typeof(ItemDrop)).GetComponent<ItemDrop>();
-
         [Fact]
         public void TheOwnRecipesCostTheGamesPlusTheExtraPercentRoundedUpWhileTheSetIsOn()
         {
-            var silver = ObjectDB.instance.GetItemPrefab("QuavetoTestEitrSilver")?.GetComponent<ItemDrop>() ?? Vanilla("QuavetoTestEitrSilver");
-            foreach (var name in Sources)
-            {
-                var source = ObjectDB.instance.GetItemPrefab(name)?.GetComponent<ItemDrop>() ?? Vanilla(name);
-                var recipe = ScriptableObject.CreateInstance<Recipe>();
-                recipe.m_item = source;
-                recipe.m_resources = new[] { new Piece.Requirement { m_resItem = silver, m_amount = 10, m_amountPerLevel = 3 } };
-                ObjectDB.instance.m_recipes.Add(recipe);
-                _recipes.Add(recipe);
-            }
-            TestWorld.PrefabsAvailable();
+            var source = ObjectDB.instance.GetRecipe(ObjectDB.instance.GetItemPrefab("ArmorMageChest_Ashlands").GetComponent<ItemDrop>().m_itemData);
             var enabled = Setting<bool>("Enabled");
             var extra = Setting<int>("CraftExtraPercent");
             int kept = extra.Value;
@@ -53,7 +35,11 @@ namespace QUAVETO.Tests
                 extra.Value = 25;
                 enabled.Value = true;
                 var own = ObjectDB.instance.m_recipes.Single(r => r.m_item != null && r.m_item.name == "QUAVETO_ArmorBloodMageChest" && r.m_enabled);
-                Assert.Equal((13, 4), (own.m_resources[0].m_amount, own.m_resources[0].m_amountPerLevel));
+                Assert.Equal(source.m_resources.Select(r => r.m_upgraderResource
+                        ? (r.m_resItem.name, r.m_amount, r.m_amountPerLevel)
+                        : (r.m_resItem.name, (int)Math.Ceiling(r.m_amount * 1.25), (int)Math.Ceiling(r.m_amountPerLevel * 1.25))),
+                    own.m_resources.Select(r => (r.m_resItem.name, r.m_amount, r.m_amountPerLevel)));
+                Assert.Equal(source.m_resources.Select(r => r.m_upgraderResource), own.m_resources.Select(r => r.m_upgraderResource));
                 enabled.Value = false;
                 Assert.False(own.m_enabled);
             }

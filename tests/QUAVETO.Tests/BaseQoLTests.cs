@@ -11,17 +11,11 @@ namespace QUAVETO.Tests
     public class BaseQoLTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<GameObject> _prefabs = new List<GameObject>();
 
         public BaseQoLTests() => Started.Ensure();
 
         public void Dispose()
         {
-            foreach (var prefab in _prefabs)
-            {
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }
@@ -33,24 +27,18 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        // A prefab of the scene, asleep under an inactive holder.
-        private GameObject Prefab(string name)
+        // One of the scene's prefabs, built in the world.
+        private GameObject Spawn(string name)
         {
-            var holder = Made("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            _prefabs.Add(prefab);
-            return prefab;
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name));
+            _made.Add(go);
+            return go;
         }
 
         [Fact]
         public void FiresUseNoFuelTurnOffAndAFireThatWentOutLightsAgain()
         {
-            var go = Made("fire_pit");
-            go.AddComponent<ZNetView>();
-            var fire = go.AddComponent<Fireplace>();
+            var fire = Spawn("fire_pit").GetComponent<Fireplace>();
             Assert.Equal((0f, false, true), (fire.m_secPerFuel, fire.m_canRefill, fire.m_canTurnOff));
             Assert.False(fire.IsBurning());
             AccessTools.Method(typeof(Fireplace), "UpdateFireplace").Invoke(fire, null);
@@ -60,17 +48,17 @@ namespace QUAVETO.Tests
         [Fact]
         public void StationsBuildInTheSetRangeAndZeroGivesThePrefabsBack()
         {
-            Prefab("piece_workbench").AddComponent<CraftingStation>().m_rangeBuild = 20f;
+            var prefab = ZNetScene.instance.GetPrefab("piece_workbench");
             var range = TestWorld.Setting<float>("CraftingStations", "BuildRange");
             float kept = range.Value;
             try
             {
                 range.Value = 45f;
-                var station = Made("piece_workbench").AddComponent<CraftingStation>();
+                var station = Spawn("piece_workbench").GetComponent<CraftingStation>();
                 Host.World.Step();
                 Assert.Equal(45f, station.m_rangeBuild);
                 range.Value = 0f;
-                Assert.Equal(20f, station.m_rangeBuild);
+                Assert.Equal(prefab.GetComponent<CraftingStation>().m_rangeBuild, station.m_rangeBuild);
             }
             finally
             {
@@ -99,14 +87,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void ShipsAndCartsCanBeTakenApartWhileTheirSettingIsOn()
         {
-            var prefab = Prefab("QuavetoTestKarve");
-            prefab.AddComponent<Ship>();
-            var piece = prefab.AddComponent<Piece>();
-            piece.m_canBeRemoved = false;
-            var cart = Made("QuavetoTestCart");
-            cart.AddComponent<Vagon>();
-            var loaded = cart.AddComponent<Piece>();
-            loaded.m_canBeRemoved = false;
+            var piece = ZNetScene.instance.GetPrefab("Karve").GetComponent<Piece>();
+            var loaded = Spawn("Cart").GetComponent<Piece>();
             var ships = TestWorld.Setting<bool>("Vehicles", "DeconstructShips");
             var carts = TestWorld.Setting<bool>("Vehicles", "DeconstructCarts");
             try
@@ -116,6 +98,7 @@ namespace QUAVETO.Tests
                 ships.Value = true;
                 Assert.True(piece.m_canBeRemoved);
                 carts.Value = false;
+                Assert.False(loaded.m_canBeRemoved);
                 carts.Value = true;
                 Assert.True(loaded.m_canBeRemoved);
             }

@@ -12,13 +12,7 @@ namespace QUAVETO.Tests
     {
         private static readonly Vector3 Far = new Vector3(-4000f, 40f, -3000f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly MessageHud _hud;
-
-        public BeastTamingTests()
-        {
-            Started.Ensure();
-            if (MessageHud.instance == null) _made.Add((_hud = new GameObject("MessageHud").AddComponent<MessageHud>()).gameObject);
-        }
+        public BeastTamingTests() => Started.Ensure();
 
         public void Dispose()
         {

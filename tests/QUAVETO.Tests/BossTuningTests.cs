@@ -11,17 +11,11 @@ namespace QUAVETO.Tests
     public class BossTuningTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private GameObject _prefab;
 
         public BossTuningTests() => Started.Ensure();
 
         public void Dispose()
         {
-            if (_prefab != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(_prefab.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
@@ -29,7 +23,7 @@ namespace QUAVETO.Tests
 
         private Humanoid Boss()
         {
-            var boss = TestWorld.Creature("Eikthyr", boss: true);
+            var boss = TestWorld.Creature("Eikthyr");
             _made.Add(boss.gameObject);
             return boss;
         }
@@ -68,24 +62,16 @@ namespace QUAVETO.Tests
         [Fact]
         public void SpeedPercentScalesThePrefabsSpeedsAndALiveChangeReachesLoadedBosses()
         {
-            var holder = new GameObject("Prefabs");
-            _made.Add(holder);
-            holder.SetActive(false);
-            _prefab = new GameObject("Eikthyr");
-            _prefab.transform.SetParent(holder.transform);
-            _prefab.AddComponent<ZNetView>();
-            var prefab = _prefab.AddComponent<Humanoid>();
-            prefab.m_runSpeed = 8f;
-            ZNetScene.instance.m_prefabs.Add(_prefab);
+            float run = ZNetScene.instance.GetPrefab("Eikthyr").GetComponent<Humanoid>().m_runSpeed;
             var speed = Setting("SpeedPercent");
             int kept = speed.Value;
             try
             {
                 speed.Value = 150;
                 var boss = Boss();
-                Assert.Equal(12f, boss.m_runSpeed, 3);
+                Assert.Equal(run * 1.5f, boss.m_runSpeed, 3);
                 speed.Value = 100;
-                Assert.Equal(8f, boss.m_runSpeed, 3);
+                Assert.Equal(run, boss.m_runSpeed, 3);
             }
             finally
             {

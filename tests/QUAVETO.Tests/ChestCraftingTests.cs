@@ -53,11 +53,9 @@ namespace QUAVETO.Tests
         // A chest a player built this far away, holding this many planks.
         private Inventory Chest(float metres, int planks, Container.PrivacySetting privacy = Container.PrivacySetting.Public, long creator = 1L)
         {
-            var go = Made(new GameObject("piece_chest_wood"));
-            go.transform.position = _at + new Vector3(metres, 0f, 0f);
-            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
-            go.AddComponent<Piece>();
-            var chest = go.AddComponent<Container>();
+            var go = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), _at + new Vector3(metres, 0f, 0f), Quaternion.identity));
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+            var chest = go.GetComponent<Container>();
             chest.m_privacy = privacy;
             chest.GetInventory().AddItem(Planks(planks));
             // The counts are cached for half a second.
@@ -105,7 +103,7 @@ namespace QUAVETO.Tests
             var craft = AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.DoCrafting));
             var game = AccessTools.Method(typeof(ChestCraftingTests), nameof(Craft));
             harmony.Patch(craft, prefix: new HarmonyMethod(game));
-            var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
+            var gui = InventoryGui.instance;
             try
             {
                 gui.DoCrafting(Player.m_localPlayer);

@@ -48,9 +48,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void AShiftClickInTheTalentWindowTakesEveryRankTheNodeHasRoomFor()
         {
-            // The window takes its font from the HUD's name label; with levels off every point of the top level is there.
-            var hud = new UnityEngine.GameObject("Hud").AddComponent<Hud>();
-            hud.m_gpName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            // With levels off every point of the top level is there.
             var levels = TestWorld.Set("Levels", "Enabled", false);
             try
             {
@@ -71,7 +69,6 @@ namespace QUAVETO.Tests
             {
                 TestWorld.Press(UnityEngine.KeyCode.Escape);
                 levels();
-                UnityEngine.Object.Destroy(hud.gameObject);
             }
         }
 

@@ -24,8 +24,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheForgesListPutsWhatCanBeCraftedFirstThenTheStrongest()
         {
-            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
-            var forge = new GameObject("forge").AddComponent<CraftingStation>();
+            var gui = InventoryGui.instance;
+            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge")).GetComponent<CraftingStation>();
             Player.m_localPlayer.SetCraftingStation(forge);
             try
             {
@@ -39,8 +39,8 @@ namespace QUAVETO.Tests
             finally
             {
                 Player.m_localPlayer.SetCraftingStation(null);
-                Object.Destroy(gui.gameObject);
-                Object.Destroy(forge.gameObject);
+                gui.m_availableRecipes.Clear();
+                ZNetScene.instance.Destroy(forge.gameObject);
             }
         }
     }

@@ -30,32 +30,18 @@ namespace QUAVETO.Tests
             _made.Add(land);
         }
 
-        private Humanoid Creature(string name, int level, bool boss = false)
+        private Humanoid Creature(string name, int level)
         {
-            var creature = TestWorld.Creature(name, boss: boss);
+            var creature = TestWorld.Creature(name);
             Plugin.SetRolledLevel(creature, level);
             _made.Add(creature.gameObject);
             return creature;
         }
 
-        // The idols of the game and the donors of the mod's gems and boss gear; then the mod's own registering.
-        private static void Registered()
-        {
-            for (int tier = 0; tier < 8; tier++)
-            {
-                TestWorld.KnownItem("Upgrader" + tier + "Weapon");
-                TestWorld.KnownItem("Upgrader" + tier + "Armor");
-            }
-            foreach (var donor in new[] { "Ruby", "CrossbowRipperNature", "MaceSilver", "CapeWolf", "HelmetRoot", "ArmorRootChest", "ArmorRootLegs" })
-                TestWorld.KnownItem(donor);
-            Gems.Register();
-            BossGear.Register();
-        }
-
         private static List<KeyValuePair<GameObject, int>> Drops(Character creature, params string[] items)
         {
-            var drops = creature.gameObject.AddComponent<CharacterDrop>();
-            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = TestWorld.KnownItem(item) });
+            var drops = creature.GetComponent<CharacterDrop>() ?? creature.gameObject.AddComponent<CharacterDrop>();
+            drops.m_drops = items.Select(item => new CharacterDrop.Drop { m_prefab = ObjectDB.instance.GetItemPrefab(item) }).ToList();
             return drops.GenerateDropList();
         }
 
@@ -102,9 +88,11 @@ namespace QUAVETO.Tests
             StarTiers.BossLootMultiplier.Value = 2f;
             try
             {
-                Assert.Equal(6, Count(Drops(Creature("Eikthyr", 1, boss: true), "HardAntler"), n => n == "HardAntler"));
+                Assert.Equal(6, Count(Drops(Creature("Eikthyr", 1), "LeatherScraps"), n => n == "LeatherScraps"));
                 // The same kind the game does not count as a boss: its percent without the boss multiplier.
-                Assert.Equal(3, Count(Drops(Creature("Eikthyr", 1), "HardAntler"), n => n == "HardAntler"));
+                var plain = Creature("Eikthyr", 1);
+                plain.m_boss = false;
+                Assert.Equal(3, Count(Drops(plain, "LeatherScraps"), n => n == "LeatherScraps"));
             }
             finally
             {
@@ -116,7 +104,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void BossesDropTheirIdolsGemsAndGearOnTopOfTheirLoot()
         {
-            Registered();
             var idols = TestWorld.Setting<string>("BossIdols", "gd_king");
             var gems = TestWorld.Setting<string>("BossGems", "gd_king");
             var gear = Config.Keys.Where(d => d.Section.EndsWith("| BossGear") && d.Key.EndsWith("ChancePercent")).Select(d => (ConfigEntry<float>)Config[d]).ToList();
@@ -127,7 +114,7 @@ namespace QUAVETO.Tests
             gear.ForEach(g => g.Value = 100f);
             try
             {
-                var drops = Drops(Creature("gd_king", 1, boss: true), "CryptKey");
+                var drops = Drops(Creature("gd_king", 1), "TrophyTheElder");
                 Assert.Equal(10, Count(drops, n => n.StartsWith("Upgrader1")));
                 Assert.Equal(1, GemsIn(drops));
                 Assert.Equal(3, Count(drops, n => n.Contains("Thorned")));
@@ -143,7 +130,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void CreaturesWithStarsDropTheirBiomesIdol()
         {
-            Registered();
             string chances = StarTiers.IdolChanceByBiome.Value;
             StarTiers.IdolChanceByBiome.Value = "100, 100, 100, 100, 100, 100, 100, 100";
             try
@@ -161,7 +147,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ChieftainsDropGemsAndIdols()
         {
-            Registered();
             var troll = Creature("Troll", 1);
             // A chieftain is a creature whose ZDO names its kind.
             troll.GetComponent<ZNetView>().GetZDO().Set(Chieftains.ZdoKind, "BlackForest");
@@ -173,8 +158,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void GolemsAndMistCreaturesDropTheirExtrasByStars()
         {
-            TestWorld.KnownItem("Silver");
-            TestWorld.KnownItem("Sap");
             Land(Heightmap.Biome.Mistlands);
             Assert.InRange(Count(Drops(Creature("StoneGolem", 3)), n => n == "Silver"), 4, 8);
             Assert.InRange(Count(Drops(Creature("DvergerMage", 3)), n => n == "Sap"), 6, 8);

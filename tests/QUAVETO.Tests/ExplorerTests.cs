@@ -65,18 +65,10 @@ namespace QUAVETO.Tests
         public void TheSkillWidensTheMapsRevealOnFoot()
         {
             Set("FootPercent", 100f);
-            var map = new GameObject("Minimap").AddComponent<Minimap>();
-            try
-            {
-                // Half the skill: half of FootPercent more radius.
-                _skills.RaiseSkill(Explorer.Skill, 50f - Level);
-                map.Explore(Vector3.zero, 100f);
-                Assert.Equal(150f, map.m_lastExplored.Value, 3);
-            }
-            finally
-            {
-                UnityEngine.Object.Destroy(map.gameObject);
-            }
+            // Half the skill: half of FootPercent more radius.
+            _skills.RaiseSkill(Explorer.Skill, 50f - Level);
+            Minimap.instance.Explore(Vector3.zero, 100f);
+            Assert.Equal(150f, Minimap.instance.m_lastExplored.Value, 3);
         }
     }
 }

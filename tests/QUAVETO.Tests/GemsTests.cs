@@ -20,26 +20,16 @@ namespace QUAVETO.Tests
         {
             var player = Player.m_localPlayer;
             player.SetCraftingStation(null);
+            InventoryGui.instance.SetupDragItem(null, null, 0);
             foreach (var item in _items) player.GetInventory().RemoveItem(item);
-            foreach (var go in _made) UnityEngine.Object.Destroy(go);
+            foreach (var go in _made) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }
 
         private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Gems", key);
 
-        // The gem items, made once the game's ruby is there.
-        private static Gems.Gem Gem(string id)
-        {
-            if (ObjectDB.instance.GetItemPrefab("Ruby") == null)
-            {
-                var ruby = new GameObject("Ruby");
-                ruby.AddComponent<ItemDrop>();
-                ObjectDB.instance.m_items.Add(ruby);
-                ZNetScene.instance.m_prefabs.Add(ruby);
-            }
-            Gems.Register();
-            return Gems.Find(id);
-        }
+        // A gem the start made.
+        private static Gems.Gem Gem(string id) => Gems.Find(id);
 
         private ItemDrop.ItemData Carried(ItemDrop.ItemData item)
         {
@@ -48,23 +38,15 @@ namespace QUAVETO.Tests
             return item;
         }
 
-        private T Made<T>(string name) where T : Component
-        {
-            var go = new GameObject(name);
-            _made.Add(go);
-            return go.AddComponent<T>();
-        }
-
         // The gem dragged onto the item in the player's inventory, at the Forge of Potential.
         private void Drop(ItemDrop.ItemData gem, ItemDrop.ItemData onto)
         {
-            var gui = Made<InventoryGui>("InventoryGui");
+            var gui = InventoryGui.instance;
             gui.m_dragGo = new GameObject("drag");
             _made.Add(gui.m_dragGo);
             gui.m_dragItem = gem;
             gui.m_dragInventory = Player.m_localPlayer.GetInventory();
-            var grid = Made<InventoryGrid>("PlayerGrid");
-            grid.m_inventory = Player.m_localPlayer.GetInventory();
+            var grid = gui.transform.Find("PlayerGrid").GetComponent<InventoryGrid>();
             gui.OnSelectedItem(grid, onto, onto.m_gridPos, InventoryGrid.Modifier.Move);
         }
 
@@ -79,7 +61,8 @@ namespace QUAVETO.Tests
             armor.Value = 50f;
             try
             {
-                var forge = Made<CraftingStation>("forge");
+                var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge")).GetComponent<CraftingStation>();
+                _made.Add(forge.gameObject);
                 forge.m_upgrader = true;
                 Player.m_localPlayer.SetCraftingStation(forge);
                 var chest = new ItemDrop.ItemData();

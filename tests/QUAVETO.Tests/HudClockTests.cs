@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text.RegularExpressions;
 using TMPro;
 using UnityEngine;
@@ -9,33 +8,23 @@ namespace QUAVETO.Tests
 {
     // The clock under the minimap's small biome name.
     [Collection("mod")]
-    public class HudClockTests : IDisposable
+    public class HudClockTests
     {
-        private readonly GameObject _hud = new GameObject("Hud");
-
         public HudClockTests() => Started.Ensure();
-
-        public void Dispose()
-        {
-            UnityEngine.Object.Destroy(_hud);
-            Host.World.Step();
-        }
 
         [Fact]
         public void TheMapShowsTheTimeAndDayUnderTheBiomeName()
         {
             var setting = TestWorld.Setting<bool>("Hud", "Clock");
             var kept = setting.Value;
-            var biome = new GameObject("BiomeName", typeof(RectTransform));
-            biome.transform.SetParent(_hud.transform);
-            var map = _hud.AddComponent<Minimap>();
-            map.m_biomeNameSmall = biome.AddComponent<TextMeshProUGUI>();
+            var map = Minimap.instance;
+            var biome = map.m_biomeNameSmall.text;
             map.m_biomeNameSmall.text = "Meadows";
             try
             {
                 setting.Value = true;
                 Host.World.Step();
-                var clock = _hud.GetComponentsInChildren<TMP_Text>(true).Single(t => t != map.m_biomeNameSmall);
+                var clock = map.m_biomeNameSmall.transform.parent.Find("QUAVETO_Clock").GetComponent<TMP_Text>();
                 Assert.Matches(new Regex(@"^\d\d:\d\d / Day " + EnvMan.instance.GetDay() + "$"), clock.text);
                 Assert.Equal("Meadows", map.m_biomeNameSmall.text);
                 setting.Value = false;
@@ -45,6 +34,8 @@ namespace QUAVETO.Tests
             finally
             {
                 setting.Value = kept;
+                map.m_biomeNameSmall.text = biome;
+                Host.World.Step();
             }
         }
     }

@@ -52,10 +52,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheWindowKeyOpensTheLevelWindowAndEscapeClosesIt()
         {
-            // The window takes its font from the HUD's name label.
-            var hud = new GameObject("Hud").AddComponent<Hud>();
-            hud.m_gpName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
-            _undo.Add(() => UnityEngine.Object.Destroy(hud.gameObject));
             TestWorld.Press(TestWorld.Setting<KeyCode>("Levels", "WindowKey").Value);
             Assert.True(LevelWindow.IsOpen);
             TestWorld.Press(KeyCode.Escape);

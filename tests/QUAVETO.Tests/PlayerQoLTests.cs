@@ -104,8 +104,7 @@ namespace QUAVETO.Tests
             var item = new ItemDrop.ItemData { m_stack = 5 };
             item.m_shared.m_name = "$item_resin";
             inventory.AddItem(item);
-            var shown = InventoryGui.instance;
-            var gui = new GameObject("InventoryGui").AddComponent<InventoryGui>();
+            var gui = InventoryGui.instance;
             gui.SetupDragItem(item, inventory, 2);
             try
             {
@@ -120,9 +119,7 @@ namespace QUAVETO.Tests
             {
                 Input.Release(TestWorld.Setting<KeyCode>("Player", "DeleteItemKey").Value);
                 inventory.GetAllItems().Remove(item);
-                UnityEngine.Object.Destroy(gui.gameObject);
-                Host.World.Step();
-                InventoryGui.instance = shown;
+                gui.SetupDragItem(null, null, 0);
             }
         }
 

@@ -206,7 +206,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheMapOpensFartherWithTheExplorerSkill()
         {
-            var map = Made(new GameObject("Minimap").AddComponent<Minimap>());
+            var map = Minimap.instance;
             var player = Player.m_localPlayer;
             var putBack = TestWorld.SetSkill(Explorer.Skill, 50f);
             try
@@ -236,9 +236,10 @@ namespace QUAVETO.Tests
                 star.SetParent(row);
                 star.anchoredPosition = new Vector2(10f * i, 0f);
             }
-            var hud = Made(new GameObject("EnemyHud").AddComponent<EnemyHud>());
+            var hud = UnityEngine.Object.FindObjectsByType<EnemyHud>(FindObjectsSortMode.None).Single();
             hud.m_huds[creature] = new EnemyHud.HudData { m_character = creature, m_level2 = one, m_level3 = row };
             hud.UpdateHuds(Player.m_localPlayer, 0.02f);
+            hud.m_huds.Remove(creature);
             // 7 stars: the second colour, two of its five shown.
             var stars = Enumerable.Range(0, row.childCount).Select(i => row.GetChild(i)).ToList();
             Assert.Equal(new[] { true, true, false, false, false }, stars.Select(s => s.gameObject.activeSelf));

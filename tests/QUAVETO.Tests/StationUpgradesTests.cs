@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -20,8 +19,9 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             Player.m_localPlayer.SetCraftingStation(null);
+            InventoryGui.instance.m_selectedRecipe = null;
             foreach (var recipe in _recipes) ObjectDB.instance.m_recipes.Remove(recipe);
-            foreach (var go in _made) UnityEngine.Object.Destroy(go);
+            foreach (var go in _made) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }
 
@@ -32,10 +32,11 @@ namespace QUAVETO.Tests
             return go.AddComponent<T>();
         }
 
+        // A forge of this level, built in the world.
         private CraftingStation Station(int level)
         {
-            var station = Made<CraftingStation>("forge");
-            station.m_name = "$piece_forge";
+            var station = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge")).GetComponent<CraftingStation>();
+            _made.Add(station.gameObject);
             Traverse.Create(station).Field("m_level").SetValue(level);
             return station;
         }
@@ -50,7 +51,7 @@ namespace QUAVETO.Tests
             recipe.m_item.m_itemData.m_shared.m_maxQuality = 4;
             recipe.m_craftingStation = Station(1);
             recipe.m_minStationLevel = 2;
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = Made<ItemDrop>("Iron"), m_amount = 20, m_amountPerLevel = 10 } };
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = ObjectDB.instance.GetItemPrefab("Iron").GetComponent<ItemDrop>(), m_amount = 20, m_amountPerLevel = 10 } };
             ObjectDB.instance.m_recipes.Add(recipe);
             _recipes.Add(recipe);
             return recipe;
@@ -82,9 +83,8 @@ namespace QUAVETO.Tests
         public void HighStationsShowTheirDiscountOnUpgradesPastTheItemLevel()
         {
             var sword = Recipe(ItemDrop.ItemData.ItemType.OneHandedWeapon);
-            var gui = Made<InventoryGui>("InventoryGui");
-            var craftType = Made<TextMeshProUGUI>("CraftType");
-            gui.m_itemCraftType = craftType;
+            var gui = InventoryGui.instance;
+            var craftType = gui.m_itemCraftType;
             var item = new ItemDrop.ItemData { m_shared = sword.m_item.m_itemData.m_shared, m_quality = 4 };
             gui.m_selectedRecipe = new InventoryGui.RecipeDataPair { Recipe = sword, ItemData = item };
             // Three levels past 4 at 5% each.

@@ -68,9 +68,17 @@ namespace QUAVETO.Tests
             return () => skills.RaiseSkill(skill, before - skills.GetSkillLevel(skill));
         }
 
-        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame.
+        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame:
+        // the scene's prefab of that name where there is one.
         public static Humanoid Creature(string name, Vector3 at = default, bool boss = false)
         {
+            var prefab = ZNetScene.instance.GetPrefab(name);
+            if (prefab != null)
+            {
+                var made = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Humanoid>();
+                Host.World.Step();
+                return made;
+            }
             var go = new GameObject(name);
             go.transform.position = at;
             go.AddComponent<ZNetView>();
@@ -98,9 +106,11 @@ namespace QUAVETO.Tests
             return eitr;
         }
 
-        // A monster of this name at this spot: a creature with the game's monster brain, started by a frame.
+        // A monster of this name at this spot: a creature with the game's monster brain (the scene's prefab of that name where there is
+        // one), started by a frame.
         public static Humanoid Monster(string name, Vector3 at)
         {
+            if (ZNetScene.instance.GetPrefab(name) != null) return Creature(name, at);
             var go = new GameObject(name);
             go.transform.position = at;
             go.AddComponent<ZNetView>();

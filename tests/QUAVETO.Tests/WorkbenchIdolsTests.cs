@@ -22,27 +22,16 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             _me.SetCraftingStation(null);
+            InventoryGui.instance.m_craftTabChosen = true;
+            InventoryGui.instance.m_availableRecipes.Clear();
             _me.GetInventory().RemoveItem("QuavetoClub", 5);
             _me.GetInventory().RemoveItem(Idol().m_itemData.m_shared.m_name, 5);
             ObjectDB.instance.m_recipes.Remove(_recipe);
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
+            foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
         // The game's wooden battle idol.
-        private static ItemDrop Idol()
-        {
-            var idol = ObjectDB.instance.GetItemPrefab("Upgrader0Weapon");
-            if (idol == null)
-            {
-                idol = new GameObject("Upgrader0Weapon");
-                idol.AddComponent<ItemDrop>();
-                ObjectDB.instance.m_items.Add(idol);
-                ZNetScene.instance.m_prefabs.Add(idol);
-            }
-            var drop = idol.GetComponent<ItemDrop>();
-            if (string.IsNullOrEmpty(drop.m_itemData.m_shared.m_name)) drop.m_itemData.m_shared.m_name = "$item_upgrader0weapon";
-            return drop;
-        }
+        private static ItemDrop Idol() => ObjectDB.instance.GetItemPrefab("Upgrader0Weapon").GetComponent<ItemDrop>();
 
         private GameObject Made(GameObject go)
         {
@@ -61,10 +50,9 @@ namespace QUAVETO.Tests
             _recipe.m_item = club;
             _recipe.m_resources = new[] { new Piece.Requirement { m_resItem = Idol(), m_amount = 1, m_upgraderResource = true } };
             ObjectDB.instance.m_recipes.Add(_recipe);
-            var bench = Made(new GameObject("piece_workbench")).AddComponent<CraftingStation>();
-            bench.m_name = "$piece_workbench";
+            var bench = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"))).GetComponent<CraftingStation>();
             _me.SetCraftingStation(bench);
-            var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
+            var gui = InventoryGui.instance;
             // The upgrade tab.
             gui.m_craftTabChosen = false;
             _me.GetInventory().AddItem(club.gameObject, 1);
