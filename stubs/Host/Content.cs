@@ -28,11 +28,11 @@ namespace Host
         }
 
         // Name, kind, and for some kinds what it holds: a weapon's shot, the table of a tool, the tool whose table holds a piece,
-        // a plant's item, the trophy a boss stone takes, a status effect's class.
+        // a plant's item, the trophy a boss stone takes, a status effect's class; wood floats.
         private static readonly (string Name, Kind Kind, string Of)[] Table =
         {
             // The materials of the mod's recipes and donors.
-            ("Wood", Resource, null), ("FineWood", Resource, null), ("ElderBark", Resource, null), ("Blackwood", Resource, null),
+            ("Wood", Resource, "Floating"), ("FineWood", Resource, null), ("ElderBark", Resource, null), ("Blackwood", Resource, null),
             ("YggdrasilWood", Resource, null), ("Root", Resource, null), ("Stone", Resource, null), ("Flint", Resource, null),
             ("Resin", Resource, null), ("Coal", Resource, null), ("LeatherScraps", Resource, null), ("DeerHide", Resource, null),
             ("TrollHide", Resource, null), ("WolfPelt", Resource, null), ("WolfFang", Resource, null), ("LoxPelt", Resource, null),
@@ -201,6 +201,7 @@ namespace Host
         private static readonly (string Item, string Station, int Level, string Cost)[] Recipes =
         {
             ("BoltIron", "piece_workbench", 1, "Wood:8, Iron:1, Feathers:2"),
+            ("Sausages", "piece_cauldron", 2, "Entrails:4, RawMeat:1"),
             ("StaffSkeleton", "piece_magetable", 1, "YggdrasilWood:10, Eitr:10, Upgrader5Weapon:1"),
             ("StaffShield", "piece_magetable", 1, "YggdrasilWood:10, Eitr:10, Upgrader5Weapon:1"),
             ("StaffIceShards", "piece_magetable", 1, "YggdrasilWood:10, FreezeGland:10, Eitr:10, Upgrader5Weapon:1"),
@@ -242,7 +243,7 @@ namespace Host
             foreach (var row in Table.Where(r => r.Kind >= Building && r.Kind != Status))
                 made[row.Name] = Build(row, made);
             // A weapon fires its named shot.
-            foreach (var row in Table.Where(r => r.Kind < Building && r.Kind != Tool && r.Of != null))
+            foreach (var row in Table.Where(r => r.Kind < Building && r.Kind != Tool && r.Kind != Resource && r.Of != null))
                 made[row.Name].GetComponent<ItemDrop>().m_itemData.m_shared.m_attack.m_attackProjectile = made[row.Of];
             foreach (var row in Table)
             {
@@ -327,6 +328,7 @@ namespace Host
                 shared.m_attack.m_attackProjectile.AddComponent<Projectile>();
             }
             if (row.Kind == HealStaff) shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
+            if (row.Of == "Floating") go.AddComponent<Floating>();
             return go;
         }
 

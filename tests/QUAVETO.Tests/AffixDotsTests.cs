@@ -11,23 +11,11 @@ namespace QUAVETO.Tests
     public class AffixDotsTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private StatusEffect _poison;
 
-        public AffixDotsTests()
-        {
-            Started.Ensure();
-            // The game's poison effect, which the host lacks.
-            if (ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectPoison) == null)
-            {
-                _poison = ScriptableObject.CreateInstance<SE_Poison>();
-                _poison.name = "Poison";
-                ObjectDB.instance.m_StatusEffects.Add(_poison);
-            }
-        }
+        public AffixDotsTests() => Started.Ensure();
 
         public void Dispose()
         {
-            if (_poison != null) ObjectDB.instance.m_StatusEffects.Remove(_poison);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             Host.World.Step();
         }

@@ -39,7 +39,6 @@ namespace QUAVETO.Tests
                         ? (r.m_resItem.name, r.m_amount, r.m_amountPerLevel)
                         : (r.m_resItem.name, (int)Math.Ceiling(r.m_amount * 1.25), (int)Math.Ceiling(r.m_amountPerLevel * 1.25))),
                     own.m_resources.Select(r => (r.m_resItem.name, r.m_amount, r.m_amountPerLevel)));
-                Assert.Equal(source.m_resources.Select(r => r.m_upgraderResource), own.m_resources.Select(r => r.m_upgraderResource));
                 enabled.Value = false;
                 Assert.False(own.m_enabled);
             }

@@ -13,33 +13,12 @@ namespace QUAVETO.Tests
         private static readonly Vector3 Far = new Vector3(7700f, 40f, -300f);
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
-        private GameObject _skeleton;
 
-        public BonecallerTests()
-        {
-            Started.Ensure();
-            // The game's skeleton, asleep under an inactive holder as the game keeps its prefabs.
-            if (ZNetScene.instance.GetPrefab("Skeleton") == null)
-            {
-                var holder = Made(new GameObject("Prefabs"));
-                holder.SetActive(false);
-                _skeleton = new GameObject("Skeleton");
-                _skeleton.transform.SetParent(holder.transform);
-                _skeleton.AddComponent<ZNetView>();
-                _skeleton.AddComponent<MonsterAI>();
-                _skeleton.AddComponent<Humanoid>();
-                ZNetScene.instance.m_prefabs.Add(_skeleton);
-            }
-        }
+        public BonecallerTests() => Started.Ensure();
 
         public void Dispose()
         {
             TestWorld.Undo(_undo);
-            if (_skeleton != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_skeleton);
-                ZNetScene.instance.m_namedPrefabs.Remove("Skeleton".GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step();
         }

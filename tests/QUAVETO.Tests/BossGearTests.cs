@@ -1,4 +1,5 @@
-using UnityEngine;
+using System;
+using System.Linq;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -9,31 +10,29 @@ namespace QUAVETO.Tests
     {
         public BossGearTests() => Started.Ensure();
 
-        // The donors of the gear, as the game has them; then the mod's registering.
-        private static void Registered()
-        {
-            foreach (var donor in new[] { "CrossbowRipperNature", "MaceSilver", "CapeWolf", "HelmetRoot", "ArmorRootChest", "ArmorRootLegs" })
-            {
-                if (ObjectDB.instance.GetItemPrefab(donor) != null) continue;
-                var item = new GameObject(donor);
-                item.AddComponent<ItemDrop>();
-                ObjectDB.instance.m_items.Add(item);
-                ZNetScene.instance.m_prefabs.Add(item);
-            }
-            BossGear.Register();
-        }
-
         [Fact]
         public void TheVenomCrossbowIsOnlyUpgradedNeverCrafted()
         {
-            Registered();
-            var crossbow = Jotunn.Managers.PrefabManager.Instance.GetPrefab("QUAVETO_CrossbowVenom");
-            Assert.NotNull(crossbow);
-            var recipe = ScriptableObject.CreateInstance<Recipe>();
-            recipe.m_item = crossbow.GetComponent<ItemDrop>();
+            var crossbow = ObjectDB.instance.GetItemPrefab("QUAVETO_CrossbowVenom");
+            var recipe = ObjectDB.instance.GetRecipe(crossbow.GetComponent<ItemDrop>().m_itemData);
             var player = Player.m_localPlayer;
-            Assert.False(player.HaveRequirements(recipe, false, 1));
-            Assert.True(player.HaveRequirements(recipe, false, 2));
+            var forge = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("forge")).GetComponent<CraftingStation>();
+            player.SetCraftingStation(forge);
+            // At the forge with all that the first two levels ask.
+            var inventory = player.GetInventory();
+            var carried = recipe.m_resources
+                .Select(r => inventory.AddItem(r.m_resItem.name, Math.Max(r.GetAmount(1), r.GetAmount(2)), 1, 0, 0L, "")).ToList();
+            try
+            {
+                Assert.False(player.HaveRequirements(recipe, false, 1));
+                Assert.True(player.HaveRequirements(recipe, false, 2));
+            }
+            finally
+            {
+                foreach (var item in carried) inventory.RemoveItem(item);
+                player.SetCraftingStation(null);
+                ZNetScene.instance.Destroy(forge.gameObject);
+            }
         }
     }
 }

@@ -14,7 +14,6 @@ namespace QUAVETO.Tests
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
         private readonly long _dayLength;
-        private GameObject _troll;
 
         public ChieftainRaidTests()
         {
@@ -27,11 +26,6 @@ namespace QUAVETO.Tests
             EnvMan.instance.m_dayLengthSec = _dayLength;
             foreach (var key in Keys) ZoneSystem.instance.RemoveGlobalKey(key);
             TestWorld.Undo(_undo);
-            if (_troll != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_troll);
-                ZNetScene.instance.m_namedPrefabs.Remove(_troll.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
@@ -47,14 +41,6 @@ namespace QUAVETO.Tests
         public void OnItsDayTheChieftainComesForThePlayerInABaseAndNoOtherRaidStarts()
         {
             var player = Player.m_localPlayer;
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            _troll = new GameObject("Troll");
-            _troll.transform.SetParent(holder.transform);
-            _troll.AddComponent<ZNetView>();
-            _troll.AddComponent<MonsterAI>();
-            _troll.AddComponent<Humanoid>();
-            ZNetScene.instance.m_prefabs.Add(_troll);
             var land = Made(new GameObject("Land")).AddComponent<Heightmap>();
             land.transform.position = new Vector3(player.transform.position.x, 40f, player.transform.position.z);
             land.m_scale = 4f;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using BepInEx;
 using HarmonyLib;
 using UnityEngine;
@@ -15,7 +14,6 @@ namespace QUAVETO.Tests
     public class CommandTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<Action> _undo = new List<Action>();
         private readonly bool _cheat = Terminal.m_cheat;
 
         public CommandTests() => Started.Ensure();
@@ -24,7 +22,6 @@ namespace QUAVETO.Tests
         {
             if (Terminal.m_cheat != _cheat) Host.World.Run("devcommands");
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
-            TestWorld.Undo(_undo);
             Host.World.Step();
         }
 
@@ -41,13 +38,6 @@ namespace QUAVETO.Tests
         {
             if (Terminal.m_cheat != on) Host.World.Run("devcommands");
         }
-
-        // A vanilla prefab the host lacks, plain, asleep under an inactive holder as the game keeps it.
-        private GameObject Vanilla(string name, params Type[] components) => TestWorld.Vanilla(_undo, name, components);
-
-        // The scene wakes with the prefabs it knows now, as on a world load.
-        private static void SceneAwake() =>
-            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
 
         private List<Character> NewCharacters(List<Character> before)
         {
@@ -77,12 +67,10 @@ namespace QUAVETO.Tests
             map.m_scale = 4f;
         }
 
-        // A lox of the scene's prefab 5 m ahead, after the scene woke with it.
+        // A lox of the scene's prefab 5 m ahead.
         private GameObject Lox()
         {
-            var prefab = Vanilla("Lox", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
-            SceneAwake();
-            var lox = UnityEngine.Object.Instantiate(prefab, Me + new Vector3(0f, 0f, 5f), Quaternion.identity);
+            var lox = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), Me + new Vector3(0f, 0f, 5f), Quaternion.identity);
             _made.Add(lox);
             Host.World.Step();
             return lox;
@@ -91,7 +79,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void SuffixMakesTheSpecialCreatureAhead()
         {
-            Vanilla("Greydwarf", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
             Cheats(true);
             Assert.Equal("Error: pick an affix (a Necromancer is never Splitting)", Run("g3a3suffix necro Greydwarf 1 splitting").Single());
             var before = Character.GetAllCharacters().ToList();
@@ -144,8 +131,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void BonecallerComesTwentyMetresAway()
         {
-            Vanilla("Skeleton_Poison", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
-            TestWorld.PrefabsAvailable();
             Cheats(true);
             Assert.Equal("Error: no chieftain in this biome", Run("g3a3bonecaller chief").Single());
             var before = Character.GetAllCharacters().ToList();
@@ -178,7 +163,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ChiefMakesTheChieftainOfTheBiome()
         {
-            Vanilla("Troll", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid));
             Cheats(true);
             Assert.StartsWith("Error: no chieftain here; biomes: BlackForest", Run("g3a3chief").Single());
             Land(Heightmap.Biome.BlackForest);
@@ -192,10 +176,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void FortGivesTheHammerAndFindsNoHeart()
         {
-            Vanilla("Hammer", typeof(ItemDrop));
-            Vanilla("guard_stone", typeof(ZNetView), typeof(Piece));
-            Vanilla("sign", typeof(ZNetView), typeof(Piece));
-            TestWorld.PrefabsAvailable();
             Cheats(true);
             var inventory = Player.m_localPlayer.GetInventory();
             try
@@ -213,8 +193,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void GemGivesTheNamedGemWithCheatsOn()
         {
-            Vanilla("Ruby", typeof(ItemDrop));
-            TestWorld.PrefabsAvailable();
             var inventory = Player.m_localPlayer.GetInventory();
             var gem = Gems.All.First();
             Assert.NotNull(gem.Item);

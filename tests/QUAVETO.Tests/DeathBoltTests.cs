@@ -1,40 +1,20 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Configuration;
-using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
     // The Death Bolt: a carapace bolt copy made at the black forge, its damage and recipe following the settings.
     [Collection("mod")]
-    public class DeathBoltTests : IDisposable
+    public class DeathBoltTests
     {
-        private readonly List<Action> _undo = new List<Action>();
-
         public DeathBoltTests() => Started.Ensure();
 
-        public void Dispose() => TestWorld.Undo(_undo);
-
         private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("DeathBolt", key);
-
-        // The game's items the bolt is made from and of; then the mod's registering that waits for them.
-        private void Registered()
-        {
-            foreach (var name in new[] { "BoltCarapace", "Blackwood", "YggdrasilWood", "CelestialFeather" })
-            {
-                if (ObjectDB.instance.GetItemPrefab(name) != null) continue;
-                var item = TestWorld.Vanilla(_undo, name, typeof(ItemDrop));
-                item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            }
-            TestWorld.PrefabsAvailable();
-        }
 
         [Fact]
         public void TwentyBoltsComeOfFeathersAndWoodAndTheSettingsSetDamageAndRecipe()
         {
-            Registered();
             var bolt = ObjectDB.instance.GetItemPrefab(DeathBolt.Prefab).GetComponent<ItemDrop>().m_itemData;
             var recipe = ObjectDB.instance.GetRecipe(bolt);
             Assert.Equal(20, recipe.m_amount);

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -10,19 +9,11 @@ namespace QUAVETO.Tests
     public class EitrShieldTests : IDisposable
     {
         private static readonly int Hash = "SE_QUAVETO_EitrShield".GetStableHashCode();
-        private readonly SE_Shield _staffShield;
 
-        public EitrShieldTests()
-        {
-            Started.Ensure();
-            _staffShield = ScriptableObject.CreateInstance<SE_Shield>();
-            _staffShield.name = "Staff_shield";
-            ObjectDB.instance.m_StatusEffects.Add(_staffShield);
-        }
+        public EitrShieldTests() => Started.Ensure();
 
         public void Dispose()
         {
-            ObjectDB.instance.m_StatusEffects.Remove(_staffShield);
             Player.m_localPlayer.GetSEMan().RemoveStatusEffect(Hash, true);
         }
 

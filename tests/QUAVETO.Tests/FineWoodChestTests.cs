@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-using Jotunn.Managers;
 using UnityEngine;
 using Xunit;
 
@@ -8,51 +5,20 @@ namespace QUAVETO.Tests
 {
     // The finewood chest: the reinforced chest copied to 15 slots, as sturdy as a wooden chest but never under 400, built while the setting is on.
     [Collection("mod")]
-    public class FineWoodChestTests : IDisposable
+    public class FineWoodChestTests
     {
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
-
         public FineWoodChestTests() => Started.Ensure();
-
-        public void Dispose()
-        {
-            foreach (var prefab in _vanilla)
-            {
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-            }
-        }
-
-        // A chest piece of the game, asleep under an inactive holder.
-        private GameObject Chest(string name, float health)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var chest = new GameObject(name);
-            chest.transform.SetParent(holder.transform);
-            chest.AddComponent<Container>();
-            chest.AddComponent<Piece>();
-            chest.AddComponent<WearNTear>().m_health = health;
-            ZNetScene.instance.m_prefabs.Add(chest);
-            _vanilla.Add(chest);
-            _vanilla.Add(holder);
-            return chest;
-        }
 
         [Fact]
         public void TheChestHasFifteenSlotsAtLeastFourHundredHealthAndFollowsItsSetting()
         {
-            if (PrefabManager.Instance.GetPrefab(FineWoodChest.PrefabName) == null)
-            {
-                Chest("piece_chest", 1000f);
-                Chest("piece_chest_wood", 200f);
-                TestWorld.PrefabsAvailable();
-            }
-            var chest = PrefabManager.Instance.GetPrefab(FineWoodChest.PrefabName);
+            var chest = ZNetScene.instance.GetPrefab(FineWoodChest.PrefabName);
             var container = chest.GetComponent<Container>();
             Assert.Equal((5, 3), (container.m_width, container.m_height));
-            Assert.Equal(400f, chest.GetComponent<WearNTear>().m_health);
+            var wood = ZNetScene.instance.GetPrefab("piece_chest_wood").GetComponent<WearNTear>().m_health;
+            Assert.Equal(Mathf.Max(wood, 400f), chest.GetComponent<WearNTear>().m_health);
+            // It is built with the hammer.
+            Assert.Contains(chest, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces);
 
             var enabled = TestWorld.Setting<bool>("FineWoodChest", "Enabled");
             enabled.Value = false;

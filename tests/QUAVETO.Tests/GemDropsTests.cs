@@ -11,36 +11,18 @@ namespace QUAVETO.Tests
     public class GemDropsTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly GameObject _ruby;
 
-        public GemDropsTests()
-        {
-            Started.Ensure();
-            // The gems' donor among the game's prefabs, then the mod's registering that waits for it.
-            if (ObjectDB.instance.GetItemPrefab("Ruby") == null)
-            {
-                var ruby = new GameObject("Ruby");
-                ruby.AddComponent<ItemDrop>();
-                ObjectDB.instance.m_items.Add(ruby);
-                ZNetScene.instance.m_prefabs.Add(ruby);
-                _ruby = ruby;
-            }
-            TestWorld.PrefabsAvailable();
-        }
+        public GemDropsTests() => Started.Ensure();
 
         public void Dispose()
         {
-            foreach (var go in _made) UnityEngine.Object.Destroy(go);
-            if (_ruby == null) return;
-            ObjectDB.instance.m_items.Remove(_ruby);
-            ZNetScene.instance.m_prefabs.Remove(_ruby);
-            ZNetScene.instance.m_namedPrefabs.Remove("Ruby".GetStableHashCode());
-            UnityEngine.Object.Destroy(_ruby);
+            foreach (var go in _made) ZNetScene.instance.Destroy(go);
         }
 
+        // A chest of the game, built in the world and filled as the world fills it.
         private Inventory Filled(string name)
         {
-            var chest = new GameObject(name).AddComponent<Container>();
+            var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name)).GetComponent<Container>();
             _made.Add(chest.gameObject);
             chest.AddDefaultItems();
             return chest.GetInventory();
@@ -60,7 +42,7 @@ namespace QUAVETO.Tests
                 Assert.Equal(1, Gems(Filled("TreasureChest_meadows")));
                 Assert.Equal(0, Gems(Filled("piece_chest_wood")));
                 chance.Value = 0f;
-                Assert.Equal(0, Gems(Filled("TreasureChest_forest")));
+                Assert.Equal(0, Gems(Filled("TreasureChest_forestcrypt")));
             }
             finally
             {

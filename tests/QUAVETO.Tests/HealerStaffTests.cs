@@ -20,15 +20,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheCastsHealthCostGrowsWithTheStaffsLevelUpToItsMost()
         {
-            foreach (var name in new[] { "StaffShield", "YggdrasilWood", "Eitr", "RoyalJelly", "TrophyDvergr" }) TestWorld.KnownItem(name);
-            TestWorld.KnownItem("DvergerStaffHeal").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
-            if (ZNetScene.instance.GetPrefab("DvergerStaffHeal_aoe") == null)
-            {
-                var aoe = new GameObject("DvergerStaffHeal_aoe");
-                aoe.AddComponent<Aoe>();
-                ZNetScene.instance.m_prefabs.Add(aoe);
-            }
-            TestWorld.PrefabsAvailable();
             var staff = ObjectDB.instance.GetItemPrefab("QUAVETO_StaffHealing").GetComponent<ItemDrop>().m_itemData.m_shared;
             ConfigEntry<float> cost = Setting("HealthCost"), perLevel = Setting("HealthCostPerLevel"), most = Setting("MaxHealthCost");
             var kept = (cost.Value, perLevel.Value, most.Value);

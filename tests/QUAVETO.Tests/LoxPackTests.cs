@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -24,26 +23,10 @@ namespace QUAVETO.Tests
 
         private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Beastmaster", key, value));
 
-        // A lox of the scene's prefab 5 m ahead, after the scene woke with it.
+        // A lox of the scene's prefab 5 m ahead.
         private Character Lox()
         {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            _made.Add(holder);
-            var prefab = new GameObject("Lox");
-            prefab.transform.SetParent(holder.transform);
-            prefab.AddComponent<ZNetView>();
-            prefab.AddComponent<MonsterAI>();
-            prefab.AddComponent<Humanoid>();
-            prefab.AddComponent<Tameable>();
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            _undo.Add(() =>
-            {
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-            });
-            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
-            var lox = UnityEngine.Object.Instantiate(prefab, Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 5f), Quaternion.identity);
+            var lox = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 5f), Quaternion.identity);
             _made.Add(lox);
             // The pack's holder goes first, while it still knows its beast, so the beast is not left listed.
             _undo.Add(() => { UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()); Host.World.Step(); });
@@ -52,13 +35,7 @@ namespace QUAVETO.Tests
         }
 
         // The Pack Saddle in the player's inventory.
-        private static ItemDrop.ItemData Pack()
-        {
-            var pack = new ItemDrop.ItemData();
-            pack.m_shared.m_name = "$item_quaveto_loxpack";
-            Player.m_localPlayer.GetInventory().AddItem(pack);
-            return pack;
-        }
+        private static ItemDrop.ItemData Pack() => Player.m_localPlayer.GetInventory().AddItem("QUAVETO_LoxPack", 1, 1, 0, 0L, "");
 
         [Fact]
         public void APackGoesOnlyOnATamedBeastAndItsLoadSlowsItAndFallsAtItsDeath()

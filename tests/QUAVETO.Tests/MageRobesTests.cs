@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Jotunn.Managers;
-using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -11,34 +10,12 @@ namespace QUAVETO.Tests
     public class MageRobesTests : IDisposable
     {
         private readonly List<ItemDrop.ItemData> _carried = new List<ItemDrop.ItemData>();
-        private readonly List<GameObject> _donors = new List<GameObject>();
 
-        public MageRobesTests()
-        {
-            Started.Ensure();
-            // The donors of the robes among the game's prefabs, then the mod's registering that waits for them.
-            foreach (var donor in new[] { "HelmetMage", "ArmorMageChest", "ArmorMageLegs", "CapeTrollHide", "CapeWolf", "Upgrader1Armor", "TrollHide", "Wood" })
-            {
-                if (ObjectDB.instance.GetItemPrefab(donor) != null) continue;
-                var item = new GameObject(donor);
-                item.AddComponent<ItemDrop>();
-                ObjectDB.instance.m_items.Add(item);
-                ZNetScene.instance.m_prefabs.Add(item);
-                _donors.Add(item);
-            }
-            TestWorld.PrefabsAvailable();
-        }
+        public MageRobesTests() => Started.Ensure();
 
         public void Dispose()
         {
             foreach (var item in _carried) Player.m_localPlayer.GetInventory().GetAllItems().Remove(item);
-            foreach (var donor in _donors)
-            {
-                ObjectDB.instance.m_items.Remove(donor);
-                ZNetScene.instance.m_prefabs.Remove(donor);
-                ZNetScene.instance.m_namedPrefabs.Remove(donor.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(donor);
-            }
         }
 
         private ItemDrop.ItemData Carry(string prefab, bool equipped)

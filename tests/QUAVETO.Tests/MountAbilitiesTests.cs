@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -11,17 +10,11 @@ namespace QUAVETO.Tests
     public class MountAbilitiesTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private GameObject _prefab;
 
         public MountAbilitiesTests() => Started.Ensure();
 
         public void Dispose()
         {
-            if (_prefab != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(_prefab.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step(15);
         }
@@ -32,10 +25,10 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        // A tamed lox of the scene's prefab (the scene woke with it), far from the player.
+        // A tamed lox of the scene's prefab, far from the player.
         private Character Lox(float x)
         {
-            var live = Made(UnityEngine.Object.Instantiate(_prefab, new Vector3(x, 40f, 6000f), Quaternion.identity));
+            var live = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), new Vector3(x, 40f, 6000f), Quaternion.identity));
             var lox = live.GetComponent<Character>();
             lox.SetTamed(true);
             return lox;
@@ -60,15 +53,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ASaddledBeastsBlowsLandHarderByBeastFury()
         {
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            _prefab = new GameObject("Lox");
-            _prefab.transform.SetParent(holder.transform);
-            _prefab.AddComponent<ZNetView>();
-            _prefab.AddComponent<MonsterAI>();
-            _prefab.AddComponent<Humanoid>();
-            ZNetScene.instance.m_prefabs.Add(_prefab);
-            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
             var saddled = Lox(6000f);
             // Saddled, as the game marks it.
             saddled.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
@@ -93,12 +77,7 @@ namespace QUAVETO.Tests
         public void TheLeapKeyInTheSaddleLeapsAndThenCoolsDown()
         {
             var player = Player.m_localPlayer;
-            var go = Made(new GameObject("Lox"));
-            go.transform.position = new Vector3(6200f, 40f, 6000f);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>().SetTamed(true);
-            go.AddComponent<BeastTag>();
+            var go = Lox(6200f).gameObject;
             var saddle = new GameObject("Saddle");
             saddle.transform.SetParent(go.transform);
             var zdo = go.GetComponent<ZNetView>().GetZDO();

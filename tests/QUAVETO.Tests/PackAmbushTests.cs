@@ -56,19 +56,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void AHeavyPackInTheBlackForestDrawsItsGreydwarfsOnThePlayer()
         {
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            var greydwarf = new GameObject("Greydwarf");
-            greydwarf.transform.SetParent(holder.transform);
-            greydwarf.AddComponent<ZNetView>();
-            greydwarf.AddComponent<MonsterAI>();
-            greydwarf.AddComponent<Humanoid>();
-            ZNetScene.instance.m_prefabs.Add(greydwarf);
-            _undo.Add(() =>
-            {
-                ZNetScene.instance.m_prefabs.Remove(greydwarf);
-                ZNetScene.instance.m_namedPrefabs.Remove("Greydwarf".GetStableHashCode());
-            });
             var land = Made(new GameObject("Land"));
             land.transform.position = new Vector3(Me.x, 40f, Me.z);
             var forest = land.AddComponent<Heightmap>();
@@ -81,6 +68,8 @@ namespace QUAVETO.Tests
             Set("MaxCount", 2);
             Set("CheckSeconds", 10f);
             LoadedLox(400f);
+            // Plain creatures, none special (a special one may raise more of its kind).
+            _undo.Add(TestWorld.Set("Biomes.BlackForest", "AffixChance", 0));
             // By day the ambush still rolls the night odds: none by day, three stars by night.
             _undo.Add(TestWorld.Set("Difficulty", "Preset", DifficultyPreset.Easy));
             _undo.Add(TestWorld.Set("Difficulty.Easy", "MinStars", 0));

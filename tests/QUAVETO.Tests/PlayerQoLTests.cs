@@ -128,38 +128,23 @@ namespace QUAVETO.Tests
         {
             var setting = TestWorld.Setting<bool>("DroppedItems", "FloatOnWater");
             var kept = setting.Value;
-            var wood = ObjectDB.instance.GetItemPrefab("Wood");
-            bool madeWood = wood == null;
-            if (madeWood)
-            {
-                wood = new GameObject("Wood");
-                wood.AddComponent<ItemDrop>();
-                ObjectDB.instance.m_items.Add(wood);
-            }
-            var floating = wood.GetComponent<Floating>() ?? wood.AddComponent<Floating>();
-            floating.m_force = 0.7f;
+            var wood = ObjectDB.instance.GetItemPrefab("Wood").GetComponent<Floating>();
+            var resin = ObjectDB.instance.GetItemPrefab("Resin");
             GameObject sunk = null, floats = null;
             try
             {
                 setting.Value = false;
-                sunk = new GameObject("Resin");
-                sunk.AddComponent<ItemDrop>();
+                sunk = UnityEngine.Object.Instantiate(resin);
                 setting.Value = true;
-                floats = new GameObject("Resin");
-                floats.AddComponent<ItemDrop>();
+                floats = UnityEngine.Object.Instantiate(resin);
                 Assert.Null(sunk.GetComponent<Floating>());
-                Assert.Equal(0.7f, floats.GetComponent<Floating>().m_force);
+                Assert.Equal(wood.m_force, floats.GetComponent<Floating>().m_force);
             }
             finally
             {
                 setting.Value = kept;
-                UnityEngine.Object.Destroy(sunk);
-                UnityEngine.Object.Destroy(floats);
-                if (madeWood)
-                {
-                    ObjectDB.instance.m_items.Remove(wood);
-                    UnityEngine.Object.Destroy(wood);
-                }
+                ZNetScene.instance.Destroy(sunk);
+                ZNetScene.instance.Destroy(floats);
             }
         }
 

@@ -114,14 +114,7 @@ namespace QUAVETO.Tests
         {
             var events = Events();
             events.m_activeEvent = new RandomEvent { m_name = "wolves" };
-            var holder = new GameObject("Prefabs");
-            _made.Add(holder);
-            holder.SetActive(false);
-            var wolf = new GameObject("Wolf");
-            wolf.transform.SetParent(holder.transform);
-            wolf.AddComponent<ZNetView>();
-            wolf.AddComponent<MonsterAI>();
-            wolf.AddComponent<Humanoid>();
+            var wolf = ZNetScene.instance.GetPrefab("Wolf");
             var before = new HashSet<Character>(Character.GetAllCharacters());
             var system = new GameObject("SpawnSystem").AddComponent<SpawnSystem>();
             _made.Add(system.gameObject);

@@ -27,19 +27,11 @@ namespace QUAVETO.Tests
 
         private void Set<T>(string key, T value) => _undo.Add(TestWorld.Set("Abilities.Necromancer", key, value));
 
-        // A prefab of the game, asleep under an inactive holder, known to the scene.
-        private void Vanilla(string name, params Type[] components)
-        {
-            if (ZNetScene.instance.GetPrefab(name) == null) TestWorld.Vanilla(_undo, name, components);
-        }
-
         private int Bombers() => Character.GetAllCharacters().Count(c => !_before.Contains(c) && c.GetComponent<Bomber>() != null);
 
         [Fact]
         public void TheRiftReleasesItsBombersOneAnIntervalUpToItsCount()
         {
-            Vanilla("Skeleton_Friendly", typeof(ZNetView), typeof(MonsterAI), typeof(Humanoid), typeof(Tameable));
-            Vanilla("skeleton_sword2", typeof(ItemDrop));
             Set("RiftBombers", 3);
             Set("RiftInterval", 1f);
             _before.UnionWith(Character.GetAllCharacters());

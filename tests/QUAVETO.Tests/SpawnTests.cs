@@ -30,15 +30,14 @@ namespace QUAVETO.Tests
             return made;
         }
 
-        // A creature prefab as the game keeps it: asleep under an inactive holder.
-        private GameObject Prefab(string name, bool monster)
+        // A creature prefab the host lacks, as the game keeps it: asleep under an inactive holder.
+        private GameObject Prefab(string name)
         {
             var holder = Made(new GameObject("Prefabs"));
             holder.SetActive(false);
             var prefab = new GameObject(name);
             prefab.transform.SetParent(holder.transform);
             prefab.AddComponent<ZNetView>();
-            if (monster) prefab.AddComponent<MonsterAI>();
             prefab.AddComponent<Humanoid>();
             return prefab;
         }
@@ -81,7 +80,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void RaidersTakeTheirRaidsBiomeHealthAndStars()
         {
-            var draugr = Prefab("Draugr", false);
+            var draugr = Prefab("Draugr");
             Raid("army_bonemass");
             using (TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Vanilla))
             {
@@ -107,7 +106,7 @@ namespace QUAVETO.Tests
             Land(Heightmap.Biome.BlackForest, Far);
             using (TestWorld.SetUntilDisposed("Biomes.BlackForest", "AffixChance", 100))
             {
-                var greydwarf = Spawn(Prefab("Greydwarf", true), Far, false).Single();
+                var greydwarf = Spawn(ZNetScene.instance.GetPrefab("Greydwarf"), Far, false).Single();
                 Assert.NotEqual(Affix.None, Affixes.AffixOf(greydwarf));
             }
         }
@@ -116,26 +115,16 @@ namespace QUAVETO.Tests
         public void SpecialRaidsBringTheirMiniBoss()
         {
             Land(Heightmap.Biome.Plains, Far);
-            var brute = Prefab("GoblinBrute", true);
-            ZNetScene.instance.m_prefabs.Add(brute);
             Raid("quaveto_tests_special");
-            try
+            using (TestWorld.SetUntilDisposed("Raids.Special", "Enabled", true))
+            using (TestWorld.SetUntilDisposed("Raids.Special", "Mode", SpecialRaidMode.Chance))
+            using (TestWorld.SetUntilDisposed("Raids.Special", "ChancePercent", 100f))
+            using (TestWorld.SetUntilDisposed("Raids.Special", "Events", ""))
+            using (TestWorld.SetUntilDisposed("Raids.Special", "Bosses", "Plains"))
             {
-                using (TestWorld.SetUntilDisposed("Raids.Special", "Enabled", true))
-                using (TestWorld.SetUntilDisposed("Raids.Special", "Mode", SpecialRaidMode.Chance))
-                using (TestWorld.SetUntilDisposed("Raids.Special", "ChancePercent", 100f))
-                using (TestWorld.SetUntilDisposed("Raids.Special", "Events", ""))
-                using (TestWorld.SetUntilDisposed("Raids.Special", "Bosses", "Plains"))
-                {
-                    var spawned = Spawn(Prefab("Goblin", true), Far, true);
-                    Assert.Equal(2, spawned.Count);
-                    Assert.Contains(spawned, c => Utils.GetPrefabName(c.gameObject) == "GoblinBrute");
-                }
-            }
-            finally
-            {
-                ZNetScene.instance.m_prefabs.Remove(brute);
-                ZNetScene.instance.m_namedPrefabs.Remove("GoblinBrute".GetStableHashCode());
+                var spawned = Spawn(ZNetScene.instance.GetPrefab("Goblin"), Far, true);
+                Assert.Equal(2, spawned.Count);
+                Assert.Contains(spawned, c => Utils.GetPrefabName(c.gameObject) == "GoblinBrute");
             }
         }
 

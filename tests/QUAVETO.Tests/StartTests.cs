@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -22,6 +23,31 @@ namespace QUAVETO.Tests
             "g3a3suffix", "g3a3balance", "g3a3gate", "g3a3bonecaller", "g3a3bossfight", "g3a3chief",
             "g3a3fort", "g3a3gem", "g3a3xp", "g3a3level", "g3a3packfit", "g3a3mountai"
         };
+
+        // An item of each part that registers items, then a piece, creature or effect of each part that makes one.
+        private static readonly string[] Items =
+        {
+            "QUAVETO_ClassSwordsman", "QUAVETO_CrossbowWood", "QUAVETO_CrossbowHeavy", "QUAVETO_BoltValkyrie", "QUAVETO_StaffNecromancy",
+            "QUAVETO_StaffDvergr", "QUAVETO_StaffHealing", "QUAVETO_StaffLaser", "QUAVETO_HelmetBloodMage", "QUAVETO_CrossbowVenom",
+            "QUAVETO_MageRobeSwamp", "QUAVETO_BeastChestPlains", "QUAVETO_GemVenom", "QUAVETO_NordicAle", "QUAVETO_FortHammer",
+            "QUAVETO_RoadHoe", "QUAVETO_LoxPack", "QUAVETO_RaisedArcherBow"
+        };
+        private static readonly string[] Prefabs =
+        {
+            "QUAVETO_FineWoodChest", "QUAVETO_FeederChest", "QUAVETO_FortHeart", "quaveto_road_paved", "JGQoL_RaspberryBush",
+            "QUAVETO_Bonecaller", "QUAVETO_CharredSwordsman", "QUAVETO_DvergrRogue", "QUAVETO_ChiefLog_projectile", "QUAVETO_ThorStrike",
+            "QUAVETO_vfx_ValkyrieShroud", "QUAVETO_FortAnchor"
+        };
+
+        [Fact]
+        public void TheStartFindsTheGamesPrefabsAndPutsEveryPartsContentIntoTheScene()
+        {
+            Assert.DoesNotMatch(new Regex("missing|not found|no creature|waiting for|cannot make|no look|could not|failed|not added",
+                RegexOptions.IgnoreCase), Started.Log);
+            Assert.Contains("QUAVETO 2.0.77 loaded.", Started.Log);
+            Assert.All(Items, name => Assert.Same(ObjectDB.instance.GetItemPrefab(name), ZNetScene.instance.GetPrefab(name)));
+            Assert.All(Items.Concat(Prefabs), name => Assert.NotNull(ZNetScene.instance.GetPrefab(name)));
+        }
 
         [Fact]
         public void EveryGroupedSectionIsInTheConfigFile()

@@ -19,10 +19,25 @@ namespace QUAVETO.Tests
             {
                 if (_started) return;
                 Directory.CreateDirectory(Folder);
-                Host.World.Start(Folder);
+                // The log is written to the console; what the start wrote is kept.
+                var console = Console.Out;
+                var log = new StringWriter();
+                Console.SetOut(log);
+                try
+                {
+                    Host.World.Start(Folder);
+                }
+                finally
+                {
+                    Console.SetOut(console);
+                }
+                Log = log.ToString();
                 _started = true;
             }
         }
+
+        // What the start wrote to the log.
+        public static string Log { get; private set; } = "";
 
         public static string ConfigFile => Path.Combine(Folder, "BepInEx", "config", "quaveto.quaveto.cfg");
     }

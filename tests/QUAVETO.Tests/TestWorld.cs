@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace QUAVETO.Tests
@@ -196,18 +194,6 @@ namespace QUAVETO.Tests
             return amulet;
         }
 
-        // An item of the game, known to ObjectDB and ZNetScene: the one there, or one made and left there.
-        public static GameObject KnownItem(string name)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(name);
-            if (item != null) return item;
-            item = new GameObject(name);
-            item.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
-            return item;
-        }
-
         // The player as this class with these talent ranks (node:rank) on top of the saved data: loaded, the class amulet worn and
         // the worn class looked at (twice a second).
         public static ItemDrop.ItemData Learn(Dictionary<string, string> data, string className, string ranks)
@@ -231,28 +217,6 @@ namespace QUAVETO.Tests
             }
             Load(data);
             Host.World.Step(30);
-        }
-
-        // A prefab of the game, asleep under an inactive holder, known to the scene (an item to ObjectDB too); the undo forgets and
-        // destroys it.
-        public static GameObject Vanilla(List<Action> undo, string name, params Type[] components)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            foreach (var type in components) prefab.AddComponent(type);
-            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            undo.Add(() =>
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-                UnityEngine.Object.Destroy(holder);
-            });
-            return prefab;
         }
 
         // A rock of four pieces (an ore deposit, frozen remains) of this name at this spot, made whole, each piece dropping one of
@@ -291,9 +255,5 @@ namespace QUAVETO.Tests
             Host.World.Step();
             Input.Release(key);
         }
-
-        // The game's prefabs are there: the mod's registrations that wait for them run.
-        public static void PrefabsAvailable() =>
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
     }
 }

@@ -67,9 +67,7 @@ namespace QUAVETO.Tests
             Set("Difficulty", "WeatherMinHealthPercent", 10);
             Stand(Heightmap.Biome.Mountain, "SnowStorm");
             var player = Player.m_localPlayer;
-            var freezing = ScriptableObject.CreateInstance<SE_Stats>();
-            freezing.name = "Freezing";
-            player.GetSEMan().AddStatusEffect(freezing);
+            player.GetSEMan().AddStatusEffect(SEMan.s_statusEffectFreezing);
             player.SetHealth(player.GetMaxHealth());
 
             Assert.Equal(6f, NextTick(), 2);
@@ -81,7 +79,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void AFineDayInItsBiomeSpeedsRegenerationByDayOnlyIfSoSet()
         {
-            WeatherEffects.Register();
             Set("Biomes.Meadows", "FineDay", true);
             Set("Weather.FineDay", "HealthRegenPercent", 40);
             Set("Weather.FineDay", "DayOnly", false);

@@ -13,32 +13,12 @@ namespace QUAVETO.Tests
         // Far from the player and from what other tests make.
         private static readonly Vector3 Far = new Vector3(4000f, 40f, -4000f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly List<GameObject> _vanilla = new List<GameObject>();
 
         public WorldGrowthTests() => Started.Ensure();
 
         public void Dispose()
         {
-            foreach (var prefab in _vanilla)
-            {
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
-        }
-
-        // A creature prefab as the game keeps it: asleep under an inactive holder.
-        private GameObject Prefab(string name)
-        {
-            var holder = new GameObject("Prefabs");
-            _made.Add(holder);
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            prefab.AddComponent<ZNetView>();
-            prefab.AddComponent<MonsterAI>();
-            prefab.AddComponent<Humanoid>();
-            return prefab;
         }
 
         // The world's spawner puts one of the prefab at the spot, away from raids; the creatures that came of it.
@@ -83,8 +63,10 @@ namespace QUAVETO.Tests
             bonus.Value = 100f;
             try
             {
-                var greydwarf = Prefab("Greydwarf");
+                var greydwarf = ZNetScene.instance.GetPrefab("Greydwarf");
                 Assert.Equal(Affix.None, Affixes.AffixOf(Spawn(greydwarf).Single()));
+                // No Bonecaller comes along by night.
+                using var none = TestWorld.SetUntilDisposed("WorldGrowth", "BonecallerPercentPerBoss", 0f);
                 Defeated(() => Assert.NotEqual(Affix.None, Affixes.AffixOf(Spawn(greydwarf).Single())));
             }
             finally
@@ -97,10 +79,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void NightSpawnsBringOneBonecallerAtATime()
         {
-            var skeleton = Prefab("Skeleton_Poison");
-            ZNetScene.instance.m_prefabs.Add(skeleton);
-            _vanilla.Add(skeleton);
-            TestWorld.PrefabsAvailable();
             var percent = TestWorld.Setting<float>("WorldGrowth", "BonecallerPercentPerBoss");
             float kept = percent.Value;
             percent.Value = 100f;
@@ -109,7 +87,7 @@ namespace QUAVETO.Tests
             EnvMan.instance.m_dayLengthSec = (long)(ZNet.instance.GetTimeSeconds() * 8) + 3600L;
             try
             {
-                var greydwarf = Prefab("Greydwarf");
+                var greydwarf = ZNetScene.instance.GetPrefab("Greydwarf");
                 Assert.True(EnvMan.IsNight());
                 Assert.DoesNotContain(Spawn(greydwarf), Bonecaller.Is);
                 Defeated(() =>
