@@ -96,14 +96,15 @@ namespace Host
             ("FeastMistlands_Material", Resource, null), ("FeastAshlands_Material", Resource, null),
             ("FeastDeepNorth_Material", Resource, null),
             // Ammo, each with its shot.
-            ("ArrowFire", Ammo, null), ("ArrowPoison", Ammo, null), ("ArrowFrost", Ammo, null), ("BoltIron", Ammo, null), ("BoltBone", Ammo, null),
-            ("BoltBlackmetal", Ammo, null), ("BoltCarapace", Ammo, null), ("BoltCharred", Ammo, null), ("BoltBloodGold", Ammo, null),
-            ("TurretBolt", Ammo, null), ("TurretBoltFlametal", Ammo, null),
+            ("ArrowFire", Ammo, null), ("ArrowPoison", Ammo, null), ("ArrowFrost", Ammo, null), ("BoltIron", Ammo, null),
+            ("BoltBone", Ammo, null), ("BoltBlackmetal", Ammo, null), ("BoltCarapace", Ammo, null), ("BoltCharred", Ammo, null),
+            ("BoltBloodGold", Ammo, null), ("TurretBoltWood", Ammo, null), ("TurretBoltBone", Ammo, null), ("TurretBolt", Ammo, null),
+            ("TurretBoltFlametal", Ammo, null), ("TurretBoltBloodgold", Ammo, null),
             // Weapons: the donors of the mod's own, and those whose attack or shot it reads.
             ("Bow", Bow, null), ("skeleton_bow", Bow, null), ("skeleton_bow2", Bow, null), ("CrossbowArbalest", Crossbow, null),
             ("CrossbowRipper", Crossbow, null), ("CrossbowRipperNature", Crossbow, null), ("skeleton_sword", Sword, null),
-            ("skeleton_sword2", Sword, null),
-            ("KnifeSilver", Knife, null), ("MaceSilver", Club, null), ("SledgeStagbreaker", Sledge, null),
+            ("skeleton_sword2", Sword, null), ("KnifeSilver", Knife, null), ("MaceSilver", Club, null),
+            ("SledgeStagbreaker", Sledge, null),
             ("StaffFireball", FireStaff, "staff_fireball_projectile"), ("StaffIceShards", FireStaff, "dragon_ice_projectile"),
             ("StaffClusterbomb", FireStaff, null), ("StaffSkeleton", BloodStaff, "staff_skeleton_spawn"),
             ("StaffShield", BloodStaff, null), ("DvergerStaffHeal", HealStaff, "DvergerStaffHeal_aoe"),
@@ -194,6 +195,7 @@ namespace Host
             ("Immobilized", Status, "SE_Stats"), ("Freezing", Status, "SE_Stats"), ("Frost", Status, "SE_Frost"),
             ("Burning", Status, "SE_Burning"), ("Poison", Status, "SE_Poison"), ("Staff_shield", Status, "SE_Shield"),
             ("Rested", Status, "SE_Rested"), ("Smoked", Status, "StatusEffect"), ("Warm", Status, "StatusEffect"),
+            ("BeltStrength", Status, "SE_Stats"),
         };
 
         // The game's recipes that a part copies or reads: the item, its station and level, and its cost; an idol (Upgrader...)
@@ -344,7 +346,8 @@ namespace Host
                 go.AddComponent<Piece>().m_name = token;
                 go.AddComponent<WearNTear>();
                 // A piece is built with its tool.
-                if (row.Kind != Altar && row.Of != null) made[row.Of].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(go);
+                if (row.Kind != Altar && row.Of != null)
+                    made[row.Of].GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Add(go);
             }
             switch (row.Kind)
             {
@@ -406,7 +409,8 @@ namespace Host
                     break;
                 case Log:
                     var model = Child(go, "model");
-                    model.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = row.Name, bounds = new Bounds(Vector3.zero, Vector3.one), vertexCount = 8 };
+                    model.AddComponent<MeshFilter>().sharedMesh =
+                        new Mesh { name = row.Name, bounds = new Bounds(Vector3.zero, Vector3.one), vertexCount = 8 };
                     model.AddComponent<MeshRenderer>();
                     break;
                 case Creature: case Beast: case Boss: case Friend:
