@@ -54,11 +54,9 @@ namespace QUAVETO.Tests
         // A chest a player built this far away, holding this many planks.
         private Inventory Chest(float metres, int planks, Container.PrivacySetting privacy = Container.PrivacySetting.Public, long creator = 1L)
         {
-            var go = Made(new GameObject("piece_chest_wood"));
-            go.transform.position = _at + new Vector3(metres, 0f, 0f);
-            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
-            go.AddComponent<Piece>();
-            var chest = go.AddComponent<Container>();
+            var go = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), _at + new Vector3(metres, 0f, 0f), Quaternion.identity));
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+            var chest = go.GetComponent<Container>();
             chest.m_privacy = privacy;
             chest.GetInventory().AddItem(Planks(planks));
             // The counts are cached for half a second.
@@ -98,14 +96,14 @@ namespace QUAVETO.Tests
             var far = Chest(20f, 5);
             var near = Chest(5f, 12);
             // The recipe makes an item of the game; the open window's craft tab lists it, the player picks it and crafts.
-            var made = TestWorld.Vanilla(_undo, "QuavetoTestStool", typeof(ItemDrop)).GetComponent<ItemDrop>();
-            made.m_itemData.m_shared.m_name = "$item_quavetoteststool";
+            var made = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>();
             _recipe.m_item = made;
             _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(made.m_itemData.m_shared.m_name, 1));
-            var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
+            var gui = InventoryGui.instance;
             gui.m_open = true;
+            _undo.Add(() => { gui.m_open = false; gui.m_availableRecipes.Clear(); });
             gui.AddRecipeToList(Player.m_localPlayer, _recipe, null, true);
-            gui.SetRecipe(0, false);
+            gui.SetRecipe(gui.m_availableRecipes.Count - 1, false);
             gui.OnCraftPressed();
             Host.World.Step();
             Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));

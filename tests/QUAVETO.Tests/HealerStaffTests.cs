@@ -25,24 +25,9 @@ namespace QUAVETO.Tests
             return attack.m_attackHealthPercentage;
         }
 
-        // The staff's donors in the scene; then the mod's registering that waits for them.
-        private static void Registered()
-        {
-            foreach (var name in new[] { "StaffShield", "YggdrasilWood", "Eitr", "RoyalJelly", "TrophyDvergr" }) TestWorld.KnownItem(name);
-            TestWorld.KnownItem("DvergerStaffHeal").GetComponent<ItemDrop>().m_itemData.m_shared.m_attackStatusEffect = ScriptableObject.CreateInstance<SE_Stats>();
-            if (ZNetScene.instance.GetPrefab("DvergerStaffHeal_aoe") == null)
-            {
-                var aoe = new GameObject("DvergerStaffHeal_aoe");
-                aoe.AddComponent<Aoe>();
-                ZNetScene.instance.m_prefabs.Add(aoe);
-            }
-            TestWorld.PrefabsAvailable();
-        }
-
         [Fact]
         public void TheCastsHealthCostGrowsWithTheStaffsLevelUpToItsMost()
         {
-            Registered();
             var staff = ObjectDB.instance.GetItemPrefab("QUAVETO_StaffHealing").GetComponent<ItemDrop>().m_itemData.m_shared;
             ConfigEntry<float> cost = Setting("HealthCost"), perLevel = Setting("HealthCostPerLevel"), most = Setting("MaxHealthCost");
             var kept = (cost.Value, perLevel.Value, most.Value);
@@ -62,11 +47,10 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheHealLandsOnAnAllyInTicksOverItsSeconds()
         {
-            Registered();
             foreach (var (key, value) in new[] { ("Heal", 50f), ("HealPerLevel", 25f), ("HealSeconds", 10f) })
                 _undo.Add(TestWorld.Set("HealerStaff", key, value));
             var player = Player.m_localPlayer;
-            var ally = TestWorld.Creature("Wolf", player.transform.position + new Vector3(3f, 0f, 0f));
+            var ally = TestWorld.Creature("Greydwarf", player.transform.position + new Vector3(3f, 0f, 0f));
             _made.Add(ally.gameObject);
             ally.m_faction = Character.Faction.Players;
             ally.SetTamed(true);

@@ -12,31 +12,12 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class HoeTests : IDisposable
     {
-        private readonly GameObject _hoe;
-        private readonly GameObject _road;
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
 
-        public HoeTests()
-        {
-            Started.Ensure();
-            _road = new GameObject("paved_road_v2");
-            _road.AddComponent<Piece>();
-            _hoe = new GameObject("Hoe");
-            var table = ScriptableObject.CreateInstance<PieceTable>();
-            table.m_pieces.Add(new GameObject("mud_road_v2"));
-            table.m_pieces.Add(_road);
-            _hoe.AddComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces = table;
-            ObjectDB.instance.m_items.Add(_hoe);
-        }
+        public HoeTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            ObjectDB.instance.m_items.Remove(_hoe);
-            UnityEngine.Object.Destroy(_hoe);
-            UnityEngine.Object.Destroy(_road);
-            TestWorld.UndoAndDestroy(_undo, _made);
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
         // A piece of a building tool, asleep under an inactive holder as the game keeps its prefabs.
         private GameObject PiecePrefab(string name, params Type[] components)
@@ -128,28 +109,22 @@ namespace QUAVETO.Tests
         [Fact]
         public void PavedRoadIsFreeWhileOnAndCostsStoneAtTheStonecutterWhenOff()
         {
-            var piece = _road.GetComponent<Piece>();
-            var stone = new Piece.Requirement { m_resItem = new GameObject("Stone").AddComponent<ItemDrop>(), m_amount = 2 };
-            var cutter = new GameObject("piece_stonecutter").AddComponent<CraftingStation>();
-            piece.m_resources = new[] { stone };
-            piece.m_craftingStation = cutter;
+            var table = ObjectDB.instance.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            var piece = table.m_pieces.Single(p => p.name == "paved_road_v2").GetComponent<Piece>();
             var free = TestWorld.Setting<bool>("Hoe", "FreePavedRoad");
             var kept = free.Value;
             try
             {
-                free.Value = false;
                 free.Value = true;
                 Assert.Empty(piece.m_resources);
                 Assert.Null(piece.m_craftingStation);
                 free.Value = false;
-                Assert.Equal(new[] { stone }, piece.m_resources);
-                Assert.Equal(cutter, piece.m_craftingStation);
+                Assert.Equal("Stone", piece.m_resources.Single().m_resItem.name);
+                Assert.Equal("piece_stonecutter", piece.m_craftingStation.name);
             }
             finally
             {
                 free.Value = kept;
-                UnityEngine.Object.Destroy(stone.m_resItem.gameObject);
-                UnityEngine.Object.Destroy(cutter.gameObject);
             }
         }
     }

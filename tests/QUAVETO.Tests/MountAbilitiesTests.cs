@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -13,18 +12,12 @@ namespace QUAVETO.Tests
     {
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
-        private GameObject _prefab;
 
         public MountAbilitiesTests() => Started.Ensure();
 
         public void Dispose()
         {
             TestWorld.Undo(_undo);
-            if (_prefab != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(_prefab.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step(15);
         }
@@ -35,25 +28,10 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        // The scene's lox, with the mod's setup of it when the scene woke with it.
-        private void LoxPrefab()
-        {
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            _prefab = new GameObject("Lox");
-            _prefab.transform.SetParent(holder.transform);
-            _prefab.AddComponent<ZNetView>();
-            _prefab.AddComponent<MonsterAI>();
-            _prefab.AddComponent<Humanoid>();
-            _prefab.AddComponent<Tameable>();
-            ZNetScene.instance.m_prefabs.Add(_prefab);
-            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
-        }
-
         // A tamed lox of the scene's prefab, far from the player.
         private Character Lox(float x)
         {
-            var live = Made(UnityEngine.Object.Instantiate(_prefab, new Vector3(x, 40f, 6000f), Quaternion.identity));
+            var live = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), new Vector3(x, 40f, 6000f), Quaternion.identity));
             var lox = live.GetComponent<Character>();
             lox.SetTamed(true);
             return lox;
@@ -78,7 +56,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ASaddledBeastsBlowsLandHarderByBeastFury()
         {
-            LoxPrefab();
             var saddled = Lox(6000f);
             // Saddled, as the game marks it.
             saddled.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
@@ -103,12 +80,7 @@ namespace QUAVETO.Tests
         public void TheLeapKeyInTheSaddleLeapsAndThenCoolsDown()
         {
             var player = Player.m_localPlayer;
-            var go = Made(new GameObject("Lox"));
-            go.transform.position = new Vector3(6200f, 40f, 6000f);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>().SetTamed(true);
-            go.AddComponent<BeastTag>();
+            var go = Lox(6200f).gameObject;
             var saddle = new GameObject("Saddle");
             saddle.transform.SetParent(go.transform);
             var zdo = go.GetComponent<ZNetView>().GetZDO();
@@ -135,7 +107,6 @@ namespace QUAVETO.Tests
         public void ARiddenLoxWithAPackGathersTheWoodAroundItIntoThePack()
         {
             var player = Player.m_localPlayer;
-            LoxPrefab();
             var lox = Lox(6300f);
             // The pack's holder goes first, while it still knows its beast, so the beast is not left listed.
             _undo.Add(() => { UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()); Host.World.Step(); });
@@ -151,12 +122,7 @@ namespace QUAVETO.Tests
             saddle.AddComponent<Sadle>().m_user = player.GetPlayerID();
 
             // Wood on the ground beside the lox, and more beyond the gathering radius.
-            var wood = TestWorld.Vanilla(_undo, "Wood", typeof(ZNetView), typeof(Rigidbody), typeof(BoxCollider), typeof(ItemDrop));
-            wood.layer = LayerMask.NameToLayer("item");
-            var shared = wood.GetComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_name = "$item_wood";
-            shared.m_itemType = ItemDrop.ItemData.ItemType.Material;
-            shared.m_maxStackSize = 50;
+            var wood = ZNetScene.instance.GetPrefab("Wood");
             var near = Made(UnityEngine.Object.Instantiate(wood, lox.transform.position + new Vector3(3f, 0f, 2f), Quaternion.identity));
             var far = Made(UnityEngine.Object.Instantiate(wood, lox.transform.position + new Vector3(25f, 0f, 0f), Quaternion.identity));
 

@@ -97,14 +97,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheRoadBuildersHoeClearsTheTreesOnTheRoadItLays()
         {
-            // The road builder's hoe, made when the game's hoe and road pieces came.
-            if (PrefabManager.Instance.GetPrefab(RoadTool.ItemPrefab) == null)
-            {
-                TestWorld.Vanilla(_undo, "Hoe", typeof(ItemDrop)).GetComponent<ItemDrop>().m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
-                TestWorld.Vanilla(_undo, "mud_road_v2", typeof(Piece));
-                TestWorld.Vanilla(_undo, "paved_road_v2", typeof(Piece));
-                TestWorld.PrefabsAvailable();
-            }
             var player = Player.m_localPlayer;
             var hoe = PrefabManager.Instance.GetPrefab(RoadTool.ItemPrefab).GetComponent<ItemDrop>().m_itemData.Clone();
             player.GetInventory().AddItem(hoe);

@@ -21,25 +21,25 @@ namespace QUAVETO.Tests
         // An item of the game, in stacks of 50; the undo takes it out of the player's inventory.
         private string Item(string name)
         {
-            var item = TestWorld.Vanilla(_undo, name, typeof(ItemDrop)).GetComponent<ItemDrop>();
-            item.m_itemData.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            item.m_itemData.m_shared.m_maxStackSize = 50;
-            _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(item.m_itemData.m_shared.m_name, 100));
-            return item.m_itemData.m_shared.m_name;
+            var shared = ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared;
+            int kept = shared.m_maxStackSize;
+            shared.m_maxStackSize = 50;
+            _undo.Add(() => shared.m_maxStackSize = kept);
+            _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(shared.m_name, 100));
+            return shared.m_name;
         }
 
         [Fact]
         public void ATakeAndAPutIntoChosenSlotsMoveTheirAmountOnce()
         {
-            string wood = Item("QuavetoTestWood"), stone = Item("QuavetoTestStone");
-            var go = new GameObject("piece_chest_wood");
+            string wood = Item("Wood"), stone = Item("Stone");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"));
             _made.Add(go);
-            go.AddComponent<ZNetView>();
-            var chest = go.AddComponent<Container>();
+            var chest = go.GetComponent<Container>();
             var box = chest.GetInventory();
-            box.AddItem(ObjectDB.instance.GetItemPrefab("QuavetoTestWood"), 10);
+            box.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10);
             var bag = Player.m_localPlayer.GetInventory();
-            bag.AddItem(ObjectDB.instance.GetItemPrefab("QuavetoTestStone"), 5);
+            bag.AddItem(ObjectDB.instance.GetItemPrefab("Stone"), 5);
             var slot = new Vector2i(bag.GetWidth() - 1, bag.GetHeight() - 1);
             Assert.Null(bag.GetItemAt(slot.x, slot.y));
 

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace QUAVETO.Tests
@@ -69,9 +67,17 @@ namespace QUAVETO.Tests
             return () => skills.RaiseSkill(skill, before - skills.GetSkillLevel(skill));
         }
 
-        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame.
+        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame:
+        // the scene's prefab of that name where there is one.
         public static Humanoid Creature(string name, Vector3 at = default, bool boss = false)
         {
+            var prefab = ZNetScene.instance.GetPrefab(name);
+            if (prefab != null)
+            {
+                var made = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Humanoid>();
+                Host.World.Step();
+                return made;
+            }
             var go = new GameObject(name);
             go.transform.position = at;
             go.AddComponent<ZNetView>();
@@ -99,9 +105,11 @@ namespace QUAVETO.Tests
             return eitr;
         }
 
-        // A monster of this name at this spot: a creature with the game's monster brain, started by a frame.
+        // A monster of this name at this spot: a creature with the game's monster brain (the scene's prefab of that name where there is
+        // one), started by a frame.
         public static Humanoid Monster(string name, Vector3 at)
         {
+            if (ZNetScene.instance.GetPrefab(name) != null) return Creature(name, at);
             var go = new GameObject(name);
             go.transform.position = at;
             go.AddComponent<ZNetView>();
@@ -187,24 +195,12 @@ namespace QUAVETO.Tests
             return amulet;
         }
 
-        // An item of the game, known to ObjectDB and ZNetScene: the one there, or one made and left there.
-        public static GameObject KnownItem(string name)
-        {
-            var item = ObjectDB.instance.GetItemPrefab(name);
-            if (item != null) return item;
-            item = new GameObject(name);
-            item.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
-            return item;
-        }
-
         // The creature, given these items to drop, killed by a hit: the names of the items it drops where it falls, which go into
         // made.
         public static List<string> KillForDrops(Character creature, List<GameObject> made, params GameObject[] items)
         {
-            var drops = creature.gameObject.AddComponent<CharacterDrop>();
-            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = item });
+            var drops = creature.GetComponent<CharacterDrop>() ?? creature.gameObject.AddComponent<CharacterDrop>();
+            drops.m_drops = items.Select(item => new CharacterDrop.Drop { m_prefab = item }).ToList();
             Host.World.Step();
             var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
             creature.Damage(new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } });
@@ -236,28 +232,6 @@ namespace QUAVETO.Tests
             }
             Load(data);
             Host.World.Step(30);
-        }
-
-        // A prefab of the game, asleep under an inactive holder, known to the scene (an item to ObjectDB too); the undo forgets and
-        // destroys it.
-        public static GameObject Vanilla(List<Action> undo, string name, params Type[] components)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            foreach (var type in components) prefab.AddComponent(type);
-            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            undo.Add(() =>
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-                UnityEngine.Object.Destroy(holder);
-            });
-            return prefab;
         }
 
         // A rock of four pieces (an ore deposit, frozen remains) of this name at this spot, made whole, each piece dropping one of
@@ -296,9 +270,5 @@ namespace QUAVETO.Tests
             Host.World.Step();
             Input.Release(key);
         }
-
-        // The game's prefabs are there: the mod's registrations that wait for them run.
-        public static void PrefabsAvailable() =>
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
     }
 }
