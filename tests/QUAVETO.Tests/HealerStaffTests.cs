@@ -50,7 +50,7 @@ namespace QUAVETO.Tests
             foreach (var (key, value) in new[] { ("Heal", 50f), ("HealPerLevel", 25f), ("HealSeconds", 10f) })
                 _undo.Add(TestWorld.Set("HealerStaff", key, value));
             var player = Player.m_localPlayer;
-            var ally = TestWorld.Creature("Greydwarf", player.transform.position + new Vector3(3f, 0f, 0f));
+            var ally = TestWorld.Creature("QuavetoTestAlly", new Vector3(5300f, 40f, -2700f));
             _made.Add(ally.gameObject);
             ally.m_faction = Character.Faction.Players;
             ally.SetTamed(true);
