@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // With the world's Hard death penalty the hotbar is kept with the gear; only the rest of the bag is lost.
+    // With the world's Hard death penalty the hotbar is kept with the gear; only the rest of the bag is lost when the player dies.
     [Collection("mod")]
     public class DeathPenaltyTests : IDisposable
     {
@@ -45,12 +45,12 @@ namespace QUAVETO.Tests
             var bag = Item("QuavetoTestWood", 2, 1);
             var worn = Item("QuavetoTestHelmet", 3, 2, equipped: true);
             ZoneSystem.instance.SetGlobalKey(GlobalKeys.DeathDeleteUnequipped.ToString());
-            Player.m_localPlayer.CreateTombStone();
+            TestWorld.PlayerDies()();
             Assert.Equal(new[] { true, false, true }, new[] { hotbar, bag, worn }.Select(inventory.ContainsItem));
 
             // With another penalty key too the mode is not Hard: the game takes the hotbar as well.
             ZoneSystem.instance.SetGlobalKey(GlobalKeys.DeathKeepEquip.ToString());
-            Player.m_localPlayer.CreateTombStone();
+            TestWorld.PlayerDies()();
             Assert.False(inventory.ContainsItem(hotbar));
         }
     }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -119,18 +118,9 @@ namespace QUAVETO.Tests
         {
             var player = Player.m_localPlayer;
             Host.World.Run("g3a3xp 300");
-            var dead = typeof(Character).GetField("m_dead", BindingFlags.NonPublic | BindingFlags.Instance);
-            float health = player.GetHealth();
-            try
-            {
-                Kill(player);
-                Assert.True(player.IsDead());
-            }
-            finally
-            {
-                dead.SetValue(player, false);
-                player.SetHealth(health);
-            }
+            var revive = TestWorld.PlayerDies();
+            Assert.True(player.IsDead());
+            revive();
             Assert.Equal("0", Data["quaveto_xp"]);
             Assert.Equal("1", Data["quaveto_level"]);
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
@@ -261,6 +262,19 @@ namespace QUAVETO.Tests
             rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = prefab, m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
             go.SetActive(true);
             return rock;
+        }
+
+        // The local player killed by a hit; the returned action brings him back to life with the health he had, as a respawn does.
+        public static Action PlayerDies()
+        {
+            var player = Player.m_localPlayer;
+            float health = player.GetHealth();
+            player.Damage(new HitData { m_damage = { m_blunt = health + 1000f } });
+            return () =>
+            {
+                typeof(Character).GetField("m_dead", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player, false);
+                player.SetHealth(health);
+            };
         }
 
         // A key pressed as a player presses it: down for one frame, then let go.
