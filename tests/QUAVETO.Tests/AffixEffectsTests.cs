@@ -45,7 +45,7 @@ namespace QUAVETO.Tests
             Set("Affixes.Bloody", "HealRadius", 10f);
             var bloody = Creature("Greydwarf", 0f);
             var near = Creature("Greydwarf", 4f);
-            var tamed = Creature("Wolf", 4f, true);
+            var tamed = Creature("Deer", 4f, true);
             var far = Creature("Greydwarf", 15f);
             Mark(bloody, Affix.Bloody);
             Kill(bloody);
@@ -68,6 +68,29 @@ namespace QUAVETO.Tests
             Assert.Equal(10f, near.GetHealth(), 3);
             Host.World.Step(20);
             Assert.Equal(4f, near.GetHealth(), 3);
+        }
+
+        [Fact]
+        public void AnIcyDeathHitsThePlayerNearbyWithItsFrostAndFreezesHim()
+        {
+            Set("Affixes.Frost", "RingDamage", "7");
+            Set("Affixes.Frost", "RingRadius", 5f);
+            Set("Affixes.Frost", "FreezeSeconds", 3f);
+            var player = Player.m_localPlayer;
+            float health = player.GetHealth();
+            _undo.Add(() =>
+            {
+                player.SetHealth(health);
+                player.GetSEMan().RemoveStatusEffect(Affixes.FrozenHash, true);
+            });
+            var icy = TestWorld.Creature("Ulv", player.transform.position + new Vector3(3f, 0f, 0f));
+            _made.Add(icy.gameObject);
+            Mark(icy, Affix.Frost);
+            // Its ring catches the dying creature too: it is dead by then, so it dies once.
+            Kill(icy);
+            Assert.True(icy.IsDead());
+            Assert.Equal(health - 7f, player.GetHealth(), 3);
+            Assert.True(player.GetSEMan().HaveStatusEffect(Affixes.FrozenHash));
         }
 
         [Fact]

@@ -6,20 +6,14 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key calls the tamed beasts around to follow;
+    // The beastmaster's sleep arrow: it harms no beast and puts it to sleep; a real hit wakes it and tells the shooter; a key (H, the author's default) calls the tamed beasts around to follow;
     // a tamed beast's young is born its owner's.
     [Collection("mod")]
     public class BeastTamingTests : IDisposable
     {
         private static readonly Vector3 Far = new Vector3(-4000f, 40f, -3000f);
         private readonly List<GameObject> _made = new List<GameObject>();
-        private readonly MessageHud _hud;
-
-        public BeastTamingTests()
-        {
-            Started.Ensure();
-            if (MessageHud.instance == null) _made.Add((_hud = new GameObject("MessageHud").AddComponent<MessageHud>()).gameObject);
-        }
+        public BeastTamingTests() => Started.Ensure();
 
         public void Dispose()
         {
@@ -80,39 +74,38 @@ namespace QUAVETO.Tests
             go.AddComponent<BeastTag>();
             Host.World.Step();
 
-            TestWorld.Press(TestWorld.Setting<KeyCode>("Beastmaster", "FollowAllKey").Value);
+            // The author's default key, H, taken at start.
+            Assert.Equal(KeyCode.H, TestWorld.Setting<KeyCode>("Beastmaster", "FollowAllKey").Value);
+            TestWorld.Press(KeyCode.H);
             Assert.Same(player.gameObject, ai.GetFollowTarget());
         }
 
-        // A tamed wolf of the player's at this spot.
-        private GameObject TamedWolf(Vector3 at)
+        // A tamed wolf of the scene's prefab, the player's, at this spot.
+        private Character TamedWolf(Vector3 at)
         {
-            var go = new GameObject("Wolf");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), at, Quaternion.identity);
             _made.Add(go);
-            go.transform.position = at;
-            go.AddComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, Player.m_localPlayer.GetPlayerID());
-            go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>().SetTamed(true);
-            go.AddComponent<Tameable>();
-            go.AddComponent<BeastTag>();
-            return go;
+            go.GetComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, Player.m_localPlayer.GetPlayerID());
+            var wolf = go.GetComponent<Character>();
+            wolf.SetTamed(true);
+            return wolf;
         }
 
         [Fact]
         public void ATamedWolfsYoungIsBornItsOwnersBeast()
         {
             var before = Character.GetAllCharacters().ToList();
-            // A she-wolf that breeds quickly, with room for one young, and her mate beside her.
-            var breed = TamedWolf(Far).AddComponent<Procreation>();
-            (breed.m_updateInterval, breed.m_requiredLovePoints, breed.m_pregnancyChance, breed.m_pregnancyDuration, breed.m_maxCreatures) = (0.1f, 1, 1f, 0.2f, 3);
-            breed.m_offspring = breed.gameObject;
-            TamedWolf(Far + new Vector3(1f, 0f, 0f));
-            Host.World.Step(30);
+            // A pair side by side, each ready to mate at every meeting, once a second.
+            var pair = new[] { TamedWolf(Far), TamedWolf(Far + new Vector3(1f, 0f, 0f)) };
+            foreach (var wolf in pair)
+                (wolf.GetComponent<Procreation>().m_updateInterval, wolf.GetComponent<Procreation>().m_requiredLovePoints) = (1f, 1);
+            Host.World.Step(2000);
 
-            var young = Character.GetAllCharacters().Except(before).Where(c => c.name == "Wolf(Clone)").ToList();
+            var young = Character.GetAllCharacters().Except(before).Except(pair).ToList();
             _made.AddRange(young.Select(c => c.gameObject));
-            var born = Assert.Single(young);
-            Assert.Equal(Player.m_localPlayer.GetPlayerID(), born.GetComponent<ZNetView>().GetZDO().GetLong(BeastTaming.OwnerKey));
+            Assert.NotEmpty(young);
+            Assert.All(young, c => Assert.Equal("Wolf", Utils.GetPrefabName(c.gameObject)));
+            Assert.All(young, c => Assert.Equal(Player.m_localPlayer.GetPlayerID(), c.GetComponent<ZNetView>().GetZDO().GetLong(BeastTaming.OwnerKey)));
         }
     }
 }

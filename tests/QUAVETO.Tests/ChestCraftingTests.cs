@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -12,6 +11,7 @@ namespace QUAVETO.Tests
     public class ChestCraftingTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
         private readonly ItemDrop _wood;
         private readonly Recipe _recipe;
         private readonly Vector3 _at;
@@ -31,6 +31,7 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             Player.m_localPlayer.GetInventory().RemoveItem(_wood.m_itemData.m_shared.m_name, 100, -1, false);
+            TestWorld.Undo(_undo);
             foreach (var go in _made) UnityEngine.Object.Destroy(go);
             // The chests counted are looked up again after half a second.
             Host.World.Step(30);
@@ -53,11 +54,9 @@ namespace QUAVETO.Tests
         // A chest a player built this far away, holding this many planks.
         private Inventory Chest(float metres, int planks, Container.PrivacySetting privacy = Container.PrivacySetting.Public, long creator = 1L)
         {
-            var go = Made(new GameObject("piece_chest_wood"));
-            go.transform.position = _at + new Vector3(metres, 0f, 0f);
-            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
-            go.AddComponent<Piece>();
-            var chest = go.AddComponent<Container>();
+            var go = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), _at + new Vector3(metres, 0f, 0f), Quaternion.identity));
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, creator);
+            var chest = go.GetComponent<Container>();
             chest.m_privacy = privacy;
             chest.GetInventory().AddItem(Planks(planks));
             // The counts are cached for half a second.
@@ -91,31 +90,24 @@ namespace QUAVETO.Tests
             }
         }
 
-        // The game's crafting spends the recipe's cost while the panel crafts.
-        private static Recipe _crafted;
-        private static void Craft(Player player) => player.ConsumeResources(_crafted.m_resources, 1);
-
         [Fact]
         public void CraftingTakesWhatTheInventoryLacksFromTheNearestChest()
         {
             var far = Chest(20f, 5);
             var near = Chest(5f, 12);
-            _crafted = _recipe;
-            var harmony = new Harmony("quaveto.tests.chestcrafting");
-            var craft = AccessTools.Method(typeof(InventoryGui), nameof(InventoryGui.DoCrafting));
-            var game = AccessTools.Method(typeof(ChestCraftingTests), nameof(Craft));
-            harmony.Patch(craft, prefix: new HarmonyMethod(game));
-            var gui = Made(new GameObject("InventoryGui")).AddComponent<InventoryGui>();
-            try
-            {
-                gui.DoCrafting(Player.m_localPlayer);
-                Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));
-                Assert.Equal((4, 5), (near.CountItems(_wood.m_itemData.m_shared.m_name, -1, true), far.CountItems(_wood.m_itemData.m_shared.m_name, -1, true)));
-            }
-            finally
-            {
-                harmony.Unpatch(craft, game);
-            }
+            // The recipe makes an item of the game; the open window's craft tab lists it, the player picks it and crafts.
+            var made = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>();
+            _recipe.m_item = made;
+            _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(made.m_itemData.m_shared.m_name, 1));
+            var gui = InventoryGui.instance;
+            gui.m_open = true;
+            _undo.Add(() => { gui.m_open = false; gui.m_availableRecipes.Clear(); });
+            gui.AddRecipeToList(Player.m_localPlayer, _recipe, null, true);
+            gui.SetRecipe(gui.m_availableRecipes.Count - 1, false);
+            gui.OnCraftPressed();
+            Host.World.Step();
+            Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));
+            Assert.Equal((4, 5), (near.CountItems(_wood.m_itemData.m_shared.m_name, -1, true), far.CountItems(_wood.m_itemData.m_shared.m_name, -1, true)));
         }
     }
 }

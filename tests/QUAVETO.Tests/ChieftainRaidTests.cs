@@ -10,11 +10,10 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class ChieftainRaidTests : IDisposable
     {
-        private static readonly string[] Keys = { "quaveto_chiefraid", "quaveto_chiefraidday", "defeated_gdking" };
+        private static readonly string[] Keys = { "quaveto_chiefraid", "quaveto_chiefraidday", "defeated_gdking", "quaveto_nextraid" };
         private readonly List<GameObject> _made = new List<GameObject>();
         private readonly List<Action> _undo = new List<Action>();
         private readonly long _dayLength;
-        private GameObject _troll;
 
         public ChieftainRaidTests()
         {
@@ -27,11 +26,6 @@ namespace QUAVETO.Tests
             EnvMan.instance.m_dayLengthSec = _dayLength;
             foreach (var key in Keys) ZoneSystem.instance.RemoveGlobalKey(key);
             TestWorld.Undo(_undo);
-            if (_troll != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_troll);
-                ZNetScene.instance.m_namedPrefabs.Remove(_troll.name.GetStableHashCode());
-            }
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
         }
 
@@ -47,14 +41,6 @@ namespace QUAVETO.Tests
         public void OnItsDayTheChieftainComesForThePlayerInABaseAndNoOtherRaidStarts()
         {
             var player = Player.m_localPlayer;
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            _troll = new GameObject("Troll");
-            _troll.transform.SetParent(holder.transform);
-            _troll.AddComponent<ZNetView>();
-            _troll.AddComponent<MonsterAI>();
-            _troll.AddComponent<Humanoid>();
-            ZNetScene.instance.m_prefabs.Add(_troll);
             var land = Made(new GameObject("Land")).AddComponent<Heightmap>();
             land.transform.position = new Vector3(player.transform.position.x, 40f, player.transform.position.z);
             land.m_scale = 4f;
@@ -66,14 +52,16 @@ namespace QUAVETO.Tests
             ZoneSystem.instance.SetGlobalKey("defeated_gdking");
             Set("Presets", StarTiers.PresetName);
             Set("FirstDay", 1);
-            var events = Made(new GameObject("RandEventSystem")).AddComponent<RandEventSystem>();
-            // Past the server's half-minute wait; then days of a second, so today is past the first day.
-            Host.World.Step(1510);
+            // Days of a second, so today is past the first day; the server looks at most every half minute.
             EnvMan.instance.m_dayLengthSec = 1L;
-
             var before = new HashSet<Character>(Character.GetAllCharacters());
-            events.UpdateRandomEvent(0.02f);
-            var chief = Character.GetAllCharacters().Single(c => !before.Contains(c));
+            var events = Made(new GameObject("RandEventSystem")).AddComponent<RandEventSystem>();
+            Character chief = null;
+            for (int frame = 0; frame < 1510 && chief == null; frame++)
+            {
+                Host.World.Step();
+                chief = Character.GetAllCharacters().SingleOrDefault(c => !before.Contains(c));
+            }
             Made(chief.gameObject);
             Assert.True(ChieftainRaid.Is(chief));
             Assert.InRange(Utils.DistanceXZ(chief.transform.position, player.transform.position), 40f, 80f);

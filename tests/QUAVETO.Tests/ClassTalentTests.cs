@@ -40,9 +40,7 @@ namespace QUAVETO.Tests
         protected void Learn(string ranks, string bar)
         {
             var data = new Dictionary<string, string>(_data) { ["quaveto_talentslots_" + _className] = bar };
-            var amulet = TestWorld.Learn(data, _className, ranks);
-            amulet.m_customData["quaveto_adrenaline"] = "100";
-            _worn.Add(amulet);
+            _worn.Add(TestWorld.Learn(data, _className, ranks, adrenaline: 100));
         }
     }
 
@@ -57,9 +55,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void AShiftClickInTheTalentWindowTakesEveryRankTheNodeHasRoomFor()
         {
-            // The window takes its font from the HUD's name label; with levels off every point of the top level is there.
-            var hud = new UnityEngine.GameObject("Hud").AddComponent<Hud>();
-            hud.m_gpName = hud.gameObject.AddComponent<TMPro.TextMeshProUGUI>();
+            // With levels off every point of the top level is there.
             var levels = TestWorld.Set("Levels", "Enabled", false);
             try
             {
@@ -80,7 +76,6 @@ namespace QUAVETO.Tests
             {
                 TestWorld.Press(UnityEngine.KeyCode.Escape);
                 levels();
-                UnityEngine.Object.Destroy(hud.gameObject);
             }
         }
 
@@ -319,10 +314,15 @@ namespace QUAVETO.Tests
     {
         public MageTalentsTests() : base("Mage") { }
 
-        [Fact(Skip = "needs the game's Skeleton_Friendly, skeleton_sword2, skeleton_bow and bronzespear_projectile in the host (issue 13)")]
+        [Fact]
         public void RaiseServantsAndThenHelsLegionAreCastOneAfterTheOther()
         {
-            var undo = new List<Action> { TestWorld.Set("Abilities.Mage", "RaiseServantsCost", 10f), TestWorld.Set("Abilities.Mage", "HelLegionCost", 10f) };
+            // Cheap casts, and a gate that lets out one skeleton.
+            var undo = new List<Action>
+            {
+                TestWorld.Set("Abilities.Mage", "RaiseServantsCost", 10f), TestWorld.Set("Abilities.Mage", "HelLegionCost", 10f),
+                TestWorld.Set("Abilities.Mage", "HelLegionSeconds", 2f), TestWorld.Set("Abilities.Mage", "HelLegionInterval", 2f)
+            };
             var player = Player.m_localPlayer;
             var before = Character.GetAllCharacters().ToList();
             int Raised() => Character.GetAllCharacters().Except(before).Count();

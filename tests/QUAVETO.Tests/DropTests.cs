@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // The loot factors and extra drops the start applies when the game makes a creature's drop list.
+    // The loot factors and extra drops the start applies to what a killed creature drops.
     [Collection("mod")]
     public class DropTests : IDisposable
     {
@@ -30,40 +30,23 @@ namespace QUAVETO.Tests
             _made.Add(land);
         }
 
-        private Humanoid Creature(string name, int level, bool boss = false)
+        // A creature of this level on that land, beyond the reach of a death blast of its affix from the player.
+        private Humanoid Creature(string name, int level)
         {
-            var creature = TestWorld.Creature(name, boss: boss);
+            var creature = TestWorld.Creature(name, new Vector3(20f, 0f, 0f));
             Plugin.SetRolledLevel(creature, level);
             _made.Add(creature.gameObject);
             return creature;
         }
 
-        // The idols of the game and the donors of the mod's gems and boss gear; then the mod's own registering.
-        private static void Registered()
-        {
-            for (int tier = 0; tier < 8; tier++)
-            {
-                TestWorld.KnownItem("Upgrader" + tier + "Weapon");
-                TestWorld.KnownItem("Upgrader" + tier + "Armor");
-            }
-            foreach (var donor in new[] { "Ruby", "CrossbowRipperNature", "MaceSilver", "CapeWolf", "HelmetRoot", "ArmorRootChest", "ArmorRootLegs" })
-                TestWorld.KnownItem(donor);
-            Gems.Register();
-            BossGear.Register();
-        }
+        // The creature, given these drops, killed: the names of what it drops.
+        private List<string> Drops(Character creature, params string[] items) =>
+            TestWorld.KillForDrops(creature, _made, items.Select(ObjectDB.instance.GetItemPrefab).ToArray());
 
-        private static List<KeyValuePair<GameObject, int>> Drops(Character creature, params string[] items)
-        {
-            var drops = creature.gameObject.AddComponent<CharacterDrop>();
-            foreach (var item in items) drops.m_drops.Add(new CharacterDrop.Drop { m_prefab = TestWorld.KnownItem(item) });
-            return drops.GenerateDropList();
-        }
+        private static int Count(List<string> drops, Func<string, bool> name) => drops.Count(name);
 
-        private static int Count(List<KeyValuePair<GameObject, int>> drops, Func<string, bool> name) =>
-            drops.Where(d => name(d.Key.name)).Sum(d => d.Value);
-
-        private static int GemsIn(List<KeyValuePair<GameObject, int>> drops) =>
-            drops.Count(d => Gems.All.Any(g => Gems.PrefabOf(g) == d.Key));
+        private static int GemsIn(List<string> drops) =>
+            drops.Count(n => Gems.All.Any(g => Gems.PrefabOf(g)?.name == n));
 
         [Fact]
         public void BiomeAndAffixLootMultiplyACreaturesDropsUpToTheCap()
@@ -82,7 +65,9 @@ namespace QUAVETO.Tests
                 Affixes.Force(seeker, Affix.Armored);
                 Assert.Equal(6, Count(Drops(seeker, "Carapace"), n => n == "Carapace"));
                 StarTiers.MaxLootMultiplier.Value = 4f;
-                Assert.Equal(4, Count(Drops(seeker, "Carapace"), n => n == "Carapace"));
+                var capped = Creature("Seeker", 1);
+                Affixes.Force(capped, Affix.Armored);
+                Assert.Equal(4, Count(Drops(capped, "Carapace"), n => n == "Carapace"));
             }
             finally
             {
@@ -102,9 +87,11 @@ namespace QUAVETO.Tests
             StarTiers.BossLootMultiplier.Value = 2f;
             try
             {
-                Assert.Equal(6, Count(Drops(Creature("Eikthyr", 1, boss: true), "HardAntler"), n => n == "HardAntler"));
+                Assert.Equal(6, Count(Drops(Creature("Eikthyr", 1), "LeatherScraps"), n => n == "LeatherScraps"));
                 // The same kind the game does not count as a boss: its percent without the boss multiplier.
-                Assert.Equal(3, Count(Drops(Creature("Eikthyr", 1), "HardAntler"), n => n == "HardAntler"));
+                var plain = Creature("Eikthyr", 1);
+                plain.m_boss = false;
+                Assert.Equal(3, Count(Drops(plain, "LeatherScraps"), n => n == "LeatherScraps"));
             }
             finally
             {
@@ -116,7 +103,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void BossesDropTheirIdolsGemsAndGearOnTopOfTheirLoot()
         {
-            Registered();
             var idols = TestWorld.Setting<string>("BossIdols", "gd_king");
             var gems = TestWorld.Setting<string>("BossGems", "gd_king");
             var gear = Config.Keys.Where(d => d.Section.EndsWith("| BossGear") && d.Key.EndsWith("ChancePercent")).Select(d => (ConfigEntry<float>)Config[d]).ToList();
@@ -127,7 +113,7 @@ namespace QUAVETO.Tests
             gear.ForEach(g => g.Value = 100f);
             try
             {
-                var drops = Drops(Creature("gd_king", 1, boss: true), "CryptKey");
+                var drops = Drops(Creature("gd_king", 1), "TrophyTheElder");
                 Assert.Equal(10, Count(drops, n => n.StartsWith("Upgrader1")));
                 Assert.Equal(1, GemsIn(drops));
                 Assert.Equal(3, Count(drops, n => n.Contains("Thorned")));
@@ -143,7 +129,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void CreaturesWithStarsDropTheirBiomesIdol()
         {
-            Registered();
             string chances = StarTiers.IdolChanceByBiome.Value;
             StarTiers.IdolChanceByBiome.Value = "100, 100, 100, 100, 100, 100, 100, 100";
             try
@@ -161,7 +146,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ChieftainsDropGemsAndIdols()
         {
-            Registered();
             var troll = Creature("Troll", 1);
             // A chieftain is a creature whose ZDO names its kind.
             troll.GetComponent<ZNetView>().GetZDO().Set(Chieftains.ZdoKind, "BlackForest");
@@ -173,8 +157,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void GolemsAndMistCreaturesDropTheirExtrasByStars()
         {
-            TestWorld.KnownItem("Silver");
-            TestWorld.KnownItem("Sap");
             Land(Heightmap.Biome.Mistlands);
             Assert.InRange(Count(Drops(Creature("StoneGolem", 3)), n => n == "Silver"), 4, 8);
             Assert.InRange(Count(Drops(Creature("DvergerMage", 3)), n => n == "Sap"), 6, 8);

@@ -1,28 +1,24 @@
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
     // Beast Fury: every blow of a saddled lox, Askvin or moose lands harder by its percent; an unsaddled one's does not. The rider's leap key.
-    // A riderless saddled beast goes for the nearest enemy, never its owner.
+    // A ridden lox with a Pack Saddle gathers the materials around it into its pack. A riderless saddled beast goes for the nearest enemy,
+    // never its owner.
     [Collection("mod")]
     public class MountAbilitiesTests : IDisposable
     {
         private readonly List<GameObject> _made = new List<GameObject>();
-        private GameObject _prefab;
+        private readonly List<Action> _undo = new List<Action>();
 
         public MountAbilitiesTests() => Started.Ensure();
 
         public void Dispose()
         {
-            if (_prefab != null)
-            {
-                ZNetScene.instance.m_prefabs.Remove(_prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(_prefab.name.GetStableHashCode());
-            }
+            TestWorld.Undo(_undo);
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
             Host.World.Step(15);
         }
@@ -33,10 +29,10 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        // A tamed lox of the scene's prefab (the scene woke with it), far from the player.
+        // A tamed lox of the scene's prefab, far from the player.
         private Character Lox(float x)
         {
-            var live = Made(UnityEngine.Object.Instantiate(_prefab, new Vector3(x, 40f, 6000f), Quaternion.identity));
+            var live = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), new Vector3(x, 40f, 6000f), Quaternion.identity));
             var lox = live.GetComponent<Character>();
             lox.SetTamed(true);
             return lox;
@@ -61,15 +57,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ASaddledBeastsBlowsLandHarderByBeastFury()
         {
-            var holder = Made(new GameObject("Prefabs"));
-            holder.SetActive(false);
-            _prefab = new GameObject("Lox");
-            _prefab.transform.SetParent(holder.transform);
-            _prefab.AddComponent<ZNetView>();
-            _prefab.AddComponent<MonsterAI>();
-            _prefab.AddComponent<Humanoid>();
-            ZNetScene.instance.m_prefabs.Add(_prefab);
-            typeof(ZNetScene).GetMethod("Awake", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(ZNetScene.instance, null);
             var saddled = Lox(6000f);
             // Saddled, as the game marks it.
             saddled.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
@@ -94,12 +81,7 @@ namespace QUAVETO.Tests
         public void TheLeapKeyInTheSaddleLeapsAndThenCoolsDown()
         {
             var player = Player.m_localPlayer;
-            var go = Made(new GameObject("Lox"));
-            go.transform.position = new Vector3(6200f, 40f, 6000f);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>().SetTamed(true);
-            go.AddComponent<BeastTag>();
+            var go = Lox(6200f).gameObject;
             var saddle = new GameObject("Saddle");
             saddle.transform.SetParent(go.transform);
             var zdo = go.GetComponent<ZNetView>().GetZDO();
@@ -123,34 +105,51 @@ namespace QUAVETO.Tests
         }
 
         [Fact]
+        public void ARiddenLoxWithAPackGathersTheWoodAroundItIntoThePack()
+        {
+            var player = Player.m_localPlayer;
+            var lox = Lox(6300f);
+            // The pack's holder goes first, while it still knows its beast, so the beast is not left listed.
+            _undo.Add(() => { UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()); Host.World.Step(); });
+            lox.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
+            var pack = new ItemDrop.ItemData();
+            pack.m_shared.m_name = "$item_quaveto_loxpack";
+            player.GetInventory().AddItem(pack);
+            _undo.Add(() => player.GetInventory().GetAllItems().Remove(pack));
+            Assert.True(lox.GetComponent<Tameable>().UseItem(player, pack));
+            // The player in its saddle.
+            var saddle = new GameObject("Saddle");
+            saddle.transform.SetParent(lox.transform, false);
+            saddle.AddComponent<Sadle>().m_user = player.GetPlayerID();
+
+            // Wood on the ground beside the lox, and more beyond the gathering radius.
+            var wood = ZNetScene.instance.GetPrefab("Wood");
+            var near = Made(UnityEngine.Object.Instantiate(wood, lox.transform.position + new Vector3(3f, 0f, 2f), Quaternion.identity));
+            var far = Made(UnityEngine.Object.Instantiate(wood, lox.transform.position + new Vector3(25f, 0f, 0f), Quaternion.identity));
+
+            // Gathering runs once a second.
+            Host.World.Step(60);
+            var crate = lox.GetComponentInChildren<Container>(true);
+            Assert.True(near == null);
+            Assert.False(far == null);
+            Assert.Equal(1, crate.GetInventory().CountItems("$item_wood"));
+        }
+
+        [Fact]
         public void ARiderlessSaddledLoxGoesForTheNearestEnemyNotItsOwner()
         {
-            // The owner out where nobody else is.
+            var lox = Lox(6500f);
+            lox.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
+            // Its owner beside it, and a greydwarf farther off.
             var player = Player.m_localPlayer;
             var home = player.transform.position;
-            var at = new Vector3(6300f, 40f, 6000f);
-            player.transform.position = at;
-            try
-            {
-                var go = Made(new GameObject("Lox"));
-                go.transform.position = at + new Vector3(5f, 0f, 0f);
-                go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
-                var ai = go.AddComponent<MonsterAI>();
-                go.AddComponent<Humanoid>().SetTamed(true);
-                go.AddComponent<BeastTag>();
-                // A greydwarf farther from the lox than its owner is.
-                var greydwarf = Made(new GameObject("Greydwarf"));
-                greydwarf.transform.position = at + new Vector3(12f, 0f, 0f);
-                greydwarf.AddComponent<ZNetView>();
-                greydwarf.AddComponent<Humanoid>().m_faction = (Character.Faction)5;
-                // Riderless fighting looks for a target once a second.
-                Host.World.Step(60);
-                Assert.Same(greydwarf.GetComponent<Humanoid>(), ai.GetTargetCreature());
-            }
-            finally
-            {
-                player.transform.position = home;
-            }
+            player.transform.position = lox.transform.position - new Vector3(5f, 0f, 0f);
+            _undo.Add(() => player.transform.position = home);
+            var greydwarf = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"), lox.transform.position + new Vector3(7f, 0f, 0f), Quaternion.identity));
+
+            // Riderless fighting looks for a target once a second.
+            Host.World.Step(60);
+            Assert.Same(greydwarf.GetComponent<Character>(), lox.GetBaseAI().GetTargetCreature());
         }
     }
 }

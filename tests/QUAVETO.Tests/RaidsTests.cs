@@ -24,11 +24,15 @@ namespace QUAVETO.Tests
 
         private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Raids", key);
 
-        // The game's event system as it wakes with the world.
-        private RandEventSystem Events()
+        // The game's event system with these events as it wakes with the world.
+        private RandEventSystem Events(params RandomEvent[] list)
         {
-            var events = new GameObject("RandEventSystem").AddComponent<RandEventSystem>();
-            _made.Add(events.gameObject);
+            var go = new GameObject("RandEventSystem");
+            _made.Add(go);
+            go.SetActive(false);
+            var events = go.AddComponent<RandEventSystem>();
+            events.m_events.AddRange(list);
+            go.SetActive(true);
             return events;
         }
 
@@ -96,8 +100,8 @@ namespace QUAVETO.Tests
             try
             {
                 events.m_eventTimer = 100f;
-                events.UpdateRandomEvent(1f);
-                Assert.Equal(1f, events.m_eventTimer);
+                Host.World.Step();
+                Assert.Equal(Time.fixedDeltaTime, events.m_eventTimer);
                 Assert.True(ZoneSystem.instance.GetGlobalKey(NextRaidKey, out string value));
                 double day = EnvMan.instance.m_dayLengthSec * Game.m_eventRate, now = ZNet.instance.GetTimeSeconds();
                 Assert.InRange(double.Parse(value, CultureInfo.InvariantCulture),
@@ -110,18 +114,28 @@ namespace QUAVETO.Tests
         }
 
         [Fact]
+        public void OnceTheCheckIsDueTheServerBeginsAnEnabledRaid()
+        {
+            // The world's next raid check is due; bats is off by default.
+            ZoneSystem.instance.SetGlobalKey(NextRaidKey + " 0");
+            try
+            {
+                var events = Events(new RandomEvent { m_name = "bats", m_duration = 120f }, new RandomEvent { m_name = "quaveto_tests_trolls", m_duration = 120f });
+                Host.World.Step();
+                Assert.Equal("quaveto_tests_trolls", events.GetCurrentRandomEvent()?.m_name);
+            }
+            finally
+            {
+                ZoneSystem.instance.RemoveGlobalKey(NextRaidKey);
+            }
+        }
+
+        [Fact]
         public void RaidersCarryTheIdolTierOfTheirRaid()
         {
             var events = Events();
             events.m_activeEvent = new RandomEvent { m_name = "wolves" };
-            var holder = new GameObject("Prefabs");
-            _made.Add(holder);
-            holder.SetActive(false);
-            var wolf = new GameObject("Wolf");
-            wolf.transform.SetParent(holder.transform);
-            wolf.AddComponent<ZNetView>();
-            wolf.AddComponent<MonsterAI>();
-            wolf.AddComponent<Humanoid>();
+            var wolf = ZNetScene.instance.GetPrefab("Wolf");
             var before = new HashSet<Character>(Character.GetAllCharacters());
             var system = new GameObject("SpawnSystem").AddComponent<SpawnSystem>();
             _made.Add(system.gameObject);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -22,6 +23,31 @@ namespace QUAVETO.Tests
             "g3a3suffix", "g3a3balance", "g3a3gate", "g3a3bonecaller", "g3a3bossfight", "g3a3chief",
             "g3a3fort", "g3a3gem", "g3a3xp", "g3a3level", "g3a3packfit", "g3a3mountai"
         };
+
+        // An item of each part that registers items, then a piece, creature or effect of each part that makes one.
+        private static readonly string[] Items =
+        {
+            "QUAVETO_ClassSwordsman", "QUAVETO_CrossbowWood", "QUAVETO_CrossbowHeavy", "QUAVETO_BoltValkyrie", "QUAVETO_StaffNecromancy",
+            "QUAVETO_StaffDvergr", "QUAVETO_StaffHealing", "QUAVETO_StaffLaser", "QUAVETO_HelmetBloodMage", "QUAVETO_CrossbowVenom",
+            "QUAVETO_MageRobeSwamp", "QUAVETO_BeastChestPlains", "QUAVETO_GemVenom", "QUAVETO_NordicAle", "QUAVETO_FortHammer",
+            "QUAVETO_RoadHoe", "QUAVETO_LoxPack"
+        };
+        private static readonly string[] Prefabs =
+        {
+            "QUAVETO_FineWoodChest", "QUAVETO_FeederChest", "QUAVETO_FortHeart", "quaveto_road_paved", "JGQoL_RaspberryBush",
+            "QUAVETO_Bonecaller", "QUAVETO_CharredSwordsman", "QUAVETO_DvergrRogue", "QUAVETO_ChiefLog_projectile", "QUAVETO_ThorStrike",
+            "QUAVETO_vfx_ValkyrieShroud", "QUAVETO_FortAnchor"
+        };
+
+        [Fact]
+        public void TheStartFindsTheGamesPrefabsAndPutsEveryPartsContentIntoTheScene()
+        {
+            Assert.DoesNotMatch(new Regex("missing|not found|no creature|waiting for|cannot make|no look|could not|failed|not added",
+                RegexOptions.IgnoreCase), Started.Log);
+            Assert.Contains("QUAVETO 2.0.77 loaded.", Started.Log);
+            Assert.All(Items, name => Assert.Same(ObjectDB.instance.GetItemPrefab(name), ZNetScene.instance.GetPrefab(name)));
+            Assert.All(Items.Concat(Prefabs), name => Assert.NotNull(ZNetScene.instance.GetPrefab(name)));
+        }
 
         [Fact]
         public void EveryGroupedSectionIsInTheConfigFile()
@@ -55,13 +81,13 @@ namespace QUAVETO.Tests
             var types = typeof(Ability).Assembly.GetTypes()
                 .Where(t => (typeof(Ability).IsAssignableFrom(t) || typeof(PassiveAbility).IsAssignableFrom(t)) && !t.IsAbstract).ToList();
             Assert.NotEmpty(types);
-            Assert.Empty(types.Where(t => !listed.Contains(t)).Select(t => t.Name));
+            // RaiseDead and BeastSkin have no place on a bar or in a tree: they stand in no list.
+            Assert.Equal(new[] { "BeastSkin", "RaiseDead" }, types.Where(t => !listed.Contains(t)).Select(t => t.Name).OrderBy(n => n));
             Assert.Equal(new[] { "Swordsman", "Crossbowman", "Archer", "Mage", "Spearman", "Tank", "Priest", "Necromancer", "Beastmaster" },
                 Abilities.Classes.Select(c => c.Id));
             // Each ability knows its class and is bound in its section.
             Assert.All(Abilities.Classes.SelectMany(c => c.Pool), a => Assert.NotNull(a.Class));
-            Assert.NotNull(BeastSkin.Instance);
-            Assert.Contains(BeastSkin.Instance, Abilities.Classes.Single(c => c.Id == "Beastmaster").Pool);
+            Assert.Null(BeastSkin.Instance);
         }
 
         [Fact]

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace QUAVETO.Tests
 {
-    // [Summons]: the living cap of a staff's summons, by the owner's staff quality and MaxPerStaff.
+    // [Summons]: a necromancy staff's cast raises a summon; the living cap of its summons, by the owner's staff quality and MaxPerStaff.
     [Collection("mod")]
     public class SummonStaffTests : IDisposable
     {
@@ -20,23 +20,12 @@ namespace QUAVETO.Tests
             Started.Ensure();
             _name = Player.m_localPlayer.GetPlayerName();
             if (string.IsNullOrEmpty(_name)) Traverse.Create(Player.m_localPlayer).Field("m_playerName").SetValue("Tester");
-            // The owner holds a necromancy staff of quality 2, whose cast raises a charred swordsman that follows its caster.
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            _made.Add(holder);
-            var swordsman = new GameObject("QUAVETO_CharredSwordsman");
-            swordsman.transform.SetParent(holder.transform);
-            swordsman.AddComponent<ZNetView>();
-            swordsman.AddComponent<MonsterAI>();
-            swordsman.AddComponent<Humanoid>().m_tamed = true;
-            swordsman.AddComponent<Tameable>();
-            var spawner = new GameObject("QUAVETO_StaffNecromancy_spawn");
-            spawner.transform.SetParent(holder.transform);
-            var spawn = spawner.AddComponent<SpawnAbility>();
-            (spawn.m_spawnPrefab, spawn.m_commandOnSpawn, spawn.m_setMaxInstancesFromWeaponLevel) = (new[] { swordsman }, true, true);
-            _staff = TestWorld.Wield("$item_quaveto_necromancy", ItemDrop.ItemData.ItemType.TwoHandedWeapon, Skills.SkillType.BloodMagic);
-            _staff.m_quality = 2;
-            (_staff.m_shared.m_attack.m_attackType, _staff.m_shared.m_attack.m_attackProjectile) = (Attack.AttackType.Projectile, spawner);
+            // The owner takes up the mod's necromancy staff at quality 2.
+            var staff = ObjectDB.instance.GetItemPrefab(SummonStaff.NecroStaff).GetComponent<ItemDrop>();
+            _staff = staff.m_itemData.Clone();
+            (_staff.m_dropPrefab, _staff.m_quality) = (staff.gameObject, 2);
+            Player.m_localPlayer.GetInventory().AddItem(_staff);
+            Player.m_localPlayer.EquipItem(_staff);
         }
 
         public void Dispose()

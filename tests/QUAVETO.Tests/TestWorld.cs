@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
 using HarmonyLib;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace QUAVETO.Tests
@@ -68,9 +68,17 @@ namespace QUAVETO.Tests
             return () => skills.RaiseSkill(skill, before - skills.GetSkillLevel(skill));
         }
 
-        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame.
+        // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame:
+        // the scene's prefab of that name where there is one.
         public static Humanoid Creature(string name, Vector3 at = default, bool boss = false)
         {
+            var prefab = ZNetScene.instance.GetPrefab(name);
+            if (prefab != null)
+            {
+                var made = UnityEngine.Object.Instantiate(prefab, at, Quaternion.identity).GetComponent<Humanoid>();
+                Host.World.Step();
+                return made;
+            }
             var go = new GameObject(name);
             go.transform.position = at;
             go.AddComponent<ZNetView>();
@@ -98,9 +106,11 @@ namespace QUAVETO.Tests
             return eitr;
         }
 
-        // A monster of this name at this spot: a creature with the game's monster brain, started by a frame.
+        // A monster of this name at this spot: a creature with the game's monster brain (the scene's prefab of that name where there is
+        // one), started by a frame.
         public static Humanoid Monster(string name, Vector3 at)
         {
+            if (ZNetScene.instance.GetPrefab(name) != null) return Creature(name, at);
             var go = new GameObject(name);
             go.transform.position = at;
             go.AddComponent<ZNetView>();
@@ -192,24 +202,27 @@ namespace QUAVETO.Tests
             return amulet;
         }
 
-        // An item of the game, known to ObjectDB and ZNetScene: the one there, or one made and left there.
-        public static GameObject KnownItem(string name)
+        // The creature, given these items to drop, killed by a hit: the names of the items it drops where it falls, which go into
+        // made.
+        public static List<string> KillForDrops(Character creature, List<GameObject> made, params GameObject[] items)
         {
-            var item = ObjectDB.instance.GetItemPrefab(name);
-            if (item != null) return item;
-            item = new GameObject(name);
-            item.AddComponent<ItemDrop>();
-            ObjectDB.instance.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
-            return item;
+            var drops = creature.GetComponent<CharacterDrop>() ?? creature.gameObject.AddComponent<CharacterDrop>();
+            drops.m_drops = items.Select(item => new CharacterDrop.Drop { m_prefab = item }).ToList();
+            Host.World.Step();
+            var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            creature.Damage(new HitData { m_damage = { m_blunt = creature.GetHealth() + 1000f } });
+            var dropped = UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => !before.Contains(d)).Select(d => d.gameObject).ToList();
+            made.AddRange(dropped);
+            return dropped.Select(d => d.name.Replace("(Clone)", "")).ToList();
         }
 
-        // The player as this class with these talent ranks (node:rank) on top of the saved data: loaded, the class amulet worn and
-        // the worn class looked at (twice a second).
-        public static ItemDrop.ItemData Learn(Dictionary<string, string> data, string className, string ranks)
+        // The player as this class with these talent ranks (node:rank) on top of the saved data: loaded, the class amulet worn (with
+        // this much adrenaline) and the worn class looked at (twice a second).
+        public static ItemDrop.ItemData Learn(Dictionary<string, string> data, string className, string ranks, int adrenaline = 0)
         {
             Load(new Dictionary<string, string>(data) { ["quaveto_talents_" + className] = ranks });
             var amulet = Wear("$item_quaveto_class_" + className.ToLowerInvariant(), ItemDrop.ItemData.ItemType.Trinket);
+            if (adrenaline > 0) amulet.m_customData["quaveto_adrenaline"] = adrenaline.ToString();
             Host.World.Step(30);
             return amulet;
         }
@@ -227,28 +240,6 @@ namespace QUAVETO.Tests
             }
             Load(data);
             Host.World.Step(30);
-        }
-
-        // A prefab of the game, asleep under an inactive holder, known to the scene (an item to ObjectDB too); the undo forgets and
-        // destroys it.
-        public static GameObject Vanilla(List<Action> undo, string name, params Type[] components)
-        {
-            var holder = new GameObject("Prefabs");
-            holder.SetActive(false);
-            var prefab = new GameObject(name);
-            prefab.transform.SetParent(holder.transform);
-            foreach (var type in components) prefab.AddComponent(type);
-            if (prefab.GetComponent<ItemDrop>() != null) ObjectDB.instance.m_items.Add(prefab);
-            ZNetScene.instance.m_prefabs.Add(prefab);
-            undo.Add(() =>
-            {
-                ObjectDB.instance.m_items.Remove(prefab);
-                ZNetScene.instance.m_prefabs.Remove(prefab);
-                ZNetScene.instance.m_namedPrefabs.Remove(prefab.name.GetStableHashCode());
-                UnityEngine.Object.Destroy(prefab);
-                UnityEngine.Object.Destroy(holder);
-            });
-            return prefab;
         }
 
         // A rock of four pieces (an ore deposit, frozen remains) of this name at this spot, made whole, each piece dropping one of
@@ -280,6 +271,19 @@ namespace QUAVETO.Tests
             return rock;
         }
 
+        // The local player killed by a hit; the returned action brings him back to life with the health he had, as a respawn does.
+        public static Action PlayerDies()
+        {
+            var player = Player.m_localPlayer;
+            float health = player.GetHealth();
+            player.Damage(new HitData { m_damage = { m_blunt = health + 1000f } });
+            return () =>
+            {
+                typeof(Character).GetField("m_dead", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(player, false);
+                player.SetHealth(health);
+            };
+        }
+
         // A key pressed as a player presses it: down for one frame, then let go.
         public static void Press(KeyCode key)
         {
@@ -287,9 +291,5 @@ namespace QUAVETO.Tests
             Host.World.Step();
             Input.Release(key);
         }
-
-        // The game's prefabs are there: the mod's registrations that wait for them run.
-        public static void PrefabsAvailable() =>
-            typeof(PrefabManager).GetMethod("RaiseVanillaPrefabsAvailable", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
     }
 }
