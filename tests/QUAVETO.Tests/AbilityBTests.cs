@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 using Xunit;
 
 namespace QUAVETO.Tests
@@ -51,26 +49,10 @@ namespace QUAVETO.Tests
             return player.m_currentAttack;
         }
 
-        // The game's HUD, its build and ship parts hidden, with the guardian power slot whose icon the ability bar copies.
-        private void GameHud()
-        {
-            var hud = new GameObject("Hud").AddComponent<Hud>();
-            _undo.Add(() => UnityEngine.Object.Destroy(hud.gameObject));
-            hud.m_buildHud = new GameObject("BuildHud");
-            hud.m_shipHudRoot = new GameObject("ShipHud");
-            var power = new GameObject("GuardianPower", typeof(RectTransform));
-            new GameObject("Icon", typeof(RectTransform), typeof(Image)).transform.SetParent(power.transform, false);
-            foreach (var part in new[] { hud.m_buildHud, hud.m_shipHudRoot, power }) part.transform.SetParent(hud.transform, false);
-            hud.m_buildHud.SetActive(false);
-            hud.m_shipHudRoot.SetActive(false);
-            hud.m_gpRoot = (RectTransform)power.transform;
-        }
-
         [Fact]
         public void TheHudsUpdateShowsTheAbilityBarWhileTheAmuletIsWorn()
         {
             Set("Talents", "Enabled", false);
-            GameHud();
             var amulet = Wear("$item_quaveto_class_swordsman", ItemDrop.ItemData.ItemType.Utility);
             amulet.m_customData["quaveto_adrenaline"] = "50";
             Wear("$item_swordtest", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords);
