@@ -23,11 +23,9 @@ namespace QUAVETO.Tests
         {
             Set("ScalePercent", 150);
             Set("StaggerImmune", true);
-            var go = new GameObject("Greydwarf");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Greydwarf"));
             _made.Add(go);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            var creature = go.AddComponent<Humanoid>();
+            var creature = go.GetComponent<Humanoid>();
             creature.m_staggerDamageFactor = 0.4f;
             Host.World.Step();
             var zdo = go.GetComponent<ZNetView>().GetZDO();

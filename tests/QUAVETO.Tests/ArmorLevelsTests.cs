@@ -55,7 +55,7 @@ namespace QUAVETO.Tests
             var follows = TestWorld.Setting<bool>("Balance.Gear", "AmmoFollowsWeaponLevel");
             bool kept = follows.Value;
             var skill = TestWorld.SetSkill(Skills.SkillType.Bows, 100f);
-            var archer = new GameObject("Skeleton").AddComponent<Humanoid>();
+            var archer = TestWorld.Creature("Skeleton");
             follows.Value = true;
             try
             {

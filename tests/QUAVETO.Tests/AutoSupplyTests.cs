@@ -48,11 +48,9 @@ namespace QUAVETO.Tests
         // A chest a player built this far from the smelter, holding these items.
         private Inventory Chest(float metres, Container.PrivacySetting privacy, params (ItemDrop Item, int Stack)[] items)
         {
-            var go = Made(new GameObject("piece_chest_wood"));
-            go.transform.position = Far + new Vector3(metres, 0f, 0f);
-            go.AddComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 1L);
-            go.AddComponent<Piece>();
-            var chest = go.AddComponent<Container>();
+            var go = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), Far + new Vector3(metres, 0f, 0f), Quaternion.identity));
+            go.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 1L);
+            var chest = go.GetComponent<Container>();
             chest.m_privacy = privacy;
             foreach (var (item, stack) in items)
             {

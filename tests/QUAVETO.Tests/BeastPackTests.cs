@@ -28,14 +28,9 @@ namespace QUAVETO.Tests
         // A wolf tamed by the player, near it.
         private GameObject Wolf()
         {
-            var go = new GameObject("Wolf");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 3f), Quaternion.identity);
             _made.Add(go);
-            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 3f);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>().SetTamed(true);
-            go.AddComponent<Tameable>();
-            go.AddComponent<BeastTag>();
+            go.GetComponent<Humanoid>().SetTamed(true);
             go.GetComponent<ZNetView>().GetZDO().Set(BeastTaming.OwnerKey, Player.m_localPlayer.GetPlayerID());
             Host.World.Step();
             return go;

@@ -12,9 +12,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheSlowLastsItsTenthsAndSlowsByItsPercentUpToNinety()
         {
-            var go = new GameObject("Boar");
-            go.AddComponent<ZNetView>();
-            var creature = go.AddComponent<Humanoid>();
+            var creature = TestWorld.Creature("Boar");
+            var go = creature.gameObject;
             try
             {
                 var template = ScriptableObject.CreateInstance<BeastSlowEffect>();

@@ -22,13 +22,9 @@ namespace QUAVETO.Tests
 
         private Character Beast(string name)
         {
-            var go = new GameObject(name);
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name), Far, Quaternion.identity);
             _made.Add(go);
-            go.transform.position = Far;
-            go.AddComponent<ZNetView>();
-            go.AddComponent<MonsterAI>();
-            var beast = go.AddComponent<Humanoid>();
-            go.AddComponent<BeastTag>();
+            var beast = go.GetComponent<Humanoid>();
             Host.World.Step();
             beast.SetHealth(500f);
             return beast;
@@ -64,14 +60,11 @@ namespace QUAVETO.Tests
         public void TheFollowAllKeyCallsTheTamedBeastsAroundToFollow()
         {
             var player = Player.m_localPlayer;
-            var go = new GameObject("Wolf");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), player.transform.position + new Vector3(3f, 0f, 0f), Quaternion.identity);
             _made.Add(go);
-            go.transform.position = player.transform.position + new Vector3(3f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            var ai = go.AddComponent<MonsterAI>();
-            go.AddComponent<Humanoid>().SetTamed(true);
-            go.AddComponent<Tameable>().m_commandable = true;
-            go.AddComponent<BeastTag>();
+            var ai = go.GetComponent<MonsterAI>();
+            go.GetComponent<Humanoid>().SetTamed(true);
+            go.GetComponent<Tameable>().m_commandable = true;
             Host.World.Step();
 
             // The author's default key, H, taken at start.

@@ -25,9 +25,7 @@ namespace QUAVETO.Tests
             shared.m_damages.m_slash = 40f;
             shared.m_damagesPerLevel.m_slash = 10f;
             // A swamp-tier idol in its recipe.
-            var idol = new GameObject("Upgrader2Weapon").AddComponent<ItemDrop>();
-            idol.transform.SetParent(_sword.transform);
-            idol.m_itemData.m_shared.m_name = "QuavetoGateIdol";
+            var idol = ObjectDB.instance.GetItemPrefab("Upgrader2Weapon").GetComponent<ItemDrop>();
             // The idols an upgrade costs, so that only the gate can refuse it.
             Player.m_localPlayer.GetInventory().AddItem(idol.gameObject, 10);
             _recipe.m_item = item;
@@ -39,7 +37,7 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             _enabled.Value = false;
-            Player.m_localPlayer.GetInventory().RemoveItem("QuavetoGateIdol", 10);
+            Player.m_localPlayer.GetInventory().RemoveItem(_recipe.m_resources[0].m_resItem.m_itemData.m_shared.m_name, 10);
             ZoneSystem.instance.RemoveGlobalKey("quaveto_altar_trophyeikthyr");
             ZoneSystem.instance.RemoveGlobalKey("quaveto_altar_trophytheelder");
             ObjectDB.instance.m_recipes.Remove(_recipe);

@@ -12,14 +12,11 @@ namespace QUAVETO.Tests
     {
         private static readonly Vector3 Far = new Vector3(-4000f, 40f, 4000f);
         private readonly List<GameObject> _made = new List<GameObject>();
+        private readonly List<Action> _undo = new List<Action>();
 
         public BonfireTests() => Started.Ensure();
 
-        public void Dispose()
-        {
-            foreach (var go in _made) if (go != null) UnityEngine.Object.Destroy(go);
-            Host.World.Step();
-        }
+        public void Dispose() => TestWorld.UndoAndDestroy(_undo, _made);
 
         private Fireplace Fire(string name)
         {
@@ -32,14 +29,8 @@ namespace QUAVETO.Tests
             return fire;
         }
 
-        private SpawnSystem.SpawnData Spawn(Character.Faction faction)
-        {
-            var prefab = new GameObject("Greydwarf");
-            _made.Add(prefab);
-            prefab.SetActive(false);
-            prefab.AddComponent<Humanoid>().m_faction = faction;
-            return new SpawnSystem.SpawnData { m_prefab = prefab };
-        }
+        // A spawn of the scene's creature of this name.
+        private static SpawnSystem.SpawnData Spawn(string name) => new SpawnSystem.SpawnData { m_prefab = ZNetScene.instance.GetPrefab(name) };
 
         // The game's rain check wets the fire, then runs CheckWet.
         private static bool BurnsAfterRain(Fireplace fire)
@@ -62,12 +53,16 @@ namespace QUAVETO.Tests
             var fire = Fire("bonfire");
             var system = new GameObject("SpawnSystem").AddComponent<SpawnSystem>();
             _made.Add(system.gameObject);
-            // A faction of the world's monsters (the stand-in names only the three the mod asks for).
-            var hostile = Spawn((Character.Faction)5);
+            // A faction of the world's monsters (the stand-in names only the three the mod asks for), put back after.
+            var greydwarf = ZNetScene.instance.GetPrefab("Greydwarf").GetComponent<Character>();
+            var kept = greydwarf.m_faction;
+            greydwarf.m_faction = (Character.Faction)5;
+            _undo.Add(() => greydwarf.m_faction = kept);
+            var hostile = Spawn("Greydwarf");
             Vector3 near = Far + new Vector3(30f, 0f, 0f), away = Far + new Vector3(80f, 0f, 0f);
             Assert.False(system.IsSpawnPointGood(hostile, ref near));
             Assert.True(system.IsSpawnPointGood(hostile, ref away));
-            Assert.True(system.IsSpawnPointGood(Spawn(Character.Faction.AnimalsVeg), ref near));
+            Assert.True(system.IsSpawnPointGood(Spawn("Boar"), ref near));
             fire.m_infiniteFuel = false;
             Assert.True(system.IsSpawnPointGood(hostile, ref near));
         }

@@ -13,10 +13,8 @@ namespace QUAVETO.Tests
         public BossAbilitiesTests()
         {
             Started.Ensure();
-            _go = new GameObject("Skeleton");
-            _go.AddComponent<ZNetView>();
-            _go.AddComponent<Humanoid>().m_health = 200f;
-            Host.World.Step();
+            _go = TestWorld.Creature("Skeleton").gameObject;
+            _go.GetComponent<Humanoid>().m_health = 200f;
         }
 
         public void Dispose() => UnityEngine.Object.Destroy(_go);

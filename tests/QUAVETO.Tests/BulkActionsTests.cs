@@ -48,8 +48,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void HoldingTheBulkKeyFillsTheSmelterWithAllTheOreItHasRoomFor()
         {
-            var ore = Made(new GameObject("CopperOre")).AddComponent<ItemDrop>();
-            ore.m_itemData.m_shared.m_name = "$item_copperore";
+            var ore = ObjectDB.instance.GetItemPrefab("CopperOre").GetComponent<ItemDrop>();
             var go = Made(new GameObject("smelter"));
             go.AddComponent<ZNetView>();
             var smelter = go.AddComponent<Smelter>();
@@ -74,8 +73,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void HoldingTheBulkKeyFillsTheFuelUpToTheSmeltersRoom()
         {
-            var coal = Made(new GameObject("Coal")).AddComponent<ItemDrop>();
-            coal.m_itemData.m_shared.m_name = "$item_coal";
+            var coal = ObjectDB.instance.GetItemPrefab("Coal").GetComponent<ItemDrop>();
             var go = Made(new GameObject("smelter"));
             go.AddComponent<ZNetView>();
             var smelter = go.AddComponent<Smelter>();

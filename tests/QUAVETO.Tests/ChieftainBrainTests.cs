@@ -13,8 +13,9 @@ namespace QUAVETO.Tests
         public ChieftainBrainTests()
         {
             Started.Ensure();
-            // A chieftain as the board spawns him: his kind and his kept health in his data before he starts.
-            _go = new GameObject("Troll");
+            // A chieftain as the board spawns him: his kind and his kept health in his data before he starts (a body of its own
+            // name: the scene's troll would start before its data is in).
+            _go = new GameObject("QuavetoTestChief");
             _go.transform.position = new Vector3(-300f, 40f, 7700f);
             var zdo = _go.AddComponent<ZNetView>().GetZDO();
             zdo.Set(Chieftains.ZdoKind, "BlackForest");

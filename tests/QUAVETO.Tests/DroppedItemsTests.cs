@@ -22,11 +22,10 @@ namespace QUAVETO.Tests
         // An item dropped this many seconds ago.
         private ItemDrop Dropped(float age, bool piece = false)
         {
-            var go = new GameObject("Wood");
+            var go = UnityEngine.Object.Instantiate(ObjectDB.instance.GetItemPrefab("Wood"));
             _made.Add(go);
-            go.AddComponent<ZNetView>();
             if (piece) go.AddComponent<Piece>();
-            var item = go.AddComponent<ItemDrop>();
+            var item = go.GetComponent<ItemDrop>();
             Traverse.Create(item).Field("m_spawnTime").SetValue(Time.time - age);
             return item;
         }

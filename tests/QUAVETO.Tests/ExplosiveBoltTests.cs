@@ -15,11 +15,7 @@ namespace QUAVETO.Tests
         public ExplosiveBoltTests()
         {
             Started.Ensure();
-            _go = new GameObject("Boar");
-            _go.transform.position = new Vector3(-7500f, 40f, 0f);
-            _go.AddComponent<ZNetView>();
-            _go.AddComponent<Humanoid>();
-            Host.World.Step();
+            _go = TestWorld.Creature("Boar", new Vector3(-7500f, 40f, 0f)).gameObject;
         }
 
         public void Dispose() => UnityEngine.Object.Destroy(_go);

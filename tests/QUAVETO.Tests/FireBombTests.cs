@@ -8,7 +8,7 @@ namespace QUAVETO.Tests
     [Collection("mod")]
     public class FireBombTests : IDisposable
     {
-        private readonly GameObject _go = new GameObject("Greydwarf");
+        private GameObject _go;
 
         public FireBombTests() => Started.Ensure();
 
@@ -34,8 +34,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void TheGrenadesFireBurnsForItsSecondsAndOtherFireAsTheGameSays()
         {
-            _go.AddComponent<ZNetView>();
-            var target = _go.AddComponent<Humanoid>();
+            var target = TestWorld.Creature("Greydwarf");
+            _go = target.gameObject;
             var seconds = TestWorld.Setting<float>("Abilities.Crossbowman", "FireBombBurnSeconds");
             float kept = seconds.Value;
             seconds.Value = 7f;

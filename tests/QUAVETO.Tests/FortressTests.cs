@@ -67,7 +67,8 @@ namespace QUAVETO.Tests
             try
             {
                 // The warden's object comes with its mark already in its ZDO.
-                var go = new GameObject("Skeleton");
+                // A body of its own name: the scene's skeleton would start before its mark is in.
+                var go = new GameObject("QuavetoTestWarden");
                 _made.Add(go);
                 go.AddComponent<ZNetView>().GetZDO().Set(Fortress.ZdoBoss, 1);
                 var warden = go.AddComponent<Humanoid>();

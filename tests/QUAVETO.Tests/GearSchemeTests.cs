@@ -24,8 +24,7 @@ namespace QUAVETO.Tests
         // A crafted sword whose recipe costs an idol of the Black Forest.
         private ItemDrop.ItemData Sword()
         {
-            var idol = new GameObject("Upgrader1Weapon");
-            _made.Add(idol);
+            var idol = ObjectDB.instance.GetItemPrefab("Upgrader1Weapon");
             var go = new GameObject("QuavetoTestSchemeSword");
             _made.Add(go);
             var item = go.AddComponent<ItemDrop>();
@@ -36,7 +35,7 @@ namespace QUAVETO.Tests
             shared.m_damages.m_slash = 40f;
             var recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.m_item = item;
-            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = idol.AddComponent<ItemDrop>() } };
+            recipe.m_resources = new[] { new Piece.Requirement { m_resItem = idol.GetComponent<ItemDrop>() } };
             ObjectDB.instance.m_recipes.Add(recipe);
             _recipes.Add(recipe);
             return item.m_itemData;

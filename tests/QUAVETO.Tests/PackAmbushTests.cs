@@ -33,21 +33,16 @@ namespace QUAVETO.Tests
             return go;
         }
 
-        // A lox 5 m away wearing its pack saddle, with this much in its crates.
+        // The scene's lox 5 m away wearing its pack saddle, with this much in its crates.
         private void LoadedLox(float weight)
         {
-            var lox = Made(new GameObject("Lox"));
-            lox.transform.position = Me + new Vector3(0f, 0f, 5f);
-            var pack = new GameObject("QUAVETO_Pack");
-            pack.transform.SetParent(lox.transform);
-            pack.SetActive(false);
-            var crate = new GameObject("Crate").AddComponent<Container>();
-            crate.transform.SetParent(pack.transform);
-            lox.AddComponent<ZNetView>().GetZDO().Set("quaveto_pack", true);
-            lox.AddComponent<Humanoid>();
-            lox.AddComponent<LoxPackHolder>();
+            var lox = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"), Me + new Vector3(0f, 0f, 5f), Quaternion.identity));
+            lox.GetComponent<ZNetView>().GetZDO().Set("quaveto_pack", true);
             // The holder goes first, while it still knows its beast, so the beast is not left listed.
             _undo.Add(() => UnityEngine.Object.Destroy(lox.GetComponent<LoxPackHolder>()));
+            // The worn pack shows its crates as the lox starts.
+            Host.World.Step();
+            var crate = lox.GetComponentInChildren<Container>();
             var load = new ItemDrop.ItemData { m_stack = 1 };
             load.m_shared.m_weight = weight;
             crate.GetInventory().AddItem(load);

@@ -41,11 +41,9 @@ namespace QUAVETO.Tests
             Assert.False(howl.Activate(me));
             Assert.False(me.GetSEMan().HaveStatusEffect(Hash));
 
-            var go = new GameObject("Wolf");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Wolf"), me.transform.position + new Vector3(4f, 0f, 0f), Quaternion.identity);
             _made.Add(go);
-            go.transform.position = me.transform.position + new Vector3(4f, 0f, 0f);
-            go.AddComponent<ZNetView>();
-            var wolf = go.AddComponent<Humanoid>();
+            var wolf = go.GetComponent<Humanoid>();
             wolf.SetTamed(true);
             ConfigEntry<float> beasts = Setting("HowlDamagePercent"), allies = Setting("HowlAllyDamagePercent");
             var kept = (beasts.Value, allies.Value);

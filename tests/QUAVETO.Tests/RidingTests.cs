@@ -15,9 +15,7 @@ namespace QUAVETO.Tests
         public RidingTests()
         {
             Started.Ensure();
-            _beast = new GameObject("Lox");
-            _beast.AddComponent<MonsterAI>();
-            _beast.AddComponent<Humanoid>();
+            _beast = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Lox"));
             _saddle = new GameObject("Saddle").AddComponent<Sadle>();
             _saddle.transform.SetParent(_beast.transform);
             _saddle.m_user = 1L;

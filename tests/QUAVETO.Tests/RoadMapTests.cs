@@ -19,8 +19,7 @@ namespace QUAVETO.Tests
             Started.Ensure();
             _key = "QUAVETO_RoadCells_" + ZNet.instance.GetWorldName();
             Player.m_localPlayer.m_customData.TryGetValue(_key, out _saved);
-            _road = new GameObject("paved_road_v2");
-            _road.AddComponent<Piece>();
+            _road = ZNetScene.instance.GetPrefab("paved_road_v2");
             _wall = new GameObject("stone_wall_1x1");
             _wall.AddComponent<Piece>();
         }

@@ -15,9 +15,8 @@ namespace QUAVETO.Tests
         public SailingTests()
         {
             Started.Ensure();
-            var go = new GameObject("Karve");
-            go.AddComponent<ZNetView>();
-            _ship = go.AddComponent<Ship>();
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Karve"));
+            _ship = go.GetComponent<Ship>();
             var rudder = new GameObject("Rudder").AddComponent<ShipControlls>();
             rudder.transform.SetParent(go.transform);
             _ship.m_shipControlls = rudder;

@@ -54,12 +54,10 @@ namespace QUAVETO.Tests
             _recipe.m_resources = new[] { new Piece.Requirement { m_resItem = _iron.GetComponent<ItemDrop>(), m_amount = 20, m_amountPerLevel = 0 } };
             ObjectDB.instance.m_recipes.Add(_recipe);
 
-            var go = new GameObject("incinerator");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("incinerator"));
             _made.Add(go);
-            go.AddComponent<ZNetView>();
-            var container = go.AddComponent<Container>();
-            var obliterator = go.AddComponent<Incinerator>();
-            obliterator.m_container = container;
+            var obliterator = go.GetComponent<Incinerator>();
+            var container = obliterator.m_container;
             var item = helmet.m_itemData.Clone();
             item.m_stack = 1;
             container.GetInventory().AddItem(item);

@@ -50,11 +50,10 @@ namespace QUAVETO.Tests
         {
             var creature = TestWorld.Creature("Greydwarf");
             Plugin.SetRolledLevel(creature, 6);
-            var resin = new GameObject("Resin");
-            resin.AddComponent<ItemDrop>();
+            var resin = ObjectDB.instance.GetItemPrefab("Resin");
             var trophy = new GameObject("TrophyGreydwarf");
             trophy.AddComponent<ItemDrop>();
-            var made = new List<GameObject> { creature.gameObject, resin, trophy };
+            var made = new List<GameObject> { creature.gameObject, trophy };
             try
             {
                 var drops = TestWorld.KillForDrops(creature, made, resin, trophy);

@@ -49,12 +49,10 @@ namespace QUAVETO.Tests
         {
             var coal = Item("QuavetoTestCoal");
             var ore = Item("QuavetoTestOre");
-            var chestGo = Made(new GameObject("piece_chest_wood"));
-            chestGo.transform.position = Far;
-            var chestView = chestGo.AddComponent<ZNetView>();
+            var chestGo = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), Far, Quaternion.identity));
+            var chestView = chestGo.GetComponent<ZNetView>();
             chestView.GetZDO().Set(ZDOVars.s_creator, 1L);
-            chestGo.AddComponent<Piece>();
-            var chest = chestGo.AddComponent<Container>().GetInventory();
+            var chest = chestGo.GetComponent<Container>().GetInventory();
             var smelterGo = Made(new GameObject("smelter"));
             smelterGo.transform.position = Far + Vector3.right * 3f;
             var smelterView = smelterGo.AddComponent<ZNetView>();
