@@ -143,6 +143,8 @@ public class Attack
             if (projectile != null) projectile.Setup(m_character, dir * speed, -1f, hit, m_weapon, m_ammoItem);
             SpawnAbility spawner = shot.GetComponent<SpawnAbility>();
             if (spawner != null) spawner.Setup(m_character, dir * speed, -1f, hit, m_weapon, m_ammoItem);
+            Aoe area = shot.GetComponent<Aoe>();
+            if (area != null) area.Setup(m_character, dir * speed, -1f, hit, m_weapon, m_ammoItem);
         }
     }
 

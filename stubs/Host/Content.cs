@@ -333,6 +333,8 @@ namespace Host
             }
             // A bow or a crossbow shoots; a player's, the arrows or bolts worn with it.
             if (row.Kind == Bow || row.Kind == Crossbow) shared.m_attack.m_attackType = Attack.AttackType.Projectile;
+            // A staff casts as a projectile attack, whatever it fires.
+            if (row.Kind == FireStaff || row.Kind == BloodStaff || row.Kind == HealStaff) shared.m_attack.m_attackType = Attack.AttackType.Projectile;
             if ((row.Kind == Bow && !row.Name.StartsWith("skeleton")) || row.Name.StartsWith("Arrow")) shared.m_ammoType = "$ammo_arrows";
             if (row.Kind == Crossbow || row.Name.StartsWith("Bolt")) shared.m_ammoType = "$ammo_bolts";
             if (row.Kind == Ammo)

@@ -50,17 +50,23 @@ namespace QUAVETO.Tests
             foreach (var (key, value) in new[] { ("Heal", 50f), ("HealPerLevel", 25f), ("HealSeconds", 10f) })
                 _undo.Add(TestWorld.Set("HealerStaff", key, value));
             var player = Player.m_localPlayer;
-            var ally = TestWorld.Creature("QuavetoTestAlly", new Vector3(5300f, 40f, -2700f));
+            var ally = TestWorld.Creature("QuavetoTestAlly", player.transform.position + new Vector3(2f, 0f, 0f));
             _made.Add(ally.gameObject);
             ally.m_faction = Character.Faction.Players;
             ally.SetTamed(true);
             ally.SetMaxHealth(300f);
             ally.SetHealth(50f);
             int heal = "SE_QUAVETO_StaffHeal".GetStableHashCode();
-            // The staff's circle reaches the ally: its hit carries the heal, at the level of a staff of quality 3 (100 health).
-            var hit = new HitData { m_statusEffectHash = heal, m_itemLevel = 3 };
-            hit.SetAttacker(player);
-            ally.Damage(hit);
+            // The player casts the staff at quality 3 (a heal of 100); its circle reaches the ally standing near.
+            var prefab = ObjectDB.instance.GetItemPrefab("QUAVETO_StaffHealing").GetComponent<ItemDrop>();
+            var staff = prefab.m_itemData.Clone();
+            (staff.m_dropPrefab, staff.m_quality) = (prefab.gameObject, 3);
+            player.GetInventory().AddItem(staff);
+            player.EquipItem(staff);
+            _undo.Add(() => player.GetSEMan().RemoveStatusEffect(heal));
+            _undo.Add(() => TestWorld.StopAndPutAway(new[] { staff }));
+            Assert.True(player.StartAttack(null, false));
+            for (int i = 0; i < 100 && !ally.GetSEMan().HaveStatusEffect(heal); i++) Host.World.Step();
             Assert.True(ally.GetSEMan().HaveStatusEffect(heal));
             // The dvergr healer's effect heals every 5 s: two ticks of 50 over the 10 s.
             Host.World.Step(240);
