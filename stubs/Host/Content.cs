@@ -411,6 +411,7 @@ namespace Host
                     stone.m_itemStand.m_supportedItems.Add(made[row.Of].GetComponent<ItemDrop>());
                     break;
                 case Bush:
+                    go.AddComponent<BoxCollider>();
                     go.AddComponent<Pickable>().m_itemPrefab = made[row.Of];
                     break;
                 case LootChest: case Crate:

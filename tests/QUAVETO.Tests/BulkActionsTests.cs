@@ -105,11 +105,8 @@ namespace QUAVETO.Tests
         // A bush of this kind standing at this spot, far from the player.
         private Pickable Bush(string kind, float east)
         {
-            var go = Made(new GameObject(kind));
-            go.transform.position = new Vector3(-5000f + east, 40f, 5000f);
-            go.AddComponent<ZNetView>();
-            go.AddComponent<BoxCollider>();
-            return go.AddComponent<Pickable>();
+            var go = Made(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(kind), new Vector3(-5000f + east, 40f, 5000f), Quaternion.identity));
+            return go.GetComponent<Pickable>();
         }
 
         private static bool Picked(Pickable bush) => bush.GetComponent<ZNetView>().GetZDO().GetBool(ZDOVars.s_picked);
@@ -133,6 +130,7 @@ namespace QUAVETO.Tests
             {
                 Input.Release(key);
             }
+            Player.m_localPlayer.GetInventory().RemoveItem(used.m_itemPrefab.GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 10);
             Assert.True(Picked(used));
             Assert.True(Picked(near));
             Assert.False(Picked(other));
