@@ -66,12 +66,49 @@ public class InventoryGui : MonoBehaviour
 
     public bool InCraftTab() => m_craftTabChosen;
 
-    public void UpdateCraftingPanel(bool focus = false)
+    // The window opens on the container given (or none), with the list of the player's station.
+    public void Show(Container container, int activeGroup = 1)
     {
+        m_currentContainer = container;
+        m_open = true;
+        UpdateCraftingPanel();
     }
 
+    public void Hide()
+    {
+        m_open = false;
+        m_currentContainer = null;
+    }
+
+    // The list of what the player makes where they stand: the enabled recipes of their station, or of none.
+    public void UpdateCraftingPanel(bool focus = false)
+    {
+        Player player = Player.m_localPlayer;
+        if (!m_open || player == null) return;
+        CraftingStation station = player.GetCurrentCraftingStation();
+        UpdateRecipeList(ObjectDB.instance.m_recipes.FindAll(recipe => recipe != null && recipe.m_enabled && recipe.m_item != null
+            && (recipe.m_craftingStation == null || (station != null && recipe.m_craftingStation.m_name == station.m_name))));
+    }
+
+    // The rows made anew: on the craft tab one a recipe, on the upgrade tab one a carried item below its top level that a recipe makes.
     public void UpdateRecipeList(List<Recipe> recipes)
     {
+        Player player = Player.m_localPlayer;
+        foreach (RecipeDataPair pair in m_availableRecipes) Destroy(pair.InterfaceElement);
+        m_availableRecipes.Clear();
+        foreach (Recipe recipe in recipes)
+        {
+            if (m_craftTabChosen)
+            {
+                AddRecipeToList(player, recipe, null, player.HaveRequirements(recipe, false, 1));
+                continue;
+            }
+            foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
+            {
+                if (item.m_shared.m_name == recipe.m_item.m_itemData.m_shared.m_name && item.m_quality < item.m_shared.m_maxQuality)
+                    AddRecipeToList(player, recipe, item, player.HaveRequirements(recipe, false, item.m_quality + 1));
+            }
+        }
     }
 
     // A row of the list, under its root and one row below the last, with the item's name.

@@ -99,11 +99,11 @@ namespace QUAVETO.Tests
             var made = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>();
             _recipe.m_item = made;
             _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(made.m_itemData.m_shared.m_name, 1));
+            ObjectDB.instance.m_recipes.Add(_recipe);
             var gui = InventoryGui.instance;
-            gui.m_open = true;
-            _undo.Add(() => { gui.m_open = false; gui.m_availableRecipes.Clear(); });
-            gui.AddRecipeToList(Player.m_localPlayer, _recipe, null, true);
-            gui.SetRecipe(gui.m_availableRecipes.Count - 1, false);
+            _undo.Add(() => { ObjectDB.instance.m_recipes.Remove(_recipe); gui.Hide(); gui.m_availableRecipes.Clear(); });
+            gui.Show(null);
+            gui.SetRecipe(gui.m_availableRecipes.FindIndex(row => row.Recipe == _recipe), false);
             gui.OnCraftPressed();
             Host.World.Step();
             Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));

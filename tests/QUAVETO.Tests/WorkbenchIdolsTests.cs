@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -24,8 +25,8 @@ namespace QUAVETO.Tests
         public void Dispose()
         {
             _me.SetCraftingStation(null);
+            InventoryGui.instance.Hide();
             InventoryGui.instance.m_craftTabChosen = true;
-            InventoryGui.instance.m_open = false;
             InventoryGui.instance.m_availableRecipes.Clear();
             _me.GetInventory().RemoveItem("QuavetoClub", 5);
             _me.GetInventory().RemoveItem(Idol().m_itemData.m_shared.m_name, 5);
@@ -44,7 +45,7 @@ namespace QUAVETO.Tests
         }
 
         // The Meadows club of the game (refined with the wooden battle idol) and its recipe; the workbench the player stands at and
-        // the crafting window on its upgrade tab.
+        // the upgrade tab chosen, for the window to open on.
         private (ItemDrop Club, InventoryGui Gui) AtTheBench()
         {
             var club = new GameObject("QuavetoClub").AddComponent<ItemDrop>();
@@ -66,18 +67,24 @@ namespace QUAVETO.Tests
             return (club, gui);
         }
 
+        // The row of the list whose name says it is the idol's.
+        private static int IdolRow(InventoryGui gui) =>
+            gui.m_availableRecipes.FindIndex(row => row.InterfaceElement.transform.Find("name").GetComponent<TMP_Text>().text.EndsWith("(idol)"));
+
         [Fact]
         public void ACarriedMeadowsClubGetsAnIdolEntryOnlyWithTheIdolCarried()
         {
             var (club, gui) = AtTheBench();
             _me.GetInventory().AddItem(club.gameObject, 1);
 
-            gui.UpdateRecipeList(new List<Recipe> { _recipe });
-            Assert.Empty(gui.m_availableRecipes);
+            gui.Show(null);
+            Assert.Equal(-1, IdolRow(gui));
+            Assert.Single(gui.m_availableRecipes, row => row.Recipe == _recipe);
+            gui.Hide();
             _me.GetInventory().AddItem(Idol().gameObject, 3);
-            gui.UpdateRecipeList(new List<Recipe> { _recipe });
-            var entry = Assert.Single(gui.m_availableRecipes);
-            Assert.Equal(("QuavetoClub", _recipe), (entry.ItemData.m_shared.m_name, entry.Recipe));
+            gui.Show(null);
+            var entry = gui.m_availableRecipes[IdolRow(gui)];
+            Assert.Equal(("QuavetoClub", _recipe, 2), (entry.ItemData.m_shared.m_name, entry.Recipe, gui.m_availableRecipes.FindAll(row => row.Recipe == _recipe).Count));
             Assert.False(_me.GetCurrentCraftingStation().m_upgrader);
         }
 
@@ -94,10 +101,9 @@ namespace QUAVETO.Tests
             var inventory = _me.GetInventory();
             inventory.AddItem(carried);
             inventory.AddItem(Idol().gameObject, 3);
-            gui.m_open = true;
-            gui.UpdateRecipeList(new List<Recipe> { _recipe });
+            gui.Show(null);
 
-            gui.SetRecipe(0, false);
+            gui.SetRecipe(IdolRow(gui), false);
             gui.OnCraftPressed();
             Host.World.Step();
             // Level 3 was made for two idols, then rolled down to 1.
