@@ -23,13 +23,19 @@ namespace QUAVETO.Tests
         public void AFixedMaxHealthInTheCreaturesDataWinsOverEveryFactor()
         {
             var creature = _go.GetComponent<Humanoid>();
-            var zdo = _go.GetComponent<ZNetView>().GetZDO();
             Plugin.SetRolledLevel(creature, 6);
-            creature.SetupMaxHealth();
             Assert.NotEqual(350f, creature.GetMaxHealth());
-            zdo.Set(BossAbilities.ZdoFixedHealth, 350f);
-            creature.SetupMaxHealth();
-            Assert.Equal(350f, creature.GetMaxHealth());
+            // A summon loaded with its fixed health in its data, its stars set the same.
+            var summon = TestWorld.Born("QuavetoTestSummon", zdo => zdo.Set(BossAbilities.ZdoFixedHealth, 350f));
+            try
+            {
+                Plugin.SetRolledLevel(summon, 6);
+                Assert.Equal(350f, summon.GetMaxHealth());
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(summon.gameObject);
+            }
         }
     }
 }

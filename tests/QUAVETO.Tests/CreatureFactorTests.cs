@@ -9,31 +9,46 @@ namespace QUAVETO.Tests
 {
     // Every feature's health and damage factor reaches a creature's max health and its swings.
     [Collection("mod")]
-    public class CreatureFactorTests
+    public class CreatureFactorTests : IDisposable
     {
-        public CreatureFactorTests() => Started.Ensure();
+        // The stars are left to the game, so that two creatures of a kind start alike.
+        private readonly IDisposable _stars;
+
+        public CreatureFactorTests()
+        {
+            Started.Ensure();
+            _stars = TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Vanilla);
+        }
+
+        public void Dispose() => _stars.Dispose();
 
         private static ZDO Zdo(Character creature) => creature.GetComponent<ZNetView>().GetZDO();
 
-        // The game sets up the creature's max health and starts one of its swings.
+        // The max health the creature started with and the damage of one of its swings; then it goes.
         private static (float Health, float Damage) Numbers(Humanoid creature)
         {
-            creature.SetupMaxHealth();
-            var attack = new Attack();
-            Assert.True(attack.Start(creature, new ItemDrop.ItemData(), 0f));
-            return (creature.GetMaxHealth(), attack.m_damageMultiplier);
+            try
+            {
+                var attack = new Attack();
+                Assert.True(attack.Start(creature, new ItemDrop.ItemData(), 0f));
+                return (creature.GetMaxHealth(), attack.m_damageMultiplier);
+            }
+            finally
+            {
+                Gone(creature);
+            }
         }
 
-        // How much the creature's health and damage grow when the settings go from one value to the other.
-        private static (float Health, float Damage) Ratio(Humanoid creature, params (ConfigEntryBase Entry, object From, object To)[] settings)
+        // How much a creature's health and damage grow when the settings go from one value to the other: one spawned under each.
+        private static (float Health, float Damage) Ratio(Func<Humanoid> spawn, params (ConfigEntryBase Entry, object From, object To)[] settings)
         {
             var kept = settings.Select(s => s.Entry.BoxedValue).ToArray();
             try
             {
                 foreach (var s in settings) s.Entry.BoxedValue = s.From;
-                var before = Numbers(creature);
+                var before = Numbers(spawn());
                 foreach (var s in settings) s.Entry.BoxedValue = s.To;
-                var after = Numbers(creature);
+                var after = Numbers(spawn());
                 return (after.Health / before.Health, after.Damage / before.Damage);
             }
             finally
@@ -42,11 +57,11 @@ namespace QUAVETO.Tests
             }
         }
 
-        private static (float Health, float Damage) Ratio(Humanoid creature, Action change)
+        private static (float Health, float Damage) Ratio(Func<Humanoid> spawn, Action change)
         {
-            var before = Numbers(creature);
+            var before = Numbers(spawn());
             change();
-            var after = Numbers(creature);
+            var after = Numbers(spawn());
             return (after.Health / before.Health, after.Damage / before.Damage);
         }
 
@@ -58,37 +73,19 @@ namespace QUAVETO.Tests
         [Fact]
         public void FortressWardensTakeTheirHealthAndDamagePercent()
         {
-            var creature = TestWorld.Creature("Skeleton");
-            try
-            {
-                Zdo(creature).Set(Fortress.ZdoBoss, 1);
-                var (health, damage) = Ratio(creature, (TestWorld.Entry("Fortress", "MiniBossHealthPercent"), 100f, 300f),
-                    (TestWorld.Entry("Fortress", "MiniBossDamagePercent"), 100f, 200f));
-                Assert.Equal(3f, health, 3);
-                Assert.Equal(2f, damage, 3);
-            }
-            finally
-            {
-                Gone(creature);
-            }
+            var (health, damage) = Ratio(() => TestWorld.Born("QuavetoTestWarden", zdo => zdo.Set(Fortress.ZdoBoss, 1)),
+                (TestWorld.Entry("Fortress", "MiniBossHealthPercent"), 100f, 300f), (TestWorld.Entry("Fortress", "MiniBossDamagePercent"), 100f, 200f));
+            Assert.Equal(3f, health, 3);
+            Assert.Equal(2f, damage, 3);
         }
 
         [Fact]
         public void CreaturesTakeTheirHomeBiomesHealthAndDamage()
         {
-            var creature = TestWorld.Creature("Draugr");
-            try
-            {
-                Zdo(creature).Set(BiomeSettings.ZdoBiome, (int)Heightmap.Biome.Swamp);
-                var (health, damage) = Ratio(creature, (TestWorld.Entry("Biomes.Swamp", "HealthPercent"), 100, 200),
-                    (TestWorld.Entry("Biomes.Swamp", "DamagePercent"), 100, 150));
-                Assert.Equal(2f, health, 3);
-                Assert.Equal(1.5f, damage, 3);
-            }
-            finally
-            {
-                Gone(creature);
-            }
+            var (health, damage) = Ratio(() => TestWorld.Born("Draugr", zdo => zdo.Set(BiomeSettings.ZdoBiome, (int)Heightmap.Biome.Swamp)),
+                (TestWorld.Entry("Biomes.Swamp", "HealthPercent"), 100, 200), (TestWorld.Entry("Biomes.Swamp", "DamagePercent"), 100, 150));
+            Assert.Equal(2f, health, 3);
+            Assert.Equal(1.5f, damage, 3);
         }
 
         [Fact]
@@ -122,7 +119,6 @@ namespace QUAVETO.Tests
         [Fact]
         public void ASecondPlayerOnlineRaisesCreatureHealthAndDamage()
         {
-            var creature = TestWorld.Creature("Greydwarf");
             var friend = new ZNetPeer { m_uid = 2L, m_playerName = "QuavetoTestFriend" };
             var undo = new List<Action>
             {
@@ -131,8 +127,9 @@ namespace QUAVETO.Tests
             };
             try
             {
-                // Alone the creature is as it is; once a friend has joined, each of the two players adds 100% health and 50% damage.
-                var (health, damage) = Ratio(creature, () => ZNet.instance.GetPeers().Add(friend));
+                // Alone a creature is as it is; once a friend has joined, each of the two players adds 100% health and 50% damage (a
+                // body of its own: the scene's greydwarfs are born with affixes at random).
+                var (health, damage) = Ratio(() => TestWorld.Creature("QuavetoTestGreydwarf"), () => ZNet.instance.GetPeers().Add(friend));
                 Assert.Equal(3f, health, 3);
                 Assert.Equal(2f, damage, 3);
             }
@@ -140,44 +137,33 @@ namespace QUAVETO.Tests
             {
                 ZNet.instance.Disconnect(friend);
                 TestWorld.Undo(undo);
-                Gone(creature);
             }
         }
 
         [Fact]
         public void BossesTakeTheirOwnSectionsHealthAndDamage()
         {
-            var boss = TestWorld.Creature("Eikthyr");
-            try
-            {
-                var (health, damage) = Ratio(boss, (TestWorld.Entry("Bosses.Eikthyr", "HealthPercent"), 100, 400),
-                    (TestWorld.Entry("Bosses.Eikthyr", "DamagePercent"), 100, 250));
-                Assert.Equal(4f, health, 3);
-                Assert.Equal(2.5f, damage, 3);
-            }
-            finally
-            {
-                Gone(boss);
-            }
+            var (health, damage) = Ratio(() => TestWorld.Creature("Eikthyr"), (TestWorld.Entry("Bosses.Eikthyr", "HealthPercent"), 100, 400),
+                (TestWorld.Entry("Bosses.Eikthyr", "DamagePercent"), 100, 250));
+            Assert.Equal(4f, health, 3);
+            Assert.Equal(2.5f, damage, 3);
         }
 
         [Fact]
         public void DefeatedBossesGrowTheWorldsCreatures()
         {
             ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
-            var creature = TestWorld.Creature("Greydwarf");
             try
             {
                 // The count of bosses defeated is read again once a second.
                 Host.World.Step(60);
-                var (health, damage) = Ratio(creature, (TestWorld.Entry("WorldGrowth", "HealthPercentPerBoss"), 0f, 100f),
+                var (health, damage) = Ratio(() => TestWorld.Creature("QuavetoTestGreydwarf"), (TestWorld.Entry("WorldGrowth", "HealthPercentPerBoss"), 0f, 100f),
                     (TestWorld.Entry("WorldGrowth", "DamagePercentPerBoss"), 0f, 50f));
                 Assert.Equal(2f, health, 3);
                 Assert.Equal(1.5f, damage, 3);
             }
             finally
             {
-                Gone(creature);
                 ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr");
                 Host.World.Step(60);
             }
@@ -186,112 +172,101 @@ namespace QUAVETO.Tests
         [Fact]
         public void ArmoredCreaturesGainHealthAndAWarlordsAuraDamage()
         {
-            var armored = TestWorld.Creature("Greydwarf");
             var warlord = TestWorld.Creature("Greydwarf_Elite");
             try
             {
-                Zdo(armored).Set(Affixes.ZdoAffix, (int)Affix.Armored);
                 Zdo(warlord).Set(Affixes.ZdoAffix, (int)Affix.Warlord);
                 // The Warlords around are looked up again once a second.
                 Host.World.Step(60);
-                var (health, damage) = Ratio(armored, (TestWorld.Entry("Affixes.Armored", "HealthPercent"), 0, 200),
-                    (TestWorld.Entry("Affixes.Warlord", "AuraDamagePercent"), 0f, 100f));
+                var (health, damage) = Ratio(() => TestWorld.Born("QuavetoTestArmored", zdo => zdo.Set(Affixes.ZdoAffix, (int)Affix.Armored)),
+                    (TestWorld.Entry("Affixes.Armored", "HealthPercent"), 0, 200), (TestWorld.Entry("Affixes.Warlord", "AuraDamagePercent"), 0f, 100f));
                 Assert.Equal(3f, health, 3);
                 Assert.Equal(2f, damage, 3);
             }
             finally
             {
-                Gone(armored, warlord);
+                Gone(warlord);
             }
         }
 
         [Fact]
         public void ChieftainsTakeTheirKindsHealthAndDamage()
         {
-            var chieftain = TestWorld.Creature("Troll");
-            try
-            {
-                Zdo(chieftain).Set(Chieftains.ZdoKind, "BlackForest");
-                var (health, damage) = Ratio(chieftain, (TestWorld.Entry("Chieftains.BlackForest", "HealthPercent"), 100f, 300f),
-                    (TestWorld.Entry("Chieftains.BlackForest", "DamagePercent"), 100f, 200f));
-                Assert.Equal(3f, health, 3);
-                Assert.Equal(2f, damage, 3);
-            }
-            finally
-            {
-                Gone(chieftain);
-            }
+            var (health, damage) = Ratio(() => TestWorld.Born("QuavetoTestChief", zdo => zdo.Set(Chieftains.ZdoKind, "BlackForest")),
+                (TestWorld.Entry("Chieftains.BlackForest", "HealthPercent"), 100f, 300f), (TestWorld.Entry("Chieftains.BlackForest", "DamagePercent"), 100f, 200f));
+            Assert.Equal(3f, health, 3);
+            Assert.Equal(2f, damage, 3);
         }
 
         [Fact]
         public void SpecialRaidMiniBossesTakeTheirHealthAndDamage()
         {
-            var boss = TestWorld.Creature("Troll");
-            try
-            {
-                Zdo(boss).Set(SpecialRaids.ZdoRaidBoss, true);
-                var (health, damage) = Ratio(boss, (TestWorld.Entry("Raids.Special", "HealthPercent"), 100f, 500f),
-                    (TestWorld.Entry("Raids.Special", "DamagePercent"), 100f, 300f));
-                Assert.Equal(5f, health, 3);
-                Assert.Equal(3f, damage, 3);
-            }
-            finally
-            {
-                Gone(boss);
-            }
+            var (health, damage) = Ratio(() => TestWorld.Born("QuavetoTestRaidBoss", zdo => zdo.Set(SpecialRaids.ZdoRaidBoss, true)),
+                (TestWorld.Entry("Raids.Special", "HealthPercent"), 100f, 500f), (TestWorld.Entry("Raids.Special", "DamagePercent"), 100f, 300f));
+            Assert.Equal(5f, health, 3);
+            Assert.Equal(3f, damage, 3);
         }
 
         [Fact]
         public void BeastmastersBeastsGrowPastTheTamedCapAndByTheirBoostAndShare()
         {
-            var beast = TestWorld.Creature("Wolf");
-            try
+            using var stars = TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Easy);
+            bool tagged = false, boost = false;
+            // A tamed beast (a body of its own: the scene's wolves are born with affixes at random) set past the tamed cap, its max
+            // health set up with its new level.
+            Humanoid Beast()
             {
+                var beast = TestWorld.Creature("QuavetoTestWolf");
                 beast.SetTamed(true);
                 Zdo(beast).Set(BeastTaming.BeastKey, 1);
-                Plugin.SetBeastLevel(beast, StarTiers.TamedMaxStars.Value + 4);
-                var (health, damage) = Ratio(beast, (TestWorld.Entry("Beastmaster", "HealthPerStarAboveCap"), 0f, 2f),
-                    (TestWorld.Entry("Beastmaster", "DamagePerStarAboveCap"), 0f, 1f));
-                Assert.True(health > 1.1f);
-                Assert.True(damage > 1.1f);
-
-                beast.gameObject.AddComponent<BeastTag>();
-                var (boosted, boostedDamage) = Ratio(beast, () =>
+                if (tagged) beast.gameObject.AddComponent<BeastTag>();
+                if (boost)
                 {
                     Zdo(beast).Set(BeastTaming.BoostKey, 100f);
                     Zdo(beast).Set(BeastTaming.SummonHealthKey, 3f);
                     Zdo(beast).Set(BeastTaming.SummonDamageKey, 1.5f);
-                });
-                Assert.Equal(6f, boosted, 3);
-                Assert.Equal(3f, boostedDamage, 3);
+                }
+                Plugin.SetBeastLevel(beast, StarTiers.TamedMaxStars.Value + 4);
+                return beast;
             }
-            finally
-            {
-                Gone(beast);
-            }
+
+            var (health, damage) = Ratio(Beast, (TestWorld.Entry("Beastmaster", "HealthPerStarAboveCap"), 0f, 2f),
+                (TestWorld.Entry("Beastmaster", "DamagePerStarAboveCap"), 0f, 1f));
+            Assert.True(health > 1.1f);
+            Assert.True(damage > 1.1f);
+
+            tagged = true;
+            var (boosted, boostedDamage) = Ratio(Beast, () => boost = true);
+            Assert.Equal(6f, boosted, 3);
+            Assert.Equal(3f, boostedDamage, 3);
         }
 
         [Fact]
         public void TamingLowersStarsToTheTamedCapAndTamedHealthHasACeiling()
         {
-            var creature = TestWorld.Creature("Boar");
+            using var stars = TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Easy);
             var ceiling = TestWorld.Entry("Beastmaster", "TamedMaxHealth");
             var kept = ceiling.BoxedValue;
-            try
+            // A boar of more stars than the tamed cap, tamed.
+            Humanoid Tamed()
             {
+                var creature = TestWorld.Creature("Boar");
                 Plugin.SetRolledLevel(creature, StarTiers.TamedMaxStars.Value + 4);
                 creature.SetTamed(true);
-                Assert.Equal(StarTiers.TamedMaxStars.Value + 1, creature.GetLevel());
-
+                return creature;
+            }
+            try
+            {
                 ceiling.BoxedValue = 0f;
-                float health = Numbers(creature).Health;
+                var first = Tamed();
+                Assert.Equal(StarTiers.TamedMaxStars.Value + 1, first.GetLevel());
+                float health = Numbers(first).Health;
                 ceiling.BoxedValue = health / 2f;
-                Assert.Equal(health / 2f, Numbers(creature).Health, 3);
+                Assert.Equal(health / 2f, Numbers(Tamed()).Health, 3);
             }
             finally
             {
                 ceiling.BoxedValue = kept;
-                Gone(creature);
             }
         }
     }

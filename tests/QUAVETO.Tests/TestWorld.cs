@@ -88,6 +88,17 @@ namespace QUAVETO.Tests
             return creature;
         }
 
+        // A creature of its own body (no kind the scene holds), its data in its ZDO before it wakes, as a loaded world or the mod's
+        // spawners put it; started by a frame.
+        public static Humanoid Born(string name, Action<ZDO> data)
+        {
+            var go = new GameObject(name);
+            data(go.AddComponent<ZNetView>().GetZDO());
+            var creature = go.AddComponent<Humanoid>();
+            Host.World.Step();
+            return creature;
+        }
+
         // An enemy of the player at this spot, on its own network object; it starts with the next frame.
         public static Humanoid Enemy(Vector3 at)
         {
