@@ -62,10 +62,12 @@ namespace QUAVETO.Tests
         // Sets the local player's level in a skill; the returned action sets the level it had back.
         public static Action SetSkill(Skills.SkillType skill, float level)
         {
+            // The learned level, without what worn effects add to it.
             var skills = Player.m_localPlayer.GetSkills();
-            float before = skills.GetSkillLevel(skill);
+            float Learned() => skills.GetSkillList().Find(s => s.m_info.m_skill == skill)?.m_level ?? 0f;
+            float before = Learned();
             skills.RaiseSkill(skill, level - before);
-            return () => skills.RaiseSkill(skill, before - skills.GetSkillLevel(skill));
+            return () => skills.RaiseSkill(skill, before - Learned());
         }
 
         // A creature (or boss) of this name at this spot (the world's centre if none), on its own network object, started by a frame:
