@@ -245,6 +245,8 @@ namespace QUAVETO.Tests
         public void TamingLowersStarsToTheTamedCapAndTamedHealthHasACeiling()
         {
             using var stars = TestWorld.SetUntilDisposed(StarTiers.Preset, DifficultyPreset.Easy);
+            // No boar is born Armored, which would raise one of the two.
+            using var plain = TestWorld.SetUntilDisposed("Affixes", "Enabled", false);
             var ceiling = TestWorld.Entry("Beastmaster", "TamedMaxHealth");
             var kept = ceiling.BoxedValue;
             // A boar of more stars than the tamed cap, tamed.
