@@ -1,4 +1,5 @@
-// Stands in for the game's map (Minimap): its pins, the explored area and the map images.
+// Stands in for the game's map (Minimap): its pins, the explored area (each frame the fog opens around the local player)
+// and the map images.
 using System.Collections;
 using System.Collections.Generic;
 using TMPro;
@@ -10,7 +11,16 @@ public class Minimap : MonoBehaviour
     // The last spot explored, with its radius.
     public KeyValuePair<Vector3, float> m_lastExplored;
 
-    public void Explore(Vector3 p, float radius) => m_lastExplored = new KeyValuePair<Vector3, float>(p, radius);
+    // Marks the fog's texels within the radius explored.
+    public void Explore(Vector3 p, float radius)
+    {
+        m_lastExplored = new KeyValuePair<Vector3, float>(p, radius);
+        if (m_explored == null) return;
+        int cx = (int)(p.x / m_pixelSize + m_textureSize / 2), cy = (int)(p.z / m_pixelSize + m_textureSize / 2), r = (int)(radius / m_pixelSize);
+        for (int y = Mathf.Max(0, cy - r); y <= Mathf.Min(m_textureSize - 1, cy + r); y++)
+            for (int x = Mathf.Max(0, cx - r); x <= Mathf.Min(m_textureSize - 1, cx + r); x++)
+                if ((x - cx) * (x - cx) + (y - cy) * (y - cy) <= r * r) m_explored[y * m_textureSize + x] = true;
+    }
 
     public enum MapMode
     {
@@ -55,6 +65,7 @@ public class Minimap : MonoBehaviour
     public TMP_Text m_biomeNameSmall;
     public int m_textureSize;
     public float m_pixelSize;
+    public float m_exploreRadius;
     public BitArray m_explored;
     public BitArray m_exploredOthers;
     public List<PinData> m_pins = new List<PinData>();
@@ -78,6 +89,7 @@ public class Minimap : MonoBehaviour
 
     public void Update()
     {
+        if (Player.m_localPlayer != null) Explore(Player.m_localPlayer.transform.position, m_exploreRadius);
     }
 
     public PinData AddPin(Vector3 pos, PinType type, string name)

@@ -367,6 +367,10 @@ namespace Host
             {
                 case Box:
                     go.AddComponent<Container>().m_name = token;
+                    // The reinforced chest's model: a piece material with a blank placeholder texture.
+                    if (row.Name == "piece_chest")
+                        Child(go, "model").AddComponent<MeshRenderer>().sharedMaterial = new Material(new Shader { name = "Custom/Piece" })
+                            { mainTexture = new Texture2D(4, 4, TextureFormat.RGBA32, false) };
                     break;
                 case Station:
                     go.AddComponent<CraftingStation>().m_name = token;

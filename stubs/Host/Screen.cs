@@ -17,6 +17,12 @@ namespace Host
             MakeHud(gui);
             var map = Part(gui, "Minimap").AddComponent<Minimap>();
             map.m_biomeNameSmall = Part(Part(map.gameObject, "small"), "BiomeName").AddComponent<TextMeshProUGUI>();
+            // The fog of the explored area, 256 texels of 64 m a side, and the large map's material.
+            map.m_textureSize = 256;
+            map.m_pixelSize = 64f;
+            map.m_exploreRadius = 100f;
+            map.m_explored = new System.Collections.BitArray(256 * 256);
+            map.m_mapLargeShader = new Material(new Shader { name = "Custom/MinimapLarge" });
             MakeInventoryGui(gui);
             gui.SetActive(true);
         }

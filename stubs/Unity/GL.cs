@@ -1,4 +1,5 @@
-// Stands in for UnityEngine.GL: immediate-mode drawing, which draws nothing here.
+// Stands in for UnityEngine.GL: immediate-mode drawing. Clear fills the active render texture; nothing else is drawn (no
+// shader runs here).
 namespace UnityEngine
 {
     public static class GL
@@ -6,7 +7,11 @@ namespace UnityEngine
         public const int TRIANGLES = 4;
         public const int QUADS = 7;
 
-        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor) { }
+        public static void Clear(bool clearDepth, bool clearColor, Color backgroundColor)
+        {
+            if (clearColor && RenderTexture.active != null)
+                for (int i = 0; i < RenderTexture.active._pixels.Length; i++) RenderTexture.active._pixels[i] = backgroundColor;
+        }
         public static void PushMatrix() { }
         public static void PopMatrix() { }
         public static void LoadOrtho() { }

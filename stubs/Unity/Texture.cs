@@ -1,4 +1,5 @@
-// Stands in for UnityEngine.Texture, FilterMode and TextureWrapMode: a texture with a size and sampling settings.
+// Stands in for UnityEngine.Texture, FilterMode and TextureWrapMode: a texture with a size, sampling settings and its pixels
+// (rows bottom first).
 namespace UnityEngine
 {
     public enum FilterMode { Bilinear }
@@ -11,5 +12,6 @@ namespace UnityEngine
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
         public int anisoLevel { get; set; } = 1;
+        internal Color[] _pixels = new Color[0];
     }
 }

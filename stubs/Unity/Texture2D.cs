@@ -1,11 +1,11 @@
-// Stands in for UnityEngine.Texture2D and TextureFormat: a texture that keeps its pixels; it encodes no image files.
+// Stands in for UnityEngine.Texture2D and TextureFormat: a texture that keeps its pixels and reads them from the active
+// render texture (image files are ImageConversion's, in its own module).
 namespace UnityEngine
 {
     public enum TextureFormat { RGBA32 }
 
     public class Texture2D : Texture
     {
-        Color[] _pixels;
         static Texture2D _white, _black;
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
@@ -36,7 +36,13 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
         }
         public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
-        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps) { }
+        public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
+        {
+            var from = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    _pixels[(destY + y) * width + destX + x] = from._pixels[((int)source.y + y) * from.width + (int)source.x + x];
+        }
 
         public byte[] GetRawTextureData()
         {
@@ -54,8 +60,5 @@ namespace UnityEngine
             for (int i = 0; i < _pixels.Length && i * 4 + 3 < data.Length; i++)
                 _pixels[i] = new Color32(data[i * 4], data[i * 4 + 1], data[i * 4 + 2], data[i * 4 + 3]);
         }
-
-        public byte[] EncodeToPNG() => new byte[0];
-        public byte[] EncodeToJPG(int quality) => new byte[0];
     }
 }

@@ -1,5 +1,5 @@
 // Stands in for UnityEngine.Rendering.GraphicsDeviceType: the kind of graphics device.
 namespace UnityEngine.Rendering
 {
-    public enum GraphicsDeviceType { Null }
+    public enum GraphicsDeviceType { Null, OpenGLCore }
 }
