@@ -49,7 +49,7 @@ public class Container : MonoBehaviour, Hoverable, Interactable
     {
         if (hold) return false;
         m_inUse = true;
-        if (InventoryGui.instance != null) InventoryGui.instance.m_currentContainer = this;
+        if (InventoryGui.instance != null) InventoryGui.instance.Show(this);
         return true;
     }
 

@@ -33,6 +33,7 @@ public class InventoryGui : MonoBehaviour
     public EffectList m_moveItemEffects = new EffectList();
     public float m_autoCloseDistance;
     public Container m_currentContainer;
+    public InventoryGrid m_containerGrid;
 
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public RecipeDataPair m_selectedRecipe;
@@ -57,11 +58,12 @@ public class InventoryGui : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // While the window is open, the chosen craft goes on.
+    // While the window is open, the chosen craft goes on and the open chest is looked at.
     public void Update()
     {
         Player player = Player.m_localPlayer;
         if (m_open && player != null) UpdateRecipe(player, Time.deltaTime);
+        if (m_open && player != null) UpdateContainer(player);
     }
 
     public bool InCraftTab() => m_craftTabChosen;
@@ -174,8 +176,19 @@ public class InventoryGui : MonoBehaviour
         return req != null && req.m_resItem != null;
     }
 
+    // With a chest open, the window closes when the chest is gone, farther from the player than m_autoCloseDistance or not this
+    // machine's; else the chest's grid shows its inventory, and the held stack-all button stacks into it.
     public void UpdateContainer(Player player)
     {
+        if (m_currentContainer is null) return;
+        if (m_currentContainer == null || Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance
+            || !m_currentContainer.IsOwner())
+        {
+            Hide();
+            return;
+        }
+        m_containerGrid.m_inventory = m_currentContainer.GetInventory();
+        if (ZInput.GetButton("StackAll")) m_currentContainer.StackAll();
     }
 
     public void UpdateItemDrag()

@@ -74,7 +74,8 @@ namespace Host
             window.m_recipeListRoot = (RectTransform)Part(list, "Recipes").transform;
             window.m_recipeListScroll = Part(list, "Scroll").AddComponent<Scrollbar>();
             Part(window.gameObject, "PlayerGrid").AddComponent<InventoryGrid>();
-            Part(window.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
+            window.m_containerGrid = Part(window.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
+            window.m_autoCloseDistance = 4f;
         }
 
         private static GameObject Part(GameObject parent, string name)

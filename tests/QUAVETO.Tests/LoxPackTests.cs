@@ -65,5 +65,27 @@ namespace QUAVETO.Tests
             lox.Damage(new HitData { m_damage = { m_blunt = 100000f } });
             Assert.Equal(0, crate.GetInventory().NrOfItems());
         }
+
+        [Fact]
+        public void AnOpenCrateStaysOpenWithinItsCloseDistanceAndClosesBeyondIt()
+        {
+            Set("LoxPackCloseDistance", 8f);
+            var lox = Lox();
+            lox.SetTamed(true);
+            lox.GetComponent<Tameable>().UseItem(Player.m_localPlayer, Pack());
+            var crate = lox.GetComponentInChildren<Container>(true);
+            var player = Player.m_localPlayer;
+            var home = player.transform.position;
+            _undo.Add(() => { InventoryGui.instance.Hide(); player.transform.position = home; });
+
+            // 6 m away: farther than a chest's window reaches, within the crate's.
+            player.transform.position = crate.transform.position + new Vector3(0f, 0f, -6f);
+            Assert.True(player.Interact(crate.gameObject, false, false));
+            Host.World.Step();
+            Assert.True(InventoryGui.IsVisible());
+            player.transform.position = crate.transform.position + new Vector3(0f, 0f, -10f);
+            Host.World.Step();
+            Assert.False(InventoryGui.IsVisible());
+        }
     }
 }

@@ -55,5 +55,30 @@ namespace QUAVETO.Tests
                 .Select(item => (item.m_shared.m_name, item.m_stack, item.m_gridPos.x, item.m_gridPos.y)));
             Assert.Equal(0, bag.CountItems(stone));
         }
+
+        [Fact]
+        public void AChestAnotherPlayerKeepsStaysOpenAndShowsWhatTheyPutIn()
+        {
+            string wood = Item("Wood");
+            var go = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), Player.m_localPlayer.transform.position + Vector3.forward, Quaternion.identity);
+            _made.Add(go);
+            var chest = go.GetComponent<Container>();
+            var zdo = go.GetComponent<ZNetView>().GetZDO();
+            // Another player opened it first and keeps it; this player opens it too.
+            zdo.SetOwner(2L);
+            _undo.Add(() => InventoryGui.instance.Hide());
+            Assert.True(Player.m_localPlayer.Interact(go, false, false));
+            Host.World.Step();
+
+            // The keeper puts ten wood in: the chest's items come with its data.
+            var kept = new Inventory("keeper", null, chest.m_width, chest.m_height);
+            kept.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 10);
+            var pkg = new ZPackage();
+            kept.Save(pkg);
+            zdo.Set(ZDOVars.s_items, pkg.GetArray());
+            Host.World.Step();
+            Assert.True(InventoryGui.IsVisible());
+            Assert.Equal(10, InventoryGui.instance.m_containerGrid.GetInventory().CountItems(wood));
+        }
     }
 }
