@@ -30,6 +30,7 @@ public class InventoryGui : MonoBehaviour
     public float m_recipeListSpace;
     public float m_recipeListBaseSize;
     public TMP_Text m_itemCraftType;
+    public GameObject[] m_recipeRequirementList = new GameObject[0];
     public EffectList m_moveItemEffects = new EffectList();
     public float m_autoCloseDistance;
     public Container m_currentContainer;
@@ -125,9 +126,16 @@ public class InventoryGui : MonoBehaviour
         m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, CanCraft = canCraft, InterfaceElement = element });
     }
 
-    // A started craft is made at the next update.
+    // The selected recipe's requirements are shown for the level it makes; a started craft is made at the next update.
     public void UpdateRecipe(Player player, float dt)
     {
+        if (m_selectedRecipe != null)
+        {
+            int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+            Piece.Requirement[] resources = m_selectedRecipe.Recipe.m_resources;
+            for (int i = 0; i < m_recipeRequirementList.Length; i++)
+                SetupRequirement(m_recipeRequirementList[i].transform, i < resources.Length ? resources[i] : null, player, true, quality);
+        }
         if (m_craftTimer < 0f) return;
         DoCrafting(player);
         m_craftTimer = -1f;
@@ -171,9 +179,21 @@ public class InventoryGui : MonoBehaviour
             upgrade != null ? upgrade.m_variant : 0, player.GetPlayerID(), player.GetPlayerName(), at, false, false, true);
     }
 
+    // A requirement's element: hidden for none, else its item's icon, its name and the amount the player holds of the amount needed.
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)
     {
-        return req != null && req.m_resItem != null;
+        if (req == null || req.m_resItem == null)
+        {
+            elementRoot.gameObject.SetActive(false);
+            return false;
+        }
+        elementRoot.gameObject.SetActive(true);
+        elementRoot.Find("res_icon").GetComponent<Image>().sprite = req.m_resItem.m_itemData.GetIcon();
+        TMP_Text name = elementRoot.Find("res_name").GetComponent<TMP_Text>();
+        name.text = Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name);
+        int held = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name, -1, true);
+        elementRoot.Find("res_amount").GetComponent<TMP_Text>().text = held + "/" + req.GetAmount(quality);
+        return true;
     }
 
     // With a chest open, the window closes when the chest is gone, farther from the player than m_autoCloseDistance or not this

@@ -59,7 +59,7 @@ namespace Host
             }
         }
 
-        // The crafting panel with its craft tab, repair button, item type text and recipe list, and the grids of the player's and
+        // The crafting panel with its craft tab, repair button, item type text, recipe list and requirements, and the grids of the player's and
         // a chest's inventory.
         private static void MakeInventoryGui(GameObject gui)
         {
@@ -73,6 +73,15 @@ namespace Host
             var list = Part(window.m_crafting.gameObject, "RecipeList");
             window.m_recipeListRoot = (RectTransform)Part(list, "Recipes").transform;
             window.m_recipeListScroll = Part(list, "Scroll").AddComponent<Scrollbar>();
+            // The selected recipe's four requirement elements, each with its icon, name and amount.
+            window.m_recipeRequirementList = new GameObject[4];
+            for (int i = 0; i < 4; i++)
+            {
+                var element = window.m_recipeRequirementList[i] = Part(window.m_crafting.gameObject, "res" + i);
+                Part(element, "res_icon").AddComponent<Image>();
+                Part(element, "res_name").AddComponent<TextMeshProUGUI>();
+                Part(element, "res_amount").AddComponent<TextMeshProUGUI>();
+            }
             Part(window.gameObject, "PlayerGrid").AddComponent<InventoryGrid>();
             window.m_containerGrid = Part(window.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
             window.m_autoCloseDistance = 4f;

@@ -90,21 +90,35 @@ namespace QUAVETO.Tests
             }
         }
 
-        [Fact]
-        public void CraftingTakesWhatTheInventoryLacksFromTheNearestChest()
+        // The recipe makes an item of the game; the open window's craft tab lists it and the player picks it.
+        private InventoryGui Pick()
         {
-            var far = Chest(20f, 5);
-            var near = Chest(5f, 12);
-            // The recipe makes an item of the game; the open window's craft tab lists it, the player picks it and crafts.
             var made = ObjectDB.instance.GetItemPrefab("Bronze").GetComponent<ItemDrop>();
             _recipe.m_item = made;
             _undo.Add(() => Player.m_localPlayer.GetInventory().RemoveItem(made.m_itemData.m_shared.m_name, 1));
             ObjectDB.instance.m_recipes.Add(_recipe);
             var gui = InventoryGui.instance;
-            _undo.Add(() => { ObjectDB.instance.m_recipes.Remove(_recipe); gui.Hide(); gui.m_availableRecipes.Clear(); });
+            _undo.Add(() => { ObjectDB.instance.m_recipes.Remove(_recipe); gui.Hide(); gui.m_availableRecipes.Clear(); gui.SetRecipe(-1, false); });
             gui.Show(null);
             gui.SetRecipe(gui.m_availableRecipes.FindIndex(row => row.Recipe == _recipe), false);
-            gui.OnCraftPressed();
+            return gui;
+        }
+
+        [Fact]
+        public void ARequirementsNameShowsTheCountHeldWithTheNearbyChests()
+        {
+            Chest(5f, 7);
+            var gui = Pick();
+            Host.World.Step();
+            Assert.EndsWith("<b><color=#7FE05A>(9)</color></b>", gui.m_recipeRequirementList[0].transform.Find("res_name").GetComponent<TMPro.TMP_Text>().text);
+        }
+
+        [Fact]
+        public void CraftingTakesWhatTheInventoryLacksFromTheNearestChest()
+        {
+            var far = Chest(20f, 5);
+            var near = Chest(5f, 12);
+            Pick().OnCraftPressed();
             Host.World.Step();
             Assert.Equal(0, Player.m_localPlayer.GetInventory().CountItems(_wood.m_itemData.m_shared.m_name, -1, true));
             Assert.Equal((4, 5), (near.CountItems(_wood.m_itemData.m_shared.m_name, -1, true), far.CountItems(_wood.m_itemData.m_shared.m_name, -1, true)));
