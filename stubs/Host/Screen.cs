@@ -13,7 +13,7 @@ namespace Host
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
             gui.SetActive(false);
             Part(gui, "MessageHud").AddComponent<MessageHud>();
-            Part(gui, "EnemyHud").AddComponent<EnemyHud>();
+            MakeEnemyHud(gui);
             MakeHud(gui);
             var map = Part(gui, "Minimap").AddComponent<Minimap>();
             map.m_biomeNameSmall = Part(Part(map.gameObject, "small"), "BiomeName").AddComponent<TextMeshProUGUI>();
@@ -57,6 +57,21 @@ namespace Host
                 hud.m_foodIcons[i] = Part(slot, "icon").AddComponent<Image>();
                 hud.m_foodTime[i] = Part(slot, "time").AddComponent<TextMeshProUGUI>();
             }
+        }
+
+        // The creatures' bars within 10 m of the player (the stand-in's figure), each a copy of a hidden bar: the creature's name, its
+        // health frame, a star for level 2 and a row of two for level 3.
+        private static void MakeEnemyHud(GameObject gui)
+        {
+            var hud = Part(gui, "EnemyHud").AddComponent<EnemyHud>();
+            hud.m_maxShowDistance = 10f;
+            hud.m_baseHud = Part(hud.gameObject, "Hud");
+            hud.m_baseHud.SetActive(false);
+            Part(hud.m_baseHud, "Name").AddComponent<TextMeshProUGUI>();
+            ((RectTransform)Part(hud.m_baseHud, "Health").transform).sizeDelta = new Vector2(100f, 8f);
+            Part(Part(hud.m_baseHud, "level_2"), "star").AddComponent<Image>();
+            var row = Part(hud.m_baseHud, "level_3");
+            for (int i = 0; i < 2; i++) ((RectTransform)Part(row, "star").AddComponent<Image>().transform).anchoredPosition = new Vector2(10f * i, 0f);
         }
 
         // The crafting panel with its craft tab, repair button, item type text, recipe list and requirements, and the grids of the player's and

@@ -217,18 +217,9 @@ namespace QUAVETO.Tests
         {
             var creature = Creature("Greydwarf");
             Plugin.SetRolledLevel(creature, 8);
-            var one = Made(new GameObject("Star", typeof(RectTransform), typeof(Image))).GetComponent<RectTransform>();
-            var row = Made(new GameObject("Stars", typeof(RectTransform))).GetComponent<RectTransform>();
-            for (int i = 0; i < 2; i++)
-            {
-                var star = new GameObject("Star", typeof(RectTransform), typeof(Image)).GetComponent<RectTransform>();
-                star.SetParent(row);
-                star.anchoredPosition = new Vector2(10f * i, 0f);
-            }
-            var hud = UnityEngine.Object.FindObjectsByType<EnemyHud>(FindObjectsSortMode.None).Single();
-            hud.m_huds[creature] = new EnemyHud.HudData { m_character = creature, m_level2 = one, m_level3 = row };
-            hud.UpdateHuds(Player.m_localPlayer, 0.02f);
-            hud.m_huds.Remove(creature);
+            Host.World.Step();
+            // The bar over the creature near the player: its row of level marks.
+            var row = UnityEngine.Object.FindObjectsByType<EnemyHud>(FindObjectsSortMode.None).Single().m_huds[creature].m_level3;
             // 7 stars: the second colour, two of its five shown.
             var stars = Enumerable.Range(0, row.childCount).Select(i => row.GetChild(i)).ToList();
             Assert.Equal(new[] { true, true, false, false, false }, stars.Select(s => s.gameObject.activeSelf));
