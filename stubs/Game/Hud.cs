@@ -27,10 +27,11 @@ public class Hud : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // Each frame the local player's guardian power slot is brought up to date.
+    // Each frame the local player's food slots and guardian power slot are brought up to date.
     public void Update()
     {
         Player player = Player.m_localPlayer;
+        if (player != null) UpdateFood(player);
         if (player != null) UpdateGuardianPower(player);
     }
 

@@ -7,7 +7,8 @@ namespace Host
 {
     internal static class Screen
     {
-        // The screen wakes whole: the messages, the HUD, the map, the creatures' bars and the inventory window.
+        // The screen wakes whole: the messages, the HUD, the map, the creatures' bars, the inventory window, the floating texts and the
+        // menu.
         internal static void Make()
         {
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
@@ -18,6 +19,8 @@ namespace Host
             var map = Part(gui, "Minimap").AddComponent<Minimap>();
             map.m_biomeNameSmall = Part(Part(map.gameObject, "small"), "BiomeName").AddComponent<TextMeshProUGUI>();
             MakeInventoryGui(gui);
+            Part(gui, "DamageText").AddComponent<DamageText>();
+            Part(gui, "Menu").AddComponent<Menu>();
             gui.SetActive(true);
         }
 
