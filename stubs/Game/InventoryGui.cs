@@ -30,9 +30,11 @@ public class InventoryGui : MonoBehaviour
     public float m_recipeListSpace;
     public float m_recipeListBaseSize;
     public TMP_Text m_itemCraftType;
+    public GameObject[] m_recipeRequirementList = new GameObject[0];
     public EffectList m_moveItemEffects = new EffectList();
     public float m_autoCloseDistance;
     public Container m_currentContainer;
+    public InventoryGrid m_containerGrid;
 
     public List<RecipeDataPair> m_availableRecipes = new List<RecipeDataPair>();
     public RecipeDataPair m_selectedRecipe;
@@ -57,11 +59,12 @@ public class InventoryGui : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    // While the window is open, the chosen craft goes on.
+    // While the window is open, the chosen craft goes on and the open chest is looked at.
     public void Update()
     {
         Player player = Player.m_localPlayer;
         if (m_open && player != null) UpdateRecipe(player, Time.deltaTime);
+        if (m_open && player != null) UpdateContainer(player);
     }
 
     public bool InCraftTab() => m_craftTabChosen;
@@ -123,9 +126,16 @@ public class InventoryGui : MonoBehaviour
         m_availableRecipes.Add(new RecipeDataPair { Recipe = recipe, ItemData = item, CanCraft = canCraft, InterfaceElement = element });
     }
 
-    // A started craft is made at the next update.
+    // The selected recipe's requirements are shown for the level it makes; a started craft is made at the next update.
     public void UpdateRecipe(Player player, float dt)
     {
+        if (m_selectedRecipe != null)
+        {
+            int quality = m_selectedRecipe.ItemData != null ? m_selectedRecipe.ItemData.m_quality + 1 : 1;
+            Piece.Requirement[] resources = m_selectedRecipe.Recipe.m_resources;
+            for (int i = 0; i < m_recipeRequirementList.Length; i++)
+                SetupRequirement(m_recipeRequirementList[i].transform, i < resources.Length ? resources[i] : null, player, true, quality);
+        }
         if (m_craftTimer < 0f) return;
         DoCrafting(player);
         m_craftTimer = -1f;
@@ -169,13 +179,36 @@ public class InventoryGui : MonoBehaviour
             upgrade != null ? upgrade.m_variant : 0, player.GetPlayerID(), player.GetPlayerName(), at, false, false, true);
     }
 
+    // A requirement's element: hidden for none, else its item's icon, its name and the amount the player holds of the amount needed.
     public static bool SetupRequirement(Transform elementRoot, Piece.Requirement req, Player player, bool craft, int quality)
     {
-        return req != null && req.m_resItem != null;
+        if (req == null || req.m_resItem == null)
+        {
+            elementRoot.gameObject.SetActive(false);
+            return false;
+        }
+        elementRoot.gameObject.SetActive(true);
+        elementRoot.Find("res_icon").GetComponent<Image>().sprite = req.m_resItem.m_itemData.GetIcon();
+        TMP_Text name = elementRoot.Find("res_name").GetComponent<TMP_Text>();
+        name.text = Localization.instance.Localize(req.m_resItem.m_itemData.m_shared.m_name);
+        int held = player.GetInventory().CountItems(req.m_resItem.m_itemData.m_shared.m_name, -1, true);
+        elementRoot.Find("res_amount").GetComponent<TMP_Text>().text = held + "/" + req.GetAmount(quality);
+        return true;
     }
 
+    // With a chest open, the window closes when the chest is gone, farther from the player than m_autoCloseDistance or not this
+    // machine's; else the chest's grid shows its inventory, and the held stack-all button stacks into it.
     public void UpdateContainer(Player player)
     {
+        if (m_currentContainer is null) return;
+        if (m_currentContainer == null || Vector3.Distance(m_currentContainer.transform.position, player.transform.position) > m_autoCloseDistance
+            || !m_currentContainer.IsOwner())
+        {
+            Hide();
+            return;
+        }
+        m_containerGrid.m_inventory = m_currentContainer.GetInventory();
+        if (ZInput.GetButton("StackAll")) m_currentContainer.StackAll();
     }
 
     public void UpdateItemDrag()

@@ -7,13 +7,14 @@ namespace Host
 {
     internal static class Screen
     {
-        // The screen wakes whole: the messages, the HUD, the map, the creatures' bars and the inventory window.
+        // The screen wakes whole: the messages, the HUD, the map, the creatures' bars, the inventory window, the floating texts and the
+        // menu.
         internal static void Make()
         {
             var gui = new GameObject("GUI", typeof(RectTransform), typeof(Canvas));
             gui.SetActive(false);
             Part(gui, "MessageHud").AddComponent<MessageHud>();
-            Part(gui, "EnemyHud").AddComponent<EnemyHud>();
+            MakeEnemyHud(gui);
             MakeHud(gui);
             var map = Part(gui, "Minimap").AddComponent<Minimap>();
             map.m_biomeNameSmall = Part(Part(map.gameObject, "small"), "BiomeName").AddComponent<TextMeshProUGUI>();
@@ -24,6 +25,8 @@ namespace Host
             map.m_explored = new System.Collections.BitArray(256 * 256);
             map.m_mapLargeShader = new Material(new Shader { name = "Custom/MinimapLarge" });
             MakeInventoryGui(gui);
+            Part(gui, "DamageText").AddComponent<DamageText>();
+            Part(gui, "Menu").AddComponent<Menu>();
             gui.SetActive(true);
         }
 
@@ -65,7 +68,22 @@ namespace Host
             }
         }
 
-        // The crafting panel with its craft tab, repair button, item type text and recipe list, and the grids of the player's and
+        // The creatures' bars within 10 m of the player (the stand-in's figure), each a copy of a hidden bar: the creature's name, its
+        // health frame, a star for level 2 and a row of two for level 3.
+        private static void MakeEnemyHud(GameObject gui)
+        {
+            var hud = Part(gui, "EnemyHud").AddComponent<EnemyHud>();
+            hud.m_maxShowDistance = 10f;
+            hud.m_baseHud = Part(hud.gameObject, "Hud");
+            hud.m_baseHud.SetActive(false);
+            Part(hud.m_baseHud, "Name").AddComponent<TextMeshProUGUI>();
+            ((RectTransform)Part(hud.m_baseHud, "Health").transform).sizeDelta = new Vector2(100f, 8f);
+            Part(Part(hud.m_baseHud, "level_2"), "star").AddComponent<Image>();
+            var row = Part(hud.m_baseHud, "level_3");
+            for (int i = 0; i < 2; i++) ((RectTransform)Part(row, "star").AddComponent<Image>().transform).anchoredPosition = new Vector2(10f * i, 0f);
+        }
+
+        // The crafting panel with its craft tab, repair button, item type text, recipe list and requirements, and the grids of the player's and
         // a chest's inventory.
         private static void MakeInventoryGui(GameObject gui)
         {
@@ -79,8 +97,18 @@ namespace Host
             var list = Part(window.m_crafting.gameObject, "RecipeList");
             window.m_recipeListRoot = (RectTransform)Part(list, "Recipes").transform;
             window.m_recipeListScroll = Part(list, "Scroll").AddComponent<Scrollbar>();
+            // The selected recipe's four requirement elements, each with its icon, name and amount.
+            window.m_recipeRequirementList = new GameObject[4];
+            for (int i = 0; i < 4; i++)
+            {
+                var element = window.m_recipeRequirementList[i] = Part(window.m_crafting.gameObject, "res" + i);
+                Part(element, "res_icon").AddComponent<Image>();
+                Part(element, "res_name").AddComponent<TextMeshProUGUI>();
+                Part(element, "res_amount").AddComponent<TextMeshProUGUI>();
+            }
             Part(window.gameObject, "PlayerGrid").AddComponent<InventoryGrid>();
-            Part(window.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
+            window.m_containerGrid = Part(window.gameObject, "ContainerGrid").AddComponent<InventoryGrid>();
+            window.m_autoCloseDistance = 4f;
         }
 
         private static GameObject Part(GameObject parent, string name)
