@@ -19,9 +19,10 @@ public class ObjectDB : MonoBehaviour
     public Recipe GetRecipe(ItemDrop.ItemData item) =>
         item == null ? null : m_recipes.Find(recipe => recipe != null && recipe.m_item != null && recipe.m_item.m_itemData.m_shared.m_name == item.m_shared.m_name);
 
+    // An item's or a piece's terrain tool, by the prefab's name.
     public bool TryGetTerrainOp(string name, out TerrainOp op)
     {
-        GameObject prefab = GetItemPrefab(name);
+        GameObject prefab = GetItemPrefab(name) ?? (ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null);
         op = prefab != null ? prefab.GetComponent<TerrainOp>() : null;
         return op != null;
     }

@@ -24,7 +24,9 @@ namespace Host
             // Creatures: a Humanoid with its brain and look; a beast also tames and breeds, a friend is on the players' side.
             Creature, Beast, Boss, Friend,
             // Effects, shots and the game's status effects.
-            Effect, Shot, Area, Spawner, Ember, Status
+            Effect, Shot, Area, Spawner, Ember, Status,
+            // The ground's terrain compiler.
+            Terrain,
         }
 
         // Name, kind, and for some kinds what it holds: a weapon's shot, the table of a tool, the tool whose table holds a piece,
@@ -129,7 +131,7 @@ namespace Host
             ("piece_turret", Ballista, "Hammer"), ("incinerator", Obliterator, "Hammer"), ("fire_pit", Fire, "Hammer"),
             ("portal_wood", Building, "Hammer"), ("piece_stonecutter", Station, "Hammer"), ("Karve", Boat, "Hammer"),
             ("Raft", Boat, "Hammer"), ("VikingShip", Boat, "Hammer"), ("Cart", Cart, "Hammer"), ("mud_road_v2", Road, "Hoe"),
-            ("paved_road_v2", Road, "Hoe"),
+            ("paved_road_v2", Road, "Hoe"), ("_TerrainCompiler", Terrain, null),
             // The world: the plants the cultivator copies, the game's loot chests, the crate, a tree's log, a trap and the boss
             // stones.
             ("RaspberryBush", Bush, "Raspberry"), ("BlueberryBush", Bush, "Blueberries"), ("Pickable_Mushroom", Bush, "Mushroom"),
@@ -381,7 +383,14 @@ namespace Host
                     go.GetComponent<Piece>().m_canBeRemoved = false;
                     break;
                 case Road:
-                    go.AddComponent<TerrainOp>();
+                    // A ground piece, shown by its outline on the ground; placed, it smooths the ground to its height (by the
+                    // 3 m circle and power 3 that the hoe's settings speak of).
+                    go.GetComponent<Piece>().m_groundPiece = true;
+                    Child(go, "_GhostOnly").AddComponent<CircleProjector>();
+                    go.AddComponent<TerrainOp>().m_settings.m_smooth = true;
+                    break;
+                case Terrain:
+                    go.AddComponent<TerrainComp>();
                     break;
                 case Snare:
                     // A snare shows armed or sprung, and hits in its area.

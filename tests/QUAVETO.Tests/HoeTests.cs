@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -34,6 +35,18 @@ namespace QUAVETO.Tests
         // The player on flat land at this spot, with a building tool of this one piece in hand, looking this way.
         private Player HoldOnLand(Vector3 at, GameObject piece, Vector3 look)
         {
+            var table = ScriptableObject.CreateInstance<PieceTable>();
+            table.m_pieces.Add(piece);
+            var tool = new ItemDrop.ItemData();
+            tool.m_shared.m_name = "$item_tool";
+            tool.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+            tool.m_shared.m_buildPieces = table;
+            return HoldOnLand(at, tool, look);
+        }
+
+        // The player on flat land at this spot, with this building tool in hand, looking this way.
+        private Player HoldOnLand(Vector3 at, ItemDrop.ItemData tool, Vector3 look)
+        {
             var land = new GameObject("Land");
             _made.Add(land);
             land.transform.position = at;
@@ -41,12 +54,6 @@ namespace QUAVETO.Tests
             var player = Player.m_localPlayer;
             var kept = (player.transform.position, player.GetLookDir());
             _undo.Add(() => { player.transform.position = kept.Item1; player.SetLookDir(kept.Item2); });
-            var table = ScriptableObject.CreateInstance<PieceTable>();
-            table.m_pieces.Add(piece);
-            var tool = new ItemDrop.ItemData();
-            tool.m_shared.m_name = "$item_tool";
-            tool.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Tool;
-            tool.m_shared.m_buildPieces = table;
             player.GetInventory().AddItem(tool);
             player.EquipItem(tool);
             _undo.Add(() => { player.UnequipItem(tool); player.GetInventory().RemoveItem(tool); });
@@ -104,6 +111,29 @@ namespace QUAVETO.Tests
             var across = planted.Select(plant => plant.transform.position - at).OrderBy(offset => offset.x).ToList();
             Assert.Equal(3, across.Count);
             for (int i = 0; i < 3; i++) Assert.True(Vector3.Distance(across[i], new Vector3(2f * (i - 1), 0f, 3f)) < 0.05f);
+        }
+
+        [Fact]
+        public void AMudRoadLaidWithTheHoeOverADipFillsItUnderFullLevel()
+        {
+            var at = new Vector3(-5600f, 40f, -4000f);
+            _undo.Add(TestWorld.Set("Hoe", "FullLevel", true));
+            _undo.Add(TestWorld.Set("Hoe", "MaxChange", 2f));
+            // The game's hoe, its mud road chosen, aimed at the ground 3 m ahead; a dip 1.5 m deep a metre beside that spot.
+            var hoe = ObjectDB.instance.GetItemPrefab("Hoe").GetComponent<ItemDrop>().m_itemData.Clone();
+            var player = HoldOnLand(at, hoe, new Vector3(0f, -1.6f, 3f));
+            Assert.Equal("mud_road_v2", player.GetSelectedPiece().name);
+            var map = Heightmap.FindHeightmap(at);
+            map.m_terrainCompilerPrefab = ZNetScene.instance.GetPrefab("_TerrainCompiler");
+            var dip = at + new Vector3(1f, 0f, 3f);
+            map.WorldToVertex(dip, out int x, out int y);
+            Traverse.Create(map).Field("m_buildData").Field("m_baseHeights").GetValue<List<float>>()[y * (map.m_width + 1) + x] = -1.5f;
+            player.SetControls(Vector3.zero, true, false, false, false, false, false, false, false, false, false);
+            Host.World.Step();
+            player.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false);
+            _made.AddRange(UnityEngine.Object.FindObjectsByType<TerrainComp>(FindObjectsSortMode.None).Select(c => c.gameObject));
+            Heightmap.GetHeight(dip, out float height);
+            Assert.Equal(at.y, height, 2);
         }
 
         [Fact]
