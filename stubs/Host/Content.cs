@@ -328,6 +328,9 @@ namespace Host
             // Worn armor guards (by a plain figure, not the game's); a tool builds from its table; ammo flies as a shot of its own;
             // the healing staff's hit heals over time.
             if (row.Kind == Helmet || row.Kind == Chest || row.Kind == Legs) shared.m_armor = 10f;
+            // Materials, food, ammo and trophies stack (by plain figures, not the game's); gear stays single and wears out.
+            shared.m_maxStackSize = row.Kind switch { Resource => 50, Food => 10, Ammo => 100, Trophy => 20, _ => 1 };
+            shared.m_useDurability = row.Kind >= Helmet;
             if (row.Kind == Tool)
             {
                 shared.m_buildPieces = ScriptableObject.CreateInstance<PieceTable>();
