@@ -1,4 +1,5 @@
-// Stands in for the game's Container: a chest whose Inventory is kept in its ZDO as a byte array.
+// Stands in for the game's Container: a chest whose Inventory is kept in its ZDO as a byte array; a new one holds its default
+// items.
 using UnityEngine;
 
 public class Container : MonoBehaviour, Hoverable, Interactable
@@ -30,8 +31,12 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_nview = m_rootObjectOverride != null ? m_rootObjectOverride : GetComponent<ZNetView>();
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
-        if (m_nview != null && m_nview.GetZDO() != null) Load();
+        // A new chest holds its default items.
+        if (m_nview != null && m_nview.GetZDO() != null && !Load() && m_nview.IsOwner()) AddDefaultItems();
     }
+
+    // Each frame it reads its items again when its ZDO changed.
+    private void Update() => CheckForChanges();
 
     public Inventory GetInventory() => m_inventory;
 

@@ -1,4 +1,5 @@
-// Stands in for the game's ZoneSystem: the world's zones, its locations and their placed instances, the global keys, and ground heights from the loaded heightmaps.
+// Stands in for the game's ZoneSystem: the world's zones, its locations and their placed instances (placed on a proxy as the
+// player comes near), the global keys, and ground heights from the loaded heightmaps.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -9,6 +10,7 @@ public class ZoneSystem : MonoBehaviour
     {
         public string m_prefabName = "";
         public string m_name = "";
+        public GameObject m_prefab;
         public bool m_prioritized;
         public bool m_iconAlways;
         public bool m_iconPlaced;
@@ -64,6 +66,22 @@ public class ZoneSystem : MonoBehaviour
 
     private void SetupLocations()
     {
+    }
+
+    // A registered location not yet placed is placed as its zone comes into the local player's active area: its proxy, and the
+    // location with its parts on it.
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || ZNetScene.instance == null) return;
+        foreach (LocationInstance instance in m_locationInstances.Values)
+        {
+            if (instance.m_placed || instance.m_location?.m_prefab == null || !ZNetScene.InActiveArea(instance.m_position, player.transform.position))
+                continue;
+            instance.m_placed = true;
+            GameObject proxy = Instantiate(ZNetScene.instance.GetPrefab("LocationProxy"), instance.m_position, Quaternion.identity);
+            Instantiate(instance.m_location.m_prefab, instance.m_position, Quaternion.identity, proxy.transform);
+        }
     }
 
     private void RegisterLocation(ZoneLocation location, Vector3 pos, bool generated)

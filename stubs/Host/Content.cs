@@ -1,5 +1,5 @@
 // The host's part: the game's own content that the mod looks up by name. Each is a plain prefab with only the components the
-// mod reads from it, asleep under an inactive holder as the game keeps its prefabs, and put into ZNetScene and ObjectDB
+// mod reads from it, a root prefab asleep as the game's assets are, and put into ZNetScene and ObjectDB
 // before they wake. Names of other mods are not here. No figure of the game is copied: where a part reads a recipe of the
 // game, the recipe below is a plain one of the same kind (its station, a material and the tier's idol).
 using System;
@@ -25,8 +25,9 @@ namespace Host
             Creature, Beast, Boss, Friend,
             // Effects, shots and the game's status effects.
             Effect, Shot, Area, Spawner, Ember, Status,
-            // The ground's terrain compiler.
-            Terrain,
+            // The ground's terrain compiler; a nest, a creature spawner, a gate, a deposit mined piece by piece and the proxy a
+            // location stands on.
+            Terrain, Nest, Post, Gate, Deposit, Proxy,
         }
 
         // Name, kind, and for some kinds what it holds: a weapon's shot, the table of a tool, the tool whose table holds a piece,
@@ -137,8 +138,8 @@ namespace Host
             ("RaspberryBush", Bush, "Raspberry"), ("BlueberryBush", Bush, "Blueberries"), ("Pickable_Mushroom", Bush, "Mushroom"),
             ("Pickable_Mushroom_yellow", Bush, "MushroomYellow"), ("Pickable_Dandelion", Bush, "Dandelion"),
             ("Pickable_Thistle", Bush, "Thistle"), ("TreasureChest_meadows", LootChest, null),
-            ("TreasureChest_forestcrypt", LootChest, null), ("TreasureChest_sunkencrypt", LootChest, null),
-            ("TreasureChest_mountaincave", LootChest, null), ("TreasureChest_plains_stone", LootChest, null),
+            ("TreasureChest_forestcrypt", LootChest, "Coins"), ("TreasureChest_sunkencrypt", LootChest, "Coins"),
+            ("TreasureChest_mountaincave", LootChest, null), ("TreasureChest_plains_stone", LootChest, "Coins"),
             ("TreasureChest_dvergrtower", LootChest, null), ("TreasureChest_charredfortress", LootChest, null),
             ("TreasureChest_deepnorth_village", LootChest, null), ("CargoCrate", Crate, null),
             ("PineTree_log", Log, null), ("PineTree_log_half", Log, null), ("fuling_trap", Snare, null),
@@ -198,6 +199,22 @@ namespace Host
             ("Burning", Status, "SE_Burning"), ("Poison", Status, "SE_Poison"), ("Staff_shield", Status, "SE_Shield"),
             ("Rested", Status, "SE_Rested"), ("Smoked", Status, "StatusEffect"), ("Warm", Status, "StatusEffect"),
             ("BeltStrength", Status, "SE_Stats"),
+            // The world's nests, creature spawners, crypt gates, muddy scrap pile, ore deposits and location proxy: the nest and
+            // spawners with the creature they spawn, a deposit with its drop.
+            ("Spawner_GreydwarfNest", Nest, "Greydwarf"), ("Spawner_Skeleton", Post, "Skeleton"), ("Spawner_Goblin", Post, "Goblin"),
+            ("dungeon_sunkencrypt_irongate", Gate, null), ("dungeon_forestcrypt_door", Gate, null), ("mudpile", Deposit, "IronScrap"),
+            ("rock4_copper", Deposit, "CopperOre"), ("silvervein", Deposit, "SilverOre"), ("LocationProxy", Proxy, null),
+        };
+
+        // The locations [LocationReset] names, with their parts: at the entrance, and inside (an interior far above it).
+        private static readonly (string Name, string Entrance, string Inside)[] Locations =
+        {
+            ("SunkenCrypt4", "dungeon_sunkencrypt_irongate", "Spawner_Skeleton, TreasureChest_sunkencrypt, mudpile"),
+            ("Crypt2", "dungeon_forestcrypt_door", "Spawner_Skeleton, TreasureChest_forestcrypt"),
+            ("Crypt3", "dungeon_forestcrypt_door", "Spawner_Skeleton, TreasureChest_forestcrypt"),
+            ("Crypt4", "dungeon_forestcrypt_door", "Spawner_Skeleton, TreasureChest_forestcrypt"),
+            ("GoblinCamp2", "Spawner_Goblin, TreasureChest_plains_stone", null),
+            ("GoblinCamp2_1", "Spawner_Goblin, TreasureChest_plains_stone", null),
         };
 
         // The game's recipes that a part copies or reads: the item, its station and level, and its cost; an idol (Upgrader...)
@@ -234,13 +251,9 @@ namespace Host
             ("paved_road_v2", "piece_stonecutter", "Stone:2"),
         };
 
-        private static GameObject _holder;
-
-        // Makes the game's prefabs under an inactive holder and puts them into the scene's lists, which have not woken yet.
+        // Makes the game's prefabs and puts them into the scene's lists, which have not woken yet.
         internal static void Fill(ZNetScene scene, ObjectDB db)
         {
-            _holder = new GameObject("_GamePrefabs");
-            _holder.SetActive(false);
             var made = new Dictionary<string, GameObject>();
             foreach (var row in Table.Where(r => r.Kind < Building))
                 made[row.Name] = Item(row);
@@ -273,17 +286,18 @@ namespace Host
                 piece.m_craftingStation = made[cost.Station].GetComponent<CraftingStation>();
                 piece.m_resources = Requirements(cost.Cost, made);
             }
+            var zones = scene.GetComponent<ZoneSystem>();
+            foreach (var location in Locations)
+                zones.m_locations.Add(new ZoneSystem.ZoneLocation
+                {
+                    m_prefabName = location.Name, m_name = location.Name, m_exteriorRadius = 20f, m_prefab = Location(location, made)
+                });
             // The local player is spawned from the game's player prefab.
             scene.m_prefabs.Add(PlayerPrefab());
         }
 
-        // A prefab of this name, asleep under the holder.
-        private static GameObject Asleep(string name)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(_holder.transform, false);
-            return go;
-        }
+        // A prefab of this name, asleep as the game's assets are.
+        private static GameObject Asleep(string name) => Engine.Prefab(name);
 
         private static GameObject Child(GameObject parent, string name)
         {
@@ -395,6 +409,25 @@ namespace Host
                 case Terrain:
                     go.AddComponent<TerrainComp>();
                     break;
+                case Nest:
+                    go.AddComponent<SpawnArea>().m_prefabs.Add(new SpawnArea.SpawnData { m_prefab = made[row.Of] });
+                    break;
+                case Post:
+                    go.AddComponent<CreatureSpawner>().m_creaturePrefab = made[row.Of];
+                    break;
+                case Gate:
+                    go.AddComponent<Door>();
+                    break;
+                case Deposit:
+                    // Four pieces, each dropping the deposit's item.
+                    for (int i = 0; i < 4; i++)
+                        Child(go, "piece" + i).AddComponent<BoxCollider>();
+                    go.AddComponent<MineRock5>().m_dropItems.m_drops.Add(
+                        new DropTable.DropData { m_item = made[row.Of], m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+                    break;
+                case Proxy:
+                    go.AddComponent<LocationProxy>();
+                    break;
                 case Snare:
                     // A snare shows armed or sprung, and hits in its area.
                     var trap = go.AddComponent<Trap>();
@@ -427,7 +460,9 @@ namespace Host
                     go.AddComponent<Pickable>().m_itemPrefab = made[row.Of];
                     break;
                 case LootChest: case Crate:
-                    go.AddComponent<Container>();
+                    // A loot chest holds its default items.
+                    var loot = go.AddComponent<Container>();
+                    if (row.Of != null) loot.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = made[row.Of], m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
                     break;
                 case Cart:
                     go.AddComponent<Vagon>();
@@ -466,6 +501,30 @@ namespace Host
                     break;
             }
             return go;
+        }
+
+        // A location: its parts at the entrance, 2 m apart, and those inside in an interior far above.
+        private static GameObject Location((string Name, string Entrance, string Inside) row, Dictionary<string, GameObject> made)
+        {
+            var go = Asleep(row.Name);
+            go.AddComponent<Location>();
+            Parts(go, row.Entrance, made);
+            if (row.Inside == null) return go;
+            var inside = Child(go, "Interior");
+            inside.transform.localPosition = new Vector3(0f, 5000f, 0f);
+            Parts(inside, row.Inside, made);
+            return go;
+        }
+
+        private static void Parts(GameObject parent, string parts, Dictionary<string, GameObject> made)
+        {
+            var names = parts.Split(',');
+            for (int i = 0; i < names.Length; i++)
+            {
+                var part = UnityEngine.Object.Instantiate(made[names[i].Trim()], parent.transform);
+                part.name = names[i].Trim();
+                part.transform.localPosition = new Vector3(2f * i, 0f, 0f);
+            }
         }
 
         private static StatusEffect MakeStatus(string name, string type)

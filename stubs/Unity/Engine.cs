@@ -41,6 +41,10 @@ namespace UnityEngine
             foreach (var b in now) if (b.isActiveAndEnabled && b._started) Send(b, "LateUpdate");
         }
 
+        // A prefab as the game's assets hold one: a root object in no scene, so what is added to it never wakes; Instantiate
+        // makes a live copy in the scene.
+        public static GameObject Prefab(string name) => new GameObject(name) { _prefab = true };
+
         internal static void Register(Object o)
         {
             _live.Add(o);

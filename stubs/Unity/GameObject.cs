@@ -26,7 +26,9 @@ namespace UnityEngine
         public Transform transform => _transform;
         public int layer { get; set; }
         public bool activeSelf => _active;
-        public bool activeInHierarchy => !_destroyed && _active && (_transform?.parent == null || _transform.parent.gameObject.activeInHierarchy);
+        // A prefab (an asset, in no scene) is never active in a hierarchy: its components sleep.
+        internal bool _prefab;
+        public bool activeInHierarchy => !_destroyed && !_prefab && _active && (_transform?.parent == null || _transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)
         {

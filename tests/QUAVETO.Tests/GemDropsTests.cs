@@ -19,12 +19,11 @@ namespace QUAVETO.Tests
             foreach (var go in _made) ZNetScene.instance.Destroy(go);
         }
 
-        // A chest of the game, built in the world and filled as the world fills it.
+        // A chest of the game, built in the world, which fills it as it is made.
         private Inventory Filled(string name)
         {
             var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name)).GetComponent<Container>();
             _made.Add(chest.gameObject);
-            chest.AddDefaultItems();
             return chest.GetInventory();
         }
 
