@@ -30,6 +30,7 @@ namespace Host
             var db = scene.AddComponent<ObjectDB>();
             scene.AddComponent<ZoneSystem>();
             scene.AddComponent<EnvMan>();
+            scene.AddComponent<RandEventSystem>();
             scene.AddComponent<Game>();
             Content.Fill(prefabs, db);
             scene.SetActive(true);

@@ -15,11 +15,20 @@ namespace QUAVETO.Tests
         private const string NextRaidKey = "quaveto_nextraid";
         private readonly List<GameObject> _made = new List<GameObject>();
 
-        public RaidsTests() => Started.Ensure();
+        // The world's own event system, which rests while a test's world has its own.
+        private readonly RandEventSystem _world;
+
+        public RaidsTests()
+        {
+            Started.Ensure();
+            _world = ZNet.instance.GetComponent<RandEventSystem>();
+        }
 
         public void Dispose()
         {
             foreach (var go in _made) if (go != null) ZNetScene.instance.Destroy(go);
+            _world.enabled = true;
+            RandEventSystem.instance = _world;
         }
 
         private static ConfigEntry<T> Setting<T>(string key) => TestWorld.Setting<T>("Raids", key);
@@ -27,6 +36,7 @@ namespace QUAVETO.Tests
         // The game's event system with these events as it wakes with the world.
         private RandEventSystem Events(params RandomEvent[] list)
         {
+            _world.enabled = false;
             var go = new GameObject("RandEventSystem");
             _made.Add(go);
             go.SetActive(false);
