@@ -20,29 +20,25 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        // A one-piece deposit that drops this item.
-        private MineRock5 Deposit(string drop, out Collider piece)
+        // A deposit of the game at some distance, and the pieces it is mined by.
+        private MineRock5 Deposit(string name, out Collider[] pieces)
         {
-            var item = new GameObject(drop);
-            item.SetActive(false);
-            item.AddComponent<ItemDrop>();
-            _made.Add(item);
-            var go = new GameObject("rock");
-            go.SetActive(false);
-            _made.Add(go);
-            go.transform.position = Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 40f);
-            go.AddComponent<ZNetView>();
-            var child = new GameObject("piece");
-            child.transform.SetParent(go.transform, false);
-            piece = child.AddComponent<BoxCollider>();
-            var rock = go.AddComponent<MineRock5>();
-            rock.m_dropItems.m_drops.Add(new DropTable.DropData { m_item = item, m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
-            go.SetActive(true);
+            var rock = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name),
+                Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 40f), Quaternion.identity).GetComponent<MineRock5>();
+            _made.Add(rock.gameObject);
+            pieces = rock.GetComponentsInChildren<Collider>();
             return rock;
         }
 
-        private static void Mine(MineRock5 rock, Collider piece) =>
-            rock.Damage(new HitData { m_damage = { m_pickaxe = 100f }, m_hitCollider = piece, m_toolTier = 4 });
+        // Every piece mined out; what it drops is cleared away.
+        private void MineOut(MineRock5 rock, Collider[] pieces)
+        {
+            var before = new HashSet<ItemDrop>(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None));
+            foreach (var piece in pieces)
+                rock.Damage(new HitData { m_damage = { m_pickaxe = 100f }, m_hitCollider = piece, m_toolTier = 4 });
+            _made.AddRange(UnityEngine.Object.FindObjectsByType<ItemDrop>(FindObjectsSortMode.None).Where(d => !before.Contains(d)).Select(d => d.gameObject));
+            Host.World.Step();
+        }
 
         [Fact]
         public void ListedOreDepositsWaitTheirDaysOthersGo()
@@ -54,19 +50,18 @@ namespace QUAVETO.Tests
             max.Value = 3;
             try
             {
-                var copper = Deposit("CopperOre", out var piece);
+                var copper = Deposit("rock4_copper", out var pieces);
                 var zdo = copper.GetComponent<ZNetView>().GetZDO();
                 double now = ZNet.instance.GetTimeSeconds();
-                Mine(copper, piece);
-                Host.World.Step();
+                MineOut(copper, pieces);
                 Assert.True(copper != null);
                 long day = EnvMan.instance.m_dayLengthSec;
                 Assert.InRange(zdo.GetLong(MineRegrow.ZdoDue, 0L), (long)now + 2 * day - 1, (long)now + 3 * day + 1);
 
-                var flint = Deposit("Flint", out piece);
-                Mine(flint, piece);
-                Host.World.Step();
-                Assert.True(flint == null);
+                // The muddy scrap pile's iron scrap is not listed.
+                var pile = Deposit("mudpile", out pieces);
+                MineOut(pile, pieces);
+                Assert.True(pile == null);
             }
             finally
             {
