@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -56,6 +57,20 @@ namespace QUAVETO.Tests
             Assert.Equal(0.7f, Hit(siege, HitData.HitType.Catapult), 3);
 
             Assert.Equal(0.7f, Hit(Wall(Fortress.ModeNormal), HitData.HitType.PlayerHit), 3);
+        }
+
+        [Fact]
+        public void TheFortressHammerOffersTheGamesNestAndAPlacedNestSpawns()
+        {
+            var table = ObjectDB.instance.GetItemPrefab(Fortress.HammerPrefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces;
+            var nest = table.m_pieces.Single(piece => piece.name == "QUAVETO_FortNest_Spawner_GreydwarfNest");
+            using var interval = TestWorld.SetUntilDisposed("Fortress", "SpawnIntervalSeconds", 1f);
+            var at = Player.m_localPlayer.transform.position + new Vector3(-60f, 0f, 60f);
+            _made.Add(UnityEngine.Object.Instantiate(nest, at, Quaternion.identity));
+            Host.World.Step(60);
+            var spawned = Character.GetAllCharacters().Where(c => c.name.StartsWith("Greydwarf") && Vector3.Distance(c.transform.position, at) < 10f).ToList();
+            _made.AddRange(spawned.Select(c => c.gameObject));
+            Assert.NotEmpty(spawned);
         }
 
         [Fact]
