@@ -233,9 +233,11 @@ public class Character : MonoBehaviour, IDestructible
         }
     }
 
+    // A dead creature's body goes from the world with its ZDO; a player stays.
     protected virtual void OnDeath()
     {
         m_onDeath?.Invoke();
+        if (!IsPlayer() && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
     }
 
     // What players and creatures share
