@@ -38,8 +38,10 @@ public class Game : MonoBehaviour
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
 
+    // Saving the profile writes the local player's data with it.
     public void SavePlayerProfile(bool logout)
     {
+        Player.m_localPlayer?.Save(new ZPackage());
     }
 
     public void Logout()
