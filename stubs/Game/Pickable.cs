@@ -19,6 +19,14 @@ public class Pickable : MonoBehaviour, Hoverable, Interactable
         if (m_hideWhenPicked != null) m_hideWhenPicked.SetActive(!m_picked);
     }
 
+    // A picked plant grows back once its respawn time has passed since it was picked.
+    private void Update()
+    {
+        if (!m_picked || m_respawnTimeMinutes <= 0f || m_nview == null || m_nview.GetZDO() == null || ZNet.instance == null) return;
+        DateTime picked = new DateTime(m_nview.GetZDO().GetLong(ZDOVars.s_pickedTime, 0L));
+        if ((ZNet.instance.GetTime() - picked).TotalMinutes > m_respawnTimeMinutes) SetPicked(false);
+    }
+
     public string GetHoverText() => m_picked ? "" : GetHoverName();
 
     public string GetHoverName()

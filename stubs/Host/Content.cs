@@ -412,7 +412,14 @@ namespace Host
                     break;
                 case Bush:
                     go.AddComponent<BoxCollider>();
-                    go.AddComponent<Pickable>().m_itemPrefab = made[row.Of];
+                    var bush = go.AddComponent<Pickable>();
+                    bush.m_itemPrefab = made[row.Of];
+                    // A berry bush hides its berries while picked, until they grow back.
+                    if (row.Name.EndsWith("Bush"))
+                    {
+                        bush.m_hideWhenPicked = Child(go, "Berries");
+                        bush.m_respawnTimeMinutes = 1f;
+                    }
                     break;
                 case LootChest: case Crate:
                     go.AddComponent<Container>();
