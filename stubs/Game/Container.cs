@@ -31,6 +31,8 @@ public class Container : MonoBehaviour, Hoverable, Interactable
         m_inventory = new Inventory(m_name, m_bkg, m_width, m_height);
         m_inventory.m_onChanged = OnContainerChanged;
         if (m_nview != null && m_nview.GetZDO() != null) Load();
+        // Once a second the chest looks whether its contents changed in its ZDO.
+        InvokeRepeating(nameof(CheckForChanges), 0f, 1f);
     }
 
     public Inventory GetInventory() => m_inventory;
