@@ -23,6 +23,8 @@ namespace QUAVETO.Tests
             _undo.Add(() => EnvMan.instance.m_dayLengthSec = day);
             foreach (var key in new[] { "CryptMinDays", "CryptMaxDays", "CampMinDays", "CampMaxDays" })
                 _undo.Add(TestWorld.Set("LocationReset", key, 1));
+            // A refilled chest may roll a gem beside its coins; the roll is pinned to none.
+            _undo.Add(TestWorld.Set("Gems", "VanillaChestChancePercent", 0f));
         }
 
         public void Dispose()
