@@ -65,6 +65,8 @@ namespace QUAVETO.Tests
         [Fact]
         public void KillsPayOnlyThePlayersWhoHitTheCreature()
         {
+            // Plain creatures: an affix rolled at the player's feet (an Explosive one's blast after its fuse) would reach the tests after.
+            _undo.Add(TestWorld.Set("Affixes", "Enabled", false));
             var hit = Creature("Greydwarf");
             var missed = Creature("Greydwarf");
             Set("XpPerHealthStep", 10);
