@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
@@ -7,9 +8,21 @@ namespace QUAVETO.Tests
 {
     // Star levels and the creature hooks the start applies.
     [Collection("mod")]
-    public class StarTests
+    public class StarTests : IDisposable
     {
+        // The creatures made at the player's feet, gone with the test.
+        private readonly List<GameObject> _made = new List<GameObject>();
+
         public StarTests() => Started.Ensure();
+
+        public void Dispose() => TestWorld.UndoAndDestroy(new List<Action>(), _made);
+
+        private Humanoid Greydwarf()
+        {
+            var creature = TestWorld.Creature("Greydwarf");
+            _made.Add(creature.gameObject);
+            return creature;
+        }
 
         [Fact]
         public void CreaturesRollThePresetsStarsOnceAndTheirHealthFollows()
@@ -17,7 +30,7 @@ namespace QUAVETO.Tests
             StarTiers.Preset.Value = DifficultyPreset.Hard;
             try
             {
-                var creature = TestWorld.Creature("Greydwarf");
+                var creature = Greydwarf();
                 int level = creature.GetLevel();
                 Assert.InRange(level, StarTiers.PresetMinStars() + 1, StarTiers.PresetMaxStars() + 1);
                 Assert.True(creature.GetMaxHealth() > creature.m_health * 2f);
@@ -37,7 +50,7 @@ namespace QUAVETO.Tests
             StarTiers.Preset.Value = DifficultyPreset.Vanilla;
             try
             {
-                Assert.Equal(1, TestWorld.Creature("Greydwarf").GetLevel());
+                Assert.Equal(1, Greydwarf().GetLevel());
             }
             finally
             {
@@ -69,7 +82,7 @@ namespace QUAVETO.Tests
         [Fact]
         public void CreatureSwingsCarryTheirDamageFactor()
         {
-            var creature = TestWorld.Creature("Greydwarf");
+            var creature = Greydwarf();
             Plugin.SetRolledLevel(creature, 6);
             var attack = new Attack();
             Assert.True(attack.Start(creature, new ItemDrop.ItemData(), 0f));
