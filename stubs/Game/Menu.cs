@@ -15,7 +15,9 @@ public class Menu : MonoBehaviour
         instance = this;
     }
 
+    // Escape opens the menu, or closes it when open.
     public void Update()
     {
+        if (ZInput.GetKeyDown(KeyCode.Escape)) m_open = !m_open;
     }
 }

@@ -60,6 +60,7 @@ namespace QUAVETO.Tests
             Assert.True(LevelWindow.IsOpen);
             TestWorld.Press(KeyCode.Escape);
             Assert.False(LevelWindow.IsOpen);
+            Assert.False(Menu.IsVisible());
         }
 
         [Fact]
