@@ -25,15 +25,6 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        // The lines the console prints for one typed line.
-        private static List<string> Run(string line)
-        {
-            var lines = Host.World.Console.m_lines;
-            var before = lines.Count;
-            Host.World.Run(line);
-            return lines.Skip(before).ToList();
-        }
-
         private static void Cheats(bool on)
         {
             if (Terminal.m_cheat != on) Host.World.Run("devcommands");
@@ -80,9 +71,9 @@ namespace QUAVETO.Tests
         public void SuffixMakesTheSpecialCreatureAhead()
         {
             Cheats(true);
-            Assert.Equal("Error: pick an affix (a Necromancer is never Splitting)", Run("g3a3suffix necro Greydwarf 1 splitting").Single());
+            Assert.Equal("Error: pick an affix (a Necromancer is never Splitting)", TestWorld.Printed("g3a3suffix necro Greydwarf 1 splitting").Single());
             var before = Character.GetAllCharacters().ToList();
-            Run("g3a3suffix berserk Greydwarf 2 frost");
+            TestWorld.Printed("g3a3suffix berserk Greydwarf 2 frost");
             var made = NewCharacters(before).Single();
             Assert.Equal(3, made.GetLevel());
             Assert.Equal(Suffix.Berserk, AffixSuffixes.SuffixOf(made));
@@ -99,7 +90,7 @@ namespace QUAVETO.Tests
             StarTiers.Preset.Value = DifficultyPreset.Hard;
             try
             {
-                Run("g3a3balance");
+                TestWorld.Printed("g3a3balance");
                 Assert.Contains("Пресет " + StarTiers.PresetName + " ", File.ReadAllText(path));
             }
             finally
@@ -117,7 +108,7 @@ namespace QUAVETO.Tests
             ZoneSystem.instance.SetGlobalKey("quaveto_altar_trophyeikthyr");
             try
             {
-                var first = Run("g3a3gate").First();
+                var first = TestWorld.Printed("g3a3gate").First();
                 Assert.StartsWith("QUAVETO gates: on, open up to ", first);
                 Assert.Contains("(tier 1); altar: TrophyEikthyr +, TrophyTheElder -", first);
             }
@@ -132,9 +123,9 @@ namespace QUAVETO.Tests
         public void BonecallerComesTwentyMetresAway()
         {
             Cheats(true);
-            Assert.Equal("Error: no chieftain in this biome", Run("g3a3bonecaller chief").Single());
+            Assert.Equal("Error: no chieftain in this biome", TestWorld.Printed("g3a3bonecaller chief").Single());
             var before = Character.GetAllCharacters().ToList();
-            Run("g3a3bonecaller");
+            TestWorld.Printed("g3a3bonecaller");
             var made = NewCharacters(before).Single();
             Assert.True(Bonecaller.Is(made));
             Assert.Equal(20f, Utils.DistanceXZ(Me, made.transform.position), 1);
@@ -149,14 +140,14 @@ namespace QUAVETO.Tests
             Cheats(true);
             try
             {
-                Run("g3a3bossfight off");
+                TestWorld.Printed("g3a3bossfight off");
                 Assert.False(BaseAI.IsEnemy(eikthyr, elder));
-                Assert.Equal("QUAVETO: BossesFight = True", Run("g3a3bossfight on").Single());
+                Assert.Equal("QUAVETO: BossesFight = True", TestWorld.Printed("g3a3bossfight on").Single());
                 Assert.True(BaseAI.IsEnemy(eikthyr, elder));
             }
             finally
             {
-                Run("g3a3bossfight " + (fight ? "on" : "off"));
+                TestWorld.Printed("g3a3bossfight " + (fight ? "on" : "off"));
             }
         }
 
@@ -164,10 +155,10 @@ namespace QUAVETO.Tests
         public void ChiefMakesTheChieftainOfTheBiome()
         {
             Cheats(true);
-            Assert.StartsWith("Error: no chieftain here; biomes: BlackForest", Run("g3a3chief").Single());
+            Assert.StartsWith("Error: no chieftain here; biomes: BlackForest", TestWorld.Printed("g3a3chief").Single());
             Land(Heightmap.Biome.BlackForest);
             var before = Character.GetAllCharacters().ToList();
-            Assert.Equal("QUAVETO: Troll Chieftain made", Run("g3a3chief").Single());
+            Assert.Equal("QUAVETO: Troll Chieftain made", TestWorld.Printed("g3a3chief").Single());
             var made = NewCharacters(before).Single();
             Assert.Equal("Troll", Utils.GetPrefabName(made.gameObject));
             Assert.True(Chieftains.Is(made));
@@ -180,9 +171,9 @@ namespace QUAVETO.Tests
             var inventory = Player.m_localPlayer.GetInventory();
             try
             {
-                Run("g3a3fort hammer");
+                TestWorld.Printed("g3a3fort hammer");
                 Assert.Equal(1, inventory.GetAllItems().Count(i => i.m_dropPrefab != null && i.m_dropPrefab.name == Fortress.HammerPrefab));
-                Assert.Equal("Error: no Fortress Heart within 300 m", Run("g3a3fort info").Single());
+                Assert.Equal("Error: no Fortress Heart within 300 m", TestWorld.Printed("g3a3fort info").Single());
             }
             finally
             {
@@ -200,10 +191,10 @@ namespace QUAVETO.Tests
             try
             {
                 Cheats(false);
-                Run("g3a3gem " + gem.Id + " 3");
+                TestWorld.Printed("g3a3gem " + gem.Id + " 3");
                 Assert.DoesNotContain(inventory.GetAllItems(), i => given(i));
                 Cheats(true);
-                Run("g3a3gem " + gem.Id + " 3");
+                TestWorld.Printed("g3a3gem " + gem.Id + " 3");
                 Assert.Equal(3, inventory.GetAllItems().Where(given).Single().m_stack);
             }
             finally
@@ -219,16 +210,16 @@ namespace QUAVETO.Tests
             var level = Levels.Level;
             try
             {
-                Run("g3a3level 2");
+                TestWorld.Printed("g3a3level 2");
                 Assert.Equal("2", data["quaveto_level"]);
                 // Level 2 to 3 costs Need(2); what is left over stays as experience.
-                Run("g3a3xp " + (Levels.Need(2) + 7));
+                TestWorld.Printed("g3a3xp " + (Levels.Need(2) + 7));
                 Assert.Equal("3", data["quaveto_level"]);
                 Assert.Equal("7", data["quaveto_xp"]);
             }
             finally
             {
-                Run("g3a3level " + level);
+                TestWorld.Printed("g3a3level " + level);
             }
         }
 
@@ -238,15 +229,15 @@ namespace QUAVETO.Tests
             var live = Lox();
             try
             {
-                Assert.Equal("Error: not a number: x", Run("g3a3packfit 2 x 0 1").Single());
-                Assert.Equal("QUAVETO: Lox pack: side 2.00 down 0.50 forward 0.25 size 1.00", Run("g3a3packfit 2 0.5 0.25 1").Single());
+                Assert.Equal("Error: not a number: x", TestWorld.Printed("g3a3packfit 2 x 0 1").Single());
+                Assert.Equal("QUAVETO: Lox pack: side 2.00 down 0.50 forward 0.25 size 1.00", TestWorld.Printed("g3a3packfit 2 0.5 0.25 1").Single());
                 var crate = live.GetComponentsInChildren<PackCrate>(true).First();
                 Assert.Equal(new Vector3(-2f, -0.5f, 0.25f), crate.transform.localPosition);
             }
             finally
             {
                 // The fit measured for the lox.
-                Run("g3a3packfit 1.64 0.78 0 0.96");
+                TestWorld.Printed("g3a3packfit 1.64 0.78 0 0.96");
             }
         }
 
@@ -254,12 +245,12 @@ namespace QUAVETO.Tests
         public void MountaiTellsWhatTheSaddledLoxDoes()
         {
             var live = Lox();
-            Assert.Equal("No saddled lox, Askvin or moose loaded.", Run("g3a3mountai").Single());
+            Assert.Equal("No saddled lox, Askvin or moose loaded.", TestWorld.Printed("g3a3mountai").Single());
             var beast = live.GetComponent<Character>();
             // Tamed and saddled, as the game marks it.
             beast.SetTamed(true);
             beast.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_haveSaddleHash, true);
-            Assert.StartsWith("Lox 5.0 m: owner me, rider False", Run("g3a3mountai").Single());
+            Assert.StartsWith("Lox 5.0 m: owner me, rider False", TestWorld.Printed("g3a3mountai").Single());
         }
     }
 }

@@ -31,13 +31,7 @@ namespace QUAVETO.Tests
         private List<Character> Near(string kind) => Character.GetAllCharacters()
             .Where(c => c.name.StartsWith(kind) && Vector3.Distance(c.transform.position, At) < 20f).ToList();
 
-        private static string Run(string line)
-        {
-            var lines = Host.World.Console.m_lines;
-            int before = lines.Count;
-            Host.World.Run(line);
-            return string.Join("\n", lines.Skip(before));
-        }
+        private static string Run(string line) => string.Join("\n", TestWorld.Printed(line));
 
         [Fact]
         public void AFortressIsSavedListedPlacedAndRefreshedByTheConsole()

@@ -22,16 +22,6 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        // The game's copper deposit of four pieces, each dropping its ore.
-        private MineRock5 Deposit(out Collider[] pieces)
-        {
-            var rock = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("rock4_copper"),
-                Player.m_localPlayer.transform.position + new Vector3(30f, 0f, 0f), Quaternion.identity).GetComponent<MineRock5>();
-            _made.Add(rock.gameObject);
-            pieces = rock.GetComponentsInChildren<Collider>();
-            return rock;
-        }
-
         private static void Mine(MineRock5 rock, Collider piece) =>
             rock.Damage(new HitData { m_damage = { m_pickaxe = 100f }, m_hitCollider = piece, m_toolTier = 4 });
 
@@ -49,7 +39,7 @@ namespace QUAVETO.Tests
             using var regrow = TestWorld.SetUntilDisposed("MineRegrow", "Enabled", false);
             try
             {
-                var rock = Deposit(out var pieces);
+                var rock = TestWorld.Deposit("rock4_copper", new Vector3(30f, 0f, 0f), _made, out var pieces);
                 Mine(rock, pieces[0]);
                 Assert.Equal(0, Dropped("CopperOre"));
                 Mine(rock, pieces[1]);

@@ -20,16 +20,6 @@ namespace QUAVETO.Tests
             Host.World.Step();
         }
 
-        // A deposit of the game at some distance, and the pieces it is mined by.
-        private MineRock5 Deposit(string name, out Collider[] pieces)
-        {
-            var rock = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name),
-                Player.m_localPlayer.transform.position + new Vector3(0f, 0f, 40f), Quaternion.identity).GetComponent<MineRock5>();
-            _made.Add(rock.gameObject);
-            pieces = rock.GetComponentsInChildren<Collider>();
-            return rock;
-        }
-
         // Every piece mined out; what it drops is cleared away.
         private void MineOut(MineRock5 rock, Collider[] pieces)
         {
@@ -50,7 +40,7 @@ namespace QUAVETO.Tests
             max.Value = 3;
             try
             {
-                var copper = Deposit("rock4_copper", out var pieces);
+                var copper = TestWorld.Deposit("rock4_copper", new Vector3(0f, 0f, 40f), _made, out var pieces);
                 var zdo = copper.GetComponent<ZNetView>().GetZDO();
                 double now = ZNet.instance.GetTimeSeconds();
                 MineOut(copper, pieces);
@@ -59,7 +49,7 @@ namespace QUAVETO.Tests
                 Assert.InRange(zdo.GetLong(MineRegrow.ZdoDue, 0L), (long)now + 2 * day - 1, (long)now + 3 * day + 1);
 
                 // The muddy scrap pile's iron scrap is not listed.
-                var pile = Deposit("mudpile", out pieces);
+                var pile = TestWorld.Deposit("mudpile", new Vector3(0f, 0f, 40f), _made, out pieces);
                 MineOut(pile, pieces);
                 Assert.True(pile == null);
             }

@@ -68,9 +68,7 @@ namespace QUAVETO.Tests
         public void EveryConsoleCommandIsRegistered()
         {
             Assert.All(Commands, name => Assert.True(Terminal.commands.ContainsKey(name), name));
-            var lines = Host.World.Console.m_lines.Count;
-            Host.World.Run("g3a3xp");
-            Assert.Equal("Error: usage: g3a3xp <amount>", Host.World.Console.m_lines.Skip(lines).Single());
+            Assert.Equal("Error: usage: g3a3xp <amount>", TestWorld.Printed("g3a3xp").Single());
         }
 
         [Fact]

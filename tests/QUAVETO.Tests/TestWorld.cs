@@ -304,5 +304,24 @@ namespace QUAVETO.Tests
             Host.World.Step();
             Input.Release(key);
         }
+
+        // The lines the console prints for one typed line.
+        public static List<string> Printed(string line)
+        {
+            var lines = Host.World.Console.m_lines;
+            var before = lines.Count;
+            Host.World.Run(line);
+            return lines.Skip(before).ToList();
+        }
+
+        // The game's deposit of this name (four pieces, each dropping its ore) placed this far from the player; it goes into made.
+        public static MineRock5 Deposit(string name, Vector3 offset, List<GameObject> made, out Collider[] pieces)
+        {
+            var rock = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(name),
+                Player.m_localPlayer.transform.position + offset, Quaternion.identity).GetComponent<MineRock5>();
+            made.Add(rock.gameObject);
+            pieces = rock.GetComponentsInChildren<Collider>();
+            return rock;
+        }
     }
 }
