@@ -40,7 +40,6 @@ public class EnemyHud : MonoBehaviour
             m_huds[character] = new HudData
             {
                 m_character = character, m_gui = gui, m_name = gui.transform.Find("Name").GetComponent<TextMeshProUGUI>(),
-                m_healthText = gui.transform.Find("Health/HealthText")?.GetComponent<TextMeshProUGUI>(),
                 m_level2 = (RectTransform)gui.transform.Find("level_2"), m_level3 = (RectTransform)gui.transform.Find("level_3"),
             };
         }

@@ -299,6 +299,10 @@ namespace Host
         // A prefab of this name, asleep as the game's assets are.
         private static GameObject Asleep(string name) => Engine.Prefab(name);
 
+        // A drop list's entry: one of this item.
+        private static DropTable.DropData One(GameObject item) =>
+            new DropTable.DropData { m_item = item, m_stackMin = 1, m_stackMax = 1, m_weight = 1f };
+
         private static GameObject Child(GameObject parent, string name)
         {
             var child = new GameObject(name);
@@ -426,8 +430,7 @@ namespace Host
                     // Four pieces, each dropping the deposit's item.
                     for (int i = 0; i < 4; i++)
                         Child(go, "piece" + i).AddComponent<BoxCollider>();
-                    go.AddComponent<MineRock5>().m_dropItems.m_drops.Add(
-                        new DropTable.DropData { m_item = made[row.Of], m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+                    go.AddComponent<MineRock5>().m_dropItems.m_drops.Add(One(made[row.Of]));
                     break;
                 case Proxy:
                     go.AddComponent<LocationProxy>();
@@ -473,7 +476,7 @@ namespace Host
                 case LootChest: case Crate:
                     // A loot chest holds its default items.
                     var loot = go.AddComponent<Container>();
-                    if (row.Of != null) loot.m_defaultItems.m_drops.Add(new DropTable.DropData { m_item = made[row.Of], m_stackMin = 1, m_stackMax = 1, m_weight = 1f });
+                    if (row.Of != null) loot.m_defaultItems.m_drops.Add(One(made[row.Of]));
                     break;
                 case Cart:
                     go.AddComponent<Vagon>();
