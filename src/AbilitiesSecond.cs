@@ -22,9 +22,9 @@ namespace QUAVETO
         {
             SEMan seman = target.GetSEMan();
             if (seman == null) return;
-            // A duration under half a second still gives one tick, so the division below never
-            // sees zero; 4.4 s becomes 4 ticks and a total of 40 deals 10 a tick.
-            int ticks = Mathf.Max(1, Mathf.RoundToInt(seconds));
+            // A duration under one second still gives one tick and lasts until it lands, so the
+            // division below never sees zero; 4.4 s becomes 4 ticks and a total of 40 deals 10 a tick.
+            int ticks = Mathf.Max(1, Mathf.FloorToInt(seconds));
             float perTick = total / ticks;
             // Lookup by name hash means every source shares one bleed per target; a second call
             // refreshes it instead of stacking another.
@@ -33,14 +33,14 @@ namespace QUAVETO
             {
                 // The template's length is set before adding because the effect is added from it;
                 // a running bleed is changed on its own copy below.
-                template.m_ttl = seconds;
+                template.m_ttl = Mathf.Max(seconds, ticks);
                 bleed = seman.AddStatusEffect(template, true) as BleedEffect;
                 if (bleed == null) return;
                 bleed.PerTick = perTick;
             }
             else
             {
-                bleed.m_ttl = seconds;
+                bleed.m_ttl = Mathf.Max(seconds, ticks);
                 bleed.ResetTime();
                 // A weaker refresh keeps the stronger tick but still restarts the timer, so a
                 // small bleed can lengthen a big one.

@@ -41,5 +41,17 @@ namespace QUAVETO.Tests
             Assert.Equal(960f, boar.GetHealth(), 3);
             Assert.False(seman.HaveStatusEffect(_template.NameHash()));
         }
+
+        [Fact]
+        public void AWoundShorterThanASecondStillDealsItsWholeTotal()
+        {
+            var boar = _go.GetComponent<Humanoid>();
+            boar.SetMaxHealth(1000f);
+            boar.SetHealth(1000f);
+            BleedEffect.Open(boar, _template, ZDOID.None, 20f, 0.5f);
+            Host.World.Step(120);
+            Assert.Equal(980f, boar.GetHealth(), 3);
+            Assert.False(boar.GetSEMan().HaveStatusEffect(_template.NameHash()));
+        }
     }
 }
