@@ -1088,9 +1088,9 @@ namespace QUAVETO
         }
         internal static void EndBatch()
         {
-            // The pending run happens only if the batch ends in the frame it began. Otherwise,
-            // Apply calls made in later frames already ran on their own.
-            bool pending = _batchPending && _batchFrame == Time.frameCount;
+            // The pending run happens whenever Apply was deferred during the batch, even if the
+            // batch ends in a later frame.
+            bool pending = _batchPending;
             _batchFrame = -1;
             _batchPending = false;
             if (pending)
