@@ -55,7 +55,8 @@ namespace QUAVETO
                     return true;
                 // Returning false here also skips vanilla's base and player checks, so the item
                 // simply waits. The time is in seconds: the default of 60 minutes is 3600 s.
-                if (___m_nview == null || !___m_nview.IsValid() || TimeSinceSpawned(__instance) < _minutes.Value * 60.0
+                if (___m_nview == null || !___m_nview.IsValid() || !___m_nview.IsOwner()
+                    || TimeSinceSpawned(__instance) < _minutes.Value * 60.0
                     || __instance.IsPiece() || __instance.InTar())
                     return false;
                 // The item is destroyed through its ZNetView, so the network object goes away for

@@ -54,5 +54,15 @@ namespace QUAVETO.Tests
                 minutes.Value = kept;
             }
         }
+
+        [Fact]
+        public void AnOldItemAnotherPlayerOwnsIsLeftToItsOwner()
+        {
+            // Older than the longest time the setting allows (a day).
+            var item = Dropped(86401f);
+            item.GetComponent<ZNetView>().GetZDO().SetOwner(2L);
+            TimedDestruction(item);
+            Assert.True(item != null);
+        }
     }
 }
