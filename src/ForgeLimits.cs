@@ -102,8 +102,8 @@ namespace QUAVETO {
         if (!IdolTiers.TryGetValue(prefab, out int tier)) {
           string name = prefab.gameObject.name;
           // Upgrader<N><Material>: gold (Deep North) idols have no digit.
-          tier = name.StartsWith("Upgrader", StringComparison.Ordinal) && name.Length > 8 && char.IsDigit(name[8])
-              ? name[8] - '0'
+          tier = name.StartsWith("Upgrader", StringComparison.Ordinal) && name.Length > 8
+              ? (char.IsDigit(name[8]) ? name[8] - '0' : Tiers - 1)
               : -1;
           IdolTiers[prefab] = tier;
         }
@@ -118,7 +118,7 @@ namespace QUAVETO {
       int bossCap = BossGear.LevelCap(recipe);
       if (bossCap > 0) return bossCap;
       int tier = Tier(recipe);
-      // Returns 0 (no cap) for recipes without a numbered idol and whenever GearScheme is Vanilla.
+      // Returns 0 (no cap) for recipes without an idol and whenever GearScheme is Vanilla.
       if (tier < 0 || GearScheme.Vanilla) return 0;
       // Parsed lazily and cleared by SettingChanged, so a synced server value takes effect on the
       // next call.

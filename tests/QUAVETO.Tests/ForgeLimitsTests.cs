@@ -69,6 +69,25 @@ namespace QUAVETO.Tests
         }
 
         [Fact]
+        public void TheDeepNorthIdolWithoutADigitTakesTheLastTiersCap()
+        {
+            var recipe = Refined("UpgraderGoldWeapon", out _);
+            var caps = TestWorld.Setting<string>("ForgeOfPotential", "MaxLevelByTier");
+            var kept = caps.Value;
+            caps.Value = "15, 20, 25, 30, 35, 40, 45, 50";
+            try
+            {
+                _scheme.Value = GearDamage.Mod;
+                Assert.True(Player.m_localPlayer.HaveRequirements(recipe, false, 50, 1));
+                Assert.False(Player.m_localPlayer.HaveRequirements(recipe, false, 51, 1));
+            }
+            finally
+            {
+                caps.Value = kept;
+            }
+        }
+
+        [Fact]
         public void VanillaGearPaysMoreIdolsTheHigherTheLevel()
         {
             Refined("Upgrader3Weapon", out var idol);
