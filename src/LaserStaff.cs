@@ -404,9 +404,10 @@ internal static class LaserStaff
             // began.
             __result = false;
             // No charge starts while another cast, attack, dodge, stagger or minor action is
-            // running, or while the player can't move.
+            // running, while the player can't move, or while the staff is broken.
             if (MageCast.Busy(player) || player.InAttack() || player.InDodge() || !player.CanMove()
-                || player.IsStaggering() || player.InMinorAction())
+                || player.IsStaggering() || player.InMinorAction()
+                || (weapon.m_shared.m_useDurability && weapon.m_durability <= 0f))
             {
                 return false;
             }
