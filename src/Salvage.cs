@@ -149,8 +149,8 @@ namespace QUAVETO
                     amount++;
                 }
                 // What does not fit in the container is dropped in front of and above the furnace.
-                int placed = Transfer.AddTo(inventory, kv.Key.name, amount);
-                Transfer.Drop(kv.Key.name, placed, outside);
+                int left = Transfer.AddTo(inventory, kv.Key.name, amount);
+                Transfer.Drop(kv.Key.name, left, outside);
             }
             Returns.Clear();
         }
