@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace QUAVETO
 {
-    // A3 — Gates of Hel. Raising the shield strips harmful status effects from the
+    // Gates of Hel. Raising the shield strips harmful status effects from the
     // player and applies the Gates of Hel effect for the given duration.
     internal static class GatesShield
     {
