@@ -47,7 +47,7 @@ namespace QUAVETO
 
         private static bool _registered;
 
-        private static readonly ConfigEntry<KeyCode>[] Keys = new ConfigEntry<KeyCode>[3];
+        private static readonly ConfigEntry<KeyCode>[] Keys = new ConfigEntry<KeyCode>[MaxSlots];
 
         internal static readonly List<AbilityClass> Classes = new List<AbilityClass>();
         private static readonly Dictionary<Ability, float> ReadyAt = new Dictionary<Ability, float>();
@@ -98,8 +98,8 @@ namespace QUAVETO
 
         /// <summary>The key's name shown on the slot, built once per key.</summary>
 
-        private static readonly KeyCode[] LabelKeys = new KeyCode[3];
-        private static readonly string[] LabelTexts = new string[3];
+        private static readonly KeyCode[] LabelKeys = new KeyCode[MaxSlots];
+        private static readonly string[] LabelTexts = new string[MaxSlots];
 
         private static readonly MethodInfo LoadImage = Type.GetType(
             "UnityEngine.ImageConversion, UnityEngine.ImageConversionModule")
@@ -547,14 +547,14 @@ namespace QUAVETO
             var swRiposte = new Riposte();
             swordsman.Pool.Add(thrust); swordsman.Pool.Add(whirl); swordsman.Pool.Add(swRiposte);
             swordsman.Passive = new Berserk();
-            var tsPuncture = new Onslaught();
+            var onslaught = new Onslaught();
             var disarming = new DisarmingStrike();
             var stunningArrow = new StunningArrow();
             var tsRage = new BerserkerRage();
             var bladeDance = new BladeDance();
-            swordsman.Pool.Add(tsPuncture); swordsman.Pool.Add(disarming); swordsman.Pool.Add(stunningArrow); swordsman.Pool.Add(tsRage); swordsman.Pool.Add(bladeDance);
+            swordsman.Pool.Add(onslaught); swordsman.Pool.Add(disarming); swordsman.Pool.Add(stunningArrow); swordsman.Pool.Add(tsRage); swordsman.Pool.Add(bladeDance);
             swordsman.Talents = SwordsmanTalents.Build(swordsman, thrust, whirl, swRiposte,
-                tsPuncture, disarming, stunningArrow, tsRage, bladeDance);
+                onslaught, disarming, stunningArrow, tsRage, bladeDance);
 
             var crossbowman = new AbilityClass
             {
@@ -1140,14 +1140,14 @@ namespace QUAVETO
             int tier = WeaponTier(weapon, c);
             // The spell power starts from the reference at the staff's tier, not the amulet's. The
             // amulet only enters through TierCut and the level factor.
-            float quality = c.ReferenceForBiome(tier) * ArmorLevels.WeaponBaseFactor(tier);
+            float power = c.ReferenceForBiome(tier) * ArmorLevels.WeaponBaseFactor(tier);
             float biome = BiomeGate.Factor(weapon);
             float baseline = CombatDamage(weapon.m_shared.m_damages) * biome;
             if (baseline > 0.01f)
-                quality *= Mathf.Max(1f, CombatDamage(weapon.GetDamage()) / baseline);
+                power *= Mathf.Max(1f, CombatDamage(weapon.GetDamage()) / baseline);
             // The biome factor is applied twice: once inside the baseline, which divides it out of
             // the ratio, and once here on the final value.
-            return quality * biome * TierCut(tier, c.BiomeTier(item.m_quality))
+            return power * biome * TierCut(tier, c.BiomeTier(item.m_quality))
                 * LevelFactor(c, item.m_quality);
         }
 
@@ -1174,12 +1174,12 @@ namespace QUAVETO
             if (baseline > 0.01f)
                 value *= Mathf.Max(1f, CombatDamage(weapon.GetDamage()) / baseline);
             int weaponTier = WeaponTier(weapon, c);
-            int above = amuletIndex - weaponTier;
+            int below = amuletIndex - weaponTier;
             // A weapon two or more tiers below the amulet is also cut, by one tier less than the
             // gap. With amulet tier 5, weapon tier 2 and a penalty of 12.5, the gap is 3, so the
             // cut is 1 − 0.125 × 2 = 0.75. One tier below is never cut.
-            if (above >= 2)
-                value *= Mathf.Max(0f, 1f - TierPenalty / 100f * (above - 1));
+            if (below >= 2)
+                value *= Mathf.Max(0f, 1f - TierPenalty / 100f * (below - 1));
             // TierCut is 1 whenever the weapon is not above the amulet, so only one of the two
             // cuts can ever apply to the same weapon.
             return value * TierCut(weaponTier, amuletIndex);
@@ -1385,10 +1385,10 @@ namespace QUAVETO
                 player.Message(MessageHud.MessageType.Center, ability.WeaponMissing(c));
                 return;
             }
-            float cost = Charge(item);
+            float charge = Charge(item);
             // The 0.01 tolerance lets a charge that is a hair short from float rounding still pay
             // the cost.
-            if (cost + 0.01f < ability.Cost)
+            if (charge + 0.01f < ability.Cost)
             {
                 player.Message(MessageHud.MessageType.Center,
                     Format("$msg_quaveto_ab_adrenaline", name, Mathf.CeilToInt(ability.Cost)));
@@ -1406,9 +1406,9 @@ namespace QUAVETO
             if (!ability.Activate(player))
                 return;
 
-            // cost holds the charge read above, so this subtracts the price from the charge, not
+            // charge holds the value read above, so this subtracts the price from the charge, not
             // from zero.
-            SetCharge(item, cost - ability.Cost);
+            SetCharge(item, charge - ability.Cost);
             if (eitr > 0f)
                 player.UseEitr(eitr);
             float healthCost = ability.HealthCostPercent;

@@ -115,7 +115,7 @@ namespace QUAVETO
             return tier;
         }
 
-        internal int Unlocked { get { return Math.Min(3, Pool.Count); } }
+        internal int Unlocked { get { return Math.Min(Abilities.MaxSlots, Pool.Count); } }
         internal AbilityTier TierAt(int quality) { return Abilities.Tiers[Mathf.Clamp(FirstTier + quality - 1, 0, Abilities.Tiers.Length - 1)]; }
         internal string FirstTierName(bool russian) { AbilityTier t = Abilities.Tiers[Mathf.Clamp(RefFirst, 0, Abilities.Tiers.Length - 1)]; return russian ? t.Russian : t.English; }
 
@@ -360,9 +360,9 @@ namespace QUAVETO
                 // Extra charges are only granted when the tier's maximum adrenaline pays for all
                 // of them. For example, 100 / 30 gives 3. The 0.001 keeps an exact fit from
                 // rounding down.
-                int adrenaline = Mathf.FloorToInt(Abilities.MaxAdrenalineAt(Class.BiomeTier(quality)) / Cost + 0.001f);
+                int affordable = Mathf.FloorToInt(Abilities.MaxAdrenalineAt(Class.BiomeTier(quality)) / Cost + 0.001f);
                 // Even when adrenaline falls short, the starting charges are never reduced.
-                shown = Mathf.Max(start, Mathf.Min(shown, adrenaline));
+                shown = Mathf.Max(start, Mathf.Min(shown, affordable));
             }
 
             return shown;

@@ -61,10 +61,10 @@ namespace QUAVETO
 
         internal override string Numbers(Player player)
         {
-            if (!TalentNumbers.Arrow(player, this, out float forDamage, out string none)) return none;
+            if (!TalentNumbers.Arrow(player, this, out float drawn, out string missing)) return missing;
             return string.Format(Levels.L("One fully drawn arrow: {0}, holds {1} s.",
                 "Одна стрела с полным натяжением: {0}, держит {1} с."),
-                TalentNumbers.N(forDamage * Share), Levels.Num(HoldSeconds));
+                TalentNumbers.N(drawn * Share), Levels.Num(HoldSeconds));
         }
 
         // The needle arrow's look is prepared before the shot is armed.
@@ -212,8 +212,8 @@ namespace QUAVETO
         // The fan's own damage, for the same arrow.
         internal override string Numbers(Player player)
         {
-            if (!TalentNumbers.Arrow(player, this, out float forDamage, out string none)) return none;
-            return string.Format(Levels.L("{0} s: every shot {1} arrows, {2} each.", "{0} с: каждый выстрел {1} стрел, каждая {2}."), Levels.Num(Duration), Arrows, TalentNumbers.N(forDamage * Share));
+            if (!TalentNumbers.Arrow(player, this, out float drawn, out string missing)) return missing;
+            return string.Format(Levels.L("{0} s: every shot {1} arrows, {2} each.", "{0} с: каждый выстрел {1} стрел, каждая {2}."), Levels.Num(Duration), Arrows, TalentNumbers.N(drawn * Share));
         }
 
         internal static float DrawSpeed(Player player)
@@ -279,10 +279,10 @@ namespace QUAVETO
         // The straight shot's damage on the same arrow.
         internal override string Numbers(Player player)
         {
-            if (!TalentNumbers.Arrow(player, this, out float forDamage, out string none)) return none;
+            if (!TalentNumbers.Arrow(player, this, out float drawn, out string missing)) return missing;
             // This shows the base bonus only, without the ability factor or power.
             return string.Format(Levels.L("{0} s: every fully drawn arrow {1}.", "{0} с: каждая стрела с полным натяжением {1}."),
-                Levels.Num(Duration), TalentNumbers.N(forDamage * (1f + Bonus)));
+                Levels.Num(Duration), TalentNumbers.N(drawn * (1f + Bonus)));
         }
 
         internal static float DrawSpeed(Player player)

@@ -96,8 +96,8 @@ namespace QUAVETO
             // Runs before the class checks, so leaving a mount restores the charge bar and clears
             // the cached texts even when the panel is about to be hidden.
             SetMountMode(false);
-            ItemDrop.ItemData chest = null;
-            AbilityClass c = Abilities.Enabled ? Abilities.Equipped(player, out chest) : null;
+            ItemDrop.ItemData amulet = null;
+            AbilityClass c = Abilities.Enabled ? Abilities.Equipped(player, out amulet) : null;
             if (c == null || hud.m_buildHud.activeSelf || hud.m_shipHudRoot.activeSelf)
             {
                 if (_panel != null && _panel.gameObject.activeSelf) _panel.gameObject.SetActive(false);
@@ -106,10 +106,10 @@ namespace QUAVETO
             if (_panel == null && !Build(hud)) return;
             if (!_panel.gameObject.activeSelf) _panel.gameObject.SetActive(true);
 
-            float charge = Abilities.Charge(chest);
+            float charge = Abilities.Charge(amulet);
             bool armed = Abilities.HasWeapon(player, c);
-            Color metal = c.TierAt(chest.m_quality).Metal;
-            if (_chargeFill != null) _chargeFill.fillAmount = Mathf.Clamp01(charge / Abilities.MaxAdrenalineOf(chest));
+            Color metal = c.TierAt(amulet.m_quality).Metal;
+            if (_chargeFill != null) _chargeFill.fillAmount = Mathf.Clamp01(charge / Abilities.MaxAdrenalineOf(amulet));
             if (_chargeText != null)
             {
                 // Floors the charge, so 39.9 shows as 39, and the text is only reassigned when
@@ -129,7 +129,7 @@ namespace QUAVETO
                 if (s.Root.activeSelf != (a != null)) s.Root.SetActive(a != null);
                 if (a == null) continue;
 
-                float left = Abilities.CooldownLeft(a, chest.m_quality);
+                float left = Abilities.CooldownLeft(a, amulet.m_quality);
                 // The 0.01 margin lets float drift count as enough, so a charge of 39.995 pays a
                 // cost of 40. An eitr cost of zero or less skips the eitr check.
                 bool enough = charge + 0.01f >= a.Cost && (a.EitrCost <= 0 || player.HaveEitr(a.EitrCost));
@@ -157,7 +157,7 @@ namespace QUAVETO
                     int cost = Mathf.CeilToInt(a.Cost);
                     int sec = left > 0f ? Mathf.CeilToInt(left) : 0;
                     // -1 means no count is shown. Charges only show once the cooldown has run out.
-                    int charges = a.HasCharges && left <= 0f ? Abilities.ChargesLeft(a, chest.m_quality) : -1;
+                    int charges = a.HasCharges && left <= 0f ? Abilities.ChargesLeft(a, amulet.m_quality) : -1;
                     if (s.ShownText == null || sec != s.ShownLeft || cost != s.ShownCost || enough != s.ShownEnough || charges != s.ShownCharges)
                     {
                         s.ShownLeft = sec; s.ShownCost = cost; s.ShownEnough = enough; s.ShownCharges = charges;

@@ -24,8 +24,8 @@ namespace QUAVETO
         /// </summary>
         internal static bool IsTag(HitData.HitType type)
         {
-            return (int)type == 204 || (int)type == 205 || (int)type == 206 || (int)type == 207
-                || (int)type == 208 || (int)type == 209 || (int)type == 210;
+            return type == HitPoisonTag || type == CloudTag || type == BlastTag || type == SpellTag
+                || type == CocoonTag || type == FireballTag || type == LightningTag;
         }
 
         private static readonly AccessTools.FieldRef<SE_Burning, float> BurnLeft = Shared.FieldRef<SE_Burning, float>("m_fireDamageLeft");
@@ -118,7 +118,7 @@ namespace QUAVETO
             // One tick per second of DotSeconds, and never fewer than one. For example, 30 damage
             // over 5 seconds gives 5 ticks of 6.
             int ticks = Mathf.Max(1, Mathf.RoundToInt(Affixes.DotSeconds));
-            float set = total / ticks;
+            float perTick = total / ticks;
             SEMan man = target.GetSEMan();
             if (man == null)
             {
@@ -146,10 +146,10 @@ namespace QUAVETO
                 {
                     // A stronger running burn keeps its per-tick value. The remaining damage is
                     // replaced, not added to.
-                    set = Mathf.Max(set, BurnPerHit(burning));
+                    perTick = Mathf.Max(perTick, BurnPerHit(burning));
                 }
-                BurnPerHit(burning) = set;
-                BurnLeft(burning) = set * ticks;
+                BurnPerHit(burning) = perTick;
+                BurnLeft(burning) = perTick * ticks;
                 Renew(burning, BurnTimer(burning), burning.m_damageInterval, ticks);
                 return;
             }
@@ -170,10 +170,10 @@ namespace QUAVETO
             }
             if (running)
             {
-                set = Mathf.Max(set, PoisonPerHit(infection));
+                perTick = Mathf.Max(perTick, PoisonPerHit(infection));
             }
-            PoisonPerHit(infection) = set;
-            PoisonLeft(infection) = set * ticks;
+            PoisonPerHit(infection) = perTick;
+            PoisonLeft(infection) = perTick * ticks;
             Renew(infection, PoisonTimer(infection), infection.m_damageInterval, ticks);
         }
 

@@ -436,8 +436,7 @@ namespace QUAVETO
             // The drop is counted over the straight distance, not the arced path.
             Vector3 velocity = ((to + Vector3.up * (0.5f * spell.Gravity * flight * flight))
                 - from).normalized * spell.Speed;
-            GameObject shot = spell.Projectile;
-            Projectile instance = UnityEngine.Object.Instantiate(shot, from,
+            Projectile instance = UnityEngine.Object.Instantiate(spell.Projectile, from,
                 Quaternion.LookRotation(velocity)).GetComponent<Projectile>();
             if (instance == null) return;
             // A fire spell hits blunt and may burn; an ice one is all frost.

@@ -929,7 +929,7 @@ namespace QUAVETO
                         // are left alone.
                         float total = d.m_blunt + d.m_slash + d.m_pierce + d.m_fire + d.m_frost + d.m_lightning + d.m_poison + d.m_spirit;
                         if (total <= 0f) break;
-                        if (affix == Affix.Poisonous) hit.m_hitType = (HitData.HitType)204; // a poison-tagged hit
+                        if (affix == Affix.Poisonous) hit.m_hitType = AffixDots.HitPoisonTag; // a poison-tagged hit
                         else
                         {
                             hit.m_damage.m_frost += Amount(HitFrost?.Value, total);

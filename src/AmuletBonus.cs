@@ -522,21 +522,21 @@ internal static class AmuletBonus
             if (accuracy <= 0f) { return; }                  // no bonus: leave them
             // Example: 31 percent gives a factor of 0.69 on the spread.
             float factor = Mathf.Max(0f, 1f - accuracy / 100f);
-            float bonus = 0f, bonusMin = 0f;
+            float ammoAccuracy = 0f, ammoAccuracyMin = 0f;
             ItemDrop.ItemData ammo = AttackAmmo != null ? AttackAmmo(__instance) : null;
             if (ammo?.m_shared?.m_attack != null && ammo.m_shared.m_attack.m_attackProjectile != null)
             {
                 // The ammo's accuracy is added to the weapon's, so scale the sum and take the ammo's part off again.
-                bonus = ammo.m_shared.m_attack.m_projectileAccuracy;
-                bonusMin = ammo.m_shared.m_attack.m_projectileAccuracyMin;
+                ammoAccuracy = ammo.m_shared.m_attack.m_projectileAccuracy;
+                ammoAccuracyMin = ammo.m_shared.m_attack.m_projectileAccuracyMin;
             }
             __state = (true, __instance.m_projectileAccuracy, __instance.m_projectileAccuracyMin);
             // The ammo's accuracy is added to the weapon's later in the shot, so the sum is scaled
             // and the ammo's part taken off again. Example: weapon 10, ammo 2, factor 0.5 gives
             // (10 + 2) x 0.5 - 2 = 4, so the shot ends at 4 + 2 = 6, half of 12. The result can go
             // below zero when the ammo's share is large.
-            __instance.m_projectileAccuracy = (__state.accuracy + bonus) * factor - bonus;
-            __instance.m_projectileAccuracyMin = (__state.accuracyMin + bonusMin) * factor - bonusMin;
+            __instance.m_projectileAccuracy = (__state.accuracy + ammoAccuracy) * factor - ammoAccuracy;
+            __instance.m_projectileAccuracyMin = (__state.accuracyMin + ammoAccuracyMin) * factor - ammoAccuracyMin;
         }
 
         /// <summary>

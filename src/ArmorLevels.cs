@@ -770,18 +770,18 @@ namespace QUAVETO
                 return 1f;
             }
 
-            float launcherPercent = LauncherFactor(launcher.m_shared);
-            float ownPercent = WeaponBaseFactor(ammoTier);
+            float launcherFactor = LauncherFactor(launcher.m_shared);
+            float ownFactor = WeaponBaseFactor(ammoTier);
             // Only ammo above the launcher's percent is brought down; weaker ammo is never raised.
             // A launcher with no recipe gives 0 and leaves the ammo alone.
-            if (launcherPercent <= 0f || ownPercent <= launcherPercent)
+            if (launcherFactor <= 0f || ownFactor <= launcherFactor)
             {
                 return 1f;
             }
 
             // For example, a launcher at 150 percent and ammo of a 300 percent tier gives 0.5,
             // which turns the ammo's 3× into 1.5×.
-            return launcherPercent / ownPercent;
+            return launcherFactor / ownFactor;
         }
 
         /// <summary>
@@ -794,7 +794,7 @@ namespace QUAVETO
                 return cached;
             }
 
-            float percent = 0f;
+            float factor = 0f;
             Recipe recipe = null;
             // This is a linear scan over all recipes, which is why the result is cached per shared
             // data. The first recipe that makes the item decides its tier.
@@ -816,13 +816,13 @@ namespace QUAVETO
                 // The per-item override applies to launchers the same way Apply applies it to
                 // weapons.
                 _weaponByItemMap = _weaponByItemMap ?? ItemFactors(_weaponByItem);
-                percent = ItemFactor(_weaponByItemMap, recipe.m_item.name, WeaponBaseFactor(tier));
+                factor = ItemFactor(_weaponByItemMap, recipe.m_item.name, WeaponBaseFactor(tier));
             }
 
             // A miss is cached as 0 too, so launchers without a recipe are not rescanned on every
             // shot.
-            LauncherFactors[shared] = percent;
-            return percent;
+            LauncherFactors[shared] = factor;
+            return factor;
         }
 
         /// <summary>
@@ -1053,7 +1053,7 @@ namespace QUAVETO
         {
             // In the Vanilla scheme the map is ignored, and the tier factor used there is already
             // 1.
-            return prefab != null && !GearScheme.Vanilla && map.TryGetValue(prefab, out float percent) ? percent
+            return prefab != null && !GearScheme.Vanilla && map.TryGetValue(prefab, out float factor) ? factor
                 : tierFactor;
         }
 

@@ -114,15 +114,15 @@ namespace QUAVETO
             Vector3 here = me.transform.position;
             // Each priest's numbers ride on its own ZDO, so auras do not stack: only the largest
             // armour and largest regen around are worn, maybe from two different priests.
-            foreach (Player raised in Player.GetAllPlayers())
+            foreach (Player other in Player.GetAllPlayers())
             {
                 // Distance is measured from this client's player with its own radius setting, and
                 // dead players' auras are ignored.
-                if (raised == null || raised.IsDead() || Vector3.Distance(raised.transform.position, here) > range)
+                if (other == null || other.IsDead() || Vector3.Distance(other.transform.position, here) > range)
                 {
                     continue;
                 }
-                ZNetView view = ViewRef != null ? ViewRef(raised) : raised.GetComponent<ZNetView>();
+                ZNetView view = ViewRef != null ? ViewRef(other) : other.GetComponent<ZNetView>();
                 ZDO source = view != null && view.IsValid() ? view.GetZDO() : null;
                 if (source != null)
                 {

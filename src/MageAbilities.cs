@@ -96,7 +96,7 @@ namespace QUAVETO
             // The cast runs (Count − 0.5) × Interval, which is 2.1 s for 4 balls at 0.6 s. Each
             // callback takes the next shot index. Frost is fixed here at cast time, so a weapon
             // swap mid-volley leaves the damage unchanged.
-            MageCast.Start(player, Name, (Count - 0.5f) * Interval, Interval, Range, p => { var tp = p; var f = frost; int m = shot++; Shoot(tp, f, m == 0); }, null);
+            MageCast.Start(player, Name, (Count - 0.5f) * Interval, Interval, Range, p => Shoot(p, frost, shot++ == 0), null);
             return true;
         }
 
@@ -350,7 +350,7 @@ namespace QUAVETO
             why = null;
             var item = player != null ? player.GetCurrentWeapon() : null;
             // No weapon, or no shared data, counts as SkillType.None, which fails the staff check.
-            var skill = (Skills.SkillType)(item?.m_shared != null ? item.m_shared.m_skillType : Skills.SkillType.None);
+            var skill = item?.m_shared != null ? item.m_shared.m_skillType : Skills.SkillType.None;
             if (skill != Skills.SkillType.ElementalMagic && skill != Skills.SkillType.BloodMagic)
             {
                 why = Levels.L("Take a staff in hand to see the damage.", "Возьмите посох в руки — здесь появится урон.");
@@ -377,16 +377,16 @@ namespace QUAVETO
         /// </summary>
         internal static float WeaponDamage(Player player)
         {
-            var spell = Abilities.Equipped(player, out var weapon);
-            if (spell == null) return 0f;
+            var abilityClass = Abilities.Equipped(player, out var amulet);
+            if (abilityClass == null) return 0f;
             var item = player.GetCurrentWeapon();
-            var skill = (Skills.SkillType)(item?.m_shared != null ? item.m_shared.m_skillType : Skills.SkillType.None);
+            var skill = item?.m_shared != null ? item.m_shared.m_skillType : Skills.SkillType.None;
             if (skill == Skills.SkillType.ElementalMagic || skill == Skills.SkillType.BloodMagic)
             {
                 float fromWeapon = Abilities.CombatDamage(item.GetDamage());
                 // Below 0.01 the staff counts as doing no damage, and the staffless fallback
                 // applies.
-                if (fromWeapon > 0.01f) return fromWeapon * Abilities.LevelFactor(spell, weapon.m_quality);
+                if (fromWeapon > 0.01f) return fromWeapon * Abilities.LevelFactor(abilityClass, amulet.m_quality);
             }
             float power = Abilities.SpellPower(player);
             if (power <= 0f) power = BloodServants.Power(player);

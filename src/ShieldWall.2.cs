@@ -42,9 +42,9 @@ namespace QUAVETO
         // `ShieldWallArmorPerLevel`.
         private float ArmorShare(Player player)
         {
-            ItemDrop.ItemData skill;
-            // A skill quality below 1 is raised to 1; with nothing equipped it is level 1.
-            int level = Abilities.Equipped(player, out skill) != null ? Mathf.Max(1, skill.m_quality) : 1;
+            ItemDrop.ItemData amulet;
+            // An amulet quality below 1 is raised to 1; with nothing equipped it is level 1.
+            int level = Abilities.Equipped(player, out amulet) != null ? Mathf.Max(1, amulet.m_quality) : 1;
             // Example: 0.5 + 0.05 × (8 − 1) = 0.85 at level 8; a negative total becomes zero.
             return Mathf.Max(0f, (_armor?.Value ?? 0.5f) + (_armorPerLevel?.Value ?? 0.05f) * (level - 1));
         }

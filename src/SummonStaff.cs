@@ -152,15 +152,15 @@ namespace QUAVETO
         /// its own name, summon tuning and no drops.</summary>
         internal static bool PrepareMinion(GameObject creature, GameObject friendly, string nameToken)
         {
-            Character toughie = creature != null ? creature.GetComponent<Character>() : null;
+            Character minion = creature != null ? creature.GetComponent<Character>() : null;
             Character template = friendly != null ? friendly.GetComponent<Character>() : null;
-            if (toughie == null || template == null)
+            if (minion == null || template == null)
             {
                 return false;
             }
-            toughie.m_name = nameToken;
-            toughie.m_faction = template.m_faction;
-            toughie.m_boss = false;
+            minion.m_name = nameToken;
+            minion.m_faction = template.m_faction;
+            minion.m_boss = false;
             CopyTame(friendly, creature);
 
             Tune(creature);

@@ -1203,12 +1203,12 @@ namespace QUAVETO
             {
                 // What the ability costs and how long it sits, so the window
                 // answers "can I afford this" and "how often".
-                float cost2 = node.Ability.Cost;
+                float adrenalineCost = node.Ability.Cost;
                 float rate = ClassTalents.AdrenalineRate(_tree);
                 string fill = rate > 0f ? string.Format(L(" (fills in ≈{0} s)", " (накопится за ≈{0} с)"),
-                    Mathf.CeilToInt(cost2 / rate)) : string.Empty;
+                    Mathf.CeilToInt(adrenalineCost / rate)) : string.Empty;
                 extra = "\n<color=#a39e8f>" + string.Format(L("{0} adrenaline{1}, cooldown {2} s",
-                    "{0} адреналина{1}, откат {2} с"), Mathf.CeilToInt(cost2), fill,
+                    "{0} адреналина{1}, откат {2} с"), Mathf.CeilToInt(adrenalineCost), fill,
                     Levels.Num(node.Ability.Cooldown)) + "</color>";
                 string now = Player.m_localPlayer != null ? node.Ability.Numbers(Player.m_localPlayer) : null;
                 if (!string.IsNullOrEmpty(now))

@@ -87,13 +87,13 @@ namespace QUAVETO
 
         internal int StarsFor(Player player)
         {
-            ItemDrop.ItemData weapon;
-            // Only the holder of this class's weapon gets any stars; the out weapon is used below
+            ItemDrop.ItemData amulet;
+            // Only the holder of this class's amulet gets any stars; the out amulet is used below
             // only after this check passes.
             if (player == null || Class == null || !Class.On || !Abilities.Enabled
-                || Abilities.Equipped(player, out weapon) != Class)
+                || Abilities.Equipped(player, out amulet) != Class)
                 return 0;
-            int result = AmuletStars(weapon.m_quality);
+            int result = AmuletStars(amulet.m_quality);
             // Звёзды древа, если оно в силе, заменяют звёзды пассивки.
             int kinship = BeastmasterTalents.KinshipStarsNow;
             // A negative value means the talent tree is not in force; zero from the tree still
@@ -126,11 +126,11 @@ namespace QUAVETO
             // Шкала начинается с 1.
             bool myTamer; int myTamerInt; float speed;
             {
-                ItemDrop.ItemData w;
-                // This repeats the weapon check from StarsFor so the tamer flag and the tree bonus
+                ItemDrop.ItemData amulet;
+                // This repeats the amulet check from StarsFor so the tamer flag and the tree bonus
                 // follow the same rule as the stars.
                 myTamer = Class != null && Class.On && Abilities.Enabled
-                    && Abilities.Equipped(player, out w) == Class;
+                    && Abilities.Equipped(player, out amulet) == Class;
                 myTamerInt = myTamer ? 1 : 0;
                 speed = 1f + BeastTaming.SkillFactor(player)
                     + (myTamer ? BeastmasterTalents.ShepherdTaming : 0f);
