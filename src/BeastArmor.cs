@@ -161,36 +161,36 @@ namespace QUAVETO
         string section = "BeastArmor." + set.Key;
         // Sort order inside each set's section, counting up from 1 in the order the entries are
         // bound.
-        int order1 = 1;
+        int order = 1;
         set.ArmorEntry = ConfigCategories.BindConfig<float>(
           config, section, "ArmorPercent", 125f,
           "EN: Armor of each piece of " + set.English + " as a percent of the original piece's " +
           "(before the tier percent of [Difficulty] GearDamage = Mod). RU: Броня каждой " +
           "части набора «" + set.Russian + "» в процентах от брони оригинала (до процента тира при " +
           "[Difficulty] GearDamage = Mod).",
-          true, new int?(order1++), (AcceptableValueBase) new AcceptableValueRange<float>(10f, 1000f));
+          true, new int?(order++), (AcceptableValueBase) new AcceptableValueRange<float>(10f, 1000f));
         set.RecipeEntry = ConfigCategories.BindConfig<float>(
           config, section, "RecipePercent", 150f,
           "EN: Materials of each piece (craft and upgrade) as a percent of the original's, each " +
           "rounded up; the Forge of Potential also asks for the tier's idol. RU: Материалы " +
           "каждой части (крафт и улучшение) в процентах от оригинала, каждое с округлением " +
           "вверх; Кузница возможностей просит ещё идол тира.",
-          true, new int?(order1++), (AcceptableValueBase) new AcceptableValueRange<float>(10f, 1000f));
+          true, new int?(order++), (AcceptableValueBase) new AcceptableValueRange<float>(10f, 1000f));
         set.TamingEntry = ConfigCategories.BindConfig<float>(
           config, section, "SetTaming", set.Taming,
           "EN: Levels the whole set adds to Taming. RU: Сколько уровней «Приручения» добавляет " +
           "полный комплект.",
-          true, new int?(order1++), (AcceptableValueBase) new AcceptableValueRange<float>(0.0f, 100f));
+          true, new int?(order++), (AcceptableValueBase) new AcceptableValueRange<float>(0.0f, 100f));
         set.SneakEntry = ConfigCategories.BindConfig<float>(
           config, section, "SetSneak", set.Sneak,
           "EN: Levels the whole set adds to Sneak. RU: Сколько уровней скрытности добавляет " +
           "полный комплект.",
-          true, new int?(order1++), (AcceptableValueBase) new AcceptableValueRange<float>(0.0f, 100f));
+          true, new int?(order++), (AcceptableValueBase) new AcceptableValueRange<float>(0.0f, 100f));
         set.SpeedEntry = ConfigCategories.BindConfig<float>(
           config, section, "SetRunSpeed", set.Speed,
           "EN: Percent faster movement with the whole set. RU: На сколько процентов быстрее " +
           "движение с полным комплектом.",
-          true, new int?(order1++), (AcceptableValueBase) new AcceptableValueRange<float>(0.0f, 100f));
+          true, new int?(order++), (AcceptableValueBase) new AcceptableValueRange<float>(0.0f, 100f));
         // Every per-set value feeds EnsureRecipes (armor, costs, effect bonuses), so all of them
         // trigger the debounced rebuild.
         set.ArmorEntry.SettingChanged += (System.EventHandler) BeastArmor.Changed;
@@ -369,7 +369,7 @@ namespace QUAVETO
       // Never below 10%, even if the config value is smaller.
       float factor = Mathf.Max(0.1f, (piece.Set.RecipeEntry?.Value ?? 150f) / 100f);
       List<Piece.Requirement> resources = new List<Piece.Requirement>();
-      bool has;
+      bool hasMaterials;
       if (source?.m_resources != null)
       {
         foreach (Piece.Requirement r in source.m_resources)
@@ -387,7 +387,7 @@ namespace QUAVETO
         }
       }
       // Measured before the idol is added, so an idol alone never enables the recipe.
-      has = resources.Count > 0;
+      hasMaterials = resources.Count > 0;
       if ((UnityEngine.Object) idol != (UnityEngine.Object) null)
         resources.Add(new Piece.Requirement()
         {
@@ -398,7 +398,7 @@ namespace QUAVETO
           m_upgraderResource = true,
         });
       recipe.m_resources = resources.ToArray();
-      recipe.m_enabled = BeastArmor.Enabled & has;
+      recipe.m_enabled = BeastArmor.Enabled & hasMaterials;
       // Stations are copied only when a donor recipe exists; otherwise the ItemConfig values stay.
       if (!((UnityEngine.Object) source != (UnityEngine.Object) null))
         return;

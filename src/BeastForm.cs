@@ -163,7 +163,7 @@ namespace QUAVETO
             if (cast == null) { return Start(player, spec); }
             // The form starts from the release callback, so it begins only once the cast animation
             // releases.
-            if (!AbilityRelease.Start(player, cast, weapon, 1f, delegate(Player cast2) { Start(cast2, spec); }, false)) { return false; }
+            if (!AbilityRelease.Start(player, cast, weapon, 1f, delegate(Player caster) { Start(caster, spec); }, false)) { return false; }
             AbilityFx.Play(player.transform.position, player.transform.rotation, "fx_summon_skeleton");
             return true;
         }
@@ -330,8 +330,8 @@ namespace QUAVETO
                 // A dead player gets no effects, no stagger and no message. The form state has
                 // already been cleared above.
                 if (player.IsDead()) { return; }
-                GameObject sprite = spec != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(spec.Prefab) : null;
-                Character original = sprite != null ? sprite.GetComponent<Character>() : null;
+                GameObject prefab = spec != null && ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(spec.Prefab) : null;
+                Character original = prefab != null ? prefab.GetComponent<Character>() : null;
                 TurnFx(player, spec);
                 if (broken)
                 {
@@ -396,7 +396,7 @@ namespace QUAVETO
             // The shared data is copied shallowly through MemberwiseClone, and the attack gets its
             // own Clone. Edits below then do not reach the beast prefab's item. Without
             // MemberwiseClone no item can be made, so null is returned.
-            ItemDrop.ItemData.SharedData item = (ItemDrop.ItemData.SharedData)CloneMethod(template);
+            ItemDrop.ItemData.SharedData sharedCopy = (ItemDrop.ItemData.SharedData)CloneMethod(template);
             Attack attack = source.Clone();
             // Every beast blow plays the player's BlowAnimation. IsBlow identifies the attack by
             // this name, so the two must match.
@@ -423,24 +423,24 @@ namespace QUAVETO
             ItemDrop.ItemData held = player.RightItem;
             attack.m_attackAdrenaline = held?.m_shared?.m_attack != null ? held.m_shared.m_attack.m_attackAdrenaline : 1f;
             attack.m_attackUseAdrenaline = 0f;
-            item.m_attack = attack;
-            item.m_secondaryAttack = new Attack { m_attackAnimation = string.Empty };
+            sharedCopy.m_attack = attack;
+            sharedCopy.m_secondaryAttack = new Attack { m_attackAnimation = string.Empty };
             // DamageTypes is a struct, so this is a copy. Modify scales only the copy, and the
             // template's damages stay untouched.
             HitData.DamageTypes damage = template.m_damages;
             // Damage is scaled by the star multiplier for the level, DamageShare and Power
             // together. For example, 20 base damage with factors of 1.5, 0.8 and 1 gives 24.
             damage.Modify(BeastTaming.DamageStarsAt(level) * BeastSkin.Instance.DamageShare * BeastSkin.Instance.Power);
-            item.m_damages = damage;
+            sharedCopy.m_damages = damage;
             // Per-level damage is cleared and quality is fixed at 1, so only the multiplier above
             // sets the damage.
-            item.m_damagesPerLevel = default(HitData.DamageTypes);
-            item.m_useDurability = false;
-            item.m_maxQuality = 1;
-            item.m_skillType = BeastTaming.Skill != Skills.SkillType.None ? BeastTaming.Skill : Skills.SkillType.Clubs;
+            sharedCopy.m_damagesPerLevel = default(HitData.DamageTypes);
+            sharedCopy.m_useDurability = false;
+            sharedCopy.m_maxQuality = 1;
+            sharedCopy.m_skillType = BeastTaming.Skill != Skills.SkillType.None ? BeastTaming.Skill : Skills.SkillType.Clubs;
             return new ItemDrop.ItemData
             {
-                m_shared = item,
+                m_shared = sharedCopy,
                 m_quality = 1,
                 m_stack = 1,
                 m_durability = 100f,
@@ -670,8 +670,8 @@ namespace QUAVETO
             DashHit.Clear();
             player.transform.rotation = Quaternion.LookRotation(_dashDir);
             GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(_spec.Prefab) : null;
-            MonsterAI sprite = prefab != null ? prefab.GetComponent<MonsterAI>() : null;
-            if (sprite != null) { AbilityFx.PlayList(sprite.m_alertedEffects, player.transform.position, player.transform.rotation); }
+            MonsterAI ai = prefab != null ? prefab.GetComponent<MonsterAI>() : null;
+            if (ai != null) { AbilityFx.PlayList(ai.m_alertedEffects, player.transform.position, player.transform.rotation); }
             return true;
         }
         private static void StopCharge()

@@ -438,13 +438,13 @@ namespace QUAVETO
                 ? ZNetScene.instance.GetPrefab(prefab) : null;
             // The unmultiplied percents are kept for FitSpirit, while the zdo shares get the
             // species share applied. Damage uses the species share again inside FitSpirit.
-            float healthScale = spiritHealth, damageScale = spiritDamage, deterministicDamage = 1f;
+            float healthScale = spiritHealth, damageScale = spiritDamage, speciesDamageShare = 1f;
             if (spirit && WildHunt.Instance != null)
             {
                 Vector2 spiritShare = WildHunt.Instance.SharesFor(essence.Prefab, prefab);
                 spiritHealth *= spiritShare.x;
                 spiritDamage *= spiritShare.y;
-                deterministicDamage = spiritShare.y;
+                speciesDamageShare = spiritShare.y;
             }
             if (template == null || template.GetComponent<Character>() == null)
             {
@@ -516,7 +516,7 @@ namespace QUAVETO
             // following the player.
             zdo.Set(ZDOVars.s_follow, player.GetPlayerName());
             Plugin.SetBeastLevel(character, essence.Level);
-            if (spirit) FitSpirit(character, zdo, essence, healthScale, damageScale * deterministicDamage);
+            if (spirit) FitSpirit(character, zdo, essence, healthScale, damageScale * speciesDamageShare);
             if (!string.IsNullOrEmpty(essence.Name))
                 beast.GetComponent<Tameable>()?.SetText(essence.Name);
             AbilityFx.Play(character.GetCenterPoint(), Quaternion.identity, new[] { "vfx_spawn" });

@@ -342,23 +342,23 @@ namespace QUAVETO
         // health multiplier of a Beastmaster's beast above the tamed star cap
         internal static float HealthStars(Character character, float preset)
         {
-            // GetLevel is 1 for no stars, so level here is a star count.
-            int level = character != null ? character.GetLevel() - 1 : 0;
+            // GetLevel is 1 for no stars, so one is taken off to count stars.
+            int stars = character != null ? character.GetLevel() - 1 : 0;
             int cap = Mathf.Clamp(StarTiers.TamedMaxStars?.Value ?? 5, 0, 15);
             // At or below the tamed star cap, or for any creature that is not a tamed marked
             // beast, the preset multiplier stands.
-            if (level <= cap || !character.IsTamed() || !IsBeast(character)) return preset;
+            if (stars <= cap || !character.IsTamed() || !IsBeast(character)) return preset;
             // Example with cap 5, 1.4 per star and 8 stars: the multiplier at 6 stars plus 1.4 ×
             // 3.
-            return StarTiers.HealthMultiplier(false, cap + 1) + Mathf.Max(0f, _healthAbove?.Value ?? 1.4f) * (level - cap);
+            return StarTiers.HealthMultiplier(false, cap + 1) + Mathf.Max(0f, _healthAbove?.Value ?? 1.4f) * (stars - cap);
         }
 
         internal static float DamageStars(Character character, float preset)
         {
-            int level = character != null ? character.GetLevel() - 1 : 0;
+            int stars = character != null ? character.GetLevel() - 1 : 0;
             int cap = Mathf.Clamp(StarTiers.TamedMaxStars?.Value ?? 5, 0, 15);
-            if (level <= cap || !character.IsTamed() || !IsBeast(character)) return preset;
-            return StarTiers.DamageFactor(false, cap + 1) + Mathf.Max(0f, _damageAbove?.Value ?? 0.15f) * (level - cap);
+            if (stars <= cap || !character.IsTamed() || !IsBeast(character)) return preset;
+            return StarTiers.DamageFactor(false, cap + 1) + Mathf.Max(0f, _damageAbove?.Value ?? 0.15f) * (stars - cap);
         }
 
         // the same multipliers for a raw level, before the beast exists
@@ -1200,7 +1200,7 @@ namespace QUAVETO
             {
                 // Hit type 217 (SleepTag) marks a sleep arrow hit; only the local player's own
                 // shots are handled here, every other hit passes through untouched.
-                if (hit == null || (int)hit.m_hitType != 217 || Player.m_localPlayer == null ||
+                if (hit == null || hit.m_hitType != SleepTag || Player.m_localPlayer == null ||
                     !ReferenceEquals(hit.GetAttacker(), (Character)Player.m_localPlayer)) return true;
                 if (!CanSleep(__instance, Player.m_localPlayer, out string why))
                 {
@@ -1236,15 +1236,15 @@ namespace QUAVETO
                 if (hit == null || __instance == null || __instance.IsPlayer()) return true;
                 // The BeastTag is only looked up for a sleep hit or while something sleeps;
                 // otherwise every ordinary hit skips the component search.
-                BeastTag tag = (int)hit.m_hitType == 217 || Sleepers.Count > 0 ? TagOf(__instance) : null;
+                BeastTag tag = hit.m_hitType == SleepTag || Sleepers.Count > 0 ? TagOf(__instance) : null;
                 // With no tag, a sleep hit is swallowed so it never reaches the game's damage
                 // code, and any other hit goes on as normal.
-                if (tag == null) return (int)hit.m_hitType != 217;
+                if (tag == null) return hit.m_hitType != SleepTag;
                 ZDO zdo = tag.View != null && tag.View.IsValid() ? tag.View.GetZDO() : null;
                 // Only the machine that owns the ZDO writes the sleep keys; a non-owner drops a
                 // sleep hit and lets other hits through.
-                if (zdo == null || !tag.View.IsOwner()) return (int)hit.m_hitType != 217;
-                if ((int)hit.m_hitType == 217)
+                if (zdo == null || !tag.View.IsOwner()) return hit.m_hitType != SleepTag;
+                if (hit.m_hitType == SleepTag)
                 {
                     // The tranquilizer window is refreshed on every sleep hit, even when the beast
                     // is already asleep.
@@ -1588,7 +1588,7 @@ namespace QUAVETO
                 zdo.Set(BeastmasterTalents.TamerRanksKey, parent.GetInt(BeastmasterTalents.TamerRanksKey, 0));
                 // A bred newborn rolls for Armored; a grown-up young keeps Armored only if it had
                 // affix 3.
-                if (_breeding ? BeastmasterTalents.RollArmored(parent) : parent.GetInt("quaveto_affix", 0) == 3)
+                if (_breeding ? BeastmasterTalents.RollArmored(parent) : parent.GetInt("quaveto_affix", 0) == (int)Affix.Armored)
                 {
                     Character born = __instance;
                     // The affix is applied after 0.5 s, once the new creature is set up.

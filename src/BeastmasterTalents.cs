@@ -431,15 +431,15 @@ namespace QUAVETO
                 // Around is a shared static list and is cleared first. This only holds while ticks
                 // run on one thread.
                 Character.GetCharactersInRange(tag.transform.position, Per(_preyRange, 30f), Around);
-                foreach (var character2 in Around)
+                foreach (var candidate in Around)
                 {
                     // Skipped here: the beast itself, the dead, players, other tamed creatures,
                     // and anything not marked by this owner or whose mark has run out.
-                    if (character2 == null || character2 == character || character2.IsDead() || character2.IsPlayer()
-                        || character2.IsTamed() || !IsPreyOf(character2, owner)) continue;
-                    var distance = Vector3.Distance(character2.transform.position, tag.transform.position);
+                    if (candidate == null || candidate == character || candidate.IsDead() || candidate.IsPlayer()
+                        || candidate.IsTamed() || !IsPreyOf(candidate, owner)) continue;
+                    var distance = Vector3.Distance(candidate.transform.position, tag.transform.position);
                     if (distance >= bestDistance) continue;
-                    best = character2;
+                    best = candidate;
                     bestDistance = distance;
                 }
                 // With no marked prey in range, the current target is left unchanged.

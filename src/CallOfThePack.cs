@@ -199,11 +199,11 @@ namespace QUAVETO
             }
 
             // Анимация призыва берётся у посоха скелетов, иначе — staff_summon.
-            ItemDrop.ItemData.SharedData voice = PrefabManager.Instance.GetPrefab("StaffSkeleton")
+            ItemDrop.ItemData.SharedData staff = PrefabManager.Instance.GetPrefab("StaffSkeleton")
                 ?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
 
-            string summon = voice?.m_attack != null && !string.IsNullOrEmpty(voice.m_attack.m_attackAnimation)
-                ? voice.m_attack.m_attackAnimation
+            string summon = staff?.m_attack != null && !string.IsNullOrEmpty(staff.m_attack.m_attackAnimation)
+                ? staff.m_attack.m_attackAnimation
                 : "staff_summon";
 
             // Копия атаки оружия с анимацией призыва; снарядов не выпускает.

@@ -80,9 +80,9 @@ namespace QUAVETO
 
             // Donors are tried in order, and the first whose attack carries a Projectile component
             // wins; its throw animation replaces the default only when it names one.
-            foreach (string prey in Donors)
+            foreach (string donor in Donors)
             {
-                GameObject weapon = ObjectDB.instance.GetItemPrefab(prey);
+                GameObject weapon = ObjectDB.instance.GetItemPrefab(donor);
                 Attack attack = weapon != null ? weapon.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_attack : null;
                 if (attack?.m_attackProjectile == null || attack.m_attackProjectile.GetComponent<Projectile>() == null)
                     continue;
@@ -168,10 +168,10 @@ namespace QUAVETO
             // The thrower may be gone by the time the net lands; then nothing is caught.
             if (player == null) return;
 
-            int slow = "SE_QUAVETO_BeastSlow".GetStableHashCode();
+            int slowHash = "SE_QUAVETO_BeastSlow".GetStableHashCode();
             // Durations go to the status effect in tenths of a second: the default 4 s becomes 40,
             // and the range allows 1 to 300 (0.1 s to 30 s).
-            int seconds = Mathf.Clamp(Mathf.RoundToInt(SlowSeconds * 10f), 1, 300);
+            int slowTenths = Mathf.Clamp(Mathf.RoundToInt(SlowSeconds * 10f), 1, 300);
             // The hold uses tenths too: 1.5 s becomes 15, at most 100; zero skips the hold
             // entirely.
             int hold = Mathf.Clamp(Mathf.RoundToInt(Hold * 10f), 0, 100);
@@ -184,7 +184,7 @@ namespace QUAVETO
                 if (effects == null) continue;
 
                 // Every enemy in reach is slowed, bosses and chieftains included.
-                effects.AddStatusEffect(slow, true, seconds, Slow, -1);
+                effects.AddStatusEffect(slowHash, true, slowTenths, Slow, -1);
 
                 // Only tamed-tag or AnimalAI creatures are held, and never bosses or chieftains.
                 bool exempt = Plugin.IsBoss(character) || Chieftains.Is(character);

@@ -531,7 +531,7 @@ internal static class LoxPack
     /// <summary>Where the crates sit on this beast: side by side, the crate's centre at `Down` under the saddle point.</summary>
     internal static void Place(Transform pack, Fit fit)
     {
-        var first = -1;
+        var sign = -1;
 
         foreach (var piece in pack.GetComponentsInChildren<PackCrate>(true))
         {
@@ -542,7 +542,7 @@ internal static class LoxPack
 
             // The first crate goes to the left (-Side), the next to the right, alternating by
             // order under the pack.
-            piece.transform.localPosition = new Vector3(first * fit.Side, -fit.Down, fit.Forward);
+            piece.transform.localPosition = new Vector3(sign * fit.Side, -fit.Down, fit.Forward);
             piece.transform.localRotation = Quaternion.identity;
 
             piece.Visual.localScale = Vector3.one * scale;
@@ -553,7 +553,7 @@ internal static class LoxPack
             piece.Box.center = Vector3.zero;
             piece.Box.size = piece.BaseSize * scale;
 
-            first = -first;
+            sign = -sign;
         }
     }
 
@@ -758,10 +758,10 @@ internal static class LoxPack
                     // Size is floored at 0.1 m so the scale in Place stays positive.
                     fit.Size = Mathf.Max(0.1f, values[3]);
 
-                    var prefab = ZNetScene.instance != null ? FindChild(ZNetScene.instance.GetPrefab(kind).transform, PackObject) : null;
+                    var prefabPack = ZNetScene.instance != null ? FindChild(ZNetScene.instance.GetPrefab(kind).transform, PackObject) : null;
 
-                    if (prefab != null)
-                        Place(prefab, fit);
+                    if (prefabPack != null)
+                        Place(prefabPack, fit);
 
                     foreach (var holder in LoxPackHolder.ByCharacter.Values)
                         if (holder.Pack != null && Plugin.GetPrefabName(holder.gameObject) == kind)
@@ -951,18 +951,18 @@ internal static class LoxPack
             if (LoxPackHolder.Crates.Count == 0 || !LoxPackHolder.Crates.TryGetValue(__instance, out var holder))
                 return true;
 
-            var nview = ___m_nview != null ? ___m_nview.GetZDO() : null;
+            var zdo = ___m_nview != null ? ___m_nview.GetZDO() : null;
 
             // Nothing to do (no zdo, no new revision, busy): the stock Load handles it.
-            if (nview == null || nview.DataRevision == ___m_lastRevision || ___m_inUse)
+            if (zdo == null || zdo.DataRevision == ___m_lastRevision || ___m_inUse)
                 return true;
 
-            var items = nview.GetByteArray(ZDOVars.s_items, null);
+            var items = zdo.GetByteArray(ZDOVars.s_items, null);
 
             if (SameBytes(items, holder.LastItems))
             {
                 // The same bytes: swallow the revision.
-                ___m_lastRevision = nview.DataRevision;
+                ___m_lastRevision = zdo.DataRevision;
                 holder.LastItems = items;
                 __result = false;
 

@@ -605,11 +605,11 @@ internal static class MountAbilities {
             shoved.Add(candidate);
             // A sideways unit vector toward the enemy's side of the path. Added to forward, it
             // sends the enemy out at 45°: an enemy right of the path goes forward-right.
-            Vector3 along = Vector3.Cross(Vector3.up, forward)
+            Vector3 sideways = Vector3.Cross(Vector3.up, forward)
                 * (Vector3.Dot(Vector3.Cross(Vector3.up, forward), delta) >= 0 ? 1f : -1f);
             var hit = new HitData {
                 m_point = candidate.GetCenterPoint(),
-                m_dir = (forward + along).normalized,
+                m_dir = (forward + sideways).normalized,
                 m_pushForce = force,
                 m_staggerMultiplier = stagger,
                 m_damage = damage.Clone(),
@@ -667,11 +667,11 @@ internal static class MountAbilities {
         ItemDrop.ItemData.SharedData shared = drop?.m_itemData?.m_shared;
         if (shared == null || shared.m_itemType != ItemDrop.ItemData.ItemType.Material
             || !drop.m_autoPickup || drop.InTar()) { return false; }
-        string none = _gatherExclude?.Value ?? string.Empty;
-        if (none != _excludeParsed) {
-            _excludeParsed = none;
+        string raw = _gatherExclude?.Value ?? string.Empty;
+        if (raw != _excludeParsed) {
+            _excludeParsed = raw;
             Excluded.Clear();
-            foreach (string part in none.Split(',')) {
+            foreach (string part in raw.Split(',')) {
                 if (part.Trim().Length > 0) { Excluded.Add(part.Trim()); }
             }
         }

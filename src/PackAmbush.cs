@@ -186,11 +186,11 @@ namespace QUAVETO
                 {
                     return;
                 }
-                int from2 = Mathf.Max(1, _minCount?.Value ?? 2);
+                int minCount = Mathf.Max(1, _minCount?.Value ?? 2);
                 // The integer Random.Range excludes its upper bound, hence the +1. If MaxCount is
                 // below MinCount, the Max makes MinCount the fixed count, e.g. Min 5 and Max 2
                 // always give 5.
-                int count = UnityEngine.Random.Range(from2, Mathf.Max(from2, _maxCount?.Value ?? 4) + 1);
+                int count = UnityEngine.Random.Range(minCount, Mathf.Max(minCount, _maxCount?.Value ?? 4) + 1);
                 int spawned = 0;
                 for (int i = 0; i < count; i++)
                 {

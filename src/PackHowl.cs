@@ -179,29 +179,29 @@ namespace QUAVETO
             // This integer is passed as the item level, so it carries the rounded ally percent
             // that players read; beasts read the float boost passed as the skill level. Example:
             // HowlAllyDamagePercent 10 gives 10, so players deal 1.10 times damage.
-            int ttl = Mathf.RoundToInt(ally);
+            int allyPercent = Mathf.RoundToInt(ally);
 
             // Повторное наложение обновляет срок, а не стакается.
             foreach (Character beast in beasts)
             {
-                beast.GetSEMan()?.AddStatusEffect(hash, true, ttl, boost);
+                beast.GetSEMan()?.AddStatusEffect(hash, true, allyPercent, boost);
                 AbilityFx.Play(beast.GetCenterPoint(), Quaternion.identity, new[] { "vfx_HealthUpgrade" });
             }
 
             // An ally percent that rounds to zero skips players entirely, which leaves them
             // without an effect that would do nothing.
-            if (ttl > 0)
+            if (allyPercent > 0)
             {
                 foreach (Character member in players)
                 {
-                    member.GetSEMan()?.AddStatusEffect(hash, true, ttl, boost);
+                    member.GetSEMan()?.AddStatusEffect(hash, true, allyPercent, boost);
                 }
             }
 
             AbilityFx.Play(player.GetCenterPoint(), player.transform.rotation,
                 new[] { "fx_GP_Activation", "sfx_wolf_haul" });
             player.Message(MessageHud.MessageType.Center,
-                Abilities.Format("$msg_quaveto_howl", beasts.Count, Mathf.RoundToInt(boost), ttl));
+                Abilities.Format("$msg_quaveto_howl", beasts.Count, Mathf.RoundToInt(boost), allyPercent));
             return true;
         }
 

@@ -106,7 +106,7 @@ namespace QUAVETO
       Character target = SicEm.Aimed(player, Range);
       if ((Object) target == (Object) null)
       {
-        ((Character)player).Message((MessageHud.MessageType) 2, Abilities.Localize("$msg_quaveto_sicem_none"), 0, (Sprite) null, false);
+        ((Character)player).Message(MessageHud.MessageType.Center, Abilities.Localize("$msg_quaveto_sicem_none"), 0, (Sprite) null, false);
         return false;
       }
       ZDOID targetId = target.GetZDOID();
@@ -116,7 +116,7 @@ namespace QUAVETO
       {
         // Only live, tamed, networked beasts owned by this player and within Radius of the player
         // receive the command.
-        if ((Object) beast == (Object) null || (Object) beast.Character == (Object) null || beast.Character.IsDead() || !beast.Character.IsTamed() || (Object) beast.Monster == (Object) null || (Object) beast.View == (Object) null || !beast.View.IsValid() || BeastTaming.OwnerOf(beast.Character) != playerId || (double) Vector3.Distance((Vector3) ((Component) beast).transform.position, (Vector3) ((Component) player).transform.position) > (double) Radius)
+        if ((Object) beast == (Object) null || (Object) beast.Character == (Object) null || beast.Character.IsDead() || !beast.Character.IsTamed() || (Object) beast.Monster == (Object) null || (Object) beast.View == (Object) null || !beast.View.IsValid() || BeastTaming.OwnerOf(beast.Character) != playerId || (double) Vector3.Distance(((Component) beast).transform.position, ((Component) player).transform.position) > (double) Radius)
           continue;
         // Target 0L routes the call to every peer; OnCommand acts only on the peer that owns the
         // beast.
@@ -125,12 +125,12 @@ namespace QUAVETO
       }
       if (sent == 0)
       {
-        ((Character)player).Message((MessageHud.MessageType) 2, Abilities.Localize("$msg_quaveto_bm_none"), 0, (Sprite) null, false);
+        ((Character)player).Message(MessageHud.MessageType.Center, Abilities.Localize("$msg_quaveto_bm_none"), 0, (Sprite) null, false);
         return false;
       }
       AbilityFx.Play(((Character)player).GetCenterPoint(), ((Component) player).transform.rotation, "sfx_wolf_haul");
       AbilityFx.Play(target.GetCenterPoint(), Quaternion.identity, "vfx_HealthUpgrade");
-      ((Character)player).Message((MessageHud.MessageType) 2, Abilities.Format("$msg_quaveto_sicem", (object) sent, (object) target.GetHoverName()), 0, (Sprite) null, false);
+      ((Character)player).Message(MessageHud.MessageType.Center, Abilities.Format("$msg_quaveto_sicem", (object) sent, (object) target.GetHoverName()), 0, (Sprite) null, false);
       return true;
     }
 
@@ -148,7 +148,7 @@ namespace QUAVETO
       Vector3 forward = (Object) camera != (Object) null ? camera.forward : ((Character)player).GetLookDir();
       // Extends the ray by the camera-to-player distance so a third-person camera still reaches
       // Range meters beyond the player.
-      float distance = range + Vector3.Distance(eye, (Vector3) ((Component) player).transform.position);
+      float distance = range + Vector3.Distance(eye, ((Component) player).transform.position);
       RaycastHit[] hits = Physics.RaycastAll(eye, forward, distance, SicEm._mask);
       // RaycastAll returns hits in no set order; sorting by distance lets the first blocker end
       // the search.
@@ -172,7 +172,7 @@ namespace QUAVETO
       Character.GetCharactersInRange(point, 3f, around);
       foreach (Character candidate in around)
       {
-        float d = Vector3.Distance((Vector3) ((Component) candidate).transform.position, point);
+        float d = Vector3.Distance(((Component) candidate).transform.position, point);
         if ((Object) candidate != (Object) player && SicEm.Fits(candidate) && (double) d < (double) best)
         {
           nearest = candidate;
