@@ -218,10 +218,10 @@ internal static class BloodServants
         float factor = (1f + (Numbers?.StarPercent ?? 15f) * stars / 100f) * (1f + MageTalents.BondsPercent / 100f)
             * (1f + SummonBoost.Percent(player) / 100f);
         float baseHealth = role == 0 ? Numbers?.SwordBaseHealth ?? 2500f : Numbers?.ArcherBaseHealth ?? 2500f;
-        float owner = player != null ? player.GetMaxHealth() * (Numbers?.PlayerHealthPercent ?? 0f) / 100f : 0f;
+        float ownerHealth = player != null ? player.GetMaxHealth() * (Numbers?.PlayerHealthPercent ?? 0f) / 100f : 0f;
         // The owner's health share is added after the factor, so it is not scaled by stars.
         // Example: 2500 × 1.30 + 0 = 3250. Both values are at least 1.
-        health = Mathf.Max(1f, share * (baseHealth * factor + owner));
+        health = Mathf.Max(1f, share * (baseHealth * factor + ownerHealth));
         float percent = role == 0 ? Numbers?.SwordDamagePercent ?? 100f : Numbers?.ArcherDamagePercent ?? 100f;
         hit = Mathf.Max(1f, share * MageNumbers.WeaponDamage(player) * percent / 100f * factor);
     }
@@ -314,10 +314,10 @@ internal static class BloodServants
         // of 3000 becomes 1625 of 3250.
         if (fresh || Mathf.Abs(maxHealth - health) > 0.5f)
         {
-            float facet = maxHealth > 0f ? Mathf.Clamp01(character.GetHealth() / maxHealth) : 1f;
+            float fraction = maxHealth > 0f ? Mathf.Clamp01(character.GetHealth() / maxHealth) : 1f;
             zdo.Set("quaveto_fixedMaxHealth", health);
             character.SetMaxHealth(health);
-            character.SetHealth(health * facet);
+            character.SetHealth(health * fraction);
         }
     }
 
@@ -664,11 +664,11 @@ internal static class BloodServants
 
         AbilityFx.Play(body.transform.position, Quaternion.identity, new[] { "fx_summon_skeleton_spawn" });
         body.transform.position = at;
-        Rigidbody body2d = body.GetComponent<Rigidbody>();
-        if (body2d != null)
+        Rigidbody rigidbody = body.GetComponent<Rigidbody>();
+        if (rigidbody != null)
         {
-            body2d.position = at;
-            body2d.linearVelocity = Vector3.zero;
+            rigidbody.position = at;
+            rigidbody.linearVelocity = Vector3.zero;
         }
 
         // The transform, the rigidbody and the ZDO are all set, so the move is seen locally and by
@@ -741,8 +741,8 @@ internal static class BloodServants
     private static void Guard(Player player)
     {
         // The guard is always the servant in slot 0, the first sword.
-        Character nearest = Seen[0];
-        if (!MageTalents.Guard || nearest == null || nearest.IsDead() || Time.time < _guardReady
+        Character guard = Seen[0];
+        if (!MageTalents.Guard || guard == null || guard.IsDead() || Time.time < _guardReady
             || _taunt == null || player.GetHealth() > player.GetMaxHealth() * MageTalents.GuardHealthPercent / 100f)
         {
             return;
@@ -750,7 +750,7 @@ internal static class BloodServants
 
         _guardReady = Time.time + MageTalents.GuardCooldown;
         Vector3 at = player.transform.position + player.transform.forward * 1.5f;
-        MoveTo(nearest, at);
+        MoveTo(guard, at);
         Around.Clear();
         Character.GetCharactersInRange(player.transform.position, MageTalents.GuardRadius, Around);
         int hash = _taunt.NameHash();
@@ -769,7 +769,7 @@ internal static class BloodServants
                 // enemy turns on it.
                 HitData hit = new() { m_point = enemy.GetCenterPoint(), m_dir = (enemy.transform.position - at).normalized,
                     m_statusEffectHash = hash, m_skillRaiseAmount = 0f };
-                hit.SetAttacker(nearest);
+                hit.SetAttacker(guard);
                 enemy.Damage(hit);
             }
         }
@@ -865,11 +865,11 @@ internal static class BloodServants
                 : new HitData.DamageTypes { m_pierce = hitDamage, m_poison = extra };
 
             Player user = Player.m_localPlayer;
-            ZDO mark = ZdoOfBody(__instance);
+            ZDO targetZdo = ZdoOfBody(__instance);
             // Only servants of the local player that carry Hel's mark set a mark.
-            if (mark != null && user != null && zdo.GetBool(ZdoHel, false) && zdo.GetLong(ZdoOf, 0L) == user.GetPlayerID())
+            if (targetZdo != null && user != null && zdo.GetBool(ZdoHel, false) && zdo.GetLong(ZdoOf, 0L) == user.GetPlayerID())
             {
-                HelMarks[mark.m_uid] = Time.time + MageTalents.HelMarkSeconds;
+                HelMarks[targetZdo.m_uid] = Time.time + MageTalents.HelMarkSeconds;
             }
         }
     }

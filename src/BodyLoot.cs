@@ -186,8 +186,8 @@ internal static class BodyLoot
             {
                 return;
             }
-            float percent = StarTiers.LootMultiplier(_dropLevel);
-            if (percent <= 1f)
+            float multiplier = StarTiers.LootMultiplier(_dropLevel);
+            if (multiplier <= 1f)
             {
                 return;
             }
@@ -212,7 +212,7 @@ internal static class BodyLoot
                 }
                 // The total is capped at 100 per item. A stack already at or above the cap gets
                 // nothing added. Null entries are not counted but stay in the list.
-                int total = Math.Min(MaxPerItem, StarTiers.RandomRound(drop.Value * percent));
+                int total = Math.Min(MaxPerItem, StarTiers.RandomRound(drop.Value * multiplier));
                 for (int copy = drop.Value; copy < total; copy++)
                 {
                     __result.Add(drop.Key);

@@ -187,8 +187,8 @@ namespace QUAVETO
     // shield. The result says whether any weapon of the wanted kind is left.
     private static bool KeepWeapons(Humanoid humanoid, bool bows)
     {
-      var keptSets = false;
-      var keptSets2 = new List<Humanoid.ItemSet>();
+      var anySetKept = false;
+      var keptSets = new List<Humanoid.ItemSet>();
       // A set is kept only if it holds a weapon and its bow-or-not matches; sets with armor only,
       // or mixing in the other kind, are dropped.
       foreach (var set in humanoid.m_randomSets ?? Array.Empty<Humanoid.ItemSet>())
@@ -198,18 +198,18 @@ namespace QUAVETO
         if (Array.Exists(set.m_items, IsWeapon) &&
             Array.Exists(set.m_items, IsBow) == bows)
         {
-          keptSets2.Add(set);
-          keptSets = true;
+          keptSets.Add(set);
+          anySetKept = true;
         }
       }
-      humanoid.m_randomSets = keptSets2.ToArray();
+      humanoid.m_randomSets = keptSets.ToArray();
       humanoid.m_randomWeapon = Array.FindAll(humanoid.m_randomWeapon ?? Array.Empty<GameObject>(),
         w => IsWeapon(w) && IsBow(w) == bows);
       // Non-weapon default items stay whatever the kind; only weapons of the other kind are
       // removed.
       humanoid.m_defaultItems = Array.FindAll(humanoid.m_defaultItems ?? Array.Empty<GameObject>(),
         i => !IsWeapon(i) || IsBow(i) == bows);
-      var hasWeapons = keptSets || humanoid.m_randomWeapon.Length > 0 ||
+      var hasWeapons = anySetKept || humanoid.m_randomWeapon.Length > 0 ||
         Array.Exists(humanoid.m_defaultItems, IsWeapon);
       if (bows)
         humanoid.m_randomShield = Array.Empty<GameObject>();

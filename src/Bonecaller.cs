@@ -627,8 +627,8 @@ namespace QUAVETO
                         }
                         // The chieftain path does its own placement, so the ground snap below only
                         // applies to a plain spawn.
-                        Character chief0 = Chieftains.SpawnAt(area, kind, -1, true, null, Prefab);
-                        args.Context?.AddString(chief0 ? "QUAVETO: Hel's Bonecaller made as the " + kind.English : "QUAVETO: no place found");
+                        Character chief = Chieftains.SpawnAt(area, kind, -1, true, null, Prefab);
+                        args.Context?.AddString(chief ? "QUAVETO: Hel's Bonecaller made as the " + kind.English : "QUAVETO: no place found");
                         return true;
                     }
                     if (ZoneSystem.instance != null && ZoneSystem.instance.GetSolidHeight(area, out float ground))

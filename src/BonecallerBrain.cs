@@ -20,7 +20,7 @@ namespace QUAVETO
             new Dictionary<MonsterAI, BonecallerBrain>();
         private static readonly Color Green = new Color(0.45f, 1f, 0.55f);
 
-        private Character _c;
+        private Character _character;
         private ZNetView  _view;
         private MonsterAI _ai;
         private bool  _engaged;
@@ -37,7 +37,7 @@ namespace QUAVETO
 
         private void Awake()
         {
-            _c = GetComponent<Character>();
+            _character = GetComponent<Character>();
             _view = GetComponent<ZNetView>();
             _ai = GetComponent<MonsterAI>();
         }
@@ -64,7 +64,7 @@ namespace QUAVETO
             // Target checks are throttled to four per second. Only the ZNetView owner goes on, so
             // one machine casts.
             _nextCheck = Time.time + 0.25f;
-            if (_c == null || _ai == null || !Owner || _c.IsDead() || !Bonecaller.On)
+            if (_character == null || _ai == null || !Owner || _character.IsDead() || !Bonecaller.On)
             {
                 _engaged = false;
                 return;
@@ -86,10 +86,10 @@ namespace QUAVETO
                 _shotAt = Mathf.Max(_shotAt, Time.time + 4f);
                 _riftAt = Mathf.Max(_riftAt, Time.time + 8f);
             }
-            if (Time.time < _gapUntil || _c.InAttack())
+            if (Time.time < _gapUntil || _character.InAttack())
                 return;
 
-            float speed = SpecialRaids.SpeedFactor(_c);
+            float speed = SpecialRaids.SpeedFactor(_character);
             Vector3 aim = target.GetCenterPoint();
             // Rift comes before raise, and raise before shot. Only one spell starts per check.
             if (Time.time >= _riftAt)
@@ -100,7 +100,7 @@ namespace QUAVETO
                 // cooldown is at least 1 s before scaling.
                 _riftAt = Time.time + cast + Mathf.Max(1f, Bonecaller.RiftCooldown?.Value ?? 40f) / speed;
                 Begin(cast, aim, new[] { "fx_DvergerMage_Nova_start", "fx_JotunWitch_MagicBlast_Charge" }, 1f,
-                    () => Bonecaller.OpenRift(_c, aim));
+                    () => Bonecaller.OpenRift(_character, aim));
                 return;
             }
             if (Time.time >= _raiseAt)
@@ -115,7 +115,7 @@ namespace QUAVETO
                 float cast = Mathf.Clamp(Bonecaller.ShotCast?.Value ?? 1.5f, 0f, 10f);
                 _shotAt = Time.time + cast + Mathf.Max(1f, Bonecaller.ArrowCooldown?.Value ?? 15f) / speed;
                 Begin(cast, aim, new[] { "fx_JotunWitch_MagicBlast_Charge" }, 0.6f,
-                    () => Bonecaller.Shoot(_c, target != null && !target.IsDead() ? target : null, aim));
+                    () => Bonecaller.Shoot(_character, target != null && !target.IsDead() ? target : null, aim));
             }
         }
 
@@ -139,7 +139,7 @@ namespace QUAVETO
             Animate();
             // The cast trigger is fired again every 1.2 s, so long casts keep animating.
             _nextTrigger = Time.time + 1.2f;
-            Vector3 center = _c.GetCenterPoint();
+            Vector3 center = _character.GetCenterPoint();
             foreach (string fx in glow)
                 WorldFx.Copy(fx, center, transform.eulerAngles.y, glowScale, seconds + 0.5f);
             WorldFx.FlashAll(center, Green, 8f, 3f, seconds);
@@ -148,7 +148,7 @@ namespace QUAVETO
         private void UpdateCast()
         {
             // If the caster dies or loses ownership, the cast is dropped with no spell and no gap.
-            if (_c == null || !Owner || _c.IsDead())
+            if (_character == null || !Owner || _character.IsDead())
             {
                 StopCast();
                 return;
@@ -193,20 +193,20 @@ namespace QUAVETO
 
         private void Animate()
         {
-            string trigger = Shared.CastTrigger(_c);
+            string trigger = Shared.CastTrigger(_character);
             if (!string.IsNullOrEmpty(trigger))
-                _c.GetZAnim()?.SetTrigger(trigger);
+                _character.GetZAnim()?.SetTrigger(trigger);
         }
 
         private void HoldStill()
         {
-            _c.SetMoveDir(Vector3.zero);
+            _character.SetMoveDir(Vector3.zero);
             Vector3 look = _face - transform.position;
             look.y = 0f;
             // A horizontal offset under 0.1 m is skipped, so normalizing never yields an unstable
             // direction.
             if (look.sqrMagnitude > 0.01f)
-                _c.SetLookDir(look.normalized, 0f);
+                _character.SetLookDir(look.normalized, 0f);
         }
 
         // ---------------------------------------------------------------
@@ -216,12 +216,12 @@ namespace QUAVETO
         private void Raise()
         {
             int count = Mathf.Clamp(Bonecaller.RaiseCount?.Value ?? 2, 1, 10);
-            string allyId = Bonecaller.AllyIdOf(_c);
+            string allyId = Bonecaller.AllyIdOf(_character);
             for (int i = 0; i < count; i++)
             {
                 // Minions are spaced 2 m apart and centred on the caster. With 3 the offsets are
                 // -2, 0 and 2. With 2 they are -1 and 1.
-                Character minion = Bonecaller.Minion(_c, Bonecaller.Beside(_c, (i - (count - 1) / 2f) * 2f), allyId);
+                Character minion = Bonecaller.Minion(_character, Bonecaller.Beside(_character, (i - (count - 1) / 2f) * 2f), allyId);
                 if (minion != null)
                     _raised.Add(minion);
             }
@@ -246,7 +246,7 @@ namespace QUAVETO
             {
                 // The Count check is a fast exit, since this runs for every monster's AI update.
                 if (Casting.Count == 0 || !Casting.TryGetValue(__instance, out BonecallerBrain brain) ||
-                    brain == null || brain._c == null)
+                    brain == null || brain._character == null)
                     return true;
                 brain.HoldStill();
                 // The original UpdateAI is skipped and reported as handled, so the caster keeps

@@ -381,12 +381,12 @@ namespace QUAVETO
         internal static void Tick(BossCaster caster, List<Entry> list)
         {
             Character boss = caster.Character;
-            float health = boss.GetHealthPercentage() * 100f;
+            float healthPercent = boss.GetHealthPercentage() * 100f;
             Entry aspect = list.Find(delegate (Entry e) { return e.Ability == BossAbility.Aspect; });
             // The aspect check comes before the stagger and target checks, so a boss that drops
             // below the share while staggered or without a target still calls its aspect. An
             // aspect never calls another aspect.
-            if (aspect != null && !caster.IsAspect && health <= aspect.Value)
+            if (aspect != null && !caster.IsAspect && healthPercent <= aspect.Value)
             {
                 ZDO zdo = caster.View.GetZDO();
                 // The flag lives on the ZDO, so the aspect is called once per boss instance, even
@@ -401,7 +401,7 @@ namespace QUAVETO
 
             // Health is tracked on every check, even when the boss then returns early, so gravity
             // can become due while the boss is staggered.
-            caster.TrackHealth(health, CooldownOf(list, BossAbility.GravityField));
+            caster.TrackHealth(healthPercent, CooldownOf(list, BossAbility.GravityField));
             if (boss.IsStaggering())
             {
                 return;

@@ -1015,7 +1015,7 @@ namespace QUAVETO
                     // but never extend it.
                     _venomMax = _venomSeconds;
                 }
-                else if (hit != null && hit.m_hitType == (HitData.HitType)215)
+                else if (hit != null && hit.m_hitType == Bonecaller.PoisonTag)
                 {
                     // This tag becomes an enemy hit, not a player hit, unlike the other venom
                     // tags.
@@ -1055,17 +1055,17 @@ namespace QUAVETO
                 float before = Mathf.Max(0f, LeftRef(__instance));
                 // The value is m_ttl minus m_time, so it is the time remaining, not the time
                 // passed.
-                float elapsed = before > 0f
+                float remaining = before > 0f
                     ? Mathf.Max(0f, __instance.m_ttl - TimeRef(__instance))
                     : 0f;
-                if (elapsed <= 0f)
+                if (remaining <= 0f)
                 {
                     before = 0f;
                 }
                 // The new duration is the time still left on the running poison plus one hit's
                 // seconds, capped at the maximum. Example: 4 s left with 6 s per hit and an 18 s
                 // cap gives 10 s. With 15 s left it gives 18 s.
-                float seconds = Mathf.Min(elapsed + _venomSeconds, _venomMax);
+                float seconds = Mathf.Min(remaining + _venomSeconds, _venomMax);
                 // Ticks are counted as whole damage intervals in the new duration, with at least
                 // one. The interval is floored at 0.1 s so a zero interval cannot divide by zero.
                 int hits = Mathf.Max(1, (int)(seconds / Mathf.Max(0.1f, __instance.m_damageInterval)));

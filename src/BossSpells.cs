@@ -251,8 +251,8 @@ internal static class BossSpells
             return;
         }
 
-        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(uid) : null;
-        Character caster = prefab != null ? prefab.GetComponent<Character>() : null;
+        GameObject instance = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(uid) : null;
+        Character caster = instance != null ? instance.GetComponent<Character>() : null;
         // If the boss is not loaded on this client, a generic name is used.
         string name = caster != null ? caster.GetHoverName() : Levels.L("The boss", "Босс");
         string what;

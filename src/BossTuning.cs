@@ -122,10 +122,10 @@ internal static class BossTuning
 	{
 		// A BossCaster key takes precedence over the character's own prefab, so a summoned
 		// aspect's spells use the SpellDamage setting of the boss that called it.
-		var caster = character != null ? character.GetComponent<BossCaster>()?.Key : null;
-		if (!string.IsNullOrEmpty(caster))
+		var casterKey = character != null ? character.GetComponent<BossCaster>()?.Key : null;
+		if (!string.IsNullOrEmpty(casterKey))
 			foreach (var entry in ByPrefab.Values)
-				if (entry.Key == caster)
+				if (entry.Key == casterKey)
 					return Percent(entry.SpellDamage, 0, 1000);
 		return Percent(Of(character)?.SpellDamage, 0, 1000);
 	}

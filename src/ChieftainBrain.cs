@@ -556,8 +556,7 @@ namespace QUAVETO
             // is.
             ai.StopMoving();
             var target = _target;
-            bool leaping = Leaping;
-            if (target != null && !leaping)
+            if (target != null && !Leaping)
             {
                 var to = target.transform.position - transform.position;
                 to.y = 0f;
@@ -768,7 +767,7 @@ namespace QUAVETO
             Fire(prefab, from, (point - from).normalized * speed, damage, 0f, 6f);
         }
 
-        private void RockHail(float rock, int count)
+        private void RockHail(float damage, int count)
         {
             float gravity = GravityOf("troll_throw_projectile");
             // Falls back to 9.81 when the prefab is missing or has almost no gravity.
@@ -786,7 +785,7 @@ namespace QUAVETO
                     // Ballistic lob. The horizontal part covers the distance in `fall` seconds,
                     // and the upward term cancels gravity's drop over the same time.
                     var velocity = (point - from) / fall + Vector3.up * (0.5f * gravity * fall);
-                    Fire("troll_throw_projectile", from, velocity, new HitData.DamageTypes { m_blunt = rock }, gravity, 6f);
+                    Fire("troll_throw_projectile", from, velocity, new HitData.DamageTypes { m_blunt = damage }, gravity, 6f);
                 });
         }
 
@@ -1117,10 +1116,10 @@ namespace QUAVETO
                     if (!_c || _c.IsDead() || target == null || target.IsDead()) return;
                     var from = Shared.CastOrigin(_c, _c.GetCenterPoint() + Vector3.up * 0.8f + transform.forward);
                     var point = Lead(from, target, 28f) + UnityEngine.Random.insideUnitSphere * 0.8f;
-                    var hit = Fire(look, from, (point - from).normalized * 28f, new HitData.DamageTypes { m_pierce = damage }, 0f, 4f);
+                    var projectile = Fire(look, from, (point - from).normalized * 28f, new HitData.DamageTypes { m_pierce = damage }, 0f, 4f);
                     // The fired projectile is given the arrow's look, or the feather's own when
                     // there is no arrow.
-                    if (hit != null) ProjectileLooks.Set(hit, arrow != null ? arrow : ZNetScene.instance.GetPrefab(look), 1.3f);
+                    if (projectile != null) ProjectileLooks.Set(projectile, arrow != null ? arrow : ZNetScene.instance.GetPrefab(look), 1.3f);
                 });
         }
 

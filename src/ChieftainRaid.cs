@@ -163,18 +163,18 @@ internal static class ChieftainRaid
     /// </summary>
     private static ZDO PlayerInBase()
     {
-        List<ZDO> bases = new List<ZDO>();
+        List<ZDO> inBase = new List<ZDO>();
         foreach (ZDO character in ZNet.instance.GetAllCharacterZDOS())
         {
             // Only characters whose synced base value is at least 3 count as standing in a base.
             if (character != null && character.GetInt(ZDOVars.s_baseValue) >= 3)
             {
-                bases.Add(character);
+                inBase.Add(character);
             }
         }
 
         // Null is returned through the non-nullable type; the caller checks it.
-        return bases.Count > 0 ? bases[UnityEngine.Random.Range(0, bases.Count)] : null!;
+        return inBase.Count > 0 ? inBase[UnityEngine.Random.Range(0, inBase.Count)] : null!;
     }
 
     /// <summary>The chieftain has come: the wait ends and today is the chieftain's day. / RU: Вожак пришёл: ожидание закончено, сегодня день вожака.</summary>

@@ -527,13 +527,13 @@ namespace QUAVETO
             }
             Bounds b = bark.sharedMesh.bounds;
             Vector3 s = b.size;
-            int l = s.x >= s.y && s.x >= s.z ? 0 : s.y >= s.z ? 1 : 2;
-            float size = Mathf.Max(0.01f, s[l]);
-            float short2 = Mathf.Max(0.01f, Mathf.Max(s[(l + 1) % 3], s[(l + 2) % 3]));
+            int longAxis = s.x >= s.y && s.x >= s.z ? 0 : s.y >= s.z ? 1 : 2;
+            float size = Mathf.Max(0.01f, s[longAxis]);
+            float thickness = Mathf.Max(0.01f, Mathf.Max(s[(longAxis + 1) % 3], s[(longAxis + 2) % 3]));
             // 0.6 m thick and 3.5 m long, lying along the projectile's forward axis.
-            Vector3 scale = Vector3.one * (0.6f / short2);
-            scale[l] = 3.5f / size;
-            Quaternion axis = l == 1 ? Quaternion.Euler(90f, 0f, 0f) : l == 0 ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity;
+            Vector3 scale = Vector3.one * (0.6f / thickness);
+            scale[longAxis] = 3.5f / size;
+            Quaternion axis = longAxis == 1 ? Quaternion.Euler(90f, 0f, 0f) : longAxis == 0 ? Quaternion.Euler(0f, 90f, 0f) : Quaternion.identity;
             GameObject shape = new GameObject("pine_log");
             shape.transform.SetParent(prefab.transform, false);
             shape.transform.localRotation = axis;
@@ -1055,7 +1055,7 @@ namespace QUAVETO
             if (_boardWorld != World) LoadBoard();
             bool changed = false;
             int wave = CurrentWave(EnvMan.instance.GetDay());
-            bool near = (_nearRadius != null ? _nearRadius.Value : 3000f) < 150f || PlayerSpots().Count > 0;
+            bool near = (_nearRadius != null ? _nearRadius.Value : 3000f) < _nearPlayersChecked || PlayerSpots().Count > 0;
             if (Enabled && wave >= 0 && wave > _madeWave && near)
             {
                 MakeWave(wave, 0);

@@ -101,7 +101,7 @@ namespace QUAVETO
                     Quaternion.LookRotation(heading)).GetComponent<Projectile>();
                 HitData hit = AbilityHits.Make(player, damage, Skills.SkillType.Crossbows, 10f,
                     player.GetCurrentWeapon());
-                hit.m_hitType = (HitData.HitType)201;
+                hit.m_hitType = ExplosiveBolt.BurnTag;
                 // Copies drop no item on hit, so a bounce never hands out free ammo.
                 bolt.m_respawnItemOnHit = false;
                 // The flag stays up only during Setup and comes down in finally, even when Setup

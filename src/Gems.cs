@@ -765,9 +765,9 @@ namespace QUAVETO
                     shared.m_value = 0;
                     shared.m_teleportable = true;
 
-                    Action<float[], int, int> atIcon = IconRecolor.Gem(gem.Top, gem.Bottom);
-                    StaffIcons.Apply(item.ItemDrop, atIcon, gem.Prefab);
-                    StaffIcons.RecolorModel(item.ItemPrefab, atIcon, gem.Prefab);
+                    Action<float[], int, int> recolor = IconRecolor.Gem(gem.Top, gem.Bottom);
+                    StaffIcons.Apply(item.ItemDrop, recolor, gem.Prefab);
+                    StaffIcons.RecolorModel(item.ItemPrefab, recolor, gem.Prefab);
                     if (ItemManager.Instance.AddItem(item))
                     {
                         gem.Item = item.ItemPrefab;
@@ -1389,13 +1389,13 @@ namespace QUAVETO
         private static void Surtr(Character target, HitData hit, float total)
         {
             if (Random.value * 100f >= (_surtrChance?.Value ?? 15f)) return;
-            HitData a = new HitData();
+            HitData instant = new HitData();
             // The instant fire is resisted here and moved into the untyped m_damage part, so the
             // target's fire resistance is not applied to it a second time later.
-            a.m_damage.m_fire = total * Pct(_surtrFire, 50f) * LevelPerks.FireGivenFactor;
+            instant.m_damage.m_fire = total * Pct(_surtrFire, 50f) * LevelPerks.FireGivenFactor;
             HitData.DamageModifier fire;
-            a.ApplyResistance(target.GetDamageModifiers(), out fire);
-            hit.m_damage.m_damage += a.m_damage.m_fire;
+            instant.ApplyResistance(target.GetDamageModifiers(), out fire);
+            hit.m_damage.m_damage += instant.m_damage.m_fire;
             // The burn part stays typed as fire, which makes the game set the target burning;
             // SurtrTag marks this hit so SurtrBurnPatch can give the burn its own length.
             hit.m_damage.m_fire += total * Pct(_surtrBurn, 50f);
@@ -1670,7 +1670,7 @@ namespace QUAVETO
                             // Hit type 213 goes with a hit that carries venom poison; it is set
                             // only on a plain player hit and not on a weapon that BossGear already
                             // treats as a venom weapon.
-                            if (hit.m_hitType == HitData.HitType.PlayerHit && !BossGear.IsVenomWeapon(tool.m_shared)) hit.m_hitType = (HitData.HitType)213;
+                            if (hit.m_hitType == HitData.HitType.PlayerHit && !BossGear.IsVenomWeapon(tool.m_shared)) hit.m_hitType = BossGear.GemVenomTag;
                             break;
                         case "rime":
                             hit.m_damage.m_frost += total * Pct(_rimeFrost, 30f);
@@ -1777,13 +1777,13 @@ namespace QUAVETO
             private static void Postfix(Player __instance, ref float hp, ref float stamina, ref float eitr)
             {
                 if (WornCount(__instance, "saehrimnir") <= 0) return;
-                float keep = Pct(_saehrimnirFood, 20f);
+                float bonus = Pct(_saehrimnirFood, 20f);
                 // Only the part that food adds above base health and stamina is raised. It runs
                 // first, before other postfixes on this method add to eitr, so the Freyja eitr is
                 // not boosted.
-                hp += Mathf.Max(0f, hp - __instance.m_baseHP) * keep;
-                stamina += Mathf.Max(0f, stamina - __instance.m_baseStamina) * keep;
-                eitr += Mathf.Max(0f, eitr) * keep;
+                hp += Mathf.Max(0f, hp - __instance.m_baseHP) * bonus;
+                stamina += Mathf.Max(0f, stamina - __instance.m_baseStamina) * bonus;
+                eitr += Mathf.Max(0f, eitr) * bonus;
             }
         }
 
@@ -1833,7 +1833,7 @@ namespace QUAVETO
                     m_damage = { m_pierce = __state.Damage * Pct(_ullrReflect, 30f) },
                     m_point = attacker.GetCenterPoint(),
                     m_dir = (attacker.transform.position - __instance.transform.position).normalized,
-                    m_hitType = (HitData.HitType)212,
+                    m_hitType = BossGear.ThornsTag,
                     m_blockable = false,
                     m_dodgeable = false,
                     m_staggerMultiplier = 0f
@@ -2059,13 +2059,13 @@ namespace QUAVETO
                 if (hit == null || __instance != Player.m_localPlayer) return;
                 // Burn and poison ticks are skipped, so the burn and poison already cut when the
                 // first hit arrived are not cut again on every tick.
-                float frost = hit.m_hitType == HitData.HitType.Burning || hit.m_hitType == HitData.HitType.Poisoned ? 1f : Keep(__instance, "bergelmir", _bergelmirResist, 10f);
-                if (frost < 1f)
+                float elemental = hit.m_hitType == HitData.HitType.Burning || hit.m_hitType == HitData.HitType.Poisoned ? 1f : Keep(__instance, "bergelmir", _bergelmirResist, 10f);
+                if (elemental < 1f)
                 {
-                    hit.m_damage.m_fire *= frost;
-                    hit.m_damage.m_frost *= frost;
-                    hit.m_damage.m_lightning *= frost;
-                    hit.m_damage.m_poison *= frost;
+                    hit.m_damage.m_fire *= elemental;
+                    hit.m_damage.m_frost *= elemental;
+                    hit.m_damage.m_lightning *= elemental;
+                    hit.m_damage.m_poison *= elemental;
                 }
                 if (hit.m_hitType == HitData.HitType.Fall)
                 {
@@ -2090,10 +2090,10 @@ namespace QUAVETO
             private static void Postfix(Player __instance, List<KeyValuePair<Player.Food, float>> __state)
             {
                 if (__state == null) return;
-                float keep = WornCount(__instance, "aegir") * Pct(_aegirFood, 15f);
+                float bonus = WornCount(__instance, "aegir") * Pct(_aegirFood, 15f);
                 // The share of the food loss that is handed back. With 15%, rest = 1 - 1/1.15 ≈
                 // 0.13, so food lasts 1.15 times as long.
-                float rest = 1f - 1f / (1f + keep);
+                float rest = 1f - 1f / (1f + bonus);
                 foreach (KeyValuePair<Player.Food, float> was in __state)
                 {
                     float fell = was.Value - was.Key.m_time;

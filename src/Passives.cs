@@ -271,7 +271,7 @@ namespace QUAVETO
         _venom = false;
         // Our hits travel with hit type 203; it is turned back into PlayerHit here so the rest of
         // the damage code sees an ordinary player hit.
-        if (hit != null && (int)hit.m_hitType == 203)
+        if (hit != null && hit.m_hitType == VenomTag)
         {
           hit.m_hitType = HitData.HitType.PlayerHit;
           _venom = true;

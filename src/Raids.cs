@@ -124,7 +124,7 @@ namespace QUAVETO
             }
 
             bool announce = false;
-            var enabledRaids = new List<string>();
+            var listedRaids = new List<string>();
             foreach (RandomEvent ev in system.m_events)
             {
                 if (ev == null || string.IsNullOrEmpty(ev.m_name))
@@ -143,7 +143,7 @@ namespace QUAVETO
                 // with zero duration stays as it is.
                 if (ev.m_random && VanillaDuration[ev.m_name] > 0f)
                 {
-                    enabledRaids.Add(ev.m_name + (string.IsNullOrEmpty(ev.m_startMessage) ? "" : " (" + ev.m_startMessage + ")"));
+                    listedRaids.Add(ev.m_name + (string.IsNullOrEmpty(ev.m_startMessage) ? "" : " (" + ev.m_startMessage + ")"));
                 }
                 bool extended = Enabled && ev.m_random && VanillaDuration[ev.m_name] > 0f;
                 // Always recomputed from the remembered value: 120 s with multiplier 2 gives 240 s
@@ -158,9 +158,9 @@ namespace QUAVETO
             }
 
             // Logged only when a new event name was seen, so repeated Apply calls stay quiet.
-            if (announce && enabledRaids.Count > 0)
+            if (announce && listedRaids.Count > 0)
             {
-                Shared.Log.LogInfo("QUAVETO: raids in this game version: " + string.Join(", ", enabledRaids));
+                Shared.Log.LogInfo("QUAVETO: raids in this game version: " + string.Join(", ", listedRaids));
             }
         }
 

@@ -371,9 +371,9 @@ namespace QUAVETO
             if (set == null) return 1f;
             // Kind is 0 for a creature, 1 for a boss and 2 for a chieftain; any other number
             // counts as a creature.
-            ConfigEntry<float> percent = kind == 2 ? health ? set.ChieftainHealth : set.ChieftainDamage
-                : kind == 1 ? health ? set.BossHealth : set.BossDamage : health ? set.CreatureHealth : set.CreatureDamage;
-            return Mathf.Clamp(percent?.Value ?? 100f, 10f, 1000f) / 100f * StrengthFactor(kind == 1, stars, health);
+            ConfigEntry<float> percent = kind == (int)Category.Chieftain ? health ? set.ChieftainHealth : set.ChieftainDamage
+                : kind == (int)Category.Boss ? health ? set.BossHealth : set.BossDamage : health ? set.CreatureHealth : set.CreatureDamage;
+            return Mathf.Clamp(percent?.Value ?? 100f, 10f, 1000f) / 100f * StrengthFactor(kind == (int)Category.Boss, stars, health);
         }
 
         // The current preset's strength in percent of the reference preset; 100 when the presets do not follow it.

@@ -180,8 +180,8 @@ namespace QUAVETO
             if (player.GetCurrentWeapon() != _bow) { _swapped = false; return; }
             bool drawing = player.GetAttackDrawPercentage() > 0f;
             // Gives back half a second after the shot, or 5 s after arming with no shot, but never
-            // while drawing, attacking or dodging. The check uses 5 directly, not GiveBackSeconds.
-            if (!(_shotAt > 0f && Time.time > _shotAt + 0.5f || Time.time > _armedAt + 5f) || drawing ||
+            // while drawing, attacking or dodging.
+            if (!(_shotAt > 0f && Time.time > _shotAt + 0.5f || Time.time > _armedAt + GiveBackSeconds) || drawing ||
                 player.InAttack() || player.InDodge()) return;
             _swapped = false;
             Inventory inventory = player.GetInventory();
@@ -227,7 +227,7 @@ namespace QUAVETO
                 hitData.m_staggerMultiplier = 100f;
                 // Sets bit 3 of the tool tier as a mark on this arrow's hit while keeping the
                 // lower bits.
-                hitData.m_toolTier = (short)(hitData.m_toolTier | (1 << 3));
+                hitData.m_toolTier = (short)(hitData.m_toolTier | SwordsmanTalents.StunArrowMark);
             }
         }
     }

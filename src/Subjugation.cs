@@ -160,7 +160,7 @@ namespace QUAVETO
             damage.Modify(player.GetRandomSkillFactor(Skills.SkillType.Knives));
             HitData hit = AbilityHits.Make(player, damage, Skills.SkillType.Knives, 10f, weapon);
             // Marks the hit as the knife's, so MarkPatch can tell it apart.
-            hit.m_hitType = (HitData.HitType)216;
+            hit.m_hitType = BossGear.SubjugationTag;
             // The knife starts at about head height, a little forward and to the right, so it
             // leaves clear of the player's own collider.
             Vector3 origin = player.transform.position + Vector3.up * 1.6f + player.transform.forward * 0.6f + player.transform.right * 0.25f;
@@ -219,7 +219,7 @@ namespace QUAVETO
             {
                 // Only the local player's knives count, and players are never marked, so no player
                 // can rise as a bomber.
-                if (hit == null || hit.m_hitType != (HitData.HitType)216 || Instance == null || hit.GetAttacker() != Player.m_localPlayer || __instance.IsPlayer())
+                if (hit == null || hit.m_hitType != BossGear.SubjugationTag || Instance == null || hit.GetAttacker() != Player.m_localPlayer || __instance.IsPlayer())
                 {
                     return;
                 }

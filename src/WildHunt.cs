@@ -224,10 +224,10 @@ namespace QUAVETO
             }
 
             ItemDrop.ItemData weapon = player.GetCurrentWeapon();
-            GameObject spearball = PrefabManager.Instance?.GetPrefab("bronzespear_projectile");
+            GameObject spearProjectile = PrefabManager.Instance?.GetPrefab("bronzespear_projectile");
             // The spear projectile is only a vehicle for the swing; with none, or no usable
             // weapon, the ultimate does not start.
-            if (weapon?.m_shared?.m_attack == null || spearball == null) return false;
+            if (weapon?.m_shared?.m_attack == null || spearProjectile == null) return false;
 
             ItemDrop.ItemData.SharedData staff = PrefabManager.Instance.GetPrefab("StaffSkeleton")?.GetComponent<ItemDrop>()?.m_itemData?.m_shared;
             // Borrows the skeleton staff's summon animation, with a fixed fallback name if the
@@ -237,7 +237,7 @@ namespace QUAVETO
 
             Attack template = MeleeRunner.Template(weapon, animation, 1);
             template.m_attackType = Attack.AttackType.Projectile;
-            template.m_attackProjectile = spearball;
+            template.m_attackProjectile = spearProjectile;
             template.m_projectiles = 0;
             template.m_projectileBursts = 1;
             template.m_consumeItem = false;
