@@ -110,13 +110,13 @@ namespace QUAVETO
             // The zone's span is widened by 16 on each side, so tiles whose overlap it reaches are
             // included. A zone at x0 = 250 with side 10 spans 234..275, which gives tiles 0
             // through 1.
-            int ta = FloorDiv(zone.X0 - 16, Tile);
-            int tb = FloorDiv(zone.X0 + zone.Side - 1 + 16, Tile);
-            int tc = FloorDiv(zone.Z0 - 16, Tile);
-            int td = FloorDiv(zone.Z0 + zone.Side - 1 + 16, Tile);
-            for (int tx = ta; tx <= tb; tx++)
+            int firstTx = FloorDiv(zone.X0 - Overlap, Tile);
+            int lastTx = FloorDiv(zone.X0 + zone.Side - 1 + Overlap, Tile);
+            int firstTz = FloorDiv(zone.Z0 - Overlap, Tile);
+            int lastTz = FloorDiv(zone.Z0 + zone.Side - 1 + Overlap, Tile);
+            for (int tx = firstTx; tx <= lastTx; tx++)
             {
-                for (int tz = tc; tz <= td; tz++)
+                for (int tz = firstTz; tz <= lastTz; tz++)
                 {
                     long tk = Pack(tx, tz);
                     // A tile is marked dirty even on removal, so it is rebuilt and its stale
@@ -247,17 +247,17 @@ namespace QUAVETO
             }
             bool[] road = Area(mask, side, reach, spread);
             bool[] walk = new bool[side * side];
-            bool any2 = false;
+            bool anyRoad = false;
             for (int i = 0; i < walk.Length; i++)
             {
                 // Walk is the drawn area minus the opened road area. This difference is what gets
                 // thinned.
                 walk[i] = mask[i] && !road[i];
-                any2 |= road[i];
+                anyRoad |= road[i];
             }
             // In a mixed area the paved pixels are opened on their own as well; paved road pixels
             // that this paved-only opening drops are added to the walk.
-            if (paved && any2)
+            if (paved && anyRoad)
             {
                 bool[] core = new bool[side * side];
                 for (int i = 0; i < core.Length; i++)
@@ -630,9 +630,9 @@ namespace QUAVETO
                     long b = path[path.Count - 1];
                     // A spur path has fewer than 6 pixels, with one free end and one end at degree
                     // 3 or more. Loops and isolated short pieces are not spurs.
-                    bool fence = path.Count < SpurPixels
+                    bool spur = path.Count < SpurPixels
                         && ((degree[a] == 1 && degree[b] >= 3) || (degree[b] == 1 && degree[a] >= 3));
-                    if (!fence)
+                    if (!spur)
                     {
                         continue;
                     }
@@ -786,7 +786,7 @@ namespace QUAVETO
                     // When the chord's ends coincide, as on a closed loop, the plain distance from
                     // the start point is used instead of distance to the line.
                     float distance = length > 0.0001f
-                        ? (float)Math.Abs(px * dz - pz * dx) / length
+                        ? Math.Abs(px * dz - pz * dx) / length
                         : (float)Math.Sqrt(px * px + pz * pz);
                     if (distance > deviation)
                     {

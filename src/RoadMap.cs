@@ -230,7 +230,7 @@ namespace QUAVETO
       if (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(_prefab, Found, ref _index))
         return;
       _index = 0;
-      _nextPass = Time.time + 30f;
+      _nextPass = Time.time + PassSeconds;
       List<ZoneJob> jobs = new List<ZoneJob>();
       HashSet<ZDOID> seen = new HashSet<ZDOID>();
       foreach (ZDO zdo in Found)
@@ -364,7 +364,7 @@ namespace QUAVETO
         pkg.ReadSingle();
         // A cell becomes 2 when overridden is at least 0.5 and 1 when only height is at least 0.5.
         // It stays 0 when modified is above 0.5, whatever the other two are.
-        byte value = modified > 0.5f ? (byte)0 : (overridden >= 0.5f ? (byte)2 : (height >= 0.5f ? (byte)1 : (byte)0));
+        byte value = modified > 0.5f ? (byte)0 : (overridden >= 0.5f ? RoadGeometry.Paved : (height >= 0.5f ? RoadGeometry.Dirt : (byte)0));
         if (value > 0)
         {
           // The array is made only at the first painted cell, so an unpainted zone returns null
@@ -658,7 +658,7 @@ namespace QUAVETO
       Rect span = new Rect(rect.xMin - 30f, rect.yMin - 30f, rect.width + 60f, rect.height + 60f);
       foreach (Run run in Runs)
       {
-        bool paved = run.Type == 2;
+        bool paved = run.Type == RoadGeometry.Paved;
         // The value is halved because the normal is added on both sides of the line.
         float width = (paved ? (small ? 2.6f : 3.6f) : (small ? 1.6f : 2.3f)) / 2f;
         double dash = paved ? 9d : 6d;
@@ -670,7 +670,7 @@ namespace QUAVETO
         Color32 shadow = new Color32(0, 0, 0, 130);
         // The distance carries over between segments, so the dash pattern runs on across corners
         // and clipped parts.
-        double run0 = 0d;
+        double travelled = 0d;
         Vector2 prev = Local(run.Uv[0], uv, rect, sx, sy);
         for (int i = 1; i < run.Uv.Length; i++)
         {
@@ -681,7 +681,7 @@ namespace QUAVETO
           // pattern.
           if (length <= 0.001 || !Clip(prev, delta, span, out float t0, out float t1))
           {
-            run0 += length;
+            travelled += length;
             prev = point;
             continue;
           }
@@ -690,8 +690,8 @@ namespace QUAVETO
           // A little wider than the line itself, so the dark edge shows.
           Vector2 outer = new Vector2(-step.y, step.x) * (width + 0.8f);
           // The part of the dash pattern this segment covers.
-          double a = run0 + t0 * length;
-          double b = run0 + t1 * length;
+          double a = travelled + t0 * length;
+          double b = travelled + t1 * length;
           // Each tile is one dash period. Only its dash part within [a, b] is drawn.
           for (long tile = (long)Math.Floor(a / period); tile <= (long)Math.Floor(b / period); tile++)
           {
@@ -699,8 +699,8 @@ namespace QUAVETO
             double e = Math.Min(b, tile * period + dash);
             if (e <= s)
               continue;
-            Vector2 from = prev + step * (float)(s - run0);
-            Vector2 to = prev + step * (float)(e - run0);
+            Vector2 from = prev + step * (float)(s - travelled);
+            Vector2 to = prev + step * (float)(e - travelled);
             // The shadow runs 0.8 past both ends of the dash, so its ends are framed too.
             Quad(vh, from - step * 0.8f, to + step * 0.8f, outer, shadow);
             Quad(vh, from, to, normal, color);
@@ -709,22 +709,22 @@ namespace QUAVETO
             if (vh.currentVertCount > MaxVertices)
               return;
           }
-          run0 += length;
+          travelled += length;
           prev = point;
         }
       }
     }
 
     // Liang-Barsky: only the part of a segment inside the span is drawn.
-    private static bool Clip(Vector2 a, Vector2 step, Rect r, out float t0, out float t1)
+    private static bool Clip(Vector2 a, Vector2 delta, Rect r, out float t0, out float t1)
     {
       t0 = 0f;
       t1 = 1f;
       // delta is the whole segment, so t0 and t1 are fractions of it from 0 to 1.
-      return ClipEdge(-step.x, a.x - r.xMin, ref t0, ref t1)
-          && ClipEdge(step.x, r.xMax - a.x, ref t0, ref t1)
-          && ClipEdge(-step.y, a.y - r.yMin, ref t0, ref t1)
-          && ClipEdge(step.y, r.yMax - a.y, ref t0, ref t1)
+      return ClipEdge(-delta.x, a.x - r.xMin, ref t0, ref t1)
+          && ClipEdge(delta.x, r.xMax - a.x, ref t0, ref t1)
+          && ClipEdge(-delta.y, a.y - r.yMin, ref t0, ref t1)
+          && ClipEdge(delta.y, r.yMax - a.y, ref t0, ref t1)
           && t1 > t0;
     }
 

@@ -199,12 +199,12 @@ internal static class RoadStrip
                 float worldX = origin.x + (x - middle) * scale;
                 float worldZ = origin.z + (z - middle) * scale;
 
-                float now = original[index];
-                float ground = Mathf.Clamp(now + levelDelta[index] + smoothDelta[index], now - 8f, now + 8f) + origin.y;
+                float baseHeight = original[index];
+                float ground = Mathf.Clamp(baseHeight + levelDelta[index] + smoothDelta[index], baseHeight - 8f, baseHeight + 8f) + origin.y;
 
                 if (Shape(in strip, worldX, worldZ, ground, out float height, out _))
                 {
-                    levelDelta[index] = Mathf.Clamp(height - origin.y - now, -8f, 8f);
+                    levelDelta[index] = Mathf.Clamp(height - origin.y - baseHeight, -8f, 8f);
                     smoothDelta[index] = 0f; // the strip replaces the smoothing where it leveled ground
                     modifiedHeight[index] = true;
                     any = true;

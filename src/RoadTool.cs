@@ -442,7 +442,7 @@ namespace QUAVETO
             Vector3 flat = strip.B - strip.A; flat.y = 0f;
             float length = flat.magnitude;
             // The box is turned to face along the strip. With no flat length it stays unrotated.
-            Quaternion across2D = length > 0.01f ? Quaternion.LookRotation(flat / length, Vector3.up) : Quaternion.identity;
+            Quaternion boxRotation = length > 0.01f ? Quaternion.LookRotation(flat / length, Vector3.up) : Quaternion.identity;
             Vector3 center = strip.Center;
             // The box reaches past both ends by the clearing distance and well above and below the
             // grade, so tall trunks and deep cuts are still caught. Its exact outline is decided
@@ -450,7 +450,7 @@ namespace QUAVETO
             Vector3 half = new Vector3(across, MaxCutFill + 12f, length * 0.5f + across);
             // At most Hits.Length (1024) colliders are looked at per strike. Triggers are
             // included, since some growth may only have trigger colliders.
-            int hits = Physics.OverlapBoxNonAlloc(center, half, Hits, across2D, ~0, QueryTriggerInteraction.Collide);
+            int hits = Physics.OverlapBoxNonAlloc(center, half, Hits, boxRotation, ~0, QueryTriggerInteraction.Collide);
             Seen.Clear();
             for (int i = 0; i < hits; i++)
             {

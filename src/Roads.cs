@@ -87,7 +87,7 @@ internal static class Roads
 
         Color mask = map.GetPaintMask(point);
 
-        return mask.g <= 0.5f && (mask.b >= 0.5f || (!paved && mask.r >= 0.5f));
+        return mask.g <= PaintShare && (mask.b >= PaintShare || (!paved && mask.r >= PaintShare));
     }
 
     // Road at the point or at one of eight points on a circle of the given radius around it.
@@ -110,10 +110,10 @@ internal static class Roads
         if (hmap == null) return Surface.None;
 
         Color mask = hmap.GetPaintMask(player.transform.position);
-        if (mask.g > 0.5f) return Surface.None;
+        if (mask.g > PaintShare) return Surface.None;
 
-        return mask.b >= 0.5f ? Surface.Paved :
-            mask.r >= 0.5f ? Surface.Dirt : Surface.None;
+        return mask.b >= PaintShare ? Surface.Paved :
+            mask.r >= PaintShare ? Surface.Dirt : Surface.None;
     }
 
     private static void Tick(Player player)
