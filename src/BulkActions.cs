@@ -182,11 +182,11 @@ namespace QUAVETO
                     return true;
                 }
 
-                ZNetView exists = __instance.GetComponent<ZNetView>();
+                ZNetView view = __instance.GetComponent<ZNetView>();
                 // Room is the ore limit minus what Transfer reports as queued; at zero or below
                 // the original method runs and shows its own message.
                 int room = __instance.m_maxOre - Transfer.Queue(__instance);
-                if (exists == null || !exists.IsValid() || room <= 0)
+                if (view == null || !view.IsValid() || room <= 0)
                 {
                     return true;
                 }
@@ -208,7 +208,7 @@ namespace QUAVETO
                     int amount = RemovePrefab(inventory, prefab, room - total, out cheated);
                     if (amount > 0)
                     {
-                        Transfer.Fill(exists, prefab, amount, cheated, ZDOID.None);
+                        Transfer.Fill(view, prefab, amount, cheated, ZDOID.None);
                         Added(user, prefab, amount);
                         total += amount;
                     }
@@ -241,13 +241,13 @@ namespace QUAVETO
                     return true;
                 }
 
-                ZNetView exists = __instance.GetComponent<ZNetView>();
+                ZNetView view = __instance.GetComponent<ZNetView>();
                 string prefab = __instance.m_fuelItem.gameObject.name;
                 // The 0.001 absorbs float error before flooring: max 10 and 7.0000001 stored gives
                 // 2.999 + 0.001, floored to 3 rather than 2. Room is whole units only, so 2.5 free
                 // becomes 2.
                 int room = Mathf.FloorToInt(__instance.m_maxFuel - Transfer.Fuel(__instance) + 0.001f);
-                if (exists == null || !exists.IsValid() || room <= 0 || (item != null && item.m_dropPrefab != null && item.m_dropPrefab.name != prefab))
+                if (view == null || !view.IsValid() || room <= 0 || (item != null && item.m_dropPrefab != null && item.m_dropPrefab.name != prefab))
                 {
                     return true;
                 }
@@ -258,7 +258,7 @@ namespace QUAVETO
                 {
                     return true;
                 }
-                Transfer.Fill(exists, prefab, amount, cheated, ZDOID.None);
+                Transfer.Fill(view, prefab, amount, cheated, ZDOID.None);
                 Added(user, prefab, amount);
                 __result = true;
                 return false;
@@ -372,9 +372,9 @@ namespace QUAVETO
         {
             private static void Postfix(Pickable __instance, ref string __result)
             {
-                ZNetView exists = __instance.GetComponent<ZNetView>();
+                ZNetView view = __instance.GetComponent<ZNetView>();
                 // Already picked plants get no hint, since using them harvests nothing here.
-                bool picked = exists != null && exists.IsValid() && exists.GetZDO().GetBool(ZDOVars.s_picked);
+                bool picked = view != null && view.IsValid() && view.GetZDO().GetBool(ZDOVars.s_picked);
                 if (On(_harvest) && _hints.Value && !picked && !string.IsNullOrEmpty(__result))
                 {
                     __result = __result + Hint("Harvest all around", "Собрать всё вокруг");

@@ -38,7 +38,7 @@ namespace QUAVETO
         static Piece.Requirement _uiRequirement;
         static Player _uiPlayer;
         static bool _nameHooked;
-        static readonly Dictionary<TMP_Text, (string sort, int total, string text)> Labels =
+        static readonly Dictionary<TMP_Text, (string name, int total, string text)> Labels =
             new Dictionary<TMP_Text, (string, int, string)>();
 
         internal static void Bind(ConfigFile config)
@@ -128,13 +128,13 @@ namespace QUAVETO
             Vector3 position = player.transform.position;
             // The radius is squared so distances can be compared without a square root. For
             // example, a Range of 50 gives 2500.
-            float radius = Range * Range;
+            float rangeSquared = Range * Range;
             long playerId = player.GetPlayerID();
             foreach (var chest in Transfer.Chests)
             {
                 // Both the distance and Transfer.CanUse must pass, so locked or foreign chests
                 // inside the radius are left out.
-                if ((chest.Transform.position - position).sqrMagnitude <= radius &&
+                if ((chest.Transform.position - position).sqrMagnitude <= rangeSquared &&
                     Transfer.CanUse(chest, playerId))
                     into.Add(chest);
             }
@@ -152,7 +152,7 @@ namespace QUAVETO
             ByQuality.Clear();
             // The chests' items are filtered against the current world level here, so Totals and
             // ByQuality only hold stacks the game would accept.
-            int clock = Game.m_worldLevel;
+            int worldLevel = Game.m_worldLevel;
             foreach (var chest in Nearby)
             {
                 var items = chest.Container.GetInventory().GetAllItems();
@@ -161,7 +161,7 @@ namespace QUAVETO
                     var item = items[i];
                     // The game does not count an item at a lower difficulty clock;
                     // equal or higher ones count.
-                    if (item.m_worldLevel < clock) continue;
+                    if (item.m_worldLevel < worldLevel) continue;
                     Totals.TryGetValue(item.m_shared.m_name, out int old);
                     Totals[item.m_shared.m_name] = old + item.m_stack;
                     var key = (item.m_shared.m_name, item.m_quality);
@@ -372,7 +372,7 @@ namespace QUAVETO
                 Totals.TryGetValue(itemName, out int chest);
                 int total = player.GetInventory().CountItems(itemName, -1) + chest;
                 // The text is built again only when the name or the total changed.
-                if (!Labels.TryGetValue(label, out var hit) || hit.total != total || hit.sort != name)
+                if (!Labels.TryGetValue(label, out var hit) || hit.total != total || hit.name != name)
                 {
                     // The cache is bounded. Past 256 labels it is emptied and entries are rebuilt
                     // as they are shown again.

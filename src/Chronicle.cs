@@ -519,7 +519,7 @@ namespace QUAVETO
         private static void CloseAll()
         {
             // Copied first because Close removes entries from the dictionary being walked.
-            foreach (long peer in new List<long>(Remotes.Keys)) { Close(peer); }
+            foreach (long uid in new List<long>(Remotes.Keys)) { Close(uid); }
         }
 
         // ------------------------------------------------------------------ helpers

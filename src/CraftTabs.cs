@@ -685,15 +685,15 @@ internal static class CraftTabs
         .GetWorldCorners(corners);
     var bottom = panel.InverseTransformPoint(corners[0]).y;
     var rect = panel.rect;
-    var top_ = top.y - Gap;
-    _root.anchoredPosition = new Vector2(right.x - rect.xMin, top_ - rect.yMax);
+    var columnTop = top.y - Gap;
+    _root.anchoredPosition = new Vector2(right.x - rect.xMin, columnTop - rect.yMax);
     var shown = 0;
     foreach (var tab in Tabs)
       if (tab.Biome == AllTab || counts[tab.Biome] > 0) shown++;
     // Shares the space down to the list bottom among the visible tabs, with each tab between 24
     // and 44 units high. For example, 400 units for 6 tabs with 4-unit gaps gives (400 - 20) / 6,
     // about 63, which is clamped to 44.
-    var height = Mathf.Clamp((top_ - bottom - Gap * (shown - 1)) / Mathf.Max(1, shown),
+    var height = Mathf.Clamp((columnTop - bottom - Gap * (shown - 1)) / Mathf.Max(1, shown),
         24f, 44f);
     var y = 0f;
     foreach (var tab in Tabs)

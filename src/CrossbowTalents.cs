@@ -476,7 +476,7 @@ internal static class CrossbowTalents
       // The mark added just above already counts for this same hit. With the default 10%, 40 fire
       // becomes 44.
       if (hit.m_damage.m_fire > 0f && CrossbowTalents._napalmHash != 0 &&
-          __instance.GetSEMan() is { } battle && battle.HaveStatusEffect(CrossbowTalents._napalmHash))
+          __instance.GetSEMan() is { } seman && seman.HaveStatusEffect(CrossbowTalents._napalmHash))
         hit.m_damage.m_fire *= 1f + CrossbowTalents.Per(CrossbowTalents._napalm, 10f) / 100f;
     }
   }

@@ -414,11 +414,11 @@ namespace QUAVETO
             CopyStation(recipeConfig, donor, fallbackStation);
             foreach (var (item, amountNeeded) in requirements) recipeConfig.AddRequirement(item, amountNeeded);
             var custom = new CustomItem(prefab, donor, recipeConfig);
-            var item2 = custom.ItemDrop?.m_itemData?.m_shared;
-            if (item2 == null) return false;
+            var shared = custom.ItemDrop?.m_itemData?.m_shared;
+            if (shared == null) return false;
             // m_foodBurnTime is read from the cloned shared data, so these foods last as long as
             // their donor.
-            SetFood(item2, "$item_" + token, "$item_" + token + "_desc", health, stamina, regen, item2.m_foodBurnTime);
+            SetFood(shared, "$item_" + token, "$item_" + token + "_desc", health, stamina, regen, shared.m_foodBurnTime);
             StaffIcons.Apply(custom.ItemDrop, recolor, prefab);
             StaffIcons.RecolorModel(custom.ItemPrefab, recolor, prefab);
             // Returns false if Jotunn refuses the item, for example when the prefab name is
@@ -656,10 +656,10 @@ namespace QUAVETO
             // Baked dishes always say the preparation table and oven, whatever Station and Level
             // hold; other dishes name the cauldron level and not Station.
             var ways = baked ? "Mixed at the food preparation table, then baked in the oven" : "Cauldron level " + dish.Level;
-            var toEn = baked ? "Смешать на разделочном столе, потом выпечь в печи" : "Котёл, уровень " + dish.Level;
+            var waysRu = baked ? "Смешать на разделочном столе, потом выпечь в печи" : "Котёл, уровень " + dish.Level;
             var eitr = dish.Eitr > 0f ? ", " + dish.Eitr + " eitr" : ""; // empty for the dishes without eitr
             var ruEitr = dish.Eitr > 0f ? ", " + dish.Eitr + " эйтра" : "";
-            return "EN: " + dish.English + ", " + dish.Amount + " per craft. " + ways + ": " + string.Join(", ", from) + ". " + dish.Health + " health, " + dish.Stamina + " stamina" + eitr + ", regen " + dish.Regen + ", own time " + dish.Minutes + " min (Food/BaseMinutes replaces it unless 0), then the Food duration multiplier. RU: " + dish.Russian + ", " + dish.Amount + " за крафт. " + toEn + ": " + string.Join(", ", translated) + ". " + dish.Health + " здоровья, " + dish.Stamina + " выносливости" + ruEitr + ", реген " + dish.Regen + ", своё время " + dish.Minutes + " мин (Food/BaseMinutes заменяет его, если не 0), потом множитель длительности еды.";
+            return "EN: " + dish.English + ", " + dish.Amount + " per craft. " + ways + ": " + string.Join(", ", from) + ". " + dish.Health + " health, " + dish.Stamina + " stamina" + eitr + ", regen " + dish.Regen + ", own time " + dish.Minutes + " min (Food/BaseMinutes replaces it unless 0), then the Food duration multiplier. RU: " + dish.Russian + ", " + dish.Amount + " за крафт. " + waysRu + ": " + string.Join(", ", translated) + ". " + dish.Health + " здоровья, " + dish.Stamina + " выносливости" + ruEitr + ", реген " + dish.Regen + ", своё время " + dish.Minutes + " мин (Food/BaseMinutes заменяет его, если не 0), потом множитель длительности еды.";
         }
 
         /// <summary>

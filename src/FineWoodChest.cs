@@ -141,7 +141,7 @@ internal static class FineWoodChest
             }
         }
         Material? source = null;
-        Material? metal = null;
+        Material? recolored = null;
         foreach (MeshRenderer renderer in prefab.GetComponentsInChildren<MeshRenderer>(true))
         {
             // The sharedMaterials getter returns a copy of the array, so edits take effect only
@@ -157,16 +157,16 @@ internal static class FineWoodChest
                     continue;
                 }
                 // The first textured Custom/Piece material found is the one recolored.
-                if (metal == null && source == null)
+                if (recolored == null && source == null)
                 {
                     source = material;
-                    metal = Make(material, woodMaterial);
+                    recolored = Make(material, woodMaterial);
                 }
                 // Compared by reference, so every renderer sharing the source material gets the
                 // same single copy.
-                if (metal != null && material == source)
+                if (recolored != null && material == source)
                 {
-                    materials[i] = metal;
+                    materials[i] = recolored;
                     changed = true;
                 }
             }
@@ -175,7 +175,7 @@ internal static class FineWoodChest
                 renderer.sharedMaterials = materials;
             }
         }
-        if (metal == null)
+        if (recolored == null)
         {
             Shared.Log.LogWarning("QUAVETO: the finewood chest keeps the reinforced chest's look.");
         }

@@ -81,13 +81,13 @@ namespace QUAVETO {
         _costSteps = steps.ToArray();
       }
       // Stepwise: past the top listed level the cost stays at its last step.
-      long c2 = 1;
+      long multiplier = 1;
       foreach (int[] st in _costSteps) {
-        if (level >= st[0]) c2 = st[1];
+        if (level >= st[0]) multiplier = st[1];
       }
       // Multiplied in long and clamped, so recipe amount 3 at level 30 gives 9, and huge products
       // cannot overflow int.
-      return (int)Math.Min(1_000_000L, (long)amount * c2);
+      return (int)Math.Min(1_000_000L, (long)amount * multiplier);
     }
 
     static readonly Dictionary<ItemDrop, int> IdolTiers = new Dictionary<ItemDrop, int>();

@@ -72,9 +72,9 @@ namespace QUAVETO
             if (level <= 1 || look.Levels.Count == 0) { return 1f; }
             // Level 1 is the base look. Level 2 uses the first level setup, and levels past the
             // last setup reuse the last one, e.g. level 5 with two setups uses index 1.
-            var look2 = look.Levels[Mathf.Clamp(level - 2, 0, look.Levels.Count - 1)];
+            var levelLook = look.Levels[Mathf.Clamp(level - 2, 0, look.Levels.Count - 1)];
             var holder = Find(go.transform, look.LevelPath);
-            if (holder != null) { holder.localScale = new Vector3(look2.Scale, look2.Scale, look2.Scale); }
+            if (holder != null) { holder.localScale = new Vector3(levelLook.Scale, levelLook.Scale, levelLook.Scale); }
 
             var renderer = Find(go.transform, look.MainRender)?.GetComponent<Renderer>();
             if (renderer != null && renderer.sharedMaterials.Length > 0 && renderer.sharedMaterials[0] != null)
@@ -87,10 +87,10 @@ namespace QUAVETO
                 if (!Materials.TryGetValue(key, out tinted) || tinted == null)
                 {
                     tinted = new Material(renderer.sharedMaterials[0]);
-                    tinted.SetFloat("_Hue", look2.Hue);
-                    tinted.SetFloat("_Saturation", look2.Saturation);
-                    tinted.SetFloat("_Value", look2.Value);
-                    if (look2.Emissive) { tinted.SetColor("_EmissionColor", look2.Emission); }
+                    tinted.SetFloat("_Hue", levelLook.Hue);
+                    tinted.SetFloat("_Saturation", levelLook.Saturation);
+                    tinted.SetFloat("_Value", levelLook.Value);
+                    if (levelLook.Emissive) { tinted.SetColor("_EmissionColor", levelLook.Emission); }
                     Materials[key] = tinted;
                 }
                 // sharedMaterials returns a copy of the array, so it is edited and assigned back;
@@ -104,13 +104,13 @@ namespace QUAVETO
             // names the same object still ends up showing it.
             var baseLayer = Find(go.transform, look.BaseEnable);
             if (baseLayer != null) { baseLayer.gameObject.SetActive(false); }
-            var layer = Find(go.transform, look2.Enable);
+            var layer = Find(go.transform, levelLook.Enable);
             if (layer != null) { layer.gameObject.SetActive(true); }
 
             // The eye only follows the scale when the level scale sits on the model root itself.
             // The value is floored at 0.1 so a zero or negative scale cannot push the eye to the
             // feet or below.
-            return holder == go.transform ? Mathf.Max(0.1f, look2.Scale) : 1f;
+            return holder == go.transform ? Mathf.Max(0.1f, levelLook.Scale) : 1f;
         }
 
         private static Transform Find(Transform root, string path)

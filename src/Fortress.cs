@@ -473,17 +473,17 @@ namespace QUAVETO
                 found.Add(prefab);
             }
             found.Sort((a, b) => string.CompareOrdinal(a.name, b.name));
-            foreach (var efab in found)
+            foreach (var spawner in found)
             {
-                var nest = PrefabManager.Instance.CreateClonedPrefab(NestPrefix + efab.name, efab);
+                var nest = PrefabManager.Instance.CreateClonedPrefab(NestPrefix + spawner.name, spawner);
                 var piece = nest.AddComponent<Piece>();
-                var hover = efab.GetComponent<HoverText>();
-                piece.m_name = hover != null && hover.m_text.StartsWith("$", StringComparison.Ordinal) ? hover.m_text : efab.name;
+                var hover = spawner.GetComponent<HoverText>();
+                piece.m_name = hover != null && hover.m_text.StartsWith("$", StringComparison.Ordinal) ? hover.m_text : spawner.name;
                 piece.m_description = "$quaveto_fortnest_desc";
                 piece.m_canBeRemoved = true;
                 piece.m_clipEverything = true;
                 piece.m_clipGround = true;
-                var art = NestIcon(efab.GetComponent<SpawnArea>()) ?? icon;
+                var art = NestIcon(spawner.GetComponent<SpawnArea>()) ?? icon;
                 var config = new PieceConfig
                 {
                     Name = piece.m_name,
@@ -1611,7 +1611,7 @@ namespace QUAVETO
                     var zdo = nview.GetZDO();
                     zdo.Set(ZdoTag, 1);
                     var heart = Fortress.HeartAt(__instance.transform.position)?.Zdo;
-                    if (heart != null && Fortress.ModeOf(heart) != 0) zdo.Set(ZdoHit, Fortress.ModeOf(heart));
+                    if (heart != null && Fortress.ModeOf(heart) != Fortress.ModeInvulnerable) zdo.Set(ZdoHit, Fortress.ModeOf(heart));
                     if (__instance.GetComponent<SpawnArea>() != null
                         && !Fortress.AddNest(Fortress.HeartAt(__instance.transform.position)?.Zdo, zdo.GetPrefab(),
                             __instance.transform.position, __instance.transform.rotation.eulerAngles.y))

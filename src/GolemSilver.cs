@@ -581,11 +581,11 @@ namespace QUAVETO
                     // Materials already carrying the suffix are recoloured in place rather than
                     // cloned again, so a repeat call doesn't stack copies. Other materials are
                     // cloned so the donor staff keeps its look.
-                    var texture = material.name.EndsWith("_QUAVETO_StaffHealing", StringComparison.Ordinal)
+                    var tinted = material.name.EndsWith("_QUAVETO_StaffHealing", StringComparison.Ordinal)
                         ? material
                         : new Material(material) { name = material.name + "_QUAVETO_StaffHealing" };
-                    texture.SetColor("_EmissionColor", Green(emission));
-                    materials[i] = texture;
+                    tinted.SetColor("_EmissionColor", Green(emission));
+                    materials[i] = tinted;
                     recoloured = true;
                 }
 

@@ -236,19 +236,19 @@ internal static class HealthNumbers
         internal void Grow(RectTransform health, float height, float width)
         {
             Width = width;
-            float rect = health.rect.height;
+            float barHeight = health.rect.height;
             // With a zero or negative rect there is nothing to scale. Width is still recorded so
             // the width check in the postfix sees a match and does not rebuild every frame.
             // _health stays null, so Revert is a no-op.
-            if (rect <= 0f)
+            if (barHeight <= 0f)
                 return;
             _health = health;
             _originalScale = health.localScale;
             // This is a factor of the bar's own height and is never below 1. For example, a 5-high
             // bar asked for 15 gets Height 3 and a lift of 10. A bar already taller than asked
             // stays unscaled.
-            Height = Mathf.Max(1f, height / rect);
-            _lift = rect * (Height - 1f);
+            Height = Mathf.Max(1f, height / barHeight);
+            _lift = barHeight * (Height - 1f);
             health.localScale = new Vector3(_originalScale.x * Width, _originalScale.y * Height, _originalScale.z);
             // Scaling happens about the pivot, so the bar also grows downward by pivot.y * lift.
             // This shift puts its bottom edge back where it was. For example, with pivot.y 0.5 and

@@ -344,9 +344,9 @@ internal static class HeavyCrossbow
                 string[] parts = step.Split(':');
                 // Broken pairs and pairs with zero or fewer idols are dropped on their own; the
                 // rest still count.
-                if (parts.Length == 2 && int.TryParse(parts[0].Trim(), out int level2)
+                if (parts.Length == 2 && int.TryParse(parts[0].Trim(), out int fromLevel)
                     && int.TryParse(parts[1].Trim(), out int idols) && idols > 0)
-                    steps.Add((level2, idols));
+                    steps.Add((fromLevel, idols));
             }
             steps.Sort((a, b) => a.Level.CompareTo(b.Level));
             _idolSteps = steps;

@@ -87,17 +87,17 @@ internal static class IconRecolor
             var cg = top[1] + ((bottom ?? top)[1] - top[1]) * t;
             var cb = top[2] + ((bottom ?? top)[2] - top[2]) * t;
             var value = System.Math.Max(px[i], System.Math.Max(px[i + 1], px[i + 2]));
-            // This holds the channel minimum, so value - sat is the chroma that decides how much
-            // tint is applied.
-            var sat = System.Math.Min(px[i], System.Math.Min(px[i + 1], px[i + 2]));
+            // This holds the channel minimum, so value - minChannel is the chroma that decides how
+            // much tint is applied.
+            var minChannel = System.Math.Min(px[i], System.Math.Min(px[i + 1], px[i + 2]));
             // Chroma 0.4 or above gives the full 0.95; a grey pixel gives 0 and keeps its colour.
-            var keep = Clamp01((value - sat) * 2.5f) * 0.95f;
+            var weight = Clamp01((value - minChannel) * 2.5f) * 0.95f;
             var tr = Clamp01(value * cr);
             var tg = Clamp01(value * cg);
             var tb = Clamp01(value * cb);
-            px[i] += (tr - px[i]) * keep;
-            px[i + 1] += (tg - px[i + 1]) * keep;
-            px[i + 2] += (tb - px[i + 2]) * keep;
+            px[i] += (tr - px[i]) * weight;
+            px[i + 1] += (tg - px[i + 1]) * weight;
+            px[i + 2] += (tb - px[i + 2]) * weight;
         }
     };
 

@@ -693,7 +693,7 @@ namespace QUAVETO
             _name = Text("Name", node, 18f, 50f, 430f, 34f, 26f, Hex("#f3e2b8"), TextAlignmentOptions.Left, true);
             // Only 10 rank pips exist. RefreshDetail shows the first node.Max of them, so higher
             // ranks have no pips.
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < LevelTree.MaxRanks; i++)
             {
                 Pips.Add(Img("Pip" + i, node, 18f + i * 17f, 93f, 11f, 11f, Color.white, _disc));
             }
@@ -763,7 +763,7 @@ namespace QUAVETO
                 row.Name.overflowMode = TextOverflowModes.Ellipsis;
                 row.Meta = Text("RowMeta", line, 68f, 23f, 280f, 30f, 12.5f, Hex("#a99c86"), TextAlignmentOptions.TopLeft);
                 row.Meta.overflowMode = TextOverflowModes.Ellipsis;
-                row.Pips = new Image[10];
+                row.Pips = new Image[Levels.AbilityLevelLimit];
                 for (int k = 0; k < row.Pips.Length; k++)
                 {
                     row.Pips[k] = Img("RowPip" + k, line, 310f + k * 14f, 10f, 10f, 10f, Color.white, _disc);

@@ -647,7 +647,7 @@ internal static class Levels
                 _textPosition = AccessTools.Field(entry.GetType(), "m_worldPos");
             }
             if (_textField?.GetValue(entry) is TMP_Text label) label.color = XpColor;
-            _textDuration?.SetValue(entry, 3f);
+            _textDuration?.SetValue(entry, XpSeconds);
             Rising.Add(entry);
         }
         catch (Exception ex)
@@ -823,13 +823,13 @@ internal static class Levels
 
     internal static void RegisterCommands()
     {
-        var _1 = new Terminal.ConsoleCommand("g3a3xp", "[QUAVETO] g3a3xp <amount>: gives level experience", args =>
+        var xpCommand = new Terminal.ConsoleCommand("g3a3xp", "[QUAVETO] g3a3xp <amount>: gives level experience", args =>
         {
             if (args.Length < 2 || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var amount) || amount <= 0) return "usage: g3a3xp <amount>";
             Gain(amount, null, night: false);
             return true;
         });
-        var _2 = new Terminal.ConsoleCommand("g3a3level", "[QUAVETO] g3a3level <level>: sets the character level (past the cap)", args =>
+        var levelCommand = new Terminal.ConsoleCommand("g3a3level", "[QUAVETO] g3a3level <level>: sets the character level (past the cap)", args =>
         {
             if (args.Length < 2 || !int.TryParse(args[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out var level) || !Ensure()) return "usage: g3a3level <level>";
             // The console command bypasses the boss cap but is still limited to MaxLevel. It also

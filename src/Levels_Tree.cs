@@ -89,7 +89,7 @@ internal sealed class TreeNode
     /// when no config entry is bound, held to 1..10, so a config value of 0 gives 1 and 25 gives
     /// 10.
     /// </summary>
-    internal int Max => Key ? 1 : Mathf.Clamp(MaxEntry?.Value ?? DefaultMax, 1, 10);
+    internal int Max => Key ? 1 : Mathf.Clamp(MaxEntry?.Value ?? DefaultMax, 1, LevelTree.MaxRanks);
 
     internal float Per => Key ? 0f : (PerEntry?.Value ?? DefaultPer);
 

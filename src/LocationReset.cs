@@ -172,13 +172,13 @@ internal static class LocationReset
 
     private static void Process(Target target)
     {
-        var due = Collect(target);
+        var proxy = Collect(target);
         // Without a proxy there is nowhere to keep the due time, so the location is skipped until
         // its proxy shows up in the sectors.
-        if (due == null)
+        if (proxy == null)
             return;
         var now = ZNet.instance.GetTimeSeconds();
-        var dueAt = due.GetLong(ZdoDue, 0);
+        var dueAt = proxy.GetLong(ZdoDue, 0);
         // A due time of 0 means the stopwatch is not running; Reset sets it back to 0, so the next
         // disturbance after a reset starts a fresh count.
         if (dueAt == 0)
@@ -191,7 +191,7 @@ internal static class LocationReset
                 var dayLength = EnvMan.instance != null && EnvMan.instance.m_dayLengthSec > 0 ? EnvMan.instance.m_dayLengthSec : Plugin.TotalSeconds;
                 // The due time is in seconds of world time. With the defaults, 15..20 days at a
                 // day length of, say, 1800 s gives 27000..36000 s from now.
-                due.Set(ZdoDue, (long)(now + UnityEngine.Random.Range((float)minDays, maxDays) * (double)dayLength));
+                proxy.Set(ZdoDue, (long)(now + UnityEngine.Random.Range((float)minDays, maxDays) * (double)dayLength));
             }
             return;
         }
@@ -202,7 +202,7 @@ internal static class LocationReset
         Reset(target);
         // Cleared only after Reset returns; if Reset throws, the due time stays and the reset is
         // tried again once the list is rebuilt.
-        due.Set(ZdoDue, 0L);
+        proxy.Set(ZdoDue, 0L);
     }
 
     // Walks the ZDO manager's objects in every sector under the location, not the whole object
@@ -231,22 +231,22 @@ internal static class LocationReset
             var list = sectors[sector];
             if (list == null)
                 continue;
-            var center2 = x == zone.x && y == zone.y;
+            var ownZone = x == zone.x && y == zone.y;
             foreach (var obj in list)
             {
                 var position = obj.GetPosition();
-                var location = position.y > center.y + InteriorHeight;
+                var interior = position.y > center.y + InteriorHeight;
                 var flat = Utils.DistanceXZ(position, center);
                 // Objects above the location by more than InteriorHeight belong to an interior;
                 // those are taken only for a crypt and only from the location's own zone, since
                 // interiors of neighbouring locations sit in other sectors. Surface objects are
                 // taken only within the radius.
-                if (location ? !(target.Crypt && center2) : flat > target.Radius)
+                if (interior ? !(target.Crypt && ownZone) : flat > target.Radius)
                     continue;
                 var prefab = obj.GetPrefab();
                 if (prefab == ProxyHash)
                 {
-                    if (!location && flat < nearest)
+                    if (!interior && flat < nearest)
                     {
                         proxy = obj;
                         nearest = flat;
@@ -265,7 +265,7 @@ internal static class LocationReset
                         break;
                     case Kind.Rock:
                         // Only inside a crypt's interior.
-                        if (location)
+                        if (interior)
                             Rocks.Add(obj);
                         break;
                     case Kind.Door:
@@ -467,14 +467,14 @@ internal static class LocationReset
             try
             {
                 var nview = ChestViewRef.Invoke(__instance);
-                var container = nview != null && nview.IsValid() && nview.IsOwner() ? nview.GetZDO() : null;
+                var zdo = nview != null && nview.IsValid() && nview.IsOwner() ? nview.GetZDO() : null;
                 // A chest in use is left flagged and refilled on a later check, so an open
                 // inventory is never swapped under a player.
-                if (container == null || container.GetInt(ZdoRefill, 0) == 0 || __instance.IsInUse() || AddDefaultItems == null)
+                if (zdo == null || zdo.GetInt(ZdoRefill, 0) == 0 || __instance.IsInUse() || AddDefaultItems == null)
                     return;
                 // The flag is cleared before refilling, so a throw in the refill does not make it
                 // repeat on every check.
-                container.Set(ZdoRefill, 0);
+                zdo.Set(ZdoRefill, 0);
                 __instance.GetInventory().RemoveAll();
                 AddDefaultItems(__instance);
             }

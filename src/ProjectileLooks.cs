@@ -156,10 +156,10 @@ internal static class ProjectileLooks
     }
     // Anything left after the sweeps rejects the template; null is then stored for the donor so it
     // is never rebuilt.
-    var kind = copy.GetComponentInChildren<MonoBehaviour>(true);
-    var shape = copy.GetComponentInChildren<Collider>(true);
-    var body2 = copy.GetComponentInChildren<Rigidbody>(true);
-    if (kind != null || shape != null || body2 != null)
+    var leftBehaviour = copy.GetComponentInChildren<MonoBehaviour>(true);
+    var leftCollider = copy.GetComponentInChildren<Collider>(true);
+    var leftBody = copy.GetComponentInChildren<Rigidbody>(true);
+    if (leftBehaviour != null || leftCollider != null || leftBody != null)
     {
       Log.LogWarning($"QUAVETO: the look of {donor.name} could not be stripped; its projectiles keep their own.");
       Object.DestroyImmediate(copy);

@@ -173,7 +173,7 @@ namespace QUAVETO
                 var take = HarmonyLib.AccessTools.Method(typeof(Salvage), nameof(Take));
                 var give = HarmonyLib.AccessTools.Method(typeof(Salvage), nameof(Give));
                 var list = new List<HarmonyLib.CodeInstruction>(instructions);
-                bool stored = false, replayed = false;
+                bool stored = false, giveAdded = false;
                 for (int i = 0; i < list.Count; i++)
                 {
                     // Take goes right after the new List<ItemDrop> is stored, before the burn loop
@@ -198,13 +198,13 @@ namespace QUAVETO
                         // Give runs just before the response RPC; labels move onto it so any jump
                         // to that point also reaches Give.
                         list.Insert(i, new HarmonyLib.CodeInstruction(OpCodes.Call, give).MoveLabelsFrom(list[i]));
-                        replayed = true;
+                        giveAdded = true;
                         break;
                     }
                 }
                 // If either point is not found the method is returned with any partial change, and
                 // salvage is reported as off.
-                if (!stored || !replayed)
+                if (!stored || !giveAdded)
                 {
                     Shared.Log.LogWarning("QUAVETO: Incinerator.Incinerate layout changed; the obliterator does not salvage equipment.");
                 }

@@ -340,11 +340,11 @@ namespace QUAVETO
                     // when the spark hits.
                     spawned.AddComponent<Harmless>();
                 }
-                Vector3 fallVelocity = (heading * Mathf.Cos(launchAngle)
+                Vector3 launchVelocity = (heading * Mathf.Cos(launchAngle)
                     + Vector3.up * Mathf.Sin(launchAngle)) * (needed * speed);
                 // A spark that may not ignite gets spread 0. Otherwise the spread is one below the
                 // prefab's, never negative.
-                spark.Setup(fallVelocity, canIgnite ? Mathf.Max(0, spark.m_spread - 1) : 0);
+                spark.Setup(launchVelocity, canIgnite ? Mathf.Max(0, spark.m_spread - 1) : 0);
             }
         }
 

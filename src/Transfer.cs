@@ -338,10 +338,10 @@ internal static class Transfer
             ZRoutedRpc.instance.InvokeRoutedRPC(sender, ToPlayerRpc, pkg);
             return;
         }
-        ZDO player = ZDOMan.instance.GetZDO(returnTo);
-        if (player != null && player.GetOwner() != 0L)
+        ZDO chestZdo = ZDOMan.instance.GetZDO(returnTo);
+        if (chestZdo != null && chestZdo.GetOwner() != 0L)
         {
-            ZRoutedRpc.instance.InvokeRoutedRPC(player.GetOwner(), returnTo, ReturnRpc, pkg);
+            ZRoutedRpc.instance.InvokeRoutedRPC(chestZdo.GetOwner(), returnTo, ReturnRpc, pkg);
             return;
         }
         Drop(prefab, count, fallback);

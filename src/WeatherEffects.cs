@@ -194,34 +194,34 @@ namespace QUAVETO
             // with the biome's own defaults.
             foreach (var (biome, section, name, title) in BiomeSettings.All)
             {
-                var section2 = "Biomes." + section;
+                var biomeSection = "Biomes." + section;
                 (ColdMode Cold, string Freezing, string Frostbite, TimeMode Heat, float AshRain, float Lightning, bool FineDay) def =
                     Defaults.TryGetValue(biome, out var d) ? d : (ColdMode.Vanilla, string.Empty, "0", TimeMode.Off, 0f, 0f, false);
 
                 ByBiome[biome] = new BiomeWeather
                 {
-                    Cold = ConfigCategories.BindConfig(config, section2, "Cold", def.Cold,
+                    Cold = ConfigCategories.BindConfig(config, biomeSection, "Cold", def.Cold,
                         $"EN: When the player feels cold in {name} (slower health and stamina regeneration): Vanilla = by the weather, Off = never, Night = at night, Always. Fire, shelter and frost resistance keep it away. RU: Когда игроку холодно, биом «{title}» (медленнее восстанавливаются здоровье и выносливость): Vanilla — по погоде, Off — никогда, Night — ночью, Always — всегда. Огонь, укрытие и сопротивление морозу спасают.",
                         true, 20, null, null, null),
-                    Wet = ConfigCategories.BindConfig(config, section2, "Wet", WetMode.Vanilla,
+                    Wet = ConfigCategories.BindConfig(config, biomeSection, "Wet", WetMode.Vanilla,
                         $"EN: When the player gets wet in {name} outside, not under a roof: Vanilla = in rain, Off = never, Always = even without rain. RU: Когда игрок мокнет, биом «{title}», снаружи не под крышей: Vanilla — в дождь, Off — никогда, Always — даже без дождя.",
                         true, 21, null, null, null),
-                    Freezing = ConfigCategories.BindConfig(config, section2, "Freezing", def.Freezing,
+                    Freezing = ConfigCategories.BindConfig(config, biomeSection, "Freezing", def.Freezing,
                         $"EN: Freezing in {name} as damage per second \"by day / at night\" (one number = both), for example 5 / 8; 0 = no freezing then. Empty = vanilla (freezing by the weather, vanilla damage). Fire, shelter and frost resistance keep it away. RU: Замерзание, биом «{title}», как урон в секунду «днём / ночью» (одно число — оба), например 5 / 8; 0 — в это время не мёрзнет. Пусто — ваниль (по погоде, ванильный урон). Огонь, укрытие и сопротивление морозу спасают.",
                         true, 22, null, null, null),
-                    Frostbite = ConfigCategories.BindConfig(config, section2, "Frostbite", def.Frostbite,
+                    Frostbite = ConfigCategories.BindConfig(config, biomeSection, "Frostbite", def.Frostbite,
                         $"EN: Frostbite in {name}, damage per second \"by day / at night\", on top of freezing, unless the player is warm enough (Weather.Frostbite). 0 = none. RU: Лютый мороз, биом «{title}», урон в секунду «днём / ночью», поверх замерзания, если игрок одет недостаточно тепло (Weather.Frostbite). 0 — нет.",
                         true, 23, null, null, null),
-                    Heat = ConfigCategories.BindConfig(config, section2, "Heat", def.Heat,
+                    Heat = ConfigCategories.BindConfig(config, biomeSection, "Heat", def.Heat,
                         $"EN: When the heat weighs on the player in {name} (Weather.Heat): Off, Day, Night, Always. RU: Когда игрока изнуряет зной, биом «{title}» (Weather.Heat): Off, Day (днём), Night (ночью), Always (всегда).",
                         true, 24, null, null, null),
-                    AshRain = ConfigCategories.BindConfig(config, section2, "AshRain", def.AshRain,
+                    AshRain = ConfigCategories.BindConfig(config, biomeSection, "AshRain", def.AshRain,
                         $"EN: Fire damage per second from ash rain in {name} (Weather.AshRain weathers, under the open sky). 0 = none. RU: Урон огнём в секунду от пепельного дождя, биом «{title}» (погоды из Weather.AshRain, под открытым небом). 0 — нет.",
                         true, 25, new AcceptableValueRange<float>(0f, 100f), null, null),
-                    Lightning = ConfigCategories.BindConfig(config, section2, "Lightning", def.Lightning,
+                    Lightning = ConfigCategories.BindConfig(config, biomeSection, "Lightning", def.Lightning,
                         $"EN: Lightning bolts near the player in a thunderstorm in {name}, on average per 10 minutes under the open sky (Weather.Thunderstorm). 0 = none. RU: Сколько молний в среднем за 10 минут бьёт рядом с игроком в грозу, биом «{title}», под открытым небом (Weather.Thunderstorm). 0 — нет.",
                         true, 26, new AcceptableValueRange<float>(0f, 600f), null, null),
-                    FineDay = ConfigCategories.BindConfig(config, section2, "FineDay", def.FineDay,
+                    FineDay = ConfigCategories.BindConfig(config, biomeSection, "FineDay", def.FineDay,
                         $"EN: When true, clear weather in {name} makes a fine day: faster health and stamina regeneration (Weather.FineDay). RU: Если true, ясная погода, биом «{title}», даёт «Прекрасный день»: быстрее восстанавливаются здоровье и выносливость (Weather.FineDay).",
                         true, 27, null, null, null)
                 };
@@ -626,9 +626,9 @@ namespace QUAVETO
             var max = Mathf.Max(min, _lightningMax?.Value ?? 60f);
             // The direction is uniform and the distance is uniform between MinDistance and
             // MaxDistance. MaxDistance is raised to MinDistance when it is lower.
-            var angle = UnityEngine.Random.insideUnitCircle.normalized;
+            var direction = UnityEngine.Random.insideUnitCircle.normalized;
             var distance = UnityEngine.Random.Range(min, max);
-            var spot = player.transform.position + new Vector3(angle.x, 0f, angle.y) * distance;
+            var spot = player.transform.position + new Vector3(direction.x, 0f, direction.y) * distance;
 
             Bolt(spot, at =>
             {

@@ -323,10 +323,10 @@ namespace QUAVETO
                         {
                             continue;
                         }
-                        string material = recipe.m_item.m_itemData.m_shared.m_name;
+                        string itemName = recipe.m_item.m_itemData.m_shared.m_name;
                         foreach (ItemDrop.ItemData? item in inventory.GetAllItems())
                         {
-                            if (item?.m_shared == null || item.m_shared.m_name != material)
+                            if (item?.m_shared == null || item.m_shared.m_name != itemName)
                             {
                                 continue;
                             }
@@ -380,10 +380,10 @@ namespace QUAVETO
                     return;
                 }
                 IdolEntries.Add(element);
-                TMP_Text? amount = element.transform.Find("name")?.GetComponent<TMP_Text>();
-                if (amount != null)
+                TMP_Text? label = element.transform.Find("name")?.GetComponent<TMP_Text>();
+                if (label != null)
                 {
-                    amount.text = amount.text + " " + Abilities.Localize("$quaveto_wb_entry");
+                    label.text = label.text + " " + Abilities.Localize("$quaveto_wb_entry");
                 }
             }
         }

@@ -151,9 +151,9 @@ internal static class WorldFx
                     // * 0.5 = 1.4, a flash range of 8 * 5 * 0.5 = 20 and an intensity of 4.5.
                     float scale = Mathf.Clamp(Affixes.ExplosionLookPercent?.Value ?? 50f, 10f, 200f) / 100f * size;
                     float look = Mathf.Clamp(radius / 4f, 0.6f, 3f) * 1.4f * scale;
-                    foreach (string look_ in BlastLooks)
+                    foreach (string blastLook in BlastLooks)
                     {
-                        LocalCopy(look_, position, Quaternion.identity, look, 8f);
+                        LocalCopy(blastLook, position, Quaternion.identity, look, 8f);
                     }
 
                     Flash(position, new Color(1f, 0.55f, 0.15f), radius * 5f * scale, 9f * scale, 0.6f);
