@@ -2939,7 +2939,7 @@ namespace QUAVETO
                     continue;
                 }
                 PendingAnchors.Remove(id);
-                BuildAt(zdo);
+                if (zdo.GetPrefab() == AnchorPrefab.GetStableHashCode()) BuildAt(zdo);
             }
         }
 

@@ -2,13 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
 namespace QUAVETO.Tests
 {
     // g3a3fort save, list, place and reset: a fortress kept as a blueprint and built again elsewhere; its refresh refills its chests
-    // and lets its creature marks put their creatures again.
+    // and lets its creature marks put their creatures again. The server builds one by itself where an anchor stands.
     [Collection("mod")]
     public class FortressBlueprintTests : IDisposable
     {
@@ -82,6 +83,32 @@ namespace QUAVETO.Tests
             int index = 0;
             ZDOMan.instance.GetAllZDOsWithPrefabIterative("QUAVETO_FortChest_LootCommon", built, ref index);
             Assert.Contains(built, zdo => Vector3.Distance(zdo.GetPosition(), At + new Vector3(97f, 0f, 0f)) < 0.1f);
+        }
+
+        // The server builds a blueprint where an anchor stands, and none at another object that a client names as an anchor.
+        [Fact]
+        public void AnAnchorGetsItsFortressAndNoOtherObjectDoes()
+        {
+            var land = new GameObject("Land");
+            _made.Add(land);
+            land.transform.position = At;
+            land.AddComponent<Heightmap>();
+            var file = Path.Combine(BepInEx.Paths.ConfigPath, "QUAVETO", "Forts", "QuavetoAnchorFort.g3fort");
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllLines(file, new[] { "G3A3FORT 1", "biome Meadows", "P " + Fortress.HeartPrefab + " 0 0 0 0 0 0 1 - -" });
+            _undo.Add(() => File.Delete(file));
+            Traverse.Create(typeof(Fortress)).Field("_nextBlueprints").SetValue(0f);
+
+            var other = new GameObject("Barrel");
+            _made.Add(other);
+            other.transform.position = At + new Vector3(-20f, 0f, 0f);
+            var otherZdo = other.AddComponent<ZNetView>().GetZDO();
+            ZRoutedRpc.instance.InvokeRoutedRPC("QUAVETO_FortAnchor", otherZdo.m_uid);
+            var anchorZdo = Made("QUAVETO_FortAnchor", new Vector3(20f, 0f, 0f)).GetComponent<ZNetView>().GetZDO();
+            Host.World.Step(100);
+
+            Assert.Equal("QuavetoAnchorFort", anchorZdo.GetString("quaveto_fortBuilt", string.Empty));
+            Assert.Equal(string.Empty, otherZdo.GetString("quaveto_fortBuilt", string.Empty));
         }
     }
 }
